@@ -1,0 +1,5 @@
+/// <summary>
+/// Confusion buff.
+/// </summary>
+
+public class BuffConfusion : BuffStatModifier { }

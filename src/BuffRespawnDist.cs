@@ -1,0 +1,5 @@
+/// <summary>
+/// Respawn distance buff.
+/// </summary>
+
+public class BuffRespawnDist : Buff { }

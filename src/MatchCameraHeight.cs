@@ -1,0 +1,22 @@
+using UnityEngine;
+
+public class MatchCameraHeight : MonoBehaviour
+{
+	public float offset;
+
+	Transform mTrans;
+
+	void OnEnable () { mTrans = transform; }
+
+	/// <summary>
+	/// Runs in LateUpdate so it reads the camera height after this frame's movement; only Y follows
+	/// the camera, and offset is not applied.
+	/// </summary>
+	void LateUpdate ()
+	{
+		Camera cam = MainCamera.instance;
+		if (!cam) return;
+		Vector3 pos = mTrans.position; pos.y = cam.transform.position.y;
+		mTrans.position = pos;
+	}
+}
