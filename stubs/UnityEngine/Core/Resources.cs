@@ -1,0 +1,71 @@
+// Stand-in for the engine's Resources: loads the files shipped with the game under its 'Resources' folder.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine
+{
+/// <summary>
+/// Assets shipped in '<program folder>/Resources/', loaded by path without extension.
+/// </summary>
+
+static public class Resources
+{
+	// How each kind of asset is made from a file, tried in order; a loader returns null for a file it can't use.
+	// Adding an asset type is one line here.
+	static List<KeyValuePair<Type, Func<string, Object>>> mLoaders = new List<KeyValuePair<Type, Func<string, Object>>>
+	{
+		new KeyValuePair<Type, Func<string, Object>>(typeof(TextAsset), f => new TextAsset(File.ReadAllBytes(f))),
+	};
+
+	static Dictionary<string, Object> mLoaded = new Dictionary<string, Object>();
+
+	/// <summary>
+	/// Load the asset at the path, whatever its type, or null.
+	/// </summary>
+
+	static public Object Load (string path) { return Load(path, typeof(Object)); }
+
+	/// <summary>
+	/// Load the asset of the given type at the path, or null.
+	/// </summary>
+
+	static public T Load<T> (string path) where T : Object { return Load(path, typeof(T)) as T; }
+
+	/// <summary>
+	/// Load the asset of the given type at the path, or null. Loading the same path again gives the same object.
+	/// </summary>
+
+	static public Object Load (string path, Type type)
+	{
+		string key = type.FullName + ":" + path;
+		Object obj;
+		if (mLoaded.TryGetValue(key, out obj) && obj) return obj;
+
+		string dir = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources"), Path.GetDirectoryName(path));
+		if (!Directory.Exists(dir)) return null;
+		string[] files = Directory.GetFiles(dir, Path.GetFileName(path) + ".*");
+
+		foreach (KeyValuePair<Type, Func<string, Object>> loader in mLoaders)
+		{
+			if (!type.IsAssignableFrom(loader.Key)) continue;
+
+			foreach (string f in files)
+			{
+				obj = loader.Value(f);
+				if (obj == null) continue;
+				obj.name = Path.GetFileName(path);
+				mLoaded[key] = obj;
+				return obj;
+			}
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// Forget the loaded assets, so the next Load reads the files again.
+	/// </summary>
+
+	static public void UnloadUnusedAssets () { mLoaded.Clear(); }
+}
+}
