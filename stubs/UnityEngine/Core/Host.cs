@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -279,6 +280,7 @@ static public class Host
 
 	/// <summary>
 	/// Run a coroutine to its next yield. A yielded IEnumerator runs nested; when it ends, its parent goes on.
+	/// A coroutine that yielded a Coroutine goes on when that one ends.
 	/// </summary>
 
 	static internal void Resume (Coroutine co)
@@ -300,6 +302,10 @@ static public class Host
 			return;
 		}
 		co.mDone = true;
+
+		// Coroutines waiting for this one go on right away
+		for (int i = 0; i < mCoroutines.Count; ++i)
+			if (mCoroutines[i].mWait == co && !mCoroutines[i].mDone) Resume(mCoroutines[i]);
 	}
 
 	/// <summary>

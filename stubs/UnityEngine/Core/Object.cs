@@ -205,7 +205,7 @@ public class Object
 			GameObject go = list[i];
 			if (go.mDestroyed || !go.activeInHierarchy) continue;
 			List<Component> cs = go.mComponents;
-			for (int b = 0; b < cs.Count; ++b) if (cs[b] is T) result.Add((T)cs[b]);
+			for (int b = 0; b < cs.Count; ++b) if (cs[b] is T) result.Add((T)(object)cs[b]);
 		}
 		return result.ToArray();
 	}

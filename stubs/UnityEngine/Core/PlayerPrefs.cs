@@ -69,7 +69,7 @@ static public class PlayerPrefs
 		}
 
 		Directory.CreateDirectory(Path.GetDirectoryName(path));
-		File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
+		File.WriteAllText(path, sb.ToString());
 	}
 
 	static T Get<T> (string key, T defaultValue)

@@ -24,5 +24,11 @@ public class TextAsset : Object
 	/// </summary>
 
 	public string text { get { return new UTF8Encoding(false).GetString(mBytes).TrimStart('\uFEFF'); } }
+
+	/// <summary>
+	/// The contents as text, as the engine gives them.
+	/// </summary>
+
+	public override string ToString () { return text; }
 }
 }

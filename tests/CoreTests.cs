@@ -1,0 +1,156 @@
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+// The game's small transform and lifecycle scripts, run by the engine stand-in's frame loop.
+public class CoreTests
+{
+	static Transform Make (string name, Transform parent = null)
+	{
+		Transform t = new GameObject(name).transform;
+		t.parent = parent;
+		return t;
+	}
+
+	[Fact]
+	public void CopyLocalPositionFollowsItsSource ()
+	{
+		Host.Reset();
+		Transform src = Make("src", Make("root"));
+		src.parent.localPosition = new Vector3(10f, 0f, 0f);
+		CopyLocalPosition copy = Make("copy").gameObject.AddComponent<CopyLocalPosition>();
+		copy.source = src;
+		src.localPosition = new Vector3(1f, 2f, 3f);
+		Host.Step();
+		Assert.True(copy.transform.localPosition == new Vector3(1f, 2f, 3f));
+
+		// worldToLocal takes the source's world position
+		copy.worldToLocal = true;
+		Host.Step();
+		Assert.True(copy.transform.localPosition == new Vector3(11f, 2f, 3f));
+	}
+
+	[Fact]
+	public void CopyLocalRotationFollowsItsSource ()
+	{
+		Host.Reset();
+		Transform root = Make("root");
+		root.localRotation = Quaternion.Euler(0f, 90f, 0f);
+		Transform src = Make("src", root);
+		CopyLocalRotation copy = Make("copy").gameObject.AddComponent<CopyLocalRotation>();
+		copy.source = src;
+		src.localRotation = Quaternion.Euler(30f, 0f, 0f);
+		Host.Step();
+		Assert.True(copy.transform.localRotation == Quaternion.Euler(30f, 0f, 0f));
+
+		copy.worldToLocal = true;
+		Host.Step();
+		Assert.True(copy.transform.localRotation == Quaternion.Euler(0f, 90f, 0f) * Quaternion.Euler(30f, 0f, 0f));
+	}
+
+	[Fact]
+	public void InitialTransformRestoresItsStart ()
+	{
+		Host.Reset();
+		Transform root = Make("root");
+		Transform child = Make("child", root);
+		child.localPosition = new Vector3(1f, 2f, 3f);
+		child.gameObject.AddComponent<InitialTransform>();
+		Host.Step();
+
+		child.localPosition = Vector3.zero;
+		child.localRotation = Quaternion.Euler(0f, 45f, 0f);
+		child.localScale = new Vector3(2f, 2f, 2f);
+		InitialTransform.RevertChildrenOf(root.gameObject);
+
+		Assert.True(child.localPosition == new Vector3(1f, 2f, 3f));
+		Assert.True(child.localRotation == Quaternion.identity);
+		Assert.True(child.localScale == Vector3.one);
+	}
+
+	[Fact]
+	public void InitialTransformDoesNothingBeforeStart ()
+	{
+		Host.Reset();
+		Transform t = Make("t");
+		InitialTransform it = t.gameObject.AddComponent<InitialTransform>();
+		t.localPosition = new Vector3(5f, 0f, 0f);
+		it.Revert();
+		Assert.True(t.localPosition == new Vector3(5f, 0f, 0f));
+	}
+
+	[Fact]
+	public void EnableDisableListenerFiresItsCallbacks ()
+	{
+		Host.Reset();
+		GameObject go = new GameObject("listener");
+		EnableDisableListener l = go.AddComponent<EnableDisableListener>();
+		int enabled = 0, disabled = 0;
+		l.onEnable = delegate () { ++enabled; };
+		l.onDisable = delegate () { ++disabled; };
+
+		go.SetActive(false);
+		Assert.Equal(1, disabled);
+		go.SetActive(true);
+		Assert.Equal(1, enabled);
+		l.enabled = false;
+		Assert.Equal(2, disabled);
+	}
+
+	[Fact]
+	public void RemoveRotationClearsTheRotation ()
+	{
+		Host.Reset();
+		Transform root = Make("root");
+		root.localRotation = Quaternion.Euler(0f, 90f, 0f);
+		Transform t = Make("t", root);
+		t.localRotation = Quaternion.Euler(10f, 20f, 30f);
+		t.gameObject.AddComponent<RemoveRotation>();
+		Host.Step();
+		Assert.True(t.rotation == Quaternion.identity);
+	}
+
+	[Fact]
+	public void LookRotationTurnsTowardItsSourceWhenMoved ()
+	{
+		Host.Reset();
+		Transform src = Make("src");
+		LookRotation look = Make("look").gameObject.AddComponent<LookRotation>();
+		look.source = src;
+		Host.Step();
+		Assert.True(look.transform.rotation == Quaternion.identity);
+
+		look.transform.localPosition = new Vector3(3f, 0f, 0f);
+		Host.Step();
+		Assert.True(look.transform.forward == new Vector3(-1f, 0f, 0f));
+	}
+
+	[Fact]
+	public void PlatformRestrictionHidesTheObjectOnAnExcludedPlatform ()
+	{
+		Host.Reset();
+		GameObject go = new GameObject("restricted");
+		go.SetActive(false);
+		UIPlatformRestriction r = go.AddComponent<UIPlatformRestriction>();
+		r.windows = r.osx = r.linux = false;
+		go.SetActive(true);
+		Assert.False(go.activeSelf);
+	}
+
+	[Fact]
+	public void FlagListReadsTheShippedListAndAddsTheCustomEntry ()
+	{
+		Host.Reset();
+		string dir = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Resources");
+		string file = Path.Combine(dir, "FlagList.txt");
+		Directory.CreateDirectory(dir);
+		File.WriteAllText(file, "Red Star\r\nBlue Moon\n");
+
+		try
+		{
+			Resources.UnloadUnusedAssets();
+			Assert.Equal(new[] { "Red Star", "Blue Moon", "..." }, new FlagListAttribute().GetValues(null));
+		}
+		finally { File.Delete(file); }
+	}
+}
