@@ -1,6 +1,7 @@
 using LibNoise;
 using UnityEngine;
 using System.Collections.Generic;
+using TNet;
 
 /// <summary>
 /// Contains 6 textures that will be converted into proper heightmap data.

@@ -1,4 +1,5 @@
 using UnityEngine;
+using TNet;
 
 /// <summary>
 /// Helper script that spawns a prefab next to this object when the player comes within a certain distance of it,

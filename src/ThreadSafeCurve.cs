@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using TNet;
 
 /// <summary>
 /// Animation curves should not be accessed from more than one thread, but sometimes we still need to evaluate a curve from a different thread.
