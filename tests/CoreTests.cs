@@ -1,4 +1,5 @@
 using System.IO;
+using TNet;
 using UnityEngine;
 using Xunit;
 
@@ -152,5 +153,26 @@ public class CoreTests
 			Assert.Equal(new[] { "Red Star", "Blue Moon", "..." }, new FlagListAttribute().GetValues(null));
 		}
 		finally { File.Delete(file); }
+	}
+
+	[Fact]
+	public void TransformDComposesItsParentsAndDrivesTheTransform ()
+	{
+		Host.Reset();
+		TransformD parent = new GameObject("parent").AddComponent<TransformD>();
+		TransformD child = Make("child", parent.transform).gameObject.AddComponent<TransformD>();
+		parent.localRotation = child.localRotation = QuaternionD.identity;
+		parent.localPosition = new Vector3D(10.0, 0.0, 0.0);
+		parent.localScale = 2.0;
+		child.localPosition = new Vector3D(1.0, 0.0, 0.0);
+		Host.Step();
+
+		Assert.Equal(12.0, child.position.x, 9);
+		Assert.Equal(2.0, child.scale, 9);
+		Assert.True(child.transform.position == new Vector3(12f, 0f, 0f));
+
+		// a world position set on the child becomes a local one in the parent's scaled space
+		child.position = new Vector3D(20.0, 0.0, 0.0);
+		Assert.Equal(5.0, child.localPosition.x, 9);
 	}
 }
