@@ -1,7 +1,6 @@
 using UnityEngine;
 using TNet;
 using System.Collections.Generic;
-using MergeMeshes;
 
 namespace MeshSlicing
 {
