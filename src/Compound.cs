@@ -726,7 +726,7 @@ public class Compound : IDataNodeSerializable, IBinarySerializable
 		ductility = node.GetChild("ductility", ductility);
 		radioactivity = node.GetChild("radioactivity", radioactivity);
 		price = node.GetChild("price", price);
-		metal = node.GetChild("metal", metal);
+		metal = node.GetChild<bool>("metal", metal);
 		tech = node.GetChild("tech", tech);
 		// Pollution has no fallback to the current value, so it is reset whenever the key is
 		// absent.
