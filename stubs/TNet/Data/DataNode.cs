@@ -150,10 +150,16 @@ public class DataNode
 	/// Value at a slash-separated path converted to T, or T's default if the path is missing.
 	/// </summary>
 
-	public T GetHierarchy<T> (string path)
+	public T GetHierarchy<T> (string path) { return GetHierarchy<T>(path, default(T)); }
+
+	/// <summary>
+	/// Value at a slash-separated path converted to T, or the given default if the path or its value is missing.
+	/// </summary>
+
+	public T GetHierarchy<T> (string path, T defaultValue)
 	{
 		DataNode node = GetHierarchy(path);
-		return (node != null) ? node.Get<T>() : default(T);
+		return (node != null) ? node.Get<T>(defaultValue) : defaultValue;
 	}
 
 	/// <summary>
