@@ -14,7 +14,7 @@ namespace UnityEngine
 /// end-of-frame coroutines and the destroys that are due.
 /// </summary>
 
-static public class Host
+static public partial class Host
 {
 	/// <summary>
 	/// Called after each fixed step's FixedUpdate messages (later engine parts hook physics here).

@@ -16,6 +16,8 @@ static public class Resources
 	static List<KeyValuePair<Type, Func<string, Object>>> mLoaders = new List<KeyValuePair<Type, Func<string, Object>>>
 	{
 		new KeyValuePair<Type, Func<string, Object>>(typeof(TextAsset), f => new TextAsset(File.ReadAllBytes(f))),
+		new KeyValuePair<Type, Func<string, Object>>(typeof(Texture2D), f => Texture2D.FromFile(f)),
+		new KeyValuePair<Type, Func<string, Object>>(typeof(AudioClip), f => AudioClip.FromWav(f)),
 	};
 
 	static Dictionary<string, Object> mLoaded = new Dictionary<string, Object>();

@@ -143,7 +143,29 @@ public class Camera : Behaviour
 	/// Every camera made is listed.
 	/// </summary>
 
-	public Camera () { mList.Add(this); }
+	public Camera ()
+	{
+		mList.Add(this);
+
+		if (!mHooked)
+		{
+			mHooked = true;
+			Host.onFrameEnd += RenderAll;
+		}
+	}
+
+	static bool mHooked;
+
+	/// <summary>
+	/// The frame's rendering: each enabled camera, lowest depth first, renders.
+	/// </summary>
+
+	static void RenderAll ()
+	{
+		Camera[] cams = allCameras;
+		System.Array.Sort(cams, (a, b) => a.depth.CompareTo(b.depth));
+		for (int i = 0; i < cams.Length; ++i) if (cams[i].isActiveAndEnabled) cams[i].Render();
+	}
 
 	/// <summary>
 	/// Width in pixels of what it draws to.
@@ -234,7 +256,7 @@ public class Camera : Behaviour
 		}
 		else
 		{
-			float t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * position.z;
+			float t = (float)System.Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * position.z;
 			local = new Vector3(x * t * aspect, y * t, position.z);
 		}
 		return transform.position + transform.rotation * local;
@@ -283,7 +305,9 @@ public class Camera : Behaviour
 	}
 
 	/// <summary>
-	/// Render now: the pre-cull and post-render callbacks run; nothing is drawn.
+	/// Render now: the callbacks and messages of a render run in the engine's order (the camera's
+	/// OnPreCull, OnWillRenderObject on each renderer in view, the camera's OnPreRender and
+	/// OnPostRender); nothing is drawn.
 	/// </summary>
 
 	public void Render ()
@@ -291,6 +315,19 @@ public class Camera : Behaviour
 		var prev = current;
 		current = this;
 		if (onPreCull != null) onPreCull(this);
+		Host.Send(gameObject, "OnPreCull", null, false);
+		Plane[] planes = GeometryUtility.CalculateFrustumPlanes(this);
+		Renderer.mList.RemoveAll(r => r.mDestroyed);
+		Renderer[] rens = Renderer.mList.ToArray();
+
+		for (int i = 0; i < rens.Length; ++i)
+		{
+			Renderer r = rens[i];
+			if (r.enabled && r.gameObject.activeInHierarchy && (cullingMask & (1 << r.gameObject.layer)) != 0 &&
+				GeometryUtility.TestPlanesAABB(planes, r.bounds)) Host.Send(r.gameObject, "OnWillRenderObject", null, false);
+		}
+		Host.Send(gameObject, "OnPreRender", null, false);
+		Host.Send(gameObject, "OnPostRender", null, false);
 		if (onPostRender != null) onPostRender(this);
 		current = prev;
 	}

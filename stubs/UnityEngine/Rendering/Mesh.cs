@@ -16,6 +16,13 @@ public class Mesh : Object
 	Vector4[][] mUVs = new Vector4[8][];
 	List<int[]> mSubs = new List<int[]>();
 	Bounds mBounds;
+	bool mReadable = true;
+
+	/// <summary>
+	/// Whether scripts can still read the data (false after UploadMeshData(true)).
+	/// </summary>
+
+	public bool isReadable { get { return mReadable; } }
 
 	/// <summary>
 	/// Axis-aligned box around the vertices, in the mesh's own space.
@@ -268,9 +275,9 @@ public class Mesh : Object
 	}
 
 	/// <summary>
-	/// Send the data to the graphics card (nothing to send here: the data stays readable).
+	/// Send the data to the graphics card (there is none); marking it no longer readable is remembered.
 	/// </summary>
 
-	public void UploadMeshData (bool markNoLongerReadable) { }
+	public void UploadMeshData (bool markNoLongerReadable) { if (markNoLongerReadable) mReadable = false; }
 }
 }

@@ -38,6 +38,14 @@ public class MeshFilter : Component
 
 public class Renderer : Component
 {
+	static internal System.Collections.Generic.List<Renderer> mList = new System.Collections.Generic.List<Renderer>();
+
+	/// <summary>
+	/// Every renderer made is listed for the cameras.
+	/// </summary>
+
+	public Renderer () { mList.Add(this); }
+
 	Material[] mShared = new Material[0];
 	bool mInstanced;
 	internal MaterialPropertyBlock mBlock = new MaterialPropertyBlock();
@@ -148,7 +156,7 @@ public class Renderer : Component
 	public Bounds bounds { get { return Physics.ToWorld(localBoundsOfMesh, transform); } }
 
 	/// <summary>
-	/// Whether any enabled camera's view holds the bounds.
+	/// Whether an enabled camera that sees its layer has the bounds in view.
 	/// </summary>
 
 	public bool isVisible
@@ -157,9 +165,11 @@ public class Renderer : Component
 		{
 			if (!enabled || !gameObject.activeInHierarchy) return false;
 			Bounds b = bounds;
+			Camera[] cams = Camera.allCameras;
 
-			for (int i = 0; i < Camera.allCameras.Length; ++i)
-				if (GeometryUtility.TestPlanesAABB(GeometryUtility.CalculateFrustumPlanes(Camera.allCameras[i]), b)) return true;
+			for (int i = 0; i < cams.Length; ++i)
+				if ((cams[i].cullingMask & (1 << gameObject.layer)) != 0 &&
+					GeometryUtility.TestPlanesAABB(GeometryUtility.CalculateFrustumPlanes(cams[i]), b)) return true;
 			return false;
 		}
 	}

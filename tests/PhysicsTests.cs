@@ -1,0 +1,41 @@
+using Drararix;
+using UnityEngine;
+using Xunit;
+
+// Rigidbodies moved by the engine stand-in's fixed steps, and the contacts it reports to the game's scripts.
+public class PhysicsTests
+{
+	[Fact]
+	public void FallingBodyEntersAndLeavesAListenedTrigger ()
+	{
+		Host.Reset();
+		GameObject zone = new GameObject("zone");
+		BoxCollider box = zone.AddComponent<BoxCollider>();
+		box.size = new Vector3(10f, 1f, 10f);
+		box.isTrigger = true;
+		zone.AddComponent<Trigger>();
+		TriggerListener listener = zone.AddComponent<TriggerListener>();
+		int entered = -1, left = -1;
+		listener.onHitRigidbody = delegate (Rigidbody rb, bool enter) { if (enter) entered = Time.frameCount; else left = Time.frameCount; };
+
+		GameObject ball = new GameObject("ball");
+		ball.transform.position = new Vector3(0f, 10f, 0f);
+		ball.AddComponent<SphereCollider>().radius = 0.5f;
+		Rigidbody body = ball.AddComponent<Rigidbody>();
+
+		// Free fall: after one second the body has fallen g/2 and moves at g
+		Host.Run(60);
+		Assert.Equal(-9.81f, body.velocity.y, 1);
+		Assert.Equal(10f - 4.905f, body.transform.position.y, 0);
+		Assert.Equal(-1, entered);
+
+		// It reaches the zone's top (y 0.5) about 1.35 s in, is reported inside, then falls through
+		Host.Run(60);
+		Assert.InRange(entered, 78, 84);
+		Assert.True(listener.IntersectsWith(body) || left != -1);
+		Host.Run(30);
+		Assert.True(left > entered);
+		Assert.False(listener.IntersectsWith(body));
+		Assert.Equal(0, listener.triggerCount);
+	}
+}
