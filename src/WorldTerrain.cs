@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using LibNoise;
+using Math = System.Math;
 
 /// <summary>
 /// Creates and gets height values from Regions, using seeded values for consistency
