@@ -42,4 +42,32 @@ public class RenderTests
 		behind.GetPropertyBlock(block);
 		Assert.True(block.GetColor(id) == Color.red);
 	}
+
+	[Fact]
+	public void LineDistortionRunsBetweenItsEndsWithinItsWidth ()
+	{
+		Host.Reset();
+		Transform end = new GameObject("end").transform;
+		end.position = new Vector3(0f, 0f, 10f);
+		GameObject go = new GameObject("beam");
+		LineRenderer line = go.AddComponent<LineRenderer>();
+		LineRendererDistortion d = go.AddComponent<LineRendererDistortion>();
+		d.endPoint = end;
+		Host.Run(5);
+
+		// One point a unit apart from end to end, bent sideways by at most the turbulence width
+		Assert.Equal(11, line.positionCount);
+		Assert.True(line.GetPosition(0) == Vector3.zero);
+		Assert.True(line.GetPosition(10) == end.position);
+		bool bent = false;
+
+		for (int i = 1; i < 10; ++i)
+		{
+			Vector3 p = line.GetPosition(i);
+			Assert.Equal(i, p.z, 3);
+			Assert.InRange(new Vector2(p.x, p.y).magnitude, 0f, d.turbulenceWidth * 1.5f);
+			if (p.x != 0f || p.y != 0f) bent = true;
+		}
+		Assert.True(bent);
+	}
 }

@@ -77,6 +77,12 @@ public class LineRenderer : Renderer
 	public void SetPosition (int index, Vector3 position) { mPositions[index] = position; }
 
 	/// <summary>
+	/// One point.
+	/// </summary>
+
+	public Vector3 GetPosition (int index) { return mPositions[index]; }
+
+	/// <summary>
 }
 
 /// <summary>
