@@ -87,6 +87,11 @@ static public class MathD
 	static public double Fract (double v, double length) { return v - System.Math.Floor(v / length) * length; }
 
 	/// <summary>
+	/// Position within a repeating period of the given length, in single precision.
+	/// </summary>
+	static public float Fract (float v, float length) { return v - (float)System.Math.Floor(v / length) * length; }
+
+	/// <summary>
 	/// Wraps the value into 0..length, as Mathf.Repeat does.
 	/// </summary>
 	static public double Repeat (double t, double length) { return Clamp(t - System.Math.Floor(t / length) * length, 0.0, length); }
