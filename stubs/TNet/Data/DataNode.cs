@@ -373,9 +373,7 @@ public class DataNode
 			}
 			else if (value is IBinarySerializable && !(value is IDataNodeSerializable))
 			{
-				MemoryStream ms = new MemoryStream();
-				((IBinarySerializable)value).Serialize(new BinaryWriter(ms));
-				sb.Append(Serialization.TypeToName(t)).Append('(').Append(Convert.ToBase64String(ms.ToArray())).Append(')');
+				sb.Append(Serialization.TypeToName(t)).Append('(').Append(Convert.ToBase64String(Serialization.ToBytes((IBinarySerializable)value))).Append(')');
 			}
 			else
 			{
@@ -482,9 +480,7 @@ public class DataNode
 				return Serialization.FromComponents(t, comps);
 			}
 
-			object obj = Serialization.Create(t);
-			((IBinarySerializable)obj).Deserialize(new BinaryReader(new MemoryStream(Convert.FromBase64String(arg))));
-			return obj;
+			return Serialization.FromBytes(t, Convert.FromBase64String(arg));
 		}
 
 		// Types whose content is on the lines below

@@ -188,6 +188,28 @@ static public class Serialization
 	static public object Create (Type t) { return Activator.CreateInstance(t, true); }
 
 	/// <summary>
+	/// Binary form of an object that writes itself.
+	/// </summary>
+
+	static public byte[] ToBytes (IBinarySerializable obj)
+	{
+		MemoryStream ms = new MemoryStream();
+		obj.Serialize(new BinaryWriter(ms));
+		return ms.ToArray();
+	}
+
+	/// <summary>
+	/// Object of the given type read from its binary form.
+	/// </summary>
+
+	static public object FromBytes (Type type, byte[] data)
+	{
+		object obj = Create(type);
+		((IBinarySerializable)obj).Deserialize(new BinaryReader(new MemoryStream(data)));
+		return obj;
+	}
+
+	/// <summary>
 	/// Convert a stored value to the requested type: numbers, strings and enums into each other,
 	/// the engine's and the library's conversion operators, vector-like types into each other by
 	/// their components, and arrays and lists element by element. Null gives the type's default.
