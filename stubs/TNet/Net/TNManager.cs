@@ -117,6 +117,7 @@ namespace TNet
 		static int mPacketSource = 0;
 		static int mLastChannel = 0;
 		static Buffer mSend;
+		static GameObject mBlank;
 
 		/// <summary>
 		/// The network manager object whose update delivers the server's answers.
@@ -741,7 +742,8 @@ namespace TNet
 
 		/// <summary>
 		/// Create an object in the channel through the RCC with that ID (or, for ID 0, that name). The RCC gets the
-		/// prefab loaded from 'path' (null if there is none) followed by the arguments. Offline, it is created at once.
+		/// prefab loaded from 'path' (a blank object with a TNObject if there is no path) followed by the arguments.
+		/// Offline, it is created at once.
 		/// </summary>
 
 		static public void Instantiate (int channelID, int rccID, string funcName, string path, bool persistent, params object[] objs)
@@ -800,6 +802,25 @@ namespace TNet
 		}
 
 		/// <summary>
+		/// Prefab given to RCCs called without a prefab path: an inactive object holding only a TNObject.
+		/// </summary>
+
+		static GameObject blankPrefab
+		{
+			get
+			{
+				if (mBlank == null)
+				{
+					mBlank = new GameObject("Network Object");
+					mBlank.AddComponent<TNObject>();
+					mBlank.SetActive(false);
+					DontDestroyOnLoad(mBlank);
+				}
+				return mBlank;
+			}
+		}
+
+		/// <summary>
 		/// Create an object through its RCC and give it its network identity and saved data.
 		/// </summary>
 
@@ -814,11 +835,11 @@ namespace TNet
 			}
 
 			object[] args = new object[obj.args.Length + 1];
-			args[0] = string.IsNullOrEmpty(obj.prefab) ? null : UnityTools.LoadPrefab(obj.prefab);
+			args[0] = string.IsNullOrEmpty(obj.prefab) ? blankPrefab : UnityTools.LoadPrefab(obj.prefab);
 			System.Array.Copy(obj.args, 0, args, 1, obj.args.Length);
 			mLastChannel = (ch != null) ? ch.id : 0;
 			mPacketSource = obj.ownerID;
-			GameObject go = Call(mi, null, args) as GameObject;
+			GameObject go = new CachedFunc { mi = mi }.Execute(args) as GameObject;
 			if (go == null || ch == null) return null;
 
 			TNObject tno = go.GetComponent<TNObject>();
@@ -890,30 +911,6 @@ namespace TNet
 		{
 			foreach (AssemblyName an in asm.GetReferencedAssemblies()) if (an.Name == target.GetName().Name) return true;
 			return false;
-		}
-
-		/// <summary>
-		/// Invoke a function, turning the arguments into its parameter types (numbers, enums) and filling in the
-		/// defaults of missing optional parameters.
-		/// </summary>
-
-		static internal object Call (MethodInfo mi, object target, object[] args)
-		{
-			ParameterInfo[] pis = mi.GetParameters();
-			object[] list = new object[pis.Length];
-
-			for (int i = 0; i < pis.Length; ++i)
-			{
-				System.Type pt = pis[i].ParameterType;
-				object val = (i < args.Length) ? args[i] : (pis[i].IsOptional ? pis[i].DefaultValue : null);
-				if (val != null && !pt.IsInstanceOfType(val))
-				{
-					if (pt.IsEnum) val = System.Enum.ToObject(pt, val);
-					else if (val is System.IConvertible && typeof(System.IConvertible).IsAssignableFrom(pt)) val = System.Convert.ChangeType(val, pt);
-				}
-				list[i] = val;
-			}
-			return mi.Invoke(target, list);
 		}
 
 		internal static void SetSource (int playerID, int channelID) { mPacketSource = playerID; mLastChannel = channelID; }

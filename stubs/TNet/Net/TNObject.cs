@@ -231,7 +231,7 @@ namespace TNet
 					Func f = mFuncs.buffer[i];
 					if (id != 0 ? f.id != id : f.name != name) continue;
 					found = true;
-					TNManager.Call(f.func.mi, f.target, args);
+					f.func.Execute(args);
 				}
 			}
 
