@@ -120,24 +120,6 @@ namespace TNet
 		static GameObject mBlank;
 
 		/// <summary>
-		/// The network manager object whose update delivers the server's answers.
-		/// </summary>
-
-		static public TNManager instance
-		{
-			get
-			{
-				if (mInstance == null)
-				{
-					GameObject go = new GameObject("Network Manager");
-					DontDestroyOnLoad(go);
-					go.AddComponent<TNManager>();
-				}
-				return mInstance;
-			}
-		}
-
-		/// <summary>
 		/// The connection's client: its protocol, stage and custom transport.
 		/// </summary>
 
@@ -172,11 +154,7 @@ namespace TNet
 		/// The local player's data.
 		/// </summary>
 
-		static public DataNode playerData
-		{
-			get { if (mPlayer.data == null) mPlayer.data = new DataNode(mPlayer.name); return mPlayer.data; }
-			set { mPlayer.data = value; }
-		}
+		static public DataNode playerData { get { if (mPlayer.data == null) mPlayer.data = new DataNode(mPlayer.name); return mPlayer.data; } }
 
 		/// <summary>
 		/// Channels the local player is in.
@@ -233,10 +211,22 @@ namespace TNet
 
 		void Awake () { if (mInstance == null) mInstance = this; }
 
+		/// <summary>
+		/// Create the hidden network manager object whose update delivers the server's answers.
+		/// </summary>
+
+		static void Wake ()
+		{
+			if (mInstance != null) return;
+			GameObject go = new GameObject("Network Manager");
+			DontDestroyOnLoad(go);
+			go.AddComponent<TNManager>();
+		}
+
 		static void Enqueue (System.Action a)
 		{
 			mQueue.Add(a);
-			if (mInstance == null) instance.enabled = true;
+			Wake();
 		}
 
 		#region Connection
@@ -300,7 +290,7 @@ namespace TNet
 			mConnectStart = System.DateTime.UtcNow.Ticks / 10000;
 			mClient.protocol.name = mPlayer.name;
 			mClient.protocol.Connect(externalIP);
-			if (mInstance == null) instance.enabled = true;
+			Wake();
 		}
 
 		/// <summary>
@@ -765,7 +755,7 @@ namespace TNet
 				return;
 			}
 
-			TNServerInstance.SavedObject obj = TNServerInstance.CreateObject(ch, mPlayer.id, rccID, funcName, path, persistent, objs);
+			TNServerInstance.SavedObject obj = TNServerInstance.CreateObject(ch, mPlayer.id, rccID, funcName, path, persistent, TNServerInstance.Snapshot(objs));
 			Enqueue(delegate () { if (mChannels.Contains(ch)) Spawn(ch, obj); });
 		}
 

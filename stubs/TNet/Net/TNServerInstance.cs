@@ -90,7 +90,8 @@ namespace TNet
 		static public void SetRootDirectory (string path) { mRoot = path; }
 
 		/// <summary>
-		/// Start a world without a port, loading it from the file in the root directory if it exists.
+		/// Start a world without a port, loading it from the file in the root directory if it exists. Returns false
+		/// if that file can't be read.
 		/// </summary>
 
 		static public bool Start (string fileName) { return Start(0, 0, fileName, false); }
@@ -106,7 +107,12 @@ namespace TNet
 			mPort = tcpPort;
 			mFile = string.IsNullOrEmpty(fileName) ? null : Path.Combine(mRoot, fileName);
 			mStartTime = System.DateTime.UtcNow.Ticks / 10000;
-			if (mFile != null && File.Exists(mFile)) Load(DataNode.Read(mFile));
+			if (mFile != null && File.Exists(mFile))
+			{
+				DataNode root = DataNode.Read(mFile);
+				if (root == null) return false;
+				Load(root);
+			}
 			mActive = true;
 			return true;
 		}
@@ -295,7 +301,36 @@ namespace TNet
 			SavedObject obj = FindObject(channelID, uid);
 			if (obj == null) return;
 			RemoveSavedRFC(obj, id, name);
-			obj.rfcs.Add(new SavedRFC { id = id, name = name, args = args });
+			obj.rfcs.Add(new SavedRFC { id = id, name = name, args = Snapshot(args) });
+		}
+
+		/// <summary>
+		/// Copies of the arguments as the server receives them (through their binary form), so later changes the
+		/// game makes to the objects it passed are not seen here. Values with no binary form are kept as they are.
+		/// </summary>
+
+		static internal object[] Snapshot (object[] args)
+		{
+			object[] copy = new object[args.Length];
+
+			for (int i = 0; i < args.Length; ++i)
+			{
+				object v = args[i];
+
+				if (v != null && !(v is string) && !v.GetType().IsValueType)
+				{
+					try
+					{
+						MemoryStream ms = new MemoryStream();
+						new BinaryWriter(ms).WriteObject(v);
+						ms.Position = 0;
+						v = new BinaryReader(ms).ReadObject();
+					}
+					catch (System.NotSupportedException) { }
+				}
+				copy[i] = v;
+			}
+			return copy;
 		}
 
 		/// <summary>
