@@ -56,7 +56,8 @@ public class MergeMeshes : MonoBehaviour
 	public class PrefabMeshData : MeshData { }
 
 	/// <summary>
-	/// One placement of a prefab's mesh data: 'matrix' moves it into the merged mesh's space. Disabled instances are left out.
+	/// One placement of a prefab's mesh data: 'matrix' moves it into the merged mesh's space. Disabled instances are left out;
+	/// 'used' is the caller's own mark.
 	/// </summary>
 
 	public class ObjectInstance
@@ -79,7 +80,8 @@ public class MergeMeshes : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Instances sharing one material, merged into the mesh shown by 'go' (its renderer is 'ren').
+	/// Instances sharing one material, merged into the mesh shown by 'go' (its renderer is 'ren'). 'lodObject' is a
+	/// component the caller ties to the result.
 	/// </summary>
 
 	public class MergeGroup
