@@ -1,0 +1,136 @@
+// Stand-in for the UI library's UIToggle: a checkbox or tab whose value flips on click; in a group only one is on.
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// A checkbox, or with a group number, a radio button / tab.
+/// </summary>
+
+public class UIToggle : MonoBehaviour
+{
+	/// <summary>
+	/// Every enabled toggle.
+	/// </summary>
+
+	static public List<UIToggle> list = new List<UIToggle>();
+
+	/// <summary>
+	/// The toggle whose onChange list is running.
+	/// </summary>
+
+	static public UIToggle current;
+
+	/// <summary>
+	/// Toggles sharing a non-zero group are exclusive: turning one on turns the others off.
+	/// </summary>
+
+	public int group = 0;
+
+	/// <summary>
+	/// Widget shown (alpha 1) while the toggle is on and hidden (alpha 0) while off.
+	/// </summary>
+
+	public UIWidget activeSprite;
+
+	/// <summary>
+	/// State the toggle starts in.
+	/// </summary>
+
+	public bool startsActive = false;
+
+	/// <summary>
+	/// Whether state changes skip their transition (state is always applied at once here).
+	/// </summary>
+
+	public bool instantTween = false;
+
+	/// <summary>
+	/// Whether a group's active toggle can be clicked off, leaving none on.
+	/// </summary>
+
+	public bool optionCanBeNone = false;
+
+	/// <summary>
+	/// Run when the value changes.
+	/// </summary>
+
+	public List<EventDelegate> onChange = new List<EventDelegate>();
+
+	[System.NonSerialized] bool mIsActive = true;
+	[System.NonSerialized] bool mStarted = false;
+
+	/// <summary>
+	/// Whether the toggle is on. Setting it notifies onChange when it changes.
+	/// </summary>
+
+	public bool value
+	{
+		get { return mStarted ? mIsActive : startsActive; }
+		set { Set(value); }
+	}
+
+	/// <summary>
+	/// The toggle of the group that is on, or null.
+	/// </summary>
+
+	static public UIToggle GetActiveToggle (int group)
+	{
+		for (int i = 0; i < list.Count; ++i)
+			if (list[i].group == group && list[i].value) return list[i];
+		return null;
+	}
+
+	void OnEnable () { list.Add(this); }
+	void OnDisable () { list.Remove(this); }
+
+	/// <summary>
+	/// Apply the starting state (once; callers may run it early).
+	/// </summary>
+
+	public void Start ()
+	{
+		if (mStarted) return;
+		mStarted = true;
+		mIsActive = startsActive;
+		if (activeSprite != null) activeSprite.alpha = mIsActive ? 1f : 0f;
+	}
+
+	/// <summary>
+	/// Change the state; turning a grouped toggle on turns the rest of its group off. Listeners are told only if notify is set.
+	/// </summary>
+
+	public void Set (bool state, bool notify = true)
+	{
+		if (!mStarted)
+		{
+			startsActive = state;
+			return;
+		}
+		if (mIsActive == state) return;
+
+		if (state && group != 0)
+		{
+			UIToggle[] all = list.ToArray();
+			for (int i = 0; i < all.Length; ++i)
+				if (all[i] != this && all[i].group == group) all[i].Set(false, notify);
+		}
+
+		mIsActive = state;
+		if (activeSprite != null) activeSprite.alpha = state ? 1f : 0f;
+
+		if (notify)
+		{
+			UIToggle prev = current;
+			current = this;
+			EventDelegate.Execute(onChange);
+			current = prev;
+		}
+	}
+
+	void OnClick ()
+	{
+		if (!enabled) return;
+		if (group != 0 && value && !optionCanBeNone) return;
+		value = !value;
+	}
+}

@@ -1,0 +1,111 @@
+// Stand-in for the UI library's UIGrid: places its children in fixed-size cells, in sorted order, lines of maxPerLine.
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// Lays its children out on a grid of cellWidth x cellHeight cells.
+/// </summary>
+
+public class UIGrid : MonoBehaviour
+{
+	public enum Arrangement { Horizontal, Vertical }
+	public enum Sorting { None, Alphabetic, Horizontal, Vertical, Custom }
+
+	/// <summary>
+	/// Horizontal fills rows left to right, Vertical fills columns top to bottom.
+	/// </summary>
+
+	public Arrangement arrangement = Arrangement.Horizontal;
+
+	/// <summary>
+	/// Order of the children.
+	/// </summary>
+
+	public Sorting sorting = Sorting.None;
+
+	/// <summary>
+	/// Cells per line before a new one starts (0 = one line).
+	/// </summary>
+
+	public int maxPerLine = 0;
+
+	public float cellWidth = 200f;
+	public float cellHeight = 200f;
+
+	/// <summary>
+	/// Whether inactive children are left out (and take no cell).
+	/// </summary>
+
+	public bool hideInactive = false;
+
+	/// <summary>
+	/// Comparison used by Sorting.Custom.
+	/// </summary>
+
+	public System.Comparison<Transform> onCustomSort;
+
+	[System.NonSerialized] bool mStarted = false;
+
+	/// <summary>
+	/// The children to lay out (active ones only with hideInactive), in sorting order.
+	/// </summary>
+
+	public List<Transform> GetChildList ()
+	{
+		Transform t = transform;
+		List<Transform> list = new List<Transform>();
+
+		for (int i = 0; i < t.childCount; ++i)
+		{
+			Transform ch = t.GetChild(i);
+			if (!hideInactive || ch.gameObject.activeSelf) list.Add(ch);
+		}
+
+		if (sorting == Sorting.Alphabetic) SortStable(list, delegate (Transform a, Transform b) { return string.CompareOrdinal(a.name, b.name); });
+		else if (sorting == Sorting.Horizontal) SortStable(list, delegate (Transform a, Transform b) { return a.localPosition.x.CompareTo(b.localPosition.x); });
+		else if (sorting == Sorting.Vertical) SortStable(list, delegate (Transform a, Transform b) { return b.localPosition.y.CompareTo(a.localPosition.y); });
+		else if (sorting == Sorting.Custom && onCustomSort != null) SortStable(list, onCustomSort);
+		return list;
+	}
+
+	/// <summary>
+	/// Insertion sort: keeps equal children in their hierarchy order.
+	/// </summary>
+
+	static public void SortStable (List<Transform> list, System.Comparison<Transform> cmp)
+	{
+		for (int i = 1; i < list.Count; ++i)
+		{
+			Transform t = list[i];
+			int j = i - 1;
+			for (; j >= 0 && cmp(list[j], t) > 0; --j) list[j + 1] = list[j];
+			list[j + 1] = t;
+		}
+	}
+
+	/// <summary>
+	/// Place every child in its cell: the first at the grid's origin, then right (or down) by one cell.
+	/// </summary>
+
+	public void Reposition ()
+	{
+		List<Transform> list = GetChildList();
+
+		for (int i = 0; i < list.Count; ++i)
+		{
+			int line = (maxPerLine > 0) ? i / maxPerLine : 0;
+			int cell = (maxPerLine > 0) ? i % maxPerLine : i;
+			int x = (arrangement == Arrangement.Horizontal) ? cell : line;
+			int y = (arrangement == Arrangement.Horizontal) ? line : cell;
+			Transform t = list[i];
+			t.localPosition = new Vector3(x * cellWidth, -y * cellHeight, t.localPosition.z);
+		}
+	}
+
+	void Start ()
+	{
+		if (mStarted) return;
+		mStarted = true;
+		Reposition();
+	}
+}
