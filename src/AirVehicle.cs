@@ -443,7 +443,7 @@ public class AirVehicle : Vehicle
 			if (ce == null) return false;
 			if (ce as AirVehicle != null && (ce as AirVehicle).isFlying) return false;
 			if (isInCombat) return false;
-			if (GetReaction(ce.faction) != ReactionType.Defend) return false;
+			if (GetReaction(ce.faction) != GameFaction.Reaction.Allied) return false;
 			return true;
 		}
 	}
@@ -1687,7 +1687,7 @@ public class AirVehicle : Vehicle
 						// Find a defender near the outpost
 						foreach (ControllableEntity en in ControllableEntity.list)
 						{
-							if (!en.isActive || !en.worthAttacking || outpost.GetReaction(en) != ReactionType.Defend) continue;
+							if (!en.isActive || !en.worthAttacking || outpost.GetReaction(en) != GameFaction.Reaction.Allied) continue;
 
 							// Only target creatures and vehicles within some distance
 							if (en.GetFlatSqrDistanceTo(pos) < 333f * 333f)

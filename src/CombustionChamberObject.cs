@@ -34,7 +34,7 @@ public class CombustionChamberObject : GeneratorObject
 		get
 		{
 			if (resources == null || resources.Length == 0) return false;
-			if (reactionToPlayer != ReactionToPlayer.None) return false;
+			if (reactionToPlayer != GameFaction.Reaction.Allied) return false;
 			return true;
 		}
 	}
@@ -44,7 +44,7 @@ public class CombustionChamberObject : GeneratorObject
 		get
 		{
 			if (resources == null || resources.Length == 0) return base.hudLabel0;
-			if (reactionToPlayer != ReactionToPlayer.None) return null;
+			if (reactionToPlayer != GameFaction.Reaction.Allied) return null;
 
 			for (int i = 0, imax = resources.Length; i < imax; ++i)
 			{
@@ -69,7 +69,7 @@ public class CombustionChamberObject : GeneratorObject
 	{
 		get
 		{
-			if (reactionToPlayer != ReactionToPlayer.None) return null;
+			if (reactionToPlayer != GameFaction.Reaction.Allied) return null;
 			if (resources == null || resources.Length == 0) return base.hudLabel0;
 
 			for (int i = 0, imax = resources.Length; i < imax; ++i)

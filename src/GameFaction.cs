@@ -2419,6 +2419,6 @@ public class GameFaction : TNBehaviour
 		else UIStatusBar.ShowError(Localization.Format("FacInvite15", GameTools.HighlightText(desiredName)), 5f);
 	}
 
-	public enum Reaction { Allied, Neutral, Hostile }
+	public enum Reaction { Allied, Neutral, Hostile, Friendly = Allied, Enemy = Hostile }
 	public delegate void OnFactionChange (GameFaction fac, DataNode data);
 }

@@ -45,7 +45,7 @@ public class GeneratorObject : FrequencyAffectedObject
 		get
 		{
 			if (resources == null || resources.Length == 0) return false;
-			if (reactionToPlayer != GameReactions.Normal) return false;
+			if (reactionToPlayer != GameFaction.Reaction.Allied) return false;
 			return true;
 		}
 	}
@@ -61,7 +61,7 @@ public class GeneratorObject : FrequencyAffectedObject
 			// With no resources the first label falls back to the base label; resources present
 			// but none positive yields null.
 			if (resources == null || resources.Length == 0) return base.hudLabel0;
-			if (reactionToPlayer != GameReactions.Normal) return null;
+			if (reactionToPlayer != GameFaction.Reaction.Allied) return null;
 
 			// Only the first positive (produced) entry is shown, its formula preferred over its
 			// name; consumed entries are skipped.
@@ -88,7 +88,7 @@ public class GeneratorObject : FrequencyAffectedObject
 	{
 		get
 		{
-			if (reactionToPlayer != GameReactions.Normal) return null;
+			if (reactionToPlayer != GameFaction.Reaction.Allied) return null;
 			// With no resources this also returns the base hudLabel0, so both labels show the same
 			// base text.
 			if (resources == null || resources.Length == 0) return base.hudLabel0;

@@ -138,7 +138,7 @@ public class MissileProjectile : BallisticProjectile
 					if (!pd.isValid || !pd.attractMissiles) continue;
 
 					// We don't want to run away from our defenses
-					if (GameFaction.GetReaction(faction, pd.faction) == ControlledVehicle.Reaction.Friendly) continue;
+					if (GameFaction.GetReaction(faction, pd.faction) == GameFaction.Reaction.Friendly) continue;
 					
 					float sqrDist = Vector3D.SqrMagnitude(pd.pos - posWS);
 

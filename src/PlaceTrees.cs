@@ -374,7 +374,7 @@ public class PlaceTrees : MonoBehaviour
                     Invalidator inv = invalidators[i];
                     if (inv.id == 0) continue;
 
-                    if (inv.type == GrassInvalidator.Type.Radial)
+                    if (inv.type == GrassInvalidator.Type.Circle)
                     {
                         double dxf = inv.x - worldPos.x;
                         double dzf = inv.z - worldPos.z;

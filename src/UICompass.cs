@@ -75,7 +75,7 @@ public class UICompass : MonoBehaviour
 		ControllableEntity ce = ControllableEntity.mine;
 		Transform target = (ce != null) ? ce.trans : view;
 
-		if (GameOptions.radarType == GameOptions.RadarType.WorldDir)
+		if (GameOptions.radarType == GameOptions.RadarType.StaticDir)
 		{
 			// Keep the compass fixed and rotate only the arrow by the target's heading
 			if (mTrans.localRotation != Quaternion.identity) mTrans.localRotation = Quaternion.identity;

@@ -68,7 +68,7 @@ public class UIResearchWindow : MonoBehaviour
 
 		// Research can only be chosen at a friendly outpost whose faction is known and which has a
 		// science lab.
-		if (outpost == null || outpost.reactionToPlayer != FactionReaction.Friendly)
+		if (outpost == null || outpost.reactionToPlayer != GameFaction.Reaction.Friendly)
 		{
 			body.text = Localization.Get("NoTradeInfo");
 			body.enabled = true;

@@ -199,6 +199,19 @@ public partial class UIWorldMap : MonoBehaviour
 	}
 
 	/// <summary>
+	/// Position on the map texture (relative to its center) of the world position, given the part of the map in view
+	/// (its center and size as fractions of the whole map). Returns whether the position is within view.
+	/// </summary>
+
+	static bool CalculatePosition (out Vector2 localPos, Vector3D worldPos, Vector2 worldSize, Vector2 center, Vector2 size, int texWidth, int texHeight)
+	{
+		double x = (worldPos.x / worldSize.x + 0.5 - center.x) / size.x;
+		double y = (worldPos.z / worldSize.y + 0.5 - center.y) / size.y;
+		localPos = new Vector2((float)(x * texWidth), (float)(y * texHeight));
+		return x >= -0.5 && x <= 0.5 && y >= -0.5 && y <= 0.5;
+	}
+
+	/// <summary>
 	/// Register the relevant events and set the map to a default position.
 	/// </summary>
 

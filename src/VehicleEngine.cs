@@ -25,7 +25,7 @@ public class VehicleEngine : VehiclePart
 	[Tooltip("Maximum vehicle velocity which the engine supports")]
 	public float fueledMaxSpeed = 9f;
 	[Tooltip("Type of fuel used by the engine and how much")]
-	public CompoundRecord fuel = null;
+	public CompoundRecord fuel;
 	
 	[Header("Amphibious Physics")]
 	[Tooltip("Amount of driving force available while submerged in the water")]

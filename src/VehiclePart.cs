@@ -20,6 +20,8 @@ public class VehiclePart : TNBehaviour, IInventoryItem
 	{
 		Always,
 		Toggle,
+		AlwaysActive = Always,
+		Off = Always,
 	}
 
 	/// <summary>

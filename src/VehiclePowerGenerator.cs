@@ -196,7 +196,7 @@ public class VehiclePowerGenerator : VehiclePart
 			// Searches within 60 units of the vehicle's true position.
 			var op = FactionOutpost.Find(ve.truePosition, out dist, 0, 60.0);
 
-			if (op != null && op.GetReaction(ve) == FactionObject.Reaction.Friendly)
+			if (op != null && op.GetReaction(ve) == GameFaction.Reaction.Friendly)
 			{
 				// Adds externalOutput each second without drawing from this generator's storage.
 				op.AdjustResource("Power", externalOutput);

@@ -204,7 +204,7 @@ public class WeatherEffect : MonoBehaviour
 				targetAlpha = 0f;
 			}
 
-			if (targetAlpha != 0f && precipitationType != TerrainBiome.PrecipitationType.Unspecified)
+			if (targetAlpha != 0f && precipitationType != TerrainBiome.PrecipitationType.Automatic)
 			{
 				// A SetGroundColor primary biome takes precedence over the most significant
 				// procedural biome.

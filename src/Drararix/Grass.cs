@@ -416,7 +416,7 @@ namespace Drararix
 
 			float br = brightness;
 
-			if (GameCamera.instance != null && GameCamera.instance.ssao != GameCamera.SSAO.None)
+			if (GameCamera.instance != null && GameCamera.instance.ssao != GameCamera.SSAOOption.None)
 				br = brightnessSSAO;
 
 			if (mBrightnessProp == -1)

@@ -72,6 +72,12 @@ public class GameOption : Attribute
     /// </summary>
 
     public bool localized = true;
+
+    /// <summary>
+    /// Another name for 'localized': whether the caption is a key looked up within the localization.
+    /// </summary>
+
+    public bool useKey { get { return localized; } set { localized = value; } }
     /// <summary>
     /// Category identifier this option belong in. If you have more than one group of options, create multiple panels in the UIOptionMenu.
     /// </summary>
@@ -113,6 +119,8 @@ public class GameOption : Attribute
         this.sortingOrder = sortingOrder;
         this.localized = localized;
     }
+
+    public GameOption(OptionField field, bool localized = true, string category = null) : this((int)field, localized, category) { }
 
     public GameOption(string nameProperty = null, int sortingOrder = 0, bool localized = true, string category = null)
     {
