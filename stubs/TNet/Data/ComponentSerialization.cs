@@ -16,7 +16,8 @@ namespace TNet
 /// asset's ID as its value; fields refer to assets and to referenced prefabs by ID.
 /// Fields are saved by the engine's rules: public or [SerializeField] instance fields that are not
 /// [NonSerialized] or readonly, nested [Serializable] classes and structs, arrays and lists; engine
-/// components also save their settable properties.
+/// components also save their settable properties (except the ones that would make copies of shared
+/// meshes and materials). References to other scene objects are not kept.
 /// </summary>
 
 static public class ComponentSerialization
@@ -30,7 +31,7 @@ static public class ComponentSerialization
 	static Dictionary<int, Object> mAssets = new Dictionary<int, Object>();
 	static List<Object> mUsed;
 	static Dictionary<Type, List<FieldOrProperty>> mMembers = new Dictionary<Type, List<FieldOrProperty>>();
-	static string[] mSkipped = { "mesh", "material", "materials", "sharedMaterial", "name", "tag", "hideFlags" };
+	static string[] mSkipped = { "mesh", "material", "materials", "sharedMaterial" };
 
 	/// <summary>
 	/// ID an asset is stored under. The asset is remembered, so GetMesh, GetAudioClip and the
