@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-// The game's scripts that use the outside assets' stand-ins: the mesh merger, the ocean and the volumetric fog.
+// The game's scripts that use the mesh-merging stand-in: a tree's parts merged into one mesh per material.
 public class MiscStubsTests
 {
 	/// <summary>
