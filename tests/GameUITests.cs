@@ -1,5 +1,8 @@
 using System;
+using System.IO;
+using TNet;
 using UnityEngine;
+using VolumetricFogAndMist;
 using Xunit;
 
 // The game's window stack, dialogs, popup list, chat, tooltips and key bindings, built as the scene
@@ -356,5 +359,138 @@ public class GameUITests
 		Host.ReleaseKey(KeyCode.K);
 		Host.ReleaseKey(KeyCode.LeftAlt);
 		Assert.Equal(before + 1, clicks.clicks);
+	}
+
+	// The src files that join the build through these classes
+
+	/// <summary>
+	/// The loading screen as the scene has it, up.
+	/// </summary>
+
+	static UILoadingScreen LoadingScreen ()
+	{
+		UILoadingScreen ls = new GameObject("Loading Screen").AddComponent<UILoadingScreen>();
+		ls.panel = Child<UIPanel>(ls.gameObject, "Panel");
+		return ls;
+	}
+
+	[Fact]
+	public void GameTimeRunningAheadOfRealTimeIsReportedButNotWhileLoading ()
+	{
+		Host.Reset();
+		string dir = Path.Combine(Path.GetTempPath(), "GameUITests");
+		Directory.CreateDirectory(dir);
+		TNServerInstance.SetRootDirectory(dir);
+		TNServerInstance.Start("world.dat");
+		TNManager.Connect();
+		Host.Step();
+		for (int i = 1; i <= 4; ++i) TNManager.JoinChannel(i);
+		Host.Step();
+
+		UILoadingScreen ls = LoadingScreen();
+		new GameObject("Global").AddComponent<R2C>();
+		string log = "";
+		Application.LogCallback cb = (c, s, t) => log += c;
+		Application.logMessageReceived += cb;
+
+		// 22 s of frames take far less real time: not a hack while the world loads
+		Host.Run(1320);
+		Assert.DoesNotContain("Time hack", log);
+		ls.panel.alpha = 0f;
+		Host.Run(1320);
+		Application.logMessageReceived -= cb;
+		TNManager.Disconnect();
+		TNServerInstance.Stop();
+		Assert.Contains("Time hack detected", log);
+	}
+
+	[Fact]
+	public void FogRegionFadesInAtOnceBehindTheLoadingScreen ()
+	{
+		Host.Reset();
+		UILoadingScreen ls = LoadingScreen();
+		SimpleFogLayer region = new GameObject("Fog Region").AddComponent<SimpleFogLayer>();
+		region.layer = new FogLayer { density = 0.5f };
+		Host.Step();
+		Vector2 h;
+		Color c;
+		float density;
+		Assert.Equal(1f, region.layer.alpha);
+		Assert.True(FogLayer.Evaluate(out h, out c, out density) && density == 0.5f);
+
+		// Without it, leaving the region fades it out over its transition time (10 s)
+		ls.panel.alpha = 0f;
+		region.isActive = false;
+		Host.Run(60);
+		Assert.InRange(region.layer.alpha, 0.89f, 0.91f);
+		Host.Run(600);
+		Assert.False(FogLayer.Evaluate(out h, out c, out density));
+	}
+
+	/// <summary>
+	/// A behaviour with options, as buildings and vehicles have them.
+	/// </summary>
+
+	public class Gadget : MonoBehaviour
+	{
+		[GameOption(2)] public float power = 1f;
+		[GameOption(1), Validator("unlocked")] public int level = 3;
+		[GameOption(3), ReadOnly("locked")] public string label = "x";
+		public bool unlocked = false;
+		public bool locked = true;
+	}
+
+	[Fact]
+	public void OptionsOfAnObjectAreSortedValidatedAndSet ()
+	{
+		Host.Reset();
+		Gadget g = new GameObject("Gadget").AddComponent<Gadget>();
+		TNet.List<GameOption> list = new TNet.List<GameOption>();
+		g.gameObject.GetOptions(list, null, false, true);
+		Assert.Equal(2, list.size);
+		Assert.Equal("power", list[0].name);
+		Assert.Equal("label", list[1].name);
+
+		list[0].value = 5f;
+		list[1].value = "y";
+		Assert.Equal(5f, g.power);
+		Assert.Equal("x", g.label);
+
+		// The option's control brings its hover tooltip along
+		GameObject control = new GameObject("Control");
+		UIHoverTooltip tip = control.AddComponent<UIHoverTooltip>();
+		list[0].go = control;
+		Assert.Same(tip, list[0].tooltip);
+	}
+
+	static UIAchievement Tile (GameObject parent, string key, Vector3 pos)
+	{
+		GameObject go = Child(parent, key);
+		go.SetActive(false);
+		go.transform.localPosition = pos;
+		UIAchievement a = go.AddComponent<UIAchievement>();
+		a.nameKey = key;
+		a.colorTinted = new UIWidget[] { go.AddComponent<UISprite>() };
+		a.affectedByMat = new UIWidget[0];
+		a.unlockedColor = Color.green;
+		a.line = Child<UISprite>(go, "Line");
+		go.SetActive(true);
+		return a;
+	}
+
+	[Fact]
+	public void AchievementTileLinksToItsPredecessorAndTintsWhenEarned ()
+	{
+		Host.Reset();
+		GameObject root = Child<UIPanel>(null, "Achievements").gameObject;
+		Tile(root, "ac5", new Vector3(0f, 100f, 0f));
+		UIAchievement tile = Tile(root, "ac6", Vector3.zero);
+		Host.Run(2);
+		Assert.True(tile.line.enabled);
+		Assert.Equal(100, tile.line.height);
+
+		tile.forcedState = true;
+		tile.UpdateInfo();
+		Assert.True(tile.colorTinted[0].color == Color.green);
 	}
 }
