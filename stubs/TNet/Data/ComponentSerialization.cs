@@ -258,7 +258,7 @@ static public class ComponentSerialization
 
 		if (node != null && type != typeof(DataNode))
 		{
-			object obj = Serialization.Create(type);
+			object obj = type.Create();
 			if (obj is IDataNodeSerializable) ((IDataNodeSerializable)obj).Deserialize(node);
 			else Deserialize(obj, node);
 			return obj;

@@ -490,7 +490,7 @@ public class DataNode
 
 		if (typeof(IDataNodeSerializable).IsAssignableFrom(t))
 		{
-			object obj = Serialization.Create(t);
+			object obj = t.Create();
 			((IDataNodeSerializable)obj).Deserialize(content);
 			return obj;
 		}

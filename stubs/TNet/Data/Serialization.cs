@@ -182,12 +182,6 @@ static public class Serialization
 	}
 
 	/// <summary>
-	/// New instance of the type, using its parameterless constructor (even a non-public one).
-	/// </summary>
-
-	static public object Create (Type t) { return Activator.CreateInstance(t, true); }
-
-	/// <summary>
 	/// Binary form of an object that writes itself.
 	/// </summary>
 
@@ -204,7 +198,7 @@ static public class Serialization
 
 	static public object FromBytes (Type type, byte[] data)
 	{
-		object obj = Create(type);
+		object obj = type.Create();
 		((IBinarySerializable)obj).Deserialize(new BinaryReader(new MemoryStream(data)));
 		return obj;
 	}
@@ -382,14 +376,14 @@ static public class Serialization
 
 		if (typeof(IBinarySerializable).IsAssignableFrom(t))
 		{
-			object obj = Create(t);
+			object obj = t.Create();
 			((IBinarySerializable)obj).Deserialize(br);
 			return obj;
 		}
 
 		if (typeof(IDataNodeSerializable).IsAssignableFrom(t))
 		{
-			object obj = Create(t);
+			object obj = t.Create();
 			((IDataNodeSerializable)obj).Deserialize(br.ReadDataNode());
 			return obj;
 		}

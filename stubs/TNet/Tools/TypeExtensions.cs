@@ -63,11 +63,35 @@ static public class TypeExtensions
 	}
 
 	/// <summary>
+	/// New instance of the type, using its parameterless constructor (even a non-public one).
+	/// </summary>
+
+	static public object Create (this Type type) { return Activator.CreateInstance(type, true); }
+
+	/// <summary>
 	/// Call the target's method (public or not, its own or inherited) with this name whose parameters
 	/// take the given arguments. Returns whether there was one.
 	/// </summary>
 
 	static public bool Invoke (object target, string methodName, params object[] args)
+	{
+		CachedMethodInfo cm = FindMethod(target, methodName, args);
+		if (cm != null) cm.method.Invoke(target, args);
+		return cm != null;
+	}
+
+	/// <summary>
+	/// Call the target's method with this name (as Invoke does) and return its result; null if there
+	/// is no such method.
+	/// </summary>
+
+	static public object InvokeGetResult (this object target, string methodName, params object[] args)
+	{
+		CachedMethodInfo cm = FindMethod(target, methodName, args);
+		return (cm != null) ? cm.method.Invoke(target, args) : null;
+	}
+
+	static CachedMethodInfo FindMethod (object target, string methodName, object[] args)
 	{
 		List<CachedMethodInfo> methods = target.GetType().GetCache().GetMethods(BindingFlags.Instance | BindingFlags.Static |
 			BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy);
@@ -81,13 +105,9 @@ static public class TypeExtensions
 			for (int b = 0; b < args.Length && match; ++b)
 				match = (args[b] == null) ? !cm.parameters[b].ParameterType.IsValueType : cm.parameters[b].ParameterType.IsInstanceOfType(args[b]);
 
-			if (match)
-			{
-				cm.method.Invoke(target, args);
-				return true;
-			}
+			if (match) return cm;
 		}
-		return false;
+		return null;
 	}
 
 	/// <summary>

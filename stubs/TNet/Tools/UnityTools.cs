@@ -75,7 +75,7 @@ static public class UnityTools
 	/// New empty object under the parent, at its origin and on its layer.
 	/// </summary>
 
-	static public GameObject AddChild (GameObject parent)
+	static public GameObject AddChild (this GameObject parent)
 	{
 		GameObject go = new GameObject();
 		Transform t = go.transform;
@@ -88,18 +88,42 @@ static public class UnityTools
 	}
 
 	/// <summary>
-	/// Active copy of the named prefab (see LoadPrefab) under the parent, keeping the prefab's local
-	/// placement; null if there is no such prefab.
+	/// New empty object with this name under the parent (see AddChild()).
+	/// </summary>
+
+	static public GameObject AddChild (this GameObject parent, string name)
+	{
+		GameObject go = parent.AddChild();
+		go.name = name;
+		return go;
+	}
+
+	/// <summary>
+	/// Active copy of the prefab under the parent, named like it and keeping the prefab's local placement.
+	/// </summary>
+
+	static public GameObject AddChild (this GameObject parent, GameObject prefab) { return parent.transform.AddChild(prefab); }
+
+	/// <summary>
+	/// Active copy of the prefab under the parent, named like it and keeping the prefab's local placement.
+	/// </summary>
+
+	static public GameObject AddChild (this Transform parent, GameObject prefab)
+	{
+		GameObject go = UnityEngine.Object.Instantiate(prefab, parent);
+		go.name = prefab.name;
+		go.SetActive(true);
+		return go;
+	}
+
+	/// <summary>
+	/// Active copy of the named prefab (see LoadPrefab) under the parent; null if there is no such prefab.
 	/// </summary>
 
 	static public GameObject InstantiateChild (GameObject parent, string prefabName)
 	{
 		GameObject prefab = LoadPrefab(prefabName);
-		if (prefab == null) return null;
-		GameObject go = UnityEngine.Object.Instantiate(prefab, parent.transform);
-		go.name = prefab.name;
-		go.SetActive(true);
-		return go;
+		return (prefab != null) ? parent.AddChild(prefab) : null;
 	}
 
 	/// <summary>
