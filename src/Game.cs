@@ -192,13 +192,14 @@ public class Game : MonoBehaviour
 	static public bool HasAchievement (string name) { return PlayerPrefs.GetInt("Achievement " + name, 0) != 0; }
 
 	/// <summary>
-	/// Award the achievement. Returns 'true' if it was not yet earned.
+	/// Award the achievement and show it as earned on the achievement tiles. Returns 'true' if it was not yet earned.
 	/// </summary>
 
 	static public bool UnlockAchievement (string name, bool sync = true)
 	{
 		if (HasAchievement(name)) return false;
 		PlayerPrefs.SetInt("Achievement " + name, 1);
+		UIAchievement.Unlock(name);
 		return true;
 	}
 
