@@ -44,6 +44,15 @@ public class AudioClip : Object
 	}
 
 	/// <summary>
+	/// Fill the clip with interleaved samples from a sample frame on: true when they fit (nothing keeps them, as nothing plays them).
+	/// </summary>
+
+	public bool SetData (float[] data, int offsetSamples)
+	{
+		return channels > 0 && offsetSamples >= 0 && offsetSamples + data.Length / channels <= samples;
+	}
+
+	/// <summary>
 	/// A clip from a PCM WAV file's header, or null when the file is not one.
 	/// </summary>
 

@@ -141,6 +141,20 @@ public class Texture2D : Texture
 	public byte[] EncodeToPNG () { return ImageCodec.EncodePNG(mPixels, mWidth, mHeight); }
 
 	/// <summary>
+	/// Take the size and pixels of a PNG or JPEG image; false, with the texture unchanged, when the bytes do not decode.
+	/// </summary>
+
+	public bool LoadImage (byte[] data)
+	{
+		int w, h;
+		Color32[] pixels = ImageCodec.Decode(data, out w, out h);
+		if (pixels == null) return false;
+		Resize(w, h, format, true);
+		mPixels = pixels;
+		return true;
+	}
+
+	/// <summary>
 	/// A texture from a PNG or JPEG file: its size and pixels when it decodes, else a blank one; null for other files.
 	/// </summary>
 
