@@ -74,6 +74,26 @@ public class List<T> : IEnumerable<T>
 	}
 
 	/// <summary>
+	/// Adds 'count' items of the array from 'offset' on.
+	/// </summary>
+
+	public void Add (T[] items, int offset, int count)
+	{
+		for (int i = 0; i < count; ++i) Add(items[offset + i]);
+	}
+
+	/// <summary>
+	/// Grows the list by 'count' default entries and returns the index of the first.
+	/// </summary>
+
+	public int Expand (int count)
+	{
+		int start = size;
+		for (int i = 0; i < count; ++i) Expand();
+		return start;
+	}
+
+	/// <summary>
 	/// Grows the list by one default entry and returns its index, so the caller can fill it in place.
 	/// </summary>
 
