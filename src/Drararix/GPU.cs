@@ -56,6 +56,24 @@ static public partial class GPU
 
 		public bool hasRenderers { get { return instances != null && instances.size != 0; } }
 
+		/// <summary>
+		/// Moves the instances, the centre and the bounds by the same offset, as the floating origin shifts the world.
+		/// The instances' GPU data is refilled on the next render.
+		/// </summary>
+
+		public void Translate (Vector3 delta)
+		{
+			center += delta;
+			mBounds.center += delta;
+			if (instances == null) return;
+
+			lock (instances)
+			{
+				for (int i = 0; i < instances.size; ++i) instances.buffer[i].position += delta;
+			}
+			mChanged = true;
+		}
+
 		public bool Matches (int layer, int group) { return this.layer == layer && this.group == group; }
 		public bool Matches (int layer, int group, Material mat) { return this.layer == layer && this.group == group && mat == material; }
 		public bool Matches (int layer, int group, Mesh mesh) { return this.layer == layer && this.group == group && this.mesh == mesh; }
