@@ -433,9 +433,9 @@ public class DataNode
 	{
 		int n;
 		float f;
+		node.children = content.children;
 		if (s == "true") return true;
 		if (s == "false") return false;
-		node.children = content.children;
 
 		if (s.Length > 1 && s[0] == '"' && s[s.Length - 1] == '"')
 		{
