@@ -51,16 +51,24 @@ public class DataNode
 	public DataNode (string name, object value) { this.name = name; this.value = value; }
 
 	/// <summary>
-	/// Value converted to T (see Serialization.ConvertValue); a null value gives T's default.
+	/// Value converted to T (see Serialization.ConvertValue); a null value gives T's default, except that
+	/// an IDataNodeSerializable type is read from the node's own children when it has some.
 	/// </summary>
 
-	public T Get<T> () { return Serialization.Convert<T>(value); }
+	public T Get<T> () { return Get<T>(default(T)); }
 
 	/// <summary>
-	/// Value converted to T, or the given default when the value is null.
+	/// Value converted to T, or the given default when the value is null (see Get<T>()).
 	/// </summary>
 
-	public T Get<T> (T defaultValue) { return (value == null) ? defaultValue : Serialization.Convert<T>(value); }
+	public T Get<T> (T defaultValue)
+	{
+		if (value != null) return Serialization.Convert<T>(value);
+		if (children.size == 0 || !typeof(IDataNodeSerializable).IsAssignableFrom(typeof(T))) return defaultValue;
+		object obj = typeof(T).Create();
+		((IDataNodeSerializable)obj).Deserialize(this);
+		return (T)obj;
+	}
 
 	/// <summary>
 	/// Add a new child node.
