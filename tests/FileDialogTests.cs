@@ -9,7 +9,7 @@ public class FileDialogTests
 {
 	static string mShown;
 
-	static Forms.Timer Answer (string name)
+	static internal Forms.Timer Answer (string name)
 	{
 		Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")), "The file dialog needs a display: run under xvfb-run -a");
 		var timer = new Forms.Timer();

@@ -1,4 +1,6 @@
+using System.IO;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 // The frame's render pass of the engine stand-in: cameras tell the game's per-renderer scripts
@@ -69,5 +71,143 @@ public class RenderTests
 			if (p.x != 0f || p.y != 0f) bent = true;
 		}
 		Assert.True(bent);
+	}
+
+	static Camera MakeCamera ()
+	{
+		GameObject go = new GameObject("camera");
+		return go.AddComponent<Camera>();
+	}
+
+	[Fact]
+	public void SunGlareFollowsItsSizeOnScreen ()
+	{
+		Host.Reset();
+		MakeCamera();
+		Renderer ren = MakeRenderer("sun", new Vector3(0f, 0f, 100f));
+		ren.transform.localScale = new Vector3(10f, 10f, 10f);
+		ren.gameObject.AddComponent<Sun>();
+		Host.Step();
+
+		// 10 units at 100 in a 60 degree view cover 8.66% of the screen's height: 1 - (1 - 0.0866)^32 of the way to the bright end
+		var block = new MaterialPropertyBlock();
+		ren.GetPropertyBlock(block);
+		Assert.Equal(1110f, block.GetFloat(Shader.PropertyToID("_Intensity")), 0);
+	}
+
+	[Fact]
+	public void WeatherOriginGivesShadersItsPosition ()
+	{
+		Host.Reset();
+		GameObject go = new GameObject("origin");
+		go.AddComponent<WeatherOrigin>();
+		int id = Shader.PropertyToID("_WorldOffset");
+
+		go.transform.position = new Vector3(1f, 2f, 3f);
+		Host.Step();
+		Assert.True(Shader.GetGlobalVector(id) == new Vector4(1f, 2f, 3f, 0f));
+		go.transform.position = new Vector3(-5f, 0f, 7f);
+		Host.Step();
+		Assert.True(Shader.GetGlobalVector(id) == new Vector4(-5f, 0f, 7f, 0f));
+	}
+
+	[Fact]
+	public void CameraGetsItsClampedClipDistances ()
+	{
+		Host.Reset();
+		Camera cam = MakeCamera();
+		SetCameraNearFar s = cam.gameObject.AddComponent<SetCameraNearFar>();
+		s.near = 0f;
+		s.far = 5000f;
+		Host.Step();
+		Assert.Equal(0.0000001f, cam.nearClipPlane);
+		Assert.Equal(5000f, cam.farClipPlane);
+	}
+
+	[Fact]
+	public void ProbeGetsItsClampedClipDistances ()
+	{
+		Host.Reset();
+		GameObject go = new GameObject("probe");
+		ReflectionProbe probe = go.AddComponent<ReflectionProbe>();
+		SetProbeNearFar s = go.AddComponent<SetProbeNearFar>();
+		s.near = 0.5f;
+		s.far = 0f;
+		Host.Step();
+		Assert.Equal(0.5f, probe.nearClipPlane);
+		Assert.Equal(1f, probe.farClipPlane);
+	}
+
+	[Fact]
+	public void ClearCameraTakesOverTheCamerasClearing ()
+	{
+		Host.Reset();
+		Camera cam = MakeCamera();
+		cam.gameObject.AddComponent<ClearCamera>();
+		Assert.Equal(CameraClearFlags.Nothing, cam.clearFlags);
+	}
+
+	[Fact]
+	public void OnWillRenderCallsBackWithTheRendererInView ()
+	{
+		Host.Reset();
+		MakeCamera();
+		Renderer ren = MakeRenderer("seen", new Vector3(0f, 0f, 10f));
+		OnWillRender wr = ren.gameObject.AddComponent<OnWillRender>();
+		Renderer called = null;
+		wr.callback = delegate (OnWillRender w, Renderer r) { called = r; };
+		Host.Step();
+		Assert.Same(ren, called);
+		Assert.Same(ren.sharedMaterial, wr.materials[0]);
+	}
+
+	[Fact]
+	public void RealtimeCubemapLendsItsCubeToTheMaterialUntilDisabled ()
+	{
+		Host.Reset();
+		Camera cam = MakeCamera();
+		Material mat = new Material(Shader.Find("Standard"));
+		Texture before = new Texture2D(4, 4);
+		mat.SetTexture("_Cube", before);
+		RealtimeCubemap rc = cam.gameObject.AddComponent<RealtimeCubemap>();
+		rc.materialToUpdate = mat;
+		RenderTexture updated = null;
+		rc.onUpdate = delegate (RenderTexture t) { updated = t; };
+		Host.Step();
+
+		// Medium: 32 << 2 pixels a side, HDR since the camera allows it
+		RenderTexture tex = rc.texture;
+		Assert.Same(tex, mat.GetTexture("_Cube"));
+		Assert.Same(tex, updated);
+		Assert.Equal(128, tex.width);
+		Assert.Equal(TextureDimension.Cube, tex.dimension);
+		Assert.Equal(RenderTextureFormat.DefaultHDR, tex.format);
+
+		rc.enabled = false;
+		Assert.Same(before, mat.GetTexture("_Cube"));
+	}
+
+	[Fact]
+	public void RenderOutlineFramesTheTargetFromAboveAndSavesAPicture ()
+	{
+		Host.Reset();
+		string dir = Path.Combine(Path.GetTempPath(), "RenderOutline" + System.Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		PlayerPrefs.SetString("Ship path", dir);
+		Camera cam = MakeCamera();
+		TestRenderOutline tro = cam.gameObject.AddComponent<TestRenderOutline>();
+		tro.target = MakeRenderer("target", new Vector3(10f, 0f, 20f)).gameObject;
+		using (FileDialogTests.Answer("outline.png")) cam.gameObject.SendMessage("Render");
+
+		// The target's 2 x 1 x 2 box, seen straight down, 0.55 of its width either way
+		Assert.True(cam.orthographic);
+		Assert.True(cam.transform.position == new Vector3(10f, 0.5f, 20f));
+		Assert.True(cam.transform.forward == Vector3.down);
+		Assert.Equal(1.1f, cam.orthographicSize, 5);
+
+		Texture2D png = new Texture2D(2, 2);
+		Assert.True(png.LoadImage(File.ReadAllBytes(Path.Combine(dir, "outline.png"))));
+		Assert.Equal(256, png.width);
+		Directory.Delete(dir, true);
 	}
 }

@@ -155,4 +155,15 @@ public class UITests
 		UITutorialPOI.Highlight(2);
 		Assert.Single(root.GetComponentsInChildren<UIPanel>());
 	}
+
+	[Fact]
+	public void VersionLabelShowsTheGamesMajorAndMinorVersion ()
+	{
+		Host.Reset();
+		GameObject go = new GameObject("Version");
+		UILabel label = go.AddComponent<UILabel>();
+		go.AddComponent<UIVersion>();
+		Host.Step();
+		Assert.Equal("1.2", label.text);
+	}
 }
