@@ -104,6 +104,10 @@ public class MeshTests
 		Assert.True((q - new Vector3D(0.0, -2.0, 1.0)).magnitude < 1e-5);
 		// A segment that only touches the plane at its end is not cut
 		Assert.False(pl.IntersectSegment(new Vector3D(0.0, 0.0, 0.0), new Vector3D(0.0, -2.0, 0.0), out t, out q));
+
+		// The plane's frame sits on the cut in the mesh's space
+		pl.UpdateMatrices();
+		Assert.True((pl.matrix.MultiplyPoint3x4(Vector3D.zero) - new Vector3D(0.0, -2.0, 0.0)).magnitude < 1e-5);
 	}
 
 	[Fact]

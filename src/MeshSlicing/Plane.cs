@@ -141,10 +141,10 @@ namespace MeshSlicing
 		{
 			var v0 = world2local.MultiplyVector(normal);
 			var v1 = world2local.MultiplyPoint(point);
-			// The normal is left unnormalized and point stays in world space, so later
-			// UpdateMatrices uses the old point.
+			// The normal is left unnormalized; the distance is measured along it, so the sides stay the same.
 			this.normal = v0;
 			this.distance = UnityEngine.Vector3.Dot(v0, v1);
+			this.point = v1;
 		}
 
 		/// <summary>
