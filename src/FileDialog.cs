@@ -43,8 +43,7 @@ static public class FileDialog
 	static public string ShowSave(string path, string filename, string extension, string prefsName = null)
     {
 		System.Windows.Forms.SaveFileDialog fb = new System.Windows.Forms.SaveFileDialog();
-		// The initial folder comes from the "Ship path" key, not from the path argument.
-		fb.InitialDirectory = UnityEngine.PlayerPrefs.GetString("Ship path");
+		fb.InitialDirectory = path;
 		// For filename "level" and extension "map" this gives "level.map".
 		fb.FileName = filename + '.' + extension;
 		fb.Filter = "Files (*." + extension + ")|*." + extension;

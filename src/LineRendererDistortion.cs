@@ -54,8 +54,7 @@ public class LineRendererDistortion : MonoBehaviour
 				mNoise = new LibNoise.SimplexNoise();
 				mNoise.octaves = octaves;
 				mNoise.frequency = frequency;
-				// Lacunarity is always 2 here; the public field is ignored.
-				mNoise.lacunarity = 2f;
+				mNoise.lacunarity = lacunarity;
 			}
 
 			var rot = Quaternion.LookRotation(v1 - v0);

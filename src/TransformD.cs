@@ -134,7 +134,7 @@ public class TransformD : MonoBehaviour
 				{
 					// This reverses the composition in UpdatePRS, so reading position back returns
 					// the same world value.
-					mLocalPosition = mParentD.mWorldRot.inverse * (mWorldPos - mParentD.mWorldPos) / mParentD.mLocalScale;
+					mLocalPosition = mParentD.mWorldRot.inverse * (mWorldPos - mParentD.mWorldPos) / mParentD.mWorldScale;
 				}
 				else if (mParent != null)
 				{
@@ -301,9 +301,8 @@ public class TransformD : MonoBehaviour
 			{
 				mParentD.UpdatePRS();
 				// Example: parent at (10,0,0) with no rotation and local scale 2, local position
-				// (1,0,0) gives (12,0,0). The parent's local scale is used here, not its world
-				// scale.
-				mWorldPos = mParentD.mWorldPos + mParentD.mWorldRot * mLocalPosition * mParentD.mLocalScale;
+				// (1,0,0) gives (12,0,0). The parent's world scale is used, as for an engine parent.
+				mWorldPos = mParentD.mWorldPos + mParentD.mWorldRot * mLocalPosition * mParentD.mWorldScale;
 				mWorldRot = mParentD.mWorldRot * mLocalRotation;
 				mWorldScale = mParentD.mWorldScale * mLocalScale;
 			}

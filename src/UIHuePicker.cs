@@ -95,12 +95,9 @@ public class UIHuePicker : MonoBehaviour
 	{
 		if (enabled)
 		{
-			// The current position is multiplied by the pan amount, not offset by it, and the
-			// result is clamped to 0-1.
-			mPos = Mathf.Clamp01(mPos * delta.x);
-			// Select expects a hue in degrees, but mPos is 0-1, so this call moves the selection
-			// to at most one degree of the range.
-			Select(mPos);
+			// The pan amount moves the 0-1 position, clamped; Select takes the hue in degrees.
+			mPos = Mathf.Clamp01(mPos + delta.x);
+			Select(mPos * 360f);
 		}
 	}
 

@@ -65,12 +65,11 @@ public class UISaturationBrightnessPicker : MonoBehaviour
 
 	public void Select (float saturation, float brightness, bool triggerEvent = true)
 	{
-		// Inputs outside 0..1 are clamped, so Select(1.5, -2) places the marker at the
-		// top-right... rather at full saturation and zero brightness.
+		// Inputs outside 0..1 are clamped, so Select(1.5, -2) places the marker at full
+		// saturation and zero brightness.
 		Vector2 pos = new Vector2(Mathf.Clamp01(saturation), Mathf.Clamp01(brightness));
-		// The saturation and brightness fields are not written here, so they keep their old values
-		// when this path is used.
-		mPos = pos;
+		// The fields are written too, so onChange listeners read the new selection.
+		mPos = pos; this.saturation = pos.x; this.brightness = pos.y;
 
 		if (selectionWidget != null && mUITex != null)
 		{

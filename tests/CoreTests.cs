@@ -161,7 +161,9 @@ public class CoreTests
 		Host.Reset();
 		TransformD parent = new GameObject("parent").AddComponent<TransformD>();
 		TransformD child = Make("child", parent.transform).gameObject.AddComponent<TransformD>();
-		parent.localRotation = child.localRotation = QuaternionD.identity;
+		TransformD grand = Make("grand", child.transform).gameObject.AddComponent<TransformD>();
+		parent.localRotation = child.localRotation = grand.localRotation = QuaternionD.identity;
+		grand.localPosition = new Vector3D(1.0, 0.0, 0.0);
 		parent.localPosition = new Vector3D(10.0, 0.0, 0.0);
 		parent.localScale = 2.0;
 		child.localPosition = new Vector3D(1.0, 0.0, 0.0);
@@ -174,5 +176,10 @@ public class CoreTests
 		// a world position set on the child becomes a local one in the parent's scaled space
 		child.position = new Vector3D(20.0, 0.0, 0.0);
 		Assert.Equal(5.0, child.localPosition.x, 9);
+
+		// one level further down the offset is scaled by the parent's world scale, both ways
+		Assert.Equal(22.0, grand.position.x, 9);
+		grand.position = new Vector3D(30.0, 0.0, 0.0);
+		Assert.Equal(5.0, grand.localPosition.x, 9);
 	}
 }

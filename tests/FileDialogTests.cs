@@ -51,14 +51,15 @@ public class FileDialogTests
 	}
 
 	[Fact]
-	public void SaveRemembersTheChosenFolder ()
+	public void SaveOpensInTheFolderRememberedForItsType ()
 	{
-		string dir = MakeDir();
-		UnityEngine.PlayerPrefs.SetString("Ship path", dir);
-		UnityEngine.PlayerPrefs.SetString("png path", "");
+		string dir = MakeDir(), other = MakeDir();
+		UnityEngine.PlayerPrefs.SetString("Ship path", other);
+		UnityEngine.PlayerPrefs.SetString("png path", dir);
 		using (Answer("shot.png")) Assert.Equal(Path.Combine(dir, "shot.png"), FileDialog.ShowSave("render", "png"));
 		Assert.Equal("render.png", mShown);
 		Assert.Equal(dir, UnityEngine.PlayerPrefs.GetString("png path"));
 		Directory.Delete(dir, true);
+		Directory.Delete(other, true);
 	}
 }

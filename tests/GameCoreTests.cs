@@ -108,18 +108,20 @@ public class GameCoreTests
 		GameObject cam = new GameObject("Camera");
 		cam.AddComponent<Camera>();
 		MainCamera main = cam.AddComponent<MainCamera>();
-		Transform follower = new GameObject("Follower").AddComponent<MatchCameraHeight>().transform;
+		MatchCameraHeight match = new GameObject("Follower").AddComponent<MatchCameraHeight>();
+		match.offset = 2f;
+		Transform follower = match.transform;
 		follower.position = new Vector3(1f, 2f, 3f);
 		cam.transform.position = new Vector3(0f, 50f, 0f);
 		UnityEngine.Host.Step();
-		Assert.True(follower.position == new Vector3(1f, 50f, 3f));
+		Assert.True(follower.position == new Vector3(1f, 52f, 3f));
 
 		// With the main camera disabled there is nothing to follow
 		main.enabled = false;
 		cam.transform.position = new Vector3(0f, 80f, 0f);
 		UnityEngine.Host.Step();
 		Assert.Null(MainCamera.instance);
-		Assert.Equal(50f, follower.position.y);
+		Assert.Equal(52f, follower.position.y);
 	}
 
 	[Fact]

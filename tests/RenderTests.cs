@@ -71,6 +71,16 @@ public class RenderTests
 			if (p.x != 0f || p.y != 0f) bent = true;
 		}
 		Assert.True(bent);
+
+		// The noise settings shape the beam: a huge lacunarity leaves a second octave no weight
+		GameObject go2 = new GameObject("beam2");
+		LineRenderer line2 = go2.AddComponent<LineRenderer>();
+		LineRendererDistortion d2 = go2.AddComponent<LineRendererDistortion>();
+		d2.endPoint = end;
+		d2.octaves = 2;
+		d2.lacunarity = 1e9f;
+		Host.Step();
+		for (int i = 1; i < 10; ++i) Assert.True((line.GetPosition(i) - line2.GetPosition(i)).magnitude < 1e-5f);
 	}
 
 	static Camera MakeCamera ()
@@ -193,7 +203,7 @@ public class RenderTests
 		Host.Reset();
 		string dir = Path.Combine(Path.GetTempPath(), "RenderOutline" + System.Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
-		PlayerPrefs.SetString("Ship path", dir);
+		PlayerPrefs.SetString("png path", dir);
 		Camera cam = MakeCamera();
 		TestRenderOutline tro = cam.gameObject.AddComponent<TestRenderOutline>();
 		tro.target = MakeRenderer("target", new Vector3(10f, 0f, 20f)).gameObject;

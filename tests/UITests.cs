@@ -74,6 +74,12 @@ public class UITests
 		// Past the end it stops at 360
 		UICamera.Drag(picker.gameObject, ScreenAt(cam, 0f, 0f), ScreenAt(cam, 300f, 0f));
 		Assert.Equal(360f, picker.value, 3);
+
+		// A controller pans the selection: a quarter of the strip further is 90 degrees more
+		picker.Select(90f);
+		picker.gameObject.SendMessage("OnPan", new Vector2(0.25f, 0f));
+		Assert.Equal(180f, picker.value, 3);
+		Assert.Equal(0f, picker.selectionWidget.transform.localPosition.x, 3);
 	}
 
 	[Fact]
@@ -95,6 +101,13 @@ public class UITests
 		UICamera.Drag(picker.gameObject, ScreenAt(cam, 0f, 0f), ScreenAt(cam, -80f, 90f));
 		Assert.Equal(0f, picker.saturation, 3);
 		Assert.Equal(1f, picker.brightness, 3);
+
+		// A controller pans from there; the listeners read the new values
+		float seen = -1f;
+		EventDelegate.Add(picker.onChange, delegate () { seen = UISaturationBrightnessPicker.current.saturation; });
+		picker.gameObject.SendMessage("OnPan", new Vector2(0.5f, -0.25f));
+		Assert.Equal(0.5f, seen, 3);
+		Assert.Equal(0.75f, picker.brightness, 3);
 	}
 
 	[Fact]
