@@ -1,5 +1,4 @@
 // Stand-in for the engine's Component and Behaviour: parts attached to a game object, forwarding to it; behaviours can be enabled.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -43,12 +42,6 @@ public class Component : Object
 	public T GetComponent<T> () { return mGameObject.GetComponent<T>(); }
 
 	/// <summary>
-	/// First component of the given type on the game object, or null.
-	/// </summary>
-
-	public Component GetComponent (Type type) { return mGameObject.GetComponent(type); }
-
-	/// <summary>
 	/// All components of the given type on the game object.
 	/// </summary>
 
@@ -65,12 +58,6 @@ public class Component : Object
 	/// </summary>
 
 	public T[] GetComponentsInChildren<T> (bool includeInactive = false) { return mGameObject.GetComponentsInChildren<T>(includeInactive); }
-
-	/// <summary>
-	/// Fill the list with the components of the given type on the game object and its active children.
-	/// </summary>
-
-	public void GetComponentsInChildren<T> (List<T> results) { mGameObject.GetComponentsInChildren(false, results); }
 
 	/// <summary>
 	/// Fill the list with the components of the given type on the game object and its children.

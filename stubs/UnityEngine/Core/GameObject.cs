@@ -239,12 +239,6 @@ public sealed class GameObject : Object
 	}
 
 	/// <summary>
-	/// Call the named method on every script of this active object.
-	/// </summary>
-
-	public void SendMessage (string methodName, SendMessageOptions options) { SendMessage(methodName, null, options); }
-
-	/// <summary>
 	/// Call the named method on every script of this object and its active children.
 	/// </summary>
 

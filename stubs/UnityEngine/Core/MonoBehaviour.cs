@@ -38,7 +38,6 @@ public sealed class WaitForEndOfFrame : YieldInstruction { }
 public sealed class Coroutine : YieldInstruction
 {
 	internal MonoBehaviour mOwner;
-	internal IEnumerator mRoutine;
 	internal string mName;
 	internal Stack<IEnumerator> mStack = new Stack<IEnumerator>();
 	internal object mWait;
@@ -149,7 +148,6 @@ public class MonoBehaviour : Behaviour
 
 		Coroutine co = new Coroutine();
 		co.mOwner = this;
-		co.mRoutine = routine;
 		co.mName = name;
 		co.mStack.Push(routine);
 		Host.mCoroutines.Add(co);
@@ -161,27 +159,15 @@ public class MonoBehaviour : Behaviour
 	/// Stop the coroutines started by name.
 	/// </summary>
 
-	public void StopCoroutine (string methodName) { Stop(methodName, null); }
-
-	/// <summary>
-	/// Stop the coroutine running the given routine.
-	/// </summary>
-
-	public void StopCoroutine (IEnumerator routine) { Stop(null, routine); }
-
-	/// <summary>
-	/// Stop the given coroutine.
-	/// </summary>
-
-	public void StopCoroutine (Coroutine routine) { if (routine != null) routine.mDone = true; }
+	public void StopCoroutine (string methodName) { Stop(methodName); }
 
 	/// <summary>
 	/// Stop all coroutines of this script.
 	/// </summary>
 
-	public void StopAllCoroutines () { Stop(null, null); }
+	public void StopAllCoroutines () { Stop(null); }
 
-	internal void Stop (string name, IEnumerator routine)
+	void Stop (string name)
 	{
 		List<Coroutine> list = Host.mCoroutines;
 
@@ -190,7 +176,6 @@ public class MonoBehaviour : Behaviour
 			Coroutine co = list[i];
 			if (!ReferenceEquals(co.mOwner, this)) continue;
 			if (name != null && co.mName != name) continue;
-			if (routine != null && co.mRoutine != routine) continue;
 			co.mDone = true;
 		}
 	}

@@ -158,12 +158,6 @@ public class Object
 	static public void DestroyImmediate (Object obj) { Host.DestroyNow(obj); }
 
 	/// <summary>
-	/// Destroy the object right away.
-	/// </summary>
-
-	static public void DestroyImmediate (Object obj, bool allowDestroyingAssets) { Host.DestroyNow(obj); }
-
-	/// <summary>
 	/// Keep the root object through scene loads.
 	/// </summary>
 

@@ -23,12 +23,6 @@ static public class Resources
 	static Dictionary<string, Object> mLoaded = new Dictionary<string, Object>();
 
 	/// <summary>
-	/// Load the asset at the path, whatever its type, or null.
-	/// </summary>
-
-	static public Object Load (string path) { return Load(path, typeof(Object)); }
-
-	/// <summary>
 	/// Load the asset of the given type at the path, or null.
 	/// </summary>
 

@@ -25,12 +25,6 @@ public class Transform : Component, IEnumerable
 	public Transform parent { get { return mParent; } set { SetParent(value, true); } }
 
 	/// <summary>
-	/// Set the parent, keeping the world position, rotation and scale.
-	/// </summary>
-
-	public void SetParent (Transform p) { SetParent(p, true); }
-
-	/// <summary>
 	/// Set the parent, keeping either the world placement or the local values.
 	/// </summary>
 

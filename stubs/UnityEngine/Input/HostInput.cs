@@ -1,4 +1,4 @@
-// Stand-in for an input device: the host's single entry for pressing keys and buttons, moving the mouse and scrolling.
+// Stand-in for an input device: the host's single entry for pressing keys and mouse buttons (KeyCode.Mouse0...) and scrolling.
 namespace UnityEngine
 {
 /// <summary>
@@ -18,32 +18,10 @@ static public partial class Host
 	}
 
 	/// <summary>
-	/// Release a key ("up" for the next frame).
+	/// Release a key.
 	/// </summary>
 
-	static public void ReleaseKey (KeyCode key)
-	{
-		Input.Hook();
-		if (Input.mHeld.Remove(key)) Input.mUp.Add(key);
-	}
-
-	/// <summary>
-	/// Press a mouse button (0 left, 1 right, 2 middle).
-	/// </summary>
-
-	static public void PressMouseButton (int button) { PressKey(KeyCode.Mouse0 + button); }
-
-	/// <summary>
-	/// Release a mouse button.
-	/// </summary>
-
-	static public void ReleaseMouseButton (int button) { ReleaseKey(KeyCode.Mouse0 + button); }
-
-	/// <summary>
-	/// Move the mouse to a pixel position.
-	/// </summary>
-
-	static public void SetMousePosition (Vector3 position) { Input.mousePosition = position; }
+	static public void ReleaseKey (KeyCode key) { Input.mHeld.Remove(key); }
 
 	/// <summary>
 	/// Scroll by the given amount (for the next frame).

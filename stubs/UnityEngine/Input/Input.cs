@@ -4,33 +4,26 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
 /// <summary>
-/// Keyboard and mouse state, as pressed through Host.PressKey and the like.
+/// Keyboard and mouse state, as pressed through Host.PressKey and scrolled through Host.Scroll.
 /// </summary>
 
 static public class Input
 {
 	static internal HashSet<KeyCode> mHeld = new HashSet<KeyCode>();
 	static internal HashSet<KeyCode> mDown = new HashSet<KeyCode>();
-	static internal HashSet<KeyCode> mUp = new HashSet<KeyCode>();
 	static internal Vector2 mScroll;
 	static bool mHooked;
 
 	/// <summary>
-	/// Presses and releases count as "down"/"up" until the end of the next frame that ends.
+	/// A press counts as "down" until the end of the next frame that ends.
 	/// </summary>
 
 	static internal void Hook ()
 	{
 		if (mHooked) return;
 		mHooked = true;
-		Host.onFrameEnd += () => { mDown.Clear(); mUp.Clear(); mScroll = Vector2.zero; };
+		Host.onFrameEnd += () => { mDown.Clear(); mScroll = Vector2.zero; };
 	}
-
-	/// <summary>
-	/// Mouse position in pixels.
-	/// </summary>
-
-	static public Vector3 mousePosition { get; internal set; }
 
 	/// <summary>
 	/// Scroll this frame.
@@ -61,30 +54,6 @@ static public class Input
 	/// </summary>
 
 	static public bool GetKeyDown (KeyCode key) { return mDown.Contains(key); }
-
-	/// <summary>
-	/// Whether the key went up this frame.
-	/// </summary>
-
-	static public bool GetKeyUp (KeyCode key) { return mUp.Contains(key); }
-
-	/// <summary>
-	/// Whether the mouse button (0 left, 1 right, 2 middle) is held.
-	/// </summary>
-
-	static public bool GetMouseButton (int button) { return GetKey(KeyCode.Mouse0 + button); }
-
-	/// <summary>
-	/// Whether the mouse button went down this frame.
-	/// </summary>
-
-	static public bool GetMouseButtonDown (int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-
-	/// <summary>
-	/// Whether the mouse button went up this frame.
-	/// </summary>
-
-	static public bool GetMouseButtonUp (int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
 
 	/// <summary>
 	/// A virtual axis: "Mouse ScrollWheel" follows the scroll; no other axis has a device behind it.

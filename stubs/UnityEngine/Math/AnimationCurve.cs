@@ -49,28 +49,6 @@ public class AnimationCurve
 		}
 	}
 
-	public int length { get { return mKeys.Length; } }
-	public Keyframe this[int index] { get { return mKeys[index]; } }
-
-	/// <summary>
-	/// Adds a key in time order. Returns its index, or -1 if a key already exists at that time.
-	/// </summary>
-
-	public int AddKey (Keyframe key)
-	{
-		int i = 0;
-		while (i < mKeys.Length && mKeys[i].time < key.time) ++i;
-		if (i < mKeys.Length && mKeys[i].time == key.time) return -1;
-		Keyframe[] k = new Keyframe[mKeys.Length + 1];
-		Array.Copy(mKeys, 0, k, 0, i);
-		k[i] = key;
-		Array.Copy(mKeys, i, k, i + 1, mKeys.Length - i);
-		mKeys = k;
-		return i;
-	}
-
-	public int AddKey (float time, float value) { return AddKey(new Keyframe(time, value)); }
-
 	/// <summary>
 	/// Value of the curve at the given time (0 for a curve with no keys).
 	/// </summary>
@@ -103,16 +81,6 @@ public class AnimationCurve
 	static public AnimationCurve EaseInOut (float timeStart, float valueStart, float timeEnd, float valueEnd)
 	{
 		return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-	}
-
-	/// <summary>
-	/// Straight line from one value to another.
-	/// </summary>
-
-	static public AnimationCurve Linear (float timeStart, float valueStart, float timeEnd, float valueEnd)
-	{
-		float t = (valueEnd - valueStart) / (timeEnd - timeStart);
-		return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, t), new Keyframe(timeEnd, valueEnd, t, 0f));
 	}
 }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's inspector and component attributes: they only carry their arguments.
+// Stand-in for the engine's inspector and component attributes: markers; Range keeps its limits, which the options window reads.
 using System;
 
 namespace UnityEngine
@@ -10,8 +10,7 @@ namespace UnityEngine
 [AttributeUsage(AttributeTargets.Field, AllowMultiple = false, Inherited = true)]
 public class TooltipAttribute : Attribute
 {
-	public readonly string tooltip;
-	public TooltipAttribute (string tooltip) { this.tooltip = tooltip; }
+	public TooltipAttribute (string tooltip) { }
 }
 
 /// <summary>
@@ -33,8 +32,7 @@ public class RangeAttribute : Attribute
 [AttributeUsage(AttributeTargets.Field, AllowMultiple = true, Inherited = true)]
 public class HeaderAttribute : Attribute
 {
-	public readonly string header;
-	public HeaderAttribute (string header) { this.header = header; }
+	public HeaderAttribute (string header) { }
 }
 
 /// <summary>
@@ -44,8 +42,7 @@ public class HeaderAttribute : Attribute
 [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 public class ContextMenuAttribute : Attribute
 {
-	public readonly string menuItem;
-	public ContextMenuAttribute (string itemName) { menuItem = itemName; }
+	public ContextMenuAttribute (string itemName) { }
 }
 
 /// <summary>
@@ -63,18 +60,14 @@ public class HideInInspectorAttribute : Attribute { }
 public class SerializeField : Attribute { }
 
 /// <summary>
-/// Components that must be on the same game object; the engine adds them when this one is added.
+/// Components that must be on the same game object.
 /// </summary>
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
 public class RequireComponent : Attribute
 {
-	public Type m_Type0;
-	public Type m_Type1;
-	public Type m_Type2;
-	public RequireComponent (Type requiredComponent) { m_Type0 = requiredComponent; }
-	public RequireComponent (Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-	public RequireComponent (Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
+	public RequireComponent (Type requiredComponent) { }
+	public RequireComponent (Type requiredComponent, Type requiredComponent2) { }
 }
 
 /// <summary>
@@ -91,8 +84,7 @@ public class ExecuteInEditMode : Attribute { }
 [AttributeUsage(AttributeTargets.Class)]
 public class AddComponentMenu : Attribute
 {
-	public readonly string componentMenu;
-	public AddComponentMenu (string menuName) { componentMenu = menuName; }
+	public AddComponentMenu (string menuName) { }
 }
 
 /// <summary>
@@ -119,7 +111,6 @@ namespace UnityEngine.Serialization
 [AttributeUsage(AttributeTargets.Field, AllowMultiple = true, Inherited = false)]
 public class FormerlySerializedAsAttribute : Attribute
 {
-	public readonly string oldName;
-	public FormerlySerializedAsAttribute (string oldName) { this.oldName = oldName; }
+	public FormerlySerializedAsAttribute (string oldName) { }
 }
 }

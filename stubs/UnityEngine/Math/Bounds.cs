@@ -55,33 +55,10 @@ public struct Bounds : IEquatable<Bounds>
 	public void Expand (float amount) { mExtents += new Vector3(amount, amount, amount) * 0.5f; }
 
 	/// <summary>
-	/// Whether the point is inside the box (faces included).
-	/// </summary>
-
-	public bool Contains (Vector3 point)
-	{
-		Vector3 a = min, b = max;
-		return point.x >= a.x && point.y >= a.y && point.z >= a.z && point.x <= b.x && point.y <= b.y && point.z <= b.z;
-	}
-
-	/// <summary>
-	/// Whether the two boxes overlap.
-	/// </summary>
-
-	public bool Intersects (Bounds bounds)
-	{
-		Vector3 a = min, b = max, c = bounds.min, d = bounds.max;
-		return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z;
-	}
-
-	/// <summary>
 	/// Point of the box closest to the given point.
 	/// </summary>
 
 	public Vector3 ClosestPoint (Vector3 point) { return Vector3.Max(min, Vector3.Min(max, point)); }
-
-	static public bool operator == (Bounds a, Bounds b) { return a.center == b.center && a.extents == b.extents; }
-	static public bool operator != (Bounds a, Bounds b) { return !(a == b); }
 
 	public bool Equals (Bounds other) { return mCenter.Equals(other.mCenter) && mExtents.Equals(other.mExtents); }
 	public override bool Equals (object other) { return other is Bounds && Equals((Bounds)other); }

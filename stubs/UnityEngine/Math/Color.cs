@@ -20,31 +20,13 @@ public struct Color : IEquatable<Color>
 
 	static public Color red { get { return new Color(1f, 0f, 0f, 1f); } }
 	static public Color green { get { return new Color(0f, 1f, 0f, 1f); } }
-	static public Color blue { get { return new Color(0f, 0f, 1f, 1f); } }
 	static public Color white { get { return new Color(1f, 1f, 1f, 1f); } }
 	static public Color black { get { return new Color(0f, 0f, 0f, 1f); } }
 	static public Color yellow { get { return new Color(1f, 0.921568632f, 0.0156862754f, 1f); } }
 	static public Color cyan { get { return new Color(0f, 1f, 1f, 1f); } }
-	static public Color magenta { get { return new Color(1f, 0f, 1f, 1f); } }
 	static public Color gray { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
 	static public Color grey { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
 	static public Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
-
-	/// <summary>
-	/// Component by index: 0 = r, 1 = g, 2 = b, 3 = a.
-	/// </summary>
-
-	public float this[int index]
-	{
-		get { Vector4 v = this; return v[index]; }
-		set { Vector4 v = this; v[index] = value; this = v; }
-	}
-
-	/// <summary>
-	/// Perceived brightness.
-	/// </summary>
-
-	public float grayscale { get { return 0.299f * r + 0.587f * g + 0.114f * b; } }
 
 	/// <summary>
 	/// Interpolation from a to b with t clamped to 0..1.
@@ -54,11 +36,7 @@ public struct Color : IEquatable<Color>
 	static public Color LerpUnclamped (Color a, Color b, float t) { return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
 
 	static public Color operator + (Color a, Color b) { return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a); }
-	static public Color operator - (Color a, Color b) { return new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a); }
-	static public Color operator * (Color a, Color b) { return new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a); }
 	static public Color operator * (Color a, float b) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
-	static public Color operator * (float b, Color a) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
-	static public Color operator / (Color a, float b) { return new Color(a.r / b, a.g / b, a.b / b, a.a / b); }
 
 	/// <summary>
 	/// Equal within the engine's vector tolerance.

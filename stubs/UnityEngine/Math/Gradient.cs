@@ -57,12 +57,6 @@ public class Gradient
 		set { mAlphas = (GradientAlphaKey[])value.Clone(); Array.Sort(mAlphas, (a, b) => a.time.CompareTo(b.time)); }
 	}
 
-	public void SetKeys (GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-	{
-		this.colorKeys = colorKeys;
-		this.alphaKeys = alphaKeys;
-	}
-
 	/// <summary>
 	/// Colour at time 0..1; before the first key and after the last one the end keys hold.
 	/// </summary>

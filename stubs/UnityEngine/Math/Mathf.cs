@@ -10,25 +10,19 @@ namespace UnityEngine
 public struct Mathf
 {
 	public const float PI = (float)Math.PI;
-	public const float Infinity = float.PositiveInfinity;
-	public const float NegativeInfinity = float.NegativeInfinity;
 	public const float Deg2Rad = PI / 180f;
 	public const float Rad2Deg = 180f / PI;
 	static public readonly float Epsilon = float.Epsilon;
 
 	static public float Sin (float f) { return (float)Math.Sin(f); }
 	static public float Cos (float f) { return (float)Math.Cos(f); }
-	static public float Asin (float f) { return (float)Math.Asin(f); }
 	static public float Acos (float f) { return (float)Math.Acos(f); }
 	static public float Atan (float f) { return (float)Math.Atan(f); }
-	static public float Atan2 (float y, float x) { return (float)Math.Atan2(y, x); }
 	static public float Sqrt (float f) { return (float)Math.Sqrt(f); }
 	static public float Abs (float f) { return Math.Abs(f); }
 	static public int Abs (int value) { return Math.Abs(value); }
 	static public float Pow (float f, float p) { return (float)Math.Pow(f, p); }
 	static public float Log (float f) { return (float)Math.Log(f); }
-	static public float Log (float f, float p) { return (float)Math.Log(f, p); }
-	static public float Ceil (float f) { return (float)Math.Ceiling(f); }
 	static public float Floor (float f) { return (float)Math.Floor(f); }
 
 	/// <summary>
@@ -52,18 +46,6 @@ public struct Mathf
 	static public int Max (int a, int b) { return a > b ? a : b; }
 
 	/// <summary>
-	/// Smallest of several values (0 when there are none).
-	/// </summary>
-
-	static public float Min (params float[] values)
-	{
-		if (values.Length == 0) return 0f;
-		float m = values[0];
-		for (int i = 1; i < values.Length; ++i) if (values[i] < m) m = values[i];
-		return m;
-	}
-
-	/// <summary>
 	/// Largest of several values (0 when there are none).
 	/// </summary>
 
@@ -71,22 +53,6 @@ public struct Mathf
 	{
 		if (values.Length == 0) return 0f;
 		float m = values[0];
-		for (int i = 1; i < values.Length; ++i) if (values[i] > m) m = values[i];
-		return m;
-	}
-
-	static public int Min (params int[] values)
-	{
-		if (values.Length == 0) return 0;
-		int m = values[0];
-		for (int i = 1; i < values.Length; ++i) if (values[i] < m) m = values[i];
-		return m;
-	}
-
-	static public int Max (params int[] values)
-	{
-		if (values.Length == 0) return 0;
-		int m = values[0];
 		for (int i = 1; i < values.Length; ++i) if (values[i] > m) m = values[i];
 		return m;
 	}
@@ -100,7 +66,6 @@ public struct Mathf
 	/// </summary>
 
 	static public float Lerp (float a, float b, float t) { return a + (b - a) * Clamp01(t); }
-	static public float LerpUnclamped (float a, float b, float t) { return a + (b - a) * t; }
 
 	/// <summary>
 	/// Where value lies between a and b, clamped to 0..1 (0 when a equals b).

@@ -15,15 +15,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 	public float m02, m12, m22, m32;
 	public float m03, m13, m23, m33;
 
-	public Matrix4x4 (Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-	{
-		m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
-		m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
-		m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
-		m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
-	}
-
-	static public Matrix4x4 zero { get { return new Matrix4x4(); } }
 	static public Matrix4x4 identity { get { return new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f }; } }
 
 	/// <summary>
@@ -69,16 +60,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 	public Vector4 GetColumn (int index) { return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]); }
 	public Vector4 GetRow (int index) { return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]); }
 
-	public void SetColumn (int index, Vector4 column)
-	{
-		this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
-	}
-
-	public void SetRow (int index, Vector4 row)
-	{
-		this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
-	}
-
 	/// <summary>
 	/// Translation, rotation and scale combined: M = T * R * S.
 	/// </summary>
@@ -90,15 +71,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 		m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y;
 		m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
 		m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
-		return m;
-	}
-
-	public void SetTRS (Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
-
-	static public Matrix4x4 Translate (Vector3 v)
-	{
-		Matrix4x4 m = identity;
-		m.m03 = v.x; m.m13 = v.y; m.m23 = v.z;
 		return m;
 	}
 
@@ -117,25 +89,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 		m.m02 = c2.x; m.m12 = c2.y; m.m22 = c2.z;
 		return m;
 	}
-
-	/// <summary>
-	/// Rotation part of the matrix (assumes no skew).
-	/// </summary>
-
-	public Quaternion rotation
-	{
-		get
-		{
-			Vector3 c1 = new Vector3(m01, m11, m21), c2 = new Vector3(m02, m12, m22);
-			return Quaternion.LookRotation(c2, c1);
-		}
-	}
-
-	/// <summary>
-	/// Scale along each axis of the matrix (length of the first three columns).
-	/// </summary>
-
-	public Vector3 lossyScale { get { return new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude); } }
 
 	/// <summary>
 	/// OpenGL-style perspective projection (fov in degrees, camera looking down -Z).
@@ -173,15 +126,11 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 		}
 	}
 
-	public float determinant { get { float d; Invert(this, out d); return d; } }
-
 	/// <summary>
 	/// Inverse matrix (zero when the matrix cannot be inverted).
 	/// </summary>
 
 	public Matrix4x4 inverse { get { float d; return Invert(this, out d); } }
-
-	static public Matrix4x4 Inverse (Matrix4x4 m) { return m.inverse; }
 
 	static Matrix4x4 Invert (Matrix4x4 m, out float det)
 	{
@@ -263,9 +212,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 			m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
 			m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 	}
-
-	static public bool operator == (Matrix4x4 a, Matrix4x4 b) { return a.Equals(b); }
-	static public bool operator != (Matrix4x4 a, Matrix4x4 b) { return !a.Equals(b); }
 
 	public bool Equals (Matrix4x4 other)
 	{

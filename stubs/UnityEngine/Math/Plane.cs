@@ -16,28 +16,13 @@ public struct Plane
 	public Plane (Vector3 inNormal, float d) { mNormal = inNormal.normalized; mDistance = d; }
 	public Plane (Vector3 inNormal, Vector3 inPoint) { mNormal = inNormal.normalized; mDistance = -Vector3.Dot(mNormal, inPoint); }
 
-	/// <summary>
-	/// Plane through three points, facing the side from which they run clockwise.
-	/// </summary>
-
-	public Plane (Vector3 a, Vector3 b, Vector3 c)
-	{
-		mNormal = Vector3.Cross(b - a, c - a).normalized;
-		mDistance = -Vector3.Dot(mNormal, a);
-	}
-
 	public Vector3 normal { get { return mNormal; } set { mNormal = value; } }
-	public float distance { get { return mDistance; } set { mDistance = value; } }
-
-	public void SetNormalAndPosition (Vector3 inNormal, Vector3 inPoint) { this = new Plane(inNormal, inPoint); }
 
 	/// <summary>
 	/// Signed distance from the plane, positive on the side the normal points to.
 	/// </summary>
 
 	public float GetDistanceToPoint (Vector3 point) { return Vector3.Dot(mNormal, point) + mDistance; }
-	public bool GetSide (Vector3 point) { return GetDistanceToPoint(point) > 0f; }
-	public Vector3 ClosestPointOnPlane (Vector3 point) { return point - mNormal * GetDistanceToPoint(point); }
 
 	/// <summary>
 	/// Distance along the ray to the plane. False when the ray is parallel (enter = 0) or the plane is

@@ -21,8 +21,6 @@ public struct Quaternion : IEquatable<Quaternion>
 
 	static public Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
 
-	public void Set (float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-
 	/// <summary>
 	/// Rotation by z degrees around Z, then x around X, then y around Y.
 	/// </summary>
@@ -91,19 +89,6 @@ public struct Quaternion : IEquatable<Quaternion>
 		float h = angle * Mathf.Deg2Rad * 0.5f;
 		float s = (float)Math.Sin(h);
 		return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
-	}
-
-	/// <summary>
-	/// Gives the angle in degrees and the axis of this rotation.
-	/// </summary>
-
-	public void ToAngleAxis (out float angle, out Vector3 axis)
-	{
-		Quaternion q = Normalize(this);
-		if (q.w < 0f) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-		angle = 2f * (float)Math.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-		axis = new Vector3(q.x, q.y, q.z).normalized;
-		if (axis.sqrMagnitude == 0f) axis = Vector3.right;
 	}
 
 	/// <summary>
@@ -199,8 +184,6 @@ public struct Quaternion : IEquatable<Quaternion>
 		return mag < Mathf.Epsilon ? identity : new Quaternion(q.x / mag, q.y / mag, q.z / mag, q.w / mag);
 	}
 
-	public void Normalize () { this = Normalize(this); }
-	public Quaternion normalized { get { return Normalize(this); } }
 
 	/// <summary>
 	/// Spherical interpolation with t clamped to 0..1.
@@ -233,17 +216,6 @@ public struct Quaternion : IEquatable<Quaternion>
 			wb = (float)Math.Sin(t * theta) / sin;
 		}
 		return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-	}
-
-	/// <summary>
-	/// Normalized linear interpolation with t clamped to 0..1.
-	/// </summary>
-
-	static public Quaternion Lerp (Quaternion a, Quaternion b, float t)
-	{
-		t = Mathf.Clamp01(t);
-		if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-		return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
 	}
 
 	/// <summary>

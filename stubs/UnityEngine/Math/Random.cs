@@ -9,12 +9,7 @@ namespace UnityEngine
 
 public static class Random
 {
-	/// <summary>
-	/// Full generator state, for saving and restoring a sequence.
-	/// </summary>
-
-	[Serializable]
-	public struct State
+	struct State
 	{
 		public uint s0, s1, s2, s3;
 	}
@@ -37,8 +32,6 @@ public static class Random
 	/// </summary>
 
 	static public void InitState (int seed) { mState = Seeded(seed); }
-
-	static public State state { get { return mState; } set { mState = value; } }
 
 	static uint Next ()
 	{

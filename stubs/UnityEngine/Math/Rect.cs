@@ -16,11 +16,6 @@ public struct Rect
 	public float height;
 
 	public Rect (float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-	public Rect (Vector2 position, Vector2 size) { x = position.x; y = position.y; width = size.x; height = size.y; }
-
-	public Vector2 position { get { return new Vector2(x, y); } set { x = value.x; y = value.y; } }
-	public Vector2 size { get { return new Vector2(width, height); } set { width = value.x; height = value.y; } }
-	public Vector2 center { get { return new Vector2(x + width * 0.5f, y + height * 0.5f); } }
 
 	/// <summary>
 	/// Moving a min edge keeps the opposite edge in place, as in the engine.
@@ -30,14 +25,6 @@ public struct Rect
 	public float yMin { get { return y; } set { float m = yMax; y = value; height = m - y; } }
 	public float xMax { get { return x + width; } set { width = value - x; } }
 	public float yMax { get { return y + height; } set { height = value - y; } }
-
-	/// <summary>
-	/// Whether the point is inside (max edges excluded).
-	/// </summary>
-
-	public bool Contains (Vector2 point) { return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax; }
-
-	static public Rect MinMaxRect (float xmin, float ymin, float xmax, float ymax) { return new Rect(xmin, ymin, xmax - xmin, ymax - ymin); }
 
 	public override string ToString () { return "(x:" + Vector3.F(x, "F2") + ", y:" + Vector3.F(y, "F2") + ", width:" + Vector3.F(width, "F2") + ", height:" + Vector3.F(height, "F2") + ")"; }
 }

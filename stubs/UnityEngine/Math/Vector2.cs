@@ -18,21 +18,8 @@ public struct Vector2 : IEquatable<Vector2>
 	static public Vector2 zero { get { return new Vector2(0f, 0f); } }
 	static public Vector2 one { get { return new Vector2(1f, 1f); } }
 	static public Vector2 up { get { return new Vector2(0f, 1f); } }
-	static public Vector2 down { get { return new Vector2(0f, -1f); } }
 	static public Vector2 right { get { return new Vector2(1f, 0f); } }
-	static public Vector2 left { get { return new Vector2(-1f, 0f); } }
 
-	/// <summary>
-	/// Component by index: 0 = x, 1 = y.
-	/// </summary>
-
-	public float this[int index]
-	{
-		get { return index == 0 ? x : (index == 1 ? y : throw new IndexOutOfRangeException("Invalid Vector2 index!")); }
-		set { if (index == 0) x = value; else if (index == 1) y = value; else throw new IndexOutOfRangeException("Invalid Vector2 index!"); }
-	}
-
-	public void Set (float x, float y) { this.x = x; this.y = y; }
 	public float magnitude { get { return (float)Math.Sqrt(x * x + y * y); } }
 	public float sqrMagnitude { get { return x * x + y * y; } }
 
@@ -47,12 +34,6 @@ public struct Vector2 : IEquatable<Vector2>
 		float mag = magnitude;
 		this = mag > 1E-05f ? this / mag : zero;
 	}
-
-	static public float Dot (Vector2 a, Vector2 b) { return a.x * b.x + a.y * b.y; }
-	static public float Distance (Vector2 a, Vector2 b) { return (a - b).magnitude; }
-	static public Vector2 Scale (Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
-	static public Vector2 Min (Vector2 a, Vector2 b) { return new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y)); }
-	static public Vector2 Max (Vector2 a, Vector2 b) { return new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y)); }
 
 	/// <summary>
 	/// Interpolation from a to b with t clamped to 0..1.
@@ -73,24 +54,9 @@ public struct Vector2 : IEquatable<Vector2>
 		return current + d / mag * maxDistanceDelta;
 	}
 
-	/// <summary>
-	/// Unsigned angle in degrees between two vectors (0 if either is too short).
-	/// </summary>
-
-	static public float Angle (Vector2 from, Vector2 to)
-	{
-		float denom = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-		if (denom < 1E-15f) return 0f;
-		return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / denom, -1f, 1f)) * Mathf.Rad2Deg;
-	}
-
 	static public Vector2 operator + (Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
 	static public Vector2 operator - (Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
-	static public Vector2 operator - (Vector2 a) { return new Vector2(-a.x, -a.y); }
-	static public Vector2 operator * (Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
-	static public Vector2 operator / (Vector2 a, Vector2 b) { return new Vector2(a.x / b.x, a.y / b.y); }
 	static public Vector2 operator * (Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
-	static public Vector2 operator * (float d, Vector2 a) { return new Vector2(a.x * d, a.y * d); }
 	static public Vector2 operator / (Vector2 a, float d) { return new Vector2(a.x / d, a.y / d); }
 
 	/// <summary>

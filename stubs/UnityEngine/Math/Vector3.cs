@@ -25,7 +25,6 @@ public struct Vector3 : IEquatable<Vector3>
 	static public Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
 	static public Vector3 down { get { return new Vector3(0f, -1f, 0f); } }
 	static public Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
-	static public Vector3 left { get { return new Vector3(-1f, 0f, 0f); } }
 	static public Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
 	static public Vector3 back { get { return new Vector3(0f, 0f, -1f); } }
 
@@ -38,8 +37,6 @@ public struct Vector3 : IEquatable<Vector3>
 		get { return index == 0 ? x : (index == 1 ? y : (index == 2 ? z : throw new IndexOutOfRangeException("Invalid Vector3 index!"))); }
 		set { if (index == 0) x = value; else if (index == 1) y = value; else if (index == 2) z = value; else throw new IndexOutOfRangeException("Invalid Vector3 index!"); }
 	}
-
-	public void Set (float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
 	public float magnitude { get { return (float)Math.Sqrt(x * x + y * y + z * z); } }
 	public float sqrMagnitude { get { return x * x + y * y + z * z; } }
@@ -65,10 +62,8 @@ public struct Vector3 : IEquatable<Vector3>
 	static public float Dot (Vector3 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
 	static public Vector3 Cross (Vector3 a, Vector3 b) { return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x); }
 	static public float Distance (Vector3 a, Vector3 b) { return (a - b).magnitude; }
-	static public float Magnitude (Vector3 v) { return v.magnitude; }
 	static public float SqrMagnitude (Vector3 v) { return v.sqrMagnitude; }
 	static public Vector3 Scale (Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
-	public void Scale (Vector3 scale) { x *= scale.x; y *= scale.y; z *= scale.z; }
 	static public Vector3 Min (Vector3 a, Vector3 b) { return new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z)); }
 	static public Vector3 Max (Vector3 a, Vector3 b) { return new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z)); }
 
@@ -104,28 +99,6 @@ public struct Vector3 : IEquatable<Vector3>
 	}
 
 	/// <summary>
-	/// Moves current toward target by at most maxDistanceDelta.
-	/// </summary>
-
-	static public Vector3 MoveTowards (Vector3 current, Vector3 target, float maxDistanceDelta)
-	{
-		Vector3 d = target - current;
-		float mag = d.magnitude;
-		if (mag <= maxDistanceDelta || mag == 0f) return target;
-		return current + d / mag * maxDistanceDelta;
-	}
-
-	/// <summary>
-	/// Returns the vector with its length limited to maxLength.
-	/// </summary>
-
-	static public Vector3 ClampMagnitude (Vector3 v, float maxLength)
-	{
-		float sqr = v.sqrMagnitude;
-		return sqr > maxLength * maxLength ? v * (maxLength / (float)Math.Sqrt(sqr)) : v;
-	}
-
-	/// <summary>
 	/// Projection of a vector onto the direction of onNormal (zero if onNormal is too short).
 	/// </summary>
 
@@ -142,12 +115,6 @@ public struct Vector3 : IEquatable<Vector3>
 	static public Vector3 ProjectOnPlane (Vector3 vector, Vector3 planeNormal) { return vector - Project(vector, planeNormal); }
 
 	/// <summary>
-	/// Reflects a direction off the plane defined by a normal.
-	/// </summary>
-
-	static public Vector3 Reflect (Vector3 inDirection, Vector3 inNormal) { return inDirection - 2f * Dot(inNormal, inDirection) * inNormal; }
-
-	/// <summary>
 	/// Unsigned angle in degrees between two vectors (0 if either is too short).
 	/// </summary>
 
@@ -156,16 +123,6 @@ public struct Vector3 : IEquatable<Vector3>
 		float denom = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
 		if (denom < kEpsilonNormalSqrt) return 0f;
 		return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / denom, -1f, 1f)) * Mathf.Rad2Deg;
-	}
-
-	/// <summary>
-	/// Angle in degrees from 'from' to 'to', negative when the turn is counter-clockwise around the axis.
-	/// </summary>
-
-	static public float SignedAngle (Vector3 from, Vector3 to, Vector3 axis)
-	{
-		float angle = Angle(from, to);
-		return Dot(axis, Cross(from, to)) < 0f ? -angle : angle;
 	}
 
 	/// <summary>
