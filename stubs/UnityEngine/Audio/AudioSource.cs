@@ -94,7 +94,6 @@ public class AudioSource : Behaviour
 	double mStart;
 	float mPausedAt;
 	List<KeyValuePair<double, double>> mShots = new List<KeyValuePair<double, double>>();
-	Dictionary<AudioSourceCurveType, AnimationCurve> mCurves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
 
 	/// <summary>
 	/// Loudness, 0..1.
@@ -248,10 +247,10 @@ public class AudioSource : Behaviour
 	}
 
 	/// <summary>
-	/// Set a distance curve.
+	/// Set a distance curve (it would only shape the sound, which is not made).
 	/// </summary>
 
-	public void SetCustomCurve (AudioSourceCurveType type, AnimationCurve curve) { mCurves[type] = curve; }
+	public void SetCustomCurve (AudioSourceCurveType type, AnimationCurve curve) { }
 
 	/// <summary>
 	/// Play a clip at a point: a temporary object with a source, removed when the clip ends.

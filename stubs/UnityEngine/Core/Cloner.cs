@@ -28,7 +28,7 @@ static class Cloner
 	static Dictionary<Type, List<FieldInfo>> mFields = new Dictionary<Type, List<FieldInfo>>();
 	static Dictionary<Type, bool> mCopyable = new Dictionary<Type, bool>();
 
-	static internal Object Clone (Object original, Transform parent, bool worldStays, bool place, Vector3 pos, Quaternion rot)
+	static internal Object Clone (Object original, Transform parent, bool place, Vector3 pos, Quaternion rot)
 	{
 		Component oc = original as Component;
 		GameObject src = (oc != null) ? oc.gameObject : original as GameObject;
@@ -47,7 +47,6 @@ static class Cloner
 		{
 			t.mParent = parent;
 			parent.mChildren.Add(t);
-			if (worldStays) { t.position = src.transform.position; t.rotation = src.transform.rotation; }
 		}
 		else if (!place)
 		{

@@ -95,31 +95,19 @@ public class Object
 	/// Clone the object: a game object or component brings its whole hierarchy with it.
 	/// </summary>
 
-	static public Object Instantiate (Object original) { return Cloner.Clone(original, null, false, false, Vector3.zero, Quaternion.identity); }
+	static public Object Instantiate (Object original) { return Cloner.Clone(original, null, false, Vector3.zero, Quaternion.identity); }
 
 	/// <summary>
 	/// Clone the object under a parent, keeping the original's local position.
 	/// </summary>
 
-	static public Object Instantiate (Object original, Transform parent) { return Cloner.Clone(original, parent, false, false, Vector3.zero, Quaternion.identity); }
-
-	/// <summary>
-	/// Clone the object under a parent, keeping either its local or its world position.
-	/// </summary>
-
-	static public Object Instantiate (Object original, Transform parent, bool instantiateInWorldSpace) { return Cloner.Clone(original, parent, instantiateInWorldSpace, false, Vector3.zero, Quaternion.identity); }
+	static public Object Instantiate (Object original, Transform parent) { return Cloner.Clone(original, parent, false, Vector3.zero, Quaternion.identity); }
 
 	/// <summary>
 	/// Clone the object at the given world position and rotation.
 	/// </summary>
 
-	static public Object Instantiate (Object original, Vector3 position, Quaternion rotation) { return Cloner.Clone(original, null, false, true, position, rotation); }
-
-	/// <summary>
-	/// Clone the object under a parent at the given world position and rotation.
-	/// </summary>
-
-	static public Object Instantiate (Object original, Vector3 position, Quaternion rotation, Transform parent) { return Cloner.Clone(original, parent, false, true, position, rotation); }
+	static public Object Instantiate (Object original, Vector3 position, Quaternion rotation) { return Cloner.Clone(original, null, true, position, rotation); }
 
 	/// <summary>
 	/// Typed clone.
@@ -132,12 +120,6 @@ public class Object
 	/// </summary>
 
 	static public T Instantiate<T> (T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent); }
-
-	/// <summary>
-	/// Typed clone at the given world position and rotation.
-	/// </summary>
-
-	static public T Instantiate<T> (T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Instantiate((Object)original, position, rotation); }
 
 	/// <summary>
 	/// Destroy the object at the end of the frame.

@@ -81,8 +81,6 @@ public class LineRenderer : Renderer
 	/// </summary>
 
 	public Vector3 GetPosition (int index) { return mPositions[index]; }
-
-	/// <summary>
 }
 
 /// <summary>

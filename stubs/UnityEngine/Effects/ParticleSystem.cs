@@ -97,12 +97,6 @@ public class ParticleSystem : Component
 		/// </summary>
 
 		public Vector3 position;
-
-		/// <summary>
-		/// How fast it moves.
-		/// </summary>
-
-		public Vector3 velocity;
 	}
 
 	/// <summary>

@@ -432,9 +432,7 @@ static public class Physics
 			if (!trigger)
 			{
 				Vector3 point = other.ClosestPoint(self.bounds.center);
-				Vector3 n = (self.bounds.center - point).normalized;
-				Rigidbody ro = other.attachedRigidbody, rs = self.attachedRigidbody;
-				arg = new Collision(other, point, n, (rs != null ? rs.velocity : Vector3.zero) - (ro != null ? ro.velocity : Vector3.zero));
+				arg = new Collision(other, point, (self.bounds.center - point).normalized);
 			}
 			string msg = (trigger ? "OnTrigger" : "OnCollision") + phase;
 			self.gameObject.SendMessage(msg, arg, SendMessageOptions.DontRequireReceiver);

@@ -147,12 +147,6 @@ public class Rigidbody : Component
 	}
 
 	/// <summary>
-	/// Push at the centre of mass (world direction).
-	/// </summary>
-
-	public void AddForce (float x, float y, float z, ForceMode mode = ForceMode.Force) { AddForce(new Vector3(x, y, z), mode); }
-
-	/// <summary>
 	/// Push at the centre of mass (local direction).
 	/// </summary>
 
@@ -184,12 +178,6 @@ public class Rigidbody : Component
 	/// </summary>
 
 	public void AddRelativeTorque (Vector3 torque, ForceMode mode = ForceMode.Force) { AddTorque(transform.rotation * torque, mode); }
-
-	/// <summary>
-	/// Twist about local axes.
-	/// </summary>
-
-	public void AddRelativeTorque (float x, float y, float z, ForceMode mode = ForceMode.Force) { AddRelativeTorque(new Vector3(x, y, z), mode); }
 
 	/// <summary>
 	/// Push at a world point: a force at the centre of mass plus the twist it makes.
@@ -319,27 +307,14 @@ public class Collision
 	public Rigidbody rigidbody { get { return collider.attachedRigidbody; } }
 
 	/// <summary>
-	/// The other object.
-	/// </summary>
-
-	public GameObject gameObject { get { return collider.gameObject; } }
-
-	/// <summary>
-	/// Velocity of the receiver relative to the other body.
-	/// </summary>
-
-	public Vector3 relativeVelocity { get; private set; }
-
-	/// <summary>
 	/// The touching points.
 	/// </summary>
 
 	public ContactPoint[] contacts { get; private set; }
 
-	internal Collision (Collider other, Vector3 point, Vector3 normal, Vector3 relativeVelocity)
+	internal Collision (Collider other, Vector3 point, Vector3 normal)
 	{
 		collider = other;
-		this.relativeVelocity = relativeVelocity;
 		contacts = new[] { new ContactPoint { point = point, normal = normal } };
 	}
 }
@@ -475,12 +450,6 @@ public struct LayerMask
 	int mMask;
 
 	/// <summary>
-	/// The mask's bits.
-	/// </summary>
-
-	public int value { get { return mMask; } set { mMask = value; } }
-
-	/// <summary>
 	/// A mask from bits.
 	/// </summary>
 
@@ -497,12 +466,6 @@ public struct LayerMask
 	/// </summary>
 
 	static public int NameToLayer (string layerName) { return System.Array.IndexOf(mNames, layerName); }
-
-	/// <summary>
-	/// The name of a layer, or "".
-	/// </summary>
-
-	static public string LayerToName (int layer) { return layer >= 0 && layer < mNames.Length && mNames[layer] != null ? mNames[layer] : ""; }
 
 	/// <summary>
 	/// The mask of the named layers (unknown names add nothing).

@@ -84,28 +84,16 @@ static public class Graphics
 }
 
 /// <summary>
-/// A GPU buffer: its size is kept; there is no GPU to send data to.
+/// A GPU buffer: there is no GPU, so nothing is allocated or sent.
 /// </summary>
 
 public class ComputeBuffer : System.IDisposable
 {
 	/// <summary>
-	/// Number of elements.
+	/// A buffer of count elements of stride bytes (none is made).
 	/// </summary>
 
-	public int count { get; private set; }
-
-	/// <summary>
-	/// Bytes per element.
-	/// </summary>
-
-	public int stride { get; private set; }
-
-	/// <summary>
-	/// A buffer of count elements of stride bytes.
-	/// </summary>
-
-	public ComputeBuffer (int count, int stride, ComputeBufferType type = ComputeBufferType.Default) { this.count = count; this.stride = stride; }
+	public ComputeBuffer (int count, int stride, ComputeBufferType type = ComputeBufferType.Default) { }
 
 	/// <summary>
 	/// Send data to the GPU (there is none).
@@ -117,13 +105,13 @@ public class ComputeBuffer : System.IDisposable
 	/// Free the buffer.
 	/// </summary>
 
-	public void Release () { count = 0; }
+	public void Release () { }
 
 	/// <summary>
 	/// Free the buffer.
 	/// </summary>
 
-	public void Dispose () { Release(); }
+	public void Dispose () { }
 }
 
 /// <summary>

@@ -43,34 +43,16 @@ public class Shader : Object
 	static public void SetGlobalFloat (int id, float val) { globals[id] = val; }
 
 	/// <summary>
-	/// Set a global float.
-	/// </summary>
-
-	static public void SetGlobalFloat (string name, float val) { globals[PropertyToID(name)] = val; }
-
-	/// <summary>
 	/// Set a global colour.
 	/// </summary>
 
 	static public void SetGlobalColor (int id, Color val) { globals[id] = val; }
 
 	/// <summary>
-	/// Set a global colour.
-	/// </summary>
-
-	static public void SetGlobalColor (string name, Color val) { globals[PropertyToID(name)] = val; }
-
-	/// <summary>
 	/// Set a global vector.
 	/// </summary>
 
 	static public void SetGlobalVector (int id, Vector4 val) { globals[id] = val; }
-
-	/// <summary>
-	/// Set a global vector.
-	/// </summary>
-
-	static public void SetGlobalVector (string name, Vector4 val) { globals[PropertyToID(name)] = val; }
 
 	/// <summary>
 	/// Set a global vector array (copied).
@@ -89,12 +71,6 @@ public class Shader : Object
 	/// </summary>
 
 	static public void SetGlobalTexture (string name, Texture val) { globals[PropertyToID(name)] = val; }
-
-	/// <summary>
-	/// Read a global float.
-	/// </summary>
-
-	static public float GetGlobalFloat (string name) { object o; return globals.TryGetValue(PropertyToID(name), out o) ? (float)o : 0f; }
 
 	/// <summary>
 	/// Read a global vector.
@@ -128,7 +104,6 @@ public class Shader : Object
 public class Material : Object
 {
 	internal Dictionary<int, object> mProps = new Dictionary<int, object>();
-	HashSet<string> mKeywords = new HashSet<string>();
 
 	/// <summary>
 	/// The shader this material uses.
@@ -151,7 +126,6 @@ public class Material : Object
 		shader = source.shader;
 		name = source.name;
 		mProps = new Dictionary<int, object>(source.mProps);
-		mKeywords = new HashSet<string>(source.mKeywords);
 	}
 
 	/// <summary>
@@ -196,19 +170,7 @@ public class Material : Object
 	/// Read a float property.
 	/// </summary>
 
-	public float GetFloat (int id) { return Get<float>(id); }
-
-	/// <summary>
-	/// Read a float property.
-	/// </summary>
-
 	public float GetFloat (string name) { return Get<float>(Shader.PropertyToID(name)); }
-
-	/// <summary>
-	/// Set a colour property.
-	/// </summary>
-
-	public void SetColor (int id, Color val) { mProps[id] = val; }
 
 	/// <summary>
 	/// Set a colour property.
@@ -235,12 +197,6 @@ public class Material : Object
 	public void SetVector (int id, Vector4 val) { mProps[id] = val; }
 
 	/// <summary>
-	/// Set a vector property.
-	/// </summary>
-
-	public void SetVector (string name, Vector4 val) { mProps[Shader.PropertyToID(name)] = val; }
-
-	/// <summary>
 	/// Read a vector property.
 	/// </summary>
 
@@ -262,31 +218,7 @@ public class Material : Object
 	/// Read a texture property.
 	/// </summary>
 
-	public Texture GetTexture (int id) { return Get<Texture>(id); }
-
-	/// <summary>
-	/// Read a texture property.
-	/// </summary>
-
 	public Texture GetTexture (string name) { return Get<Texture>(Shader.PropertyToID(name)); }
-
-	/// <summary>
-	/// Turn a keyword on.
-	/// </summary>
-
-	public void EnableKeyword (string keyword) { mKeywords.Add(keyword); }
-
-	/// <summary>
-	/// Turn a keyword off.
-	/// </summary>
-
-	public void DisableKeyword (string keyword) { mKeywords.Remove(keyword); }
-
-	/// <summary>
-	/// Whether a keyword is on.
-	/// </summary>
-
-	public bool IsKeywordEnabled (string keyword) { return mKeywords.Contains(keyword); }
 
 	/// <summary>
 	/// Make this material's pass current for drawing; nothing is drawn, so it always succeeds.
@@ -346,22 +278,10 @@ public class MaterialPropertyBlock
 	public void SetVector (int id, Vector4 val) { mProps[id] = val; }
 
 	/// <summary>
-	/// Set a vector property.
-	/// </summary>
-
-	public void SetVector (string name, Vector4 val) { mProps[Shader.PropertyToID(name)] = val; }
-
-	/// <summary>
 	/// Set a texture property.
 	/// </summary>
 
 	public void SetTexture (int id, Texture val) { mProps[id] = val; }
-
-	/// <summary>
-	/// Set a texture property.
-	/// </summary>
-
-	public void SetTexture (string name, Texture val) { mProps[Shader.PropertyToID(name)] = val; }
 
 	/// <summary>
 	/// Set a GPU buffer property.
@@ -380,11 +300,5 @@ public class MaterialPropertyBlock
 	/// </summary>
 
 	public Color GetColor (int id) { object o; return mProps.TryGetValue(id, out o) ? (Color)o : new Color(0f, 0f, 0f, 0f); }
-
-	/// <summary>
-	/// Read a vector property.
-	/// </summary>
-
-	public Vector4 GetVector (int id) { object o; return mProps.TryGetValue(id, out o) ? (Vector4)o : Vector4.zero; }
 }
 }

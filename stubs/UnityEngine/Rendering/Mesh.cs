@@ -265,13 +265,14 @@ public class Mesh : Object
 	}
 
 	/// <summary>
-	/// A separate copy of this mesh.
+	/// Give another mesh this mesh's data (the arrays are never changed in place, so they can be shared).
 	/// </summary>
 
-	internal Mesh Copy ()
+	internal Mesh CopyTo (Mesh m)
 	{
-		return new Mesh { name = name, mVerts = mVerts, mNormals = mNormals, mTans = mTans, mCols = mCols,
-			mUVs = (Vector4[][])mUVs.Clone(), mSubs = new List<int[]>(mSubs), mBounds = mBounds };
+		m.mVerts = mVerts; m.mNormals = mNormals; m.mTans = mTans; m.mCols = mCols;
+		m.mUVs = (Vector4[][])mUVs.Clone(); m.mSubs = new List<int[]>(mSubs); m.mBounds = mBounds;
+		return m;
 	}
 
 	/// <summary>

@@ -23,7 +23,7 @@ public class MeshFilter : Component
 	{
 		get
 		{
-			if (sharedMesh != null && !mOwn) { sharedMesh = sharedMesh.Copy(); mOwn = true; }
+			if (sharedMesh != null && !mOwn) { sharedMesh = sharedMesh.CopyTo(new Mesh { name = sharedMesh.name }); mOwn = true; }
 			return sharedMesh;
 		}
 		set { sharedMesh = value; mOwn = true; }
@@ -212,17 +212,6 @@ public class SkinnedMeshRenderer : Renderer
 	/// Copy the current pose into a mesh (bones do not move here, so the rest pose).
 	/// </summary>
 
-	public void BakeMesh (Mesh mesh)
-	{
-		mesh.Clear();
-		mesh.vertices = sharedMesh.vertices;
-		mesh.normals = sharedMesh.normals;
-		mesh.tangents = sharedMesh.tangents;
-		mesh.uv = sharedMesh.uv;
-		mesh.uv2 = sharedMesh.uv2;
-		mesh.colors32 = sharedMesh.colors32;
-		mesh.subMeshCount = sharedMesh.subMeshCount;
-		for (int i = 0; i < sharedMesh.subMeshCount; ++i) mesh.SetTriangles(sharedMesh.GetTriangles(i), i);
-	}
+	public void BakeMesh (Mesh mesh) { sharedMesh.CopyTo(mesh); }
 }
 }

@@ -178,12 +178,6 @@ public class Texture2D : Texture
 public class RenderTexture : Texture
 {
 	/// <summary>
-	/// Depth buffer bits.
-	/// </summary>
-
-	public int depth;
-
-	/// <summary>
 	/// Pixel format.
 	/// </summary>
 
@@ -221,7 +215,6 @@ public class RenderTexture : Texture
 	{
 		mWidth = width;
 		mHeight = height;
-		this.depth = depth;
 		this.format = format;
 	}
 

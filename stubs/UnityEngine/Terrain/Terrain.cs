@@ -78,18 +78,6 @@ public class TerrainData : Object
 	public SplatPrototype[] splatPrototypes = new SplatPrototype[0];
 
 	/// <summary>
-	/// Detail (grass) map resolution.
-	/// </summary>
-
-	public int detailResolution { get; private set; }
-
-	/// <summary>
-	/// Detail map cells per patch.
-	/// </summary>
-
-	public int detailResolutionPerPatch { get; private set; }
-
-	/// <summary>
 	/// Height samples along each side; setting it makes the heights flat.
 	/// </summary>
 
@@ -146,12 +134,8 @@ public class TerrainData : Object
 
 	public float GetInterpolatedHeight (float x, float y)
 	{
-		int n = mHeights.GetLength(0) - 1, w = mHeights.GetLength(1) - 1;
-		float fx = Mathf.Clamp01(x) * w, fy = Mathf.Clamp01(y) * n;
-		int x0 = Mathf.Min((int)fx, w - 1), y0 = Mathf.Min((int)fy, n - 1);
-		float tx = fx - x0, ty = fy - y0;
-		float a = Mathf.Lerp(mHeights[y0, x0], mHeights[y0, x0 + 1], tx), b = Mathf.Lerp(mHeights[y0 + 1, x0], mHeights[y0 + 1, x0 + 1], tx);
-		return Mathf.Lerp(a, b, ty) * size.y;
+		int h = mHeights.GetLength(0), w = mHeights.GetLength(1);
+		return TNet.Interpolation.SampleBilinear(mHeights, w, h, Mathf.Clamp01(x) * (w - 1), Mathf.Clamp01(y) * (h - 1)) * size.y;
 	}
 
 	/// <summary>
@@ -168,14 +152,10 @@ public class TerrainData : Object
 	}
 
 	/// <summary>
-	/// Set the detail map resolution and cells per patch.
+	/// Set the detail map resolution and cells per patch (detail is only drawn, so nothing is kept).
 	/// </summary>
 
-	public void SetDetailResolution (int detailResolution, int resolutionPerPatch)
-	{
-		this.detailResolution = detailResolution;
-		detailResolutionPerPatch = resolutionPerPatch;
-	}
+	public void SetDetailResolution (int detailResolution, int resolutionPerPatch) { }
 }
 
 /// <summary>
