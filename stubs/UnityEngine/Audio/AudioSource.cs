@@ -182,7 +182,7 @@ public class AudioSource : Behaviour
 	/// Playback position in seconds.
 	/// </summary>
 
-	public float time
+	float time
 	{
 		get
 		{

@@ -52,7 +52,7 @@ public class Camera : Behaviour
 	/// All enabled cameras.
 	/// </summary>
 
-	static public Camera[] allCameras
+	static internal Camera[] allCameras
 	{
 		get
 		{
