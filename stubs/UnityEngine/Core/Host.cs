@@ -20,13 +20,13 @@ static public partial class Host
 	/// Called after each fixed step's FixedUpdate messages (later engine parts hook physics here).
 	/// </summary>
 
-	static public Action onFixedStep;
+	static internal Action onFixedStep;
 
 	/// <summary>
 	/// Called at the very end of each frame.
 	/// </summary>
 
-	static public Action onFrameEnd;
+	static internal Action onFrameEnd;
 
 	static internal List<GameObject> mObjects = new List<GameObject>();
 	static internal List<MonoBehaviour> mBehaviours = new List<MonoBehaviour>();
