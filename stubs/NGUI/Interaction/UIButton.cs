@@ -1,4 +1,4 @@
-// Stand-in for the UI library's UIButton: runs its onClick list when clicked while enabled, and tints its target by state.
+// Stand-in for the UI library's UIButton: runs its onClick list when clicked while enabled, and tints its widget by state.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -21,40 +21,45 @@ public class UIButton : MonoBehaviour
 	public List<EventDelegate> onClick = new List<EventDelegate>();
 
 	/// <summary>
-	/// Object whose widget shows the state colour (this object when not set).
-	/// </summary>
-
-	public GameObject tweenTarget;
-
-	/// <summary>
 	/// Colour of the disabled button.
 	/// </summary>
 
 	public Color disabledColor = Color.grey;
 
-	[System.NonSerialized] bool mEnabled = true;
+	[System.NonSerialized] bool mIsEnabled = true;
 	[System.NonSerialized] bool mHasColor = false;
 	[System.NonSerialized] Color mDefaultColor;
 
 	/// <summary>
-	/// Whether the button reacts to clicks. Setting it updates the colour at once.
+	/// Whether the button reacts to clicks: its collider's state when it has one (a pointer cannot hit a disabled
+	/// collider). Setting it updates the colour at once.
 	/// </summary>
 
 	public bool isEnabled
 	{
-		get { return enabled && mEnabled; }
-		set { if (mEnabled != value) { mEnabled = value; UpdateColor(true); } }
+		get
+		{
+			if (!enabled) return false;
+			Collider c = GetComponent<Collider>();
+			return (c != null) ? c.enabled : mIsEnabled;
+		}
+		set
+		{
+			if (isEnabled == value) return;
+			Collider c = GetComponent<Collider>();
+			if (c != null) c.enabled = value;
+			else mIsEnabled = value;
+			UpdateColor(true);
+		}
 	}
 
-	UIWidget GetWidget () { return (tweenTarget != null ? tweenTarget : gameObject).GetComponent<UIWidget>(); }
-
 	/// <summary>
-	/// Tint the target: its own colour when enabled, disabledColor when not (always at once: colours are not tweened here).
+	/// Tint the widget on this object: its own colour when enabled, disabledColor when not (always at once: colours are not tweened here).
 	/// </summary>
 
 	public void UpdateColor (bool instant)
 	{
-		UIWidget w = GetWidget();
+		UIWidget w = GetComponent<UIWidget>();
 		if (w == null) return;
 		if (!mHasColor) { mHasColor = true; mDefaultColor = w.color; }
 		w.color = isEnabled ? mDefaultColor : disabledColor;

@@ -1,4 +1,4 @@
-// Stand-in for the UI library's UIInput: a text field with value, validation, selection, onChange/onSubmit, kept in PlayerPrefs under savedAs.
+// Stand-in for the UI library's UIInput: a text field's value (number validation, kept in PlayerPrefs under savedAs), focus, onChange/onSubmit.
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
@@ -9,8 +9,8 @@ using UnityEngine;
 
 public class UIInput : MonoBehaviour
 {
-	public enum InputType { Standard, AutoCorrect, Password }
-	public enum Validation { None, Integer, Float, Alphanumeric, Username, Name, Filename }
+	public enum InputType { Standard, Password }
+	public enum Validation { None, Integer, Float }
 
 	/// <summary>
 	/// The input whose event list is running.
@@ -25,13 +25,7 @@ public class UIInput : MonoBehaviour
 	static public UIInput selection;
 
 	/// <summary>
-	/// Label showing the value (password fields show asterisks).
-	/// </summary>
-
-	public UILabel label;
-
-	/// <summary>
-	/// Kind of text field.
+	/// Kind of text field (how it is shown; the value is the same).
 	/// </summary>
 
 	public InputType inputType = InputType.Standard;
@@ -100,7 +94,6 @@ public class UIInput : MonoBehaviour
 		if (mStarted) return;
 		mStarted = true;
 		if (!string.IsNullOrEmpty(savedAs) && PlayerPrefs.HasKey(savedAs)) Set(PlayerPrefs.GetString(savedAs), false);
-		else UpdateLabel();
 	}
 
 	/// <summary>
@@ -113,7 +106,6 @@ public class UIInput : MonoBehaviour
 		if (text == mValue) return;
 		mValue = text;
 		if (!string.IsNullOrEmpty(savedAs)) PlayerPrefs.SetString(savedAs, text);
-		UpdateLabel();
 
 		if (notify)
 		{
@@ -136,6 +128,10 @@ public class UIInput : MonoBehaviour
 		current = prev;
 	}
 
+	/// <summary>
+	/// Only what a number may hold: digits, a leading minus and, for Float, one decimal point.
+	/// </summary>
+
 	string Validate (string text)
 	{
 		if (validation == Validation.None) return text;
@@ -144,25 +140,10 @@ public class UIInput : MonoBehaviour
 		for (int i = 0; i < text.Length; ++i)
 		{
 			char c = text[i];
-			bool ok;
-
-			switch (validation)
-			{
-				case Validation.Integer: ok = char.IsDigit(c) || (c == '-' && sb.Length == 0); break;
-				case Validation.Float: ok = char.IsDigit(c) || (c == '-' && sb.Length == 0) || (c == '.' && sb.ToString().IndexOf('.') == -1); break;
-				case Validation.Alphanumeric: ok = char.IsLetterOrDigit(c); break;
-				case Validation.Username: ok = char.IsLetterOrDigit(c) || c == '_' || c == '-'; c = char.ToLowerInvariant(c); break;
-				case Validation.Name: ok = char.IsLetter(c) || (c == ' ' && sb.Length > 0 && sb[sb.Length - 1] != ' '); break;
-				default: ok = System.Array.IndexOf(System.IO.Path.GetInvalidFileNameChars(), c) == -1; break;
-			}
-			if (ok) sb.Append(c);
+			if (char.IsDigit(c) || (c == '-' && sb.Length == 0) || (c == '.' && validation == Validation.Float && sb.ToString().IndexOf('.') == -1))
+				sb.Append(c);
 		}
 		return sb.ToString();
-	}
-
-	void UpdateLabel ()
-	{
-		if (label != null) label.text = (inputType == InputType.Password) ? new string('*', mValue.Length) : mValue;
 	}
 
 	void OnSelect (bool isSelected)

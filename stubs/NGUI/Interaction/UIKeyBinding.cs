@@ -86,14 +86,13 @@ public class UIKeyBinding : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Whether the binding's modifier matches the keys held.
+	/// The key going down with the modifier held (and no text input focused) clicks the object.
 	/// </summary>
-
-	protected bool IsModifierActive () { return modifier == Modifier.Any || GetActiveModifier() == modifier; }
 
 	protected virtual void Update ()
 	{
-		if (keyCode == KeyCode.None || UICamera.inputHasFocus || !IsModifierActive() || !UICamera.GetKeyDown(keyCode)) return;
+		if (keyCode == KeyCode.None || UICamera.inputHasFocus || !UICamera.GetKeyDown(keyCode)) return;
+		if (modifier != Modifier.Any && GetActiveModifier() != modifier) return;
 		UICamera.Notify(gameObject, "OnClick", null);
 	}
 }

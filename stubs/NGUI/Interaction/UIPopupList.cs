@@ -9,7 +9,7 @@ using UnityEngine;
 
 public class UIPopupList : MonoBehaviour
 {
-	public enum OpenOn { ClickOrTap, RightClick, DoubleClick, Manual }
+	public enum OpenOn { ClickOrTap, RightClick, Manual }
 
 	/// <summary>
 	/// One shown item: clicking it selects the item.
@@ -65,12 +65,6 @@ public class UIPopupList : MonoBehaviour
 	/// </summary>
 
 	public OpenOn openOn = OpenOn.ClickOrTap;
-
-	/// <summary>
-	/// Font size of the shown items (also their spacing).
-	/// </summary>
-
-	public int fontSize = 16;
 
 	/// <summary>
 	/// Run when an item is chosen or the value changes.
@@ -194,9 +188,8 @@ public class UIPopupList : MonoBehaviour
 		{
 			UILabel lbl = NGUITools.AddChild<UILabel>(mChild);
 			lbl.name = "Item " + i;
-			lbl.fontSize = fontSize;
 			lbl.text = isLocalized ? Localization.Get(items[i]) : items[i];
-			lbl.cachedTransform.localPosition = new Vector3(0f, -(i + 1) * fontSize, 0f);
+			lbl.cachedTransform.localPosition = new Vector3(0f, -(i + 1) * lbl.fontSize, 0f);
 			Item it = lbl.gameObject.AddComponent<Item>();
 			it.list = this;
 			it.index = i;

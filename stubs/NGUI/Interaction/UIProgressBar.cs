@@ -1,5 +1,4 @@
-// Stand-in for the UI library's UIProgressBar and UISlider: a 0..1 value (optionally in steps) shown by a foreground widget,
-// onChange when it changes; the slider also takes its value from presses and drags.
+// Stand-in for the UI library's UIProgressBar and UISlider: a 0..1 value (optionally in steps), onChange when it changes.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -16,18 +15,6 @@ public class UIProgressBar : MonoBehaviour
 	static public UIProgressBar current;
 
 	/// <summary>
-	/// Widget showing the value: a sprite's fill amount, otherwise its width as a part of fullSize.
-	/// </summary>
-
-	public UIWidget foregroundWidget;
-
-	/// <summary>
-	/// Width of the foreground widget at value 1 (taken from it when zero).
-	/// </summary>
-
-	public int fullSize = 0;
-
-	/// <summary>
 	/// Number of allowed values, from 0 to 1 evenly spaced; 0 or 1 means any value.
 	/// </summary>
 
@@ -40,7 +27,6 @@ public class UIProgressBar : MonoBehaviour
 	public List<EventDelegate> onChange = new List<EventDelegate>();
 
 	[SerializeField] protected float mValue = 1f;
-	[System.NonSerialized] bool mStarted = false;
 
 	/// <summary>
 	/// Current value (0..1, snapped to the steps). Setting it notifies onChange when it changes.
@@ -55,16 +41,10 @@ public class UIProgressBar : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Show the value (once; callers may run it early).
+	/// Show the value at once. The bar is not drawn here, so there is nothing to show.
 	/// </summary>
 
-	public void Start ()
-	{
-		if (mStarted) return;
-		mStarted = true;
-		if (foregroundWidget != null && fullSize == 0) fullSize = foregroundWidget.width;
-		ForceUpdate();
-	}
+	public void Start () { }
 
 	/// <summary>
 	/// Change the value; listeners are told only if notify is set and the value changed.
@@ -75,7 +55,6 @@ public class UIProgressBar : MonoBehaviour
 		val = Snap(val);
 		if (Snap(mValue) == val) { mValue = val; return; }
 		mValue = val;
-		ForceUpdate();
 
 		if (notify)
 		{
@@ -85,46 +64,10 @@ public class UIProgressBar : MonoBehaviour
 			current = prev;
 		}
 	}
-
-	/// <summary>
-	/// Bring the foreground widget in line with the value.
-	/// </summary>
-
-	public void ForceUpdate ()
-	{
-		if (foregroundWidget == null) return;
-		UIBasicSprite sp = foregroundWidget as UIBasicSprite;
-		if (sp != null && sp.type == UIBasicSprite.Type.Filled) sp.fillAmount = value;
-		else if (fullSize > 0) foregroundWidget.width = Mathf.RoundToInt(fullSize * value);
-	}
 }
 
 /// <summary>
-/// A progress bar the player can set by pressing or dragging along it.
+/// A progress bar the player can set.
 /// </summary>
 
-public class UISlider : UIProgressBar
-{
-	/// <summary>
-	/// Widget whose width the value spans (the foreground widget when not set).
-	/// </summary>
-
-	public UIWidget backgroundWidget;
-
-	void OnPress (bool pressed) { if (pressed) SetFromEvent(); }
-	void OnDrag (Vector2 delta) { SetFromEvent(); }
-
-	/// <summary>
-	/// Value at the last event position: 0 at the left edge of the background, 1 at the right edge.
-	/// </summary>
-
-	void SetFromEvent ()
-	{
-		UIWidget w = (backgroundWidget != null) ? backgroundWidget : foregroundWidget;
-		UICamera uic = UICamera.FindCameraForLayer(gameObject.layer);
-		if (w == null || uic == null) return;
-		Vector3 p = w.cachedTransform.InverseTransformPoint(uic.cachedCamera.ScreenToWorldPoint(UICamera.lastEventPosition));
-		Vector3[] c = w.localCorners;
-		value = (p.x - c[0].x) / (c[2].x - c[0].x);
-	}
-}
+public class UISlider : UIProgressBar { }

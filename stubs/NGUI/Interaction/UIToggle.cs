@@ -8,11 +8,7 @@ using UnityEngine;
 
 public class UIToggle : MonoBehaviour
 {
-	/// <summary>
-	/// Every enabled toggle.
-	/// </summary>
-
-	static public List<UIToggle> list = new List<UIToggle>();
+	static List<UIToggle> mList = new List<UIToggle>();
 
 	/// <summary>
 	/// The toggle whose onChange list is running.
@@ -27,12 +23,6 @@ public class UIToggle : MonoBehaviour
 	public int group = 0;
 
 	/// <summary>
-	/// Widget shown (alpha 1) while the toggle is on and hidden (alpha 0) while off.
-	/// </summary>
-
-	public UIWidget activeSprite;
-
-	/// <summary>
 	/// State the toggle starts in.
 	/// </summary>
 
@@ -43,12 +33,6 @@ public class UIToggle : MonoBehaviour
 	/// </summary>
 
 	public bool instantTween = false;
-
-	/// <summary>
-	/// Whether a group's active toggle can be clicked off, leaving none on.
-	/// </summary>
-
-	public bool optionCanBeNone = false;
 
 	/// <summary>
 	/// Run when the value changes.
@@ -75,13 +59,13 @@ public class UIToggle : MonoBehaviour
 
 	static public UIToggle GetActiveToggle (int group)
 	{
-		for (int i = 0; i < list.Count; ++i)
-			if (list[i].group == group && list[i].value) return list[i];
+		for (int i = 0; i < mList.Count; ++i)
+			if (mList[i].group == group && mList[i].value) return mList[i];
 		return null;
 	}
 
-	void OnEnable () { list.Add(this); }
-	void OnDisable () { list.Remove(this); }
+	void OnEnable () { mList.Add(this); }
+	void OnDisable () { mList.Remove(this); }
 
 	/// <summary>
 	/// Apply the starting state (once; callers may run it early).
@@ -92,7 +76,6 @@ public class UIToggle : MonoBehaviour
 		if (mStarted) return;
 		mStarted = true;
 		mIsActive = startsActive;
-		if (activeSprite != null) activeSprite.alpha = mIsActive ? 1f : 0f;
 	}
 
 	/// <summary>
@@ -110,13 +93,12 @@ public class UIToggle : MonoBehaviour
 
 		if (state && group != 0)
 		{
-			UIToggle[] all = list.ToArray();
+			UIToggle[] all = mList.ToArray();
 			for (int i = 0; i < all.Length; ++i)
 				if (all[i] != this && all[i].group == group) all[i].Set(false, notify);
 		}
 
 		mIsActive = state;
-		if (activeSprite != null) activeSprite.alpha = state ? 1f : 0f;
 
 		if (notify)
 		{
@@ -130,7 +112,7 @@ public class UIToggle : MonoBehaviour
 	void OnClick ()
 	{
 		if (!enabled) return;
-		if (group != 0 && value && !optionCanBeNone) return;
+		if (group != 0 && value) return; // a group's active toggle is turned off only by another of its group
 		value = !value;
 	}
 }

@@ -25,12 +25,6 @@ public class UITooltip : MonoBehaviour
 	void OnDestroy () { if (mInstance == this) mInstance = null; }
 
 	/// <summary>
-	/// Whether the tooltip shows text.
-	/// </summary>
-
-	static public bool isVisible { get { return mInstance != null && mInstance.text != null && mInstance.text.alpha > 0f; } }
-
-	/// <summary>
 	/// Clear the tooltip text and make the tooltip transparent.
 	/// </summary>
 

@@ -1,4 +1,4 @@
-// Stand-in for the UI library's EnvelopContent: resizes its widget to enclose the widgets under a target, plus padding.
+// Stand-in for the UI library's EnvelopContent: resizes its widget to enclose the widgets under a target.
 using UnityEngine;
 
 /// <summary>
@@ -14,11 +14,6 @@ public class EnvelopContent : MonoBehaviour
 
 	public Transform targetRoot;
 
-	public int padLeft = 0;
-	public int padRight = 0;
-	public int padBottom = 0;
-	public int padTop = 0;
-
 	/// <summary>
 	/// Whether disabled widgets and inactive objects are left out.
 	/// </summary>
@@ -28,7 +23,7 @@ public class EnvelopContent : MonoBehaviour
 	void Start () { Execute(); }
 
 	/// <summary>
-	/// Resize and move the widget to the content's extents plus the padding.
+	/// Resize and move the widget to the content's extents.
 	/// </summary>
 
 	public void Execute ()
@@ -37,6 +32,6 @@ public class EnvelopContent : MonoBehaviour
 		Transform parent = transform.parent;
 		Vector3 min, max;
 		if (targetRoot == null || parent == null || !NGUIMath.GetWidgetExtents(parent, targetRoot, ignoreDisabled, w, out min, out max)) return;
-		w.SetRect(min.x - padLeft, min.y - padBottom, max.x - min.x + padLeft + padRight, max.y - min.y + padBottom + padTop);
+		w.SetRect(min.x, min.y, max.x - min.x, max.y - min.y);
 	}
 }

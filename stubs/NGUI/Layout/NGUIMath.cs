@@ -11,24 +11,19 @@ static public class NGUIMath
 	/// Unclamped linear interpolation.
 	/// </summary>
 
-	static public float Lerp (float from, float to, float factor) { return from * (1f - factor) + to * factor; }
+	static public float Lerp (float from, float to, float factor) { return Mathf.LerpUnclamped(from, to, factor); }
 
 	/// <summary>
 	/// The angle brought into the -180..180 range.
 	/// </summary>
 
-	static public float WrapAngle (float angle)
-	{
-		while (angle > 180f) angle -= 360f;
-		while (angle < -180f) angle += 360f;
-		return angle;
-	}
+	static public float WrapAngle (float angle) { return Mathf.DeltaAngle(0f, angle); }
 
 	/// <summary>
 	/// Frame-rate independent approach factor for a spring of the given strength.
 	/// </summary>
 
-	static public float SpringLerp (float strength, float deltaTime) { return 1f - (float)System.Math.Exp(-strength * deltaTime); }
+	static float SpringLerp (float strength, float deltaTime) { return 1f - (float)System.Math.Exp(-strength * deltaTime); }
 
 	/// <summary>
 	/// Move from toward to like a spring of the given strength over deltaTime.

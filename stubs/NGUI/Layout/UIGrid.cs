@@ -1,4 +1,4 @@
-// Stand-in for the UI library's UIGrid: places its children in fixed-size cells, in sorted order, lines of maxPerLine.
+// Stand-in for the UI library's UIGrid: places its children in fixed-size cells, in sorted order, rows of maxPerLine.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,14 +8,7 @@ using UnityEngine;
 
 public class UIGrid : MonoBehaviour
 {
-	public enum Arrangement { Horizontal, Vertical }
-	public enum Sorting { None, Alphabetic, Horizontal, Vertical, Custom }
-
-	/// <summary>
-	/// Horizontal fills rows left to right, Vertical fills columns top to bottom.
-	/// </summary>
-
-	public Arrangement arrangement = Arrangement.Horizontal;
+	public enum Sorting { None, Alphabetic, Custom }
 
 	/// <summary>
 	/// Order of the children.
@@ -24,7 +17,7 @@ public class UIGrid : MonoBehaviour
 	public Sorting sorting = Sorting.None;
 
 	/// <summary>
-	/// Cells per line before a new one starts (0 = one line).
+	/// Cells per row before a new one starts (0 = one row).
 	/// </summary>
 
 	public int maxPerLine = 0;
@@ -62,8 +55,6 @@ public class UIGrid : MonoBehaviour
 		}
 
 		if (sorting == Sorting.Alphabetic) SortStable(list, delegate (Transform a, Transform b) { return string.CompareOrdinal(a.name, b.name); });
-		else if (sorting == Sorting.Horizontal) SortStable(list, delegate (Transform a, Transform b) { return a.localPosition.x.CompareTo(b.localPosition.x); });
-		else if (sorting == Sorting.Vertical) SortStable(list, delegate (Transform a, Transform b) { return b.localPosition.y.CompareTo(a.localPosition.y); });
 		else if (sorting == Sorting.Custom && onCustomSort != null) SortStable(list, onCustomSort);
 		return list;
 	}
@@ -72,7 +63,7 @@ public class UIGrid : MonoBehaviour
 	/// Insertion sort: keeps equal children in their hierarchy order.
 	/// </summary>
 
-	static public void SortStable (List<Transform> list, System.Comparison<Transform> cmp)
+	static void SortStable (List<Transform> list, System.Comparison<Transform> cmp)
 	{
 		for (int i = 1; i < list.Count; ++i)
 		{
@@ -84,7 +75,7 @@ public class UIGrid : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Place every child in its cell: the first at the grid's origin, then right (or down) by one cell.
+	/// Place every child in its cell: the first at the grid's origin, then right by one cell, rows going down.
 	/// </summary>
 
 	public void Reposition ()
@@ -93,10 +84,8 @@ public class UIGrid : MonoBehaviour
 
 		for (int i = 0; i < list.Count; ++i)
 		{
-			int line = (maxPerLine > 0) ? i / maxPerLine : 0;
-			int cell = (maxPerLine > 0) ? i % maxPerLine : i;
-			int x = (arrangement == Arrangement.Horizontal) ? cell : line;
-			int y = (arrangement == Arrangement.Horizontal) ? line : cell;
+			int x = (maxPerLine > 0) ? i % maxPerLine : i;
+			int y = (maxPerLine > 0) ? i / maxPerLine : 0;
 			Transform t = list[i];
 			t.localPosition = new Vector3(x * cellWidth, -y * cellHeight, t.localPosition.z);
 		}

@@ -19,16 +19,14 @@ public class UIScrollView : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Scroll by the offset: the content moves and the clip offset moves the other way.
+	/// The wheel scrolls the content: it moves and the clip offset moves the other way.
 	/// </summary>
 
-	public void MoveRelative (Vector3 relative)
+	void OnScroll (float delta)
 	{
-		transform.localPosition += relative;
-		if (mPanel != null) mPanel.clipOffset -= new Vector2(relative.x, relative.y);
+		transform.localPosition += new Vector3(0f, -delta * 50f, 0f);
+		if (mPanel != null) mPanel.clipOffset += new Vector2(0f, delta * 50f);
 	}
-
-	void OnScroll (float delta) { MoveRelative(new Vector3(0f, -delta * 50f, 0f)); }
 
 	/// <summary>
 	/// Scroll back to where the view started.

@@ -1,4 +1,4 @@
-// Stand-in for the UI library's UITable: places its children in rows and columns sized by the widgets each child holds.
+// Stand-in for the UI library's UITable: places its active children in rows and columns sized by the widgets each child holds.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,8 +8,6 @@ using UnityEngine;
 
 public class UITable : MonoBehaviour
 {
-	public enum Direction { Down, Up }
-
 	/// <summary>
 	/// Children per row (0 = all in one row).
 	/// </summary>
@@ -17,65 +15,21 @@ public class UITable : MonoBehaviour
 	public int columns = 0;
 
 	/// <summary>
-	/// Whether rows go down or up from the first.
-	/// </summary>
-
-	public Direction direction = Direction.Down;
-
-	/// <summary>
-	/// Order of the children.
-	/// </summary>
-
-	public UIGrid.Sorting sorting = UIGrid.Sorting.None;
-
-	/// <summary>
-	/// Whether inactive children are left out.
-	/// </summary>
-
-	public bool hideInactive = true;
-
-	/// <summary>
-	/// Space around each cell's content.
-	/// </summary>
-
-	public Vector2 padding = Vector2.zero;
-
-	/// <summary>
-	/// Comparison used by Sorting.Custom.
-	/// </summary>
-
-	public System.Comparison<Transform> onCustomSort;
-
-	/// <summary>
-	/// The children to lay out, in sorting order.
-	/// </summary>
-
-	public List<Transform> GetChildList ()
-	{
-		Transform t = transform;
-		List<Transform> list = new List<Transform>();
-
-		for (int i = 0; i < t.childCount; ++i)
-		{
-			Transform ch = t.GetChild(i);
-			if (!hideInactive || ch.gameObject.activeSelf) list.Add(ch);
-		}
-
-		if (sorting == UIGrid.Sorting.Alphabetic) UIGrid.SortStable(list, delegate (Transform a, Transform b) { return string.CompareOrdinal(a.name, b.name); });
-		else if (sorting == UIGrid.Sorting.Horizontal) UIGrid.SortStable(list, delegate (Transform a, Transform b) { return a.localPosition.x.CompareTo(b.localPosition.x); });
-		else if (sorting == UIGrid.Sorting.Vertical) UIGrid.SortStable(list, delegate (Transform a, Transform b) { return b.localPosition.y.CompareTo(a.localPosition.y); });
-		else if (sorting == UIGrid.Sorting.Custom && onCustomSort != null) UIGrid.SortStable(list, onCustomSort);
-		return list;
-	}
-
-	/// <summary>
-	/// Place the children: each column as wide as its widest content, each row as tall as its tallest,
-	/// content's top-left at its cell's top-left plus padding.
+	/// Place the active children in hierarchy order: each column as wide as its widest content, each row as tall as its
+	/// tallest, rows going down, content's top-left at its cell's top-left.
 	/// </summary>
 
 	public void Reposition ()
 	{
-		List<Transform> list = GetChildList();
+		Transform tr = transform;
+		List<Transform> list = new List<Transform>();
+
+		for (int i = 0; i < tr.childCount; ++i)
+		{
+			Transform ch = tr.GetChild(i);
+			if (ch.gameObject.activeSelf) list.Add(ch);
+		}
+
 		int cols = (columns > 0) ? columns : Mathf.Max(1, list.Count);
 		int rows = (list.Count + cols - 1) / cols;
 		Vector3[] mins = new Vector3[list.Count];
@@ -85,10 +39,10 @@ public class UITable : MonoBehaviour
 		for (int i = 0; i < list.Count; ++i)
 		{
 			Vector3 min, max;
-			if (!NGUIMath.GetWidgetExtents(list[i], list[i], hideInactive, null, out min, out max)) min = max = Vector3.zero;
+			if (!NGUIMath.GetWidgetExtents(list[i], list[i], true, null, out min, out max)) min = max = Vector3.zero;
 			mins[i] = new Vector3(min.x, max.y, 0f);
-			colW[i % cols] = Mathf.Max(colW[i % cols], max.x - min.x + padding.x * 2f);
-			rowH[i / cols] = Mathf.Max(rowH[i / cols], max.y - min.y + padding.y * 2f);
+			colW[i % cols] = Mathf.Max(colW[i % cols], max.x - min.x);
+			rowH[i / cols] = Mathf.Max(rowH[i / cols], max.y - min.y);
 		}
 
 		float y = 0f;
@@ -101,8 +55,7 @@ public class UITable : MonoBehaviour
 			{
 				int i = r * cols + c;
 				Transform t = list[i];
-				float top = (direction == Direction.Down) ? -y : y + rowH[r];
-				t.localPosition = new Vector3(x + padding.x - mins[i].x, top - padding.y - mins[i].y, t.localPosition.z);
+				t.localPosition = new Vector3(x - mins[i].x, -y - mins[i].y, t.localPosition.z);
 				x += colW[c];
 			}
 			y += rowH[r];

@@ -57,11 +57,7 @@ static public class NGUIText
 	/// Six hex digits (RRGGBB) of the colour.
 	/// </summary>
 
-	static public string EncodeColor (Color c)
-	{
-		Color32 c32 = c;
-		return c32.r.ToString("X2") + c32.g.ToString("X2") + c32.b.ToString("X2");
-	}
+	static public string EncodeColor (Color c) { return ColorUtility.ToHtmlStringRGBA(c).Substring(0, 6); }
 
 	/// <summary>
 	/// The text wrapped in the colour's markup: [RRGGBB]text[-].

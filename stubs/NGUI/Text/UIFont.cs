@@ -9,14 +9,11 @@ using UnityEngine;
 [System.Serializable]
 public class BMGlyph
 {
+	/// <summary>
+	/// The character's code.
+	/// </summary>
+
 	public int index;
-	public int x;
-	public int y;
-	public int width;
-	public int height;
-	public int offsetX;
-	public int offsetY;
-	public int advance;
 }
 
 /// <summary>
@@ -26,12 +23,6 @@ public class BMGlyph
 [System.Serializable]
 public class BMFont
 {
-	/// <summary>
-	/// Line height in pixels.
-	/// </summary>
-
-	public int charSize = 16;
-
 	/// <summary>
 	/// The font's glyphs.
 	/// </summary>
@@ -57,7 +48,7 @@ public class BMFont
 }
 
 /// <summary>
-/// A font asset of the UI library; labels use it to measure text.
+/// A font asset of the UI library.
 /// </summary>
 
 public class UIFont : MonoBehaviour

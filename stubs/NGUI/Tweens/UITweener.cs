@@ -1,5 +1,5 @@
-// Stand-in for the UI library's UITweener: a tween that moves a factor from 0 to 1 (or back) over 'duration' seconds of frames
-// after 'delay', samples its subclass's value, and fires onFinished at the end.
+// Stand-in for the UI library's UITweener: a tween that moves a factor from 0 to 1 (or back) linearly over 'duration' seconds
+// of frames (unscaled time) after 'delay', samples its subclass's value, and fires onFinished at the end.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,32 +9,13 @@ using UnityEngine;
 
 public abstract class UITweener : MonoBehaviour
 {
-	public enum Method { Linear, EaseIn, EaseOut, EaseInOut }
 	public enum Style { Once, Loop, PingPong }
-
-	/// <summary>
-	/// The tween whose onFinished list is running.
-	/// </summary>
-
-	static public UITweener current;
-
-	/// <summary>
-	/// Easing of the factor.
-	/// </summary>
-
-	public Method method = Method.Linear;
 
 	/// <summary>
 	/// Once stops at the end; Loop starts over; PingPong turns around.
 	/// </summary>
 
 	public Style style = Style.Once;
-
-	/// <summary>
-	/// Whether the tween runs on unscaled time.
-	/// </summary>
-
-	public bool ignoreTimeScale = true;
 
 	/// <summary>
 	/// Seconds before the tween starts moving.
@@ -77,15 +58,9 @@ public abstract class UITweener : MonoBehaviour
 
 	public float tweenFactor { get { return mFactor; } set { mFactor = Mathf.Clamp01(value); } }
 
-	/// <summary>
-	/// Factor change per second, signed by the direction.
-	/// </summary>
-
-	public float amountPerDelta { get { return mDirection * ((duration > 0f) ? 1f / duration : 1000f); } }
-
 	protected virtual void Update ()
 	{
-		float delta = (ignoreTimeScale ? Time.unscaledDeltaTime : Time.deltaTime) * timeScale;
+		float delta = Time.unscaledDeltaTime * timeScale;
 
 		if (!mStarted)
 		{
@@ -101,7 +76,7 @@ public abstract class UITweener : MonoBehaviour
 			mDelayLeft = 0f;
 		}
 
-		mFactor += amountPerDelta * delta;
+		mFactor += mDirection * ((duration > 0f) ? 1f / duration : 1000f) * delta;
 
 		if (style == Style.Loop) mFactor -= Mathf.Floor(mFactor);
 		else if (style == Style.PingPong)
@@ -115,29 +90,19 @@ public abstract class UITweener : MonoBehaviour
 			mFactor = Mathf.Clamp01(mFactor);
 			Sample(mFactor, true);
 			enabled = false;
-			UITweener prev = current;
-			current = this;
 			EventDelegate.Execute(onFinished);
-			current = prev;
 		}
 		else Sample(mFactor, false);
 	}
 
 	/// <summary>
-	/// Apply the eased value at the factor.
+	/// Apply the value at the factor (clamped to 0..1).
 	/// </summary>
 
-	public void Sample (float factor, bool isFinished)
-	{
-		float val = Mathf.Clamp01(factor);
-		if (method == Method.EaseIn) val = val * val;
-		else if (method == Method.EaseOut) val = 1f - (1f - val) * (1f - val);
-		else if (method == Method.EaseInOut) val = val * val * (3f - 2f * val);
-		OnUpdate(val, isFinished);
-	}
+	public void Sample (float factor, bool isFinished) { OnUpdate(Mathf.Clamp01(factor), isFinished); }
 
 	/// <summary>
-	/// Set the tweened value for the eased factor.
+	/// Set the tweened value for the factor.
 	/// </summary>
 
 	protected abstract void OnUpdate (float factor, bool isFinished);

@@ -1,4 +1,4 @@
-// Stand-in for the UI library's HUDText add-on: floating text entries (one label each) that stay a while, fade out and are removed.
+// Stand-in for the UI library's HUDText add-on: floating text entries (one label each) that stay a while, fade out over a second and are removed.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,18 +8,6 @@ using UnityEngine;
 
 public class HUDText : MonoBehaviour
 {
-	/// <summary>
-	/// Seconds an entry takes to fade out after its stay time.
-	/// </summary>
-
-	public float fadeTime = 1f;
-
-	/// <summary>
-	/// Font size of the entries.
-	/// </summary>
-
-	public int fontSize = 20;
-
 	class Entry
 	{
 		public float time;
@@ -36,8 +24,8 @@ public class HUDText : MonoBehaviour
 	public bool isVisible { get { return mList.Count != 0; } }
 
 	/// <summary>
-	/// Show the value (numbers get a sign) in the colour for stayDuration seconds, then fade it out.
-	/// Newer entries push the older ones up.
+	/// Show the value (numbers get a sign) in the colour for stayDuration seconds, then fade it out over a second.
+	/// Newer entries push the older ones up by a line.
 	/// </summary>
 
 	public void Add (object obj, Color c, float stayDuration)
@@ -46,13 +34,12 @@ public class HUDText : MonoBehaviour
 		if (obj is float || obj is double || obj is int) { float f = System.Convert.ToSingle(obj); s = (f < 0f ? "" : "+") + Mathf.RoundToInt(f); }
 		else s = (obj != null) ? obj.ToString() : "";
 
-		for (int i = 0; i < mList.Count; ++i) mList[i].label.cachedTransform.localPosition += new Vector3(0f, fontSize, 0f);
+		for (int i = 0; i < mList.Count; ++i) mList[i].label.cachedTransform.localPosition += new Vector3(0f, mList[i].label.fontSize, 0f);
 
 		Entry e = new Entry();
 		e.time = Time.time;
 		e.stay = stayDuration;
 		e.label = NGUITools.AddChild<UILabel>(gameObject);
-		e.label.fontSize = fontSize;
 		e.label.text = s;
 		e.label.color = c;
 		mList.Add(e);
@@ -68,7 +55,7 @@ public class HUDText : MonoBehaviour
 			float fade = time - e.time - e.stay;
 			if (fade <= 0f) continue;
 
-			if (fade < fadeTime) e.label.alpha = 1f - fade / fadeTime;
+			if (fade < 1f) e.label.alpha = 1f - fade;
 			else
 			{
 				NGUITools.Destroy(e.label.gameObject);

@@ -3,15 +3,13 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// One sprite's rectangle within an atlas texture.
+/// One sprite of an atlas: its name and size.
 /// </summary>
 
 [System.Serializable]
 public class UISpriteData
 {
 	public string name = "Sprite";
-	public int x = 0;
-	public int y = 0;
 	public int width = 0;
 	public int height = 0;
 }
@@ -50,20 +48,15 @@ public class UISpriteCollection : UIBasicSprite
 	public delegate void OnClickCB (object obj);
 
 	/// <summary>
-	/// One sprite of the collection.
+	/// One sprite of the collection: where it is and whether it is shown (what it looks like is not drawn here).
 	/// </summary>
 
-	public class Sprite
+	class Sprite
 	{
-		public string name;
 		public Vector2 pos;
 		public float width;
 		public float height;
-		public Color color;
 		public Vector2 pivot;
-		public float rot;
-		public Type type;
-		public Flip flip;
 		public bool enabled;
 	}
 
@@ -87,24 +80,13 @@ public class UISpriteCollection : UIBasicSprite
 	public void AddSprite (object id, string spriteName, Vector2 pos, float width, float height, Color color, Vector2 pivot, float rot, Type type, Flip flip, bool enabled = true)
 	{
 		Sprite s = new Sprite();
-		s.name = spriteName;
 		s.pos = pos;
 		s.width = width;
 		s.height = height;
-		s.color = color;
 		s.pivot = pivot;
-		s.rot = rot;
-		s.type = type;
-		s.flip = flip;
 		s.enabled = enabled;
 		mSprites[id] = s;
 	}
-
-	/// <summary>
-	/// The sprite kept under the key, or null.
-	/// </summary>
-
-	public Sprite GetSprite (object id) { Sprite s; return mSprites.TryGetValue(id, out s) ? s : null; }
 
 	/// <summary>
 	/// Move a sprite and show or hide it.
@@ -112,8 +94,8 @@ public class UISpriteCollection : UIBasicSprite
 
 	public void SetPosition (object id, Vector2 pos, bool visible)
 	{
-		Sprite s = GetSprite(id);
-		if (s != null) { s.pos = pos; s.enabled = visible; }
+		Sprite s;
+		if (mSprites.TryGetValue(id, out s)) { s.pos = pos; s.enabled = visible; }
 	}
 
 	/// <summary>
@@ -126,7 +108,7 @@ public class UISpriteCollection : UIBasicSprite
 	/// Key of the topmost visible sprite under the local point, or null.
 	/// </summary>
 
-	public object GetCurrentSpriteID (Vector2 localPos)
+	object GetCurrentSpriteID (Vector2 localPos)
 	{
 		object found = null;
 

@@ -1,4 +1,4 @@
-// Stand-in for the UI library's UILabel: a widget holding text, font size and effect colour; links are found by laying the text out on a simple grid.
+// Stand-in for the UI library's UILabel: a widget holding text, font size and effect colour; links are found by laying the text out on a grid of half-font-size wide characters.
 using UnityEngine;
 
 /// <summary>
@@ -10,12 +10,6 @@ public class UILabel : UIWidget
 	[SerializeField] string mText = "";
 	[SerializeField] int mFontSize = 16;
 	[SerializeField] Color mEffectColor = Color.black;
-
-	/// <summary>
-	/// Font whose glyph widths measure the text (monospaced at half the font size without one).
-	/// </summary>
-
-	public UIFont bitmapFont;
 
 	/// <summary>
 	/// Text shown, with the library's markup.
@@ -45,22 +39,11 @@ public class UILabel : UIWidget
 	}
 
 	/// <summary>
-	/// Width of one character in pixels.
-	/// </summary>
-
-	float GetCharWidth (char ch)
-	{
-		BMFont f = (bitmapFont != null) ? bitmapFont.bmFont : null;
-		BMGlyph g = (f != null) ? f.GetGlyph(ch) : null;
-		return (g != null) ? g.advance * (float)mFontSize / f.charSize : mFontSize * 0.5f;
-	}
-
-	/// <summary>
 	/// Index into the text of the character at the world position, or -1. Lines start at the top-left
-	/// corner, each fontSize pixels high.
+	/// corner, each fontSize pixels high; each character is half as wide.
 	/// </summary>
 
-	public int GetCharacterIndexAtPosition (Vector3 worldPos)
+	int GetCharacterIndexAtPosition (Vector3 worldPos)
 	{
 		Vector3 local = cachedTransform.InverseTransformPoint(worldPos);
 		Vector3 tl = localCorners[1];
@@ -77,7 +60,7 @@ public class UILabel : UIWidget
 
 			if (ln == line)
 			{
-				x += GetCharWidth(ch);
+				x += mFontSize * 0.5f;
 				if (local.x < x) return i;
 			}
 			++i;

@@ -11,7 +11,6 @@ public abstract class UIBasicSprite : UIWidget
 	public enum Flip { Nothing, Horizontally, Vertically, Both }
 
 	[SerializeField] protected Type mType = Type.Simple;
-	[SerializeField] protected Flip mFlip = Flip.Nothing;
 	[SerializeField] protected float mFillAmount = 1f;
 
 	/// <summary>
@@ -19,12 +18,6 @@ public abstract class UIBasicSprite : UIWidget
 	/// </summary>
 
 	public Type type { get { return mType; } set { mType = value; } }
-
-	/// <summary>
-	/// Mirroring of the sprite.
-	/// </summary>
-
-	public Flip flip { get { return mFlip; } set { mFlip = value; } }
 
 	/// <summary>
 	/// Shown portion of a filled sprite, 0..1.
@@ -58,7 +51,7 @@ public class UISprite : UIBasicSprite
 	/// The atlas entry of the sprite, or null.
 	/// </summary>
 
-	public UISpriteData GetAtlasSprite () { return (mAtlas != null && !string.IsNullOrEmpty(mSpriteName)) ? mAtlas.GetSprite(mSpriteName) : null; }
+	UISpriteData GetAtlasSprite () { return (mAtlas != null && !string.IsNullOrEmpty(mSpriteName)) ? mAtlas.GetSprite(mSpriteName) : null; }
 
 	/// <summary>
 	/// Whether the atlas has the sprite.

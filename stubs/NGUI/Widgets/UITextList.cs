@@ -1,4 +1,4 @@
-// Stand-in for the UI library's UITextList: a label that keeps the last paragraphs added to it, one per line.
+// Stand-in for the UI library's UITextList: a label that keeps the last 100 paragraphs added to it, one per line.
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
@@ -15,12 +15,6 @@ public class UITextList : MonoBehaviour
 
 	public UILabel textLabel;
 
-	/// <summary>
-	/// How many paragraphs are kept.
-	/// </summary>
-
-	public int paragraphHistory = 100;
-
 	[System.NonSerialized] List<string> mParagraphs = new List<string>();
 
 	/// <summary>
@@ -30,13 +24,13 @@ public class UITextList : MonoBehaviour
 	public int paragraphCount { get { return mParagraphs.Count; } }
 
 	/// <summary>
-	/// Add a paragraph, dropping the oldest past the history limit.
+	/// Add a paragraph, dropping the oldest past 100.
 	/// </summary>
 
 	public void Add (string text)
 	{
 		mParagraphs.Add(text);
-		while (mParagraphs.Count > paragraphHistory) mParagraphs.RemoveAt(0);
+		while (mParagraphs.Count > 100) mParagraphs.RemoveAt(0);
 		Rebuild();
 	}
 

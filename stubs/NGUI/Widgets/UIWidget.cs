@@ -180,7 +180,7 @@ public class UIWidget : UIRect
 	/// Whether any edge follows a target.
 	/// </summary>
 
-	public bool isAnchored { get { return leftAnchor.target || rightAnchor.target || bottomAnchor.target || topAnchor.target; } }
+	bool isAnchored { get { return leftAnchor.target || rightAnchor.target || bottomAnchor.target || topAnchor.target; } }
 
 	/// <summary>
 	/// Move the anchored edges to their targets' sides (plus the absolute offsets).
