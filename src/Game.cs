@@ -140,7 +140,6 @@ public class Game : MonoBehaviour
 	static public float UnitsToMeters (float units) { return (float)(units * mMetersPerUnit); }
 	static public double UnitsToMeters (double units) { return units * mMetersPerUnit; }
 	static public float MetersToUnits (float meters) { return (float)(meters / mMetersPerUnit); }
-	static public double MetersToUnits (double meters) { return meters / mMetersPerUnit; }
 
 	/// <summary>
 	/// Account ID of the specified player.
@@ -176,7 +175,6 @@ public class Game : MonoBehaviour
 	/// </summary>
 
 	static public DataNode GetGlobal (string path) { return TNManager.GetServerData(path); }
-	static public T GetGlobal<T> (string path) { return TNManager.GetServerData<T>(path); }
 	static public T GetGlobal<T> (string path, T defaultValue) { return TNManager.GetServerData<T>(path, defaultValue); }
 
 	/// <summary>

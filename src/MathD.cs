@@ -84,11 +84,6 @@ static public class MathD
 	/// <summary>
 	/// Position within a repeating period of the given length: 7 with length 3 gives 1.
 	/// </summary>
-	static public double Fract (double v, double length) { return v - System.Math.Floor(v / length) * length; }
-
-	/// <summary>
-	/// Position within a repeating period of the given length, in single precision.
-	/// </summary>
 	static public float Fract (float v, float length) { return v - (float)System.Math.Floor(v / length) * length; }
 
 	/// <summary>

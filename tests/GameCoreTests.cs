@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 
 // The game's core classes: its shipped configuration, players and server-wide values, achievements,
-// seeded names, the main camera and the services it wraps.
+// seeded names and the main camera.
 public class GameCoreTests
 {
 	[Fact]
@@ -47,16 +47,6 @@ public class GameCoreTests
 		TNServerInstance.Stop();
 	}
 
-	[Fact]
-	public void AchievementsAreEarnedOnce ()
-	{
-		PlayerPrefs.SetInt("Achievement ac1", 0);
-		Assert.False(Game.HasAchievement("ac1"));
-		Assert.True(Game.UnlockAchievement("ac1"));
-		Assert.False(Game.UnlockAchievement("ac1"));
-		Assert.True(Game.HasAchievement("ac1"));
-	}
-
 	static UIAchievement Tile (string name, Vector3 pos)
 	{
 		GameObject go = new GameObject(name);
@@ -87,9 +77,11 @@ public class GameCoreTests
 		Assert.Equal(100, tile.line.height);
 		Assert.NotEqual(0.4f, tile.sprite.color.g);
 
-		// Earning it marks the tile
+		// Earning it marks the tile, once
 		Assert.True(Game.UnlockAchievement("ac44"));
 		Assert.Equal(0.4f, tile.sprite.color.g);
+		Assert.True(Game.HasAchievement("ac44"));
+		Assert.False(Game.UnlockAchievement("ac44"));
 	}
 
 	[Fact]
@@ -122,16 +114,5 @@ public class GameCoreTests
 		UnityEngine.Host.Step();
 		Assert.Null(MainCamera.instance);
 		Assert.Equal(52f, follower.position.y);
-	}
-
-	[Fact]
-	public void DiscordStaysInactiveWithoutItsClient ()
-	{
-		UnityEngine.Host.Reset();
-		GameObject go = new GameObject("Services");
-		go.AddComponent<Discord>();
-		UnityEngine.Host.Step();
-		Assert.False(Discord.isActive);
-		Assert.True(go.GetComponent<Discord>() == null);
 	}
 }

@@ -44,9 +44,21 @@ public class OptionsTests
 		list[0].Invoke(eng);
 		Assert.Equal(1, eng.boosts);
 
+		// Asked for valid options only, the lookup leaves that one out
+		List<GameOption> valid = new List<GameOption>();
+		go.GetOptions(valid, null, false, true);
+		Assert.Equal(2, valid.size);
+		Assert.Equal("throttle", valid[0].name);
+
 		// A read-only option keeps its value
 		eng.locked = true;
 		list[2].value = 4;
 		Assert.Equal(1, eng.gear);
+
+		// The option's control brings its hover tooltip along
+		GameObject control = new GameObject("Control");
+		UIHoverTooltip tip = control.AddComponent<UIHoverTooltip>();
+		list[1].go = control;
+		Assert.Same(tip, list[1].tooltip);
 	}
 }
