@@ -5,7 +5,7 @@ using UnityEngine;
 /// pointer. Parts left empty are hidden.
 /// </summary>
 
-public class UIGameTooltip : MonoBehaviour
+public class UIGameTooltip : UITooltip
 {
 	static UIGameTooltip mInst;
 
@@ -17,16 +17,16 @@ public class UIGameTooltip : MonoBehaviour
 	public UITexture icon;
 	public UILabel title;
 	public UILabel subtitle;
-	public UILabel text;
 	public UILabel footer;
 
-	void Awake ()
+	protected override void Awake ()
 	{
+		base.Awake();
 		mInst = this;
 		panel.alpha = 0f;
 	}
 
-	void OnDestroy () { if (mInst == this) mInst = null; }
+	protected override void OnDestroy () { base.OnDestroy(); if (mInst == this) mInst = null; }
 
 	/// <summary>
 	/// Show a tooltip with a title and text.
@@ -66,10 +66,10 @@ public class UIGameTooltip : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Hide the tooltip.
+	/// Hidden by UITooltip.Hide, as every tooltip window is.
 	/// </summary>
 
-	static public void Hide () { if (mInst != null) mInst.panel.alpha = 0f; }
+	protected override void OnHide () { panel.alpha = 0f; }
 
 	/// <summary>
 	/// Move the tooltip to the pointer's last position.

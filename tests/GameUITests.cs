@@ -305,6 +305,14 @@ public class GameUITests
 
 		UICamera.HideTooltip();
 		Assert.Equal(0f, tt.panel.alpha);
+
+		// An achievement tile shows the same window and hides it through the library's tooltip
+		UIAchievement tile = Child<UIAchievement>(null, "Tile");
+		tile.nameKey = "ac44";
+		tile.SendMessage("OnTooltip", true);
+		Assert.Equal(1f, tt.panel.alpha);
+		tile.SendMessage("OnTooltip", false);
+		Assert.Equal(0f, tt.panel.alpha);
 	}
 
 	[Fact]

@@ -21,17 +21,22 @@ public class UITooltip : MonoBehaviour
 
 	public UIWidget background;
 
-	void Awake () { mInstance = this; }
-	void OnDestroy () { if (mInstance == this) mInstance = null; }
+	protected virtual void Awake () { mInstance = this; }
+	protected virtual void OnDestroy () { if (mInstance == this) mInstance = null; }
+
+	/// <summary>
+	/// Hide the tooltip that is up, whichever tooltip window shows it.
+	/// </summary>
+
+	static public void Hide () { if (mInstance != null) mInstance.OnHide(); }
 
 	/// <summary>
 	/// Clear the tooltip text and make the tooltip transparent.
 	/// </summary>
 
-	static public void Hide ()
+	protected virtual void OnHide ()
 	{
-		if (mInstance == null) return;
-		if (mInstance.text != null) { mInstance.text.text = ""; mInstance.text.alpha = 0f; }
-		if (mInstance.background != null) mInstance.background.alpha = 0f;
+		if (text != null) { text.text = ""; text.alpha = 0f; }
+		if (background != null) background.alpha = 0f;
 	}
 }
