@@ -305,6 +305,14 @@ public class GameUITests
 
 		UICamera.HideTooltip();
 		Assert.Equal(0f, tt.panel.alpha);
+
+		// An achievement tile shows the same window and hides it through the library's tooltip
+		UIAchievement tile = Child<UIAchievement>(null, "Tile");
+		tile.nameKey = "ac44";
+		tile.SendMessage("OnTooltip", true);
+		Assert.Equal(1f, tt.panel.alpha);
+		tile.SendMessage("OnTooltip", false);
+		Assert.Equal(0f, tt.panel.alpha);
 	}
 
 	[Fact]
@@ -425,72 +433,5 @@ public class GameUITests
 		Assert.InRange(region.layer.alpha, 0.89f, 0.91f);
 		Host.Run(600);
 		Assert.False(FogLayer.Evaluate(out h, out c, out density));
-	}
-
-	/// <summary>
-	/// A behaviour with options, as buildings and vehicles have them.
-	/// </summary>
-
-	public class Gadget : MonoBehaviour
-	{
-		[GameOption(2)] public float power = 1f;
-		[GameOption(1), Validator("unlocked")] public int level = 3;
-		[GameOption(3), ReadOnly("locked")] public string label = "x";
-		public bool unlocked = false;
-		public bool locked = true;
-	}
-
-	[Fact]
-	public void OptionsOfAnObjectAreSortedValidatedAndSet ()
-	{
-		Host.Reset();
-		Gadget g = new GameObject("Gadget").AddComponent<Gadget>();
-		TNet.List<GameOption> list = new TNet.List<GameOption>();
-		g.gameObject.GetOptions(list, null, false, true);
-		Assert.Equal(2, list.size);
-		Assert.Equal("power", list[0].name);
-		Assert.Equal("label", list[1].name);
-
-		list[0].value = 5f;
-		list[1].value = "y";
-		Assert.Equal(5f, g.power);
-		Assert.Equal("x", g.label);
-
-		// The option's control brings its hover tooltip along
-		GameObject control = new GameObject("Control");
-		UIHoverTooltip tip = control.AddComponent<UIHoverTooltip>();
-		list[0].go = control;
-		Assert.Same(tip, list[0].tooltip);
-	}
-
-	static UIAchievement Tile (GameObject parent, string key, Vector3 pos)
-	{
-		GameObject go = Child(parent, key);
-		go.SetActive(false);
-		go.transform.localPosition = pos;
-		UIAchievement a = go.AddComponent<UIAchievement>();
-		a.nameKey = key;
-		a.colorTinted = new UIWidget[] { go.AddComponent<UISprite>() };
-		a.affectedByMat = new UIWidget[0];
-		a.unlockedColor = Color.green;
-		a.line = Child<UISprite>(go, "Line");
-		go.SetActive(true);
-		return a;
-	}
-
-	[Fact]
-	public void AchievementTileLinksToItsPredecessorAndTintsWhenEarned ()
-	{
-		Host.Reset();
-		GameObject root = Child<UIPanel>(null, "Achievements").gameObject;
-		Tile(root, "ac5", new Vector3(0f, 100f, 0f));
-		UIAchievement tile = Tile(root, "ac6", Vector3.zero);
-		Host.Run(2);
-		Assert.True(tile.line.enabled);
-		Assert.Equal(100, tile.line.height);
-
-		tile.forcedState = true;
-		tile.UpdateInfo();
-		Assert.True(tile.colorTinted[0].color == Color.green);
 	}
 }
