@@ -66,6 +66,7 @@ public struct Mathf
 	/// </summary>
 
 	static public float Lerp (float a, float b, float t) { return a + (b - a) * Clamp01(t); }
+	static public float LerpUnclamped (float a, float b, float t) { return a + (b - a) * t; }
 
 	/// <summary>
 	/// Where value lies between a and b, clamped to 0..1 (0 when a equals b).
