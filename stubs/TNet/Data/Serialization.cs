@@ -142,7 +142,7 @@ static public class Serialization
 	}
 
 	/// <summary>
-	/// Element type of an array, a TNet.List or a generic List; null for other types.
+	/// Element type of an array, the library's List or a generic List; null for other types.
 	/// </summary>
 
 	static public Type GetElementType (Type t)
@@ -392,12 +392,6 @@ static public class Serialization
 		for (int i = 0; i < items.Length; ++i) items[i] = br.ReadObject();
 		return MakeList(t, items);
 	}
-
-	/// <summary>
-	/// Read a value written by WriteObject, converted to T.
-	/// </summary>
-
-	static public T ReadObject<T> (this BinaryReader br) { return Convert<T>(br.ReadObject()); }
 
 	/// <summary>
 	/// Write a DataNode tree (binary form, without the file header).

@@ -72,7 +72,7 @@ namespace TNet
 		/// Current read or write offset in the buffer.
 		/// </summary>
 
-		public int position { get { return (int)mStream.Position; } set { mStream.Position = value; } }
+		public int position { get { return (int)mStream.Position; } }
 
 		/// <summary>
 		/// Start writing, either over the content or after it.

@@ -30,12 +30,6 @@ namespace TNet
 		public int port { get; private set; }
 
 		/// <summary>
-		/// Whether the lobby is running.
-		/// </summary>
-
-		public bool isActive { get { return mRunning; } }
-
-		/// <summary>
 		/// Start listening on 127.0.0.1 at the given port (0 picks a free one).
 		/// </summary>
 

@@ -8,7 +8,6 @@ namespace TNet
 
 	public enum Packet
 	{
-		Empty,
 		Error,
 		Disconnect,
 		RequestID,

@@ -597,7 +597,6 @@ namespace TNet
 			if (onSetServerData != null) onSetServerData(node.name, node);
 		}
 
-		static public DataNode GetChannelData (int channelID, string path) { Channel ch = GetChannel(channelID); return (ch != null) ? ch.data.GetHierarchy(path) : null; }
 		static public T GetChannelData<T> (int channelID, string path) { Channel ch = GetChannel(channelID); return (ch != null) ? ch.Get<T>(path) : default(T); }
 		static public T GetChannelData<T> (int channelID, string path, T defaultValue) { Channel ch = GetChannel(channelID); return (ch != null) ? ch.Get<T>(path, defaultValue) : defaultValue; }
 

@@ -305,31 +305,14 @@ namespace TNet
 		}
 
 		/// <summary>
-		/// Copies of the arguments as the server receives them (through their binary form), so later changes the
-		/// game makes to the objects it passed are not seen here. Values with no binary form are kept as they are.
+		/// Copies of the arguments as the server receives them (as DataNode.Clone copies a value), so later changes
+		/// the game makes to the objects it passed are not seen here.
 		/// </summary>
 
 		static internal object[] Snapshot (object[] args)
 		{
 			object[] copy = new object[args.Length];
-
-			for (int i = 0; i < args.Length; ++i)
-			{
-				object v = args[i];
-
-				if (v != null && !(v is string) && !v.GetType().IsValueType)
-				{
-					try
-					{
-						MemoryStream ms = new MemoryStream();
-						new BinaryWriter(ms).WriteObject(v);
-						ms.Position = 0;
-						v = new BinaryReader(ms).ReadObject();
-					}
-					catch (System.NotSupportedException) { }
-				}
-				copy[i] = v;
-			}
+			for (int i = 0; i < args.Length; ++i) copy[i] = new DataNode(null, args[i]).Clone().value;
 			return copy;
 		}
 

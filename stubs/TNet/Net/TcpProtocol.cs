@@ -77,12 +77,6 @@ namespace TNet
 		public bool isConnected { get { return stage == Stage.Connected; } }
 
 		/// <summary>
-		/// Number of received packets waiting to be read.
-		/// </summary>
-
-		public int incomingCount { get { lock (mIn) return mIn.Count; } }
-
-		/// <summary>
 		/// Start connecting to the specified end point. The result arrives later: the handshake, or an Error packet.
 		/// </summary>
 

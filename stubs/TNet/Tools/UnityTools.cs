@@ -75,17 +75,7 @@ static public class UnityTools
 	/// New empty object under the parent, at its origin and on its layer.
 	/// </summary>
 
-	static public GameObject AddChild (this GameObject parent)
-	{
-		GameObject go = new GameObject();
-		Transform t = go.transform;
-		t.parent = parent.transform;
-		t.localPosition = Vector3.zero;
-		t.localRotation = Quaternion.identity;
-		t.localScale = Vector3.one;
-		go.layer = parent.layer;
-		return go;
-	}
+	static public GameObject AddChild (this GameObject parent) { return NGUITools.AddChild(parent, parent.layer); }
 
 	/// <summary>
 	/// New empty object with this name under the parent (see AddChild()).

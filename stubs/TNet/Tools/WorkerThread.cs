@@ -10,7 +10,7 @@ namespace TNet
 /// <summary>
 /// Work items run on a pool of background threads (high-priority items first). Their completion
 /// callbacks run on the main thread, in the Update of this scene object (created on first use), in
-/// the order the work finished, until the frame's callback time (maxMillisecondsPerFrame) is used up.
+/// the order the work finished, until the frame's callback time is used up.
 /// </summary>
 
 public class WorkerThread : MonoBehaviour
@@ -21,8 +21,8 @@ public class WorkerThread : MonoBehaviour
 	/// <summary>Completion callback called on each frame until it returns true.</summary>
 	public delegate bool MultiStageFunction ();
 
-	/// <summary>Time the completion callbacks may take per frame.</summary>
-	static public int maxMillisecondsPerFrame = 4;
+	// Time in milliseconds the completion callbacks may take per frame
+	const int mMaxMilliseconds = 4;
 
 	class Entry
 	{
@@ -50,7 +50,7 @@ public class WorkerThread : MonoBehaviour
 	/// Whether the completion callbacks have used up this frame's time.
 	/// </summary>
 
-	static public bool frameTimeExceeded { get { return mFrameTime.ElapsedMilliseconds >= maxMillisecondsPerFrame; } }
+	static public bool frameTimeExceeded { get { return mFrameTime.ElapsedMilliseconds >= mMaxMilliseconds; } }
 
 	/// <summary>
 	/// Run the work on a background thread, then the callback (if any) on the main thread.

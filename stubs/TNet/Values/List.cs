@@ -30,8 +30,6 @@ public class List<T> : IEnumerable<T>
 
 	public int size = 0;
 
-	public List () { }
-
 	/// <summary>
 	/// Number of entries in the list (same as 'size').
 	/// </summary>

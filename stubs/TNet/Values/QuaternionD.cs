@@ -43,8 +43,6 @@ public struct QuaternionD : IEquatable<QuaternionD>
 
 	static public QuaternionD Euler (double y) { return Euler(0.0, y, 0.0); }
 
-	static public QuaternionD Euler (Vector3D euler) { return Euler(euler.x, euler.y, euler.z); }
-
 	/// <summary>
 	/// Euler angles in degrees (each 0..360) that Euler() turns back into this rotation.
 	/// </summary>

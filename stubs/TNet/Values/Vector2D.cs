@@ -17,21 +17,10 @@ public struct Vector2D : IEquatable<Vector2D>
 	public Vector2D (double x, double y) { this.x = x; this.y = y; }
 
 	static public Vector2D zero { get { return new Vector2D(0.0, 0.0); } }
-	static public Vector2D one { get { return new Vector2D(1.0, 1.0); } }
-	static public Vector2D up { get { return new Vector2D(0.0, 1.0); } }
 	static public Vector2D down { get { return new Vector2D(0.0, -1.0); } }
 
 	public double magnitude { get { return Math.Sqrt(x * x + y * y); } }
 	public double sqrMagnitude { get { return x * x + y * y; } }
-
-	public Vector2D normalized
-	{
-		get
-		{
-			double mag = magnitude;
-			return mag > 1e-15 ? this / mag : zero;
-		}
-	}
 
 	static public double Dot (Vector2D a, Vector2D b) { return a.x * b.x + a.y * b.y; }
 	static public double Magnitude (Vector2D v) { return v.magnitude; }

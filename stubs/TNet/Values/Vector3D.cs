@@ -20,9 +20,6 @@ public struct Vector3D : IEquatable<Vector3D>
 	static public Vector3D zero { get { return new Vector3D(0.0, 0.0, 0.0); } }
 	static public Vector3D one { get { return new Vector3D(1.0, 1.0, 1.0); } }
 	static public Vector3D up { get { return new Vector3D(0.0, 1.0, 0.0); } }
-	static public Vector3D down { get { return new Vector3D(0.0, -1.0, 0.0); } }
-	static public Vector3D right { get { return new Vector3D(1.0, 0.0, 0.0); } }
-	static public Vector3D left { get { return new Vector3D(-1.0, 0.0, 0.0); } }
 	static public Vector3D forward { get { return new Vector3D(0.0, 0.0, 1.0); } }
 	static public Vector3D back { get { return new Vector3D(0.0, 0.0, -1.0); } }
 
@@ -59,7 +56,6 @@ public struct Vector3D : IEquatable<Vector3D>
 
 	static public double Dot (Vector3D a, Vector3D b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
 	static public Vector3D Cross (Vector3D a, Vector3D b) { return new Vector3D(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x); }
-	static public double Magnitude (Vector3D v) { return v.magnitude; }
 	static public double SqrMagnitude (Vector3D v) { return v.sqrMagnitude; }
 	static public double Distance (Vector3D a, Vector3D b) { return (a - b).magnitude; }
 	static public double SqrDistance (Vector3D a, Vector3D b) { return (a - b).sqrMagnitude; }
@@ -72,16 +68,6 @@ public struct Vector3D : IEquatable<Vector3D>
 	{
 		double dx = a.x - b.x, dz = a.z - b.z;
 		return dx * dx + dz * dz;
-	}
-
-	/// <summary>
-	/// Interpolation from a to b with t clamped to 0..1.
-	/// </summary>
-
-	static public Vector3D Lerp (Vector3D a, Vector3D b, double t)
-	{
-		t = t < 0.0 ? 0.0 : (t > 1.0 ? 1.0 : t);
-		return a + (b - a) * t;
 	}
 
 	/// <summary>
