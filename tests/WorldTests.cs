@@ -1,0 +1,112 @@
+using System.IO;
+using System.Threading;
+using TNet;
+using UnityEngine;
+using Xunit;
+
+// The world: its seeded terrain, the world map made from it, the seed the server keeps, and leaving an instance.
+public class WorldTests
+{
+	static Color32[] Map (WorldGenerator gen, int seed)
+	{
+		WorldGenerator.configuration.seed = seed;
+		gen.Clear();
+		Texture2D made = null;
+		Texture2D tex = gen.GetTexture(48, 32, delegate (Texture2D t) { made = t; }, false, 3);
+		Assert.True(gen.isGeneratingTexture);
+
+		for (int i = 0; i < 5000 && made == null; ++i) { Thread.Sleep(1); Host.Step(); }
+
+		Assert.Same(tex, made);
+		Assert.False(gen.isGeneratingTexture);
+		Assert.Same(tex, gen.GetTexture(48, 32));
+		return tex.GetPixels32();
+	}
+
+	static void StartServer (string name)
+	{
+		Host.Reset();
+		string dir = Path.Combine(Path.GetTempPath(), name);
+		if (Directory.Exists(dir)) Directory.Delete(dir, true);
+		Directory.CreateDirectory(dir);
+		TNServerInstance.SetRootDirectory(dir);
+		TNServerInstance.Start("world.dat");
+		TNManager.Connect();
+		Host.Step();
+	}
+
+	[Fact]
+	public void TheWorldMapShowsTheSeedsSeasAndLands ()
+	{
+		Host.Reset();
+		WorldGenerator gen = new GameObject("World Generator").AddComponent<WorldGenerator>();
+		Color32[] a = Map(gen, 1234);
+		Color32[] b = Map(gen, 98765);
+		Color32[] c = Map(gen, 1234);
+		Assert.Equal(48 * 32, a.Length);
+
+		int sea = 0, land = 0, differ = 0;
+
+		for (int i = 0; i < a.Length; ++i)
+		{
+			Assert.Equal(a[i], c[i]);
+			if (!a[i].Equals(b[i])) ++differ;
+			// The sea is blue, the land gray
+			if (a[i].b > a[i].r + 20) ++sea;
+			else ++land;
+		}
+		Assert.True(differ > a.Length / 4);
+		Assert.True(sea > 0 && land > 0);
+		// The edges of the world are all sea
+		Assert.True(a[0].b > a[0].r + 20 && a[a.Length - 1].b > a[a.Length - 1].r + 20);
+	}
+
+	[Fact]
+	public void TheServerKeepsTheSeedOfTheWorldItGenerated ()
+	{
+		StartServer("WorldTests");
+		WorldGenerator gen = new GameObject("World Generator").AddComponent<WorldGenerator>();
+		Host.Step();
+		Assert.False(WorldGenerator.isSeedLocked);
+
+		WorldGenerator.configuration.seed = 777;
+		gen.Init();
+		Assert.True(WorldGenerator.isSeedLocked);
+
+		// Another seed chosen afterwards gives way to the server's once the generator starts again
+		WorldGenerator.configuration.seed = 5;
+		Object.Destroy(gen.gameObject);
+		Host.Step();
+		new GameObject("World Generator").AddComponent<WorldGenerator>();
+		Host.Step();
+		Assert.Equal(777, WorldGenerator.configuration.seed);
+		TNManager.Disconnect();
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void LeavingAnInstanceReturnsToTheOpenWorld ()
+	{
+		StartServer("WorldTests");
+		TNManager.JoinChannel(40);
+		Host.Step();
+		WorldGenerator.instanceID = 40;
+		WorldGenerator.instanceTier = 3;
+		WorldGenerator.instanceIsFinished = true;
+		int left = 0;
+		System.Action onLeave = delegate () { ++left; };
+		WorldGenerator.onLeaveInstance += onLeave;
+
+		WorldGenerator.LeaveInstance();
+		WorldGenerator.LeaveInstance();
+		Host.Step();
+		WorldGenerator.onLeaveInstance -= onLeave;
+		Assert.Equal(1, left);
+		Assert.Equal(0, WorldGenerator.instanceID);
+		Assert.Equal(0, WorldGenerator.instanceTier);
+		Assert.False(WorldGenerator.instanceIsFinished);
+		Assert.False(TNManager.IsInChannel(40));
+		TNManager.Disconnect();
+		TNServerInstance.Stop();
+	}
+}
