@@ -102,6 +102,7 @@ public class ControllableEntity : FactionObject
 	[System.NonSerialized] public bool isInvulnerable = false;
 
 	[System.NonSerialized] float mBoundsRadius = 0f;
+	[System.NonSerialized] LODInstance mLOD;
 	[System.NonSerialized] Vector3 mBaseCenterOfMass;
 	[System.NonSerialized] bool mMassChanged = false;
 	[System.NonSerialized] bool mCenterOfMassChanged = false;
@@ -259,6 +260,12 @@ public class ControllableEntity : FactionObject
 	/// </summary>
 
 	public float boundsRadius { get { return mBoundsRadius; } }
+
+	/// <summary>
+	/// Level of detail of the entity, which the renderers of its parts follow.
+	/// </summary>
+
+	public LODInstance lod { get { if (mLOD == null) mLOD = GetComponent<LODInstance>(); return mLOD; } }
 
 	/// <summary>
 	/// Centre of mass of the entity itself, in its local space.
