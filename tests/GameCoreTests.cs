@@ -44,6 +44,8 @@ public class GameCoreTests
 		Assert.Equal(Game.minVersion, Game.GetGlobal("gid", 0));
 		Game.SetGlobal("choice", 3);
 		Assert.NotNull(Game.GetGlobal("choice"));
+		Game.SetGlobal("choice", null);
+		Assert.Null(Game.GetGlobal("choice"));
 		TNServerInstance.Stop();
 	}
 

@@ -14,7 +14,8 @@ public class EventDelegate
 
 	public delegate void Callback ();
 
-	Callback mCallback;
+	// Serialized, as the library keeps its target and method: a cloned entry calls the clone's copy of its target.
+	[UnityEngine.SerializeField] Callback mCallback;
 
 	public EventDelegate (Callback call) { mCallback = call; }
 

@@ -312,8 +312,33 @@ public class UICamera : MonoBehaviour
 	}
 
 	/// <summary>
+	/// The object whose collider is nearest along the ray through the screen position of the layer's UI camera,
+	/// leaving out the dragged object and the items being dragged; null with no camera or nothing hit.
+	/// </summary>
+
+	static GameObject FindUnder (GameObject go, Vector2 screenPos)
+	{
+		UICamera uic = FindCameraForLayer(go.layer);
+		if (uic == null) return null;
+		RaycastHit[] hits = new RaycastHit[64];
+		int n = Physics.RaycastNonAlloc(uic.cachedCamera.ScreenPointToRay(screenPos), hits, float.PositiveInfinity, uic.cachedCamera.cullingMask);
+		GameObject best = null;
+		float dist = float.PositiveInfinity;
+
+		for (int i = 0; i < n; ++i)
+		{
+			Transform t = hits[i].collider.transform;
+			bool dragged = t.IsChildOf(go.transform);
+			for (int d = 0; d < UIDragDropItem.draggedItems.Count; ++d) dragged |= t.IsChildOf(UIDragDropItem.draggedItems[d].transform);
+			if (!dragged && hits[i].distance < dist) { best = t.gameObject; dist = hits[i].distance; }
+		}
+		return best;
+	}
+
+	/// <summary>
 	/// Host helper: drag the object with the left button from one screen position to another: press, drag start,
-	/// one drag of the whole distance, drag end and release, as a pointer would (a drag is not a click).
+	/// one drag of the whole distance, drag end and release, as a pointer would (a drag is not a click); the object
+	/// under the pointer where the drag ends is the hovered object the drop lands on.
 	/// </summary>
 
 	static public void Drag (GameObject go, Vector2 from, Vector2 to)
@@ -327,6 +352,7 @@ public class UICamera : MonoBehaviour
 		Vector2 delta = to - from;
 		if (onDrag != null) onDrag(go, delta);
 		Notify(go, "OnDrag", delta);
+		hoveredObject = FindUnder(go, to);
 		if (onDragEnd != null) onDragEnd(go);
 		Notify(go, "OnDragEnd", null);
 		Release(go, false);

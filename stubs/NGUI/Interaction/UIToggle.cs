@@ -68,14 +68,15 @@ public class UIToggle : MonoBehaviour
 	void OnDisable () { mList.Remove(this); }
 
 	/// <summary>
-	/// Apply the starting state (once; callers may run it early).
+	/// Apply the starting state as a click would (once; callers may run it early): the rest of the group goes off, listeners are told.
 	/// </summary>
 
 	public void Start ()
 	{
 		if (mStarted) return;
 		mStarted = true;
-		mIsActive = startsActive;
+		mIsActive = !startsActive;
+		Set(startsActive);
 	}
 
 	/// <summary>

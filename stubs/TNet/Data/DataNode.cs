@@ -171,14 +171,15 @@ public class DataNode
 	}
 
 	/// <summary>
-	/// Set the value at a slash-separated path, creating the nodes along it that are missing.
+	/// Set the value at a slash-separated path, creating the nodes along it that are missing; null removes the node.
 	/// </summary>
 
 	public DataNode SetHierarchy (string path, object obj)
 	{
-		DataNode node = this;
+		DataNode node = this, parent = null;
 		string[] names = path.Split('/');
-		for (int i = 0; i < names.Length; ++i) node = node.GetChild(names[i], true);
+		for (int i = 0; i < names.Length && node != null; ++i) { parent = node; node = node.GetChild(names[i], obj != null); }
+		if (obj == null) { if (node != null) parent.RemoveChild(node.name); return null; }
 		node.value = obj;
 		return node;
 	}

@@ -89,8 +89,8 @@ public class AudioClip : Object
 
 public class AudioSource : Behaviour
 {
-	AudioClip mClip;
-	bool mPlaying, mPaused;
+	[SerializeField] AudioClip mClip;
+	bool mPlaying, mPaused, mOn;
 	double mStart;
 	float mPausedAt;
 	List<KeyValuePair<double, double>> mShots = new List<KeyValuePair<double, double>>();
@@ -217,6 +217,17 @@ public class AudioSource : Behaviour
 		mPlaying = true;
 		mPaused = false;
 		mStart = Time.time;
+	}
+
+	/// <summary>
+	/// On becoming enabled and active, a source set to play on awake starts its clip.
+	/// </summary>
+
+	internal void Refresh ()
+	{
+		bool on = isActiveAndEnabled;
+		if (on && !mOn && playOnAwake && mClip != null) Play();
+		mOn = on;
 	}
 
 	/// <summary>

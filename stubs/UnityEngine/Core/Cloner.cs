@@ -9,12 +9,13 @@ using System.Runtime.Serialization;
 namespace UnityEngine
 {
 /// <summary>
-/// Copies game objects with their children and components. Every instance field of a component is copied
-/// (public and private, through its class hierarchy) except [NonSerialized] and readonly ones:
-/// references to objects inside the copied hierarchy point at their copies, other object references stay,
+/// Copies game objects with their children and components. As the engine, it copies what it serializes: the
+/// public and [SerializeField] instance fields of a component, through its class hierarchy, except [NonSerialized]
+/// and readonly ones; private run-time state keeps the value the new component's constructor gave it.
+/// References to objects inside the copied hierarchy point at their copies, other object references stay,
 /// arrays and lists are copied element by element, [Serializable] classes and the engine's own classes are
-/// copied deeply, and fields of other types (delegates, dictionaries...) keep the value the new component's
-/// constructor gave them.
+/// copied deeply, a [SerializeField] callback calls the same method on the copy of its target when that target
+/// was copied, and fields of other types (dictionaries...) keep the value the new component's constructor gave them.
 /// </summary>
 
 static class Cloner
@@ -120,6 +121,8 @@ static class Cloner
 		if (t.IsPrimitive || t.IsEnum || v is string) return v;
 		object copy;
 		if (!t.IsValueType && map.TryGetValue(v, out copy)) return copy;
+		Delegate d = v as Delegate;
+		if (d != null) return (d.Target != null && map.TryGetValue(d.Target, out copy)) ? Delegate.CreateDelegate(t, copy, d.Method) : v;
 		if (v is Object) return v;
 
 		if (t.IsArray)
@@ -183,7 +186,11 @@ static class Cloner
 
 		for (Type t = type; t != null && t != typeof(object) && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
 			foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-				if (!f.IsNotSerialized && !f.IsInitOnly && Copyable(f.FieldType)) list.Add(f);
+			{
+				bool marked = f.IsDefined(typeof(SerializeField), false);
+				if (!f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || marked) &&
+					(Copyable(f.FieldType) || (marked && typeof(Delegate).IsAssignableFrom(f.FieldType)))) list.Add(f);
+			}
 
 		mFields[type] = list;
 		return list;

@@ -109,8 +109,7 @@ public class Behaviour : Component
 		{
 			if (mEnabled == value) return;
 			mEnabled = value;
-			MonoBehaviour mb = this as MonoBehaviour;
-			if (mb != null && (object)mGameObject != null) Host.Refresh(mb);
+			if ((object)mGameObject != null) Host.Refresh(this);
 		}
 	}
 

@@ -117,8 +117,7 @@ public sealed class GameObject : Object
 	public Component AddComponent (Type componentType)
 	{
 		Component c = AddRaw(componentType);
-		MonoBehaviour mb = c as MonoBehaviour;
-		if (mb != null) Host.Refresh(mb);
+		Host.Refresh(c);
 		return c;
 	}
 

@@ -210,15 +210,21 @@ static public partial class Host
 	static internal void Refresh (GameObject go)
 	{
 		Component[] cs = go.mComponents.ToArray();
-
-		for (int i = 0; i < cs.Length; ++i)
-		{
-			MonoBehaviour mb = cs[i] as MonoBehaviour;
-			if (mb != null) Refresh(mb);
-		}
+		for (int i = 0; i < cs.Length; ++i) Refresh(cs[i]);
 
 		Transform[] ch = go.transform.mChildren.ToArray();
 		for (int i = 0; i < ch.Length; ++i) Refresh(ch[i].mGameObject);
+	}
+
+	/// <summary>
+	/// Bring a script, or an audio source (which may play on being enabled), in line with its object's active state.
+	/// </summary>
+
+	static internal void Refresh (Component c)
+	{
+		MonoBehaviour mb = c as MonoBehaviour;
+		if (mb != null) Refresh(mb);
+		else if (c is AudioSource) ((AudioSource)c).Refresh();
 	}
 
 	static internal void Refresh (MonoBehaviour mb)

@@ -1,4 +1,5 @@
-// Stand-in for the engine's Resources: loads the files shipped with the game under its 'Resources' folder.
+// Stand-in for the engine's Resources: loads the files shipped with the game under its 'Resources' folder (text, images,
+// WAV sounds, and prefabs in the networking library's data-tree form).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,7 +19,33 @@ static public class Resources
 		new KeyValuePair<Type, Func<string, Object>>(typeof(TextAsset), f => new TextAsset(File.ReadAllBytes(f))),
 		new KeyValuePair<Type, Func<string, Object>>(typeof(Texture2D), f => Texture2D.FromFile(f)),
 		new KeyValuePair<Type, Func<string, Object>>(typeof(AudioClip), f => AudioClip.FromWav(f)),
+		new KeyValuePair<Type, Func<string, Object>>(typeof(GameObject), LoadPrefab),
 	};
+
+	/// <summary>
+	/// A prefab: a file in the data-tree form ComponentSerialization reads, with the assets it uses under "Resources".
+	/// The object is built under the inactive prefab root, where it waits, kept across scene loads, as an asset does;
+	/// null for a file of another kind.
+	/// </summary>
+
+	static Object LoadPrefab (string file)
+	{
+		TNet.DataNode root = TNet.DataNode.Read(File.ReadAllBytes(file));
+		if (root == null || root.GetChild("position") == null) return null;
+		TNet.DataNode res = root.GetChild("Resources");
+
+		for (int i = 0; res != null && i < res.children.size; ++i)
+		{
+			TNet.DataNode node = res.children.buffer[i];
+			if (node.name == "Texture") TNet.ComponentSerialization.DeserializeTexture(node);
+			else if (node.name == "Material") TNet.ComponentSerialization.DeserializeMaterial(node);
+			else if (node.name == "Mesh") TNet.ComponentSerialization.DeserializeMesh(node);
+			else if (node.name == "Clip") TNet.ComponentSerialization.DeserializeClip(node);
+		}
+		GameObject go = new GameObject(root.name);
+		go.transform.parent = TNet.UnityTools.prefabRoot;
+		return TNet.ComponentSerialization.Instantiate(root, go);
+	}
 
 	static Dictionary<string, Object> mLoaded = new Dictionary<string, Object>();
 

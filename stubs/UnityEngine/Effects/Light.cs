@@ -56,7 +56,7 @@ public enum LightShadows { None, Hard, Soft }
 
 public class LineRenderer : Renderer
 {
-	Vector3[] mPositions = new Vector3[2];
+	[SerializeField] Vector3[] mPositions = new Vector3[2];
 
 	/// <summary>
 	/// Whether the points are in world space.

@@ -9,11 +9,11 @@ public class ParticleSystem : Component
 {
 	bool mPlaying = true;
 	Particle[] mParticles = new Particle[0];
-	MinMaxGradient mStartColor = Color.white;
-	MinMaxCurve mStartSpeed = 5f, mStartSize = 1f, mRate = 10f;
-	int mMax = 1000;
-	ParticleSystemSimulationSpace mSpace;
-	bool mEmit = true;
+	[SerializeField] MinMaxGradient mStartColor = Color.white;
+	[SerializeField] MinMaxCurve mStartSpeed = 5f, mStartSize = 1f, mRate = 10f;
+	[SerializeField] int mMax = 1000;
+	[SerializeField] ParticleSystemSimulationSpace mSpace;
+	[SerializeField] bool mEmit = true;
 
 	/// <summary>
 	/// Whether it is playing (it plays from the start, as with the engine's play-on-awake default).

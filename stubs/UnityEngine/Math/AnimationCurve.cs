@@ -30,7 +30,7 @@ public struct Keyframe
 [Serializable]
 public class AnimationCurve
 {
-	Keyframe[] mKeys;
+	[SerializeField] Keyframe[] mKeys;
 
 	public AnimationCurve () { mKeys = new Keyframe[0]; }
 	public AnimationCurve (params Keyframe[] keys) { this.keys = keys; }

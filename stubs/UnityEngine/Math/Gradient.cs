@@ -34,8 +34,8 @@ public struct GradientAlphaKey
 [Serializable]
 public class Gradient
 {
-	GradientColorKey[] mColors = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-	GradientAlphaKey[] mAlphas = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+	[SerializeField] GradientColorKey[] mColors = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+	[SerializeField] GradientAlphaKey[] mAlphas = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
 	/// <summary>
 	/// Colour keys, sorted by time.

@@ -11,7 +11,7 @@ namespace UnityEngine
 public abstract class Collider : Component
 {
 	static internal List<Collider> mList = new List<Collider>();
-	bool mEnabled = true;
+	[SerializeField] bool mEnabled = true;
 
 	/// <summary>
 	/// Whether the collider takes part in queries and contacts.

@@ -46,7 +46,7 @@ public class Renderer : Component
 
 	public Renderer () { mList.Add(this); }
 
-	Material[] mShared = new Material[0];
+	[SerializeField] Material[] mShared = new Material[0];
 	bool mInstanced;
 	internal MaterialPropertyBlock mBlock = new MaterialPropertyBlock();
 
@@ -193,8 +193,8 @@ public class SkinnedMeshRenderer : Renderer
 
 	public Mesh sharedMesh;
 
-	Bounds mLocal;
-	bool mHasLocal;
+	[SerializeField] Bounds mLocal;
+	[SerializeField] bool mHasLocal;
 
 	/// <summary>
 	/// Box in the renderer's own space (the mesh's bounds until set).
