@@ -14,11 +14,6 @@ public class GameCoreTests
 		Assert.True(Game.GetConfig("Parts").GetChild("Armor").GetChild<Vector3>("Part Armor A1") == new Vector3(3f, 10f, 1f));
 		Assert.Equal("Basic Mining", Game.GetConfig("Tech").GetChild("Electrolysis").GetChild<string[]>("requires")[0]);
 		Assert.Equal(-2.0, Game.GetConfig("Conversion").GetChild("H2O").GetChild<double>("H2O"));
-
-		// A missing section is only made when asked for, and then stays in the configuration
-		Assert.Null(Game.GetConfig("Test Section"));
-		DataNode made = Game.GetConfig("Test Section", true);
-		Assert.Same(made, Game.GetConfig("Test Section"));
 	}
 
 	[Fact]

@@ -419,16 +419,20 @@ public class GameUITests
 		UILoadingScreen ls = LoadingScreen();
 		SimpleFogLayer region = new GameObject("Fog Region").AddComponent<SimpleFogLayer>();
 		region.layer = new FogLayer { density = 0.5f };
+		SimpleFogLayer wide = new GameObject("Wide Fog").AddComponent<SimpleFogLayer>();
+		wide.layer = new FogLayer { density = 0.2f, priority = 1 };
 		Host.Step();
 		Vector2 h;
 		Color c;
 		float density;
 		Assert.Equal(1f, region.layer.alpha);
+
+		// The lower priority value takes precedence
 		Assert.True(FogLayer.Evaluate(out h, out c, out density) && density == 0.5f);
 
-		// Without it, leaving the region fades it out over its transition time (10 s)
+		// Without it, leaving the regions fades them out over their transition time (10 s)
 		ls.panel.alpha = 0f;
-		region.isActive = false;
+		region.isActive = wide.isActive = false;
 		Host.Run(60);
 		Assert.InRange(region.layer.alpha, 0.89f, 0.91f);
 		Host.Run(600);

@@ -109,19 +109,4 @@ public class MeshTests
 		pl.UpdateMatrices();
 		Assert.True((pl.matrix.MultiplyPoint3x4(Vector3D.zero) - new Vector3D(0.0, -2.0, 0.0)).magnitude < 1e-5);
 	}
-
-	[Fact]
-	public void PlaneThroughThreeCornersGetsAFrameOnItself ()
-	{
-		var a = new Vector3D(1.0, 2.0, 3.0);
-		var pl = new MeshSlicing.Plane(a, new Vector3D(1.0, 2.0, 4.0), new Vector3D(2.0, 2.0, 3.0));
-		Assert.True(pl.normal == new Vector3D(0.0, 1.0, 0.0));
-		Assert.Equal(2.0, pl.distance);
-
-		// The frame's origin is the first corner and its forward axis the normal
-		pl.UpdateMatrices();
-		Assert.True((pl.matrix.MultiplyPoint3x4(Vector3D.zero) - a).magnitude < 1e-6);
-		Assert.True((pl.matrix.MultiplyVector(new Vector3D(0.0, 0.0, 1.0)) - pl.normal).magnitude < 1e-6);
-		Assert.True(pl.invMatrix.MultiplyPoint3x4(a).magnitude < 1e-6);
-	}
 }

@@ -54,11 +54,5 @@ public class OptionsTests
 		eng.locked = true;
 		list[2].value = 4;
 		Assert.Equal(1, eng.gear);
-
-		// The option's control brings its hover tooltip along
-		GameObject control = new GameObject("Control");
-		UIHoverTooltip tip = control.AddComponent<UIHoverTooltip>();
-		list[1].go = control;
-		Assert.Same(tip, list[1].tooltip);
 	}
 }

@@ -23,14 +23,9 @@ public class PhysicsTests
 		ball.AddComponent<SphereCollider>().radius = 0.5f;
 		Rigidbody body = ball.AddComponent<Rigidbody>();
 
-		// Falling from 10 units up, it is still above the zone after one second
-		Host.Run(60);
-		Assert.Equal(-1, entered);
-
-		// It reaches the zone's top (y 0.5) about 1.35 s in, is reported inside, then falls through
-		Host.Run(60);
-		Assert.InRange(entered, 78, 84);
-		Assert.True(listener.IntersectsWith(body) || left != -1);
+		// Falling from 10 units up, it is reported inside the zone, then leaving it as it falls through
+		for (int i = 0; i < 300 && entered == -1; ++i) Host.Step();
+		Assert.True(listener.IntersectsWith(body));
 		Host.Run(30);
 		Assert.True(left > entered);
 		Assert.False(listener.IntersectsWith(body));

@@ -46,8 +46,8 @@ namespace VolumetricFogAndMist
 		static int OnSort (FogLayer left, FogLayer right) { return left.priority.CompareTo(right.priority); }
 
 		/// <summary>
-		/// Blend the active layers in priority order: each layer is laid over the result so far by its alpha, so the first
-		/// (lowest value) is the base and later ones fade in over it. False when no layer is active.
+		/// Blend the layers from the highest priority value to the lowest: each layer is laid over the result so far by its
+		/// alpha, so the lowest value, laid last, takes precedence. False when no layer contributes (every alpha is zero).
 		/// </summary>
 
 		public static bool Evaluate (out Vector2 height, out Color color, out float density)
@@ -55,15 +55,17 @@ namespace VolumetricFogAndMist
 			height = Vector2.zero;
 			color = Color.clear;
 			density = 0f;
+			bool any = false;
 
-			for (int i = 0; i < mLayers.size; ++i)
+			for (int i = mLayers.size; i > 0; )
 			{
-				FogLayer layer = mLayers.buffer[i];
+				FogLayer layer = mLayers.buffer[--i];
+				any |= layer.alpha > 0f;
 				height = Vector2.Lerp(height, layer.height, layer.alpha);
 				color = Color.Lerp(color, layer.color, layer.alpha);
 				density = Mathf.Lerp(density, layer.density, layer.alpha);
 			}
-			return mLayers.size != 0;
+			return any;
 		}
 	}
 }

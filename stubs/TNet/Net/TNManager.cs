@@ -14,9 +14,9 @@ namespace TNet
 	/// Delivery, as a real connection to a local server would do it: what needs the server's answer — connecting,
 	/// joining and leaving channels, creating objects, chat, exports — is answered on the next frame, from the
 	/// update of a hidden "Network Manager" object; RFCs whose target includes the local player run at once, and
-	/// data set with SetServerData/SetChannelData/SetPlayerData applies at once. On joining a channel, its objects
-	/// are created through their RCCs, then their saved data is set and their saved RFCs are replayed, and only
-	/// then onJoinChannel is raised.
+	/// data set with SetServerData/SetChannelData/SetPlayerData applies at once. On joining a channel, the level
+	/// named, if any, loads, then the channel's objects are created in it through their RCCs, their saved data is
+	/// set and their saved RFCs are replayed, and only then onJoinChannel is raised.
 	/// </summary>
 
 	public class TNManager : MonoBehaviour
@@ -414,7 +414,7 @@ namespace TNet
 		}
 
 		/// <summary>
-		/// Join a channel, loading the level if one is named. A new channel takes the password and player limit given.
+		/// Join a channel, loading the level first if one is named. A new channel takes the password and player limit given.
 		/// </summary>
 
 		static public void JoinChannel (int channelID, string levelName, bool persistent, int playerLimit, string password, bool leaveCurrentChannel)
@@ -437,7 +437,12 @@ namespace TNet
 				}
 
 				mChannels.Add(ch);
-				if (!string.IsNullOrEmpty(levelName)) UnityEngine.SceneManagement.SceneManager.LoadScene(levelName);
+				if (!string.IsNullOrEmpty(levelName))
+				{
+					// The level loads first, so the channel's objects are created in it
+					UnityEngine.SceneManagement.SceneManager.LoadScene(levelName);
+					UnityEngine.SceneManagement.SceneManager.Finish();
+				}
 
 				TNObject[] created = new TNObject[ch.objects.size];
 				TNServerInstance.SavedObject[] objs = ch.objects.ToArray();
