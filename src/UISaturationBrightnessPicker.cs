@@ -65,11 +65,13 @@ public class UISaturationBrightnessPicker : MonoBehaviour
 
 	public void Select (float saturation, float brightness, bool triggerEvent = true)
 	{
-		// Inputs outside 0..1 are clamped, so Select(1.5, -2) places the marker at full
-		// saturation and zero brightness.
+		// Inputs outside 0..1 are clamped, so Select(1.5, -2) places the marker at the
+		// top-right... rather at full saturation and zero brightness.
 		Vector2 pos = new Vector2(Mathf.Clamp01(saturation), Mathf.Clamp01(brightness));
 		// The fields are written too, so onChange listeners read the new selection.
-		mPos = pos; this.saturation = pos.x; this.brightness = pos.y;
+		mPos = pos;
+		this.saturation = pos.x;
+		this.brightness = pos.y;
 
 		if (selectionWidget != null && mUITex != null)
 		{
