@@ -351,7 +351,7 @@ public class LootItem : MonoBehaviour
 		var pv = ControllableEntity.Find(vehicle);
 		if (pv == null) return;
 
-		if (mItem.type == InventoryItem.ItemType.Resource)
+		if (mItem.type == InventoryItem.Type.Currency)
 		{
 			// How much resource can the vehicle pick up?
 			double adjustedResValue = mItem.value * pv.TestAdjustResource(mItem.name, mItem.value);
@@ -581,7 +581,7 @@ public class LootItem : MonoBehaviour
 
 	static void CreatePrivate (InventoryItem item, Vector3 pos, Quaternion rot, Vector3 vel, Vector3 angVel, bool checkCollision = true, string prefab = "Loot")
 	{
-		if (item == null || (item.type == InventoryItem.ItemType.Resource && item.value == 0.0)) return;
+		if (item == null || (item.type == InventoryItem.Type.Currency && item.value == 0.0)) return;
 		if (GameOptions.creativeMode) TNet.TNManager.client.Validate("creative", true);
 		if (string.IsNullOrEmpty(prefab)) prefab = "Loot";
 		if (mDropMask == -1) mDropMask = LayerMask.GetMask("Default", "Terrain", "Structural", "Platform", "Vehicle");
@@ -631,7 +631,7 @@ public class LootItem : MonoBehaviour
 
 	static void CreateShared (InventoryItem item, Vector3 pos, Quaternion rot, Vector3 vel, Vector3 angVel, DataNode data = null, bool checkCollision = true, string prefab = "Loot", Player owner = null)
 	{
-		if (item == null || (item.type == InventoryItem.ItemType.Resource && item.value == 0.0)) return;
+		if (item == null || (item.type == InventoryItem.Type.Currency && item.value == 0.0)) return;
 		if (string.IsNullOrEmpty(prefab)) prefab = "Loot";
 		pos.y += 0.5f;
 

@@ -78,7 +78,7 @@ public class QuestGather : Quest
 			InventoryItem item = gather.buffer[i];
 			GameTools.EndLine(sb);
 
-			if (item.type == InventoryItem.Type.Resource)
+			if (item.type == InventoryItem.Type.Currency)
 			{
 				if (isTracker)
 				{

@@ -159,7 +159,7 @@ public class Technology : IDataNodeSerializable
 		// Factions other than the player's own (aka player's allies) should not be auto-unlocking new techs
 		if (fac != null && !fac.isPlayerFaction) return null;
 
-		if (item.type == InventoryItem.ItemType.Material)
+		if (item.type == InventoryItem.Type.Currency)
 		{
 			Compound comp = item.compound;
 

@@ -56,7 +56,7 @@ public class VehicleCargoBay : VehiclePart
 			
 			foreach (InventoryItem item in bag.items)
 			{
-				if (item.type != InventoryItem.ItemType.Compound) continue;
+				if (item.type != InventoryItem.Type.Currency) continue;
 				if (item.compound.GetState(temp) != Compound.State.Gas) continue;
 				UIStatusBar.ShowError(Localization.Format("mustRemove", item.localizedName), 3f);
 				return false;

@@ -1,0 +1,18 @@
+/// <summary>
+/// A component whose object can be stored in an inventory as an item (src/VehiclePart.cs is one).
+/// </summary>
+
+public interface IInventoryItem
+{
+	/// <summary>
+	/// Inventory volume the object needs, in cubic decimeters. 1000 = 1 cubic meter.
+	/// </summary>
+
+	double requiredCargoSpace { get; }
+
+	/// <summary>
+	/// Title of the object's tooltip.
+	/// </summary>
+
+	string tooltipTitle { get; }
+}
