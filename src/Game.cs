@@ -184,6 +184,22 @@ public class Game : MonoBehaviour
 	static public void SetGlobal (string path, object val) { TNManager.SetServerData(path, val); }
 
 	/// <summary>
+	/// First of the local player's quests (kept under "Quests" in the player's data) of the specified type, or null.
+	/// </summary>
+
+	static public T GetQuest<T> () where T : class
+	{
+		DataNode quests = TNManager.GetPlayerData("Quests");
+
+		for (int i = 0; quests != null && i < quests.children.size; ++i)
+		{
+			T q = quests.children.buffer[i].value as T;
+			if (q != null) return q;
+		}
+		return null;
+	}
+
+	/// <summary>
 	/// Whether the local player has earned the achievement (kept on this machine).
 	/// </summary>
 
