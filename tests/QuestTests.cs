@@ -1,0 +1,210 @@
+using System.IO;
+using System.Threading;
+using TNet;
+using UnityEngine;
+using Xunit;
+
+// Quests, encounters, conversations and the tutorial, in a world hosted as the main menu hosts it, with the
+// quest tracker checking the player's quests once a second.
+public class QuestTests
+{
+	// Host the world kept in the named folder (a new one unless 'keep'), join its world channel and put the player
+	// in a vehicle
+	static ControllableEntity World (string name, bool keep = false)
+	{
+		UnityEngine.Host.Reset();
+		string dir = Path.Combine(Path.GetTempPath(), name);
+		if (!keep && Directory.Exists(dir)) Directory.Delete(dir, true);
+		Directory.CreateDirectory(dir);
+		TNServerInstance.SetRootDirectory(dir);
+		TNServerInstance.Start("world.dat");
+		TNManager.Connect();
+		UnityEngine.Host.Step();
+		TNManager.JoinChannel(int.MaxValue, true);
+		for (int i = 0; i < 10 && !TNManager.IsInChannel(int.MaxValue); ++i) UnityEngine.Host.Step();
+
+		GameObject tracker = new GameObject("Tracker");
+		tracker.SetActive(false);
+		tracker.AddComponent<UIQuestTracker>().label = tracker.AddComponent<UILabel>();
+		UIQuestWindow window = new GameObject("Quests").AddComponent<UIQuestWindow>();
+		window.trackerItem = tracker;
+		window.trackerTable = new GameObject("Table").AddComponent<UITable>();
+
+		ControllableEntity.Create("Vehicle A1", Vector3.zero, Quaternion.identity, null, false, false);
+		for (int i = 0; i < 10 && ControllableEntity.list.size == 0; ++i) UnityEngine.Host.Step();
+		ControllableEntity.list.buffer[0].TakeControl();
+		UnityEngine.Host.Step();
+		return ControllableEntity.mine;
+	}
+
+	// Let the tracker go over the quests
+	static void Track () { UnityEngine.Host.Run(61); }
+
+	static QuestGather Gather (string name, float ti, string reward)
+	{
+		QuestGather q = new QuestGather { name = name, gather = new List<InventoryItem>() };
+		q.gather.Add(new InventoryItem("Ti", ti));
+		q.AddSuccessReward(new InventoryItem(reward));
+		return q;
+	}
+
+	[Fact]
+	public void AGatherQuestPaysForItsGoodsAndItsTimerDoesAsItsActionSays ()
+	{
+		ControllableEntity me = World("QuestTests");
+		QuestGather q = Gather("Gather", 100f, "Part Turret M0");
+		bool done = false;
+		q.onComplete += delegate () { done = true; };
+		q.Sync();
+		Track();
+		Assert.True(q.isValid);
+
+		// Delivered: the goods are taken and the reward given
+		me.inventory.AddItem(new InventoryItem("Ti", 100f));
+		Track();
+		Assert.True(done);
+		Assert.False(q.isValid);
+		Assert.False(me.inventory.Contains("Ti"));
+		Assert.True(me.inventory.Contains("Part Turret M0"));
+
+		// Out of time: one fails, the other completes, as their timer actions say
+		QuestGather fail = Gather("Fail", 1000f, "Part Scanner A0");
+		QuestGather pass = Gather("Pass", 1000f, "Part Turret B0");
+		fail.expiration = pass.expiration = 1;
+		pass.timerAction = Quest.TimerExpireAction.Complete;
+		fail.Sync();
+		pass.Sync();
+		Thread.Sleep(1100);
+		Track();
+		Assert.False(fail.isValid);
+		Assert.False(pass.isValid);
+		Assert.False(me.inventory.Contains("Part Scanner A0"));
+		Assert.True(me.inventory.Contains("Part Turret B0"));
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void AGotoQuestCompletesOnArrival ()
+	{
+		ControllableEntity me = World("QuestTests");
+		QuestGoto q = new QuestGoto { name = "Goto", locationName = "Over there", truePosition = me.truePosition + new Vector3D(300.0, 0.0, 0.0) };
+		bool done = false;
+		q.onComplete += delegate () { done = true; };
+		q.Sync();
+		Track();
+		Assert.False(done);
+
+		me.truePosition = q.truePosition + new Vector3D(0.0, 0.0, 40.0);
+		Track();
+		Assert.True(done);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void AQuestSavedWithTheWorldComesBack ()
+	{
+		World("QuestTests");
+		QuestGoto q = new QuestGoto { name = "Saved", locationName = "Far away", truePosition = new Vector3D(5000.0, 0.0, 5000.0), expiration = 600 };
+		q.Sync();
+		TNServerInstance.Stop();
+
+		World("QuestTests", true);
+		QuestGoto back = Game.GetQuest<QuestGoto>();
+		Assert.NotSame(q, back);
+		Assert.True(back.isValid && back.Matches(q));
+		Assert.Equal("Far away", back.locationName);
+		Assert.Equal(600L, back.expiration);
+		TNServerInstance.Stop();
+	}
+
+	static UIConversationWindow Conversation ()
+	{
+		GameObject go = new GameObject("Conversation");
+		UIConversationWindow w = go.AddComponent<UIConversationWindow>();
+		w.root = go;
+		w.title = go.AddComponent<UILabel>();
+		w.mainLabel = new GameObject("Text").AddComponent<UILabel>();
+		w.choiceLabels = new UILabel[6];
+		for (int i = 0; i < 6; ++i) w.choiceLabels[i] = new GameObject("Choice " + i).AddComponent<UILabel>();
+		return w;
+	}
+
+	// An encounter of the given kind, spawned by the encounter manager in the player's own kind of vehicle, that the
+	// player then meets
+	static Vehicle Meet (ControllableEntity me, DataNode template, string kind)
+	{
+		DataNode data = new DataNode();
+		data.AddChild("faction", "Hostile");
+		data.AddChild("Attach").AddChild(kind, true);
+		int count = ControllableEntity.list.size;
+		Assert.True(EncounterManager.SpawnEncounter(template, data, 1, 1));
+		for (int i = 0; i < 10 && ControllableEntity.list.size == count; ++i) UnityEngine.Host.Step();
+		Vehicle npc = ControllableEntity.list.buffer[count] as Vehicle;
+		Assert.Equal(kind, npc.GetComponent<EncounterWithPlayer>().GetType().Name);
+		me.truePosition = npc.truePosition + new Vector3D(10.0, 0.0, 0.0);
+		UnityEngine.Host.Run(121);
+		return npc;
+	}
+
+	[Fact]
+	public void AnEncounterReachesThePlayerTalksAndActsAsItsKindSays ()
+	{
+		ControllableEntity me = World("QuestTests");
+		UIConversationWindow talk = Conversation();
+		DataNode template = null;
+		GameTools.ExportObject(me.tno, delegate (DataNode node) { template = node; });
+		UnityEngine.Host.Step();
+
+		// A trader offers its goods: buying them with the credits in the vehicle
+		Vehicle trader = Meet(me, template, "EncounterTrade");
+		Assert.True(UIConversationWindow.isVisible);
+		Assert.False(string.IsNullOrEmpty(talk.mainLabel.text));
+		Assert.Equal(Localization.Get("Buy"), talk.choiceLabels[1].text);
+		Assert.Equal(Localization.Get("Decline"), talk.choiceLabels[4].text);
+		int items = me.inventory.items.Count;
+		me.inventory.AddItem(new InventoryItem("Credits", 1000000f));
+		UICamera.Click(talk.choiceLabels[1].gameObject);
+		Assert.False(UIConversationWindow.isVisible);
+		Assert.Equal(items + 2, me.inventory.items.Count);
+		Assert.True(trader.isExpired);
+
+		// An assailant attacks
+		Vehicle assailant = Meet(me, template, "EncounterAssailant");
+		Assert.True(assailant.ThreatListContains(me));
+
+		// A vehicle that needs protection follows the player while its enemies come
+		Vehicle escort = Meet(me, template, "EncounterProtect");
+		Assert.Same(me, escort.followTarget);
+		Assert.Equal(1, escort.Get<int>("stage"));
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void TheTutorialAdvancesAStepWhenItsConditionIsMet ()
+	{
+		// The tutorial's world, as the main menu writes it out and hosts it, with its hostile faction
+		string dir = Path.Combine(Path.GetTempPath(), "QuestTutorial");
+		Directory.CreateDirectory(dir);
+		File.WriteAllBytes(Path.Combine(dir, "world.dat"), ResourceLoader.LoadBytes("Tutorial/world", true, true, false));
+		ControllableEntity me = World("QuestTutorial", true);
+		Assert.True(TNManager.GetServerData<bool>("tutorial"));
+		Assert.Equal(1u, GameFaction.Find("Hostile").uid);
+
+		// As the tutorial scene and its intro set it up
+		new GameObject("Weather").AddComponent<Weather>();
+		GameFaction.Create("Tutorial", true);
+		UnityEngine.Host.Step();
+		GameFaction.Find("Tutorial").Set("Members/" + MyPlayer.accountID, 0);
+		new GameObject("Stage 0").AddComponent<TutorialPOI>().transform.position = new Vector3(100f, 0f, 0f);
+
+		new QuestTutorial().Sync();
+		Track();
+		Assert.Equal(0, QuestTutorial.stage);
+
+		// Flying to the spot is the first step
+		me.trans.position = new Vector3(95f, 0f, 0f);
+		Track();
+		Assert.Equal(1, QuestTutorial.stage);
+		TNServerInstance.Stop();
+	}
+}
