@@ -6,7 +6,7 @@ using TNet;
 /// Base of the encounters: a script attached to an NPC vehicle that seeks out a player's vehicle (the "targetCE" in
 /// its data, or else the vehicle of the player who spawned it), follows it, and once it gets within reach ("distance"
 /// in its data) does what its kind does. Its state lives in the vehicle's data, so it carries over to whoever owns
-/// the vehicle next; only the owner runs its logic, once per second.
+/// the vehicle next; only the owner runs its logic: set up once, then once per second.
 /// </summary>
 
 [RequireComponent(typeof(Vehicle))]
@@ -52,7 +52,7 @@ public class EncounterWithPlayer : TNBehaviour
 		mVehicle = GetComponent<Vehicle>();
 		tno.onDataChanged += OnSetData;
 		OnSetData(tno.dataNode);
-		OnInit();
+		if (mVehicle.isMine) OnInit();
 		InvokeRepeating("PeriodicUpdate", 1f, 1f);
 	}
 

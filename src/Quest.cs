@@ -71,7 +71,7 @@ public class Quest : IDataNodeSerializable
 	public List<InventoryItem> rewardsSuccess;
 
 	/// <summary>
-	/// Items given to the player along with the success rewards, whatever the subclass makes of those.
+	/// Items given to the player on completion besides the success rewards (which a quest may narrow down).
 	/// </summary>
 
 	public List<InventoryItem> rewardsGeneric;
