@@ -140,7 +140,7 @@ public class MissileProjectile : BallisticProjectile
 					// We don't want to run away from our defenses
 					if (GameFaction.GetReaction(faction, pd.faction) == GameFaction.Reaction.Friendly) continue;
 					
-					float sqrDist = Vector3D.SqrMagnitude(pd.pos - posWS);
+					float sqrDist = Vector3.SqrMagnitude(pd.pos - posWS);
 
 					if (sqrDist < prevSqrDist)
 					{
@@ -205,7 +205,7 @@ public class MissileProjectile : BallisticProjectile
 									Vector3 threatPos = threatEnt.rb.worldCenterOfMass;
 									// Threats behind the missile are skipped.
 									if (Vector3.Dot((threatPos - posWS).normalized, forward) < 0f) continue;
-									float sqrDist = Vector3D.SqrMagnitude(threatPos - posWS);
+									float sqrDist = Vector3.SqrMagnitude(threatPos - posWS);
 
 									if (sqrDist < prevRangeSqr)
 									{
@@ -225,7 +225,7 @@ public class MissileProjectile : BallisticProjectile
 
 										Vector3 threatPos = threatTarg.position;
 										if (Vector3.Dot((threatPos - posWS).normalized, forward) < 0f) continue;
-										float sqrDist = Vector3D.SqrMagnitude(threatPos - posWS);
+										float sqrDist = Vector3.SqrMagnitude(threatPos - posWS);
 
 										if (sqrDist < prevRangeSqr)
 										{
