@@ -23,7 +23,7 @@ public class WorldTests
 		return tex.GetPixels32();
 	}
 
-	static void StartServer (string name)
+	static internal void StartServer (string name)
 	{
 		Host.Reset();
 		string dir = Path.Combine(Path.GetTempPath(), name);

@@ -180,6 +180,12 @@ public class Rigidbody : Component
 	public void AddRelativeTorque (Vector3 torque, ForceMode mode = ForceMode.Force) { AddTorque(transform.rotation * torque, mode); }
 
 	/// <summary>
+	/// Twist about local axes.
+	/// </summary>
+
+	public void AddRelativeTorque (float x, float y, float z, ForceMode mode = ForceMode.Force) { AddRelativeTorque(new Vector3(x, y, z), mode); }
+
+	/// <summary>
 	/// Push at a world point: a force at the centre of mass plus the twist it makes.
 	/// </summary>
 

@@ -1,0 +1,104 @@
+using UnityEngine;
+using TNet;
+
+/// <summary>
+/// Gives the local player a vehicle whenever they have none: the one of theirs that waits empty in the world, the one
+/// their grave holds, or else a new starter vehicle, at the respawn point closest to where they are.
+/// </summary>
+
+public class PlayerVehicleSpawner : MonoBehaviour
+{
+	/// <summary>
+	/// Where the player's next vehicle is made: the start a new player chose. Zero: where the player is now.
+	/// </summary>
+
+	[System.NonSerialized] static public Vector3D respawnPos = Vector3D.zero;
+
+	[Tooltip("Prefab of the vehicle players start with")]
+	public string starterVehicle = "Vehicle A1";
+
+	[System.NonSerialized] float mNextCheck = 0f;
+	[System.NonSerialized] bool mSilent = false;
+
+	/// <summary>
+	/// Turn the spawner on without it looking right away: the player was just given a vehicle that may not be theirs yet.
+	/// </summary>
+
+	public void SilentEnable ()
+	{
+		mSilent = true;
+		mNextCheck = Time.time + 5f;
+		enabled = true;
+	}
+
+	void OnEnable ()
+	{
+		if (!mSilent) mNextCheck = 0f;
+		mSilent = false;
+	}
+
+	void Update ()
+	{
+		float time = Time.time;
+		if (mNextCheck > time || UILoadingScreen.isVisible || !TNManager.isConnected || ControllableEntity.mine != null) return;
+		mNextCheck = time + 1f;
+
+		ulong account = Game.GetAccountID(TNManager.player);
+		List<ControllableEntity> list = ControllableEntity.list;
+
+		// A vehicle of ours that nobody is in: take it back
+		for (int i = 0; i < list.size; ++i)
+		{
+			ControllableEntity ent = list.buffer[i];
+
+			if (ent.mainAccount == account && ent.players.size == 0 && ent.isActive)
+			{
+				ent.TakeControl();
+				return;
+			}
+		}
+
+		Spawn(account);
+		// The new vehicle needs a moment to arrive
+		mNextCheck = time + 2f;
+	}
+
+	/// <summary>
+	/// Make the player's vehicle: the one their grave holds, or a new starter vehicle.
+	/// </summary>
+
+	void Spawn (ulong account)
+	{
+		GameFaction faction = GameFaction.mine;
+		uint factionID = (faction != null) ? faction.uid : 0;
+		Vector3D pos = (respawnPos != Vector3D.zero) ? respawnPos : FloatingOrigin.truePosition;
+		Vector3D found;
+		float dist;
+
+		// A new player on a server that lets them start anywhere starts where they chose
+		if ((respawnPos == Vector3D.zero || !GameServerConfig.freeStart) && RespawnPoint.Find(pos, factionID, out found, out dist, true)) pos = found;
+		respawnPos = Vector3D.zero;
+
+		PrefabManager.Prefab pf = PrefabManager.Get(starterVehicle);
+		Vehicle v = (pf != null && pf.prefab != null) ? pf.prefab.GetComponent<Vehicle>() : null;
+		Vector3 local = (Vector3)(pos - FloatingOrigin.positionOffset);
+		if (v != null) v.GetValidSpawnPosition(ref local);
+		pos = FloatingOrigin.positionOffset + local;
+
+		DataNode grave = (account != 0) ? VehicleGrave.Retrieve(account) : null;
+
+		if (grave != null)
+		{
+			GameTools.ImportGroup(grave, pos, Quaternion.identity, factionID, ProceduralTerrain.GetTileID(pos), false);
+		}
+		else
+		{
+			ControllableEntity.Create(starterVehicle, pos, Quaternion.identity, delegate (DataNode data)
+			{
+				data.SetChild("faction", factionID);
+				data.SetChild("account", account);
+				data.SetChild("starter", true);
+			});
+		}
+	}
+}
