@@ -173,7 +173,7 @@ public class UITradeWindow : MonoBehaviour
 
 		// Trade contents are shown only to friendly outposts unless creative mode is on; other
 		// cases just show an info message.
-		if (mSource != null && (mSource.reactionToPlayer == FactionOutpost.Reaction.Friendly || GameOptions.creativeMode))
+		if (mSource != null && (mSource.reactionToPlayer == GameFaction.Reaction.Friendly || GameOptions.creativeMode))
 		{
 			if (offersIndicator != null) offersIndicator.SetActive(mSource.tradeOffers.size > 0);
 
