@@ -122,9 +122,7 @@ public class PlaceableObject : TNBehaviour
 
 	public void SetHeight (float h)
 	{
-		h = Mathf.Clamp(h, minHeight, maxHeight);
-		mHeight = h;
-		Set("height", h);
+		Set("height", Mathf.Clamp(h, minHeight, maxHeight));
 	}
 
 	/// <summary>
@@ -307,7 +305,7 @@ public class PlaceableObject : TNBehaviour
 		base.OnStart();
 		if (tno == null) return;
 		tno.onDataChanged += OnSetData;
-		if (tno.uid != 0 && tno.isMine && tno.Get("height") == null) Settle();
+		if (UIGameItemObject.draggedPlaceable != this && tno.isMine && tno.Get("height") == null) Settle();
 		else OnSetData(tno.dataNode);
 	}
 
