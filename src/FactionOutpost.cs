@@ -156,18 +156,6 @@ public class FactionOutpost : FactionObject
 	public Vector3D pos { get { return truePosition; } }
 
 	/// <summary>
-	/// Name of the faction the outpost belongs to.
-	/// </summary>
-
-	public string factionName { get { var f = faction; return (f != null) ? f.visibleName : Localization.Get("Unaffiliated"); } }
-
-	/// <summary>
-	/// Whether the outpost belongs to a players' faction.
-	/// </summary>
-
-	public bool isPlayerFaction { get { var f = faction; return f != null && f.isPlayerFaction; } }
-
-	/// <summary>
 	/// Whether the outpost is allied to the local player.
 	/// </summary>
 
@@ -184,12 +172,6 @@ public class FactionOutpost : FactionObject
 	/// </summary>
 
 	public ulong ownerAccount { get { return Get<ulong>("owner"); } }
-
-	/// <summary>
-	/// Player whose copy of the outpost runs it.
-	/// </summary>
-
-	public Player owner { get { return (tno != null) ? tno.owner : TNManager.player; } }
 
 	/// <summary>
 	/// Name of the player who founded the outpost.
@@ -246,17 +228,6 @@ public class FactionOutpost : FactionObject
 	static bool HasListings (DataNode node) { return node != null && node.children.size > 0; }
 
 	/// <summary>
-	/// Give the outpost to another faction (or to none), ending any capture.
-	/// </summary>
-
-	public void SetFaction (GameFaction f)
-	{
-		Set("capF", null);
-		Set("capP", null);
-		Set("faction", (f != null) ? f.uid : 0u);
-	}
-
-	/// <summary>
 	/// The outpost's own colour scheme, the one being tried out, or its faction's.
 	/// </summary>
 
@@ -269,15 +240,13 @@ public class FactionOutpost : FactionObject
 	}
 
 	/// <summary>
-	/// Append the outpost's faction and founder to its tooltip.
+	/// Append who founded the outpost to its tooltip.
 	/// </summary>
 
 	public override void AppendTooltipText (StringBuilder sb)
 	{
 		base.AppendTooltipText(sb);
 		if (sb.Length != 0) sb.Append("\n");
-		sb.Append(factionName);
-		sb.Append("\n");
 		sb.Append(Localization.Format("FoundedBy", founder));
 	}
 
@@ -570,8 +539,9 @@ public class FactionOutpost : FactionObject
 		if (!IsCloseToCapture(id)) return;
 
 		float progress = captureProgress + (float)(seconds / Mathf.Max(1f, captureTime));
-		if (progress >= 1f) SetFaction(GameFaction.Get(id));
-		else Set("capP", progress);
+		if (progress < 1f) { Set("capP", progress); return; }
+		StopCapture(id);
+		SetFaction(GameFaction.Get(id));
 	}
 
 	#endregion
@@ -874,12 +844,6 @@ public class FactionOutpost : FactionObject
 			return (sb.Length != 0) ? Localization.Format("EnvContains", sb.ToString()) : null;
 		}
 	}
-
-	/// <summary>
-	/// Temperature at the outpost right now, in Kelvin.
-	/// </summary>
-
-	public float externalTemperature { get { return Weather.temperature + 273.15f; } }
 
 	/// <summary>
 	/// Number of trees in the outpost's area.
@@ -1253,8 +1217,9 @@ public class FactionOutpost : FactionObject
 	/// The outpost's data changed: its name, its storage (on the other players' copies), its trade and its research.
 	/// </summary>
 
-	protected virtual void OnSetData (DataNode data)
+	protected override void OnSetData (DataNode data)
 	{
+		base.OnSetData(data);
 		if (data == null) return;
 		string n = data.GetChild<string>("name");
 		if (!string.IsNullOrEmpty(n)) name = n;
@@ -1302,12 +1267,10 @@ public class FactionOutpost : FactionObject
 		base.OnEnable();
 		list.Add(this);
 		++listVersion;
-		if (tno != null) tno.onDataChanged += OnSetData;
 	}
 
 	protected override void OnDisable ()
 	{
-		if (tno != null) tno.onDataChanged -= OnSetData;
 		list.Remove(this);
 		++listVersion;
 		base.OnDisable();

@@ -52,59 +52,6 @@ public class OutpostObject : FactionObject
 	public ulong creator { get { return Get<ulong>("creator"); } }
 
 	/// <summary>
-	/// ID of the player whose copy of the object is the authoritative one.
-	/// </summary>
-
-	public int ownerID { get { return (tno != null) ? tno.ownerID : TNManager.playerID; } }
-
-	/// <summary>
-	/// Whether the entity the player controls is within reach of this object.
-	/// </summary>
-
-	public bool isCloseToPlayer
-	{
-		get
-		{
-			var ce = ControllableEntity.controlled;
-			return ce != null && IsCloseTo(ce, 50f);
-		}
-	}
-
-	/// <summary>
-	/// Temperature around the object right now, in Kelvin.
-	/// </summary>
-
-	public float externalTemperature
-	{
-		get
-		{
-			var op = outpost;
-			return (op != null) ? op.externalTemperature : Weather.temperature + 273.15f;
-		}
-	}
-
-	/// <summary>
-	/// Average temperature around the object over a day, in Kelvin.
-	/// </summary>
-
-	public float meanExternalTemperature
-	{
-		get
-		{
-			var gen = WorldGenerator.instance;
-			if (gen == null) return externalTemperature;
-			var range = gen.temperatureRange;
-			return (range.x + range.y) * 0.5f;
-		}
-	}
-
-	/// <summary>
-	/// Temperature inside the object, in Kelvin. Unless the object heats or cools itself, that of its surroundings.
-	/// </summary>
-
-	public virtual float internalTemperature { get { return meanExternalTemperature; } }
-
-	/// <summary>
 	/// Whether someone healed this object within the last few seconds.
 	/// </summary>
 
@@ -115,12 +62,6 @@ public class OutpostObject : FactionObject
 	/// </summary>
 
 	public virtual bool isRepairableByPlayer { get { return condition < 1f && reactionToPlayer == GameFaction.Reaction.Allied; } }
-
-	/// <summary>
-	/// Whether the object should show a HUD label above itself.
-	/// </summary>
-
-	protected virtual bool needsHUD { get { return false; } }
 
 	/// <summary>
 	/// Whether the player can change the colours of this object's outpost from it.
@@ -169,21 +110,6 @@ public class OutpostObject : FactionObject
 	}
 
 	/// <summary>
-	/// Show a line of text above the object for every player.
-	/// </summary>
-
-	public void SendHUDText (string text, float duration)
-	{
-		if (tno != null && tno.uid != 0) tno.Send("OnHUDText", Target.All, text, duration);
-		else OnHUDText(text, duration);
-	}
-
-	[RFC] protected void OnHUDText (string text, float duration)
-	{
-		if (isCloseToPlayer) UIStatusBar.Show(text, duration > 0f ? duration : 3f);
-	}
-
-	/// <summary>
 	/// Called every frame while the object is being dragged into place.
 	/// </summary>
 
@@ -196,12 +122,6 @@ public class OutpostObject : FactionObject
 	protected virtual void OnOutpostChanged () { }
 
 	/// <summary>
-	/// The object's data has changed.
-	/// </summary>
-
-	protected virtual void OnSetData (DataNode data) { }
-
-	/// <summary>
 	/// A right-click shows the object's options, unless the player is fighting.
 	/// </summary>
 
@@ -210,23 +130,13 @@ public class OutpostObject : FactionObject
 		if (UICamera.currentTouchID == -2 && !MyPlayer.isInCombat) UIOptionsWindow.Show(gameObject);
 	}
 
+	/// <summary>
+	/// The object starts with the data it was created with.
+	/// </summary>
+
 	public override void OnStart ()
 	{
 		base.OnStart();
 		if (tno != null) OnSetData(tno.dataNode);
 	}
-
-	protected override void OnEnable ()
-	{
-		base.OnEnable();
-		if (tno != null) tno.onDataChanged += OnSetData;
-	}
-
-	protected override void OnDisable ()
-	{
-		if (tno != null) tno.onDataChanged -= OnSetData;
-		base.OnDisable();
-	}
-
-	protected virtual void OnDestroy () { }
 }
