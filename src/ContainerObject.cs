@@ -1218,7 +1218,7 @@ public class ContainerObject : OutpostObject, IPoweredObject
 				{
 					fo.Set("stolen", TNManager.serverTime / 1000L);
 					fo.AdjustResource(capacity.name, -amount, true, true);
-					inv.AdjustResource(capacity.name, amount);
+					inv.AdjustResource(capacity.name, amount, true);
 				}
 			}
 		}

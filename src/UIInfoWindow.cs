@@ -31,7 +31,7 @@ public class UIInfoWindow : MonoBehaviour
 	/// Present a Yes/No prompt.
 	/// </summary>
 
-	static public void Show (string title, string content, TerrainBiome biome, System.Action accept, System.Action decline)
+	static public void Show (string title, string content, TerrainBiome biome, System.Action accept, System.Action decline = null)
 	{
 		// Calls made while the dialog object is disabled are dropped, and neither callback ever
 		// runs.
