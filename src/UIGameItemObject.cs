@@ -1,6 +1,6 @@
 /// <summary>
 /// The object the player is dragging out of the build menu to place it in the world, and how it is being placed.
-/// The build menu sets these while the drag lasts and clears them when the object is dropped.
+/// Whatever drags an object into place sets these while the drag lasts, and clears them once the object is dropped.
 /// </summary>
 
 static public class UIGameItemObject
