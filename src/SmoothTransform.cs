@@ -1,5 +1,4 @@
 using UnityEngine;
-using TNet;
 
 /// <summary>
 /// Moves the visible part of an object smoothly after its body, which moves in physics steps and network updates.
@@ -11,7 +10,7 @@ public class SmoothTransform : MonoBehaviour
 	[Tooltip("How quickly the transform catches up with the body, per second")]
 	public float speed = 20f;
 
-	[Tooltip("Farther than this from its place, the transform jumps there instead of easing in")]
+	[Tooltip("Farther than this from its place (after a teleport or a shift of the floating origin), the transform jumps there instead of easing in")]
 	public float snapDistance = 10f;
 
 	Transform mTrans;
@@ -41,7 +40,6 @@ public class SmoothTransform : MonoBehaviour
 	{
 		mPos = mTrans.position;
 		mRot = mTrans.rotation;
-		FloatingOrigin.onPreReposition += OnReposition;
 	}
 
 	/// <summary>
@@ -50,16 +48,9 @@ public class SmoothTransform : MonoBehaviour
 
 	void OnDisable ()
 	{
-		FloatingOrigin.onPreReposition -= OnReposition;
 		mTrans.localPosition = mLocalPos;
 		mTrans.localRotation = mLocalRot;
 	}
-
-	/// <summary>
-	/// The world moved under the floating origin: the smoothed pose moves with it.
-	/// </summary>
-
-	void OnReposition (Vector3D offset) { mPos = offset + mPos; }
 
 	void LateUpdate ()
 	{
