@@ -1,4 +1,3 @@
-using System.IO;
 using TNet;
 using UnityEngine;
 using Xunit;
@@ -16,6 +15,19 @@ public class FactionTests
 		go.AddComponent<AffectedByFloatingOrigin>();
 		ent.truePosition = pos;
 		return ent;
+	}
+
+	/// <summary>
+	/// Entities in a fresh scene, ten units apart along X.
+	/// </summary>
+
+	static ControllableEntity[] Entities (params string[] names)
+	{
+		UnityEngine.Host.Reset();
+		ControllableEntity[] list = new ControllableEntity[names.Length];
+		for (int i = 0; i < names.Length; ++i) list[i] = Entity(names[i], new Vector3D(i * 10.0, 0.0, 0.0));
+		UnityEngine.Host.Step();
+		return list;
 	}
 
 	[Fact]
@@ -56,11 +68,8 @@ public class FactionTests
 	[Fact]
 	public void ThreatsMakeTheEnemyAndWearOffOutOfCombat ()
 	{
-		UnityEngine.Host.Reset();
-		ControllableEntity me = Entity("Me", Vector3D.zero);
-		ControllableEntity a = Entity("A", new Vector3D(10.0, 0.0, 0.0));
-		ControllableEntity b = Entity("B", new Vector3D(20.0, 0.0, 0.0));
-		UnityEngine.Host.Step();
+		ControllableEntity[] ents = Entities("Me", "A", "B");
+		ControllableEntity me = ents[0], a = ents[1], b = ents[2];
 
 		me.AddThreat(a, 5.0, 2f);
 		me.AddThreat(b, 1.0, 10f);
@@ -82,11 +91,8 @@ public class FactionTests
 	[Fact]
 	public void TakingControlMovesThePlayerBetweenEntities ()
 	{
-		UnityEngine.Host.Reset();
-		ControllableEntity first = Entity("First", Vector3D.zero);
-		ControllableEntity second = Entity("Second", new Vector3D(5.0, 0.0, 0.0));
-		ControllableEntity carrier = Entity("Carrier", new Vector3D(50.0, 0.0, 0.0));
-		UnityEngine.Host.Step();
+		ControllableEntity[] ents = Entities("First", "Second", "Carrier");
+		ControllableEntity first = ents[0], second = ents[1], carrier = ents[2];
 		ControllableEntity told = null;
 		ControllableEntity.OnTakeControl callback = delegate (ControllableEntity e) { told = e; };
 		ControllableEntity.onTakeControl += callback;
@@ -160,15 +166,8 @@ public class FactionTests
 	public void RespawnPointsStayWithTheHostedWorld ()
 	{
 		UnityEngine.Host.Reset();
-		string dir = Path.Combine(Path.GetTempPath(), "FactionTests");
-		if (Directory.Exists(dir)) Directory.Delete(dir, true);
-		Directory.CreateDirectory(dir);
-		TNServerInstance.SetRootDirectory(dir);
-		TNServerInstance.Start("world.dat");
-		TNManager.Connect();
-		UnityEngine.Host.Step();
-		TNManager.JoinChannel(int.MaxValue, true);
-		UnityEngine.Host.Step();
+		string dir = NetTests.WorldFolder("respawn");
+		NetTests.Host(dir);
 
 		RespawnPoint.Create(new Vector3D(1000.0, 20.0, 0.0), 0, true);
 		RespawnPoint.Create(new Vector3D(100.0, 20.0, 0.0), 7, true);
@@ -180,11 +179,7 @@ public class FactionTests
 
 		// Hosted again, the world brings back the persistent points, and each player finds their faction's or no one's
 		UnityEngine.Host.Reset();
-		TNServerInstance.Start("world.dat");
-		TNManager.Connect();
-		UnityEngine.Host.Step();
-		TNManager.JoinChannel(int.MaxValue, true);
-		UnityEngine.Host.Step();
+		NetTests.Host(dir);
 		Assert.Equal(2, RespawnPoint.list.size);
 
 		Vector3D found;

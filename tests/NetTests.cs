@@ -6,7 +6,7 @@ using Xunit;
 // The game hosting its own world with the networking library's in-process server stand-in.
 public class NetTests
 {
-	static string WorldFolder (string name)
+	static internal string WorldFolder (string name)
 	{
 		string dir = Path.Combine(Path.GetTempPath(), "NetTests", name);
 		if (Directory.Exists(dir)) Directory.Delete(dir, true);
@@ -14,7 +14,7 @@ public class NetTests
 		return dir;
 	}
 
-	static void Host (string dir)
+	static internal void Host (string dir)
 	{
 		TNServerInstance.SetRootDirectory(dir);
 		TNServerInstance.Start("world.dat");
