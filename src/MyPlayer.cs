@@ -26,6 +26,12 @@ static public class MyPlayer
 	static public string name { get { return TNManager.playerName; } }
 
 	/// <summary>
+	/// Whether the player's own entity is fighting.
+	/// </summary>
+
+	static public bool isInCombat { get { ControllableEntity ent = ControllableEntity.mine; return ent != null && ent.isInCombat; } }
+
+	/// <summary>
 	/// Identifier of this machine, made once and kept in the player's preferences.
 	/// </summary>
 
