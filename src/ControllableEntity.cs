@@ -6,7 +6,7 @@ using TNet;
 /// It knows who is inside, whom it fights (its threat list) and its mass.
 /// </summary>
 
-public class ControllableEntity : FactionObject
+public partial class ControllableEntity : FactionObject
 {
 	/// <summary>
 	/// How an entity behaves in combat.
@@ -30,6 +30,12 @@ public class ControllableEntity : FactionObject
 	/// </summary>
 
 	public delegate void OnTakeControl (ControllableEntity ent);
+
+	/// <summary>
+	/// Notification of the entity entering or leaving combat.
+	/// </summary>
+
+	public delegate void OnCombatChange (bool inCombat);
 
 	/// <summary>
 	/// All active controllable entities.
@@ -94,6 +100,12 @@ public class ControllableEntity : FactionObject
 	/// </summary>
 
 	[System.NonSerialized] public System.Action onDataChanged;
+
+	/// <summary>
+	/// Called when the entity enters or leaves combat.
+	/// </summary>
+
+	[System.NonSerialized] public OnCombatChange onCombatChange;
 
 	/// <summary>
 	/// While set, the entity takes no damage.
@@ -290,10 +302,14 @@ public class ControllableEntity : FactionObject
 	}
 
 	/// <summary>
-	/// Whether the specified entity is on this one's threat list.
+	/// Whether the specified entity is on this one's threat list with at least the given threat.
 	/// </summary>
 
-	public bool ThreatListContains (ControllableEntity ent) { return GetThreatEntry(ent) != null; }
+	public bool ThreatListContains (ControllableEntity ent, double minThreat = 0.0)
+	{
+		ThreatListEntry te = GetThreatEntry(ent);
+		return te != null && te.amount >= minThreat;
+	}
 
 	ThreatListEntry GetThreatEntry (ControllableEntity ent)
 	{
@@ -442,14 +458,26 @@ public class ControllableEntity : FactionObject
 	public void RecalculateCenterOfMass ()
 	{
 		mCenterOfMassChanged = false;
-		if (rb != null) mRb.centerOfMass = mBaseCenterOfMass;
+		Vector3 com = mBaseCenterOfMass;
+		AddLoadCenterOfMass(ref com);
+		if (rb != null) mRb.centerOfMass = com;
 	}
 
 	void RecalculateMass ()
 	{
 		mMassChanged = false;
-		if (rb != null) mRb.mass = selfMass;
+		double kg = baseMass;
+		AddLoadMass(ref kg);
+		if (rb != null) mRb.mass = (float)(kg * 0.001);
 	}
+
+	// The parts', cargo's, buffs' and faction's side of the entity (ControllableEntity.Knot.cs, kept apart until the classes it uses come into the build)
+	partial void StartKnot ();
+	partial void UpdateKnot (float delta);
+	partial void InfrequentUpdateKnot (float delta);
+	partial void DestroyKnot ();
+	partial void AddLoadMass (ref double kg);
+	partial void AddLoadCenterOfMass (ref Vector3 com);
 
 	/// <summary>
 	/// Remember the entity's own mass, centre of mass and size.
@@ -469,6 +497,7 @@ public class ControllableEntity : FactionObject
 			for (int i = 1; i < cols.Length; ++i) b.Encapsulate(cols[i].bounds);
 			mBoundsRadius = b.extents.magnitude;
 		}
+		StartKnot();
 		MarkMassAsChanged();
 	}
 
@@ -476,7 +505,6 @@ public class ControllableEntity : FactionObject
 	{
 		base.OnEnable();
 		list.Add(this);
-		if (tno != null) tno.onDataChanged += OnSetData;
 		mLastInfrequent = Time.time;
 		InvokeRepeating("InfrequentUpdate", Random.value, 1f);
 	}
@@ -484,7 +512,6 @@ public class ControllableEntity : FactionObject
 	protected override void OnDisable ()
 	{
 		CancelInvoke("InfrequentUpdate");
-		if (tno != null) tno.onDataChanged -= OnSetData;
 		list.Remove(this);
 		base.OnDisable();
 	}
@@ -493,10 +520,11 @@ public class ControllableEntity : FactionObject
 	/// The entity is gone: the local player no longer has it.
 	/// </summary>
 
-	protected virtual void OnDestroy ()
+	protected override void OnDestroy ()
 	{
 		if (mine == this) mine = null;
 		if (playerTargetLock == this) playerTargetLock = null;
+		DestroyKnot();
 
 		if (controlled == this)
 		{
@@ -509,7 +537,7 @@ public class ControllableEntity : FactionObject
 	/// The entity's data changed.
 	/// </summary>
 
-	protected virtual void OnSetData (DataNode data) { if (onDataChanged != null) onDataChanged(); }
+	protected override void OnSetData (DataNode data) { if (onDataChanged != null) onDataChanged(); }
 
 	protected virtual void Update () { DoFrequentUpdate(); }
 
@@ -519,6 +547,7 @@ public class ControllableEntity : FactionObject
 
 	protected void DoFrequentUpdate ()
 	{
+		UpdateKnot(Time.deltaTime);
 		if (mMassChanged) RecalculateMass();
 		if (mCenterOfMassChanged) RecalculateCenterOfMass();
 	}
@@ -542,14 +571,19 @@ public class ControllableEntity : FactionObject
 		}
 
 		if (threatList.size == 0) SetCombat(false);
+		InfrequentUpdateKnot(delta);
 	}
 
 	void SetCombat (bool val)
 	{
 		if (mInCombat == val) return;
-		mInCombat = val;
-		if (isMine && tno != null && tno.canSend) tno.Send("OnCombat", Target.Others, val);
+		OnSetCombat(val);
+		if (isMine && tno != null && tno.canSend) tno.Send("OnSetCombat", Target.Others, val);
 	}
 
-	[RFC] protected void OnCombat (bool val) { mInCombat = val; }
+	[RFC] protected void OnSetCombat (bool val)
+	{
+		mInCombat = val;
+		if (onCombatChange != null) onCombatChange(val);
+	}
 }

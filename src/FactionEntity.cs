@@ -6,7 +6,7 @@ using TNet;
 /// It knows where it truly is (in double precision, through the floating origin), whose it is and the colours it wears.
 /// </summary>
 
-public class FactionEntity : TNBehaviour
+public partial class FactionEntity : TNBehaviour
 {
 	[System.NonSerialized] protected Transform mTrans;
 	[System.NonSerialized] protected GameObject mGo;

@@ -7,7 +7,7 @@ using TNet;
 /// </summary>
 
 [RequireComponent(typeof(TNObject))]
-public class FactionObject : FactionEntity
+public partial class FactionObject : FactionEntity
 {
 	/// <summary>
 	/// All active faction objects.
@@ -24,6 +24,9 @@ public class FactionObject : FactionEntity
 	[Tooltip("Height above the object's origin at which its name is shown on the HUD")]
 	public float nameHudHeight = 3f;
 
+	[Tooltip("Hit points of the object in full condition, before the server's health scale")]
+	public double baseHP = 100.0;
+
 	/// <summary>
 	/// Condition of the object, from 0 (destroyed) to 1 (intact).
 	/// </summary>
@@ -35,6 +38,8 @@ public class FactionObject : FactionEntity
 	/// </summary>
 
 	[System.NonSerialized] protected double mBaseMass = 0.0;
+
+	[System.NonSerialized] Drararix.TriggerListener mTriggers;
 
 	/// <summary>
 	/// Find an active faction object by its ID.
@@ -108,6 +113,37 @@ public class FactionObject : FactionEntity
 	public virtual bool isActive { get { return !isDestroyed && isActiveAndEnabled; } }
 
 	/// <summary>
+	/// Player who simulates the object and receives the requests made to it.
+	/// </summary>
+
+	public Player owner { get { return (tno != null) ? tno.owner : TNManager.player; } }
+
+	/// <summary>
+	/// ID of the player who simulates the object.
+	/// </summary>
+
+	public int ownerID { get { return (tno != null) ? tno.ownerID : TNManager.playerID; } }
+
+	/// <summary>
+	/// Whether the local player's entity is close enough to use this object (its own entity always is).
+	/// </summary>
+
+	public virtual bool isCloseToPlayer
+	{
+		get
+		{
+			ControllableEntity mine = ControllableEntity.mine;
+			return mine != null && (mine == this || GetFlatSqrDistanceTo(mine.trans.position) < 900f);
+		}
+	}
+
+	/// <summary>
+	/// Number of other bodies touching the object's triggers.
+	/// </summary>
+
+	public int activeTriggerCount { get { if (mTrans == null) Cache(); return (mTriggers != null) ? mTriggers.triggerCount : 0; } }
+
+	/// <summary>
 	/// Mass of the object itself, in kilograms.
 	/// </summary>
 
@@ -119,7 +155,33 @@ public class FactionObject : FactionEntity
 
 	protected virtual void CalculateBaseMass () { if (rb != null) mBaseMass = mRb.mass * 1000.0; }
 
-	protected virtual void OnEnable () { list.Add(this); }
+	protected override void Cache ()
+	{
+		base.Cache();
+		mTriggers = GetComponent<Drararix.TriggerListener>();
+	}
 
-	protected virtual void OnDisable () { list.Remove(this); }
+	protected virtual void OnEnable ()
+	{
+		list.Add(this);
+		if (tno != null) tno.onDataChanged += OnSetData;
+	}
+
+	protected virtual void OnDisable ()
+	{
+		if (tno != null) tno.onDataChanged -= OnSetData;
+		list.Remove(this);
+	}
+
+	/// <summary>
+	/// The object is gone.
+	/// </summary>
+
+	protected virtual void OnDestroy () { }
+
+	/// <summary>
+	/// The object's data changed.
+	/// </summary>
+
+	protected virtual void OnSetData (DataNode data) { }
 }
