@@ -6,7 +6,7 @@ using TNet;
 /// achievements. Attach to an object of the first scene that is kept for the whole session.
 /// </summary>
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
 	/// <summary>
 	/// Version of this build: major * 10000 + minor * 100 + build.
@@ -197,9 +197,13 @@ public class Game : MonoBehaviour
 	{
 		if (HasAchievement(name)) return false;
 		PlayerPrefs.SetInt("Achievement " + name, 1);
+		UnlockOnSteam(name, sync);
 		UIAchievement.Unlock(name);
 		return true;
 	}
+
+	// The achievement is unlocked on Steam too, when it is active (Game.Knot.cs, kept apart until Steam comes into the build)
+	static partial void UnlockOnSteam (string name, bool sync);
 
 	/// <summary>
 	/// Report tampering detected by the caller to the server's log. Returns 'true' so it can end a check.
