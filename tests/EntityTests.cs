@@ -1,0 +1,209 @@
+using System.Threading;
+using TNet;
+using UnityEngine;
+using Xunit;
+
+// The game's units in a world: damage and destruction, buffs, faction reactions and local wars, radars, entities kept
+// with the hosted world, and the Steam gate. They use the classes of the knot and come into the test build with it.
+public class EntityTests
+{
+	/// <summary>
+	/// Inactive prefab of an entity: a network object with a kinematic body.
+	/// </summary>
+
+	static GameObject Prefab (string name)
+	{
+		GameObject go = new GameObject(name);
+		go.SetActive(false);
+		go.AddComponent<TNObject>();
+		go.AddComponent<Rigidbody>().isKinematic = true;
+		go.AddComponent<ControllableEntity>();
+		return go;
+	}
+
+	/// <summary>
+	/// Entity of the faction placed in the scene, X units along the X axis.
+	/// </summary>
+
+	static ControllableEntity Entity (GameFaction fac, float x)
+	{
+		GameObject go = new GameObject("Entity " + x);
+		go.transform.position = new Vector3(x, 0f, 0f);
+		go.AddComponent<TNObject>().dataNode = new DataNode("data");
+		go.AddComponent<Rigidbody>().isKinematic = true;
+		ControllableEntity ent = go.AddComponent<ControllableEntity>();
+		if (fac != null) ent.tno.dataNode.SetChild("faction", fac.uid);
+		return ent;
+	}
+
+	static GameFaction Faction (string name, bool hostile)
+	{
+		DataNode data = new DataNode("Version", Game.version);
+		data.SetChild("hostile", hostile);
+		GameFaction.Create(name, false, data);
+		UnityEngine.Host.Step();
+		return GameFaction.Find(name);
+	}
+
+	/// <summary>
+	/// Host a world in the folder; the entities created go to its channel as to an instance's.
+	/// </summary>
+
+	static void Host (string dir, UnityTools.LoadPrefabFunction prefabs)
+	{
+		UnityEngine.Host.Reset();
+		UnityTools.onLoadPrefab = prefabs;
+		NetTests.Host(dir);
+		WorldGenerator.instanceID = int.MaxValue;
+	}
+
+	static void Stop ()
+	{
+		WorldGenerator.instanceID = 0;
+		UnityTools.onLoadPrefab = null;
+		TNServerInstance.Stop();
+	}
+
+	static ControllableEntity Find (string name)
+	{
+		for (int i = 0; i < ControllableEntity.list.size; ++i)
+			if (ControllableEntity.list.buffer[i].name == name) return ControllableEntity.list.buffer[i];
+		return null;
+	}
+
+	[Fact]
+	public void DamageTakesTheShieldsFirstThenTheHullAndLeavesTheWreck ()
+	{
+		Host(NetTests.WorldFolder("damage"), delegate (string path)
+		{
+			GameObject go = Prefab(path);
+			if (path != "Rover") return go;
+
+			GameObject part = new GameObject("Part Shield");
+			part.SetActive(false);
+			part.AddComponent<VehicleShieldTurret>().powerPerSecond = 0.0;
+			GameObject ap = new GameObject("ap0");
+			ap.transform.parent = go.transform;
+			ap.AddComponent<VehicleAttachmentPoint>().defaultAttachment0 = part;
+			go.GetComponent<ControllableEntity>().wreckReplacement = "Rover Wreck";
+			return go;
+		});
+
+		try
+		{
+			ControllableEntity.Create("Rover", Vector3D.zero, Quaternion.identity);
+			UnityEngine.Host.Run(2);
+			ControllableEntity ent = Find("Rover");
+			double hull = ent.currentHP, shield = ent.GetShieldHP(true).y;
+			Assert.True(shield > 0.0);
+
+			ent.ApplyDamage(shield, DamageResistance.DamageType.Kinetic);
+			Assert.Equal(hull, ent.currentHP);
+			Assert.Equal(0.0, ent.GetShieldHP(true).y, 3);
+
+			ent.ApplyDamage(hull * 0.5, DamageResistance.DamageType.Kinetic);
+			Assert.Equal(0.5f, ent.condition, 3);
+			ent.ApplyDamage(hull, DamageResistance.DamageType.Kinetic);
+			Assert.True(ent.isDestroyed);
+			UnityEngine.Host.Run(3);
+			Assert.Null(Find("Rover"));
+			Assert.NotNull(Find("Rover Wreck"));
+		}
+		finally { Stop(); }
+	}
+
+	[Fact]
+	public void InvulnerabilityKeepsDamageOffUntilItsTimeIsUp ()
+	{
+		UnityEngine.Host.Reset();
+		ControllableEntity ent = Entity(null, 0f);
+		UnityEngine.Host.Step();
+		double full = ent.currentHP;
+
+		ent.AddBuff("BuffInv", 0.2f, null);
+		ent.ApplyDamage(50.0, DamageResistance.DamageType.Kinetic);
+		Assert.Equal(full, ent.currentHP);
+
+		Thread.Sleep(300);
+		UnityEngine.Host.Step();
+		Assert.Null(ent.GetBuff("BuffInv"));
+		ent.ApplyDamage(50.0, DamageResistance.DamageType.Kinetic);
+		Assert.Equal(full - 50.0, ent.currentHP, 3);
+	}
+
+	[Fact]
+	public void FactionsDecideHostilityAndALocalWarOverridesItUntilItEnds ()
+	{
+		Host(NetTests.WorldFolder("reactions"), null);
+
+		try
+		{
+			GameFaction traders = Faction("Traders", false), miners = Faction("Miners", false), raiders = Faction("Raiders", true);
+			ControllableEntity a = Entity(traders, 0f), b = Entity(miners, 10f), r = Entity(raiders, 20f);
+			Assert.Equal(GameFaction.Reaction.Neutral, a.GetReaction(b));
+			Assert.Equal(GameFaction.Reaction.Hostile, a.GetReaction(r));
+
+			// Attacked, the traders go to war with the miners for a while
+			a.ApplyDamage(10.0, DamageResistance.DamageType.Kinetic, b);
+			UnityEngine.Host.Step();
+			Assert.Equal(GameFaction.Reaction.Hostile, b.GetReaction(a));
+			Assert.True(a.ThreatListContains(b));
+
+			UnityEngine.Host.Run(60 * 23);
+			Assert.Equal(GameFaction.Reaction.Neutral, a.GetReaction(b));
+		}
+		finally { Stop(); }
+	}
+
+	[Fact]
+	public void RadarListsTheHostilesInItsRangeAndNoOthers ()
+	{
+		Host(NetTests.WorldFolder("radar"), null);
+
+		try
+		{
+			GameFaction scouts = Faction("Scouts", false), raiders = Faction("Raiders", true);
+			ControllableEntity me = Entity(scouts, 0f), near = Entity(raiders, 60f), friend = Entity(scouts, 40f);
+			Entity(raiders, 160f);
+			Radar radar = me.gameObject.AddComponent<Radar>();
+			UnityEngine.Host.Run(90);
+
+			Assert.Equal(new FactionObject[] { near }, radar.hostileList.ToArray());
+			Assert.Equal(new FactionObject[] { friend }, radar.alliedList.ToArray());
+		}
+		finally { Stop(); }
+	}
+
+	[Fact]
+	public void CreatedEntityIsFoundAgainWhenTheWorldIsHostedAgain ()
+	{
+		string dir = NetTests.WorldFolder("entity");
+		Host(dir, Prefab);
+
+		try
+		{
+			ControllableEntity.Create("Rover", new Vector3D(10.0, 0.0, 20.0), Quaternion.identity, delegate (DataNode data) { data.SetChild("name", "Red"); });
+			UnityEngine.Host.Step();
+			Assert.Equal("Red", Find("Rover").visibleName);
+			TNManager.Disconnect();
+			TNServerInstance.Stop();
+
+			Host(dir, Prefab);
+			ControllableEntity ent = Find("Rover");
+			Assert.Equal("Red", ent.visibleName);
+			Assert.Equal(20.0, ent.truePosition.z, 3);
+		}
+		finally { Stop(); }
+	}
+
+	[Fact]
+	public void SteamWithoutItsClientStaysInactiveAndRefusesTheLicence ()
+	{
+		UnityEngine.Host.Reset();
+		new GameObject("Steam").AddComponent<Steam>();
+		UnityEngine.Host.Step();
+
+		Assert.False(Steam.isActive);
+		Assert.False(Steam.hasValidLicense);
+	}
+}
