@@ -354,7 +354,15 @@ public partial class FactionObject
 		double after = MathD.Clamp(before + change, 0.0, max);
 		if (after == before) return;
 
-		if (onConditionChange != null) onConditionChange(before, after, max, false);
+		if (onConditionChange != null)
+		{
+			onConditionChange(before, after, max, false);
+
+			// A handler may have changed the hit points meanwhile (healing on the brink): the change applies to what it left
+			double now = mPercentHP * max;
+			if (now != before) after = MathD.Clamp(now + change, 0.0, max);
+		}
+
 		if (tno != null && tno.uid != 0) tno.Send("SetHP", Target.AllSaved, after / max, srcID);
 		else SetHP(after / max, srcID);
 	}
