@@ -1,5 +1,4 @@
 using UnityEngine;
-using Drararix.Grass;
 using Random = System.Random;
 using TNet;
 using System;

@@ -4,8 +4,9 @@ using TNet;
 
 /// <summary>
 /// Generates the world from its seeded configuration and keeps what goes with it: the seed the server's world
-/// was generated with, the world map's texture, and the instance the player may be in (a channel of its own,
-/// such as a simulation, that the player leaves to return to the open world).
+/// was generated with, the biomes (the TerrainBiomes on the generator's children, picked by the world's climate),
+/// the world map's texture, and the instance the player may be in (a channel of its own, such as a simulation,
+/// that the player leaves to return to the open world).
 /// </summary>
 
 public class WorldGenerator : MonoBehaviour
@@ -94,6 +95,21 @@ public class WorldGenerator : MonoBehaviour
 
 	[NonSerialized] static public Action onLeaveInstance;
 
+	/// <summary>
+	/// Quest of the current instance, which it registers when it starts.
+	/// </summary>
+
+	[NonSerialized] static public QuestInstBase instanceQuest;
+
+	/// <summary>
+	/// The world's biomes, one on each of the generator's children.
+	/// </summary>
+
+	[NonSerialized] public TNet.List<TerrainBiome> biomes = new TNet.List<TerrainBiome>();
+
+	// How many units the biomes raise the lowlands (see BiomeContributions.GetWorldHeight)
+	const float relief = 4f;
+
 	[NonSerialized] TNet.List<Map> mMaps = new TNet.List<Map>();
 	[NonSerialized] int mRequest = 0;
 
@@ -123,6 +139,28 @@ public class WorldGenerator : MonoBehaviour
 	public Vector2 mapSize { get { return configuration.size; } }
 
 	/// <summary>
+	/// Biome contributing the most where the player is.
+	/// </summary>
+
+	public TerrainBiome dominantBiome { get { return ProceduralTerrain.currentBiomes.GetMostSignificant().biome; } }
+
+	/// <summary>
+	/// Night (X) and day (Y) temperature where the player is, in Kelvin: the biomes' ranges weighted by their
+	/// contributions.
+	/// </summary>
+
+	public Vector2 temperatureRange
+	{
+		get
+		{
+			BiomeContributions bc = ProceduralTerrain.currentBiomes;
+			Vector2 range = Vector2.zero;
+			for (int i = 0, imax = bc.Count; i < imax; ++i) range += bc[i].biome.temperatureRange * bc[i].contribution;
+			return range + new Vector2(273.15f, 273.15f);
+		}
+	}
+
+	/// <summary>
 	/// Whether a world map texture is still being made.
 	/// </summary>
 
@@ -138,7 +176,18 @@ public class WorldGenerator : MonoBehaviour
 	void OnEnable ()
 	{
 		instance = this;
+		biomes.Clear();
+
+		foreach (Transform child in transform)
+		{
+			TerrainBiome b = child.GetComponent<TerrainBiome>();
+			if (b != null) biomes.Add(b);
+		}
+
+		ProceduralTerrain.sampleFunc = SampleTile;
 		TNManager.onSetServerData += OnSetServerData;
+		TNManager.onJoinChannel += OnJoinChannel;
+		GameChat.onMessage += OnCustomMsg;
 		if (TNManager.isConnected) OnSetServerData(null, null);
 	}
 
@@ -146,6 +195,8 @@ public class WorldGenerator : MonoBehaviour
 	{
 		if (instance == this) instance = null;
 		TNManager.onSetServerData -= OnSetServerData;
+		TNManager.onJoinChannel -= OnJoinChannel;
+		GameChat.onMessage -= OnCustomMsg;
 	}
 
 	/// <summary>
@@ -165,7 +216,94 @@ public class WorldGenerator : MonoBehaviour
 	public void Init ()
 	{
 		if (TNManager.isConnected && !isSeedLocked) Game.SetGlobal("seed", configuration.seed);
+		int seed = configuration.seed;
+
+		for (int i = 0; i < biomes.size; ++i)
+		{
+			TerrainBiome b = biomes.buffer[i];
+			b.Create(seed + b.seedOffset);
+			if (b.localizedBiomes == null) continue;
+
+			for (int l = 0; l < b.localizedBiomes.Length; ++l)
+			{
+				TerrainBiome lb = b.localizedBiomes[l].biome;
+				if (lb != null) lb.Create(seed + lb.seedOffset);
+			}
+		}
 		Clear();
+	}
+
+	/// <summary>
+	/// Sample the world at the specified position: the height is the ground's, in world units, and 'shore' is the
+	/// shore factor (below 0 under water, 1 inland). Altitude, temperature and precipitation are the climate (0 to 1)
+	/// that picks the biomes.
+	/// </summary>
+
+	public void SampleWorldHeight (double x, double z, out float height, out float shore, out float altitude,
+		out float temperature, out float precipitation, out BiomeContributions bc)
+	{
+		Sample(configuration, x, z, out height, out shore, out altitude, out temperature, out precipitation, out bc);
+		height = bc.GetWorldHeight(x, z, height, altitude, shore, relief);
+	}
+
+	/// <summary>
+	/// Sample the world as its map shows it: the same as SampleWorldHeight, but the height is the continent's
+	/// (-1 to 1, above 0 on land).
+	/// </summary>
+
+	public void SampleLocalHeight (float x, float z, out float height, out float shore, out float altitude,
+		out float temperature, out float precipitation, out BiomeContributions bc)
+	{
+		Sample(configuration, x, z, out height, out shore, out altitude, out temperature, out precipitation, out bc);
+	}
+
+	/// <summary>
+	/// The terrain tiles' sampling function (ProceduralTerrain.sampleFunc): height in world units.
+	/// </summary>
+
+	void SampleTile (double x, double z, out float height, out float shore, out float temperature,
+		out float precipitation, out BiomeContributions bc)
+	{
+		float altitude;
+		SampleWorldHeight(x, z, out height, out shore, out altitude, out temperature, out precipitation, out bc);
+	}
+
+	/// <summary>
+	/// Sample the terrain's climate at the specified position and pick the biomes that suit it: each biome's
+	/// requirements are a point in the climate's space (altitude, temperature and moisture, -1 to 1), and the
+	/// nearer the climate is to it, the more the biome contributes, so that biomes blend where their climates meet.
+	/// </summary>
+
+	void Sample (WorldTerrain cfg, double x, double z, out float height, out float shore, out float altitude,
+		out float temperature, out float precipitation, out BiomeContributions bc)
+	{
+		cfg.Sample(x, z, out height, out shore, out altitude, out temperature, out precipitation, cfg.size.y / 5000f);
+		bc = new BiomeContributions();
+		float a = altitude * 2f - 1f;
+		float t = temperature * 2f - 1f;
+		float m = precipitation * 2f - 1f;
+
+		for (int i = 0; i < biomes.size; ++i)
+		{
+			TerrainBiome b = biomes.buffer[i];
+			float da = b.altitude - a;
+			float dt = b.temperature - t;
+			float dm = b.moisture - m;
+			float d = da * da + dt * dt + dm * dm;
+			bc.Add(b, 1f / (d * d + 0.0001f));
+		}
+		bc.Normalize();
+	}
+
+	/// <summary>
+	/// Position on the world sphere (radius 1) of the specified world position. The world covers the sphere's
+	/// side 4, as the world map shows it.
+	/// </summary>
+
+	static public Vector3D ToSpherePos (double x, double z)
+	{
+		Vector2 size = configuration.size;
+		return QuadSphere.UVsToNormal(4, x / size.x + 0.5, z / size.y + 0.5);
 	}
 
 	/// <summary>
@@ -242,9 +380,11 @@ public class WorldGenerator : MonoBehaviour
 	/// Fill the map's rows from y0 to y1 (worker thread). The map spans the world, its center in the middle.
 	/// </summary>
 
-	static void Fill (WorldTerrain terrain, Color32[] pixels, int width, int height, int y0, int y1)
+	void Fill (WorldTerrain terrain, Color32[] pixels, int width, int height, int y0, int y1)
 	{
 		Vector2 size = terrain.size;
+		float h, shore, altitude, temperature, precipitation;
+		BiomeContributions bc;
 
 		for (int y = y0; y < y1; ++y)
 		{
@@ -253,19 +393,29 @@ public class WorldGenerator : MonoBehaviour
 			for (int x = 0; x < width; ++x)
 			{
 				double wx = ((x + 0.5) / width - 0.5) * size.x;
-				pixels[y * width + x] = GetMapColor(terrain.GetHeight(wx, z));
+				Sample(terrain, wx, z, out h, out shore, out altitude, out temperature, out precipitation, out bc);
+				pixels[y * width + x] = GetMapColor(h, bc);
 			}
 		}
 	}
 
 	/// <summary>
-	/// Color of the map for the specified height: the sea darkens with depth, land brightens with altitude.
+	/// Color of the map for the specified height: the sea darkens with depth; land takes its biomes' map colors
+	/// (gray without biomes), brightening with altitude.
 	/// </summary>
 
-	static Color32 GetMapColor (float height)
+	static Color32 GetMapColor (float height, BiomeContributions bc)
 	{
 		if (height < 0f) return Color.Lerp(new Color(0.18f, 0.35f, 0.52f), new Color(0.03f, 0.08f, 0.2f), -height);
-		return Color.Lerp(new Color(0.4f, 0.4f, 0.38f), Color.white, height);
+		Color land = new Color(0.4f, 0.4f, 0.38f);
+
+		if (bc.Count != 0)
+		{
+			land = Color.clear;
+			for (int i = 0, imax = bc.Count; i < imax; ++i) land += bc[i].biome.mapColor * bc[i].contribution;
+		}
+		land.a = 1f;
+		return Color.Lerp(land, Color.white, height);
 	}
 
 	/// <summary>
@@ -305,7 +455,84 @@ public class WorldGenerator : MonoBehaviour
 		instanceIsFinished = false;
 		instanceFailed = false;
 
+		InstancePlayerRecord.DoFinalSync();
 		if (TNManager.IsInChannel(id, true)) TNManager.LeaveChannel(id);
+		if (TNManager.isConnected) TNManager.SetPlayerData("inst", 0);
+		InstancePlayerRecord.OnLeaveInstance();
 		if (onLeaveInstance != null) onLeaveInstance();
+	}
+
+	/// <summary>
+	/// Join the specified instance, leaving the current one first. Its kind and tier are its channel's data.
+	/// </summary>
+
+	static void JoinInstance (int id)
+	{
+		LeaveInstance();
+		instanceID = id;
+		TNManager.SetPlayerData("inst", id);
+		TNManager.JoinChannel(id, true);
+	}
+
+	/// <summary>
+	/// Once in the instance's channel, take its kind and tier and start tracking the player's statistics there.
+	/// </summary>
+
+	void OnJoinChannel (int channelID, bool success, string message)
+	{
+		if (channelID != instanceID || instanceID == 0) return;
+
+		if (!success)
+		{
+			LeaveInstance();
+			return;
+		}
+
+		instanceType = (InstanceType)TNManager.GetChannelData<int>(channelID, "type");
+		instanceTier = TNManager.GetChannelData<int>(channelID, "tier");
+		InstancePlayerRecord.OnJoinInstance();
+	}
+
+	/// <summary>
+	/// Invite the specified player to the instance the local player is in.
+	/// </summary>
+
+	static public void InvitePlayerToInstance (Player player)
+	{
+		if (instanceID != 0) GameChat.Send("instInvite", player.name, GameChat.MessageType.Custom);
+	}
+
+	/// <summary>
+	/// Send the specified player out of the instance the local player hosts.
+	/// </summary>
+
+	static public void KickPlayerFromInstance (string playerName)
+	{
+		if (instanceID != 0 && TNManager.IsHosting(instanceID))
+			GameChat.Send("instKick", playerName, GameChat.MessageType.Custom);
+	}
+
+	/// <summary>
+	/// An invitation to another player's instance (the instance they are in), or a kick from the host of ours.
+	/// </summary>
+
+	static void OnCustomMsg (int playerID, string playerName, string pmName, string text, GameChat.MessageType type)
+	{
+		if (type != GameChat.MessageType.Custom) return;
+		Player sender = TNManager.GetPlayer(playerID);
+		if (sender == null) return;
+		int inst = sender.Get<int>("inst");
+
+		if (text == "instInvite")
+		{
+			if (inst == 0 || inst == instanceID || UIGameChat.IsIgnoring(sender.name)) return;
+
+			GameWindows.ShowDialog(Localization.Get("InviteInst"), Localization.Format("InstInvite", sender.name),
+				delegate () { JoinInstance(inst); }, null);
+		}
+		else if (text == "instKick")
+		{
+			if (instanceID != 0 && inst == instanceID && TNManager.GetHost(instanceID) == sender) LeaveInstance();
+		}
 	}
 }

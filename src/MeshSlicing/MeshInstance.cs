@@ -1,4 +1,5 @@
 using UnityEngine;
+using TNet;
 
 namespace MeshSlicing
 {
@@ -10,10 +11,35 @@ namespace MeshSlicing
 	public class MeshInstance : MeshData
 	{
 		/// <summary>
-		/// Mesh the piece shows once it becomes a fragment.
+		/// Mesh the piece shows once it becomes a fragment: the original's for a piece that wasn't cut, else made from
+		/// the piece's data when first asked for (on the main thread).
 		/// </summary>
 
-		public Mesh mesh;
+		public Mesh mesh
+		{
+			get
+			{
+				if (mMesh == null && tris != null)
+				{
+					Vector3D[] vd = vertsD;
+					var v = new Vector3[vd.Length];
+					for (int i = 0; i < vd.Length; ++i) v[i] = vd[i];
+					mMesh = new Mesh();
+					mMesh.vertices = v;
+					if (norms != null && norms.Length == v.Length) mMesh.normals = norms;
+					if (tans != null && tans.Length == v.Length) mMesh.tangents = tans;
+					if (uv0 != null && uv0.Length == v.Length) mMesh.uv = uv0;
+					if (uv1 != null && uv1.Length == v.Length) mMesh.uv2 = uv1;
+					if (cols != null && cols.Length == v.Length) mMesh.colors32 = cols;
+					mMesh.triangles = tris;
+					mMesh.RecalculateBounds();
+				}
+				return mMesh;
+			}
+			set { mMesh = value; }
+		}
+
+		Mesh mMesh;
 		public Material material;
 
 		/// <summary>
@@ -35,5 +61,15 @@ namespace MeshSlicing
 		/// </summary>
 
 		public bool canHaveMeshCollider;
+
+		/// <summary>
+		/// Clear the piece's data, and the mesh made from it.
+		/// </summary>
+
+		public override void Clear ()
+		{
+			base.Clear();
+			mMesh = null;
+		}
 	}
 }

@@ -102,6 +102,150 @@ public class MergeMeshes : MonoBehaviour
 	static public int activeCount { get { return mActive; } }
 
 	/// <summary>
+	/// Called for each merged group once a merge is done.
+	/// </summary>
+
+	public delegate void OnFinishedMerging (MergeGroup group);
+
+	/// <summary>
+	/// Object copied under this one to show each merged mesh (it gets a mesh filter and renderer if it has none); without
+	/// it, a plain object is made.
+	/// </summary>
+
+	public GameObject prefab;
+
+	/// <summary>
+	/// Called for each merged group once a merge is done.
+	/// </summary>
+
+	[System.NonSerialized] public OnFinishedMerging onFinishedMerging;
+
+	[System.NonSerialized] TNet.List<MergeGroup> mGroups = new TNet.List<MergeGroup>();
+	[System.NonSerialized] bool mMerging = false;
+	[System.NonSerialized] int mRequest = 0;
+
+	/// <summary>
+	/// Whether no merge is in progress.
+	/// </summary>
+
+	public bool readyToMerge { get { return !mMerging; } }
+
+	/// <summary>
+	/// Merge the visible meshes under this object, one mesh per material, on a worker thread; the merged meshes show
+	/// under this object when done, and the originals' renderers are turned off if asked.
+	/// </summary>
+
+	public void Merge (bool hideOriginals)
+	{
+		CancelMerging();
+		var groups = new TNet.List<MergeGroup>();
+		var rens = GetComponentsInChildren<MeshRenderer>();
+		Matrix4x4 toLocal = transform.worldToLocalMatrix;
+
+		for (int i = 0; i < rens.Length; ++i)
+		{
+			var ren = rens[i];
+			var filter = ren.GetComponent<MeshFilter>();
+			if (!ren.enabled || !ren.gameObject.activeInHierarchy || filter == null || filter.sharedMesh == null) continue;
+
+			MergeGroup group = null;
+			for (int g = 0; g < groups.size; ++g) if (groups.buffer[g].mat == ren.sharedMaterial) group = groups.buffer[g];
+
+			if (group == null)
+			{
+				group = new MergeGroup();
+				group.mat = ren.sharedMaterial;
+				groups.Add(group);
+			}
+
+			var inst = new UnityObjectInstance();
+			inst.ren = ren;
+			inst.filter = filter;
+			inst.matrix = toLocal * ren.transform.localToWorldMatrix;
+			inst.prefabMeshData = GetPrefabData(filter.sharedMesh, true, false, true);
+			group.instances.Add(inst);
+		}
+
+		mMerging = true;
+		Interlocked.Increment(ref mActive);
+		int request = mRequest;
+		var results = new MeshData[groups.size];
+
+		TNet.WorkerThread.Create(delegate ()
+		{
+			for (int g = 0; g < groups.size; ++g)
+				results[g] = Merge(groups.buffer[g].instances.buffer, groups.buffer[g].instances.size, null, null, null);
+		},
+		delegate ()
+		{
+			if (request != mRequest) return;
+			mMerging = false;
+			Interlocked.Decrement(ref mActive);
+
+			for (int g = 0; g < groups.size; ++g)
+			{
+				var group = groups.buffer[g];
+				group.go = (prefab != null) ? Instantiate(prefab, transform) : CreateGO(gameObject, true, true, -1);
+				if (group.go.GetComponent<MeshFilter>() == null) group.go.AddComponent<MeshFilter>();
+				if (group.go.GetComponent<MeshRenderer>() == null) group.go.AddComponent<MeshRenderer>();
+				Show(group, results[g]);
+				mGroups.Add(group);
+
+				if (hideOriginals)
+					for (int b = 0; b < group.instances.size; ++b) group.instances.buffer[b].ren.enabled = false;
+				if (onFinishedMerging != null) onFinishedMerging(group);
+			}
+		});
+	}
+
+	/// <summary>
+	/// Stop the merge in progress; its result is dropped.
+	/// </summary>
+
+	public void CancelMerging ()
+	{
+		++mRequest;
+
+		if (mMerging)
+		{
+			mMerging = false;
+			Interlocked.Decrement(ref mActive);
+		}
+	}
+
+	/// <summary>
+	/// Remove the merged meshes and show the original ones again.
+	/// </summary>
+
+	public void Clear ()
+	{
+		for (int g = 0; g < mGroups.size; ++g)
+		{
+			var group = mGroups.buffer[g];
+			for (int b = 0; b < group.instances.size; ++b) if (group.instances.buffer[b].ren) group.instances.buffer[b].ren.enabled = true;
+		}
+		Release();
+	}
+
+	/// <summary>
+	/// Destroy the merged meshes and their objects.
+	/// </summary>
+
+	public void Release ()
+	{
+		for (int g = 0; g < mGroups.size; ++g)
+		{
+			var go = mGroups.buffer[g].go;
+			Destroy(go.GetComponent<MeshFilter>().sharedMesh);
+			go.SetActive(false);
+			Destroy(go);
+		}
+		mGroups.Clear();
+	}
+
+	void OnDestroy () { CancelMerging(); }
+
+	/// <summary>
 	/// Read the mesh's data for merging: positions, triangles, both UV sets, and optionally normals, tangents and colours.
 	/// Null when there is no mesh or it has no vertices.
 	/// </summary>
@@ -159,6 +303,17 @@ public class MergeMeshes : MonoBehaviour
 			data.bounds = CalculateBounds(data.verts);
 		}
 
+		Show(group, data);
+		if (release) group.instances.Clear();
+		Interlocked.Decrement(ref mActive);
+	}
+
+	/// <summary>
+	/// Show the merged data as group.go's mesh with the group's material.
+	/// </summary>
+
+	static void Show (MergeGroup group, MeshData data)
+	{
 		var mesh = new Mesh();
 		mesh.name = group.go.name;
 		mesh.vertices = data.verts;
@@ -173,8 +328,6 @@ public class MergeMeshes : MonoBehaviour
 		group.go.GetComponent<MeshFilter>().sharedMesh = mesh;
 		group.ren = group.go.GetComponent<Renderer>();
 		group.ren.sharedMaterial = group.mat;
-		if (release) group.instances.Clear();
-		Interlocked.Decrement(ref mActive);
 	}
 
 	/// <summary>

@@ -1,0 +1,93 @@
+using UnityEngine;
+using TNet;
+
+/// <summary>
+/// Places the world's natural resources: the resource nodes of each terrain patch (the abundant resources of its
+/// biomes), spawned once by the patch's host, and the buildings that grow on an outpost. Also gives how fast
+/// resources are extracted.
+/// </summary>
+
+static public class ResourceNodeSpawner
+{
+	// Nodes a patch may get, and the amounts they hold
+	const int maxNodesPerPatch = 2;
+	const double minAmount = 100000.0;
+	const double maxAmount = 5000000.0;
+
+	/// <summary>
+	/// Spawn the resource nodes of the patch, once per world: in the open world, by the patch's host, once in its
+	/// channel. Each node is an abundant resource of one of the biomes at a seeded spot of the patch, more likely
+	/// the more abundant it is. Returns false while the patch's channel is still being joined.
+	/// </summary>
+
+	static public bool SpawnNodes (Drararix.MeshTerrain.ColliderPatch patch)
+	{
+		int id = patch.id;
+		if (!TNManager.isConnected || WorldGenerator.instanceID != 0) return true;
+		if (!TNManager.IsInChannel(id)) return false;
+		if (!TNManager.IsHosting(id) || TNManager.GetChannelData<bool>(id, "res")) return true;
+		TNManager.SetChannelData(id, "res", true);
+
+		RandomGenerator rg = new RandomGenerator((uint)(WorldGenerator.configuration.seed ^ id));
+		float mult = GameServerConfig.resourcesMult;
+
+		for (int i = 0; i < maxNodesPerPatch; ++i)
+		{
+			double x = MathD.Lerp(patch.minX, patch.maxX, rg.Range(0.1f, 0.9f));
+			double z = MathD.Lerp(patch.minZ, patch.maxZ, rg.Range(0.1f, 0.9f));
+			float roll = rg.value;
+			float size = rg.value;
+			BiomeContribution bc = patch.data.SampleBiomes(x, z).GetMostSignificant();
+			if (bc.biome == null || bc.biome.abundant == null) continue;
+
+			for (int b = 0; b < bc.biome.abundant.Length; ++b)
+			{
+				TerrainBiome.AbundantRecord rec = bc.biome.abundant[b];
+
+				// The abundance is the chance of a node, and its size
+				if (roll < rec.rate * 0.25f)
+				{
+					double amount = MathD.Lerp(minAmount, maxAmount, size) * mult;
+					ResourceNode.Create(x, z, rec.name, amount, rec.rate, 0f);
+					break;
+				}
+				roll -= rec.rate * 0.25f;
+			}
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// Grow the listed buildings on the outpost: each child of the node is a prefab placed at an offset (X, Y, Z, and
+	/// its Y rotation in W) from the outpost, turned with it, on the ground plus the height offset.
+	/// </summary>
+
+	static public void GrowOutpost (FactionOutpost outpost, DataNode buildings, float heightOffset)
+	{
+		Vector3D pos = outpost.truePosition;
+		Quaternion rot = Quaternion.Euler(0f, outpost.trans.eulerAngles.y, 0f);
+		int channelID = outpost.tno.channelID;
+
+		for (int i = 0; i < buildings.children.size; ++i)
+		{
+			DataNode child = buildings.children.buffer[i];
+			Vector4 v = child.Get<Vector4>();
+			Vector3D p = pos + (Vector3D)(rot * new Vector3(v.x, 0f, v.z));
+			float y = (float)(Drararix.MeshTerrain.SampleHeight(p.x, p.z) - FloatingOrigin.positionOffset.y) + v.y + heightOffset;
+			PrefabManager.Create(channelID, child.name, p.x, y, p.z, rot * Quaternion.Euler(0f, v.w, 0f));
+		}
+	}
+
+	/// <summary>
+	/// How fast the named resource is extracted, up to the maximum: the server's extraction rate, faster for soft
+	/// materials (iron's hardness of 4 extracts at that rate, a hardness of 2 twice as fast).
+	/// </summary>
+
+	static public float GetExtractionRate (string resName, float max)
+	{
+		float rate = GameServerConfig.resExtractRate;
+		Compound c = Compound.Get(resName);
+		if (c != null && c.hardness > 0f) rate *= 4f / c.hardness;
+		return Mathf.Min(rate, max);
+	}
+}
