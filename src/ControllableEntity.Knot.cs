@@ -494,9 +494,9 @@ public partial class ControllableEntity
 		{
 			VehicleShieldTurret st = aps[i].functionalPart as VehicleShieldTurret;
 			if (st == null || (activeOnly && !st.isActivePoweredAndFunctional)) continue;
-			v.x += st.shieldRegen;
-			v.y += st.shieldHP;
-			v.z += st.maxShieldHP;
+			v.x += st.rechargePower * st.hpPerPower;
+			v.y += st.shields;
+			v.z += st.maxShields;
 		}
 		return v;
 	}
@@ -1347,6 +1347,15 @@ public partial class ControllableEntity
 	public void PlaySound (AudioClip clip, float volume = 1f)
 	{
 		if (clip != null) GameTools.PlaySound(clip, volume, 1f, trans.position, false);
+	}
+
+	/// <summary>
+	/// Play one of the sounds, chosen at random, where the entity is.
+	/// </summary>
+
+	public void PlaySound (AudioClip[] clips, float volume = 1f)
+	{
+		if (clips != null) GameTools.PlaySound(clips, volume, 1f, trans.position, false);
 	}
 
 	/// <summary>

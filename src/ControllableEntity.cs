@@ -128,6 +128,20 @@ public partial class ControllableEntity : FactionObject
 	static public new ControllableEntity Find (ulong uid) { return FactionObject.Find(uid) as ControllableEntity; }
 
 	/// <summary>
+	/// Find an active entity created from the named prefab.
+	/// </summary>
+
+	static public ControllableEntity Find (string prefabName)
+	{
+		for (int i = 0; i < list.size; ++i)
+		{
+			ControllableEntity ent = list.buffer[i];
+			if (ent.prefab == prefabName) return ent;
+		}
+		return null;
+	}
+
+	/// <summary>
 	/// Find the entity the specified player is in: only one they drive, or, if 'mustBeMain' is false, one they ride in too.
 	/// </summary>
 

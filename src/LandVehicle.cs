@@ -54,7 +54,7 @@ public class LandVehicle : Vehicle
 	/// Strength of the hydraulic jump, with the vehicle's modifiers.
 	/// </summary>
 
-	public float moddedHydraulicMult { get { return 1f + statModifiers.hydraulics; } }
+	public float moddedHydraulicMult { get { return 1f + statModifiers.GetValueOrDefault().hydraulics; } }
 
 	/// <summary>
 	/// Top speed the engine gave the vehicle on its last update.
@@ -200,7 +200,7 @@ public class LandVehicle : Vehicle
 		if (sus != null) mass = Mathf.Min(mass, sus.idealMass * idealMassMultiplier * moddedIdealMassMult);
 
 		float wheelTorque = torque * throttle * mass;
-		float friction = 1f + statModifiers.friction;
+		float friction = 1f + statModifiers.GetValueOrDefault().friction;
 		bool restoreAntiDrift = (mAntiDrift != null && mAntiDriftEnd < Time.time);
 
 		for (int i = 0; i < mWheels.Length; ++i)

@@ -314,6 +314,22 @@ public class Vehicle : ControllableEntity
 	public void SetMoveTarget (Vector3D pos) { Set("target", pos); }
 
 	/// <summary>
+	/// Stop heading for the position the vehicle was told to go to.
+	/// </summary>
+
+	public void ClearMoveTarget () { Set("target", null); }
+
+	/// <summary>
+	/// Make the specified true position the place the vehicle stays at, facing the direction.
+	/// </summary>
+
+	public void SetOrigin (Vector3D pos, Vector3 dir)
+	{
+		SetMoveTarget(pos);
+		if (rb != null) rb.rotation = Quaternion.LookRotation(dir, Game.upDirection);
+	}
+
+	/// <summary>
 	/// Part of the vehicle that is drawn smoothly after its body.
 	/// </summary>
 

@@ -20,6 +20,12 @@ public class UIEventListener : MonoBehaviour
 	public FloatDelegate onScroll;
 	public VectorDelegate onDrag;
 
+	/// <summary>
+	/// Whether events need an active collider on the object (the host's clicks reach the object either way).
+	/// </summary>
+
+	public bool needsActiveCollider = true;
+
 	void OnClick () { if (onClick != null) onClick(gameObject); }
 	void OnHover (bool isOver) { if (onHover != null) onHover(gameObject, isOver); }
 	void OnPress (bool isPressed) { if (onPress != null) onPress(gameObject, isPressed); }

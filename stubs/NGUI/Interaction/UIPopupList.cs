@@ -53,6 +53,7 @@ public class UIPopupList : MonoBehaviour
 	/// </summary>
 
 	public List<object> itemData = new List<object>();
+	[System.NonSerialized] List<EventDelegate.Callback> mCallbacks = new List<EventDelegate.Callback>();
 
 	/// <summary>
 	/// Whether the items are shown localized.
@@ -103,6 +104,7 @@ public class UIPopupList : MonoBehaviour
 	{
 		items.Clear();
 		itemData.Clear();
+		mCallbacks.Clear();
 	}
 
 	/// <summary>
@@ -117,8 +119,18 @@ public class UIPopupList : MonoBehaviour
 
 	public void AddItem (string text, object data)
 	{
+		AddItem(text, data, data as EventDelegate.Callback);
+	}
+
+	/// <summary>
+	/// Add an item with data that runs the callback when chosen.
+	/// </summary>
+
+	public void AddItem (string text, object data, EventDelegate.Callback del)
+	{
 		items.Add(text);
 		itemData.Add(data);
+		mCallbacks.Add(del);
 	}
 
 	/// <summary>
@@ -167,7 +179,7 @@ public class UIPopupList : MonoBehaviour
 		UIPopupList prev = current;
 		current = this;
 		EventDelegate.Execute(onChange);
-		EventDelegate.Callback cb = data as EventDelegate.Callback;
+		EventDelegate.Callback cb = (mIndex >= 0 && mIndex < mCallbacks.Count) ? mCallbacks[mIndex] : null;
 		if (cb != null) cb();
 		current = prev;
 	}

@@ -57,10 +57,14 @@ namespace TNet
 		public bool hasBeenDestroyed { get { return mDestroyed; } }
 
 		/// <summary>
-		/// Whether the local player owns the object (local objects are always its own).
+		/// Whether the local player owns the object (local objects are always its own). Setting it to true takes the object over.
 		/// </summary>
 
-		public bool isMine { get { return mUID == 0 || !TNManager.isConnected || mOwnerID == TNManager.playerID; } }
+		public bool isMine
+		{
+			get { return mUID == 0 || !TNManager.isConnected || mOwnerID == TNManager.playerID; }
+			set { if (value) owner = TNManager.player; }
+		}
 
 		/// <summary>
 		/// Whether calls can be sent: connected, in the object's channel and the object not destroyed.
@@ -175,6 +179,7 @@ namespace TNet
 		}
 
 		public void Send (string rfcName, int playerID, params object[] objs) { Send(rfcName, TNManager.GetPlayer(playerID), objs); }
+		public void Send (string rfcName, string playerName, params object[] objs) { Send(rfcName, TNManager.FindPlayer(playerName), objs); }
 
 		void Send (int id, string name, Target target, object[] objs)
 		{

@@ -63,12 +63,14 @@ public class List<T> : IEnumerable<T>
 	}
 
 	/// <summary>
-	/// Adds the item; when 'unique' is set, only if the list does not already contain it.
+	/// Adds the item; when 'unique' is set, only if the list does not already contain it. Returns whether it was added.
 	/// </summary>
 
-	public void Add (T item, bool unique)
+	public bool Add (T item, bool unique)
 	{
-		if (!unique || !Contains(item)) Add(item);
+		if (unique && Contains(item)) return false;
+		Add(item);
+		return true;
 	}
 
 	/// <summary>
