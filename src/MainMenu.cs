@@ -42,7 +42,7 @@ public class MainMenu : MonoBehaviour
     public UIButton directConnect;
     public UIButton onlineButton;
 
-	void OnEnable () { TNManager.onDisconnect += OnNetworkDisconnect; }
+	void OnEnable () { TNManager.onDisconnect += OnNetworkDisconnect; TNManager.onConnect += OnNetworkConnect; }
 
     IEnumerator Start ()
     {
@@ -195,7 +195,7 @@ public class MainMenu : MonoBehaviour
         }
     }
 
-	void OnDisable () { TNManager.onDisconnect -= OnNetworkDisconnect; }
+	void OnDisable () { TNManager.onDisconnect -= OnNetworkDisconnect; TNManager.onConnect -= OnNetworkConnect; }
 
     /// <summary>
     /// Names cannot include symbols that cannot be found in the font.
@@ -420,4 +420,22 @@ public class MainMenu : MonoBehaviour
     /// Cancels a pending delayed join once the connection drops.
     /// </summary>
     void OnNetworkDisconnect () { CancelInvoke("JoinAfterLoad"); }
+
+    /// <summary>
+    /// A successful connection joins the world channel.
+    /// </summary>
+    void OnNetworkConnect (bool success, string message) { if (success) JoinAfterLoad(); }
+
+    /// <summary>
+    /// Join the world channel, which IntroWorldMap and IntroTutorial wait for, once the prefabs have loaded, loading
+    /// the alternate scene when one was set (it is used once), else the world map.
+    /// </summary>
+    [DoNotObfuscate]
+    void JoinAfterLoad ()
+    {
+        if (!PrefabManager.finishedLoading) { Invoke("JoinAfterLoad", 0.1f); return; }
+        string scene = string.IsNullOrEmpty(Game.alternateSceneName) ? "X. World Map" : Game.alternateSceneName;
+        Game.alternateSceneName = null;
+        TNManager.JoinChannel(int.MaxValue, scene, true, 65535, null, false);
+    }
 }

@@ -1,0 +1,532 @@
+// The start's scene set-up: the engine's part of loading a scene. Scene files are not part of the build, so the
+// objects a scene file would hold are built here, from the game's own classes and the UI library's, when
+// SceneManager loads the scene.
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using TNet;
+
+/// <summary>
+/// Builds the objects of the game's scenes when SceneManager loads them, as the engine does from the scene files:
+/// every object is made inactive with the fields the scene file sets, then the scene's root objects are activated
+/// together (Awake and OnEnable run then, Start on the next frame). Objects kept from an earlier scene stay.
+/// Each part of the game adds the objects of its own scenes here.
+/// </summary>
+
+static public class SceneSetup
+{
+	/// <summary>
+	/// The scene the game starts in.
+	/// </summary>
+
+	public const string mainMenu = "Main Menu";
+
+	/// <summary>
+	/// Layer the user interface is on, which the UI camera draws.
+	/// </summary>
+
+	public const int uiLayer = 5;
+
+	static List<GameObject> mRoots = new List<GameObject>();
+	static UIFont mFont;
+	static UIAtlas mAtlas;
+
+	/// <summary>
+	/// Build each scene as SceneManager loads it. The engine's player runs as the game's own executable, whose name
+	/// the networking library takes for the game's documents folder.
+	/// </summary>
+
+	static public void Register ()
+	{
+		Tools.applicationDirectory = Game.name;
+		SceneManager.sceneLoaded -= OnSceneLoaded;
+		SceneManager.sceneLoaded += OnSceneLoaded;
+	}
+
+	static void OnSceneLoaded (Scene scene, LoadSceneMode mode)
+	{
+		if (scene.name == mainMenu) BuildMainMenu();
+		else if (scene.name == "X. World Map") BuildWorldMap();
+		else if (scene.name == "X. Procedural") BuildWorld(false);
+		else if (scene.name == "X. Tutorial") BuildWorld(true);
+
+		for (int i = 0; i < mRoots.size; ++i) mRoots.buffer[i].SetActive(true);
+		mRoots.Clear();
+	}
+
+	/// <summary>
+	/// The main menu: the game-wide singletons (kept for the whole session), the menu's windows and MainMenu.
+	/// </summary>
+
+	static void BuildMainMenu ()
+	{
+		GameObject game = Root("Game");
+		game.AddComponent<Game>();
+		Add<ModManager>(game, "Mod Manager");
+		Add<Steam>(game, "Steam");
+
+		PrefabManager pm = Add<PrefabManager>(game, "Prefab Manager");
+		pm.root = Child(pm.gameObject, "Preview");
+		pm.spin = Child(pm.root, "Spin").transform;
+		pm.offset = Child(pm.spin.gameObject, "Offset").transform;
+		pm.previewCam = Add<Camera>(pm.root, "Preview Camera");
+		pm.previewCam.enabled = false;
+
+		GameObject go = Child(game, "Game Audio");
+		go.AddComponent<AudioSource>();
+		GameAudio audio = go.AddComponent<GameAudio>();
+
+		// Placeholder sounds: the game's sound files are not part of the build
+		foreach (FieldInfo f in typeof(GameAudio).GetFields())
+			if (f.FieldType == typeof(AudioClip)) f.SetValue(audio, AudioClip.Create(f.Name, 4410, 1, 44100, false));
+
+		// The lobby is turned on by the menu when the player goes online
+		GameLobby lobby = Add<GameLobby>(game, "Game Lobby");
+		lobby.remoteAddress = "localhost";
+		lobby.enabled = false;
+
+		GameObject ui = UI();
+		MainMenu menu = ui.AddComponent<MainMenu>();
+		menu.font = Font();
+
+		menu.mainPanel = Panel(ui, "Main Menu", true);
+		GameObject p = menu.mainPanel.gameObject;
+		menu.username = Input(p, "Name");
+		menu.showPlay = Button(p, "Play");
+		menu.showConnect = Button(p, "Connect");
+		menu.showTutorial = Button(p, "Tutorial");
+		Button(p, "Options").gameObject.AddComponent<GameOptions>();
+		Button(p, "Quit").gameObject.AddComponent<UIQuit>();
+		menu.steamID = Label(p, "Steam ID", "");
+
+		menu.playPanel = Panel(ui, "Play", false);
+		p = menu.playPanel.gameObject;
+		menu.worldName = Input(p, "World Name");
+		menu.worldName.savedAs = "worldName";
+		menu.allowFriends = Toggle(p, "Allow Friends");
+		menu.hostButton = Button(p, "Host");
+		menu.hostButtonLabel = menu.hostButton.GetComponentInChildren<UILabel>(true);
+		menu.allowTooltip = Label(p, "Address", "?");
+		menu.allowTooltip.gameObject.AddComponent<BoxCollider>();
+		menu.fileListButton = Button(p, "Worlds");
+		Back(p);
+
+		menu.connectPanel = Panel(ui, "Connect", false);
+		p = menu.connectPanel.gameObject;
+		menu.directAddress = Input(p, "Address");
+		menu.directConnect = Button(p, "Direct Connect");
+		menu.onlineButton = Button(p, "Online");
+		Back(p);
+
+		menu.onlinePanel = Panel(ui, "Online", false);
+		p = menu.onlinePanel.gameObject;
+		UIServerList servers = p.AddComponent<UIServerList>();
+		servers.client = lobby;
+		servers.grid = Add<UIGrid>(p, "Servers");
+		servers.noServers = Label(p, "No Servers", "No servers");
+		servers.prefab = ServerLine();
+		Back(p);
+
+		menu.modList = Panel(ui, "Mods", false);
+		p = menu.modList.gameObject;
+		UIModList mods = p.AddComponent<UIModList>();
+		mods.scrollView = Add<UIScrollView>(p, "Scroll View");
+		mods.grid = Add<UIGrid>(mods.scrollView.gameObject, "Mod List");
+		mods.prefab = ModLine();
+		mods.loadButton = Button(p, "Load");
+		mods.buttonLabel = mods.loadButton.GetComponentInChildren<UILabel>(true);
+		mods.reloadButton = Button(p, "Reload");
+
+		Windows(ui);
+	}
+
+	/// <summary>
+	/// The world map scene, loaded on joining the world: the globe the player picks a start on, its camera rig and
+	/// the world generator that draws the map.
+	/// </summary>
+
+	static void BuildWorldMap ()
+	{
+		GameObject world = Root("World Map");
+		Add<WorldGenerator>(world, "World Generator");
+
+		GameObject globe = Child(world, "Globe");
+		globe.AddComponent<SphereCollider>().radius = 1f;
+		MeshRenderer ren = globe.AddComponent<MeshRenderer>();
+		ren.sharedMaterial = new Material(Shader.Find("Unlit/Texture"));
+		IntroWorldMap map = globe.AddComponent<IntroWorldMap>();
+		map.ren = ren;
+		map.panTrans = Child(world, "Pan").transform;
+		map.tiltTrans = Child(map.panTrans.gameObject, "Tilt").transform;
+		map.raiseTrans = Child(map.tiltTrans.gameObject, "Raise").transform;
+		map.zoomTrans = Child(map.raiseTrans.gameObject, "Zoom").transform;
+		map.zoomTrans.localPosition = new Vector3(0f, 0f, -3f);
+		map.zoomRange = new Vector2(-4f, -1.5f);
+		map.raiseAmount = 0.5f;
+		MainCamera(map.zoomTrans.gameObject);
+
+		GameObject ui = UI();
+		GameObject p = Panel(ui, "World Map", true).gameObject;
+		map.title = Label(p, "Title", "");
+		map.markerRoot = Add<UIWidget>(p, "Markers");
+		map.positionSprite = Sprite(p, "Position", "Circle");
+		map.atlas = Atlas();
+		map.infoLabel = Label(p, "Info", "");
+		map.inputX = Input(p, "X");
+		map.inputY = Input(p, "Y");
+		map.seedInput = Input(p, "Seed");
+		map.inputX.validation = UIInput.Validation.Integer;
+		map.inputY.validation = UIInput.Validation.Integer;
+		map.seedInput.validation = UIInput.Validation.Integer;
+		map.randomizeButton = Button(p, "Randomize");
+		map.playButton = Button(p, "Play");
+		map.loading = Panel(p, "Loading", true);
+		map.loadingText = Label(map.loading.gameObject, "Text", "");
+		Chat(ui);
+		Windows(ui);
+	}
+
+	/// <summary>
+	/// The game scene ("X. Procedural"), or the tutorial's ("X. Tutorial"): the world generator, the floating
+	/// origin, the player's vehicle spawner, the game camera rig, the HUD and the windows.
+	/// </summary>
+
+	static void BuildWorld (bool tutorial)
+	{
+		GameObject world = Root("World");
+		Add<WorldGenerator>(world, "World Generator");
+		Add<FloatingOrigin>(world, "Floating Origin");
+		Add<PlayerVehicleSpawner>(world, "Player Vehicle Spawner");
+
+		GameCamera cam = Add<GameCamera>(world, "Game Camera");
+		cam.camRoot = cam.transform;
+		cam.move = Child(cam.gameObject, "Move").transform;
+		cam.pan = Child(cam.move.gameObject, "Pan").transform;
+		cam.tilt = Child(cam.pan.gameObject, "Tilt").transform;
+		cam.zoom = Child(cam.tilt.gameObject, "Zoom").transform;
+		cam.zoom.localPosition = new Vector3(0f, 0f, -20f);
+		cam.unityCamera = MainCamera(cam.zoom.gameObject);
+
+		if (tutorial)
+		{
+			IntroTutorial intro = Add<IntroTutorial>(world, "Tutorial");
+			intro.playerSpawn = Child(world, "Player Spawn").transform;
+			intro.seed = 1;
+		}
+
+		GameObject ui = UI();
+		UIPanel hud = Panel(ui, "HUD", true);
+		GameWindows win = Add<GameWindows>(ui, "Game Windows");
+		win.root = hud;
+		win.popup = Panel(ui, "Context Menu", true).gameObject.AddComponent<UIPopupList>();
+		win.popup.openOn = UIPopupList.OpenOn.Manual;
+		win.menu = Panel(ui, "Menu", false);
+		win.research = Panel(ui, "Research", false);
+		win.researchDone = Panel(ui, "Research Done", false);
+		win.trade = Panel(ui, "Trade", false);
+		win.marketplace = Panel(ui, "Marketplace", false);
+		win.playerList = Panel(ui, "Player List", false);
+		win.simulation = Panel(ui, "Simulation", false);
+		win.simulationSummary = Panel(ui, "Simulation Summary", false);
+		Add<UILoadingScreen>(ui, "Loading Screen").panel = Panel(ui, "Loading", false);
+		Chat(ui);
+		Windows(ui);
+	}
+
+	/// <summary>
+	/// The windows every scene has: status bar, dialog, info and input windows, the shared popup list, the tooltip
+	/// and the options window. Each window script sits beside its panel, which it shows and hides.
+	/// </summary>
+
+	static void Windows (GameObject ui)
+	{
+		UIStatusBar bar = Add<UIStatusBar>(ui, "Status Bar");
+		bar.background = bar.gameObject.AddComponent<UIPanel>();
+		bar.title = Label(bar.gameObject, "Title", "");
+		bar.info = Label(bar.gameObject, "Info", "");
+
+		UIDialogWindow dlg = Add<UIDialogWindow>(ui, "Dialog Window");
+		dlg.panel = Panel(dlg.gameObject, "Dialog", false);
+		GameObject p = dlg.panel.gameObject;
+		dlg.titleLabel = Label(p, "Title", "");
+		dlg.textLabel = Label(p, "Text", "");
+		dlg.textLabel.gameObject.AddComponent<BoxCollider>();
+		dlg.acceptButton = Button(p, "Accept").gameObject;
+		dlg.cancelButton = Button(p, "Cancel").gameObject;
+		dlg.okButton = Button(p, "OK").gameObject;
+
+		UIInfoWindow info = Add<UIInfoWindow>(ui, "Info Window");
+		info.panel = Panel(info.gameObject, "Info", false);
+		p = info.panel.gameObject;
+		info.titleLabel = Label(p, "Title", "");
+		info.textLabel = Label(p, "Text", "");
+		info.preview = Add<UITexture>(p, "Preview");
+		info.previewLabel = Label(p, "Biome", "");
+		info.difficulty = Sprite(p, "Difficulty", null);
+		info.acceptButton = Button(p, "Accept").gameObject;
+		info.cancelButton = Button(p, "Cancel").gameObject;
+
+		UIInputWindow input = Add<UIInputWindow>(ui, "Input Window");
+		input.panel = Panel(input.gameObject, "Input", false);
+		p = input.panel.gameObject;
+		input.titleLabel = Label(p, "Title", "");
+		input.textLabel = Label(p, "Text", "");
+		input.inputField = Input(p, "Text Input");
+		input.acceptButton = Button(p, "Accept").gameObject;
+		input.cancelButton = Button(p, "Cancel").gameObject;
+		input.okButton = Button(p, "OK").gameObject;
+
+		Panel(ui, "Popup List", true).gameObject.AddComponent<UIGenericPopupList>().openOn = UIPopupList.OpenOn.Manual;
+
+		UIGameTooltip tip = Panel(ui, "Tooltip", true).gameObject.AddComponent<UIGameTooltip>();
+		tip.panel = tip.GetComponent<UIPanel>();
+		tip.background = Sprite(tip.gameObject, "Background", null);
+		tip.icon = Add<UITexture>(tip.gameObject, "Icon");
+		tip.title = Label(tip.gameObject, "Title", "");
+		tip.subtitle = Label(tip.gameObject, "Subtitle", "");
+		tip.text = Label(tip.gameObject, "Text", "");
+		tip.footer = Label(tip.gameObject, "Footer", "");
+
+		// The options window keeps its instance while hidden: it starts shown, faded out
+		UIOptionsWindow opt = Panel(ui, "Options", true).gameObject.AddComponent<UIOptionsWindow>();
+		opt.window = opt.GetComponent<UIPanel>();
+		opt.window.alpha = 0f;
+		p = opt.gameObject;
+		opt.title = Label(p, "Title", "");
+		opt.envelop = Sprite(p, "Background", null).gameObject.AddComponent<EnvelopContent>();
+		opt.grid = Add<UIGrid>(p, "Options List");
+		opt.envelop.targetRoot = opt.grid.transform;
+		Back(p);
+		GameObject prefabs = UnityTools.prefabRoot.gameObject;
+		opt.labelPrefab = Caption(Label(prefabs, "Label Option", "").gameObject, null);
+		opt.buttonPrefab = Button(prefabs, "Button Option").gameObject;
+		opt.togglePrefab = Caption(Clickable<UIToggle>(prefabs, "Toggle Option").gameObject, null);
+		opt.keybindPrefab = Caption(Clickable<UIButton>(prefabs, "Key Option").gameObject, "Text");
+		opt.sliderPrefab = Caption(Clickable<UISlider>(prefabs, "Slider Option").gameObject, "Info");
+		opt.inputPrefab = Caption(Input(prefabs, "Input Option").gameObject, "Text");
+		opt.listPrefab = Caption(Clickable<UIPopupList>(prefabs, "List Option").gameObject, "Text");
+	}
+
+	/// <summary>
+	/// The chat window of the game's scenes.
+	/// </summary>
+
+	static void Chat (GameObject ui)
+	{
+		UIGameChat chat = Add<UIGameChat>(ui, "Chat");
+		chat.panel = Panel(chat.gameObject, "Chat", true);
+		chat.textList = Add<UITextList>(chat.panel.gameObject, "Lines");
+		chat.textList.textLabel = Label(chat.textList.gameObject, "Text", "");
+		chat.input = Input(chat.panel.gameObject, "Chat Input");
+	}
+
+	/// <summary>
+	/// A line of the mod list: a toggle that turns the mod on and off, its name, status, version and marks.
+	/// </summary>
+
+	static GameObject ModLine ()
+	{
+		GameObject go = Clickable<UIToggle>(UnityTools.prefabRoot.gameObject, "Mod").gameObject;
+		UIModListLine line = go.AddComponent<UIModListLine>();
+		line.toggle = go.GetComponent<UIToggle>();
+		line.label0 = Label(go, "Name", "");
+		line.label1 = Label(go, "Status", "");
+		line.label2 = Label(go, "Version", "");
+		line.mark0 = Sprite(go, "Code", null);
+		line.mark1 = Sprite(go, "Config", null);
+		line.mark2 = Sprite(go, "Localization", null);
+		line.mark3 = Sprite(go, "Assets", null);
+		line.divider = Sprite(go, "Divider", null);
+		return go;
+	}
+
+	/// <summary>
+	/// A line of the online server list: the server's name, its second line and the player count.
+	/// </summary>
+
+	static GameObject ServerLine ()
+	{
+		UIServerListLine line = Clickable<UIServerListLine>(UnityTools.prefabRoot.gameObject, "Server");
+		line.label0 = Label(line.gameObject, "Name", "");
+		line.label1 = Label(line.gameObject, "Info", "");
+		line.label2 = Label(line.gameObject, "Players", "");
+		line.divider = Sprite(line.gameObject, "Divider", null);
+		return line.gameObject;
+	}
+
+	/// <summary>
+	/// The font the menu checks player names against: a placeholder holding the printable Latin-1 characters (the
+	/// game's font file is not part of the build).
+	/// </summary>
+
+	static UIFont Font ()
+	{
+		if (mFont == null)
+		{
+			mFont = Add<UIFont>(UnityTools.prefabRoot.gameObject, "Font");
+
+			for (int c = 32; c < 256; ++c)
+			{
+				if (c > 126 && c < 160) continue;
+				BMGlyph g = new BMGlyph();
+				g.index = c;
+				mFont.bmFont.glyphs.Add(g);
+			}
+		}
+		return mFont;
+	}
+
+	/// <summary>
+	/// The atlas of the map's sprites: placeholders with the names the code asks for.
+	/// </summary>
+
+	static UIAtlas Atlas ()
+	{
+		if (mAtlas == null)
+		{
+			mAtlas = Add<UIAtlas>(UnityTools.prefabRoot.gameObject, "Atlas");
+			string[] names = { "Player", "Map Marker", "Circle", "Respawn", "Checkmark", "X Mark" };
+
+			for (int i = 0; i < names.Length; ++i)
+			{
+				UISpriteData sd = new UISpriteData();
+				sd.name = names[i];
+				sd.width = 16;
+				sd.height = 16;
+				mAtlas.spriteList.Add(sd);
+			}
+		}
+		return mAtlas;
+	}
+
+	/// <summary>
+	/// A new root object of the scene, inactive until the whole scene is built.
+	/// </summary>
+
+	static GameObject Root (string name)
+	{
+		GameObject go = new GameObject(name);
+		go.SetActive(false);
+		mRoots.Add(go);
+		return go;
+	}
+
+	/// <summary>
+	/// The UI root: its camera draws the UI layer and sends the UI events.
+	/// </summary>
+
+	static GameObject UI ()
+	{
+		GameObject ui = Root("UI Root");
+		ui.layer = uiLayer;
+		ui.AddComponent<UIRoot>();
+		Camera cam = Add<Camera>(ui, "UI Camera");
+		cam.orthographic = true;
+		cam.orthographicSize = 1f;
+		cam.cullingMask = 1 << uiLayer;
+		cam.clearFlags = CameraClearFlags.Depth;
+		cam.depth = 1f;
+		cam.gameObject.AddComponent<UICamera>();
+		return ui;
+	}
+
+	/// <summary>
+	/// The camera the player sees the world through, under the given rig.
+	/// </summary>
+
+	static Camera MainCamera (GameObject parent)
+	{
+		Camera cam = Add<Camera>(parent, "Main Camera");
+		cam.tag = "MainCamera";
+		cam.gameObject.AddComponent<MainCamera>();
+		return cam;
+	}
+
+	/// <summary>
+	/// A child object on its parent's layer.
+	/// </summary>
+
+	static GameObject Child (GameObject parent, string name)
+	{
+		GameObject go = NGUITools.AddChild(parent, true);
+		go.name = name;
+		return go;
+	}
+
+	static T Add<T> (GameObject parent, string name) where T : Component { return Child(parent, name).AddComponent<T>(); }
+
+	/// <summary>
+	/// A window: a panel, shown or hidden.
+	/// </summary>
+
+	static UIPanel Panel (GameObject parent, string name, bool active)
+	{
+		UIPanel p = Add<UIPanel>(parent, name);
+		p.gameObject.SetActive(active);
+		return p;
+	}
+
+	static UILabel Label (GameObject parent, string name, string text)
+	{
+		UILabel lbl = Add<UILabel>(parent, name);
+		lbl.text = text;
+		return lbl;
+	}
+
+	static UISprite Sprite (GameObject parent, string name, string sprite)
+	{
+		UISprite sp = Add<UISprite>(parent, name);
+		sp.atlas = Atlas();
+		sp.spriteName = sprite;
+		return sp;
+	}
+
+	/// <summary>
+	/// A control the pointer can hit: its background sprite and collider, and the control's script.
+	/// </summary>
+
+	static T Clickable<T> (GameObject parent, string name) where T : Component
+	{
+		GameObject go = Sprite(parent, name, null).gameObject;
+		go.AddComponent<BoxCollider>();
+		return go.AddComponent<T>();
+	}
+
+	static UIButton Button (GameObject parent, string name)
+	{
+		UIButton btn = Clickable<UIButton>(parent, name);
+		Label(btn.gameObject, "Label", name);
+		return btn;
+	}
+
+	static UIInput Input (GameObject parent, string name)
+	{
+		UIInput input = Clickable<UIInput>(parent, name);
+		input.gameObject.AddComponent<UIButton>();
+		return input;
+	}
+
+	static UIToggle Toggle (GameObject parent, string name) { return Clickable<UIToggle>(parent, name); }
+
+	/// <summary>
+	/// A button that goes back to the previous window.
+	/// </summary>
+
+	static void Back (GameObject parent)
+	{
+		UIWindowButton wb = Button(parent, "Back").gameObject.AddComponent<UIWindowButton>();
+		wb.action = UIWindowButton.Action.GoBack;
+	}
+
+	/// <summary>
+	/// An option control's prefab: the control with the label the options window writes the control's value or
+	/// information to, if named, and its "Caption" label.
+	/// </summary>
+
+	static GameObject Caption (GameObject control, string valueLabel)
+	{
+		if (valueLabel != null) Label(control, valueLabel, "");
+		Label(control, "Caption", "");
+		return control;
+	}
+}
