@@ -204,7 +204,12 @@ static public class SceneSetup
 		cam.pan = Child(cam.move.gameObject, "Pan").transform;
 		cam.tilt = Child(cam.pan.gameObject, "Tilt").transform;
 		cam.zoom = Child(cam.tilt.gameObject, "Zoom").transform;
+		cam.tilt.localEulerAngles = new Vector3(45f, 0f, 0f);
 		cam.zoom.localPosition = new Vector3(0f, 0f, -20f);
+		cam.zoomCurve = AnimationCurve.EaseInOut(0f, 1f, 1f, 1f);
+		cam.accelerationChase = 4f;
+		cam.accelerationOffset = 4f;
+		cam.heightOffset = 2f;
 		cam.unityCamera = MainCamera(cam.zoom.gameObject);
 
 		if (tutorial)
