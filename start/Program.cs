@@ -27,9 +27,11 @@ static class Program
 
 		for (int i = 0; i < mShown.size; ++i)
 		{
-			string[] parts = mShown.buffer[i].Split('|');
-			if (parts[0].Trim() != window) mScreen.WriteLine(window = parts[0].Trim());
-			mScreen.WriteLine("  " + parts[parts.Length - 1].Trim());
+			string s = mShown.buffer[i];
+			int bar = s.IndexOf(" | ");
+			if (bar < 0) { mScreen.WriteLine(s); continue; }
+			if (s.Substring(0, bar) != window) mScreen.WriteLine(window = s.Substring(0, bar));
+			mScreen.WriteLine("  " + s.Substring(bar + 3));
 		}
 		mScreen.WriteLine(help);
 
@@ -86,8 +88,8 @@ static class Program
 	}
 
 	/// <summary>
-	/// The visible control with that name, else the one whose visible label shows that text (a popup item's
-	/// label, for items only).
+	/// The visible control with that name, else the control under the visible label that shows that text (for a
+	/// popup item, the item's label).
 	/// </summary>
 
 	static GameObject Find (string name, bool item)
@@ -95,8 +97,10 @@ static class Program
 		Collider[] cols = UnityEngine.Object.FindObjectsOfType<Collider>();
 
 		for (int i = 0; i < cols.Length && !item; ++i)
-			if (cols[i].enabled && string.Equals(cols[i].name, name, StringComparison.OrdinalIgnoreCase) && IsVisible(cols[i].gameObject))
-				return cols[i].gameObject;
+		{
+			UIWidget w = cols[i].GetComponent<UIWidget>();
+			if (cols[i].enabled && w != null && w.isVisible && string.Equals(cols[i].name, name, StringComparison.OrdinalIgnoreCase)) return cols[i].gameObject;
+		}
 
 		UILabel[] labels = UnityEngine.Object.FindObjectsOfType<UILabel>();
 
@@ -110,13 +114,6 @@ static class Program
 			if (col != null && col.enabled) return col.gameObject;
 		}
 		return null;
-	}
-
-	static bool IsVisible (GameObject go)
-	{
-		UIWidget w = go.GetComponent<UIWidget>();
-		UIPanel p = NGUITools.FindInParents<UIPanel>(go);
-		return (w != null) ? w.isVisible : (p == null || p.finalAlpha > 0.001f);
 	}
 
 	/// <summary>

@@ -25,7 +25,7 @@ static public class SceneSetup
 	/// Layer the user interface is on, which the UI camera draws.
 	/// </summary>
 
-	public const int uiLayer = 5;
+	const int uiLayer = 5;
 
 	static List<GameObject> mRoots = new List<GameObject>();
 	static UIFont mFont;
@@ -106,7 +106,7 @@ static public class SceneSetup
 		menu.allowFriends = Toggle(p, "Allow Friends");
 		menu.hostButton = Button(p, "Host");
 		menu.hostButtonLabel = menu.hostButton.GetComponentInChildren<UILabel>(true);
-		menu.allowTooltip = Label(p, "Address", "?");
+		menu.allowTooltip = Label(p, "Your Address", "?");
 		menu.allowTooltip.gameObject.AddComponent<BoxCollider>();
 		menu.fileListButton = Button(p, "Worlds");
 		Back(p);
