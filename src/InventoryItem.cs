@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using UnityEngine;
 using TNet;
 
@@ -95,6 +96,12 @@ public class InventoryItem : IBinarySerializable
 
 	[System.NonSerialized] public bool questActive = false;
 
+	/// <summary>
+	/// Stat modifiers the item's quality levels brought (vehicle parts).
+	/// </summary>
+
+	public StatModifiers modifiers;
+
 	DataNode mData;
 
 	public InventoryItem () { }
@@ -122,6 +129,204 @@ public class InventoryItem : IBinarySerializable
 	/// </summary>
 
 	public bool isQuestItem { get { return questActive; } }
+
+	/// <summary>
+	/// Items that came with a starter vehicle stay bound to that vehicle's loot.
+	/// </summary>
+
+	public bool shouldBeBound { get { return starter; } }
+
+	/// <summary>
+	/// Objects can be bound to a loot or to a faction.
+	/// </summary>
+
+	public bool isBindable { get { return type == Type.Object && !bound; } }
+
+	/// <summary>
+	/// Bind the item to the entity's loot, so that only entities of the same loot can equip it.
+	/// </summary>
+
+	public void BindTo (ControllableEntity ent) { boundLootID = ent.boundLootID; }
+
+	/// <summary>
+	/// Prefab of an object, null for other kinds of items.
+	/// </summary>
+
+	public PrefabManager.Prefab prefab { get { return (type == Type.Object) ? PrefabManager.Get(name) : null; } }
+
+	/// <summary>
+	/// Game object of the object's prefab.
+	/// </summary>
+
+	public GameObject prefabGO { get { PrefabManager.Prefab pf = prefab; return (pf != null) ? pf.prefab : null; } }
+
+	/// <summary>
+	/// Component of the object's prefab.
+	/// </summary>
+
+	public T GetComponent<T> () { GameObject go = prefabGO; return (go != null) ? go.GetComponent<T>() : default(T); }
+
+	/// <summary>
+	/// Compound of a resource, null for other kinds of items.
+	/// </summary>
+
+	public Compound compound { get { return (type == Type.Currency) ? Compound.Get(name) : null; } }
+
+	/// <summary>
+	/// Mass in kilograms: the "mass" data if set (such as a stored vehicle's), else the resource's or what the object is made of.
+	/// </summary>
+
+	public double mass
+	{
+		get
+		{
+			double m = Get<double>("mass");
+			if (m != 0.0) return m;
+			Compound c = compound;
+			if (c != null) return c.GetMassFromMols(value);
+			CraftingRequirement cr = GetComponent<CraftingRequirement>();
+			return (cr != null) ? cr.totalMass : 0.0;
+		}
+		set { Set("mass", value); }
+	}
+
+	/// <summary>
+	/// Price in credits: the "price" data if set, else the resource's price per kilogram times its mass, else the quality's base price.
+	/// </summary>
+
+	public double price
+	{
+		get
+		{
+			double p = Get<double>("price");
+			if (p != 0.0) return p;
+			Compound c = compound;
+			return (c != null) ? c.price * mass : GetBasePrice(quality);
+		}
+	}
+
+	/// <summary>
+	/// Inventory volume the item takes, in cubic decimeters, at the given temperature (K) and pressure.
+	/// </summary>
+
+	public double GetOccupipedVolume (double temp, double pressure)
+	{
+		if (type == Type.Currency) { Compound c = compound; return (c != null) ? c.GetVolumeFromMols(value, temp, pressure) : 0.0; }
+		if (type == Type.Kit) return 0.1;
+		if (type == Type.Misc) return Get<float>("vol");
+		IInventoryItem ii = GetComponent<IInventoryItem>();
+		return (ii != null) ? ii.requiredCargoSpace : 0.0;
+	}
+
+	/// <summary>
+	/// Technology the faction still needs before the object can be made or equipped, if any.
+	/// </summary>
+
+	public Technology GetRequiredTech (GameFaction fac)
+	{
+		PrefabManager.Prefab pf = prefab;
+		return (pf != null) ? Technology.Get(pf.GetMissingTech(fac)) : null;
+	}
+
+	/// <summary>
+	/// Level check: whether the item's modifiers are stronger than its quality allows, as an edited item's are.
+	/// If asked to report, this is reported as cheating; otherwise the modifiers are dropped.
+	/// </summary>
+
+	public bool CL (bool report)
+	{
+		if (modifiers.CalculateLevel() <= quality) return false;
+		if (report) return Game.MAC(TNManager.playerName + " has an item whose modifiers exceed its quality");
+		modifiers = new StatModifiers();
+		return true;
+	}
+
+	/// <summary>
+	/// Raise the item's quality by the given levels, and by one more for as long as a roll stays under the chance,
+	/// each level adding the random modifiers of that quality to a vehicle part.
+	/// </summary>
+
+	public void AddRandomModifiers (int levels, float chance, uint seed = 0u)
+	{
+		RandomGenerator rnd = (seed == 0u) ? new RandomGenerator() : new RandomGenerator(seed);
+		while (rnd.value < chance) ++levels;
+		VehiclePart part = GetComponent<VehiclePart>();
+
+		for (int i = 0; i < levels; ++i)
+		{
+			modifiers = StatModifiers.GetImprovedQuality(this, part, (seed == 0u) ? 0u : rnd.GenerateUint());
+			++quality;
+		}
+	}
+
+	/// <summary>
+	/// New random part for the tier: a part type from the "Loot" configuration, the part chosen for the tier from the "Parts"
+	/// configuration, the tier's quality with a one in four chance of each level above it, and its modifiers.
+	/// The same seed gives the same item; 0 gives a new one each time.
+	/// </summary>
+
+	static public InventoryItem Generate (int tier, uint seed = 0u)
+	{
+		RandomGenerator rnd = (seed == 0u) ? new RandomGenerator() : new RandomGenerator(seed);
+		List<DataNode> types = Game.GetConfig("Loot", true).children;
+		if (types.size == 0) return null;
+		string partName = PrefabManager.ChoosePrefab(types.buffer[rnd.Range(types.size)].name, tier, rnd.value);
+		if (string.IsNullOrEmpty(partName)) return null;
+		InventoryItem item = new InventoryItem(partName);
+		item.AddRandomModifiers(Mathf.Max(0, tier), 0.25f, (seed == 0u) ? 0u : rnd.GenerateUint());
+		return item;
+	}
+
+	/// <summary>
+	/// The item dissolves in the world at the position: a stored vehicle comes out there, as it does when ejected.
+	/// </summary>
+
+	public void Dissolve (Vector3D pos)
+	{
+		GameObject go = prefabGO;
+		if (go == null || go.GetComponent<ControllableEntity>() == null) return;
+		byte[] export = Get<byte[]>("export");
+		if (export != null) GameTools.ImportGroup(DataNode.Read(export), pos, Quaternion.identity, faction,
+			(WorldGenerator.instanceID != 0) ? WorldGenerator.instanceID : ProceduralTerrain.GetTileID(pos));
+		else ControllableEntity.Create(name, pos, Quaternion.identity);
+	}
+
+	/// <summary>
+	/// Tooltip text: a resource's amount, mass and volume at the temperature and pressure; an object's stats with the item's
+	/// modifiers; a miscellaneous item's localized "info".
+	/// </summary>
+
+	public void FillTooltipText (StringBuilder sb, double temp, double pressure)
+	{
+		Compound c = compound;
+
+		if (c != null)
+		{
+			sb.Append(Compound.GetResourceText(name, value, false, temp));
+			sb.Append("\n");
+			sb.Append(GameTools.HighlightText("(M) " + Compound.MassToString(mass, c.GetState(temp))));
+			sb.Append(", ");
+			sb.Append(GameTools.HighlightText(Compound.VolumeToString(GetOccupipedVolume(temp, pressure))));
+		}
+		else if (type == Type.Object)
+		{
+			VehiclePart vp = GetComponent<VehiclePart>();
+			FactionObject fo = GetComponent<FactionObject>();
+			if (vp != null) vp.FillTooltipText(sb, modifiers);
+			else if (fo != null) fo.FillTooltipText(sb);
+		}
+		else
+		{
+			string info = Get<string>("info");
+			if (!string.IsNullOrEmpty(info)) sb.Append(Localization.Get(info));
+		}
+	}
+
+	/// <summary>
+	/// Show or hide the item's tooltip, as loot shows it.
+	/// </summary>
+
+	public void OnTooltip (bool show) { LootItem.ShowTooltip(this, show, 293.15f, 1f); }
 
 	/// <summary>
 	/// Value of the item's named data, or the type's default if it has none.
@@ -266,6 +471,7 @@ public class InventoryItem : IBinarySerializable
 		writer.Write(faction);
 		writer.Write(starter);
 		writer.Write(boundLootID);
+		modifiers.Serialize(writer);
 		writer.WriteObject(mData);
 	}
 
@@ -283,6 +489,7 @@ public class InventoryItem : IBinarySerializable
 		faction = reader.ReadUInt32();
 		starter = reader.ReadBoolean();
 		boundLootID = reader.ReadUInt64();
+		modifiers.Deserialize(reader);
 		mData = reader.ReadObject() as DataNode;
 	}
 

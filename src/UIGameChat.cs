@@ -1,8 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// The in-game chat window: chat lines are added to its text list, and its input field is where the player
-/// types. Players the player ignores are kept in PlayerPrefs and edited with "/ignore Name".
+/// The in-game chat window: chat lines, and the messages and errors the game chat delivers, are added to its text list,
+/// and its input field is where the player types. Players the player ignores are kept in PlayerPrefs and edited with "/ignore Name".
 /// </summary>
 
 public class UIGameChat : MonoBehaviour
@@ -15,8 +15,27 @@ public class UIGameChat : MonoBehaviour
 	public UIInput input;
 
 	void Awake () { mInst = this; }
-	void OnDestroy () { if (mInst == this) mInst = null; }
-	void Start () { EventDelegate.Add(input.onSubmit, OnSubmit); }
+
+	void OnDestroy ()
+	{
+		if (mInst == this) mInst = null;
+		GameChat.onMessage -= OnMessage;
+		GameChat.onError -= OnError;
+	}
+
+	void Start ()
+	{
+		EventDelegate.Add(input.onSubmit, OnSubmit);
+		GameChat.onMessage += OnMessage;
+		GameChat.onError += OnError;
+	}
+
+	void OnMessage (int playerID, string playerName, string pmName, string text, GameChat.MessageType type)
+	{
+		AddCurrent(string.IsNullOrEmpty(playerName) ? text : playerName + ": " + text, type == GameChat.MessageType.Private ? new Color(1f, 0.5f, 1f) : Color.white);
+	}
+
+	void OnError (string text) { AddCurrent(text, Color.red); }
 
 	/// <summary>
 	/// Add a white line to the chat.
@@ -38,6 +57,27 @@ public class UIGameChat : MonoBehaviour
 	/// </summary>
 
 	static public void AddMisc (string text, Color c) { AddCurrent(text, c); }
+
+	/// <summary>
+	/// Colour of a reaction: green for allies (cyan for the player's own faction), red for enemies, the given colour otherwise.
+	/// </summary>
+
+	static public Color GetReactionColor (GameFaction.Reaction reaction, Color neutral, bool isMine = false)
+	{
+		if (isMine) return Color.cyan;
+		if (reaction == GameFaction.Reaction.Allied) return Color.green;
+		return (reaction == GameFaction.Reaction.Hostile) ? Color.red : neutral;
+	}
+
+	/// <summary>
+	/// Colour of the faction's reaction to the player's faction; the given colour without a faction.
+	/// </summary>
+
+	static public Color GetReactionColor (GameFaction faction, Color neutral)
+	{
+		if (faction == null) return neutral;
+		return GetReactionColor(GameFaction.GetReaction(GameFaction.mine, faction), neutral, faction == GameFaction.mine);
+	}
 
 	/// <summary>
 	/// Bring up the chat window.
@@ -87,14 +127,24 @@ public class UIGameChat : MonoBehaviour
 	static public bool IsIgnoring (string playerName) { return ignored.Contains(playerName); }
 
 	/// <summary>
-	/// Commands typed into the chat: "/ignore Name" starts or stops ignoring the player.
+	/// Send what the player typed: "/pm Name text" to the player, "/ignore Name" starts or stops ignoring the player,
+	/// any other line goes to the chat.
 	/// </summary>
 
 	void OnSubmit ()
 	{
 		string s = NGUIText.StripSymbols(input.value).Trim();
-		if (!s.StartsWith("/ignore ")) return;
 		input.value = "";
+		if (s.Length == 0) return;
+
+		if (s.StartsWith("/pm "))
+		{
+			int space = s.IndexOf(' ', 4);
+			if (space != -1) GameChat.Send(s.Substring(space + 1), s.Substring(4, space - 4));
+			return;
+		}
+
+		if (!s.StartsWith("/ignore ")) { GameChat.Send(s); return; }
 
 		string name = s.Substring(8).Trim();
 		bool ignore = !ignored.Remove(name);

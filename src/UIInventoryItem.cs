@@ -1,11 +1,13 @@
 using UnityEngine;
 
 /// <summary>
-/// One cell of an inventory window: shows the item it holds, its coloured name and its icon, and tells the
-/// window when it is pressed so that the window comes to the front.
+/// One cell of an inventory window: shows the item it holds, its coloured name and its icon, shows the item's tooltip,
+/// tells the window when it is pressed so that the window comes to the front, and can be dragged onto another cell:
+/// onto an attachment point to install the item, onto a cell of another inventory to move the item there, or onto
+/// another item of the same inventory to swap the two.
 /// </summary>
 
-public class UIInventoryItem : MonoBehaviour
+public class UIInventoryItem : UIDragDropItem
 {
 	public UISprite icon;
 	public UILabel label;
@@ -15,6 +17,18 @@ public class UIInventoryItem : MonoBehaviour
 	/// </summary>
 
 	[System.NonSerialized] public InventoryItem item;
+
+	/// <summary>
+	/// Vehicle whose inventory the window shows, if any.
+	/// </summary>
+
+	[System.NonSerialized] public ControllableEntity vehicle;
+
+	/// <summary>
+	/// Inventory the cell belongs to.
+	/// </summary>
+
+	[System.NonSerialized] public Inventory inventory;
 
 	/// <summary>
 	/// Compartment of the inventory the cell stands for.
@@ -28,17 +42,57 @@ public class UIInventoryItem : MonoBehaviour
 
 	[System.NonSerialized] public System.Action onPress;
 
+	[System.NonSerialized] protected float mTemp = 293.15f;
+
 	/// <summary>
-	/// Show the current item, or an empty cell.
+	/// Show the current item, or an empty cell, at the temperature (K) the tooltip uses.
 	/// </summary>
 
 	public void Refresh (float temp)
 	{
+		mTemp = temp;
 		string sprite = (item != null) ? item.Get<string>("sprite") : null;
 		label.text = (item != null) ? item.GetColoredName() : string.Empty;
 		icon.enabled = !string.IsNullOrEmpty(sprite);
 		if (icon.enabled) icon.spriteName = sprite;
 	}
 
-	protected void OnPress (bool isPressed) { if (isPressed && onPress != null) onPress(); }
+	protected override void OnPress (bool isPressed)
+	{
+		base.OnPress(isPressed);
+		if (isPressed && onPress != null) onPress();
+	}
+
+	/// <summary>
+	/// Show the item's tooltip at the inventory's temperature and pressure.
+	/// </summary>
+
+	protected virtual void OnTooltip (bool show)
+	{
+		if (show && item != null) LootItem.ShowTooltip(item, true, mTemp, (inventory != null) ? (float)inventory.pressure : 1f);
+		else UIGameTooltip.Hide();
+	}
+
+	/// <summary>
+	/// An item dropped on another cell goes there.
+	/// </summary>
+
+	protected override void OnDragDropRelease (GameObject surface)
+	{
+		base.OnDragDropRelease(surface);
+		UIInventoryItem target = (surface != null) ? surface.GetComponentInParent<UIInventoryItem>() : null;
+		if (target != null && target != this && item != null) Drop(target);
+	}
+
+	/// <summary>
+	/// Install the item in the attachment point, swap it with another item of the inventory, or move it to another inventory.
+	/// </summary>
+
+	protected virtual void Drop (UIInventoryItem target)
+	{
+		UIAttachmentPoint point = target as UIAttachmentPoint;
+		if (point != null) { if (point.ap.CanAttach(item)) point.ap.Install(item, inventory); }
+		else if (target.inventory == inventory) { if (target.item != null) inventory.Swap(item, target.item); }
+		else if (target.inventory != null && target.inventory.CanStore(item)) inventory.Transfer(item, target.inventory);
+	}
 }
