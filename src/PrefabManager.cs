@@ -734,6 +734,7 @@ public class PrefabManager : MonoBehaviour
 				t.localRotation = Quaternion.identity;
 				t.localScale = Vector3.one;
 				prefab.filter = prefab.loaded.GetComponent<PrefabFilter>();
+				prefab.crafting = prefab.loaded.GetComponent<CraftingRequirement>();
 			}
 			else
 			{

@@ -26,7 +26,7 @@ public class GameUITests
 		return go;
 	}
 
-	static T Child<T> (GameObject parent, string name) where T : Component { return Child(parent, name).AddComponent<T>(); }
+	static internal T Child<T> (GameObject parent, string name) where T : Component { return Child(parent, name).AddComponent<T>(); }
 
 	/// <summary>
 	/// A hidden window, as the scene has them until they are shown.
@@ -150,7 +150,7 @@ public class GameUITests
 	/// The chat window as the scene has it.
 	/// </summary>
 
-	static UIGameChat Chat ()
+	static internal UIGameChat Chat ()
 	{
 		UIGameChat chat = new GameObject("Chat").AddComponent<UIGameChat>();
 		chat.panel = Window("Panel", chat.gameObject);

@@ -2,16 +2,21 @@ using TNet;
 using UnityEngine;
 using Xunit;
 
-// Inventory items and the text forms they travel in: item links in chat and conversation lines, and the
+// Inventory items generated for a tier, and the text forms they travel in: item links in chat and conversation lines, and the
 // data trees that saved worlds and messages are written as.
 public class ItemTests
 {
 	[Fact]
-	public void ItemLinkAndSavedTreeBringTheItemBackEqual ()
+	public void AnItemGeneratedForATierComesBackEqualThroughItsLinkAndSavedTree ()
 	{
 		Host.Reset();
-		InventoryItem item = new InventoryItem("Part Armor A2");
-		item.quality = 3;
+		InventoryItem item = InventoryItem.Generate(3, 12345u);
+		Assert.True(item == InventoryItem.Generate(3, 12345u));
+
+		// A part whose tier range holds the tier, of at least the tier's quality
+		Vector3 tiers = Game.GetConfig("Parts").GetChild(PrefabManager.ResolvePartType(item.name)).GetChild<Vector3>(item.name);
+		Assert.InRange(3f, tiers.x, tiers.y);
+		Assert.True(item.quality >= 3);
 		item.uid = 12;
 		item.faction = 7;
 		item.Set("location", new Vector2D(1.5, -2.0));
@@ -25,12 +30,11 @@ public class ItemTests
 		Assert.StartsWith("i:", url);
 		InventoryItem back = InventoryItem.FromASCII(url.Substring(2));
 		Assert.True(back == item);
-		Assert.Equal(3, back.quality);
 		Assert.Equal(new Vector2D(1.5, -2.0), back.Get<Vector2D>("location"));
 		Assert.Null(InventoryItem.FromASCII("not an item"));
 
 		// Any change makes another item
-		back.quality = 4;
+		++back.quality;
 		Assert.True(back != item);
 		Assert.NotEqual(item.CalculateHash(), back.CalculateHash());
 

@@ -10,7 +10,7 @@ public class QuestTests
 {
 	// Host the world kept in the named folder (a new one unless 'keep'), join its world channel and put the player
 	// in a vehicle
-	static ControllableEntity World (string name, bool keep = false)
+	static internal ControllableEntity World (string name, bool keep = false)
 	{
 		UnityEngine.Host.Reset();
 		string dir = Path.Combine(Path.GetTempPath(), name);
