@@ -120,12 +120,7 @@ public class Skill
 			sb.Append(Localization.Get(Get("title", name) + "Info"));
 			OnFillTooltipText(sb);
 
-			if (cooldown > 0f)
-			{
-				sb.Append("\n\n[i]");
-				GameTools.AppendLocalizedFormat(sb, "cooldownStat", GameTools.HighlightText(cooldown.ToString("N0") + " (T)"));
-				sb.Append("[/i]");
-			}
+			if (cooldown > 0f) StatModifiers.AppendValue(sb, "cooldownStat", cooldown.ToString("N1"), "(T)");
 			return sb.ToString();
 		}
 	}
