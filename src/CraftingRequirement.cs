@@ -5,8 +5,8 @@ using TNet;
 /// <summary>
 /// What crafting an object takes, and the room the object takes in an inventory once made.
 /// The resources are checked against, taken from and given back to the inventory of the entity the player controls.
-/// Wherever amounts are worked out, each resource's value is multiplied by the multiplier and the two factors,
-/// then kept between the minimum and the maximum.
+/// Wherever amounts are worked out, each resource's value is multiplied by the multiplier and the factors, then kept
+/// between the minimum and the maximum where they are given.
 /// </summary>
 
 public class CraftingRequirement : MonoBehaviour
@@ -110,14 +110,15 @@ public class CraftingRequirement : MonoBehaviour
 
 	void Adjust (double multiplier, double factor0, double factor1, bool notify)
 	{
-		Inventory inv = playerInventory;
+		ControllableEntity ent = player;
+		Inventory inv = (ent != null) ? ent.inventory : null;
 		if (inv == null || resources == null) return;
 
 		for (int i = 0; i < resources.Length; ++i)
 		{
 			double val = Amount(resources[i], multiplier, factor0, factor1, double.MinValue, double.MaxValue);
 			inv.AdjustResource(resources[i].name, val, true);
-			if (notify) inv.vehicle.AddHUDText((val < 0.0 ? "-" : "+") + new InventoryItem(resources[i].name, System.Math.Abs(val)).GetColoredName(), 0f);
+			if (notify) ent.AddHUDText((val < 0.0 ? "-" : "+") + new InventoryItem(resources[i].name, System.Math.Abs(val)).GetColoredName(), 0f);
 		}
 	}
 
