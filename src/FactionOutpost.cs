@@ -9,7 +9,7 @@ using TNet;
 /// trees take in CO2, trade agreements move goods, and a faction standing close enough takes the outpost over.
 /// </summary>
 
-public class FactionOutpost : FactionObject
+public class FactionOutpost : FactionEntity
 {
 	/// <summary>
 	/// All active outposts.

@@ -6,7 +6,7 @@ using TNet;
 /// achievements. Attach to an object of the first scene that is kept for the whole session.
 /// </summary>
 
-public partial class Game : MonoBehaviour
+public class Game : MonoBehaviour
 {
 	/// <summary>
 	/// Version of this build: major * 10000 + minor * 100 + build.
@@ -206,20 +206,17 @@ public partial class Game : MonoBehaviour
 	static public bool HasAchievement (string name) { return PlayerPrefs.GetInt("Achievement " + name, 0) != 0; }
 
 	/// <summary>
-	/// Award the achievement and show it as earned on the achievement tiles. Returns 'true' if it was not yet earned.
+	/// Award the achievement (on Steam too, when it is active) and show it as earned on the achievement tiles. Returns 'true' if it was not yet earned.
 	/// </summary>
 
 	static public bool UnlockAchievement (string name, bool sync = true)
 	{
 		if (HasAchievement(name)) return false;
 		PlayerPrefs.SetInt("Achievement " + name, 1);
-		UnlockOnSteam(name, sync);
+		Steam.UnlockAchievement(name, sync);
 		UIAchievement.Unlock(name);
 		return true;
 	}
-
-	// The achievement is unlocked on Steam too, when it is active (Game.Knot.cs, kept apart until Steam comes into the build)
-	static partial void UnlockOnSteam (string name, bool sync);
 
 	/// <summary>
 	/// Report tampering detected by the caller to the server's log. Returns 'true' so it can end a check.

@@ -5,13 +5,13 @@ using TNet;
 /// Place where players start and come back after losing their vehicle. A point belongs to a faction, or to no one.
 /// </summary>
 
-public class RespawnPoint : FactionEntity
+public class RespawnPoint : FactionObject
 {
 	/// <summary>
 	/// All respawn points.
 	/// </summary>
 
-	[System.NonSerialized] static public List<RespawnPoint> list = new List<RespawnPoint>();
+	[System.NonSerialized] static public new List<RespawnPoint> list = new List<RespawnPoint>();
 
 	[System.NonSerialized] float mRadius = 0f;
 
@@ -72,7 +72,15 @@ public class RespawnPoint : FactionEntity
 		return success;
 	}
 
-	void OnEnable () { list.Add(this); }
+	protected override void OnEnable ()
+	{
+		base.OnEnable();
+		list.Add(this);
+	}
 
-	void OnDisable () { list.Remove(this); }
+	protected override void OnDisable ()
+	{
+		list.Remove(this);
+		base.OnDisable();
+	}
 }

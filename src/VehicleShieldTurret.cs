@@ -81,7 +81,7 @@ public class VehicleShieldTurret : VehicleTurret
 	/// vehicle, as does everything while the shield is down or not working. Critical hits don't go through shields.
 	/// </summary>
 
-	public void ApplyDamage (double amount, DamageResistance.DamageType type, FactionEntity source, bool crit = false)
+	public void ApplyDamage (double amount, DamageResistance.DamageType type, FactionObject source, bool crit = false)
 	{
 		ControllableEntity ent = entity;
 		if (ent == null) return;
