@@ -23,6 +23,27 @@ public class CraftingRequirement : MonoBehaviour
 
 	[System.NonSerialized] public bool starterItem = false;
 
+	[System.NonSerialized] float mHoldRepairs = 0f;
+
+	/// <summary>
+	/// Whether the object's entity is repairing itself: it is damaged, its hull regenerates and its repairs are not held back.
+	/// </summary>
+
+	public bool isRepairing
+	{
+		get
+		{
+			ControllableEntity ent = GetComponent<ControllableEntity>();
+			return ent != null && ent.condition < 1f && ent.moddedRegenAmount > 0f && Time.time > mHoldRepairs;
+		}
+	}
+
+	/// <summary>
+	/// Hold the entity's repairs back for a moment (an aircraft can't repair itself while it flies).
+	/// </summary>
+
+	public void CancelAllRepairs () { mHoldRepairs = Time.time + 1f; }
+
 	/// <summary>
 	/// Mass of the resources the object is made of, in kilograms.
 	/// </summary>
