@@ -448,6 +448,7 @@ namespace TNet
 				TNServerInstance.SavedObject[] objs = ch.objects.ToArray();
 				for (int i = 0; i < objs.Length; ++i) created[i] = Spawn(ch, objs[i]);
 				for (int i = 0; i < objs.Length; ++i) if (created[i] != null) Replay(created[i], objs[i]);
+				mLastChannel = channelID;
 				if (onJoinChannel != null) onJoinChannel(channelID, true, null);
 			});
 		}

@@ -74,7 +74,11 @@ static public class Debug
 	/// Log an exception thrown by a script, with its stack trace.
 	/// </summary>
 
-	static internal void LogException (Exception ex) { Write(LogType.Exception, ex.GetType().Name + ": " + ex.Message, ex.StackTrace); }
+	static internal void LogException (Exception ex)
+	{
+		while (ex is System.Reflection.TargetInvocationException && ex.InnerException != null) ex = ex.InnerException;
+		Write(LogType.Exception, ex.GetType().Name + ": " + ex.Message, ex.StackTrace);
+	}
 
 	static void Write (LogType type, object message, string stack)
 	{
