@@ -1966,6 +1966,7 @@ public class ControllableEntity : FactionEntity
 
 		mJammed = SensorJammer.GetJammedStatus(this, 0);
 		OnAttachmentsChanged();
+		UpdatePartsAndBuffs(0f);
 		MarkMassAsChanged();
 	}
 

@@ -33,14 +33,8 @@ public class Vehicle : ControllableEntity
 	[Tooltip("Prefab of the loot the vehicle ejects. If empty, the default loot is used.")]
 	public string lootPrefab;
 
-	[Tooltip("Tier of the technologies the vehicle unlocks for its faction (0 = none)")]
-	public float lootTier = 0f;
-
 	[Tooltip("Prefab the technologies are unlocked for. If empty, it's the vehicle's own prefab.")]
 	public string unlockPrefab;
-
-	[Tooltip("Prefab the player's grave brings back in place of this vehicle. If empty, it's the vehicle itself.")]
-	public string wreckReplacement;
 
 	/// <summary>
 	/// Colour scheme shown instead of the vehicle's own while one is being picked.
@@ -49,22 +43,10 @@ public class Vehicle : ControllableEntity
 	[System.NonSerialized] public ColorScheme overrideColorScheme;
 
 	/// <summary>
-	/// How heavily the vehicle is loaded: its mass over what its lift can carry (1 = fully loaded).
-	/// </summary>
-
-	[System.NonSerialized] public float currentLoad = 0f;
-
-	/// <summary>
 	/// Called every frame, after the vehicle's input has been updated.
 	/// </summary>
 
 	[System.NonSerialized] public System.Action onUpdate;
-
-	/// <summary>
-	/// Called when the vehicle enters or leaves combat.
-	/// </summary>
-
-	[System.NonSerialized] public System.Action<bool> onCombatChange;
 
 	/// <summary>
 	/// Driver's input: X steers (-1 = left), Y drives (-1 = back).
@@ -94,7 +76,6 @@ public class Vehicle : ControllableEntity
 	/// </summary>
 
 	[System.NonSerialized] protected bool mFlipControls = false;
-	[System.NonSerialized] protected CraftingRequirement mCr;
 	[System.NonSerialized] protected BuoyantObject mBuo;
 	[System.NonSerialized] protected Wheel[] mWheels;
 
@@ -105,7 +86,6 @@ public class Vehicle : ControllableEntity
 	[System.NonSerialized] Vector2 mSentInput;
 	[System.NonSerialized] float mNextRB = 0f;
 	[System.NonSerialized] float mIdealMassMult = 0f;
-	[System.NonSerialized] bool mWasInCombat = false;
 
 	/// <summary>
 	/// Driver's input: X steers (-1 = left), Y drives (-1 = back).
@@ -143,12 +123,6 @@ public class Vehicle : ControllableEntity
 	/// </summary>
 
 	public virtual float maximumVelocity { get { return 10f * moddedVelocityMult; } }
-
-	/// <summary>
-	/// Mass of the vehicle with everything it carries, in tons.
-	/// </summary>
-
-	public float totalMass { get { return (rb != null) ? mRb.mass : selfMass; } }
 
 	/// <summary>
 	/// Ideal masses of suspensions, turbines and thrusters assume four of them carry the vehicle: more of them carry more.
@@ -512,14 +486,6 @@ public class Vehicle : ControllableEntity
 	protected override void Update ()
 	{
 		base.Update();
-
-		bool inCombat = isInCombat;
-
-		if (mWasInCombat != inCombat)
-		{
-			mWasInCombat = inCombat;
-			if (onCombatChange != null) onCombatChange(inCombat);
-		}
 
 		if (isMine && !isDestroyed && !UILoadingScreen.isVisible)
 		{

@@ -90,6 +90,7 @@ public class VehicleTests
 		go.SetActive(false);
 		go.AddComponent<TNObject>();
 		go.AddComponent<Rigidbody>().mass = 0.3f;
+		go.AddComponent<CraftingRequirement>();
 		AirVehicle air = go.AddComponent<AirVehicle>();
 		air.startFlying = true;
 		Part<VehicleTurbine>(go, "turbine");
