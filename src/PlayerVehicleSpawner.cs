@@ -89,7 +89,13 @@ public class PlayerVehicleSpawner : MonoBehaviour
 
 		if (grave != null)
 		{
-			GameTools.ImportGroup(grave, pos, Quaternion.identity, factionID, ProceduralTerrain.GetTileID(pos), false);
+			// The vehicle comes back as it was before it was destroyed: its saved destruction is left behind
+			GameTools.ImportGroup(grave, pos, Quaternion.identity, factionID, ProceduralTerrain.GetTileID(pos), false, delegate (DataNode rcc)
+			{
+				DataNode rfcs = rcc.GetChild("RFCs", false);
+				if (rfcs == null) return;
+				for (int i = rfcs.children.size; i > 0; ) if (rfcs.children.buffer[--i].Get<string>() == "SetHP") rfcs.children.RemoveAt(i);
+			});
 		}
 		else
 		{

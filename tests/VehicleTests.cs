@@ -6,11 +6,11 @@ using Xunit;
 public class VehicleTests
 {
 	/// <summary>
-	/// A hosted world with its main and origin channels joined, the prefab manager (with the given built-in prefabs),
-	/// the game's input and flat ground under the origin.
+	/// A hosted world with its main and origin channels joined, the prefab manager (with the built-in prefab made
+	/// once the scene is clean, if any), the game's input and flat ground under the origin.
 	/// </summary>
 
-	static void World (string name, params GameObject[] builtIn)
+	static void World (string name, System.Func<GameObject> builtIn = null)
 	{
 		WorldTests.StartServer("VehicleTests-" + name);
 		TNManager.JoinChannel(int.MaxValue, true);
@@ -19,7 +19,8 @@ public class VehicleTests
 
 		GameObject pm = new GameObject("Prefab Manager");
 		pm.SetActive(false);
-		pm.AddComponent<PrefabManager>().builtInPrefabs = builtIn;
+		if (builtIn != null) pm.AddComponent<PrefabManager>().builtInPrefabs = new GameObject[] { builtIn() };
+		else pm.AddComponent<PrefabManager>();
 		pm.SetActive(true);
 		new GameObject("Input").AddComponent<Drararix.InputManager>();
 
@@ -142,11 +143,14 @@ public class VehicleTests
 	[Fact]
 	public void APartInAnAttachmentPointChangesTheVehiclesStatsUntilRemoved ()
 	{
-		GameObject part = new GameObject("Part Hydraulics T0");
-		part.SetActive(false);
-		part.AddComponent<VehiclePart>();
-		part.AddComponent<VehicleModification>().data.hydraulics = 0.5f;
-		World("part", part);
+		World("part", () =>
+		{
+			GameObject part = new GameObject("Part Hydraulics T0");
+			part.SetActive(false);
+			part.AddComponent<VehiclePart>();
+			part.AddComponent<VehicleModification>().data.hydraulics = 0.5f;
+			return part;
+		});
 
 		LandVehicle v = Starter();
 		VehicleAttachmentPoint module = null;
