@@ -80,6 +80,9 @@ static public class SceneSetup
 		foreach (FieldInfo f in typeof(GameAudio).GetFields())
 			if (f.FieldType == typeof(AudioClip)) f.SetValue(audio, AudioClip.Create(f.Name, 4410, 1, 44100, false));
 
+		// The player's controls, kept for the whole session
+		Root("Input Manager").AddComponent<Drararix.InputManager>();
+
 		// The lobby is turned on by the menu when the player goes online
 		GameLobby lobby = Add<GameLobby>(game, "Game Lobby");
 		lobby.remoteAddress = "localhost";

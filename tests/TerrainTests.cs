@@ -36,7 +36,7 @@ public class TerrainTests
 	/// A world generated for the seed, its biomes on the generator's children, and the terrain built around the origin.
 	/// </summary>
 
-	static WorldGenerator MakeWorld (int seed, Transform root, bool withTerrain)
+	static internal WorldGenerator MakeWorld (int seed, Transform root, bool withTerrain)
 	{
 		FloatingOrigin.truePosition = new Vector3D(0.0, 0.0, 0.0);
 		WorldGenerator gen = root.gameObject.AddComponent<WorldGenerator>();

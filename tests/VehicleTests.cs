@@ -107,9 +107,9 @@ public class VehicleTests
 	[Fact]
 	public void ASeaVehicleFloatsAtTheSeaLevelAndMovesUnderItsThruster ()
 	{
+		// The world with its terrain, which tells the sea from the land, and the ocean
 		Host.Reset();
-		WorldGenerator.configuration.seed = 1234;
-		new GameObject("World Generator").AddComponent<WorldGenerator>().Init();
+		TerrainTests.MakeWorld(1234, new GameObject("World Generator").transform, true);
 		new GameObject("Ocean").AddComponent<Ceto.Ocean>();
 
 		GameObject go = new GameObject("Boat");
