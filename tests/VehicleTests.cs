@@ -6,13 +6,14 @@ using Xunit;
 public class VehicleTests
 {
 	/// <summary>
-	/// A hosted world with its main and origin channels joined, the prefab manager (with the built-in prefab made
-	/// once the scene is clean, if any), the game's input and flat ground under the origin.
+	/// A hosted world entered at the origin with its main and origin channels joined, the prefab manager (with the
+	/// built-in prefab made once the scene is clean, if any), the game's input and flat ground under the origin.
 	/// </summary>
 
 	static void World (string name, System.Func<GameObject> builtIn = null)
 	{
 		WorldTests.StartServer("VehicleTests-" + name);
+		FloatingOrigin.truePosition = Vector3D.zero;
 		TNManager.JoinChannel(int.MaxValue, true);
 		TNManager.JoinChannel(ProceduralTerrain.GetTileID(Vector3D.zero), true);
 		Host.Step();
