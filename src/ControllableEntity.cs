@@ -1015,7 +1015,7 @@ public class ControllableEntity : FactionEntity
 				{
 					VehicleShieldTurret st = aps[i].functionalPart as VehicleShieldTurret;
 
-					if (st != null && st.isActivePoweredAndFunctional && st.shieldHP > 0.0)
+					if (st != null && st.isActivePoweredAndFunctional && st.shields > 0.0)
 					{
 						st.ApplyDamage(amount, type, source, crit);
 						return;

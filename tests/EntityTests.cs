@@ -79,9 +79,13 @@ public class EntityTests
 			GameObject go = Prefab(path);
 			if (path != "Rover") return go;
 
+			// A shield turret that is always on (out of combat an AI's turrets rest), on its yaw
 			GameObject part = new GameObject("Part Shield");
 			part.SetActive(false);
-			part.AddComponent<VehicleShieldTurret>().powerPerSecond = 0.0;
+			VehicleShieldTurret shield = part.AddComponent<VehicleShieldTurret>();
+			shield.powerPerSecond = 0.0;
+			shield.activeState = VehiclePart.ActiveState.Always;
+			shield.turretYaw = part.transform;
 			GameObject ap = new GameObject("ap0");
 			ap.transform.parent = go.transform;
 			ap.AddComponent<VehicleAttachmentPoint>().defaultAttachment0 = part;

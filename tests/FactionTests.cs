@@ -34,6 +34,7 @@ public class FactionTests
 	public void FloatingOriginShiftsObjectsAndKeepsTheirTruePositions ()
 	{
 		UnityEngine.Host.Reset();
+		FloatingOrigin.truePosition = Vector3D.zero; // the world map leaves the chosen start in it
 		GameObject player = new GameObject("Player");
 		FloatingOrigin origin = player.AddComponent<FloatingOrigin>();
 		ControllableEntity ent = Entity("Entity", new Vector3D(3600.0, 5.0, 10.0));

@@ -10,7 +10,8 @@ namespace TNet
 /// <summary>
 /// Work items run on a pool of background threads (high-priority items first). Their completion
 /// callbacks run on the main thread, in the Update of this scene object (created on first use), in
-/// the order the work finished, until the frame's callback time is used up.
+/// the order the work finished, until the frame's callback time is used up. When the host tears the
+/// scene down (destroying this object), the callbacks of the work started before are dropped.
 /// </summary>
 
 public class WorkerThread : MonoBehaviour
@@ -29,6 +30,7 @@ public class WorkerThread : MonoBehaviour
 		public ThreadFunction work;
 		public ThreadFunction finished;
 		public MultiStageFunction stages;
+		public int generation;
 	}
 
 	static WorkerThread mInst;
@@ -38,6 +40,7 @@ public class WorkerThread : MonoBehaviour
 	static List<Entry> mCallbacks = new List<Entry>();
 	static Thread[] mThreads;
 	static int mRemaining = 0;
+	static int mGeneration = 0;
 	static Stopwatch mFrameTime = new Stopwatch();
 
 	/// <summary>
@@ -81,6 +84,7 @@ public class WorkerThread : MonoBehaviour
 		}
 
 		Interlocked.Increment(ref mRemaining);
+		e.generation = mGeneration;
 
 		lock (mLock)
 		{
@@ -117,8 +121,11 @@ public class WorkerThread : MonoBehaviour
 			try { e.work(); }
 			catch (Exception ex) { UnityEngine.Debug.LogException(ex); }
 
-			if (e.finished == null && e.stages == null) Interlocked.Decrement(ref mRemaining);
-			else lock (mFinished) mFinished.Enqueue(e);
+			lock (mFinished)
+			{
+				if ((e.finished == null && e.stages == null) || e.generation != mGeneration) Interlocked.Decrement(ref mRemaining);
+				else mFinished.Enqueue(e);
+			}
 		}
 	}
 
@@ -149,6 +156,18 @@ public class WorkerThread : MonoBehaviour
 		mFrameTime.Stop();
 	}
 
-	void OnDestroy () { if (mInst == this) mInst = null; }
+	void OnDestroy ()
+	{
+		if (mInst != this) return;
+		mInst = null;
+
+		lock (mFinished)
+		{
+			++mGeneration;
+			Interlocked.Add(ref mRemaining, -(mFinished.Count + mCallbacks.Count));
+			mFinished.Clear();
+			mCallbacks.Clear();
+		}
+	}
 }
 }
