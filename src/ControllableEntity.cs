@@ -604,8 +604,9 @@ public class ControllableEntity : FactionEntity
 		{
 			for (int i = 0; i < attach.children.size; ++i)
 			{
-				System.Type type = UnityTools.GetType(attach.children.buffer[i].name);
-				if (type != null && go.GetComponent(type) == null) go.AddComponent(type);
+				DataNode node = attach.children.buffer[i];
+				System.Type type = UnityTools.GetType(node.name);
+				if (type != null && go.GetComponent(type) == null) ComponentSerialization.Deserialize(go.AddComponent(type), node);
 			}
 		}
 
@@ -1099,11 +1100,20 @@ public class ControllableEntity : FactionEntity
 	}
 
 	/// <summary>
-	/// The entity was destroyed: it explodes, and its owner replaces it with its wreck, which keeps its cargo.
+	/// The entity was destroyed: it explodes, the local player's quests learn of the kill, and its owner replaces it with its
+	/// wreck, which keeps its cargo.
 	/// </summary>
 
 	protected override void OnDestroyed (ulong srcID)
 	{
+		DataNode quests = TNManager.GetPlayerData("Quests");
+
+		for (int i = (quests != null) ? quests.children.size : 0; i > 0; )
+		{
+			Quest q = quests.children.buffer[--i].Get<Quest>();
+			if (q != null) q.OnKill(this);
+		}
+
 		if (!UILoadingScreen.isVisible)
 		{
 			if (explosionPrefab0 != null) DynamicRoot.Create(explosionPrefab0, trans.position, Quaternion.identity, false);

@@ -95,9 +95,12 @@ public class EntityTests
 
 		try
 		{
-			ControllableEntity.Create("Rover", Vector3D.zero, Quaternion.identity);
+			GameFaction raiders = Faction("Raiders", true);
+			ControllableEntity.Create("Rover", Vector3D.zero, Quaternion.identity, delegate (DataNode data) { data.SetChild("faction", raiders.uid); });
 			UnityEngine.Host.Run(2);
 			ControllableEntity ent = Find("Rover");
+			QuestDefeat bounty = new QuestDefeat { name = "Bounty", target = "Rover" };
+			bounty.Sync();
 			double hull = ent.currentHP, shield = ent.GetShieldHP(true).y;
 			Assert.True(shield > 0.0);
 
@@ -109,6 +112,7 @@ public class EntityTests
 			Assert.Equal(0.5f, ent.condition, 3);
 			ent.ApplyDamage(hull, DamageResistance.DamageType.Kinetic);
 			Assert.True(ent.isDestroyed);
+			Assert.False(bounty.isValid);
 			UnityEngine.Host.Run(3);
 			Assert.Null(Find("Rover"));
 			Assert.NotNull(Find("Rover Wreck"));
