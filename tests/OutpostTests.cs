@@ -129,7 +129,7 @@ public class OutpostTests
 		Assert.InRange(op.captureProgress, 0.6f, 0.7f);
 
 		UnityEngine.Host.Run(60);
-		Assert.Equal(3u, op.factionID);
+		Assert.Same(raiders, op.faction);
 		Assert.Null(op.capturingFaction);
 		TNServerInstance.Stop();
 	}

@@ -49,7 +49,9 @@ namespace TNet
 		static int mPort = 0;
 		static bool mActive = false;
 		static long mStartTime = 0;
-		static uint mNextUID = 0;
+		// IDs up to 32767 belong to the objects placed in scenes; the objects created at run time are numbered above them
+		const uint mLastStaticUID = 32767;
+		static uint mNextUID = mLastStaticUID;
 		static int mNextPlayerID = 0;
 		static System.Collections.Generic.Dictionary<int, Channel> mChannels = new System.Collections.Generic.Dictionary<int, Channel>();
 		static List<TcpProtocol> mRemote = new List<TcpProtocol>();
@@ -135,7 +137,7 @@ namespace TNet
 			serverData = new DataNode("Server");
 			savedPlayers = new DataNode("Players");
 			admins = new DataNode("Admins");
-			mNextUID = 0;
+			mNextUID = mLastStaticUID;
 		}
 
 		/// <summary>
@@ -441,7 +443,7 @@ namespace TNet
 
 		static void Load (DataNode root)
 		{
-			mNextUID = root.GetChild<uint>("uid");
+			mNextUID = System.Math.Max(root.GetChild<uint>("uid"), mLastStaticUID);
 			serverData = root.GetChild("Server", true);
 			admins = root.GetChild("Admins", true);
 			savedPlayers = root.GetChild("Players", true);
