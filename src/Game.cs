@@ -250,5 +250,14 @@ public class Game : MonoBehaviour
 		return s + mEnd[rg.Range(mEnd.Length)];
 	}
 
+	void OnEnable () { TNManager.onConnect += OnConnect; }
+	void OnDisable () { TNManager.onConnect -= OnConnect; }
+
+	/// <summary>
+	/// Once connected, the player's data tells everyone the player's account (GetAccountID reads it there).
+	/// </summary>
+
+	static void OnConnect (bool success, string message) { if (success) TNManager.SetPlayerData("account", MyPlayer.accountID); }
+
 	void OnApplicationQuit () { isShuttingDown = true; }
 }
