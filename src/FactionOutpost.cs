@@ -1259,6 +1259,7 @@ public class FactionOutpost : FactionEntity
 	{
 		base.OnStart();
 		if (tno != null) OnSetData(tno.dataNode);
+		mLoaded = true;
 		InvokeRepeating("UpdateOutpost", 1f, 1f);
 	}
 
