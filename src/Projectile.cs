@@ -203,7 +203,8 @@ public class Projectile : MonoBehaviour
 		if (dist == 0f) return false;
 
 		Rigidbody rb = (entity != null) ? entity.rb : null;
-		if (!Weapon.DualRaycast(rb, from, dir / dist, ref mHit, dist, layerMask)) return false;
+		// The path ends where the projectile is, so its own collider is on the path too
+		if (!Weapon.DualRaycast(rb, from, dir / dist, ref mHit, dist, layerMask) || mHit.collider.transform.IsChildOf(mTrans)) return false;
 
 		Collider col = mHit.collider;
 		Explode(col.gameObject, mHit.rigidbody, mHit.point, mHit.normal, col.isTrigger ? col.GetComponentInParent<VehicleShieldTurret>() : null);
