@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using TNet;
 using UnityEngine;
 using Xunit;
@@ -27,16 +26,16 @@ public class WeaponTests
 		return go;
 	}
 
+	/// <summary>
+	/// A hosted world entered at its origin, with the channel of the ground there joined, where the vehicles and
+	/// resource nodes are.
+	/// </summary>
+
 	static void World ()
 	{
-		UnityEngine.Host.Reset();
-		string dir = Path.Combine(Path.GetTempPath(), "WeaponTests");
-		Directory.CreateDirectory(dir);
-		TNServerInstance.SetRootDirectory(dir);
-		TNServerInstance.Start("world.dat");
-		TNManager.Connect();
-		UnityEngine.Host.Step();
-		TNManager.JoinChannel(1);
+		WorldTests.StartServer("WeaponTests");
+		FloatingOrigin.truePosition = Vector3D.zero;
+		TNManager.JoinChannel(ProceduralTerrain.GetTileID(Vector3D.zero));
 		UnityEngine.Host.Step();
 	}
 
@@ -57,7 +56,7 @@ public class WeaponTests
 	static ControllableEntity Vehicle (uint faction, Vector3 pos, Action<GameObject> build)
 	{
 		mBuild = build;
-		TNManager.Instantiate(1, "WeaponTestVehicle", null, false, pos);
+		TNManager.Instantiate(ProceduralTerrain.GetTileID(Vector3D.zero), "WeaponTestVehicle", null, false, pos);
 		UnityEngine.Host.Step();
 		ControllableEntity ent = ControllableEntity.list.buffer[ControllableEntity.list.size - 1];
 		ent.Set("faction", faction);
@@ -121,6 +120,7 @@ public class WeaponTests
 			shield = Part<VehicleShieldTurret>(go, Vector3.zero);
 			shield.activeState = VehiclePart.ActiveState.Always;
 			shield.turnRate = 0f;
+			shield.turretYaw = shield.transform;
 			shield.rechargePower = 0.0;
 			GameObject bubble = new GameObject("Bubble");
 			bubble.layer = LayerMask.NameToLayer("Shield");
@@ -183,17 +183,18 @@ public class WeaponTests
 		rock.transform.position = new Vector3(0f, 1f, 20f);
 		rock.AddComponent<BoxCollider>().size = new Vector3(10f, 10f, 1f);
 
-		// A fixed forward beam held by the player, and a cargo bay
+		// A fixed forward beam with its debris, driven by the player, and an inventory with a cargo bay
 		VehicleWeaponTurret gun = null;
 		ControllableEntity miner = Vehicle(Faction("Players", "player"), Vector3.zero, go =>
 		{
 			gun = Gun<MiningBeamWeapon>(go, false);
 			gun.turnRate = 0f;
 			gun.damageInterval = 1f;
+			gun.GetComponentInChildren<MiningBeamWeapon>().debris = gun.gameObject.AddComponent<ParticleSystem>();
+			go.AddComponent<Inventory>();
 			Part<VehiclePart>(go, Vector3.zero).volume = 100000.0;
 		});
-		UnityEngine.Host.Step();
-		gun.player = TNManager.player;
+		miner.TakeControl();
 		UnityEngine.Host.PressKey(KeyCode.Mouse0);
 		UnityEngine.Host.Run(200);
 		UnityEngine.Host.ReleaseKey(KeyCode.Mouse0);
@@ -242,8 +243,9 @@ public class WeaponTests
 		UnityEngine.Host.Run(150);
 		Assert.False(radar.visibleHash != null && radar.visibleHash.Contains(sneak));
 
+		// The vehicle learns it's no longer jammed within a second, and the radar scans once a second after that
 		jammer.enabled = false;
-		UnityEngine.Host.Run(90);
+		UnityEngine.Host.Run(150);
 		Assert.True(radar.visibleHash.Contains(sneak));
 		TNServerInstance.Stop();
 	}
