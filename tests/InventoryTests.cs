@@ -4,16 +4,28 @@ using TNet;
 using UnityEngine;
 using Xunit;
 
-// Inventories, crafting, loot, skills, mods and their prefabs, and the chat, in a world hosted as the main menu hosts
-// it with the player in a vehicle.
+// Inventories, crafting, loot, skills, mods and their prefabs, and the chat, in the scenes the program loads: the
+// main menu, then a world hosted as the main menu hosts it, with the player in the starter vehicle.
 public class InventoryTests
 {
-	// The player in a vehicle in a hosted world, as the quests have it, with the game's sounds
+	// A new world hosted from the main menu, entered from the world map, where the player is given the starter vehicle
 	static ControllableEntity World ()
 	{
-		ControllableEntity me = QuestTests.World("InventoryTests");
-		new GameObject("Audio").AddComponent<GameAudio>();
-		return me;
+		StartTests.LoadMenu();
+		string dir = Path.Combine(Path.GetTempPath(), "InventoryTests");
+		if (Directory.Exists(dir)) Directory.Delete(dir, true);
+		Directory.CreateDirectory(dir);
+		TNServerInstance.SetRootDirectory(dir);
+		TNServerInstance.Start("world.dat");
+		TNManager.Connect();
+		IntroWorldMap map = null;
+		for (int i = 0; i < 60 && (map = Object.FindObjectOfType<IntroWorldMap>()) == null; ++i) UnityEngine.Host.Step();
+
+		// The terrain, which joins the channel of the ground under the player, is not in the game scene
+		TNManager.JoinChannel(ProceduralTerrain.GetTileID(Vector3D.zero), true);
+		map.PlayNow(false, WorldGenerator.configuration.seed, Vector3D.zero);
+		for (int i = 0; i < 300 && ControllableEntity.mine == null; ++i) UnityEngine.Host.Step();
+		return ControllableEntity.mine;
 	}
 
 	static InventoryItem Misc (string name, float volume)
@@ -28,14 +40,8 @@ public class InventoryTests
 	public void CraftingTakesExactlyWhatItNeedsOrNothing ()
 	{
 		ControllableEntity me = World();
-		GameObject part = new GameObject("Part Crafted");
-		part.SetActive(false);
-		part.AddComponent<VehiclePart>();
-		part.AddComponent<CraftingRequirement>().resources = new[] { new CompoundRecord("Fe", 50.0) };
-		GameObject manager = new GameObject("Prefab Manager");
-		manager.SetActive(false);
-		manager.AddComponent<PrefabManager>().builtInPrefabs = new[] { part };
-		manager.SetActive(true);
+
+		// The part's prefab, with the resources it takes, is shipped in the tests' resources (Parts/)
 		UICraftableObject craftable = new GameObject("Craftable").AddComponent<UICraftableObject>();
 		craftable.item = new InventoryItem("Part Crafted");
 
@@ -103,21 +109,18 @@ public class InventoryTests
 	public void AModFoundInItsFolderIsEnabledAndItsPrefabLoaded ()
 	{
 		UnityEngine.Host.Reset();
-		if (Directory.Exists(Tools.GetDocumentsPath("Mods"))) Directory.Delete(Tools.GetDocumentsPath("Mods"), true);
-		string dir = Tools.GetDocumentsPath("Mods/Test Mod");
-		Directory.CreateDirectory(dir);
+		SceneSetup.Register();
+		string mods = Tools.GetDocumentsPath("Mods");
+		if (Directory.Exists(mods)) Directory.Delete(mods, true);
+		Directory.CreateDirectory(mods + "/Test Mod");
 		GameObject go = new GameObject("Part Modded");
 		go.AddComponent<CraftingRequirement>().sizeInInventory = 250.0;
-		File.WriteAllBytes(dir + "/Part Modded.bytes", ComponentSerialization.Serialize(go).ToArray(DataNode.SaveType.Binary));
+		File.WriteAllBytes(mods + "/Test Mod/Part Modded.bytes", ComponentSerialization.Serialize(go).ToArray(DataNode.SaveType.Binary));
 		Object.DestroyImmediate(go);
 
-		new GameObject("Prefab Manager").AddComponent<PrefabManager>();
-		new GameObject("Mod Manager").AddComponent<ModManager>();
-		UIModList list = ModList();
-		UnityEngine.Host.Run(3);
-
-		// The list finds the mod, its line turns it on, and the load button loads it
-		UICamera.Click(list.reloadButton.gameObject);
+		// The menu shows the mods it found; the mod's line turns it on, and the load button loads it
+		UIModList list = StartTests.LoadMenu().modList.GetComponent<UIModList>();
+		Assert.Equal(list.GetComponent<UIPanel>(), UIWindow.current);
 		UICamera.Click(list.grid.transform.GetChild(0).gameObject);
 		UICamera.Click(list.loadButton.gameObject);
 		for (int i = 0; i < 100 && !PrefabManager.finishedLoading; ++i) UnityEngine.Host.Step();
@@ -125,41 +128,14 @@ public class InventoryTests
 		GameObject made = PrefabManager.Instantiate("Part Modded");
 		Assert.NotNull(made);
 		Assert.Equal(250.0, made.GetComponent<CraftingRequirement>().sizeInInventory);
-	}
-
-	// The mod list window as the main menu has it, with its line template
-	static UIModList ModList ()
-	{
-		UIModList list = new GameObject("Mod List").AddComponent<UIModList>();
-		GameObject p = list.gameObject;
-		list.grid = GameUITests.Child<UIGrid>(p, "Grid");
-		list.scrollView = GameUITests.Child<UIScrollView>(p, "View");
-		list.loadButton = GameUITests.Child<UIButton>(p, "Load");
-		list.buttonLabel = GameUITests.Child<UILabel>(p, "Label");
-		list.reloadButton = GameUITests.Child<UIButton>(p, "Reload");
-
-		UIModListLine line = new GameObject("Line").AddComponent<UIModListLine>();
-		line.gameObject.SetActive(false);
-		GameObject l = line.gameObject;
-		line.toggle = GameUITests.Child<UIToggle>(l, "Toggle");
-		line.label0 = GameUITests.Child<UILabel>(l, "Name");
-		line.label1 = GameUITests.Child<UILabel>(l, "Status");
-		line.label2 = GameUITests.Child<UILabel>(l, "Version");
-		line.mark0 = GameUITests.Child<UISprite>(l, "Code");
-		line.mark1 = GameUITests.Child<UISprite>(l, "Config");
-		line.mark2 = GameUITests.Child<UISprite>(l, "Localization");
-		line.mark3 = GameUITests.Child<UISprite>(l, "Assets");
-		line.divider = GameUITests.Child<UISprite>(l, "Divider");
-		list.prefab = l;
-		return list;
+		Directory.Delete(mods, true);
 	}
 
 	[Fact]
 	public void TheChatInputSendsItsLine ()
 	{
 		World();
-		UIGameChat chat = GameUITests.Chat();
-		UnityEngine.Host.Step();
+		UIGameChat chat = Object.FindObjectOfType<UIGameChat>();
 
 		// Alone in the world, the game chat says so in the window
 		chat.input.value = "Anyone here?";
