@@ -108,7 +108,17 @@ public class InventoryTests
 	[Fact]
 	public void AModFoundInItsFolderIsEnabledAndItsPrefabLoaded ()
 	{
-		UnityEngine.Host.Reset();
+		// The mods are chosen once a run of the game, before the main menu first loads the prefabs: the game runs afresh
+		System.AppDomain run = System.AppDomain.CreateDomain("Mods", null, System.AppDomain.CurrentDomain.SetupInformation);
+		run.DoCallBack(LoadMod);
+		object result = run.GetData("result");
+		System.AppDomain.Unload(run);
+		Assert.Equal("Mods, 250", result);
+	}
+
+	// The window the menu shows, and the inventory size of the mod's prefab once loaded
+	static void LoadMod ()
+	{
 		SceneSetup.Register();
 		string mods = Tools.GetDocumentsPath("Mods");
 		if (Directory.Exists(mods)) Directory.Delete(mods, true);
@@ -120,14 +130,13 @@ public class InventoryTests
 
 		// The menu shows the mods it found; the mod's line turns it on, and the load button loads it
 		UIModList list = StartTests.LoadMenu().modList.GetComponent<UIModList>();
-		Assert.Equal(list.GetComponent<UIPanel>(), UIWindow.current);
+		string shown = UIWindow.current.name;
 		UICamera.Click(list.grid.transform.GetChild(0).gameObject);
 		UICamera.Click(list.loadButton.gameObject);
 		for (int i = 0; i < 100 && !PrefabManager.finishedLoading; ++i) UnityEngine.Host.Step();
 
 		GameObject made = PrefabManager.Instantiate("Part Modded");
-		Assert.NotNull(made);
-		Assert.Equal(250.0, made.GetComponent<CraftingRequirement>().sizeInInventory);
+		System.AppDomain.CurrentDomain.SetData("result", shown + ", " + (made != null ? made.GetComponent<CraftingRequirement>().sizeInInventory : 0.0));
 		Directory.Delete(mods, true);
 	}
 
