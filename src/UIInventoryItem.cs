@@ -2,9 +2,9 @@ using UnityEngine;
 
 /// <summary>
 /// One cell of an inventory window: shows the item it holds, its coloured name and its icon, shows the item's tooltip,
-/// tells the window when it is pressed so that the window comes to the front, and can be dragged onto another cell:
-/// onto an attachment point to install the item, onto a cell of another inventory to move the item there, or onto
-/// another item of the same inventory to swap the two.
+/// tells the window when it is pressed so that the window comes to the front, offers the options of the quest the item
+/// starts on a right click, and can be dragged onto another cell: onto an attachment point to install the item, onto a
+/// cell of another inventory to move the item there, or onto another item of the same inventory to swap the two.
 /// </summary>
 
 public class UIInventoryItem : UIDragDropItem
@@ -61,6 +61,25 @@ public class UIInventoryItem : UIDragDropItem
 	{
 		base.OnPress(isPressed);
 		if (isPressed && onPress != null) onPress();
+	}
+
+	/// <summary>
+	/// A right click opens the shared context menu with the options of the quest the item starts, if its data names one.
+	/// </summary>
+
+	protected override void OnClick ()
+	{
+		base.OnClick();
+		string quest = (item != null && UICamera.currentTouchID == -2) ? item.Get<string>("initiateQuest") : null;
+		System.Type type = !string.IsNullOrEmpty(quest) ? TNet.UnityTools.GetType(quest) : null;
+		UIGenericPopupList list = UIGenericPopupList.instance;
+		if (type == null || list == null) return;
+
+		list.onChange.Clear();
+		list.Clear();
+		list.isLocalized = false;
+		((Quest)System.Activator.CreateInstance(type)).AddPopupOptions(list, item, vehicle);
+		list.Show();
 	}
 
 	/// <summary>

@@ -57,6 +57,26 @@ public class InventoryTests
 		TNServerInstance.Stop();
 	}
 
+	[Fact]
+	public void ATreasureMapInTheInventoryOffersToBeRead ()
+	{
+		ControllableEntity me = World();
+		InventoryItem map = new InventoryItem("Treasure Map");
+		map.Set("initiateQuest", "QuestTreasure");
+		map.Set("location", new Vector2D(100.0, 200.0));
+		me.inventory.AddItem(map);
+
+		// A right click on its cell opens the context menu with the quest's option, the player having a quest of
+		// another kind in hand
+		new QuestGather { name = "Gather", gather = new List<InventoryItem>() }.Sync();
+		UIInventoryItem cell = new GameObject("Cell").AddComponent<UIInventoryItem>();
+		cell.item = map;
+		cell.vehicle = me;
+		UICamera.Click(cell.gameObject, -2);
+		Assert.Equal(new[] { "TreasureMapRead" }, UIGenericPopupList.instance.items.ToArray());
+		TNServerInstance.Stop();
+	}
+
 	// Loot next to the player, clicked to be picked up
 	static LootItem PickUp (InventoryItem item)
 	{

@@ -51,19 +51,24 @@ public class DataNode
 	public DataNode (string name, object value) { this.name = name; this.value = value; }
 
 	/// <summary>
-	/// Value converted to T (see Serialization.ConvertValue); a null value gives T's default, except that
-	/// an IDataNodeSerializable type is read from the node's own children when it has some.
+	/// Value converted to T (see Serialization.ConvertValue); a null value, or one that can't become a T (an
+	/// object of another class), gives T's default, except that an IDataNodeSerializable type is read from the
+	/// node's own children when it has some.
 	/// </summary>
 
 	public T Get<T> () { return Get<T>(default(T)); }
 
 	/// <summary>
-	/// Value converted to T, or the given default when the value is null (see Get<T>()).
+	/// Value converted to T, or the given default when the value is null or can't become a T (see Get<T>()).
 	/// </summary>
 
 	public T Get<T> (T defaultValue)
 	{
-		if (value != null) return Serialization.Convert<T>(value);
+		if (value != null)
+		{
+			try { return Serialization.Convert<T>(value); }
+			catch (InvalidCastException) { return defaultValue; }
+		}
 		if (children.size == 0 || !typeof(IDataNodeSerializable).IsAssignableFrom(typeof(T))) return defaultValue;
 		object obj = typeof(T).Create();
 		((IDataNodeSerializable)obj).Deserialize(this);
