@@ -1949,7 +1949,8 @@ public class ControllableEntity : FactionEntity
 	}
 
 	/// <summary>
-	/// Remember the entity's own mass, centre of mass and size, install its parts, relay its trigger notifications and work out its stats.
+	/// Remember the entity's own mass, centre of mass and size, install its parts, relay its trigger notifications, work out its stats
+	/// and bring its parts up to date (their active state included) before the first physics step.
 	/// </summary>
 
 	public override void OnStart ()
