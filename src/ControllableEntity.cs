@@ -1276,7 +1276,7 @@ public class ControllableEntity : FactionEntity
 	void UpdatePower (float delta)
 	{
 		VehicleAttachmentPoint[] aps = attachmentPoints;
-		double produced = 0.0, drawn = 0.0;
+		double produced = 0.0, drawn = 0.0, steady = 0.0;
 		float mult = moddedPowerMult;
 
 		for (int i = 0; i < aps.Length; ++i)
@@ -1286,6 +1286,10 @@ public class ControllableEntity : FactionEntity
 			double use = part.currentPowerUsage;
 			if (use > 0.0) produced += use;
 			else drawn -= use * mult;
+
+			// Engines, turbines and thrusters draw what they use beyond their steady rate themselves
+			double own = part.powerPerSecond;
+			steady += (own > 0.0) ? own : own * mult;
 		}
 
 		mNetPower = produced - drawn;
@@ -1293,7 +1297,7 @@ public class ControllableEntity : FactionEntity
 
 		if (isMine)
 		{
-			double change = mNetPower * delta;
+			double change = steady * delta;
 
 			if (change < 0.0)
 			{
