@@ -508,7 +508,7 @@ public class ControllableEntity : FactionEntity
 		tno.Send("SetPlayers", Target.AllSaved, ids);
 	}
 
-	[RFC] protected void SetPlayers (int[] ids)
+	[RFC, IgnoredByTNet] protected void SetPlayers (int[] ids)
 	{
 		players.Clear();
 

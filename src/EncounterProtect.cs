@@ -53,6 +53,7 @@ public class EncounterProtect : EncounterWithPlayer
 	protected override void OnReachedTarget ()
 	{
 		Set("stage", 1);
+		mVehicle.followTarget = mTarget;
 		SpawnEnemies();
 		SetNextAction(Get<float>("delay", 5f), true);
 	}

@@ -57,7 +57,9 @@ public class GameChat : TNBehaviour
 
 	static public void Create ()
 	{
-		if (instance == null && !TNManager.IsInChannel(channelID) && !TNManager.IsJoiningChannel(channelID))
+		// The world channel was joined with the scene: the chat is made in it
+		if (instance == null && TNManager.IsInChannel(channelID)) OnJoinChannel(channelID, true, null);
+		else if (instance == null && !TNManager.IsInChannel(channelID) && !TNManager.IsJoiningChannel(channelID))
 		{
 			// Subscribe to the channel join event
 			TNManager.onJoinChannel += OnJoinChannel;

@@ -2199,7 +2199,7 @@ public class GameFaction : TNBehaviour
 	/// List of all currently existing markers created by this faction.
 	/// </summary>
 
-	public List<GameFaction.Marker> markers;
+	public List<GameFaction.Marker> markers = new List<GameFaction.Marker>();
 
 	/// <summary>
 	/// Create a new marker. Note that marker placement is not as restricted as with outposts,

@@ -21,5 +21,12 @@ public class UILoadingScreen : MonoBehaviour
 	static public bool isVisible { get { return mInst != null && mInst.panel.gameObject.activeInHierarchy && mInst.panel.alpha > 0f; } }
 
 	void Awake () { mInst = this; }
+
+	/// <summary>
+	/// The screen goes once the ground around the player has been made.
+	/// </summary>
+
+	void Update () { if (panel.alpha > 0f && Drararix.MeshTerrain.isValid) panel.alpha = 0f; }
+
 	void OnDestroy () { if (mInst == this) mInst = null; }
 }

@@ -200,6 +200,8 @@ static public class SceneSetup
 		Add<WorldGenerator>(world, "World Generator");
 		Add<FloatingOrigin>(world, "Floating Origin");
 		Add<PlayerVehicleSpawner>(world, "Player Vehicle Spawner");
+		Add<Drararix.MeshTerrain>(world, "Terrain");
+		Add<Weather>(world, "Weather");
 
 		GameCamera cam = Add<GameCamera>(world, "Game Camera");
 		cam.camRoot = cam.transform;
@@ -219,7 +221,19 @@ static public class SceneSetup
 		{
 			IntroTutorial intro = Add<IntroTutorial>(world, "Tutorial");
 			intro.playerSpawn = Child(world, "Player Spawn").transform;
+			intro.playerSpawn.position = new Vector3(0f, 10f, 0f); // above the tutorial world's ground, which it drops onto
 			intro.seed = 1;
+
+			// The places the tutorial's stages are about: the mining spot, the outpost, the target area
+			Vector3[] poi = { new Vector3(-296.46f, 0f, 491f), new Vector3(12f, 0f, -3.9f), new Vector3(100f, 0f, 1200f), new Vector3(12f, 0f, -3.9f) };
+			int[] stages = { 0, 6, 22, 25 };
+
+			for (int i = 0; i < stages.Length; ++i)
+			{
+				TutorialPOI p = Add<TutorialPOI>(world, "Stage " + stages[i]);
+				p.stage = stages[i];
+				p.transform.position = poi[i];
+			}
 		}
 
 		GameObject ui = UI();
@@ -236,9 +250,70 @@ static public class SceneSetup
 		win.playerList = Panel(ui, "Player List", false);
 		win.simulation = Panel(ui, "Simulation", false);
 		win.simulationSummary = Panel(ui, "Simulation Summary", false);
-		Add<UILoadingScreen>(ui, "Loading Screen").panel = Panel(ui, "Loading", false);
+		Add<UILoadingScreen>(ui, "Loading Screen").panel = Panel(ui, "Loading", true);
+		Quests(ui, hud.gameObject);
 		Chat(ui);
 		Windows(ui);
+	}
+
+	/// <summary>
+	/// The quest windows of the game's scenes: the quest offer window with the tracker on the HUD, the conversation
+	/// window and the new item notifications.
+	/// </summary>
+
+	static void Quests (GameObject ui, GameObject hud)
+	{
+		UIQuestWindow qw = Add<UIQuestWindow>(ui, "Quest Window");
+		qw.panel = Panel(qw.gameObject, "Quest", false);
+		GameObject p = qw.panel.gameObject;
+		qw.title = Label(p, "Title", "");
+		qw.label = Label(p, "Text", "");
+		qw.grid = Add<UIGrid>(p, "Rewards");
+		qw.itemPrefab = ItemCell();
+		qw.btnYes = Button(p, "Yes");
+		qw.lblYes = qw.btnYes.GetComponentInChildren<UILabel>(true);
+		qw.btnNo = Button(p, "No");
+		qw.lblNo = qw.btnNo.GetComponentInChildren<UILabel>(true);
+		qw.envelop = Sprite(p, "Background", null).gameObject.AddComponent<EnvelopContent>();
+		qw.envelop.targetRoot = p.transform;
+		qw.trackerTable = Add<UITable>(hud, "Quest Tracker");
+		UIQuestTracker tracked = Clickable<UIQuestTracker>(UnityTools.prefabRoot.gameObject, "Tracked Quest");
+		tracked.label = Label(tracked.gameObject, "Text", "");
+		qw.trackerItem = tracked.gameObject;
+
+		UIConversationWindow cw = Add<UIConversationWindow>(ui, "Conversation Window");
+		cw.root = Panel(cw.gameObject, "Conversation", false).gameObject;
+		cw.title = Label(cw.root, "Title", "");
+		cw.mainLabel = Label(cw.root, "Text", "");
+		cw.choiceLabels = new UILabel[6];
+
+		for (int i = 0; i < cw.choiceLabels.Length; ++i)
+		{
+			cw.choiceLabels[i] = Label(cw.root, "Choice " + i, "");
+			cw.choiceLabels[i].gameObject.AddComponent<BoxCollider>();
+		}
+
+		UINewItemWindow nw = Add<UINewItemWindow>(hud, "New Items");
+		nw.grid = Add<UIGrid>(nw.gameObject, "Items");
+		UINewItem ni = ItemCell().AddComponent<UINewItem>();
+		ni.invItem = ni.GetComponent<UIInventoryItem>();
+		ni.background = ni.GetComponent<UISprite>();
+		ni.label0 = Label(ni.gameObject, "New", "New");
+		ni.label1 = Label(ni.gameObject, "Name", "");
+		ni.label2 = Label(ni.gameObject, "Quality", "");
+		nw.itemPrefab = ni.gameObject;
+	}
+
+	/// <summary>
+	/// A cell showing an inventory item: its icon and coloured name.
+	/// </summary>
+
+	static GameObject ItemCell ()
+	{
+		UIInventoryItem cell = Clickable<UIInventoryItem>(UnityTools.prefabRoot.gameObject, "Item");
+		cell.icon = Sprite(cell.gameObject, "Icon", null);
+		cell.label = Label(cell.gameObject, "Name", "");
+		return cell.gameObject;
 	}
 
 	/// <summary>

@@ -24,7 +24,7 @@ public class InventoryTests
 		// The terrain, which joins the channel of the ground under the player, is not in the game scene
 		TNManager.JoinChannel(ProceduralTerrain.GetTileID(Vector3D.zero), true);
 		map.PlayNow(false, WorldGenerator.configuration.seed, Vector3D.zero);
-		for (int i = 0; i < 300 && ControllableEntity.mine == null; ++i) UnityEngine.Host.Step();
+		for (int i = 0; i < 6000 && ControllableEntity.mine == null; ++i) { Thread.Sleep(1); UnityEngine.Host.Step(); }
 		return ControllableEntity.mine;
 	}
 

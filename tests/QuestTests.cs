@@ -2,39 +2,47 @@ using System.IO;
 using System.Threading;
 using TNet;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 // Quests, encounters, conversations and the tutorial, in a world hosted as the main menu hosts it, with the
 // quest tracker checking the player's quests once a second.
 public class QuestTests
 {
-	// Host the world kept in the named folder (a new one unless 'keep'), join its world channel and put the player
-	// in a vehicle
+	// A world hosted from the main menu as its host button does (a new one unless 'keep'), entered from the world map
+	// at its centre, where the player is given a vehicle
 	static internal ControllableEntity World (string name, bool keep = false)
 	{
+		Host(name, keep, null);
+		IntroWorldMap map = null;
+		for (int i = 0; i < 600 && (map = Object.FindObjectOfType<IntroWorldMap>()) == null; ++i) UnityEngine.Host.Step();
+		map.PlayNow(!keep, WorldGenerator.configuration.seed, Vector3D.zero);
+		for (int i = 0; i < 6000 && ControllableEntity.mine == null; ++i) { Thread.Sleep(1); UnityEngine.Host.Step(); }
+		return ControllableEntity.mine;
+	}
+
+	// Host the world kept in the named folder from the main menu, which goes on to the scene (the world map unless
+	// named) once connected. The player brings no data of their own: a world they played before keeps theirs.
+	static void Host (string name, bool keep, string scene)
+	{
 		UnityEngine.Host.Reset();
+
+		// The assertion library loads its assemblies as its methods are first used: they load before the game starts
+		// watching for assemblies injected into it (which makes it quit)
+		foreach (System.Reflection.MethodInfo m in typeof(Assert).GetMethods())
+			if (!m.ContainsGenericParameters) System.Runtime.CompilerServices.RuntimeHelpers.PrepareMethod(m.MethodHandle);
+		Assert.Equal(0, 0);
+		Assert.Equal(name, name);
+		SceneSetup.Register();
+		SceneManager.LoadScene(SceneSetup.mainMenu);
 		string dir = Path.Combine(Path.GetTempPath(), name);
 		if (!keep && Directory.Exists(dir)) Directory.Delete(dir, true);
 		Directory.CreateDirectory(dir);
 		TNServerInstance.SetRootDirectory(dir);
 		TNServerInstance.Start("world.dat");
+		TNManager.playerData.children.Clear();
+		Game.alternateSceneName = scene;
 		TNManager.Connect();
-		UnityEngine.Host.Step();
-		TNManager.JoinChannel(int.MaxValue, true);
-		for (int i = 0; i < 10 && !TNManager.IsInChannel(int.MaxValue); ++i) UnityEngine.Host.Step();
-
-		GameObject tracker = new GameObject("Tracker");
-		tracker.SetActive(false);
-		tracker.AddComponent<UIQuestTracker>().label = tracker.AddComponent<UILabel>();
-		UIQuestWindow window = new GameObject("Quests").AddComponent<UIQuestWindow>();
-		window.trackerItem = tracker;
-		window.trackerTable = new GameObject("Table").AddComponent<UITable>();
-
-		ControllableEntity.Create("Vehicle A1", Vector3.zero, Quaternion.identity, null, false, false);
-		for (int i = 0; i < 10 && ControllableEntity.list.size == 0; ++i) UnityEngine.Host.Step();
-		ControllableEntity.list.buffer[0].TakeControl();
-		UnityEngine.Host.Step();
-		return ControllableEntity.mine;
 	}
 
 	// Let the tracker go over the quests
@@ -117,18 +125,6 @@ public class QuestTests
 		TNServerInstance.Stop();
 	}
 
-	static UIConversationWindow Conversation ()
-	{
-		GameObject go = new GameObject("Conversation");
-		UIConversationWindow w = go.AddComponent<UIConversationWindow>();
-		w.root = go;
-		w.title = go.AddComponent<UILabel>();
-		w.mainLabel = new GameObject("Text").AddComponent<UILabel>();
-		w.choiceLabels = new UILabel[6];
-		for (int i = 0; i < 6; ++i) w.choiceLabels[i] = new GameObject("Choice " + i).AddComponent<UILabel>();
-		return w;
-	}
-
 	// An encounter of the given kind, spawned by the encounter manager in the player's own kind of vehicle, that the
 	// player then meets
 	static Vehicle Meet (ControllableEntity me, DataNode template, string kind)
@@ -150,7 +146,7 @@ public class QuestTests
 	public void AnEncounterReachesThePlayerTalksAndActsAsItsKindSays ()
 	{
 		ControllableEntity me = World("QuestTests");
-		UIConversationWindow talk = Conversation();
+		UIConversationWindow talk = Object.FindObjectOfType<UIConversationWindow>();
 		DataNode template = null;
 		GameTools.ExportObject(me.tno, delegate (DataNode node) { template = node; });
 		UnityEngine.Host.Step();
@@ -162,7 +158,7 @@ public class QuestTests
 		Assert.Equal(Localization.Get("Buy"), talk.choiceLabels[1].text);
 		Assert.Equal(Localization.Get("Decline"), talk.choiceLabels[4].text);
 		int items = me.inventory.items.Count;
-		me.inventory.AddItem(new InventoryItem("Credits", 1000000f));
+		me.inventory.AddItem(new InventoryItem("Credits", 2000.0));
 		UICamera.Click(talk.choiceLabels[1].gameObject);
 		Assert.False(UIConversationWindow.isVisible);
 		Assert.Equal(items + 2, me.inventory.items.Count);
@@ -186,23 +182,20 @@ public class QuestTests
 		string dir = Path.Combine(Path.GetTempPath(), "QuestTutorial");
 		Directory.CreateDirectory(dir);
 		File.WriteAllBytes(Path.Combine(dir, "world.dat"), ResourceLoader.LoadBytes("Tutorial/world", true, true, false));
-		ControllableEntity me = World("QuestTutorial", true);
+		Host("QuestTutorial", true, "X. Tutorial");
+		for (int i = 0; i < 6000 && !UIConversationWindow.isVisible; ++i) { Thread.Sleep(1); UnityEngine.Host.Step(); }
 		Assert.True(TNManager.GetServerData<bool>("tutorial"));
 		Assert.Equal(1u, GameFaction.Find("Hostile").uid);
 
-		// As the tutorial scene and its intro set it up
-		new GameObject("Weather").AddComponent<Weather>();
-		GameFaction.Create("Tutorial", true);
-		UnityEngine.Host.Step();
-		GameFaction.Find("Tutorial").Set("Members/" + MyPlayer.accountID, 0);
-		new GameObject("Stage 0").AddComponent<TutorialPOI>().transform.position = new Vector3(100f, 0f, 0f);
-
-		new QuestTutorial().Sync();
+		// Once the intro's greeting has been read the player is in the starter vehicle and the tutorial begins
+		UnityEngine.Host.Run(60);
+		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
+		ControllableEntity me = ControllableEntity.mine;
 		Track();
 		Assert.Equal(0, QuestTutorial.stage);
 
 		// Flying to the spot is the first step
-		me.trans.position = new Vector3(95f, 0f, 0f);
+		me.truePosition = FloatingOrigin.positionOffset + TutorialPOI.Find(0).transform.position + new Vector3D(0.0, 10.0, 0.0);
 		Track();
 		Assert.Equal(1, QuestTutorial.stage);
 		TNServerInstance.Stop();

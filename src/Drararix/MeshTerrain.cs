@@ -502,9 +502,12 @@ namespace Drararix
 
 			lock (mPatches)
 			{
-				foreach (ColliderPatch p in mPatches.Values) DestroyPatch(p);
+				foreach (ColliderPatch p in mPatches.Values) { DestroyPatch(p); p.working = false; }
 				mPatches.Clear();
 			}
+
+			// The patches sampled now are gone: their work no longer counts
+			mWorking = 0;
 		}
 
 		/// <summary>
@@ -594,6 +597,7 @@ namespace Drararix
 			WorkerThread.Create(delegate () { result = Generate(p.minX, p.minZ, mods); },
 			delegate ()
 			{
+				if (!p.working) return;
 				--mWorking;
 				p.working = false;
 				p.pending = result;

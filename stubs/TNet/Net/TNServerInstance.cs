@@ -387,7 +387,7 @@ namespace TNet
 			object[] list = new object[(args != null) ? args.children.size : 0];
 			for (int i = 0; i < list.Length; ++i) list[i] = args.children.buffer[i].value;
 			SavedObject obj = CreateObject(ch, ownerID, (node.value is int) ? (int)node.value : 0, node.value as string,
-				node.GetChild<string>("prefab"), true, list);
+				node.GetChild<string>("prefab"), true, Snapshot(list));
 			DataNode rfcs = node.GetChild("RFCs");
 
 			if (rfcs != null)
@@ -397,7 +397,7 @@ namespace TNet
 					DataNode rn = rfcs.children.buffer[i];
 					object[] ra = new object[rn.children.size];
 					for (int b = 0; b < ra.Length; ++b) ra[b] = rn.children.buffer[b].value;
-					obj.rfcs.Add(new SavedRFC { id = (rn.value is string) ? 0 : System.Convert.ToInt32(rn.value), name = rn.value as string, args = ra });
+					obj.rfcs.Add(new SavedRFC { id = (rn.value is string) ? 0 : System.Convert.ToInt32(rn.value), name = rn.value as string, args = Snapshot(ra) });
 				}
 			}
 			return obj;

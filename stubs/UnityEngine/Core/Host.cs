@@ -37,6 +37,13 @@ static public partial class Host
 	static Dictionary<Type, Dictionary<string, MethodInfo>> mMethods = new Dictionary<Type, Dictionary<string, MethodInfo>>();
 
 	/// <summary>
+	/// The engine's own libraries load with it, before any script runs (images are read through System.Drawing): a
+	/// game that watches for libraries loaded into it later sees only its own.
+	/// </summary>
+
+	static Host () { System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(System.Drawing.Bitmap).TypeHandle); }
+
+	/// <summary>
 	/// Current game time in seconds (the fixed time during FixedUpdate).
 	/// </summary>
 

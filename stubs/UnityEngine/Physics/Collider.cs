@@ -228,11 +228,34 @@ public class MeshCollider : Collider
 
 	public override Bounds bounds { get { return sharedMesh != null ? Physics.ToWorld(sharedMesh.bounds, transform) : new Bounds(transform.position, Vector3.zero); } }
 
-	Vector3[] WorldVertices ()
+	// The triangles' corners in world space and each triangle's box, kept until the mesh or the transform changes
+	Vector3[] mCorners, mMin, mMax;
+	Mesh mMesh;
+	int mVersion;
+	Matrix4x4 mMatrix;
+
+	void Cache ()
 	{
+		Matrix4x4 m = transform.localToWorldMatrix;
+		if (mCorners != null && mMesh == sharedMesh && mVersion == sharedMesh.version && m.Equals(mMatrix)) return;
+		mMesh = sharedMesh;
+		mVersion = sharedMesh.version;
+		mMatrix = m;
 		Vector3[] v = sharedMesh.vertices;
-		for (int i = 0; i < v.Length; ++i) v[i] = transform.TransformPoint(v[i]);
-		return v;
+		int[] t = sharedMesh.triangles;
+		int count = t.Length / 3;
+		mCorners = new Vector3[count * 3];
+		mMin = new Vector3[count];
+		mMax = new Vector3[count];
+
+		for (int i = 0; i < mCorners.Length; ++i) mCorners[i] = m.MultiplyPoint3x4(v[t[i]]);
+
+		for (int i = 0; i < count; ++i)
+		{
+			Vector3 a = mCorners[i * 3], b = mCorners[i * 3 + 1], c = mCorners[i * 3 + 2];
+			mMin[i] = Vector3.Min(Vector3.Min(a, b), c);
+			mMax[i] = Vector3.Max(Vector3.Max(a, b), c);
+		}
 	}
 
 	/// <summary>
@@ -242,18 +265,41 @@ public class MeshCollider : Collider
 	public override Vector3 ClosestPoint (Vector3 position)
 	{
 		if (sharedMesh == null) return transform.position;
-		Vector3[] v = WorldVertices();
-		int[] t = sharedMesh.triangles;
-		Vector3 best = position;
+		Cache();
+		if (mMin.Length == 0) return position;
+
+		// Start from the triangle whose box is nearest; a triangle whose box is farther than the closest point found so
+		// far can't hold a closer one
+		int first = 0;
 		float bestD = float.MaxValue;
 
-		for (int i = 0; i + 2 < t.Length; i += 3)
+		for (int i = 0; i < mMin.Length; ++i)
 		{
-			Vector3 p = Physics.ClosestOnTriangle(position, v[t[i]], v[t[i + 1]], v[t[i + 2]]);
+			float d = BoxDistance(i, position);
+			if (d < bestD) { bestD = d; first = i; }
+		}
+
+		Vector3 best = Physics.ClosestOnTriangle(position, mCorners[first * 3], mCorners[first * 3 + 1], mCorners[first * 3 + 2]);
+		bestD = (best - position).sqrMagnitude;
+
+		for (int i = 0; i < mMin.Length; ++i)
+		{
+			if (BoxDistance(i, position) >= bestD) continue;
+			Vector3 p = Physics.ClosestOnTriangle(position, mCorners[i * 3], mCorners[i * 3 + 1], mCorners[i * 3 + 2]);
 			float d = (p - position).sqrMagnitude;
 			if (d < bestD) { bestD = d; best = p; }
 		}
 		return best;
+	}
+
+	// Squared distance from the point to the box of the triangle
+	float BoxDistance (int i, Vector3 p)
+	{
+		Vector3 lo = mMin[i], hi = mMax[i];
+		float x = lo.x > p.x ? lo.x - p.x : (p.x > hi.x ? p.x - hi.x : 0f);
+		float y = lo.y > p.y ? lo.y - p.y : (p.y > hi.y ? p.y - hi.y : 0f);
+		float z = lo.z > p.z ? lo.z - p.z : (p.z > hi.z ? p.z - hi.z : 0f);
+		return x * x + y * y + z * z;
 	}
 
 	internal override bool RayHit (Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal)
@@ -261,13 +307,12 @@ public class MeshCollider : Collider
 		distance = maxDistance;
 		normal = Vector3.zero;
 		if (sharedMesh == null) return false;
-		Vector3[] v = WorldVertices();
-		int[] t = sharedMesh.triangles;
+		Cache();
 		bool hit = false;
 
-		for (int i = 0; i + 2 < t.Length; i += 3)
+		for (int i = 0; i + 2 < mCorners.Length; i += 3)
 		{
-			Vector3 a = v[t[i]], e1 = v[t[i + 1]] - a, e2 = v[t[i + 2]] - a, n = Vector3.Cross(e1, e2);
+			Vector3 a = mCorners[i], e1 = mCorners[i + 1] - a, e2 = mCorners[i + 2] - a, n = Vector3.Cross(e1, e2);
 			if (Vector3.Dot(n, dir) >= 0f) continue;
 			Vector3 p = Vector3.Cross(dir, e2);
 			float det = Vector3.Dot(e1, p), inv = 1f / det;

@@ -19,6 +19,12 @@ public class Mesh : Object
 	bool mReadable = true;
 
 	/// <summary>
+	/// Count of the changes made to the vertices or triangles, which colliders compare to know when to read them again.
+	/// </summary>
+
+	internal int version;
+
+	/// <summary>
 	/// Whether scripts can still read the data (false after UploadMeshData(true)).
 	/// </summary>
 
@@ -40,13 +46,13 @@ public class Mesh : Object
 	/// Number of triangle lists.
 	/// </summary>
 
-	public int subMeshCount { get { return mSubs.Count; } set { while (mSubs.Count < value) mSubs.Add(new int[0]); if (mSubs.Count > value) mSubs.RemoveRange(value, mSubs.Count - value); } }
+	public int subMeshCount { get { return mSubs.Count; } set { ++version; while (mSubs.Count < value) mSubs.Add(new int[0]); if (mSubs.Count > value) mSubs.RemoveRange(value, mSubs.Count - value); } }
 
 	/// <summary>
 	/// Vertex positions (a copy).
 	/// </summary>
 
-	public Vector3[] vertices { get { return (Vector3[])mVerts.Clone(); } set { mVerts = (Vector3[])value.Clone(); } }
+	public Vector3[] vertices { get { return (Vector3[])mVerts.Clone(); } set { ++version; mVerts = (Vector3[])value.Clone(); } }
 
 	/// <summary>
 	/// Vertex normals (a copy).
@@ -92,6 +98,7 @@ public class Mesh : Object
 		}
 		set
 		{
+			++version;
 			mSubs.Clear();
 			mSubs.Add((int[])value.Clone());
 			RecalculateBounds();
@@ -119,6 +126,7 @@ public class Mesh : Object
 
 	public void Clear (bool keepVertexLayout = true)
 	{
+		++version;
 		mVerts = new Vector3[0];
 		mNormals = new Vector3[0];
 		mTans = new Vector4[0];
@@ -132,7 +140,7 @@ public class Mesh : Object
 	/// Set the vertex positions from a list.
 	/// </summary>
 
-	public void SetVertices (List<Vector3> inVertices) { mVerts = inVertices.ToArray(); }
+	public void SetVertices (List<Vector3> inVertices) { ++version; mVerts = inVertices.ToArray(); }
 
 	/// <summary>
 	/// Set the normals from a list.
@@ -188,6 +196,7 @@ public class Mesh : Object
 
 	public void SetTriangles (int[] tris, int submesh, bool calculateBounds = true)
 	{
+		++version;
 		if (mSubs.Count <= submesh) subMeshCount = submesh + 1;
 		mSubs[submesh] = (int[])tris.Clone();
 		if (calculateBounds) RecalculateBounds();
