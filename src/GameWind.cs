@@ -88,6 +88,17 @@ public partial class GameWind : MonoBehaviour
 		}
 	}
 
+	/// <summary>
+	/// Get the wind's direction (the way its angle turns it) and strength.
+	/// </summary>
+
+	static public void GetAt (out Vector3 dir, out float strength)
+	{
+		float angle;
+		GetAt(out angle, out strength);
+		dir = Quaternion.Euler(0f, angle, 0f) * Vector3.forward;
+	}
+
 	[System.Obsolete("First and last parameters are no longer used")]
 	static public void GetAt (Vector3 pos, out Vector3 dir, out float strength, bool atmospheric = false)
 	{

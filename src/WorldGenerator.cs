@@ -189,6 +189,9 @@ public class WorldGenerator : MonoBehaviour
 		TNManager.onJoinChannel += OnJoinChannel;
 		GameChat.onMessage += OnCustomMsg;
 		if (TNManager.isConnected) OnSetServerData(null, null);
+
+		// A world the server has generated is generated here too, for its seed
+		if (isSeedLocked) Init();
 	}
 
 	void OnDisable ()

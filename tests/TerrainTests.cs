@@ -100,7 +100,7 @@ public class TerrainTests
 	public void FlattenTerrainLevelsTheTerrainOnlyInsideItsArea ()
 	{
 		var root = NewWorld();
-		Add<SimplexBiome>(root, "Hills");
+		Add<SimplexBiome>(root, "Hills").trees = new TerrainBiome.TreeEntry[0];
 		MakeWorld(77, root, true);
 		double center = MeshTerrain.SampleHeight(10.0, 10.0), outside = MeshTerrain.SampleHeight(40.0, 40.0);
 
@@ -158,7 +158,10 @@ public class TerrainTests
 		atmosphere.sunTransform = sun;
 		atmosphere.sunIsDirectional = true;
 		atmosphere.sunColor = new Gradient();
-		sky.AddComponent<Weather>().atmosphere = atmosphere;
+		var weather = sky.AddComponent<Weather>();
+		weather.atmosphere = atmosphere;
+		// Clear skies (no rain to cool the air): only the sun warms it
+		weather.isActive = false;
 		var cycle = new GameObject("Planet").AddComponent<PlanetaryCycle>();
 		cycle.progressTime = false;
 		cycle.localSun = sun;

@@ -185,10 +185,10 @@ namespace TNet
 		static public int incomingQueueSize { get { return mQueue.size; } }
 
 		/// <summary>
-		/// Current server time in milliseconds.
+		/// Current server time in milliseconds since 1970.
 		/// </summary>
 
-		static public long serverTime { get { return System.DateTime.UtcNow.Ticks / 10000; } }
+		static public long serverTime { get { return (System.DateTime.UtcNow.Ticks - 621355968000000000L) / 10000; } }
 
 		/// <summary>
 		/// Milliseconds since the server started.
