@@ -30,6 +30,7 @@ static public class SceneSetup
 	static List<GameObject> mRoots = new List<GameObject>();
 	static UIFont mFont;
 	static UIAtlas mAtlas;
+	static GameObject mTree;
 
 	/// <summary>
 	/// Build each scene as SceneManager loads it. The engine's player runs as the game's own executable, whose name
@@ -148,7 +149,7 @@ static public class SceneSetup
 	static void BuildWorldMap ()
 	{
 		GameObject world = Root("World Map");
-		Add<WorldGenerator>(world, "World Generator");
+		Generator(world);
 
 		GameObject globe = Child(world, "Globe");
 		globe.AddComponent<SphereCollider>().radius = 1f;
@@ -187,14 +188,16 @@ static public class SceneSetup
 	}
 
 	/// <summary>
-	/// The game scene ("X. Procedural"), or the tutorial's ("X. Tutorial"): the world generator, the floating
-	/// origin, the player's vehicle spawner, the game camera rig, the HUD and the windows.
+	/// The game scene ("X. Procedural"), or the tutorial's ("X. Tutorial"): the world generator, the terrain, the
+	/// floating origin, the player's vehicle spawner, the game camera rig, the sky and the weather, the HUD and the
+	/// windows.
 	/// </summary>
 
 	static void BuildWorld (bool tutorial)
 	{
 		GameObject world = Root("World");
-		Add<WorldGenerator>(world, "World Generator");
+		Generator(world);
+		Terrain(world);
 		Add<FloatingOrigin>(world, "Floating Origin");
 		Add<PlayerVehicleSpawner>(world, "Player Vehicle Spawner");
 
@@ -233,9 +236,148 @@ static public class SceneSetup
 		win.playerList = Panel(ui, "Player List", false);
 		win.simulation = Panel(ui, "Simulation", false);
 		win.simulationSummary = Panel(ui, "Simulation Summary", false);
+		Sky(world, hud.gameObject);
 		Add<UILoadingScreen>(ui, "Loading Screen").panel = Panel(ui, "Loading", false);
 		Chat(ui);
 		Windows(ui);
+	}
+
+	/// <summary>
+	/// The world generator with the world's biomes on its children, the same in the world map and the game. Each biome
+	/// suits a climate (altitude, temperature and moisture, -1 to 1) and is picked where the world has it; it colours
+	/// the map and the ground, warns a new player of its difficulty, sets the day's temperatures, grows its trees and
+	/// grass, and plays its ambience while the player is in it.
+	/// </summary>
+
+	static void Generator (GameObject parent)
+	{
+		GameObject gen = Add<WorldGenerator>(parent, "World Generator").gameObject;
+		Biome<SimplexBiome>(gen, "Grassland", new Vector3(-0.6f, 0.2f, 0f), new Color(0.36f, 0.5f, 0.24f), new Vector2(5f, 25f), 0.5f);
+		Biome<SimplexBillowBiome>(gen, "Forest", new Vector3(-0.55f, 0f, 0.7f), new Color(0.2f, 0.38f, 0.18f), new Vector2(0f, 20f), 0.8f);
+		Biome<SimplexBillowBiome>(gen, "Desert", new Vector3(-0.4f, 0.8f, -0.8f), new Color(0.76f, 0.66f, 0.42f), new Vector2(15f, 45f), 0f);
+		Biome<SimplexBiome>(gen, "Tundra", new Vector3(0f, -0.8f, 0f), new Color(0.7f, 0.72f, 0.74f), new Vector2(-25f, 5f), 0.2f);
+		Biome<SimplexRidgedBiome>(gen, "Mountains", new Vector3(0.8f, -0.2f, 0f), new Color(0.5f, 0.48f, 0.45f), new Vector2(-15f, 10f), 0f);
+	}
+
+	/// <summary>
+	/// A biome for the climate (altitude, temperature, moisture), with its colour, its night and day temperatures in
+	/// Celsius, and how densely trees and grass grow on it (none below 0.1). The lower it lies, the easier it is for a
+	/// new player. The trees and the ambience's loops are placeholders.
+	/// </summary>
+
+	static void Biome<T> (GameObject gen, string name, Vector3 climate, Color color, Vector2 temperatures, float growth) where T : TerrainBiome
+	{
+		T b = Add<T>(gen, name);
+		b.altitude = climate.x;
+		b.temperature = climate.y;
+		b.moisture = climate.z;
+		b.mapColor = color;
+		b.groundColor = Color.Lerp(color, Color.black, 0.5f);
+		b.temperatureRange = temperatures;
+		b.difficulty = (climate.x < -0.5f) ? TerrainBiome.Difficulty.Easy : (climate.x < 0.5f) ? TerrainBiome.Difficulty.Medium : TerrainBiome.Difficulty.Hard;
+
+		b.ambience = b.gameObject.AddComponent<GameAmbience>();
+		b.ambience.dayLoop = new GameSound();
+		b.ambience.dayLoop.clip = AudioClip.Create(name + " Day", 4410, 1, 44100, false);
+		b.ambience.nightLoop = new GameSound();
+		b.ambience.nightLoop.clip = AudioClip.Create(name + " Night", 4410, 1, 44100, false);
+		b.trees = new TerrainBiome.TreeEntry[0];
+		if (growth < 0.1f) return;
+
+		TerrainBiome.TreeEntry tree = new TerrainBiome.TreeEntry();
+		tree.prefab = Tree();
+		tree.minHeight = 1f;
+		tree.maxHeight = 25f;
+		tree.chance = 1f;
+		b.trees = new TerrainBiome.TreeEntry[] { tree };
+		b.treeDensity = growth;
+
+		TerrainBiome.DetailEntry grass = new TerrainBiome.DetailEntry();
+		grass.heightRange = new Vector2(0f, 30f);
+		grass.multiplier = growth;
+		b.grass = new TerrainBiome.DetailEntry[] { grass };
+	}
+
+	/// <summary>
+	/// The placeholder tree the biomes grow: one triangle.
+	/// </summary>
+
+	static GameObject Tree ()
+	{
+		if (mTree == null)
+		{
+			mTree = Child(UnityTools.prefabRoot.gameObject, "Tree");
+			mTree.AddComponent<MeshFilter>().sharedMesh = Triangle();
+			mTree.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Tree"));
+		}
+		return mTree;
+	}
+
+	/// <summary>
+	/// A placeholder mesh: one upright triangle, a unit tall.
+	/// </summary>
+
+	static Mesh Triangle ()
+	{
+		Mesh mesh = new Mesh();
+		mesh.vertices = new Vector3[] { new Vector3(-0.5f, 0f, 0f), new Vector3(0f, 1f, 0f), new Vector3(0.5f, 0f, 0f) };
+		mesh.uv = new Vector2[] { new Vector2(0f, 0f), new Vector2(0.5f, 1f), new Vector2(1f, 0f) };
+		mesh.triangles = new int[] { 0, 1, 2 };
+		mesh.RecalculateNormals();
+		return mesh;
+	}
+
+	/// <summary>
+	/// The terrain, built around the player from the world's heights and biomes, and the grass growing on it (the
+	/// biomes' grass entries pick its one placeholder blade).
+	/// </summary>
+
+	static void Terrain (GameObject world)
+	{
+		Add<Drararix.MeshTerrain>(world, "Terrain").material = new Material(Shader.Find("Terrain"));
+
+		Drararix.Grass grass = Add<Drararix.Grass>(world, "Grass");
+		grass.material = new Material(Shader.Find("Grass"));
+		Drararix.Grass.Prefab blade = new Drararix.Grass.Prefab();
+		blade.mesh = Triangle();
+		blade.scale = new Vector2(0.5f, 1f);
+		grass.prefabs = new Drararix.Grass.Prefab[] { blade };
+	}
+
+	/// <summary>
+	/// The sky and the weather: the planet turning around the sun (PlanetaryCycle) with the player's place on it, which
+	/// turns the local sun; the atmosphere of the planet under the player, which colours the sun light by the sun's
+	/// height; the weather and the wind that follow them, the ground colour of the biome the player is in, and the
+	/// HUD's time of day and temperature.
+	/// </summary>
+
+	static void Sky (GameObject world, GameObject hud)
+	{
+		PlanetaryCycle cycle = Add<PlanetaryCycle>(world, "Planet");
+		cycle.playerPosition = Child(cycle.gameObject, "Player Position").transform;
+		cycle.playerRotation = Child(cycle.playerPosition.gameObject, "Player Rotation").transform;
+		cycle.localSun = Child(world, "Local Sun").transform;
+
+		// The planet's radius is the world's width, its centre under the player
+		Atmosphere atm = Add<Atmosphere>(world, "Atmosphere");
+		float radius = WorldGenerator.configuration.size.x;
+		atm.transform.localPosition = new Vector3(0f, -radius, 0f);
+		atm.transform.localScale = new Vector3(radius, radius, radius);
+		atm.sunTransform = cycle.localSun;
+		atm.mainLight = Add<Light>(world, "Sun Light");
+		atm.distantLight = atm.mainLight;
+		atm.sunColor = new Gradient();
+		atm.sunColor.colorKeys = new GradientColorKey[] { new GradientColorKey(new Color(1f, 0.45f, 0.2f), 0f), new GradientColorKey(new Color(1f, 0.96f, 0.9f), 1f) };
+		cycle.atmosphere = atm;
+		Add<SetGroundColor>(world, "Ground Color").atmosphere = atm;
+
+		Add<Weather>(world, "Weather").atmosphere = atm;
+		GameObject wind = Child(world, "Wind");
+		wind.AddComponent<TNObject>();
+		wind.AddComponent<GameWind>();
+
+		Label(hud, "Time of Day", "").gameObject.AddComponent<UITimeOfDay>();
+		Label(hud, "Temperature", "").gameObject.AddComponent<UITemperature>();
 	}
 
 	/// <summary>

@@ -11,7 +11,7 @@ public class StartTests
 	/// Load the main-menu scene as the program does and play frames until its first window is fully shown.
 	/// </summary>
 
-	static MainMenu LoadMenu ()
+	static internal MainMenu LoadMenu ()
 	{
 		UnityEngine.Host.Reset();
 		SceneSetup.Register();

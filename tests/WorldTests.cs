@@ -1,10 +1,12 @@
 using System.IO;
 using System.Threading;
+using Drararix;
 using TNet;
 using UnityEngine;
 using Xunit;
 
-// The world: its seeded terrain, the world map made from it, the seed the server keeps, and leaving an instance.
+// The world: its seeded terrain, the world map made from it, the seed the server keeps, leaving an instance, and the
+// terrain built around a new player who starts from the world map.
 public class WorldTests
 {
 	static Color32[] Map (WorldGenerator gen, int seed)
@@ -26,6 +28,15 @@ public class WorldTests
 	static internal void StartServer (string name)
 	{
 		Host.Reset();
+		Connect(name);
+	}
+
+	/// <summary>
+	/// Start the local world server in a folder of its own and connect to it, as MainMenu does past the Steam gate.
+	/// </summary>
+
+	static void Connect (string name)
+	{
 		string dir = Path.Combine(Path.GetTempPath(), name);
 		if (Directory.Exists(dir)) Directory.Delete(dir, true);
 		Directory.CreateDirectory(dir);
@@ -106,6 +117,59 @@ public class WorldTests
 		Assert.Equal(0, WorldGenerator.instanceTier);
 		Assert.False(WorldGenerator.instanceIsFinished);
 		Assert.False(TNManager.IsInChannel(40));
+		TNManager.Disconnect();
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void PlayingFromTheWorldMapGeneratesTheTerrainAroundThePlayer ()
+	{
+		// Behind the Steam gate, as StartTests' hosting test: the world channel is joined into the world map
+		StartTests.LoadMenu();
+		string errors = "";
+		Application.LogCallback log = delegate (string text, string trace, LogType type) { if (type == LogType.Exception) errors += text + "\n"; };
+		Application.logMessageReceived += log;
+		Connect("WorldTests");
+		IntroWorldMap map = null;
+
+		for (int i = 0; i < 10000 && (map == null || map.ren.sharedMaterial.mainTexture == null || WorkerThread.remainingCallbackCount != 0); ++i)
+		{
+			Thread.Sleep(1);
+			Host.Step();
+			map = Object.FindObjectOfType<IntroWorldMap>();
+		}
+
+		// Once the map is shown, the new player picks the first land east of its centre (in meters) and confirms it
+		float h, shore, altitude, temperature, precipitation;
+		BiomeContributions bc;
+		int meters = 0;
+
+		for (; meters < 25000; meters += 250)
+		{
+			WorldGenerator.instance.SampleWorldHeight(Game.MetersToUnits((float)meters), 0.0, out h, out shore, out altitude, out temperature, out precipitation, out bc);
+			if (shore >= 0f) break;
+		}
+		map.inputX.value = meters.ToString();
+		map.inputY.value = "0";
+		UICamera.Click(map.playButton.gameObject);
+		Host.Run(30);
+		UICamera.Click(Object.FindObjectOfType<UIInfoWindow>().acceptButton);
+
+		// The game's scene loads; its terrain is built around the player, who gets a vehicle, and a second of it runs
+		for (int i = 0; i < 10000 && !(MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null); ++i) { Thread.Sleep(1); Host.Step(); }
+		Host.Run(70);
+		Application.logMessageReceived -= log;
+		Assert.Equal("", errors);
+
+		// Patches with their colliders all around the player's start, the ground there at the world's height
+		double start = Game.MetersToUnits((float)meters);
+
+		for (int x = -1; x <= 1; ++x)
+			for (int z = -1; z <= 1; ++z)
+				Assert.NotNull(MeshTerrain.GetPatch(start + x * MeshTerrain.patchSize, z * MeshTerrain.patchSize).collider.sharedMesh);
+
+		WorldGenerator.instance.SampleWorldHeight(start, 0.0, out h, out shore, out altitude, out temperature, out precipitation, out bc);
+		Assert.Equal(h, MeshTerrain.SampleHeight(start, 0.0), 1);
 		TNManager.Disconnect();
 		TNServerInstance.Stop();
 	}
