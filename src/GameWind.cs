@@ -89,7 +89,7 @@ public partial class GameWind : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Get the wind as a directional vector: the way it blows, turned by its angle about the vertical axis.
+	/// Get the wind's direction (the way its angle turns it) and strength.
 	/// </summary>
 
 	static public void GetAt (out Vector3 dir, out float strength)
