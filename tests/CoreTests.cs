@@ -56,7 +56,13 @@ public class CoreTests
 		Transform root = Make("root");
 		Transform child = Make("child", root);
 		child.localPosition = new Vector3(1f, 2f, 3f);
-		child.gameObject.AddComponent<InitialTransform>();
+		InitialTransform it = child.gameObject.AddComponent<InitialTransform>();
+
+		// Before its start it has nothing to restore
+		child.localScale = new Vector3(2f, 2f, 2f);
+		it.Revert();
+		Assert.True(child.localScale == new Vector3(2f, 2f, 2f));
+		child.localScale = Vector3.one;
 		Host.Step();
 
 		child.localPosition = Vector3.zero;
@@ -67,17 +73,6 @@ public class CoreTests
 		Assert.True(child.localPosition == new Vector3(1f, 2f, 3f));
 		Assert.True(child.localRotation == Quaternion.identity);
 		Assert.True(child.localScale == Vector3.one);
-	}
-
-	[Fact]
-	public void InitialTransformDoesNothingBeforeStart ()
-	{
-		Host.Reset();
-		Transform t = Make("t");
-		InitialTransform it = t.gameObject.AddComponent<InitialTransform>();
-		t.localPosition = new Vector3(5f, 0f, 0f);
-		it.Revert();
-		Assert.True(t.localPosition == new Vector3(5f, 0f, 0f));
 	}
 
 	[Fact]

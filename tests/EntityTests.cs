@@ -3,8 +3,8 @@ using TNet;
 using UnityEngine;
 using Xunit;
 
-// The game's units in a world: damage and destruction, buffs, faction reactions and local wars, radars, entities kept
-// with the hosted world, and the Steam gate. They use the classes of the knot and come into the test build with it.
+// The game's units in a world: damage and destruction, buffs, faction reactions and local wars, radars, and entities kept
+// with the hosted world.
 public class EntityTests
 {
 	/// <summary>
@@ -202,16 +202,5 @@ public class EntityTests
 			Assert.Equal(20.0, ent.truePosition.z, 3);
 		}
 		finally { Stop(); }
-	}
-
-	[Fact]
-	public void SteamWithoutItsClientStaysInactiveAndRefusesTheLicence ()
-	{
-		UnityEngine.Host.Reset();
-		new GameObject("Steam").AddComponent<Steam>();
-		UnityEngine.Host.Step();
-
-		Assert.False(Steam.isActive);
-		Assert.False(Steam.hasValidLicense);
 	}
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 using VolumetricFogAndMist;
 using Xunit;
 
-// The game's window stack, dialogs, popup list, chat, tooltips and key bindings, built as the scene
+// The game's window stack, dialogs, chat, tooltips and key bindings, built as the scene
 // builds them and clicked through the UI library's click helper.
 public class GameUITests
 {
@@ -256,24 +256,6 @@ public class GameUITests
 	}
 
 	[Fact]
-	public void PopupListItemCallsBack ()
-	{
-		Host.Reset();
-		UIGenericPopupList list = Child<UIGenericPopupList>(null, "Popup List");
-		Assert.Same(list, UIGenericPopupList.instance);
-		string picked = null;
-		list.Clear();
-		list.isLocalized = false;
-		list.AddItem("World 1", () => picked = UIPopupList.current.value);
-		list.AddItem("World 2", () => picked = UIPopupList.current.value);
-		list.Show();
-
-		UICamera.Click(list.transform.Find("Drop-down List").GetChild(1).gameObject);
-		Assert.Equal("World 2", picked);
-		Assert.False(list.isShowing);
-	}
-
-	[Fact]
 	public void HoverShowsTheTooltip ()
 	{
 		Host.Reset();
@@ -368,8 +350,6 @@ public class GameUITests
 		Host.ReleaseKey(KeyCode.LeftAlt);
 		Assert.Equal(before + 1, clicks.clicks);
 	}
-
-	// The src files that join the build through these classes
 
 	/// <summary>
 	/// The loading screen as the scene has it, up.

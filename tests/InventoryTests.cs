@@ -189,6 +189,13 @@ public class InventoryTests
 		Assert.True(GameLobby.Send("Hello lobby"));
 		for (int i = 0; i < 200 && !chat.textList.textLabel.text.Contains("Hello lobby"); ++i) { UnityEngine.Host.Step(); Thread.Sleep(10); }
 		Assert.Contains("Hello lobby", chat.textList.textLabel.text);
+
+		// Turned off, the lobby forgets the servers it listed and its error
+		LobbyClient.knownServers.list.Add(new ServerList.Entry { name = "Test world", playerCount = 3 });
+		LobbyClient.errorString = "Player not found";
+		lobby.enabled = false;
+		Assert.Equal(0, LobbyClient.knownServers.list.size);
+		Assert.Equal("", LobbyClient.errorString);
 		server.Stop();
 	}
 }

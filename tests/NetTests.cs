@@ -52,23 +52,4 @@ public class NetTests
 		Assert.Equal(1234, TNManager.GetChannelData<int>(int.MaxValue, "choice"));
 		TNServerInstance.Stop();
 	}
-
-	/// <summary>
-	/// A lobby client with nothing of its own (the game's GameLobby does not build yet).
-	/// </summary>
-
-	public class Lobby : LobbyClient { }
-
-	[Fact]
-	public void DisablingALobbyClientForgetsTheServersAndError ()
-	{
-		UnityEngine.Host.Reset();
-		Lobby client = new GameObject("Lobby").AddComponent<Lobby>();
-		LobbyClient.knownServers.list.Add(new ServerList.Entry { name = "Test world", playerCount = 3 });
-		LobbyClient.errorString = "Player not found";
-
-		client.enabled = false;
-		Assert.Equal(0, LobbyClient.knownServers.list.size);
-		Assert.Equal("", LobbyClient.errorString);
-	}
 }

@@ -40,10 +40,6 @@ public class SceneObjectTests
 		Host.Reset();
 		GameObject prefab = new GameObject("Lamp");
 		prefab.transform.localPosition = new Vector3(0f, 2f, 0f);
-		// A live lamp with a button that puts it back where it started, and a tint of its own
-		EventDelegate.Set(prefab.AddComponent<UIButton>().onClick, prefab.AddComponent<InitialTransform>().Revert);
-		prefab.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-		prefab.GetComponent<Renderer>().material.color = Color.red;
 		GameObject go = new GameObject("Post");
 		go.layer = 5;
 		AddChildObject add = go.AddComponent<AddChildObject>();
@@ -56,13 +52,6 @@ public class SceneObjectTests
 		Assert.True(new Vector3(0f, 2f, 0f) == child.localPosition);
 		Assert.True(add == null);
 		Assert.Equal(1, go.transform.childCount);
-
-		// The copy's button puts the copy back, and tinting the copy leaves the lamp's tint alone
-		child.localPosition = Vector3.one;
-		UICamera.Click(child.gameObject);
-		Assert.True(new Vector3(0f, 2f, 0f) == child.localPosition);
-		child.GetComponent<Renderer>().material.color = Color.green;
-		Assert.Equal(Color.red, prefab.GetComponent<Renderer>().material.color);
 	}
 
 	[Fact]

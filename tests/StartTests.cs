@@ -20,6 +20,19 @@ public class StartTests
 		return Object.FindObjectOfType<MainMenu>();
 	}
 
+	/// <summary>
+	/// The menu loaded and a good name entered: the play panel, with the host button and the world list, is shown.
+	/// </summary>
+
+	static MainMenu Play ()
+	{
+		MainMenu menu = LoadMenu();
+		menu.username.value = "Tester";
+		UICamera.Click(menu.showPlay.gameObject);
+		UnityEngine.Host.Run(30);
+		return menu;
+	}
+
 	[Fact]
 	public void MenuShowsAndRefusesAnEmptyName ()
 	{
@@ -33,6 +46,57 @@ public class StartTests
 		Assert.True(menu.username.isSelected);
 		Assert.True(GameAudio.instance.audioSource.isPlaying);
 		Assert.Equal(menu.mainPanel, UIWindow.current);
+
+		// One the font can't show is refused; a good one is kept and the play panel shown
+		menu.username.value = "\u03a9mega";
+		UICamera.Click(menu.showPlay.gameObject);
+		Assert.Equal("InvalidName", Object.FindObjectOfType<UIStatusBar>().info.text);
+		menu.username.value = "Tester";
+		UICamera.Click(menu.showPlay.gameObject);
+		UnityEngine.Host.Run(30);
+		Assert.Equal(menu.playPanel, UIWindow.current);
+		Assert.Equal("Tester", PlayerPrefs.GetString("username"));
+	}
+
+	[Fact]
+	public void SteamWithoutItsClientStaysInactiveAndRefusesTheLicence ()
+	{
+		// The menu's Steam is not running: hosting a world stops at the menu's check
+		MainMenu menu = Play();
+		Assert.False(Steam.isActive);
+		Assert.False(Steam.hasValidLicense);
+		menu.worldName.value = "Gated";
+		UICamera.Click(menu.hostButton.gameObject);
+		Assert.Equal("Steam must be active", Object.FindObjectOfType<UIStatusBar>().info.text);
+		Assert.False(TNServerInstance.isActive);
+	}
+
+	[Fact]
+	public void TheWorldListOffersTheSavedWorlds ()
+	{
+		MainMenu menu = Play();
+		Tools.CreatePath(Tools.GetDocumentsPath("Worlds/Saved World"));
+
+		// The list shows a world's folder; choosing it fills in the world's name
+		UICamera.Click(menu.fileListButton.gameObject);
+		UIGenericPopupList list = UIGenericPopupList.instance;
+		int index = list.items.IndexOf("Saved World");
+		UICamera.Click(list.transform.Find("Drop-down List").GetChild(index).gameObject);
+		Assert.Equal("Saved World", menu.worldName.value);
+		Assert.False(list.isShowing);
+	}
+
+	[Fact]
+	public void TheOptionsWindowShowsTheGamesOptionsAndAppliesAChange ()
+	{
+		MainMenu menu = LoadMenu();
+		UICamera.Click(menu.mainPanel.transform.Find("Options").gameObject);
+		Assert.True(UIOptionsWindow.isShowing);
+
+		// The first option is the sound volume
+		UISlider slider = Object.FindObjectOfType<UIOptionsWindow>().grid.GetComponentInChildren<UISlider>();
+		slider.value = 0.25f;
+		Assert.Equal(0.25f, GameAudio.baseVolume, 3);
 	}
 
 	[Fact]
