@@ -9,24 +9,7 @@ using Xunit;
 public class InventoryTests
 {
 	// A new world hosted from the main menu, entered from the world map, where the player is given the starter vehicle
-	static ControllableEntity World ()
-	{
-		StartTests.LoadMenu();
-		string dir = Path.Combine(Path.GetTempPath(), "InventoryTests");
-		if (Directory.Exists(dir)) Directory.Delete(dir, true);
-		Directory.CreateDirectory(dir);
-		TNServerInstance.SetRootDirectory(dir);
-		TNServerInstance.Start("world.dat");
-		TNManager.Connect();
-		IntroWorldMap map = null;
-		for (int i = 0; i < 60 && (map = Object.FindObjectOfType<IntroWorldMap>()) == null; ++i) UnityEngine.Host.Step();
-
-		// The terrain, which joins the channel of the ground under the player, is not in the game scene
-		TNManager.JoinChannel(ProceduralTerrain.GetTileID(Vector3D.zero), true);
-		map.PlayNow(false, WorldGenerator.configuration.seed, Vector3D.zero);
-		for (int i = 0; i < 6000 && ControllableEntity.mine == null; ++i) { Thread.Sleep(1); UnityEngine.Host.Step(); }
-		return ControllableEntity.mine;
-	}
+	static ControllableEntity World () { return QuestTests.World("InventoryTests"); }
 
 	static InventoryItem Misc (string name, float volume)
 	{
