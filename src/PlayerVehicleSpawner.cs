@@ -40,7 +40,7 @@ public class PlayerVehicleSpawner : MonoBehaviour
 	void Update ()
 	{
 		float time = Time.time;
-		if (mNextCheck > time || UILoadingScreen.isVisible || !TNManager.isConnected || ControllableEntity.mine != null) return;
+		if (mNextCheck > time || UILoadingScreen.isVisible || !TNManager.isConnected || TNManager.isJoiningChannel || ControllableEntity.mine != null) return;
 		mNextCheck = time + 1f;
 
 		ulong account = Game.GetAccountID(TNManager.player);

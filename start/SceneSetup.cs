@@ -201,7 +201,6 @@ static public class SceneSetup
 		GameObject world = Root("World");
 		Generator(world);
 		Terrain(world);
-		Add<FloatingOrigin>(world, "Floating Origin");
 		Add<PlayerVehicleSpawner>(world, "Player Vehicle Spawner");
 
 		GameCamera cam = Add<GameCamera>(world, "Game Camera");
@@ -217,6 +216,7 @@ static public class SceneSetup
 		cam.accelerationOffset = 4f;
 		cam.heightOffset = 2f;
 		cam.unityCamera = MainCamera(cam.zoom.gameObject);
+		cam.gameObject.AddComponent<FloatingOrigin>();
 
 		if (tutorial)
 		{
@@ -448,9 +448,6 @@ static public class SceneSetup
 		Add<SetGroundColor>(world, "Ground Color").atmosphere = atm;
 
 		Add<Weather>(world, "Weather").atmosphere = atm;
-		GameObject wind = Child(world, "Wind");
-		wind.AddComponent<TNObject>();
-		wind.AddComponent<GameWind>();
 
 		Label(hud, "Time of Day", "").gameObject.AddComponent<UITimeOfDay>();
 		Label(hud, "Temperature", "").gameObject.AddComponent<UITemperature>();

@@ -23,7 +23,7 @@ public class QuestTests
 
 	// Host the world kept in the named folder from the main menu, which goes on to the scene (the world map unless
 	// named) once connected. The player brings no data of their own: a world they played before keeps theirs.
-	static void Host (string name, bool keep, string scene)
+	static internal void Host (string name, bool keep, string scene)
 	{
 		UnityEngine.Host.Reset();
 

@@ -121,15 +121,15 @@ public class WorldTests
 		TNServerInstance.Stop();
 	}
 
-	[Fact]
-	public void PlayingFromTheWorldMapGeneratesTheTerrainAroundThePlayer ()
+	/// <summary>
+	/// Once the world map is shown, the new player picks the first land east of its centre (where the shore factor
+	/// reaches 'inland': 0 at the coast, 1 inland) and confirms it; the game's
+	/// scene loads, its terrain is built around the player, who gets a vehicle, and a second of it runs. Gives the
+	/// start, in meters east of the centre.
+	/// </summary>
+
+	static internal int PlayOnLand (float inland)
 	{
-		// Behind the Steam gate, as StartTests' hosting test: the world channel is joined into the world map
-		StartTests.LoadMenu();
-		string errors = "";
-		Application.LogCallback log = delegate (string text, string trace, LogType type) { if (type == LogType.Exception) errors += text + "\n"; };
-		Application.logMessageReceived += log;
-		Connect("WorldTests");
 		IntroWorldMap map = null;
 
 		for (int i = 0; i < 10000 && (map == null || map.ren.sharedMaterial.mainTexture == null || WorkerThread.remainingCallbackCount != 0); ++i)
@@ -139,7 +139,6 @@ public class WorldTests
 			map = Object.FindObjectOfType<IntroWorldMap>();
 		}
 
-		// Once the map is shown, the new player picks the first land east of its centre (in meters) and confirms it
 		float h, shore, altitude, temperature, precipitation;
 		BiomeContributions bc;
 		int meters = 0;
@@ -147,7 +146,7 @@ public class WorldTests
 		for (; meters < 25000; meters += 250)
 		{
 			WorldGenerator.instance.SampleWorldHeight(Game.MetersToUnits((float)meters), 0.0, out h, out shore, out altitude, out temperature, out precipitation, out bc);
-			if (shore >= 0f) break;
+			if (shore >= inland) break;
 		}
 		map.inputX.value = meters.ToString();
 		map.inputY.value = "0";
@@ -155,14 +154,28 @@ public class WorldTests
 		Host.Run(30);
 		UICamera.Click(Object.FindObjectOfType<UIInfoWindow>().acceptButton);
 
-		// The game's scene loads; its terrain is built around the player, who gets a vehicle, and a second of it runs
 		for (int i = 0; i < 10000 && !(MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null); ++i) { Thread.Sleep(1); Host.Step(); }
 		Host.Run(70);
+		return meters;
+	}
+
+	[Fact]
+	public void PlayingFromTheWorldMapGeneratesTheTerrainAroundThePlayer ()
+	{
+		// Behind the Steam gate, as StartTests' hosting test: the world channel is joined into the world map
+		StartTests.LoadMenu();
+		string errors = "";
+		Application.LogCallback log = delegate (string text, string trace, LogType type) { if (type == LogType.Exception) errors += text + "\n"; };
+		Application.logMessageReceived += log;
+		Connect("WorldTests");
+		int meters = PlayOnLand(0f);
 		Application.logMessageReceived -= log;
 		Assert.Equal("", errors);
 
 		// Patches with their colliders all around the player's start, the ground there at the world's height
 		double start = Game.MetersToUnits((float)meters);
+		float h, shore, altitude, temperature, precipitation;
+		BiomeContributions bc;
 
 		for (int x = -1; x <= 1; ++x)
 			for (int z = -1; z <= 1; ++z)

@@ -562,7 +562,6 @@ namespace Drararix
 					continue;
 				}
 
-				if (openWorld && !TNManager.IsInChannel(p.id, true)) TNManager.JoinChannel(p.id, true);
 				if (p.dirty && !p.working) StartWork(p);
 				if (p.pending != null) pending = true;
 				if (!p.spawned && p.data != null) p.spawned = ResourceNodeSpawner.SpawnNodes(p);
@@ -644,6 +643,9 @@ namespace Drararix
 			p.filter.sharedMesh = mesh;
 			p.collider.sharedMesh = mesh;
 			if (old != null) Object.Destroy(old);
+
+			// In the open world the patch's channel is joined once its ground is made, so that what stands on it arrives on the ground
+			if (TNManager.isConnected && WorldGenerator.instanceID == 0 && !TNManager.IsInChannel(p.id, true)) TNManager.JoinChannel(p.id, true);
 		}
 
 		/// <summary>

@@ -1,0 +1,42 @@
+using TNet;
+using UnityEngine;
+using Xunit;
+
+// The game as one whole: a world hosted from the main menu behind the Steam gate, played from the world map in the
+// game's scene as start's scene set-up builds it, saved and hosted again.
+public class GameTests
+{
+	[Fact]
+	public void AWorldIsPlayedFromTheWorldMapSavedAndHostedAgainWhereItWasLeft ()
+	{
+		string errors = "";
+		Application.LogCallback log = delegate (string text, string trace, LogType type) { if (type == LogType.Exception) errors += text + "\n"; };
+		Application.logMessageReceived += log;
+
+		// A new world of a chosen seed, hosted as the main menu hosts it; the player starts inland from the world map
+		WorldGenerator.configuration.seed = 1234;
+		QuestTests.Host("GameTests", false, null);
+		WorldTests.PlayOnLand(1f);
+		ControllableEntity me = ControllableEntity.mine;
+		Vector3D start = me.truePosition;
+
+		// Driven forward under the player's keys: the floating origin follows the vehicle, on the ground made around it
+		Host.PressKey(KeyCode.W);
+		Host.Run(180);
+		Host.ReleaseKey(KeyCode.W);
+		Host.Run(120);
+		Vector3D left = me.truePosition;
+		Assert.True(left.z - start.z > 5.0);
+		Assert.True((FloatingOrigin.truePosition - left).magnitude < 5.0);
+		Assert.InRange(left.y - Drararix.MeshTerrain.SampleHeight(left.x, left.z), -1.0, 1.0);
+
+		// Saved, and hosted again: the vehicle is where it was left
+		TNServerInstance.Stop();
+		QuestTests.Host("GameTests", true, null);
+		WorldTests.PlayOnLand(1f);
+		Assert.True((ControllableEntity.mine.truePosition - left).magnitude < 0.5);
+		Application.logMessageReceived -= log;
+		Assert.Equal("", errors);
+		TNServerInstance.Stop();
+	}
+}
