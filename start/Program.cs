@@ -16,6 +16,9 @@ static class Program
 	{
 		// Standard output shows the screen; the engine's log goes to standard error, as a player writes its own log file
 		Console.SetOut(Console.Error);
+
+		// The player runs in the game's folder, where the game's files on disk (such as Export/) are found
+		Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
 		SceneSetup.Register();
 		SceneManager.LoadScene(SceneSetup.mainMenu);
 

@@ -30,6 +30,19 @@ public class GameTests
 		Assert.True((FloatingOrigin.truePosition - left).magnitude < 5.0);
 		Assert.InRange(left.y - Drararix.MeshTerrain.SampleHeight(left.x, left.z), -1.0, 1.0);
 
+		// The player's next encounter falls due (the server's schedule brings it within half an hour): a new player's
+		// first is the air drop, which appears 150 units from the player (the configuration names its template)
+		EncounterAirDrop drop = null;
+		TNManager.SetPlayerData("enc", 0L);
+
+		for (int i = 0; i < 600 && drop == null; ++i)
+		{
+			Host.Step();
+			for (int e = 0; e < ControllableEntity.list.size && drop == null; ++e) drop = ControllableEntity.list.buffer[e].GetComponent<EncounterAirDrop>();
+		}
+		Assert.NotNull(drop);
+		Assert.InRange((drop.GetComponent<Vehicle>().truePosition - me.truePosition).magnitude, 140.0, 180.0);
+
 		// Saved, and hosted again: the vehicle is where it was left
 		TNServerInstance.Stop();
 		QuestTests.Host("GameTests", true, null);
