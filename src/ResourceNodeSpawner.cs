@@ -2,9 +2,9 @@ using UnityEngine;
 using TNet;
 
 /// <summary>
-/// Places the world's natural resources: the resource nodes of each terrain patch (the abundant resources of its
-/// biomes), spawned once by the patch's host, and the buildings that grow on an outpost. Also gives how fast
-/// resources are extracted.
+/// Places the world's natural resources and outposts: the resource nodes of each terrain patch (the abundant resources
+/// of its biomes) and, by the server's outpost chance, an outpost, spawned once by the patch's host; and the buildings
+/// that grow on an outpost. Also gives how fast resources are extracted.
 /// </summary>
 
 static public class ResourceNodeSpawner
@@ -14,10 +14,15 @@ static public class ResourceNodeSpawner
 	const double minAmount = 100000.0;
 	const double maxAmount = 5000000.0;
 
+	// Outposts spawned here in the world channel joined, which take a while to arrive
+	[System.NonSerialized] static List<Vector3D> mOutposts = new List<Vector3D>();
+	[System.NonSerialized] static Channel mWorld;
+
 	/// <summary>
-	/// Spawn the resource nodes of the patch, once per world: in the open world, by the patch's host, once in its
-	/// channel. Each node is an abundant resource of one of the biomes at a seeded spot of the patch, more likely
-	/// the more abundant it is. Returns false while the patch's channel is still being joined.
+	/// Spawn the resource nodes and the outpost of the patch, once per world: in the open world, by the patch's host, once
+	/// in its channel. Each node is an abundant resource of one of the biomes at a seeded spot of the patch, more likely
+	/// the more abundant it is; the outpost stands at another seeded spot, by the server's outpost chance. Returns false
+	/// while the patch's channel is still being joined.
 	/// </summary>
 
 	static public bool SpawnNodes (Drararix.MeshTerrain.ColliderPatch patch)
@@ -54,7 +59,31 @@ static public class ResourceNodeSpawner
 				roll -= rec.rate * 0.25f;
 			}
 		}
+
+		// The outpost stands on land (the sea is below 0, as on the world map)
+		double ox = MathD.Lerp(patch.minX, patch.maxX, rg.Range(0.1f, 0.9f));
+		double oz = MathD.Lerp(patch.minZ, patch.maxZ, rg.Range(0.1f, 0.9f));
+		double oy = patch.Sample(ox, oz);
+		if (oy > 0.0 && rg.value < GameServerConfig.outpostChance) SpawnOutpost(new Vector3D(ox, oy, oz));
 		return true;
+	}
+
+	/// <summary>
+	/// Spawn an outpost of no faction at the position, unless another outpost stands, or was spawned here, within the
+	/// server's outpost distance. Outposts are created in the world channel, where every one of them stays known to all:
+	/// the maps, trade and each player's count of outposts go over them all.
+	/// </summary>
+
+	static void SpawnOutpost (Vector3D pos)
+	{
+		double dist, range = GameServerConfig.outpostDistance;
+		if (FactionOutpost.Find(pos, out dist, 0, range) != null) return;
+
+		Channel world = TNManager.GetChannel(int.MaxValue);
+		if (world != mWorld) { mWorld = world; mOutposts.Clear(); }
+		for (int i = 0; i < mOutposts.size; ++i) if (Vector3D.FlatSqrDistance(mOutposts.buffer[i], pos) < range * range) return;
+		mOutposts.Add(pos);
+		PrefabManager.Create(int.MaxValue, "Outpost", pos.x, (float)(pos.y - FloatingOrigin.positionOffset.y), pos.z, Quaternion.identity);
 	}
 
 	/// <summary>
