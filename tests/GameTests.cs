@@ -13,12 +13,22 @@ public class GameTests
 		Application.LogCallback log = delegate (string text, string trace, LogType type) { if (type == LogType.Exception) errors += text + "\n"; };
 		Application.logMessageReceived += log;
 
-		// A new world of a chosen seed, hosted as the main menu hosts it; the player starts inland from the world map
+		// A new world of a chosen seed, hosted as the main menu hosts it, its server's options spawning outposts; the
+		// player starts inland from the world map
 		WorldGenerator.configuration.seed = 1234;
 		QuestTests.Host("GameTests", false, null);
+		Host.Step();
+		GameServerConfig.outpostChance = 1f;
 		WorldTests.PlayOnLand(1f);
 		ControllableEntity me = ControllableEntity.mine;
 		Vector3D start = me.truePosition;
+
+		// Outposts appear on the terrain around the player, each at least the server's outpost distance from any other
+		double dist;
+		int outposts = FactionOutpost.list.size;
+		Assert.NotNull(FactionOutpost.Find(start, out dist, 0, 500.0));
+		for (int i = 0; i < outposts; ++i)
+			for (int j = 0; j < i; ++j) Assert.True(FactionOutpost.list.buffer[i].GetFlatDistanceTo(FactionOutpost.list.buffer[j].pos) >= GameServerConfig.outpostDistance);
 
 		// Driven forward under the player's keys: the floating origin follows the vehicle, on the ground made around it
 		Host.PressKey(KeyCode.W);
@@ -43,11 +53,12 @@ public class GameTests
 		Assert.NotNull(drop);
 		Assert.InRange((drop.GetComponent<Vehicle>().truePosition - me.truePosition).magnitude, 140.0, 180.0);
 
-		// Saved, and hosted again: the vehicle is where it was left
+		// Saved, and hosted again: the vehicle is where it was left, and the outposts stand as they were
 		TNServerInstance.Stop();
 		QuestTests.Host("GameTests", true, null);
 		WorldTests.PlayOnLand(1f);
 		Assert.True((ControllableEntity.mine.truePosition - left).magnitude < 0.5);
+		Assert.Equal(outposts, FactionOutpost.list.size);
 		Application.logMessageReceived -= log;
 		Assert.Equal("", errors);
 		TNServerInstance.Stop();
