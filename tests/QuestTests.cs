@@ -45,8 +45,16 @@ public class QuestTests
 		TNManager.Connect();
 	}
 
-	// Let the tracker go over the quests
+	// Let the tracker go over the quests: once, or until what it should do is done, the player's vehicle held where it
+	// was put while the ground around it is made (the tracker waits while its channels are joined)
 	static void Track () { UnityEngine.Host.Run(61); }
+
+	static void Track (System.Func<bool> done)
+	{
+		ControllableEntity me = ControllableEntity.mine;
+		Vector3D pos = me.truePosition;
+		for (int i = 0; i < 6000 && !done(); ++i) { me.truePosition = pos; Thread.Sleep(1); UnityEngine.Host.Step(); }
+	}
 
 	static QuestGather Gather (string name, float ti, string reward)
 	{
@@ -69,7 +77,7 @@ public class QuestTests
 
 		// Delivered: the goods are taken and the reward given
 		me.inventory.AddItem(new InventoryItem("Ti", 100f));
-		Track();
+		Track(() => done);
 		Assert.True(done);
 		Assert.False(q.isValid);
 		Assert.False(me.inventory.Contains("Ti"));
@@ -83,7 +91,7 @@ public class QuestTests
 		fail.Sync();
 		pass.Sync();
 		Thread.Sleep(1100);
-		Track();
+		Track(() => !fail.isValid && !pass.isValid);
 		Assert.False(fail.isValid);
 		Assert.False(pass.isValid);
 		Assert.False(me.inventory.Contains("Part Scanner A0"));
@@ -103,7 +111,7 @@ public class QuestTests
 		Assert.False(done);
 
 		me.truePosition = q.truePosition + new Vector3D(0.0, 0.0, 40.0);
-		Track();
+		Track(() => done);
 		Assert.True(done);
 		TNServerInstance.Stop();
 	}
@@ -126,8 +134,8 @@ public class QuestTests
 	}
 
 	// An encounter of the given kind, spawned by the encounter manager in the player's own kind of vehicle, that the
-	// player then meets
-	static Vehicle Meet (ControllableEntity me, DataNode template, string kind)
+	// player then meets: it is brought beside the player, who stays where they are, until it has done what its kind does
+	static Vehicle Meet (ControllableEntity me, DataNode template, string kind, System.Func<Vehicle, bool> done)
 	{
 		DataNode data = new DataNode();
 		data.AddChild("faction", "Hostile");
@@ -137,8 +145,8 @@ public class QuestTests
 		for (int i = 0; i < 10 && ControllableEntity.list.size == count; ++i) UnityEngine.Host.Step();
 		Vehicle npc = ControllableEntity.list.buffer[count] as Vehicle;
 		Assert.Equal(kind, npc.GetComponent<EncounterWithPlayer>().GetType().Name);
-		me.truePosition = npc.truePosition + new Vector3D(10.0, 0.0, 0.0);
-		UnityEngine.Host.Run(121);
+		npc.truePosition = me.truePosition + new Vector3D(10.0, 1.0, 0.0);
+		Track(() => done(npc));
 		return npc;
 	}
 
@@ -152,7 +160,7 @@ public class QuestTests
 		UnityEngine.Host.Step();
 
 		// A trader offers its goods: buying them with the credits in the vehicle
-		Vehicle trader = Meet(me, template, "EncounterTrade");
+		Vehicle trader = Meet(me, template, "EncounterTrade", v => UIConversationWindow.isVisible);
 		Assert.True(UIConversationWindow.isVisible);
 		Assert.False(string.IsNullOrEmpty(talk.mainLabel.text));
 		Assert.Equal(Localization.Get("Buy"), talk.choiceLabels[1].text);
@@ -165,11 +173,11 @@ public class QuestTests
 		Assert.True(trader.isExpired);
 
 		// An assailant attacks
-		Vehicle assailant = Meet(me, template, "EncounterAssailant");
+		Vehicle assailant = Meet(me, template, "EncounterAssailant", v => v.ThreatListContains(me));
 		Assert.True(assailant.ThreatListContains(me));
 
 		// A vehicle that needs protection follows the player while its enemies come
-		Vehicle escort = Meet(me, template, "EncounterProtect");
+		Vehicle escort = Meet(me, template, "EncounterProtect", v => v.Get<int>("stage") == 1);
 		Assert.Same(me, escort.followTarget);
 		Assert.Equal(1, escort.Get<int>("stage"));
 		TNServerInstance.Stop();
@@ -196,7 +204,7 @@ public class QuestTests
 
 		// Flying to the spot is the first step
 		me.truePosition = FloatingOrigin.positionOffset + TutorialPOI.Find(0).transform.position + new Vector3D(0.0, 10.0, 0.0);
-		Track();
+		Track(() => QuestTutorial.stage == 1);
 		Assert.Equal(1, QuestTutorial.stage);
 		TNServerInstance.Stop();
 	}

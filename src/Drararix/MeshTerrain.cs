@@ -556,6 +556,7 @@ namespace Drararix
 				// Patches are kept one step beyond the range, so that moving back and forth doesn't rebuild them
 				if (dx > range + 1 || dx < -range - 1 || dz > range + 1 || dz < -range - 1)
 				{
+					if (openWorld && !TransferOwnVehicle(p.id)) continue;
 					lock (mPatches) mPatches.Remove(p.id);
 					DestroyPatch(p);
 					if (openWorld && TNManager.IsInChannel(p.id, true)) TNManager.LeaveChannel(p.id);
@@ -580,6 +581,22 @@ namespace Drararix
 				}
 				if (onRendererChanged != null) onRendererChanged();
 			}
+		}
+
+		/// <summary>
+		/// Before a patch's channel is left, the local player's vehicle in it goes on into the channel of the patch it
+		/// stands on now; false (the patch is kept) while that channel is not joined yet.
+		/// </summary>
+
+		static bool TransferOwnVehicle (int id)
+		{
+			ControllableEntity me = ControllableEntity.mine;
+			if (me == null || me.tno.channelID != id) return true;
+			Vector3D pos = me.truePosition;
+			int to = GetPatchID(pos.x, pos.z);
+			if (to == id || !TNManager.IsInChannel(to)) return false;
+			me.tno.TransferToChannel(to);
+			return true;
 		}
 
 		/// <summary>

@@ -300,6 +300,17 @@ namespace TNet
 		}
 
 		/// <summary>
+		/// Move the object into another channel: the server keeps it, with its saved RFCs, in that channel from now on.
+		/// </summary>
+
+		public void TransferToChannel (int newChannelID)
+		{
+			if (mDestroyed || newChannelID == mChannelID) return;
+			if (mUID != 0 && TNManager.isConnected) TNServerInstance.TransferObject(mChannelID, newChannelID, mUID);
+			mChannelID = newChannelID;
+		}
+
+		/// <summary>
 		/// Destroy the object everywhere after a delay, optionally only if it is the local player's.
 		/// </summary>
 

@@ -295,6 +295,19 @@ namespace TNet
 		}
 
 		/// <summary>
+		/// Move an object and its saved RFCs into another channel.
+		/// </summary>
+
+		static internal void TransferObject (int channelID, int newChannelID, uint uid)
+		{
+			SavedObject obj = FindObject(channelID, uid);
+			Channel ch = GetChannel(newChannelID);
+			if (obj == null || ch == null) return;
+			GetChannel(channelID).objects.Remove(obj);
+			ch.objects.Add(obj);
+		}
+
+		/// <summary>
 		/// Keep a call for players joining later, replacing an earlier call of the same function.
 		/// </summary>
 
