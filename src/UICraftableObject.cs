@@ -9,8 +9,9 @@ public class UICraftableObject : UIPrefabListItem
 {
 	protected override void OnDragDropRelease (GameObject surface)
 	{
-		base.OnDragDropRelease(surface);
+		// Found before the drop, which takes a dragged copy out of the menu
 		UICraftableObjectList list = GetComponentInParent<UICraftableObjectList>();
+		base.OnDragDropRelease(surface);
 		if (surface != null && list != null && list.inventoryTarget != null && surface == list.inventoryTarget.gameObject) Craft();
 	}
 

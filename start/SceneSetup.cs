@@ -244,16 +244,16 @@ static public class SceneSetup
 		win.popup = Panel(ui, "Context Menu", true).gameObject.AddComponent<UIPopupList>();
 		win.popup.openOn = UIPopupList.OpenOn.Manual;
 		win.menu = Panel(ui, "Menu", false);
-		win.research = Panel(ui, "Research", false);
-		win.researchDone = Panel(ui, "Research Done", false);
-		win.trade = Panel(ui, "Trade", false);
-		win.marketplace = Panel(ui, "Marketplace", false);
+		OutpostWindows(ui, win);
 		win.playerList = Panel(ui, "Player List", false);
 		win.simulation = Panel(ui, "Simulation", false);
 		win.simulationSummary = Panel(ui, "Simulation Summary", false);
 		Sky(world, hud.gameObject);
 		Add<UILoadingScreen>(ui, "Loading Screen").panel = Panel(ui, "Loading", true);
 		Quests(ui, hud.gameObject);
+		OutpostHUD(hud.gameObject, Builder(ui));
+		Bars(hud.gameObject);
+		Radar(hud.gameObject);
 		Chat(ui);
 		Windows(ui);
 	}
@@ -271,7 +271,7 @@ static public class SceneSetup
 		qw.title = Label(p, "Title", "");
 		qw.label = Label(p, "Text", "");
 		qw.grid = Add<UIGrid>(p, "Rewards");
-		qw.itemPrefab = ItemCell();
+		qw.itemPrefab = ItemCell<UIInventoryItem>();
 		qw.btnYes = Button(p, "Yes");
 		qw.lblYes = qw.btnYes.GetComponentInChildren<UILabel>(true);
 		qw.btnNo = Button(p, "No");
@@ -297,7 +297,7 @@ static public class SceneSetup
 
 		UINewItemWindow nw = Add<UINewItemWindow>(hud, "New Items");
 		nw.grid = Add<UIGrid>(nw.gameObject, "Items");
-		UINewItem ni = ItemCell().AddComponent<UINewItem>();
+		UINewItem ni = ItemCell<UIInventoryItem>().AddComponent<UINewItem>();
 		ni.invItem = ni.GetComponent<UIInventoryItem>();
 		ni.background = ni.GetComponent<UISprite>();
 		ni.label0 = Label(ni.gameObject, "New", "New");
@@ -307,15 +307,302 @@ static public class SceneSetup
 	}
 
 	/// <summary>
-	/// A cell showing an inventory item: its icon and coloured name.
+	/// A cell showing an inventory item (or the item in an attachment point): its icon and coloured name.
 	/// </summary>
 
-	static GameObject ItemCell ()
+	static GameObject ItemCell<T> () where T : UIInventoryItem
 	{
-		UIInventoryItem cell = Clickable<UIInventoryItem>(UnityTools.prefabRoot.gameObject, "Item");
+		T cell = Clickable<T>(UnityTools.prefabRoot.gameObject, "Item");
 		cell.icon = Sprite(cell.gameObject, "Icon", null);
 		cell.label = Label(cell.gameObject, "Name", "");
 		return cell.gameObject;
+	}
+
+	/// <summary>
+	/// The windows of the outpost the player is at, which GameWindows holds: research (opened by the outpost's science
+	/// labs), the notice of a finished research, trade and the marketplace (opened by the outpost's information).
+	/// </summary>
+
+	static void OutpostWindows (GameObject ui, GameWindows win)
+	{
+		GameObject prefabs = UnityTools.prefabRoot.gameObject;
+
+		// A technology: its name, what it does and costs, whether it is the chosen one, its boost and what it unlocks
+		UIResearchNode node = Add<UIResearchNode>(prefabs, "Technology");
+		GameObject go = node.gameObject;
+		go.AddComponent<BoxCollider>();
+		node.title = Label(go, "Title", "");
+		node.description = Label(go, "Text", "");
+		node.scienceLabel = Label(go, "Science", "");
+		node.checkmark = Sprite(go, "Checkmark", "Checkmark");
+		node.inspiredRoot = Add<UIWidget>(go, "Boost");
+		node.inspiredLabel = Label(node.inspiredRoot.gameObject, "Text", "");
+		node.grid = Add<UIGrid>(go, "Unlocks");
+		UIPrefabItem unlock = Add<UIPrefabItem>(prefabs, "Unlock");
+		unlock.texture = Add<UITexture>(unlock.gameObject, "Thumbnail");
+		unlock.lockIcon = Sprite(unlock.gameObject, "Lock", null);
+		node.previewPrefab = unlock.gameObject;
+		node.envelop = Sprite(go, "Background", null).gameObject.AddComponent<EnvelopContent>();
+		node.envelop.targetRoot = go.transform;
+
+		win.research = Panel(ui, "[12] Research Window", false);
+		UIResearchWindow rw = win.research.gameObject.AddComponent<UIResearchWindow>();
+		go = rw.gameObject;
+		rw.panel = win.research;
+		rw.title = Label(go, "Title", "Research");
+		rw.body = Label(go, "Text", "");
+		rw.grid = Add<UIGrid>(go, "Technologies");
+		rw.prefab = node.gameObject;
+		rw.accept = Button(go, "Accept");
+		rw.cancel = Back(go);
+		rw.selectSound = AudioClip.Create("Select", 4410, 1, 44100, false);
+		rw.chooseSound = AudioClip.Create("Choose", 4410, 1, 44100, false);
+
+		win.researchDone = Panel(ui, "Research Done", false);
+		NGUITools.AddChild(win.researchDone.gameObject, node.gameObject);
+		Back(win.researchDone.gameObject);
+
+		// Trade: the outpost's agreements, the offers it was sent and has sent, and a new offer along its trade routes
+		win.trade = Panel(ui, "Trade", false);
+		UITradeWindow tw = win.trade.gameObject.AddComponent<UITradeWindow>();
+		go = tw.gameObject;
+		tw.rootPanel = win.trade;
+		tw.activeTab = Tab(go, "Agreements", 20);
+		tw.activeTab.startsActive = true;
+		tw.offersTab = Tab(go, "Offers", 20);
+		tw.offersIndicator = Sprite(tw.offersTab.gameObject, "New Offers", null).gameObject;
+		tw.sentTab = Tab(go, "Sent", 20);
+		tw.newTab = Tab(go, "New Offer", 20);
+		tw.contentScrollView = Add<UIScrollView>(go, "Scroll View");
+		tw.contentGrid = Add<UIGrid>(tw.contentScrollView.gameObject, "Content");
+		tw.infoLabel = Label(go, "Info", "");
+		tw.bottomButton = Button(go, "Trade Route");
+		tw.bottomButtonLabel = tw.bottomButton.GetComponentInChildren<UILabel>(true);
+		tw.headerPrefab = TradeLine("Trade Header");
+		tw.itemPrefab = TradeLine("Trade Item");
+		tw.captionPrefab = TradeLine("Trade Caption");
+		Back(go);
+
+		// The marketplace: what the outpost sells or buys, at its prices
+		win.marketplace = Panel(ui, "Marketplace", false);
+		UIMarketplace mp = win.marketplace.gameObject.AddComponent<UIMarketplace>();
+		go = mp.gameObject;
+		mp.buySell = Clickable<UIPopupList>(go, "Buy or Sell");
+		mp.buySell.AddItem("Buy");
+		mp.buySell.AddItem("Sell");
+		mp.view = Add<UIScrollView>(go, "Scroll View");
+		mp.grid = Add<UIGrid>(mp.view.gameObject, "Goods");
+		mp.label = Label(go, "Nothing Listed", "Nothing listed");
+		mp.creditsLabel = Label(go, "Credits", "");
+		UIMarketplaceLine line = Add<UIMarketplaceLine>(prefabs, "Good");
+		go = line.gameObject;
+		line.label0 = Label(go, "Name", "");
+		line.label1 = Label(go, "Available", "");
+		line.label2 = Label(go, "Price", "");
+		line.input = Input(go, "Amount");
+		line.label4 = Label(go, "Total", "");
+		line.button = Button(go, "Trade");
+		line.buttonText = line.button.GetComponentInChildren<UILabel>(true);
+		mp.linePrefab = go;
+		Back(mp.gameObject);
+	}
+
+	/// <summary>
+	/// A line of the trade window: a header (the other outpost, with its accept, decline and edit buttons), a good (its
+	/// name, amounts, or the list to choose it from and the amount to type), or a caption.
+	/// </summary>
+
+	static GameObject TradeLine (string name)
+	{
+		UITradeResEntry e = Add<UITradeResEntry>(UnityTools.prefabRoot.gameObject, name);
+		GameObject go = e.gameObject;
+		e.label0 = Label(go, "Name", "");
+		e.label0.gameObject.AddComponent<UIHoverTooltip>();
+		e.label1 = Label(go, "Amount", "");
+		e.label2 = Label(go, "Volume", "");
+		e.input = Input(go, "Amount Input");
+		e.list = Clickable<UIPopupList>(go, "Goods");
+		e.accept = Button(go, "Accept");
+		e.decline = Button(go, "Decline");
+		e.edit = Button(go, "Edit");
+		return go;
+	}
+
+	/// <summary>
+	/// A tab of a window: one of its group is on.
+	/// </summary>
+
+	static UIToggle Tab (GameObject parent, string name, int group)
+	{
+		UIToggle t = Toggle(parent, name);
+		t.group = group;
+		Label(t.gameObject, "Label", name);
+		return t;
+	}
+
+	/// <summary>
+	/// The construction menu, shown by the HUD's build button: the placeables, vehicles and parts the player can make,
+	/// by category and kind. A vehicle or a part dropped on its inventory target is made into the player's inventory.
+	/// </summary>
+
+	static UIPanel Builder (GameObject ui)
+	{
+		UIPanel p = Panel(ui, "[5] Builder", false);
+		UICraftableObjectList list = p.gameObject.AddComponent<UICraftableObjectList>();
+		GameObject go = p.gameObject;
+		GameObject prefabs = UnityTools.prefabRoot.gameObject;
+		list.background = Sprite(go, "Background", null);
+		list.loadingLabel = Label(go, "Loading", "Loading");
+		list.categoryGrid = Add<UIGrid>(go, "Categories");
+		list.subCategoryGrid = Add<UIGrid>(go, "Kinds");
+		list.categoryTabPrefab = Clickable<UIToggle>(prefabs, "Tab").gameObject;
+		list.subCategoryPrefab = list.categoryTabPrefab;
+		list.view = Add<UIScrollView>(go, "Scroll View");
+		list.grid = Add<UIGrid>(list.view.gameObject, "Prefabs");
+
+		UICraftableObject item = Clickable<UICraftableObject>(prefabs, "Craftable");
+		item.cloneOnDrag = true;
+		item.texture = Add<UITexture>(item.gameObject, "Thumbnail");
+		item.label = Label(item.gameObject, "Name", "");
+		item.lockIcon = Sprite(item.gameObject, "Lock", null);
+		list.prefab = item.gameObject;
+
+		// Away from the menu's other controls, so that what is dropped there lands on it
+		list.inventoryTarget = Sprite(go, "Inventory Target", null);
+		list.inventoryTarget.gameObject.AddComponent<BoxCollider>();
+		list.inventoryTarget.transform.localPosition = new Vector3(350f, -350f, 0f);
+		list.rotateHint = Label(go, "Rotate Hint", "");
+		list.heightHint = Label(go, "Height Hint", "");
+		Back(go);
+		return p;
+	}
+
+	/// <summary>
+	/// The outpost HUD: the title and resources of the outpost the player is at, its capture, the button showing its
+	/// information (its trade or its marketplace), and the buttons (and keys) opening the inventory and the builder.
+	/// </summary>
+
+	static void OutpostHUD (GameObject hud, UIPanel builder)
+	{
+		UIOutpostHUD oh = Add<UIOutpostHUD>(hud, "Outpost HUD");
+		GameObject go = oh.gameObject;
+
+		// The inventory windows of the player's vehicles, opened by the inventory button
+		UIPlayerInventory inv = Add<UIPlayerInventory>(go, "Inventories");
+		inv.grid = Add<UIGrid>(inv.gameObject, "Windows");
+		UIInventory w = Panel(UnityTools.prefabRoot.gameObject, "Inventory Window", true).gameObject.AddComponent<UIInventory>();
+		w.itemPrefab = ItemCell<UIInventoryItem>();
+		w.attachmentPrefab = ItemCell<UIAttachmentPoint>();
+		w.grid = Add<UIGrid>(w.gameObject, "Cells");
+		w.titleLabel = Label(w.gameObject, "Title", "");
+		w.infoLabel = Label(w.gameObject, "Info", "");
+		w.capacityLabel = Label(w.gameObject, "Capacity", "");
+		w.fillLabel = Label(w.gameObject, "Fill", "");
+		w.envelop = Sprite(w.gameObject, "Background", null).gameObject.AddComponent<EnvelopContent>();
+		w.envelop.targetRoot = w.grid.transform;
+		inv.prefab = w.gameObject;
+
+		oh.inventory = KeyButton(go, "Inventory", KeyCode.I).gameObject;
+		UIWindowButton build = KeyButton(go, "Build", KeyCode.B).gameObject.AddComponent<UIWindowButton>();
+		build.window = builder;
+		build.action = UIWindowButton.Action.Toggle;
+
+		UIWidget outpost = Add<UIWidget>(go, "Outpost");
+		oh.rootTween = FadeIn(outpost);
+		Button(outpost.gameObject, "Information").gameObject.AddComponent<ShowOutpostInformation>();
+		UIWidget title = Add<UIWidget>(outpost.gameObject, "Title");
+		oh.titleRoot = title.gameObject;
+		oh.titleTween = FadeIn(title);
+		oh.titleLabel = Label(oh.titleRoot, "Name", "");
+		oh.factionLabel = Label(oh.titleRoot, "Faction", "");
+		oh.foundedLabel = Label(oh.titleRoot, "Founded", "");
+		oh.resourcesLabel = Label(go, "Resources", "");
+		oh.hoverInfo = Sprite(go, "Details", null).gameObject;
+		oh.hoverInfo.AddComponent<BoxCollider>();
+
+		oh.capRoot = Add<UIWidget>(outpost.gameObject, "Capture").gameObject;
+		oh.capLeftLabel = Label(oh.capRoot, "Left", "");
+		oh.capRightLabel = Label(oh.capRoot, "Right", "");
+		oh.capLeftBar = Add<UIProgressBar>(oh.capRoot, "Left Bar");
+		oh.capRightBar = Add<UIProgressBar>(oh.capRoot, "Right Bar");
+		oh.capInfo = Label(oh.capRoot, "Info", "");
+		oh.capInfo.gameObject.AddComponent<BoxCollider>();
+		oh.capInfo.gameObject.AddComponent<UIHoverTooltip>();
+	}
+
+	/// <summary>
+	/// A button with the key that clicks it, kept under its name in lower case as the player rebinds it.
+	/// </summary>
+
+	static UIButton KeyButton (GameObject parent, string name, KeyCode key)
+	{
+		UIButton btn = Button(parent, name);
+		UIGameKeyBinding kb = btn.gameObject.AddComponent<UIGameKeyBinding>();
+		kb.bindingName = name.ToLower();
+		kb.visibleName = name;
+		kb.keyCode = key;
+		kb.modifier = UIKeyBinding.Modifier.None;
+		return btn;
+	}
+
+	/// <summary>
+	/// A fade from hidden to shown, played when asked.
+	/// </summary>
+
+	static UITweener FadeIn (UIWidget w)
+	{
+		w.alpha = 0f;
+		TweenAlpha t = w.gameObject.AddComponent<TweenAlpha>();
+		t.from = 0f;
+		t.to = 1f;
+		t.duration = 0.25f;
+		t.enabled = false;
+		return t;
+	}
+
+	/// <summary>
+	/// The skill bar (the skills and parts of the player's vehicle, used by a click or their key) and the buff bar (the
+	/// effects on it, with the time they have left).
+	/// </summary>
+
+	static void Bars (GameObject hud)
+	{
+		GameObject prefabs = UnityTools.prefabRoot.gameObject;
+		UISkillBar skills = Add<UISkillBar>(hud, "Skill Bar");
+		skills.grid = Add<UIGrid>(skills.gameObject, "Skills");
+		UISkillBarIcon icon = Clickable<UISkillBarIcon>(prefabs, "Skill");
+		icon.gameObject.AddComponent<UIGameKeyBinding>();
+		icon.sprite = icon.GetComponent<UISprite>();
+		icon.cooldown = Sprite(icon.gameObject, "Cooldown", null);
+		icon.texture = Add<UITexture>(icon.gameObject, "Thumbnail");
+		icon.infoRoot = Add<UIWidget>(icon.gameObject, "Info");
+		icon.lbl = Label(icon.infoRoot.gameObject, "Text", "");
+		skills.iconPrefab = icon.gameObject;
+
+		UIBuffBar buffs = Add<UIBuffBar>(hud, "Buff Bar");
+		buffs.grid = Add<UIGrid>(buffs.gameObject, "Effects");
+		UIBuffIcon b = Clickable<UIBuffIcon>(prefabs, "Effect");
+		b.sprite = b.GetComponent<UISprite>();
+		b.cooldown = Label(b.gameObject, "Time", "");
+		buffs.iconPrefab = b.gameObject;
+	}
+
+	/// <summary>
+	/// The radar: blips around the player for what their side's radars see, with the compass turning it and the
+	/// player's heading on its arrow, and the marker over the target the player selected.
+	/// </summary>
+
+	static void Radar (GameObject hud)
+	{
+		GameObject prefabs = UnityTools.prefabRoot.gameObject;
+		UIRadar radar = Add<UIRadar>(hud, "Radar");
+		radar.blipPrefab = Sprite(prefabs, "Blip", "Circle");
+		UITargetMarker marker = Add<UITargetMarker>(prefabs, "Target Marker");
+		marker.content = Panel(marker.gameObject, "Content", true);
+		marker.distance = Label(marker.content.gameObject, "Distance", "");
+		marker.crosshairs = Sprite(marker.content.gameObject, "Crosshairs", null);
+		radar.targetMarkerPrefab = marker;
+		radar.gameObject.AddComponent<UICompass>().arrow = Sprite(radar.gameObject, "Arrow", null);
 	}
 
 	/// <summary>
@@ -635,7 +922,7 @@ static public class SceneSetup
 	}
 
 	/// <summary>
-	/// The UI root: its camera draws the UI layer and sends the UI events.
+	/// The UI root: its camera draws the UI layer, from 10 units before the root to 10 behind it, and sends the UI events.
 	/// </summary>
 
 	static GameObject UI ()
@@ -649,6 +936,8 @@ static public class SceneSetup
 		cam.cullingMask = 1 << uiLayer;
 		cam.clearFlags = CameraClearFlags.Depth;
 		cam.depth = 1f;
+		cam.nearClipPlane = -10f;
+		cam.farClipPlane = 10f;
 		cam.gameObject.AddComponent<UICamera>();
 		return ui;
 	}
@@ -735,10 +1024,11 @@ static public class SceneSetup
 	/// A button that goes back to the previous window.
 	/// </summary>
 
-	static void Back (GameObject parent)
+	static UIButton Back (GameObject parent)
 	{
 		UIWindowButton wb = Button(parent, "Back").gameObject.AddComponent<UIWindowButton>();
 		wb.action = UIWindowButton.Action.GoBack;
+		return wb.GetComponent<UIButton>();
 	}
 
 	/// <summary>
