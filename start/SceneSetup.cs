@@ -31,6 +31,7 @@ static public class SceneSetup
 	static UIFont mFont;
 	static UIAtlas mAtlas;
 	static GameObject mTree;
+	static GameObject mUIPrefabs;
 
 	/// <summary>
 	/// Build each scene as SceneManager loads it. The engine's player runs as the game's own executable, whose name
@@ -312,7 +313,7 @@ static public class SceneSetup
 
 	static GameObject ItemCell<T> () where T : UIInventoryItem
 	{
-		T cell = Clickable<T>(UnityTools.prefabRoot.gameObject, "Item");
+		T cell = Clickable<T>(UIPrefabs(), "Item");
 		cell.icon = Sprite(cell.gameObject, "Icon", null);
 		cell.label = Label(cell.gameObject, "Name", "");
 		return cell.gameObject;
@@ -325,7 +326,7 @@ static public class SceneSetup
 
 	static void OutpostWindows (GameObject ui, GameWindows win)
 	{
-		GameObject prefabs = UnityTools.prefabRoot.gameObject;
+		GameObject prefabs = UIPrefabs();
 
 		// A technology: its name, what it does and costs, whether it is the chosen one, its boost and what it unlocks
 		UIResearchNode node = Add<UIResearchNode>(prefabs, "Technology");
@@ -414,7 +415,7 @@ static public class SceneSetup
 
 	static GameObject TradeLine (string name)
 	{
-		UITradeResEntry e = Add<UITradeResEntry>(UnityTools.prefabRoot.gameObject, name);
+		UITradeResEntry e = Add<UITradeResEntry>(UIPrefabs(), name);
 		GameObject go = e.gameObject;
 		e.label0 = Label(go, "Name", "");
 		e.label0.gameObject.AddComponent<UIHoverTooltip>();
@@ -450,7 +451,7 @@ static public class SceneSetup
 		UIPanel p = Panel(ui, "[5] Builder", false);
 		UICraftableObjectList list = p.gameObject.AddComponent<UICraftableObjectList>();
 		GameObject go = p.gameObject;
-		GameObject prefabs = UnityTools.prefabRoot.gameObject;
+		GameObject prefabs = UIPrefabs();
 		list.background = Sprite(go, "Background", null);
 		list.loadingLabel = Label(go, "Loading", "Loading");
 		list.categoryGrid = Add<UIGrid>(go, "Categories");
@@ -489,8 +490,9 @@ static public class SceneSetup
 
 		// The inventory windows of the player's vehicles, opened by the inventory button
 		UIPlayerInventory inv = Add<UIPlayerInventory>(go, "Inventories");
+		inv.transform.localPosition = new Vector3(-900f, 300f, 0f);
 		inv.grid = Add<UIGrid>(inv.gameObject, "Windows");
-		UIInventory w = Panel(UnityTools.prefabRoot.gameObject, "Inventory Window", true).gameObject.AddComponent<UIInventory>();
+		UIInventory w = Panel(UIPrefabs(), "Inventory Window", true).gameObject.AddComponent<UIInventory>();
 		w.itemPrefab = ItemCell<UIInventoryItem>();
 		w.attachmentPrefab = ItemCell<UIAttachmentPoint>();
 		w.grid = Add<UIGrid>(w.gameObject, "Cells");
@@ -567,8 +569,9 @@ static public class SceneSetup
 
 	static void Bars (GameObject hud)
 	{
-		GameObject prefabs = UnityTools.prefabRoot.gameObject;
+		GameObject prefabs = UIPrefabs();
 		UISkillBar skills = Add<UISkillBar>(hud, "Skill Bar");
+		skills.transform.localPosition = new Vector3(0f, -500f, 0f);
 		skills.grid = Add<UIGrid>(skills.gameObject, "Skills");
 		UISkillBarIcon icon = Clickable<UISkillBarIcon>(prefabs, "Skill");
 		icon.gameObject.AddComponent<UIGameKeyBinding>();
@@ -580,6 +583,7 @@ static public class SceneSetup
 		skills.iconPrefab = icon.gameObject;
 
 		UIBuffBar buffs = Add<UIBuffBar>(hud, "Buff Bar");
+		buffs.transform.localPosition = new Vector3(800f, -500f, 0f);
 		buffs.grid = Add<UIGrid>(buffs.gameObject, "Effects");
 		UIBuffIcon b = Clickable<UIBuffIcon>(prefabs, "Effect");
 		b.sprite = b.GetComponent<UISprite>();
@@ -594,8 +598,9 @@ static public class SceneSetup
 
 	static void Radar (GameObject hud)
 	{
-		GameObject prefabs = UnityTools.prefabRoot.gameObject;
+		GameObject prefabs = UIPrefabs();
 		UIRadar radar = Add<UIRadar>(hud, "Radar");
+		radar.transform.localPosition = new Vector3(800f, 400f, 0f);
 		radar.blipPrefab = Sprite(prefabs, "Blip", "Circle");
 		UITargetMarker marker = Add<UITargetMarker>(prefabs, "Target Marker");
 		marker.content = Panel(marker.gameObject, "Content", true);
@@ -907,6 +912,20 @@ static public class SceneSetup
 			}
 		}
 		return mAtlas;
+	}
+
+	/// <summary>
+	/// The prefabs of the UI's windows and controls, on the UI layer as their copies are, so that the pointer finds them.
+	/// </summary>
+
+	static GameObject UIPrefabs ()
+	{
+		if (mUIPrefabs == null)
+		{
+			mUIPrefabs = Child(UnityTools.prefabRoot.gameObject, "UI");
+			mUIPrefabs.layer = uiLayer;
+		}
+		return mUIPrefabs;
 	}
 
 	/// <summary>

@@ -6,7 +6,7 @@ using Xunit;
 // trade, foundations settling on the ground, and the world map choosing where a new player starts.
 public class OutpostTests
 {
-	static T Make<T> (string name, Vector3 pos, uint faction = 0) where T : Component
+	static internal T Make<T> (string name, Vector3 pos, uint faction = 0) where T : Component
 	{
 		GameObject go = new GameObject(name);
 		go.transform.position = pos;
@@ -16,14 +16,14 @@ public class OutpostTests
 		return go.AddComponent<T>();
 	}
 
-	static GeneratorObject Generator (Vector3 pos, params CompoundRecord[] res)
+	static internal GeneratorObject Generator (Vector3 pos, params CompoundRecord[] res)
 	{
 		GeneratorObject gen = Make<GeneratorObject>("Generator", pos);
 		gen.resources = res;
 		return gen;
 	}
 
-	static void Container (Vector3 pos, string res, double litres)
+	static internal void Container (Vector3 pos, string res, double litres)
 	{
 		ContainerObject c = Make<ContainerObject>("Container " + res, pos);
 		c.capacity = new CompoundRecord(res, litres);
@@ -46,7 +46,7 @@ public class OutpostTests
 	/// A networked outpost, for what finds outposts by their IDs.
 	/// </summary>
 
-	static FactionOutpost NetOutpost (Vector3 pos)
+	static internal FactionOutpost NetOutpost (Vector3 pos)
 	{
 		TNManager.Instantiate(int.MaxValue, "OnTestOutpost", null, false, pos);
 		UnityEngine.Host.Step();
@@ -190,6 +190,22 @@ public class OutpostTests
 		TNServerInstance.Stop();
 	}
 
+	/// <summary>
+	/// The second outpost, along a trade route from the first, offers it 2 Cu for 5 Fe a second.
+	/// </summary>
+
+	static internal void OfferCopperForIron (FactionOutpost a, FactionOutpost b)
+	{
+		a.Set("routes/" + b.uid, 1000.0);
+		TradeAgreement ag = new TradeAgreement();
+		ag.uniqueID = 7;
+		ag.target = a;
+		ag.sourceOffer.Add(new CompoundRecord("Cu", 2.0));
+		ag.targetOffer.Add(new CompoundRecord("Fe", 5.0));
+		ag.Flip(b);
+		a.OfferTradeAgreement(ag);
+	}
+
 	[Fact]
 	public void TradeAgreementMovesGoodsBetweenOutposts ()
 	{
@@ -203,15 +219,7 @@ public class OutpostTests
 		UnityEngine.Host.Step();
 		a.AdjustResource("Fe", 100.0);
 		b.AdjustResource("Cu", 100.0);
-		a.Set("routes/" + b.uid, 1000.0);
-
-		TradeAgreement ag = new TradeAgreement();
-		ag.uniqueID = 7;
-		ag.target = a;
-		ag.sourceOffer.Add(new CompoundRecord("Cu", 2.0));
-		ag.targetOffer.Add(new CompoundRecord("Fe", 5.0));
-		ag.Flip(b);
-		a.OfferTradeAgreement(ag);
+		OfferCopperForIron(a, b);
 		Assert.Equal(1, a.tradeOffers.size);
 		a.EstablishTradeAgreement(a.tradeOffers.buffer[0]);
 		Assert.Equal(0, a.tradeOffers.size);
