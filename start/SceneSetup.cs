@@ -563,8 +563,8 @@ static public class SceneSetup
 	}
 
 	/// <summary>
-	/// The skill bar (the skills and parts of the player's vehicle, used by a click or their key) and the buff bar (the
-	/// effects on it, with the time they have left).
+	/// The skill bar (the skills and parts of the player's vehicle, used by a click or their key), the buff bar (the
+	/// effects on it, with the time they have left), and the holder of the vehicle's own HUD, made from its prefab.
 	/// </summary>
 
 	static void Bars (GameObject hud)
@@ -589,6 +589,7 @@ static public class SceneSetup
 		b.sprite = b.GetComponent<UISprite>();
 		b.cooldown = Label(b.gameObject, "Time", "");
 		buffs.iconPrefab = b.gameObject;
+		Add<VehicleHUDRoot>(hud, "Vehicle HUD");
 	}
 
 	/// <summary>

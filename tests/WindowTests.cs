@@ -179,8 +179,11 @@ public class WindowTests
 		DataNode data = new DataNode("Version", Game.version);
 		data.SetChild("hostile", true);
 		GameFaction.Create("Raiders", false, data);
-		Host.Step();
-		ControllableEntity raider = OutpostTests.Make<ControllableEntity>("Raider", me.transform.position + new Vector3(30f, 0f, 40f), GameFaction.Find("Raiders").uid);
+
+		// A raider in the player's view, once the vehicle has settled on the ground
+		Host.Run(120);
+		Transform view = Camera.main.transform;
+		ControllableEntity raider = OutpostTests.Make<ControllableEntity>("Raider", view.position + view.forward * 25f, GameFaction.Find("Raiders").uid);
 
 		// The radar's first scan comes within 1.1 s, the HUD's look at it within half a second more
 		Host.Run(120);
@@ -194,8 +197,9 @@ public class WindowTests
 		Assert.Equal((float)d.z, blip.blip.transform.localPosition.y, 1);
 		Assert.Equal(radar.hostileColor, blip.blip.color);
 
-		// Selected on the map, the target gets its marker on the HUD
+		// Selected on the map, the target gets its marker on the HUD while it is in the player's view
 		UIRadar.selectedTarget = raider.transform;
+		raider.transform.position = view.position + view.forward * 25f;
 		Host.Run(31);
 		UITargetMarker marker = Object.FindObjectOfType<UITargetMarker>();
 		Assert.Same(raider.transform, marker.targetEntry.target);
@@ -204,7 +208,7 @@ public class WindowTests
 		// The compass's arrow shows the vehicle's heading from the camera's
 		me.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
 		Host.Step();
-		Assert.Equal(270f, radar.transform.Find("Arrow").localEulerAngles.z, 0);
+		Assert.Equal(Mathf.Repeat(view.eulerAngles.y - 90f, 360f), radar.transform.Find("Arrow").localEulerAngles.z, 0);
 		TNServerInstance.Stop();
 	}
 }
