@@ -3,7 +3,8 @@ using TNet;
 
 /// <summary>
 /// Gives the local player a vehicle whenever they have none: the one of theirs that waits empty in the world, the one
-/// their grave holds, or else a new starter vehicle, at the respawn point closest to where they are.
+/// their grave holds, or else a new starter vehicle, at the respawn point closest to where they are. It waits, as
+/// IntroTutorial does before it builds its vehicle, until the ground there has been made and stays as it is.
 /// </summary>
 
 public class PlayerVehicleSpawner : MonoBehaviour
@@ -40,7 +41,7 @@ public class PlayerVehicleSpawner : MonoBehaviour
 	void Update ()
 	{
 		float time = Time.time;
-		if (mNextCheck > time || UILoadingScreen.isVisible || !TNManager.isConnected || TNManager.isJoiningChannel || ControllableEntity.mine != null) return;
+		if (mNextCheck > time || UILoadingScreen.isVisible || ProceduralTerrain.isLoading || !TNManager.isConnected || TNManager.isJoiningChannel || ControllableEntity.mine != null) return;
 		mNextCheck = time + 1f;
 
 		ulong account = Game.GetAccountID(TNManager.player);
