@@ -90,6 +90,12 @@ public class WindowTests
 	public void TheOutpostHUDShowsTheOutpostThePlayerFindsAndItsInformationOpensItsMarketplace ()
 	{
 		ControllableEntity me = World();
+		me.inventory.AddItem(new InventoryItem("Credits", 1000.0));
+
+		// Once the player is on the ground (which may pay for the biome), an outpost is made beside them
+		for (int i = 0; i < 600 && UILoadingScreen.isVisible; ++i) Host.Step();
+		Host.Step();
+		double credits = me.GetAvailableResource("Credits");
 		GameFaction.Create("Traders", false);
 		Host.Step();
 		Vector3 pos = me.transform.position + new Vector3(10f, 0f, 0f);
@@ -98,13 +104,8 @@ public class WindowTests
 		Host.Step();
 		op.Set("sell/Fe", new Vector3(2f, 0f, 0f));
 		op.AdjustResource("Fe", 100.0);
-		me.inventory.AddItem(new InventoryItem("Credits", 1000.0));
 
-		// Found for the first time (once the player is on the ground, which may pay for the biome), it is named on the
-		// HUD and its discovery pays
-		for (int i = 0; i < 600 && UILoadingScreen.isVisible; ++i) Host.Step();
-		Host.Step();
-		double credits = me.GetAvailableResource("Credits");
+		// Found for the first time, it is named on the HUD and its discovery pays
 		Host.Run(61);
 		UIOutpostHUD hud = Object.FindObjectOfType<UIOutpostHUD>();
 		Assert.Equal("Trading Post", hud.titleLabel.text);
@@ -197,10 +198,11 @@ public class WindowTests
 		Assert.Equal((float)d.z, blip.blip.transform.localPosition.y, 1);
 		Assert.Equal(radar.hostileColor, blip.blip.color);
 
-		// Selected on the map, the target gets its marker on the HUD while it is in the player's view
+		// Selected on the map, the target gets its marker on the HUD, shown while it is in the player's view
 		UIRadar.selectedTarget = raider.transform;
+		Host.Run(30);
 		raider.transform.position = view.position + view.forward * 25f;
-		Host.Run(31);
+		Host.Step();
 		UITargetMarker marker = Object.FindObjectOfType<UITargetMarker>();
 		Assert.Same(raider.transform, marker.targetEntry.target);
 		Assert.True(marker.content.gameObject.activeSelf);
@@ -208,7 +210,7 @@ public class WindowTests
 		// The compass's arrow shows the vehicle's heading from the camera's
 		me.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
 		Host.Step();
-		Assert.Equal(Mathf.Repeat(view.eulerAngles.y - 90f, 360f), radar.transform.Find("Arrow").localEulerAngles.z, 0);
+		Assert.InRange(Mathf.DeltaAngle(view.eulerAngles.y - 90f, radar.transform.Find("Arrow").localEulerAngles.z), -1f, 1f);
 		TNServerInstance.Stop();
 	}
 }
