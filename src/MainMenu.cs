@@ -422,9 +422,13 @@ public class MainMenu : MonoBehaviour
     void OnNetworkDisconnect () { CancelInvoke("JoinAfterLoad"); }
 
     /// <summary>
-    /// A successful connection joins the world channel.
+    /// A successful connection joins the world channel; a failed one shows its error on the status bar.
     /// </summary>
-    void OnNetworkConnect (bool success, string message) { if (success) JoinAfterLoad(); }
+    void OnNetworkConnect (bool success, string message)
+    {
+        if (success) JoinAfterLoad();
+        else UIStatusBar.Show(Localization.Get("Error", true), message, 1000f);
+    }
 
     /// <summary>
     /// Join the world channel, which IntroWorldMap and IntroTutorial wait for, once the prefabs have loaded, loading

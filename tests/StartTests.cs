@@ -100,6 +100,26 @@ public class StartTests
 	}
 
 	[Fact]
+	public void AFailedConnectionShowsItsErrorOnTheStatusBar ()
+	{
+		LoadMenu();
+
+		// What ClickDirectConnect does once its Steam check has passed, to a port of this machine where nothing listens
+		System.Net.Sockets.TcpListener closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		closed.Start();
+		int port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+		closed.Stop();
+		UIStatusBar.Show("Connecting", "Please wait", 1000f);
+		TNManager.Connect("localhost:" + port);
+
+		UIStatusBar bar = Object.FindObjectOfType<UIStatusBar>();
+		for (int i = 0; i < 600 && bar.info.text == "Please wait"; ++i) { System.Threading.Thread.Sleep(5); UnityEngine.Host.Step(); }
+		Assert.Equal("Error", bar.title.text);
+		Assert.NotEqual("Please wait", bar.info.text);
+		Assert.False(TNManager.isConnected);
+	}
+
+	[Fact]
 	public void HostingAWorldReachesTheWorldMap ()
 	{
 		LoadMenu();

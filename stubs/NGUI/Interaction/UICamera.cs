@@ -1,5 +1,5 @@
 // Stand-in for the UI library's UICamera: the event system state (touch id, positions, hovered/selected objects, scheme, tooltips)
-// and the press/click/drag notifications; the host's Click and Drag helpers send them the way a pointer does.
+// and the press/click/drag/scroll notifications; the host's Click and Drag helpers and its scroll send them the way a pointer does.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -239,6 +239,13 @@ public class UICamera : MonoBehaviour
 	void Update ()
 	{
 		if (list.Count == 0 || list[0] != this) return;
+		float scroll = Input.GetAxis("Mouse ScrollWheel");
+
+		if (scroll != 0f)
+		{
+			if (onScroll != null) onScroll(hoveredObject, scroll);
+			Notify(hoveredObject, "OnScroll", scroll);
+		}
 
 		if (mTooltipTime != 0f && Time.time >= mTooltipTime && tooltipObject == null && hoveredObject != null)
 		{
@@ -336,16 +343,15 @@ public class UICamera : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Host helper: drag the object with the left button from one screen position to another: press, drag start,
-	/// one drag of the whole distance, drag end and release, as a pointer would (a drag is not a click); the object
-	/// under the pointer where the drag ends is the hovered object the drop lands on.
+	/// Host helper: drag the object with a mouse button (touch id -1 left, -2 right, -3 middle) from one screen position
+	/// to another: press, drag start, one drag of the whole distance, drag end and release, as a pointer would (a drag
+	/// is not a click); the object under the pointer where the drag ends is the hovered object the drop lands on.
 	/// </summary>
 
-	static public void Drag (GameObject go, Vector2 from, Vector2 to)
+	static public void Drag (GameObject go, Vector2 from, Vector2 to, int touchID = -1)
 	{
 		SetEventPosition(go, from);
-		Press(go, -1);
-		currentTouchID = -1;
+		Press(go, touchID);
 		if (onDragStart != null) onDragStart(go);
 		Notify(go, "OnDragStart", null);
 		SetEventPosition(go, to);

@@ -41,10 +41,10 @@ public class UIProgressBar : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Show the value at once. The bar is not drawn here, so there is nothing to show.
+	/// Show the value at once: the listeners are told of it, as of a change (the bar is not drawn here).
 	/// </summary>
 
-	public void Start () { }
+	public void Start () { Notify(); }
 
 	/// <summary>
 	/// Change the value; listeners are told only if notify is set and the value changed.
@@ -55,14 +55,15 @@ public class UIProgressBar : MonoBehaviour
 		val = Snap(val);
 		if (Snap(mValue) == val) { mValue = val; return; }
 		mValue = val;
+		if (notify) Notify();
+	}
 
-		if (notify)
-		{
-			UIProgressBar prev = current;
-			current = this;
-			EventDelegate.Execute(onChange);
-			current = prev;
-		}
+	void Notify ()
+	{
+		UIProgressBar prev = current;
+		current = this;
+		EventDelegate.Execute(onChange);
+		current = prev;
 	}
 }
 

@@ -52,7 +52,7 @@ public class DataNode
 
 	/// <summary>
 	/// Value converted to T (see Serialization.ConvertValue); a null value, or one that can't become a T (an
-	/// object of another class), gives T's default, except that an IDataNodeSerializable type is read from the
+	/// object of another class, text that is not a number of T's kind), gives T's default, except that an IDataNodeSerializable type is read from the
 	/// node's own children when it has some.
 	/// </summary>
 
@@ -67,7 +67,7 @@ public class DataNode
 		if (value != null)
 		{
 			try { return Serialization.Convert<T>(value); }
-			catch (InvalidCastException) { return defaultValue; }
+			catch (Exception e) when (e is InvalidCastException || e is FormatException || e is OverflowException || e is ArgumentException) { return defaultValue; }
 		}
 		if (children.size == 0 || !typeof(IDataNodeSerializable).IsAssignableFrom(typeof(T))) return defaultValue;
 		object obj = typeof(T).Create();
