@@ -47,4 +47,34 @@ public class DataTests
 			Assert.Equal(node.ToString(), back.ToString());
 		}
 	}
+
+	[Fact]
+	public void PrefabReferencesNameTheirHierarchysObjectsAndShippedPrefabs ()
+	{
+		// A turret naming its own parts and a shipped prefab, written in the prefab files' form and built again
+		GameObject go = new GameObject("Turret");
+		go.SetActive(false);
+		Transform yaw = new GameObject("Yaw").transform, pitch = new GameObject("Pitch").transform;
+		yaw.parent = go.transform;
+		pitch.parent = yaw;
+		VehicleWeaponTurret turret = go.AddComponent<VehicleWeaponTurret>();
+		turret.turretPitch = pitch;
+		turret.barrels = new[] { pitch, go.transform };
+		turret.weaponPrefab = Resources.Load<GameObject>("Parts/Part Turret A0");
+		DataNode data = DataNode.Read(ComponentSerialization.Serialize(go).ToArray(DataNode.SaveType.Text));
+		Object.DestroyImmediate(go);
+		VehicleWeaponTurret back = ComponentSerialization.Instantiate(data).GetComponent<VehicleWeaponTurret>();
+		Transform t = back.transform;
+		Assert.Equal(new[] { t.Find("Yaw/Pitch"), t }, back.barrels);
+		Assert.Same(back.barrels[0], back.turretPitch);
+		Assert.Same(turret.weaponPrefab, back.weaponPrefab);
+
+		// The same written by hand: a field may name a child made after its component, or a component on a prefab
+		back = ComponentSerialization.Instantiate(DataNode.Read(System.Text.Encoding.UTF8.GetBytes("Turret\n\tactive = false\n" +
+			"\tComponents\n\t\tVehicleWeaponTurret\n\t\t\tturretYaw = \"./Yaw\"\n\t\t\tbarrels = string[]\n\t\t\t\t = \"./Yaw/Pitch\"\n" +
+			"\t\tGameCamera\n\t\t\tchaseVehicle = \"Vehicles/Vehicle A1\"\n\tChildren\n\t\tYaw\n\t\t\tChildren\n\t\t\t\tPitch\n"))).GetComponent<VehicleWeaponTurret>();
+		Assert.Same(back.transform.Find("Yaw"), back.turretYaw);
+		Assert.Same(back.turretYaw.Find("Pitch"), back.barrels[0]);
+		Assert.Same(Resources.Load<GameObject>("Vehicles/Vehicle A1").GetComponent<LandVehicle>(), back.GetComponent<GameCamera>().chaseVehicle);
+	}
 }

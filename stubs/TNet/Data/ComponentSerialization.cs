@@ -14,10 +14,31 @@ namespace TNet
 /// type, holding its fields) and "Children" (the child objects). Serialize adds a "Resources" child
 /// with one "Texture", "Material", "Mesh" or "Clip" node per asset the components use, each with the
 /// asset's ID as its value; fields refer to assets and to referenced prefabs by ID.
+/// A field holding a game object or a component (GameObject, Transform, any Component; also in arrays,
+/// lists and nested [Serializable] classes) names it by a quoted string. One of the same hierarchy by its
+/// path from the root: "." is the root itself, "./Yaw/Pitch" the child "Pitch" of the root's child "Yaw"
+/// (names joined by '/', each the first child of that name). Anything else, never starting with '.', is a
+/// path Resources.Load takes, as "Parts/Part Turret A0" or "Effects/Fire": a shipped prefab or resource.
+/// A component field gets the first component of its type on the object named. References are set once
+/// the whole hierarchy is built, before its components wake up. A turret written by hand (tabs indent,
+/// a list's items are " = value" lines under its type; a prefab file's root has a "position"):
+///	Turret
+///		position = Vector3(0, 0, 0)
+///		Components
+///			VehicleWeaponTurret
+///				turretYaw = "./Yaw"
+///				barrels = string[]
+///					 = "./Yaw/Pitch"
+///				weaponPrefab = "Weapons/Cannon"
+///		Children
+///			Yaw
+///				Children
+///					Pitch
 /// Fields are saved by the engine's rules: public or [SerializeField] instance fields that are not
 /// [NonSerialized] or readonly, nested [Serializable] classes and structs, arrays and lists; engine
 /// components also save their settable properties (except the ones that would make copies of shared
-/// meshes and materials). References to other scene objects are not kept.
+/// meshes and materials). References to objects neither in the hierarchy nor loaded by Resources.Load
+/// are not kept.
 /// </summary>
 
 static public class ComponentSerialization
@@ -30,6 +51,7 @@ static public class ComponentSerialization
 
 	static Dictionary<int, Object> mAssets = new Dictionary<int, Object>();
 	static List<Object> mUsed;
+	static Transform mRoot;
 	static Dictionary<Type, List<FieldOrProperty>> mMembers = new Dictionary<Type, List<FieldOrProperty>>();
 	static string[] mSkipped = { "mesh", "material", "materials", "sharedMaterial" };
 
@@ -66,6 +88,7 @@ static public class ComponentSerialization
 	static public DataNode Serialize (GameObject go)
 	{
 		mUsed = new List<Object>();
+		mRoot = go.transform;
 
 		try
 		{
@@ -128,7 +151,7 @@ static public class ComponentSerialization
 			}
 			return root;
 		}
-		finally { mUsed = null; }
+		finally { mUsed = null; mRoot = null; }
 	}
 
 	static DataNode SerializeObject (GameObject go)
@@ -190,9 +213,9 @@ static public class ComponentSerialization
 	}
 
 	/// <summary>
-	/// Value as stored: assets and referenced prefabs as their IDs, lists as object[], objects that
-	/// serialize themselves as their binary or DataNode form, other [Serializable] objects as a DataNode
-	/// of their fields; null for what is not saved.
+	/// Value as stored: objects of the hierarchy and what Resources.Load loaded as their paths, assets and
+	/// referenced prefabs as their IDs, lists as object[], objects that serialize themselves as their binary
+	/// or DataNode form, other [Serializable] objects as a DataNode of their fields; null for what is not saved.
 	/// </summary>
 
 	static object ToData (object v)
@@ -202,6 +225,16 @@ static public class ComponentSerialization
 
 		if (v is Object)
 		{
+			Transform tr = (v is GameObject) ? ((GameObject)v).transform : (v is Component) ? ((Component)v).transform : null;
+
+			if (tr != null && tr.IsChildOf(mRoot))
+			{
+				string s = ".";
+				for (; tr != mRoot; tr = tr.parent) s = s.Insert(1, "/" + tr.name);
+				return s;
+			}
+			string path = Resources.PathOf((tr != null) ? tr.gameObject : (Object)v);
+			if (path != null) return path;
 			if (v is Mesh || v is Material || v is Texture2D || v is AudioClip) return GetUniqueID((Object)v);
 			foreach (KeyValuePair<int, GameObject> p in referencedPrefabs) if (p.Value == (Object)v) return p.Key;
 			return null;
@@ -240,17 +273,34 @@ static public class ComponentSerialization
 	/// Stored value turned back into a value of the given type (the inverse of ToData).
 	/// </summary>
 
-	static object FromData (object data, Type type)
+	static object FromData (object data, Type type, Transform root)
 	{
 		if (data == null) return null;
-		if (typeof(Object).IsAssignableFrom(type)) return Find(Serialization.Convert<int>(data), type);
+
+		if (typeof(Object).IsAssignableFrom(type))
+		{
+			string path = data as string;
+			if (path == null) return Find(Serialization.Convert<int>(data), type);
+			bool comp = typeof(Component).IsAssignableFrom(type);
+			Object obj;
+
+			if (path == "." || path.StartsWith("./"))
+			{
+				Transform t = (path == ".") ? root : root.Find(path.Substring(2));
+				obj = (t != null) ? t.gameObject : null;
+			}
+			else obj = Resources.Load(path, comp ? typeof(GameObject) : type);
+
+			if (comp && obj != null) return ((GameObject)obj).GetComponent(type);
+			return type.IsInstanceOfType(obj) ? obj : null;
+		}
 		Type elem = Serialization.GetElementType(type);
 		IList items = Serialization.GetElements(data);
 
 		if (elem != null && items != null)
 		{
 			object[] list = new object[items.Count];
-			for (int i = 0; i < list.Length; ++i) list[i] = FromData(items[i], elem);
+			for (int i = 0; i < list.Length; ++i) list[i] = FromData(items[i], elem, root);
 			return Serialization.MakeList(type, list);
 		}
 
@@ -260,7 +310,7 @@ static public class ComponentSerialization
 		{
 			object obj = type.Create();
 			if (obj is IDataNodeSerializable) ((IDataNodeSerializable)obj).Deserialize(node);
-			else Deserialize(obj, node);
+			else Deserialize(obj, node, root);
 			return obj;
 		}
 
@@ -270,12 +320,12 @@ static public class ComponentSerialization
 	}
 
 	/// <summary>
-	/// Set the component's fields from a component node.
+	/// Set the component's fields from a component node (paths in the hierarchy start at its object).
 	/// </summary>
 
-	static public void Deserialize (Component c, DataNode node) { Deserialize((object)c, node); }
+	static public void Deserialize (Component c, DataNode node) { Deserialize(c, node, c.transform); }
 
-	static void Deserialize (object obj, DataNode node)
+	static void Deserialize (object obj, DataNode node, Transform root)
 	{
 		List<FieldOrProperty> members = GetMembers(obj.GetType());
 
@@ -286,7 +336,7 @@ static public class ComponentSerialization
 			foreach (FieldOrProperty fp in members)
 			{
 				if (fp.name != child.name) continue;
-				fp.SetValue(obj, FromData(child.value, fp.type));
+				fp.SetValue(obj, FromData(child.value, fp.type, root));
 				break;
 			}
 		}
@@ -294,7 +344,8 @@ static public class ComponentSerialization
 
 	/// <summary>
 	/// Build the object described by the node (a new one, or the one given): placement, layer,
-	/// components with their fields, and children. Components get their fields before they wake up.
+	/// components with their fields, and children. Components get their fields once the whole hierarchy
+	/// is built, before they wake up.
 	/// </summary>
 
 	static public GameObject Instantiate (DataNode data, GameObject go = null)
@@ -302,7 +353,20 @@ static public class ComponentSerialization
 		bool active = (go != null) ? go.activeSelf : data.GetChild<bool>("active", true);
 		if (go == null) go = new GameObject(data.name);
 		go.SetActive(false);
+		List<KeyValuePair<Component, DataNode>> fields = new List<KeyValuePair<Component, DataNode>>();
+		Build(data, go, fields);
+		foreach (KeyValuePair<Component, DataNode> f in fields) Deserialize(f.Key, f.Value, go.transform);
+		go.SetActive(active);
+		return go;
+	}
 
+	/// <summary>
+	/// Placement, layer and components of the object described by the node, and its children; the
+	/// components and their nodes are added to the list, to get their fields.
+	/// </summary>
+
+	static void Build (DataNode data, GameObject go, List<KeyValuePair<Component, DataNode>> fields)
+	{
 		Transform t = go.transform;
 		t.localPosition = data.GetChild<Vector3>("position", t.localPosition);
 		t.localRotation = data.GetChild<Quaternion>("rotation", t.localRotation);
@@ -315,7 +379,7 @@ static public class ComponentSerialization
 		{
 			Type type = UnityTools.GetType(comps.children.buffer[i].name);
 			if (type != null && typeof(Component).IsAssignableFrom(type) && type != typeof(Transform))
-				Deserialize(go.AddComponent(type), comps.children.buffer[i]);
+				fields.Add(new KeyValuePair<Component, DataNode>(go.AddComponent(type), comps.children.buffer[i]));
 		}
 
 		DataNode children = data.GetChild("Children");
@@ -324,12 +388,9 @@ static public class ComponentSerialization
 		{
 			GameObject child = new GameObject(children.children.buffer[i].name);
 			child.transform.parent = t;
-			Instantiate(children.children.buffer[i], child);
+			Build(children.children.buffer[i], child, fields);
 			child.SetActive(children.children.buffer[i].GetChild<bool>("active", true));
 		}
-
-		go.SetActive(active);
-		return go;
 	}
 
 	/// <summary>

@@ -25,7 +25,8 @@ static public class Resources
 	/// <summary>
 	/// A prefab: a file in the data-tree form ComponentSerialization reads, with the assets it uses under "Resources".
 	/// The object is built under the inactive prefab root, where it waits, kept across scene loads, as an asset does;
-	/// null for a file of another kind.
+	/// null for a file of another kind. It is kept before it is built, so a prefab naming itself, or one naming it
+	/// while it is built, gets it.
 	/// </summary>
 
 	static Object LoadPrefab (string file)
@@ -44,10 +45,12 @@ static public class Resources
 		}
 		GameObject go = new GameObject(root.name);
 		go.transform.parent = TNet.UnityTools.prefabRoot;
+		mLoaded[mLoading] = go;
 		return TNet.ComponentSerialization.Instantiate(root, go);
 	}
 
 	static Dictionary<string, Object> mLoaded = new Dictionary<string, Object>();
+	static string mLoading;		// key of the asset being loaded
 
 	/// <summary>
 	/// Load the asset of the given type at the path, or null.
@@ -68,6 +71,7 @@ static public class Resources
 		string dir = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources"), Path.GetDirectoryName(path));
 		if (!Directory.Exists(dir)) return null;
 		string[] files = Directory.GetFiles(dir, Path.GetFileName(path) + ".*");
+		mLoading = key;
 
 		foreach (KeyValuePair<Type, Func<string, Object>> loader in mLoaders)
 		{
@@ -82,6 +86,17 @@ static public class Resources
 				return obj;
 			}
 		}
+		return null;
+	}
+
+	/// <summary>
+	/// Path the object was loaded from, or null for an object Load did not give.
+	/// </summary>
+
+	static internal string PathOf (Object obj)
+	{
+		foreach (KeyValuePair<string, Object> p in mLoaded)
+			if ((object)p.Value == obj) return p.Key.Substring(p.Key.IndexOf(':') + 1);
 		return null;
 	}
 
