@@ -256,7 +256,7 @@ public class FloatingOrigin : MonoBehaviour
 			// reapplied when enabled.
 			var pos = positionOffset;
 			positionOffset = Vector3D.zero;
-			CheckPosition(pos);
+			if (!CheckPosition(pos)) mTrans.position = (Vector3)pos;
 			mNextPos = Time.time + 1f;
 		}
 	}

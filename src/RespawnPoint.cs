@@ -31,7 +31,8 @@ public class RespawnPoint : FactionObject
 		GameObject go = UnityTools.Instantiate(prefab);
 		go.name = "Respawn Point";
 		DontDestroyOnLoad(go);
-		go.transform.position = pos - FloatingOrigin.positionOffset;
+		// With no floating origin (the world map) the offset is only the position it will take: the scene isn't shifted
+		go.transform.position = FloatingOrigin.isActive ? pos - FloatingOrigin.positionOffset : pos;
 		go.AddComponent<AffectedByFloatingOrigin>();
 
 		TNObject tno = go.GetComponent<TNObject>();

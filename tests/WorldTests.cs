@@ -130,6 +130,29 @@ public class WorldTests
 
 	static internal int PlayOnLand (float inland)
 	{
+		float h, shore, altitude, temperature, precipitation;
+		BiomeContributions bc;
+		int meters = 0;
+		IntroWorldMap map = Map();
+
+		for (; meters < 25000; meters += 250)
+		{
+			WorldGenerator.instance.SampleWorldHeight(Game.MetersToUnits((float)meters), 0.0, out h, out shore, out altitude, out temperature, out precipitation, out bc);
+			if (shore >= inland) break;
+		}
+		Play(map, meters, 0);
+
+		for (int i = 0; i < 10000 && !(MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null); ++i) { Thread.Sleep(1); Host.Step(); }
+		Host.Run(70);
+		return meters;
+	}
+
+	/// <summary>
+	/// The world map, once it shows the world.
+	/// </summary>
+
+	static IntroWorldMap Map ()
+	{
 		IntroWorldMap map = null;
 
 		for (int i = 0; i < 10000 && (map == null || map.ren.sharedMaterial.mainTexture == null || WorkerThread.remainingCallbackCount != 0); ++i)
@@ -138,25 +161,21 @@ public class WorldTests
 			Host.Step();
 			map = Object.FindObjectOfType<IntroWorldMap>();
 		}
+		return map;
+	}
 
-		float h, shore, altitude, temperature, precipitation;
-		BiomeContributions bc;
-		int meters = 0;
+	/// <summary>
+	/// The new player's start, in meters east and north of the centre, goes into the map's fields (as a click on the
+	/// globe puts it there), is played and confirmed.
+	/// </summary>
 
-		for (; meters < 25000; meters += 250)
-		{
-			WorldGenerator.instance.SampleWorldHeight(Game.MetersToUnits((float)meters), 0.0, out h, out shore, out altitude, out temperature, out precipitation, out bc);
-			if (shore >= inland) break;
-		}
-		map.inputX.value = meters.ToString();
-		map.inputY.value = "0";
+	static void Play (IntroWorldMap map, int x, int z)
+	{
+		map.inputX.value = x.ToString();
+		map.inputY.value = z.ToString();
 		UICamera.Click(map.playButton.gameObject);
 		Host.Run(30);
 		UICamera.Click(Object.FindObjectOfType<UIInfoWindow>().acceptButton);
-
-		for (int i = 0; i < 10000 && !(MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null); ++i) { Thread.Sleep(1); Host.Step(); }
-		Host.Run(70);
-		return meters;
 	}
 
 	[Fact]
@@ -185,5 +204,24 @@ public class WorldTests
 		Assert.Equal(h, MeshTerrain.SampleHeight(start, 0.0), 1);
 		TNManager.Disconnect();
 		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void ANewPlayersVehicleIsMadeOnTheGroundAtTheStartChosenOnTheWorldMap ()
+	{
+		// On a server that keeps the first start as a respawn point, a start within the floating origin's threshold of
+		// the centre and one past it: the vehicle is made where it was chosen, on the ground made around it
+		foreach (int[] start in new int[][] { new int[] { 3400, -4000 }, new int[] { 0, -20000 } })
+		{
+			WorldGenerator.configuration.seed = 1234;
+			QuestTests.Host("WorldTests", false, null);
+			Play(Map(), start[0], start[1]);
+			for (int i = 0; i < 10000 && ControllableEntity.mine == null; ++i) { Thread.Sleep(1); Host.Step(); }
+
+			Vector3D pos = ControllableEntity.mine.truePosition;
+			Assert.InRange((new Vector3D(Game.MetersToUnits((float)start[0]), pos.y, Game.MetersToUnits((float)start[1])) - pos).magnitude, 0.0, 1.0);
+			Assert.InRange(pos.y - MeshTerrain.SampleHeight(pos.x, pos.z), 0.0, 1.0);
+			TNServerInstance.Stop();
+		}
 	}
 }
