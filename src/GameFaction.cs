@@ -58,7 +58,7 @@ public class GameFaction : TNBehaviour
 	[System.NonSerialized] static GameFaction mNeutralFaction = null;
 	[System.NonSerialized] static GameFaction mHostileFaction = null;
 	static public GameFaction neutral { get { if (mNeutralFaction == null) mNeutralFaction = Get(2); return mNeutralFaction; } }
-	static public GameFaction hostile { get { if (mHostileFaction == null) mHostileFaction = Get(2); return mHostileFaction; } }
+	static public GameFaction hostile { get { if (mHostileFaction == null) mHostileFaction = Get(1); return mHostileFaction; } }
 
 	// Is this faction a valid attackable target?
 	static public bool CanBeAttacked (uint factionID)

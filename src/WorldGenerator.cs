@@ -213,12 +213,26 @@ public class WorldGenerator : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Generate the world for the configuration's seed, which the server then keeps.
+	/// Generate the world for the configuration's seed, which the server then keeps. A world set up this first time
+	/// gets the configuration's NPC factions it lacks, in their order (the first of a world is faction 1).
 	/// </summary>
 
 	public void Init ()
 	{
-		if (TNManager.isConnected && !isSeedLocked) Game.SetGlobal("seed", configuration.seed);
+		if (TNManager.isConnected && !isSeedLocked)
+		{
+			Game.SetGlobal("seed", configuration.seed);
+			DataNode factions = Game.GetConfig("Factions", true);
+
+			for (int i = 0; i < factions.children.size; ++i)
+			{
+				DataNode f = factions.children.buffer[i];
+				if (GameFaction.Find(f.name) != null) continue;
+				DataNode data = new DataNode("Version", Game.version);
+				for (int c = 0; c < f.children.size; ++c) data.children.Add(f.children.buffer[c].Clone());
+				GameFaction.Create(f.name, false, data);
+			}
+		}
 		int seed = configuration.seed;
 
 		for (int i = 0; i < biomes.size; ++i)

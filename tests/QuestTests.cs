@@ -184,6 +184,32 @@ public class QuestTests
 	}
 
 	[Fact]
+	public void ARaidsRaiderIsHostileAndGoesForThePlayer ()
+	{
+		// The world holds its NPC factions from when it was first set up: the hostile one first, then the neutral one
+		ControllableEntity me = World("QuestTests");
+		GameFaction hostile = GameFaction.Find("Hostile");
+		Assert.Same(hostile, GameFaction.Get(1));
+		Assert.Same(GameFaction.Find("Neutral"), GameFaction.neutral);
+
+		// The configuration's raid brings a raider of the hostile faction, which reads the player as hostile
+		int count = ControllableEntity.list.size;
+		Assert.True(EncounterManager.SpawnEncounter("Raid"));
+		for (int i = 0; i < 10 && ControllableEntity.list.size == count; ++i) UnityEngine.Host.Step();
+		Vehicle raider = ControllableEntity.list.buffer[count] as Vehicle;
+		Assert.NotNull(raider.GetComponent<EncounterAssailant>());
+		Assert.Same(hostile, raider.faction);
+		Assert.Equal(GameFaction.Reaction.Hostile, raider.GetReaction(me));
+
+		// Once it reaches the player it takes them for its enemy and is in combat
+		raider.truePosition = me.truePosition + new Vector3D(10.0, 1.0, 0.0);
+		Track(() => raider.ThreatListContains(me));
+		Assert.True(raider.ThreatListContains(me));
+		Assert.True(raider.isInCombat);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void TheTutorialAdvancesAStepWhenItsConditionIsMet ()
 	{
 		// The tutorial's world, as the main menu writes it out and hosts it, with its hostile faction
