@@ -69,9 +69,11 @@ static public class ResourceNodeSpawner
 	}
 
 	/// <summary>
-	/// Spawn an outpost of no faction at the position, unless another outpost stands, or was spawned here, within the
-	/// server's outpost distance. Outposts are created in the world channel, where every one of them stays known to all:
-	/// the maps, trade and each player's count of outposts go over them all.
+	/// Spawn an outpost at the position, unless another outpost stands, or was spawned here, within the server's outpost
+	/// distance. Outposts are created in the world channel, where every one of them stays known to all: the maps, trade
+	/// and each player's count of outposts go over them all. It is made by its entry of the configuration's "Outposts":
+	/// it belongs to the entry's NPC faction, its market sells and buys what the entry lists, it holds the entry's
+	/// resources, and the entry's buildings grow on it.
 	/// </summary>
 
 	static void SpawnOutpost (Vector3D pos)
@@ -83,7 +85,25 @@ static public class ResourceNodeSpawner
 		if (world != mWorld) { mWorld = world; mOutposts.Clear(); }
 		for (int i = 0; i < mOutposts.size; ++i) if (Vector3D.FlatSqrDistance(mOutposts.buffer[i], pos) < range * range) return;
 		mOutposts.Add(pos);
-		PrefabManager.Create(int.MaxValue, "Outpost", pos.x, (float)(pos.y - FloatingOrigin.positionOffset.y), pos.z, Quaternion.identity);
+
+		DataNode entry = Game.GetConfig("Outposts", true).GetChild("Outpost", true);
+		GameFaction faction = GameFaction.Find(entry.GetChild<string>("faction"));
+		DataNode data = new DataNode("Data");
+		data.SetChild("faction", (faction != null) ? faction.uid : 0u);
+		DataNode sell = entry.GetChild("sell"), buy = entry.GetChild("buy"), res = entry.GetChild("Resources");
+		if (sell != null) data.children.Add(sell.Clone());
+		if (buy != null) data.children.Add(buy.Clone());
+
+		if (res != null)
+		{
+			List<CompoundRecord> recs = new List<CompoundRecord>();
+			for (int i = 0; i < res.children.size; ++i) recs.Add(new CompoundRecord(res.children.buffer[i].name, res.children.buffer[i].Get<double>()));
+			data.SetChild("res", recs);
+		}
+
+		PrefabManager.Create(int.MaxValue, "Outpost", pos.x, (float)(pos.y - FloatingOrigin.positionOffset.y), pos.z, Quaternion.identity, data);
+		DataNode buildings = entry.GetChild("Buildings");
+		if (buildings != null) Grow(pos, Quaternion.identity, int.MaxValue, buildings, 0f);
 	}
 
 	/// <summary>
@@ -93,10 +113,15 @@ static public class ResourceNodeSpawner
 
 	static public void GrowOutpost (FactionOutpost outpost, DataNode buildings, float heightOffset)
 	{
-		Vector3D pos = outpost.truePosition;
-		Quaternion rot = Quaternion.Euler(0f, outpost.trans.eulerAngles.y, 0f);
-		int channelID = outpost.tno.channelID;
+		Grow(outpost.truePosition, Quaternion.Euler(0f, outpost.trans.eulerAngles.y, 0f), outpost.tno.channelID, buildings, heightOffset);
+	}
 
+	/// <summary>
+	/// Grow the listed buildings around an outpost at the position, turned by the rotation, in the channel.
+	/// </summary>
+
+	static void Grow (Vector3D pos, Quaternion rot, int channelID, DataNode buildings, float heightOffset)
+	{
 		for (int i = 0; i < buildings.children.size; ++i)
 		{
 			DataNode child = buildings.children.buffer[i];

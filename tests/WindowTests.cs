@@ -86,42 +86,59 @@ public class WindowTests
 		TNServerInstance.Stop();
 	}
 
+	// The market line of the resource in the marketplace window
+	static UIMarketplaceLine Line (string resName)
+	{
+		foreach (UIMarketplaceLine l in GameWindows.instance.marketplace.GetComponentsInChildren<UIMarketplaceLine>())
+			if (l.label0.text == resName) return l;
+		return null;
+	}
+
 	[Fact]
 	public void TheOutpostHUDShowsTheOutpostThePlayerFindsAndItsInformationOpensItsMarketplace ()
 	{
-		ControllableEntity me = World();
-		me.inventory.AddItem(new InventoryItem("Credits", 1000.0));
-
-		// Once the player is on the ground (which may pay for the biome), an outpost is made beside them
-		for (int i = 0; i < 600 && UILoadingScreen.isVisible; ++i) Host.Step();
-		Host.Step();
+		// An outpost the world spawned near the start, which the player hasn't found yet, is driven to
+		ControllableEntity me = OutpostTests.WorldWithOutposts("WindowTests");
+		FactionOutpost op = OutpostTests.Nearest(me);
+		Assert.False(op.isKnownToPlayer);
 		double credits = me.GetAvailableResource("Credits");
-		GameFaction.Create("Traders", false);
-		Host.Step();
-		Vector3 pos = me.transform.position + new Vector3(10f, 0f, 0f);
-		FactionOutpost op = OutpostTests.Make<FactionOutpost>("Trading Post", pos, GameFaction.Find("Traders").uid);
-		OutpostTests.Container(pos + new Vector3(10f, 0f, 0f), "Fe", 100.0);
-		Host.Step();
-		op.Set("sell/Fe", new Vector3(2f, 0f, 0f));
-		op.AdjustResource("Fe", 100.0);
+		OutpostTests.Stay(me, op.pos + new Vector3D(20.0, 0.0, 0.0), 61);
 
-		// Found for the first time, it is named on the HUD and its discovery pays
-		Host.Run(61);
+		// Found for the first time, it is named on the HUD with its NPC faction, and its discovery pays
 		UIOutpostHUD hud = Object.FindObjectOfType<UIOutpostHUD>();
-		Assert.Equal("Trading Post", hud.titleLabel.text);
+		Assert.Equal(op.localizedName, hud.titleLabel.text);
 		Assert.Equal("- Traders -", hud.factionLabel.text);
 		Assert.Equal(credits + 10.0, me.GetAvailableResource("Credits"), 3);
 
+		// Its information opens its marketplace, which sells at its listing, but not what the player can't pay
 		UICamera.Click(hud.transform.Find("Outpost/Information").gameObject);
 		Host.Run(2);
 		Assert.Same(GameWindows.instance.marketplace, UIWindow.current);
-		UIMarketplaceLine fe = GameWindows.instance.marketplace.GetComponentInChildren<UIMarketplaceLine>();
-		Assert.Equal("Fe", fe.label0.text);
-		fe.input.value = "10";
-		UICamera.Click(fe.button.gameObject);
-		Assert.Equal(10.0, me.GetAvailableResource("Fe"), 3);
-		Assert.Equal(credits + 10.0 - 10.0 * op.GetSellListing("Fe").x, me.GetAvailableResource("Credits"), 3);
-		Assert.Equal(90.0, op.GetAvailableResource("Fe"), 3);
+		credits = me.GetAvailableResource("Credits");
+		double fe = op.GetAvailableResource("Fe");
+		UIMarketplaceLine line = Line("Fe");
+		line.input.value = "1000";
+		UICamera.Click(line.button.gameObject);
+		Assert.False(line.button.isEnabled);
+		Assert.Equal(credits, me.GetAvailableResource("Credits"), 3);
+		Assert.Equal(0.0, me.GetAvailableResource("Fe"));
+
+		line.input.value = "100";
+		UICamera.Click(line.button.gameObject);
+		Assert.Equal(100.0, me.GetAvailableResource("Fe"), 3);
+		Assert.Equal(credits - 100.0 * op.GetSellListing("Fe").x, me.GetAvailableResource("Credits"), 3);
+		Assert.Equal(fe - 100.0, op.GetAvailableResource("Fe"), 3);
+
+		// Selling, it buys at its listing into the room its buildings have
+		credits = me.GetAvailableResource("Credits");
+		GameWindows.instance.marketplace.GetComponent<UIMarketplace>().buySell.value = "Sell";
+		Host.Run(2);
+		line = Line("Fe");
+		line.input.value = "40";
+		UICamera.Click(line.button.gameObject);
+		Assert.Equal(60.0, me.GetAvailableResource("Fe"), 3);
+		Assert.Equal(credits + 40.0 * op.GetBuyListing("Fe").x, me.GetAvailableResource("Credits"), 3);
+		Assert.Equal(fe - 60.0, op.GetAvailableResource("Fe"), 3);
 		TNServerInstance.Stop();
 	}
 

@@ -130,15 +130,7 @@ public class WorldTests
 
 	static internal int PlayOnLand (float inland)
 	{
-		IntroWorldMap map = null;
-
-		for (int i = 0; i < 10000 && (map == null || map.ren.sharedMaterial.mainTexture == null || WorkerThread.remainingCallbackCount != 0); ++i)
-		{
-			Thread.Sleep(1);
-			Host.Step();
-			map = Object.FindObjectOfType<IntroWorldMap>();
-		}
-
+		IntroWorldMap map = Map();
 		float h, shore, altitude, temperature, precipitation;
 		BiomeContributions bc;
 		int meters = 0;
@@ -150,13 +142,40 @@ public class WorldTests
 		}
 		map.inputX.value = meters.ToString();
 		map.inputY.value = "0";
+		Play(map);
+		return meters;
+	}
+
+	/// <summary>
+	/// The world map, once it shows the world.
+	/// </summary>
+
+	static internal IntroWorldMap Map ()
+	{
+		IntroWorldMap map = null;
+
+		for (int i = 0; i < 10000 && (map == null || map.ren.sharedMaterial.mainTexture == null || WorkerThread.remainingCallbackCount != 0); ++i)
+		{
+			Thread.Sleep(1);
+			Host.Step();
+			map = Object.FindObjectOfType<IntroWorldMap>();
+		}
+		return map;
+	}
+
+	/// <summary>
+	/// Play from the world map where it shows, and confirm: the terrain is built around the player, who gets a
+	/// vehicle, and a second of it runs.
+	/// </summary>
+
+	static internal void Play (IntroWorldMap map)
+	{
 		UICamera.Click(map.playButton.gameObject);
 		Host.Run(30);
 		UICamera.Click(Object.FindObjectOfType<UIInfoWindow>().acceptButton);
 
 		for (int i = 0; i < 10000 && !(MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null); ++i) { Thread.Sleep(1); Host.Step(); }
 		Host.Run(70);
-		return meters;
 	}
 
 	[Fact]
