@@ -621,22 +621,35 @@ static public class SceneSetup
 	static void Generator (GameObject parent)
 	{
 		GameObject gen = Add<WorldGenerator>(parent, "World Generator").gameObject;
-		Biome<SimplexBiome>(gen, "Grassland", new Vector3(-0.6f, 0.2f, 0f), new Color(0.36f, 0.5f, 0.24f), new Vector2(5f, 25f), 0.5f);
-		Biome<SimplexBillowBiome>(gen, "Forest", new Vector3(-0.55f, 0f, 0.7f), new Color(0.2f, 0.38f, 0.18f), new Vector2(0f, 20f), 0.8f);
-		Biome<SimplexBillowBiome>(gen, "Desert", new Vector3(-0.4f, 0.8f, -0.8f), new Color(0.76f, 0.66f, 0.42f), new Vector2(15f, 45f), 0f);
-		Biome<SimplexBiome>(gen, "Tundra", new Vector3(0f, -0.8f, 0f), new Color(0.7f, 0.72f, 0.74f), new Vector2(-25f, 5f), 0.2f);
-		Biome<SimplexRidgedBiome>(gen, "Mountains", new Vector3(0.8f, -0.2f, 0f), new Color(0.5f, 0.48f, 0.45f), new Vector2(-15f, 10f), 0f);
+		Biome<SimplexBiome>(gen, "Grassland", new Vector3(-0.6f, 0.2f, 0f), new Color(0.36f, 0.5f, 0.24f), new Vector2(5f, 25f), 0.5f,
+			"Fe", 1f, "Cu", 0.5f, "H2O", 0.5f);
+		Biome<SimplexBillowBiome>(gen, "Forest", new Vector3(-0.55f, 0f, 0.7f), new Color(0.2f, 0.38f, 0.18f), new Vector2(0f, 20f), 0.8f,
+			"Coal", 1f, "H2O", 1f, "Fe", 0.5f);
+		Biome<SimplexBillowBiome>(gen, "Desert", new Vector3(-0.4f, 0.8f, -0.8f), new Color(0.76f, 0.66f, 0.42f), new Vector2(15f, 45f), 0f,
+			"Si", 1.5f, "Al", 0.5f, "Cu", 0.5f);
+		Biome<SimplexBiome>(gen, "Tundra", new Vector3(0f, -0.8f, 0f), new Color(0.7f, 0.72f, 0.74f), new Vector2(-25f, 5f), 0.2f,
+			"H2O", 1.5f, "Fe", 0.5f, "Ti", 0.25f);
+		Biome<SimplexRidgedBiome>(gen, "Mountains", new Vector3(0.8f, -0.2f, 0f), new Color(0.5f, 0.48f, 0.45f), new Vector2(-15f, 10f), 0f,
+			"Fe", 1f, "Cu", 0.5f, "Ti", 0.5f, "U", 0.25f);
 	}
 
 	/// <summary>
 	/// A biome for the climate (altitude, temperature, moisture), with its colour, its night and day temperatures in
-	/// Celsius, and how densely trees and grass grow on it (none below 0.1). The lower it lies, the easier it is for a
+	/// Celsius, how densely trees and grass grow on it (none below 0.1), and the configuration's compounds it holds in
+	/// abundance, each followed by its rate (its resource nodes and mining). The lower it lies, the easier it is for a
 	/// new player. The trees and the ambience's loops are placeholders.
 	/// </summary>
 
-	static void Biome<T> (GameObject gen, string name, Vector3 climate, Color color, Vector2 temperatures, float growth) where T : TerrainBiome
+	static void Biome<T> (GameObject gen, string name, Vector3 climate, Color color, Vector2 temperatures, float growth, params object[] abundant) where T : TerrainBiome
 	{
 		T b = Add<T>(gen, name);
+		b.abundant = new TerrainBiome.AbundantRecord[abundant.Length / 2];
+
+		for (int i = 0; i < b.abundant.Length; ++i)
+		{
+			b.abundant[i].name = (string)abundant[i * 2];
+			b.abundant[i].rate = (float)abundant[i * 2 + 1];
+		}
 		b.altitude = climate.x;
 		b.temperature = climate.y;
 		b.moisture = climate.z;

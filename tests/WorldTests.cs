@@ -205,4 +205,32 @@ public class WorldTests
 		TNManager.Disconnect();
 		TNServerInstance.Stop();
 	}
+	[Fact]
+	public void ANodeOfItsBiomesAbundantResourceNearTheStartIsMinedIntoTheCargo ()
+	{
+		// The patches around a new player's start hold nodes of what their biomes hold in abundance
+		QuestTests.Host("WorldTests", false, null);
+		PlayOnLand(1f);
+		ControllableEntity me = ControllableEntity.mine;
+		ResourceNode node = null;
+
+		for (int i = 0; i < ResourceNode.list.size; ++i)
+		{
+			ResourceNode n = ResourceNode.list.buffer[i];
+			if (n.resource.GetState(Weather.temperature) != Compound.State.Solid) continue;
+			if (node == null || (n.truePosition - me.truePosition).magnitude < (node.truePosition - me.truePosition).magnitude) node = n;
+		}
+		Assert.InRange((node.truePosition - me.truePosition).magnitude, 0.0, 2.0 * MeshTerrain.patchSize);
+		Vector3D pos = node.truePosition;
+		TerrainBiome biome = MeshTerrain.SampleBiomes(pos.x, pos.z).GetMostSignificant().biome;
+		Assert.Contains(biome.abundant, a => a.name == node.name);
+
+		// Mined where it lies, as a mining beam's hit mines the ground: its resource goes into the vehicle's cargo
+		double value = node.value;
+		MiningNode.Get(node.transform.position, Compound.State.Solid).Extract(me, 10.0, 0.0, 0.0);
+		double mined = me.GetAvailableResource(node.name);
+		Assert.True(mined > 0.0);
+		Assert.Equal(value - mined, node.value, 3);
+		TNServerInstance.Stop();
+	}
 }
