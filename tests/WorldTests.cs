@@ -130,10 +130,10 @@ public class WorldTests
 
 	static internal int PlayOnLand (float inland)
 	{
+		IntroWorldMap map = Map();
 		float h, shore, altitude, temperature, precipitation;
 		BiomeContributions bc;
 		int meters = 0;
-		IntroWorldMap map = Map();
 
 		for (; meters < 25000; meters += 250)
 		{
@@ -141,9 +141,6 @@ public class WorldTests
 			if (shore >= inland) break;
 		}
 		Play(map, meters, 0);
-
-		for (int i = 0; i < 10000 && !(MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null); ++i) { Thread.Sleep(1); Host.Step(); }
-		Host.Run(70);
 		return meters;
 	}
 
@@ -151,7 +148,7 @@ public class WorldTests
 	/// The world map, once it shows the world.
 	/// </summary>
 
-	static IntroWorldMap Map ()
+	static internal IntroWorldMap Map ()
 	{
 		IntroWorldMap map = null;
 
@@ -166,16 +163,29 @@ public class WorldTests
 
 	/// <summary>
 	/// The new player's start, in meters east and north of the centre, goes into the map's fields (as a click on the
-	/// globe puts it there), is played and confirmed.
+	/// globe puts it there), and is played.
 	/// </summary>
 
 	static void Play (IntroWorldMap map, int x, int z)
 	{
 		map.inputX.value = x.ToString();
 		map.inputY.value = z.ToString();
+		Play(map);
+	}
+
+	/// <summary>
+	/// Play from the world map where it shows, and confirm: the terrain is built around the player, who gets a
+	/// vehicle, and a second of it runs.
+	/// </summary>
+
+	static internal void Play (IntroWorldMap map)
+	{
 		UICamera.Click(map.playButton.gameObject);
 		Host.Run(30);
 		UICamera.Click(Object.FindObjectOfType<UIInfoWindow>().acceptButton);
+
+		for (int i = 0; i < 10000 && !(MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null); ++i) { Thread.Sleep(1); Host.Step(); }
+		Host.Run(70);
 	}
 
 	[Fact]
@@ -223,5 +233,34 @@ public class WorldTests
 			Assert.InRange(pos.y - MeshTerrain.SampleHeight(pos.x, pos.z), 0.0, 1.0);
 			TNServerInstance.Stop();
 		}
+	}
+
+	[Fact]
+	public void ANodeOfItsBiomesAbundantResourceNearTheStartIsMinedIntoTheCargo ()
+	{
+		// The patches around a new player's start hold nodes of what their biomes hold in abundance
+		QuestTests.Host("WorldTests", false, null);
+		PlayOnLand(1f);
+		ControllableEntity me = ControllableEntity.mine;
+		ResourceNode node = null;
+
+		for (int i = 0; i < ResourceNode.list.size; ++i)
+		{
+			ResourceNode n = ResourceNode.list.buffer[i];
+			if (n.resource.GetState(Weather.temperature) != Compound.State.Solid) continue;
+			if (node == null || (n.truePosition - me.truePosition).magnitude < (node.truePosition - me.truePosition).magnitude) node = n;
+		}
+		Assert.InRange((node.truePosition - me.truePosition).magnitude, 0.0, 2.0 * MeshTerrain.patchSize);
+		Vector3D pos = node.truePosition;
+		TerrainBiome biome = MeshTerrain.SampleBiomes(pos.x, pos.z).GetMostSignificant().biome;
+		Assert.Contains(biome.abundant, a => a.name == node.name);
+
+		// Mined where it lies, as a mining beam's hit mines the ground: its resource goes into the vehicle's cargo
+		double value = node.value;
+		MiningNode.Get(node.transform.position, Compound.State.Solid).Extract(me, 10.0, 0.0, 0.0);
+		double mined = me.GetAvailableResource(node.name);
+		Assert.True(mined > 0.0);
+		Assert.Equal(value - mined, node.value, 3);
+		TNServerInstance.Stop();
 	}
 }
