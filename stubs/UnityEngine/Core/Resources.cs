@@ -24,9 +24,9 @@ static public class Resources
 
 	/// <summary>
 	/// A prefab: a file in the data-tree form ComponentSerialization reads, with the assets it uses under "Resources".
-	/// The object is built under the inactive prefab root, where it waits, kept across scene loads, as an asset does;
-	/// null for a file of another kind. It is kept before it is built, so a prefab naming itself, or one naming it
-	/// while it is built, gets it.
+	/// The object is built under an inactive root of the assets, which is no object of a scene: it waits there across
+	/// scene loads and the host's resets, as an asset does; null for a file of another kind. It is kept before it is
+	/// built, so a prefab naming itself, or one naming it while it is built, gets it.
 	/// </summary>
 
 	static Object LoadPrefab (string file)
@@ -44,13 +44,33 @@ static public class Resources
 			else if (node.name == "Clip") TNet.ComponentSerialization.DeserializeClip(node);
 		}
 		GameObject go = new GameObject(root.name);
-		go.transform.parent = TNet.UnityTools.prefabRoot;
+		go.transform.parent = assets;
 		mLoaded[mLoading] = go;
 		return TNet.ComponentSerialization.Instantiate(root, go);
 	}
 
 	static Dictionary<string, Object> mLoaded = new Dictionary<string, Object>();
 	static string mLoading;		// key of the asset being loaded
+	static Transform mAssets;
+
+	/// <summary>
+	/// Inactive root the loaded prefabs wait under, left out of the scene's objects.
+	/// </summary>
+
+	static Transform assets
+	{
+		get
+		{
+			if ((object)mAssets == null)
+			{
+				GameObject go = new GameObject("Resources");
+				Host.mObjects.Remove(go);
+				go.SetActive(false);
+				mAssets = go.transform;
+			}
+			return mAssets;
+		}
+	}
 
 	/// <summary>
 	/// Load the asset of the given type at the path, or null.
@@ -90,6 +110,28 @@ static public class Resources
 	}
 
 	/// <summary>
+	/// Load every asset of the given type in the folder at the path and in its subfolders, in the order of their paths.
+	/// </summary>
+
+	static public T[] LoadAll<T> (string path) where T : Object
+	{
+		List<T> list = new List<T>();
+		string res = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources");
+		string dir = Path.Combine(res, path);
+		if (!Directory.Exists(dir)) return list.ToArray();
+		string[] files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories);
+		Array.Sort(files, StringComparer.Ordinal);
+
+		foreach (string f in files)
+		{
+			string rel = f.Substring(res.Length + 1).Replace('\\', '/');
+			T obj = Load<T>(rel.Substring(0, rel.Length - Path.GetExtension(rel).Length));
+			if (obj != null) list.Add(obj);
+		}
+		return list.ToArray();
+	}
+
+	/// <summary>
 	/// Path the object was loaded from, or null for an object Load did not give.
 	/// </summary>
 
@@ -101,9 +143,15 @@ static public class Resources
 	}
 
 	/// <summary>
-	/// Forget the loaded assets, so the next Load reads the files again.
+	/// Forget the loaded assets, so the next Load reads their files again, but for the prefabs: the game keeps those it
+	/// loads (its prefab manager holds them), and an asset in use stays loaded.
 	/// </summary>
 
-	static public void UnloadUnusedAssets () { mLoaded.Clear(); }
+	static public void UnloadUnusedAssets ()
+	{
+		List<string> unused = new List<string>();
+		foreach (KeyValuePair<string, Object> p in mLoaded) if (!(p.Value is GameObject)) unused.Add(p.Key);
+		foreach (string key in unused) mLoaded.Remove(key);
+	}
 }
 }
