@@ -1821,6 +1821,20 @@ public class ControllableEntity : FactionEntity
 		}
 		mPartBuffs = buffNames;
 
+		// The entity's resistances are those of its armor
+		DamageResistance res = dr;
+
+		if (res != null)
+		{
+			res.Clear();
+
+			for (int i = 0; i < aps.Length; ++i)
+			{
+				VehicleArmor armor = aps[i].functionalPart as VehicleArmor;
+				if (armor != null && armor.dr != res) res.Append(armor.dr, 1f);
+			}
+		}
+
 		UpdateStats();
 		for (int i = 0; i < aps.Length; ++i) if (aps[i].functionalPart != null) aps[i].functionalPart.AttachmentsChanged();
 		MarkMassAsChanged();

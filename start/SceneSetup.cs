@@ -34,6 +34,13 @@ static public class SceneSetup
 	static GameObject mUIPrefabs;
 
 	/// <summary>
+	/// Folders of the shipped prefabs the construction menu lists (parts, vehicles, placeables), which the scene's
+	/// prefab manager holds as built in.
+	/// </summary>
+
+	static readonly string[] mBuiltIn = { "Parts", "Vehicles", "Placeables" };
+
+	/// <summary>
 	/// Build each scene as SceneManager loads it. The engine's player runs as the game's own executable, whose name
 	/// the networking library takes for the game's documents folder.
 	/// </summary>
@@ -73,6 +80,9 @@ static public class SceneSetup
 		pm.offset = Child(pm.spin.gameObject, "Offset").transform;
 		pm.previewCam = Add<Camera>(pm.root, "Preview Camera");
 		pm.previewCam.enabled = false;
+		System.Collections.Generic.List<GameObject> builtIn = new System.Collections.Generic.List<GameObject>();
+		foreach (string folder in mBuiltIn) builtIn.AddRange(Resources.LoadAll<GameObject>(folder));
+		pm.builtInPrefabs = builtIn.ToArray();
 
 		GameObject go = Child(game, "Game Audio");
 		go.AddComponent<AudioSource>();
