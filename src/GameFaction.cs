@@ -1750,6 +1750,7 @@ public class GameFaction : TNBehaviour
 			if (mUnlocked.Add(name, true))
 			{
 				Set("research", mUnlocked);
+				UpdateTechBuffs();
 
 				// Notify the local player of the unlocked technology
 				OnUnlockTech(name);
