@@ -79,16 +79,13 @@ public class EntityTests
 			GameObject go = Prefab(path);
 			if (path != "Rover") return go;
 
-			// A shield turret that is always on (out of combat an AI's turrets rest), on its yaw
-			GameObject part = new GameObject("Part Shield");
-			part.SetActive(false);
-			VehicleShieldTurret shield = part.AddComponent<VehicleShieldTurret>();
-			shield.powerPerSecond = 0.0;
-			shield.activeState = VehiclePart.ActiveState.Always;
-			shield.turretYaw = part.transform;
-			GameObject ap = new GameObject("ap0");
-			ap.transform.parent = go.transform;
-			ap.AddComponent<VehicleAttachmentPoint>().defaultAttachment0 = part;
+			// The shipped shield, which is always on (out of combat an AI's turrets rest), and a generator powering it
+			foreach (string part in new[] { "Part Shield A0", "Part Generator A0" })
+			{
+				GameObject ap = new GameObject(part);
+				ap.transform.parent = go.transform;
+				ap.AddComponent<VehicleAttachmentPoint>().defaultAttachment1 = part;
+			}
 			go.GetComponent<ControllableEntity>().wreckReplacement = "Rover Wreck";
 			return go;
 		});

@@ -24,19 +24,19 @@ public class InventoryTests
 	{
 		ControllableEntity me = World();
 
-		// The part's prefab, with the resources it takes, is shipped in the tests' resources (Parts/)
+		// The shipped light cannon, whose cost the configuration's "Prefabs" gives (50 Fe)
 		UICraftableObject craftable = new GameObject("Craftable").AddComponent<UICraftableObject>();
-		craftable.item = new InventoryItem("Part Crafted");
+		craftable.item = new InventoryItem("Part Turret A0");
 
 		me.inventory.AddItem(new InventoryItem("Fe", 30.0));
 		Assert.False(craftable.Craft());
 		Assert.Equal(30.0, me.inventory.GetAvailableResource("Fe"), 6);
-		Assert.False(me.inventory.Contains("Part Crafted"));
+		Assert.False(me.inventory.Contains("Part Turret A0"));
 
 		me.inventory.AddItem(new InventoryItem("Fe", 40.0));
 		Assert.True(craftable.Craft());
 		Assert.Equal(20.0, me.inventory.GetAvailableResource("Fe"), 6);
-		Assert.True(me.inventory.Contains("Part Crafted"));
+		Assert.True(me.inventory.Contains("Part Turret A0"));
 		TNServerInstance.Stop();
 	}
 

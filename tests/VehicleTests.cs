@@ -6,11 +6,11 @@ using Xunit;
 public class VehicleTests
 {
 	/// <summary>
-	/// A hosted world entered at the origin with its main and origin channels joined, the prefab manager (with the
-	/// built-in prefab made once the scene is clean, if any), the game's input and flat ground under the origin.
+	/// A hosted world entered at the origin with its main and origin channels joined, the prefab manager, the game's
+	/// input and flat ground under the origin.
 	/// </summary>
 
-	static void World (string name, System.Func<GameObject> builtIn = null)
+	static internal void World (string name)
 	{
 		WorldTests.StartServer("VehicleTests-" + name);
 		FloatingOrigin.truePosition = Vector3D.zero;
@@ -18,11 +18,7 @@ public class VehicleTests
 		TNManager.JoinChannel(ProceduralTerrain.GetTileID(Vector3D.zero), true);
 		Host.Step();
 
-		GameObject pm = new GameObject("Prefab Manager");
-		pm.SetActive(false);
-		if (builtIn != null) pm.AddComponent<PrefabManager>().builtInPrefabs = new GameObject[] { builtIn() };
-		else pm.AddComponent<PrefabManager>();
-		pm.SetActive(true);
+		new GameObject("Prefab Manager").AddComponent<PrefabManager>();
 		new GameObject("Input").AddComponent<Drararix.InputManager>();
 
 		GameObject ground = new GameObject("Ground");
@@ -144,27 +140,21 @@ public class VehicleTests
 	[Fact]
 	public void APartInAnAttachmentPointChangesTheVehiclesStatsUntilRemoved ()
 	{
-		World("part", () =>
-		{
-			GameObject part = new GameObject("Part Hydraulics T0");
-			part.SetActive(false);
-			part.AddComponent<VehiclePart>();
-			part.AddComponent<VehicleModification>().data.hydraulics = 0.5f;
-			return part;
-		});
-
+		World("part");
 		LandVehicle v = Starter();
-		VehicleAttachmentPoint module = null;
-		foreach (VehicleAttachmentPoint ap in v.attachmentPoints) if (ap.uniqueID == "module") module = ap;
-		float before = v.moddedHydraulicMult;
+		VehicleAttachmentPoint module = v.GetAttachmentPoint("module");
+		float before = v.moddedRegenAmount;
 
-		module.item = new InventoryItem("Part Hydraulics T0");
+		// The repair computer's hull regeneration is the vehicle's while it is installed
+		module.item = new InventoryItem("Part Computer B0");
 		Run(0.5f);
-		Assert.Equal(before + 0.5f, v.moddedHydraulicMult, 3);
+		float regen = module.functionalPart.mod.data.hullRegen;
+		Assert.True(regen > 0f);
+		Assert.Equal(before + regen, v.moddedRegenAmount, 5);
 
 		module.item = null;
 		Run(0.5f);
-		Assert.Equal(before, v.moddedHydraulicMult, 3);
+		Assert.Equal(before, v.moddedRegenAmount, 5);
 		TNServerInstance.Stop();
 	}
 

@@ -31,19 +31,18 @@ public class WindowTests
 		Assert.Equal(me.localizedName, window.titleLabel.text);
 		Assert.Contains(window.GetComponentsInChildren<UIInventoryItem>(), c => c.item != null && c.item.name == "Fe");
 
-		// The builder lists the parts the player can make among the game's loaded prefabs, the tests' part one of them
-		PrefabManager.Get("Part Crafted");
+		// The builder lists the shipped parts by their kinds, the light cannon among the weapons
 		Press(KeyCode.B);
 		Assert.Equal("[5] Builder", UIWindow.current.name);
 		UICraftableObjectList builder = UIWindow.current.GetComponent<UICraftableObjectList>();
 		Host.Run(2);
 		UICamera.Click(builder.categoryGrid.transform.Find("attachment").gameObject);
 		Host.Run(2);
-		UICraftableObject part = builder.grid.transform.Find("Part Crafted").GetComponent<UICraftableObject>();
+		UICraftableObject part = builder.grid.transform.Find("Part Turret A0").GetComponent<UICraftableObject>();
 		UICamera.Drag(part.gameObject, Screen(part), Screen(builder.inventoryTarget));
 		Host.Run(2);
 		Assert.Equal(50.0, me.inventory.GetAvailableResource("Fe"), 6);
-		Assert.Contains(window.GetComponentsInChildren<UIInventoryItem>(), c => c.item != null && c.item.name == "Part Crafted");
+		Assert.Contains(window.GetComponentsInChildren<UIInventoryItem>(), c => c.item != null && c.item.name == "Part Turret A0");
 		TNServerInstance.Stop();
 	}
 
@@ -55,34 +54,46 @@ public class WindowTests
 		return null;
 	}
 
+	// The part's cell dragged onto the cell of the attachment point
+	static void Install (UIInventory window, string part, string point)
+	{
+		UIInventoryItem cell = Cell(window, part);
+		UICamera.Drag(cell.gameObject, Screen(cell), Screen(Cell(window, point)));
+		Host.Run(2);
+	}
+
 	[Fact]
-	public void APartDraggedOntoItsAttachmentPointGivesItsSkillToTheSkillBarWhichShowsOnTheBuffBarWhileInEffect ()
+	public void APartDraggedOntoAPointThatTakesItIsInstalledItsSkillGoingToTheSkillBarAndItsBuffToTheBuffBar ()
 	{
 		ControllableEntity me = World();
-		DataNode boost = Game.GetConfig("Skills").AddChild("Boost", "SkillStatModifier");
-		boost.AddChild("duration", 1f);
-		boost.AddChild("cooldown", 5f);
-		me.inventory.AddItem(new InventoryItem("Part Booster"));
+		me.inventory.AddItem(new InventoryItem("Part Turret A0"));
+		me.inventory.AddItem(new InventoryItem("Part Computer A0"));
+		me.inventory.AddItem(new InventoryItem("Part Armor A6"));
 		Press(KeyCode.I);
 		UIInventory window = UIInventory.GetIfOpen(me);
-		UIInventoryItem part = Cell(window, "Part Booster");
-		UICamera.Drag(part.gameObject, Screen(part), Screen(Cell(window, "module")));
-		Host.Run(2);
-		Assert.False(me.inventory.Contains("Part Booster"));
 
-		UISkillBarIcon icon = Object.FindObjectOfType<UISkillBar>().grid.transform.Find("Boost").GetComponent<UISkillBarIcon>();
+		// The module point refuses the cannon, the primary point takes it: armed, the player is worth a raid
+		Install(window, "Part Turret A0", "module");
+		Assert.True(me.inventory.Contains("Part Turret A0"));
+		Assert.False(me.hasWeaponsAndAmmo);
+		Install(window, "Part Turret A0", "ap0");
+		Assert.False(me.inventory.Contains("Part Turret A0"));
+		Assert.True(me.hasWeaponsAndAmmo);
+
+		// The combat computer's skill, on the skill bar, stays in effect until it is turned off again
+		Install(window, "Part Computer A0", "module");
+		UISkillBarIcon icon = Object.FindObjectOfType<UISkillBar>().grid.transform.Find("SkillCombatAI").GetComponent<UISkillBarIcon>();
 		UICamera.Click(icon.gameObject);
 		Host.Run(2);
 		Assert.True(icon.skill.isActive);
-		UIBuffIcon effect = Object.FindObjectOfType<UIBuffBar>().grid.GetComponentInChildren<UIBuffIcon>();
-		Assert.Same(icon.skill, effect.skill);
-		Assert.Equal("1 (T)", effect.cooldown.text);
-
-		// The game's clock is the server's
-		System.Threading.Thread.Sleep(1100);
-		Host.Run(70);
+		UICamera.Click(icon.gameObject);
+		Host.Run(2);
 		Assert.False(icon.skill.isActive);
+
+		// The buff the armor gives shows on the buff bar while the armor is on
 		Assert.Null(Object.FindObjectOfType<UIBuffBar>().grid.GetComponentInChildren<UIBuffIcon>());
+		Install(window, "Part Armor A6", "apA");
+		Assert.Equal("BuffLastChance", Object.FindObjectOfType<UIBuffBar>().grid.GetComponentInChildren<UIBuffIcon>().buff.name);
 		TNServerInstance.Stop();
 	}
 
@@ -174,9 +185,9 @@ public class WindowTests
 	[Fact]
 	public void TheRadarShowsAHostileItsVehicleSeesTheCompassItsHeadingAndTheMarkerTheSelectedTarget ()
 	{
-		// The player's vehicle with a radar, as a radar part gives it
+		// The player's vehicle with the scanner in its secondary point
 		ControllableEntity me = World();
-		me.gameObject.AddComponent<Radar>();
+		me.GetAttachmentPoint("ap1").item = new InventoryItem("Part Scanner A0");
 		DataNode data = new DataNode("Version", Game.version);
 		data.SetChild("hostile", true);
 		GameFaction.Create("Raiders", false, data);
