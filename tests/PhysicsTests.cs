@@ -1,4 +1,5 @@
 using Drararix;
+using TNet;
 using UnityEngine;
 using Xunit;
 
@@ -30,5 +31,26 @@ public class PhysicsTests
 		Assert.True(left > entered);
 		Assert.False(listener.IntersectsWith(body));
 		Assert.Equal(0, listener.triggerCount);
+	}
+
+	[Fact]
+	public void AVehicleDroppedUprightOrRolledOverComesToRestOnTheGround ()
+	{
+		// The player's starter vehicle standing on the mesh terrain of a world entered from the world map
+		ControllableEntity me = QuestTests.World("PhysicsTests");
+		Rigidbody rb = me.GetComponent<Rigidbody>();
+		Host.Run(120);
+
+		// Dropped from 20 units above it, upright and then rolled over onto its back, it lands and rests on the ground
+		for (int k = 0; k < 2; ++k)
+		{
+			me.transform.position += Vector3.up * 20f;
+			if (k == 1) me.transform.rotation = Quaternion.AngleAxis(180f, me.transform.forward) * me.transform.rotation;
+			Host.Run(300);
+			Vector3D p = me.truePosition;
+			Assert.InRange(p.y - MeshTerrain.SampleHeight(p.x, p.z), -1.0, 2.0);
+			Assert.True(rb.velocity.magnitude < 0.1f);
+		}
+		TNServerInstance.Stop();
 	}
 }

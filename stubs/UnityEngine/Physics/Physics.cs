@@ -1,4 +1,4 @@
-// Stand-in for the engine's Physics queries and contact messages: rays, sphere and capsule casts and overlaps tested against the enabled colliders' real shapes.
+// Stand-in for the engine's Physics queries, contact response and contact messages: rays, sphere and capsule casts and overlaps tested against the enabled colliders' real shapes.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -370,7 +370,38 @@ static public class Physics
 	}
 
 	/// <summary>
-	/// One fixed step: rigidbodies move, then contacts begun and ended send their messages.
+	/// Push a body out of a solid collider that its collider (a sphere of the radius, whose step began at start) sinks
+	/// into, along the contact normal: the normal at the point touched at the start, or where the step's sweep first
+	/// meets the collider (none from a start inside it). The body stops turning against the surface and loses its
+	/// velocity into it, friction (the engine's default, 0.6) taking up to 0.6 of that from its slide along it.
+	/// </summary>
+
+	static void Push (Rigidbody rb, Collider own, Collider other, Vector3 start, float radius, Vector3 step)
+	{
+		Vector3 point = other.ClosestPoint(start), normal = start - point;
+		float len = step.magnitude;
+		RaycastHit hit;
+
+		if (normal.sqrMagnitude > radius * radius)
+		{
+			if (len == 0f || !Sweep(other, new[] { start }, radius, step / len, len, out hit)) return;
+			point = hit.point;
+			normal = hit.normal;
+		}
+		else if (normal.sqrMagnitude < 1e-12f) return;
+		normal = normal.normalized;
+		float depth = radius - Vector3.Dot(own.bounds.center - point, normal), into = Vector3.Dot(rb.velocity, normal);
+		if (depth <= 0f) return;
+		rb.position += normal * depth;
+		rb.angularVelocity = normal * Vector3.Dot(rb.angularVelocity, normal);
+		if (into >= 0f) return;
+		Vector3 slide = rb.velocity - normal * into;
+		rb.velocity = slide * Mathf.Max(0f, 1f + into * 0.6f / slide.magnitude);
+	}
+
+	/// <summary>
+	/// One fixed step: rigidbodies move and are pushed out of the solid colliders they sink into, then contacts begun
+	/// and ended send their messages.
 	/// </summary>
 
 	static internal void Step (float dt)
@@ -385,10 +416,11 @@ static public class Physics
 		{
 			Rigidbody rb = bodies[i];
 			if (!rb.gameObject.activeInHierarchy) continue;
-			Vector3 moved = rb.Integrate(dt);
+			Vector3 moved = rb.Integrate(dt), step = rb.velocity * dt;
 			var own = rb.GetComponentsInChildren<Collider>();
 
-			// Each collider is swept as a sphere (its smallest half-size) from where the step began.
+			// Each collider is swept as a sphere (its smallest half-size) from where the step began; a non-kinematic body's
+			// solid colliders are pushed out of the solid ones they touch, but for those of its own hierarchy.
 			for (int a = 0; a < own.Length; ++a)
 			{
 				Collider ca = own[a];
@@ -403,8 +435,9 @@ static public class Physics
 				{
 					Collider cb = list[c];
 					if (cb == ca || !cb.isLive || cb.attachedRigidbody == rb || mIgnored.Contains(Key(ca, cb))) continue;
-					if (Touches(cb, pts, r) || (len > 0f && Sweep(cb, pts, r, moved / len, len, out hit)))
-						now[Key(ca, cb)] = new[] { ca, cb };
+					if (!Touches(cb, pts, r) && !(len > 0f && Sweep(cb, pts, r, moved / len, len, out hit))) continue;
+					now[Key(ca, cb)] = new[] { ca, cb };
+					if (!rb.isKinematic && !ca.isTrigger && !cb.isTrigger && !cb.transform.IsChildOf(rb.transform)) Push(rb, ca, cb, b.center - step, r, step);
 				}
 			}
 		}

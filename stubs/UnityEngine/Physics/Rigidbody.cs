@@ -1,4 +1,4 @@
-// Stand-in for the engine's Rigidbody and its companions (ForceMode, Collision, FixedJoint, Cloth, WheelFrictionCurve, LayerMask): forces become velocity and motion each fixed step; there is no collision response.
+// Stand-in for the engine's Rigidbody and its companions (ForceMode, Collision, FixedJoint, Cloth, WheelFrictionCurve, LayerMask): forces become velocity and motion each fixed step; Physics pushes bodies out of the solid colliders they sink into.
 using System.Collections.Generic;
 
 namespace UnityEngine
