@@ -36,7 +36,8 @@ public class PhysicsTests
 	[Fact]
 	public void AVehicleDroppedUprightOrRolledOverComesToRestOnTheGround ()
 	{
-		// The player's starter vehicle standing on the mesh terrain of a world entered from the world map
+		// The player's starter vehicle standing on the mesh terrain of a world of a chosen seed, entered from the world map
+		WorldGenerator.configuration.seed = 1234;
 		ControllableEntity me = QuestTests.World("PhysicsTests");
 		Rigidbody rb = me.GetComponent<Rigidbody>();
 		Host.Run(120);
