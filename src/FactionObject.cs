@@ -69,7 +69,6 @@ public class FactionObject : TNBehaviour
 	[System.NonSerialized] bool mDrChecked = false;
 	[System.NonSerialized] UIFactionObjectHUD mHUD;
 	[System.NonSerialized] static GameObject mHudPrefab;
-	[System.NonSerialized] static bool mHudLoaded = false;
 
 	/// <summary>
 	/// Cached transform.
@@ -582,11 +581,7 @@ public class FactionObject : TNBehaviour
 		{
 			if (mHUD == null && needsHUD)
 			{
-				if (!mHudLoaded)
-				{
-					mHudLoaded = true;
-					mHudPrefab = UnityTools.LoadPrefab("Faction Object HUD");
-				}
+				if (mHudPrefab == null) mHudPrefab = UnityTools.LoadPrefab("Faction Object HUD");
 
 				UIRoot root = (mHudPrefab != null) ? FindObjectOfType<UIRoot>() : null;
 
