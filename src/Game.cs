@@ -206,7 +206,8 @@ public class Game : MonoBehaviour
 	static public bool HasAchievement (string name) { return PlayerPrefs.GetInt("Achievement " + name, 0) != 0; }
 
 	/// <summary>
-	/// Award the achievement (on Steam too, when it is active) and show it as earned on the achievement tiles. Returns 'true' if it was not yet earned.
+	/// Award the achievement (on Steam too, when it is active), show it as earned on the achievement tiles and announce it
+	/// in the achievement alert. Returns 'true' if it was not yet earned.
 	/// </summary>
 
 	static public bool UnlockAchievement (string name, bool sync = true)
@@ -215,6 +216,7 @@ public class Game : MonoBehaviour
 		PlayerPrefs.SetInt("Achievement " + name, 1);
 		Steam.UnlockAchievement(name, sync);
 		UIAchievement.Unlock(name);
+		UIAchievementAlert.Show(name);
 		return true;
 	}
 
@@ -250,14 +252,20 @@ public class Game : MonoBehaviour
 		return s + mEnd[rg.Range(mEnd.Length)];
 	}
 
-	void OnEnable () { TNManager.onConnect += OnConnect; }
-	void OnDisable () { TNManager.onConnect -= OnConnect; }
+	void OnEnable () { TNManager.onConnect += OnConnect; TNManager.onDisconnect += OnDisconnect; }
+	void OnDisable () { TNManager.onConnect -= OnConnect; TNManager.onDisconnect -= OnDisconnect; }
 
 	/// <summary>
 	/// Once connected, the player's data tells everyone the player's account (GetAccountID reads it there).
 	/// </summary>
 
 	static void OnConnect (bool success, string message) { if (success) TNManager.SetPlayerData("account", MyPlayer.accountID); }
+
+	/// <summary>
+	/// Leaving the world (or losing it) takes the player back to the main menu, unless the game is quitting.
+	/// </summary>
+
+	static void OnDisconnect () { if (!isShuttingDown) UnityEngine.SceneManagement.SceneManager.LoadScene("Main Menu"); }
 
 	void OnApplicationQuit () { isShuttingDown = true; }
 }

@@ -30,6 +30,13 @@ public class LandVehicle : Vehicle
 	public float brake01 { get { return mBrake; } }
 
 	/// <summary>
+	/// Paint the vehicle in the colour picker, an option of the vehicle the player controls as on the other vehicles.
+	/// </summary>
+
+	[GameOption(500, true), DoNotObfuscate, Validator("isControlledByMe")]
+	public void ShowColorPicker () { ColorPicker.instance.Show(this); }
+
+	/// <summary>
 	/// Whether any of the wheels is on the ground.
 	/// </summary>
 

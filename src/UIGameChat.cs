@@ -1,8 +1,9 @@
 using UnityEngine;
 
 /// <summary>
-/// The in-game chat window: chat lines, and the messages and errors the game chat delivers, are added to its text list,
-/// and its input field is where the player types. Players the player ignores are kept in PlayerPrefs and edited with "/ignore Name".
+/// The in-game chat window: chat lines, and the messages and errors the game chat delivers, are added to its filter tabs
+/// (each showing the kinds of message it is set to) or, without tabs, to its text list, and its input field is where the
+/// player types. Players the player ignores are kept in PlayerPrefs and edited with "/ignore Name".
 /// </summary>
 
 public class UIGameChat : MonoBehaviour
@@ -32,7 +33,7 @@ public class UIGameChat : MonoBehaviour
 
 	void OnMessage (int playerID, string playerName, string pmName, string text, GameChat.MessageType type)
 	{
-		AddCurrent(string.IsNullOrEmpty(playerName) ? text : playerName + ": " + text, type == GameChat.MessageType.Private ? new Color(1f, 0.5f, 1f) : Color.white);
+		Add(string.IsNullOrEmpty(playerName) ? text : playerName + ": " + text, type == GameChat.MessageType.Private ? new Color(1f, 0.5f, 1f) : Color.white, type);
 	}
 
 	void OnError (string text) { AddCurrent(text, Color.red); }
@@ -44,19 +45,44 @@ public class UIGameChat : MonoBehaviour
 	static public void AddCurrent (string text) { AddCurrent(text, Color.white); }
 
 	/// <summary>
-	/// Add a coloured line to the chat.
+	/// Add a coloured line to the chat: to the filter tabs being shown, or to the chat's text list if it has no tabs.
 	/// </summary>
 
-	static public void AddCurrent (string text, Color c)
-	{
-		if (mInst != null) mInst.textList.Add(NGUIText.EncodeColor(text, c));
-	}
+	static public void AddCurrent (string text, Color c) { Add(text, c, null); }
 
 	/// <summary>
-	/// Add a line of miscellaneous information (captures, wars, alliances) to the chat.
+	/// Add a line of miscellaneous information (captures, wars, alliances) to the chat: to the filter tabs showing it.
 	/// </summary>
 
-	static public void AddMisc (string text, Color c) { AddCurrent(text, c); }
+	static public void AddMisc (string text, Color c) { Add(text, c, GameChat.MessageType.Custom); }
+
+	/// <summary>
+	/// Add the line to each filter tab that shows its type of message (with no type, to the tabs being shown), or to the
+	/// chat's text list if it has no tabs.
+	/// </summary>
+
+	static void Add (string text, Color c, GameChat.MessageType? type)
+	{
+		if (mInst == null) return;
+		System.Collections.Generic.List<UIChatFilterTab> tabs = UIChatFilterTab.list;
+		if (tabs.Count == 0) mInst.textList.Add(NGUIText.EncodeColor(text, c));
+		for (int i = 0; i < tabs.Count; ++i) if (Shows(tabs[i], type)) tabs[i].Add(text, c);
+	}
+
+	static bool Shows (UIChatFilterTab tab, GameChat.MessageType? type)
+	{
+		switch (type)
+		{
+			case null: return tab.isActive;
+			case GameChat.MessageType.Local: case GameChat.MessageType.CustomLocal: return tab.localChat;
+			case GameChat.MessageType.World: return tab.worldChat;
+			case GameChat.MessageType.Global: return tab.globalChat;
+			case GameChat.MessageType.Faction: return tab.factionChat;
+			case GameChat.MessageType.Alliance: return tab.allianceChat;
+			case GameChat.MessageType.Private: return tab.privateChat;
+			default: return tab.miscInfo;
+		}
+	}
 
 	/// <summary>
 	/// Colour of a reaction: green for allies (cyan for the player's own faction), red for enemies, the given colour otherwise.

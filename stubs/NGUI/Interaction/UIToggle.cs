@@ -112,7 +112,7 @@ public class UIToggle : MonoBehaviour
 
 	void OnClick ()
 	{
-		if (!enabled) return;
+		if (!enabled || UICamera.currentTouchID == -2) return; // a right click is left to the toggle's own scripts (a tab's menu)
 		if (group != 0 && value) return; // a group's active toggle is turned off only by another of its group
 		value = !value;
 	}
