@@ -32,6 +32,7 @@ static public class SceneSetup
 	static UIAtlas mAtlas;
 	static GameObject mTree;
 	static GameObject mUIPrefabs;
+	static GameLobby mLobby;
 
 	/// <summary>
 	/// Build each scene as SceneManager loads it. The engine's player runs as the game's own executable, whose name
@@ -57,11 +58,13 @@ static public class SceneSetup
 	}
 
 	/// <summary>
-	/// The main menu: the game-wide singletons (kept for the whole session), the menu's windows and MainMenu.
+	/// The game-wide singletons, kept for the whole session: made with the first main menu and found again when the player
+	/// comes back to it. Returns the lobby.
 	/// </summary>
 
-	static void BuildMainMenu ()
+	static GameLobby Session ()
 	{
+		if (mLobby != null) return mLobby;
 		GameObject game = Root("Game");
 		game.AddComponent<Game>();
 		Add<ModManager>(game, "Mod Manager");
@@ -86,10 +89,20 @@ static public class SceneSetup
 		Root("Input Manager").AddComponent<Drararix.InputManager>();
 
 		// The lobby is turned on by the menu when the player goes online
-		GameLobby lobby = Add<GameLobby>(game, "Game Lobby");
-		lobby.remoteAddress = "localhost";
-		lobby.enabled = false;
+		mLobby = Add<GameLobby>(game, "Game Lobby");
+		mLobby.remoteAddress = "localhost";
+		mLobby.enabled = false;
+		Music(game);
+		return mLobby;
+	}
 
+	/// <summary>
+	/// The main menu: the game-wide singletons (kept for the whole session), the menu's windows and MainMenu.
+	/// </summary>
+
+	static void BuildMainMenu ()
+	{
+		GameLobby lobby = Session();
 		GameObject ui = UI();
 		MainMenu menu = ui.AddComponent<MainMenu>();
 		menu.font = Font();
@@ -147,7 +160,7 @@ static public class SceneSetup
 
 	/// <summary>
 	/// The world map scene, loaded on joining the world: the globe the player picks a start on, its camera rig and
-	/// the world generator that draws the map.
+	/// the world generator that draws the map; its window also has the game's options and leaving the world.
 	/// </summary>
 
 	static void BuildWorldMap ()
@@ -187,6 +200,8 @@ static public class SceneSetup
 		map.playButton = Button(p, "Play");
 		map.loading = Panel(p, "Loading", true);
 		map.loadingText = Label(map.loading.gameObject, "Text", "");
+		Button(p, "Options").gameObject.AddComponent<GameOptions>();
+		Button(p, "Leave").gameObject.AddComponent<UIQuit>();
 		Chat(ui);
 		Windows(ui);
 	}
@@ -244,9 +259,9 @@ static public class SceneSetup
 		win.root = hud;
 		win.popup = Panel(ui, "Context Menu", true).gameObject.AddComponent<UIPopupList>();
 		win.popup.openOn = UIPopupList.OpenOn.Manual;
-		win.menu = Panel(ui, "Menu", false);
+		win.menu = Menu(ui, hud.gameObject);
 		OutpostWindows(ui, win);
-		win.playerList = Panel(ui, "Player List", false);
+		win.playerList = PlayerList(ui);
 		win.simulation = Panel(ui, "Simulation", false);
 		win.simulationSummary = Panel(ui, "Simulation Summary", false);
 		Sky(world, hud.gameObject);
@@ -255,6 +270,7 @@ static public class SceneSetup
 		OutpostHUD(hud.gameObject, Builder(ui));
 		Bars(hud.gameObject);
 		Radar(hud.gameObject);
+		HUDWindows(ui, hud.gameObject);
 		Chat(ui);
 		Windows(ui);
 	}
@@ -458,6 +474,7 @@ static public class SceneSetup
 		list.subCategoryGrid = Add<UIGrid>(go, "Kinds");
 		list.categoryTabPrefab = Clickable<UIToggle>(prefabs, "Tab").gameObject;
 		list.subCategoryPrefab = list.categoryTabPrefab;
+		TabIcon(list.categoryTabPrefab);
 		list.view = Add<UIScrollView>(go, "Scroll View");
 		list.grid = Add<UIGrid>(list.view.gameObject, "Prefabs");
 
@@ -610,6 +627,320 @@ static public class SceneSetup
 		radar.targetMarkerPrefab = marker;
 		radar.gameObject.AddComponent<UICompass>().arrow = Sprite(radar.gameObject, "Arrow", null);
 	}
+
+	/// <summary>
+	/// The game's menu, shown by the HUD's menu button (or its key, F10): the host's server options, the achievements
+	/// and leaving the world. Beside it on the HUD stands the options button (GameOptions), where its keys (the player
+	/// list, hiding the HUD, screenshots) work while the player is in the world.
+	/// </summary>
+
+	static UIPanel Menu (GameObject ui, GameObject hud)
+	{
+		UIPanel menu = Panel(ui, "Menu", false);
+		GameObject p = menu.gameObject;
+		Button(p, "Server Options").gameObject.AddComponent<GameServerConfig>();
+		WindowButton(Button(p, "Achievements"), Achievements(ui), UIWindowButton.Action.Show);
+		Button(p, "Leave").gameObject.AddComponent<UIQuit>();
+		Back(p);
+
+		WindowButton(KeyButton(hud, "Menu", KeyCode.F10), menu, UIWindowButton.Action.Toggle);
+		Button(hud, "Options").gameObject.AddComponent<GameOptions>();
+		return menu;
+	}
+
+	/// <summary>
+	/// Make the button show, hide or toggle the window.
+	/// </summary>
+
+	static void WindowButton (UIButton button, UIPanel window, UIWindowButton.Action action)
+	{
+		UIWindowButton wb = button.gameObject.AddComponent<UIWindowButton>();
+		wb.window = window;
+		wb.action = action;
+	}
+
+	/// <summary>
+	/// The icons of a tab (of the construction menu's categories and kinds), the one shown while it is on and the one
+	/// shown while it is off: the sprite its category names, or the engine icon where the atlas lacks it.
+	/// </summary>
+
+	static void TabIcon (GameObject tab)
+	{
+		UITabIcon icon = tab.AddComponent<UITabIcon>();
+		icon.activeIcon = Sprite(tab, "Active Icon", null);
+		icon.inactiveIcon = Sprite(tab, "Inactive Icon", null);
+	}
+
+	/// <summary>
+	/// The achievements window: a tile for each achievement the configuration lists, six to a row, each joined by a
+	/// line to the one it follows and coloured once earned.
+	/// </summary>
+
+	static UIPanel Achievements (GameObject ui)
+	{
+		UIPanel p = Panel(ui, "Achievements", false);
+		DataNode list = Game.GetConfig("Achievements");
+
+		for (int i = 0; i < list.children.size; ++i)
+		{
+			UIAchievement tile = Clickable<UIAchievement>(p.gameObject, list.children.buffer[i].name);
+			tile.transform.localPosition = new Vector3((i % 6) * 100f - 250f, 200f - (i / 6) * 100f, 0f);
+			tile.nameKey = tile.name;
+			tile.sprite = tile.GetComponent<UISprite>();
+			tile.label = Label(tile.gameObject, "Name", "");
+			tile.line = Sprite(tile.gameObject, "Line", null);
+			tile.line.enabled = false;
+			tile.colorTinted = new UIWidget[] { tile.sprite };
+			tile.affectedByMat = new UIWidget[0];
+			tile.unlockedColor = new Color(1f, 0.8f, 0.2f);
+		}
+		Back(p.gameObject);
+		return p;
+	}
+
+	/// <summary>
+	/// The player list, shown by GameOptions' key: a line for each player, filled each time it is shown.
+	/// </summary>
+
+	static UIPanel PlayerList (GameObject ui)
+	{
+		UIPanel p = Panel(ui, "Player List", false);
+		UIPlayerList list = p.gameObject.AddComponent<UIPlayerList>();
+		list.grid = Add<UIGrid>(p.gameObject, "Players");
+		list.grid.cellHeight = 30f;
+		list.grid.maxPerLine = 1;
+
+		UIPlayerListLine line = Clickable<UIPlayerListLine>(UIPrefabs(), "Player");
+		GameObject go = line.gameObject;
+		line.label0 = Label(go, "Name", "");
+		line.label1 = Label(go, "Faction", "");
+		line.label1b = Label(go, "Where", "");
+		line.label2 = Label(go, "Note", "");
+		line.label3 = Label(go, "Version", "");
+		line.divider = Sprite(go, "Divider", null);
+		line.platform = Sprite(go, "Platform", null);
+		line.allyRequestColor = new Color(1f, 0.8f, 0.2f);
+		list.linePrefab = go;
+		Back(p.gameObject);
+		return p;
+	}
+
+	/// <summary>
+	/// The windows and widgets of the game scenes' HUD: the map, the colour picker, the tutorial window, the achievement
+	/// alert and the radiation meter.
+	/// </summary>
+
+	static void HUDWindows (GameObject ui, GameObject hud)
+	{
+		Map(ui, hud);
+		ColorPickerWindow(ui);
+		TutorialWindow(ui);
+
+		UIAchievementAlert alert = Add<UIAchievementAlert>(ui, "Achievement Alert");
+		alert.panel = Panel(alert.gameObject, "Achievement", false);
+		alert.label = Label(alert.panel.gameObject, "Text", "");
+		alert.sprite = Sprite(alert.panel.gameObject, "Icon", null);
+		alert.sprite.gameObject.AddComponent<BoxCollider>();
+		alert.eventGO = alert.sprite.gameObject;
+
+		UIRadiationMeter rad = Add<UIRadiationMeter>(hud, "Radiation");
+		rad.transform.localPosition = new Vector3(800f, 150f, 0f);
+		rad.lowLabel = Label(rad.gameObject, "Dose", "");
+		rad.highRoot = Add<UIWidget>(rad.gameObject, "Warning");
+		rad.highLabel = Label(rad.highRoot.gameObject, "Text", "");
+		rad.gradient = new Gradient();
+		rad.gradient.colorKeys = new GradientColorKey[] { new GradientColorKey(Color.yellow, 0f), new GradientColorKey(Color.red, 1f) };
+	}
+
+	/// <summary>
+	/// The map of the world, shown by the HUD's map button (or its key, M): the player's place on it, the outposts they
+	/// know, their faction's markers and the other players, listed beside it (filtered by name and kind); a right click
+	/// places a marker (founding a faction first), goes to a marker, or leaves the instance the player is in.
+	/// </summary>
+
+	static void Map (GameObject ui, GameObject hud)
+	{
+		UIPanel p = Panel(ui, "Map", false);
+		UIWorldMap map = p.gameObject.AddComponent<UIWorldMap>();
+		GameObject go = p.gameObject;
+		map.atlas = Atlas();
+		map.texture = Add<UITexture>(go, "Map");
+		map.texture.width = 512;
+		map.texture.height = 512;
+		map.texture.gameObject.AddComponent<BoxCollider>();
+		map.collection = Add<UISpriteCollection>(map.texture.gameObject, "Markers");
+		map.collection.width = 512;
+		map.collection.height = 512;
+		map.collection.gameObject.AddComponent<BoxCollider>();
+		map.positionSprite = Sprite(map.texture.gameObject, "Position", "Circle");
+		map.selectedSprite = Sprite(map.texture.gameObject, "Selection", "Circle");
+		map.infoLabel = Label(go, "Info", "Loading");
+		map.footnoteLabel = Label(go, "Footnote", "");
+		map.btnLeaveInst = Button(go, "Leave Instance").gameObject;
+		map.outpostSprite = "Outpost";
+		map.ownedOutpostSprite = "Owned Outpost";
+		map.markerSprite = "Map Marker";
+		map.playerSprite = "Player";
+		map.filterInput = Input(go, "Filter");
+		map.filterType = Button(go, "Filter Type");
+		map.grid = Add<UIGrid>(go, "List");
+		map.grid.transform.localPosition = new Vector3(400f, 250f, 0f);
+		map.grid.cellHeight = 25f;
+		map.grid.maxPerLine = 1;
+
+		UIMapMarkerListLine line = Clickable<UIMapMarkerListLine>(UIPrefabs(), "Marker");
+		line.label0 = Label(line.gameObject, "Text", "");
+		line.background = Sprite(line.gameObject, "Selected", null);
+		map.markerListPrefab = line.gameObject;
+		Back(go);
+		WindowButton(KeyButton(hud, "Map", KeyCode.M), p, UIWindowButton.Action.Toggle);
+	}
+
+	/// <summary>
+	/// The colour picker, opened on a vehicle or an outpost by its options: a tab for each of the scheme's four
+	/// materials, its albedo and specular, the hue strip, the saturation-brightness square, the colour as hex, the
+	/// metallic, smoothness and specular sliders, saving for the faction, and the clipboard's four saved schemes.
+	/// </summary>
+
+	static void ColorPickerWindow (GameObject ui)
+	{
+		ColorPicker cp = Add<ColorPicker>(ui, "Color Picker");
+		cp.rootPanel = Panel(cp.gameObject, "Colors", false);
+		cp.rootPanel.gameObject.AddComponent<EnableDisableListener>();
+		GameObject p = cp.rootPanel.gameObject;
+
+		cp.colors = SwatchTabs(p, "Materials", 4, 2, 250f, cp.OnMaterialTabPressed);
+		cp.specularSwatch = new UISprite[4];
+		for (int i = 0; i < 4; ++i) cp.specularSwatch[i] = Sprite(cp.colors[i].transform.parent.gameObject, "Specular", null);
+		cp.propertyColors = SwatchTabs(p, "Properties", 2, 3, 190f, cp.OnPropertyTabPressed);
+
+		UITexture strip = Add<UITexture>(p, "Hue");
+		strip.width = 360;
+		strip.height = 20;
+		strip.transform.localPosition = new Vector3(0f, 130f, 0f);
+		strip.gameObject.AddComponent<BoxCollider>();
+		cp.hue = strip.gameObject.AddComponent<UIHuePicker>();
+		cp.hue.selectionWidget = Sprite(cp.hue.gameObject, "Selection", null);
+		EventDelegate.Add(cp.hue.onChange, cp.OnHueChanged);
+
+		cp.saturationBrightness = Add<UITexture>(p, "Saturation Brightness");
+		cp.saturationBrightness.gameObject.AddComponent<BoxCollider>();
+		UISaturationBrightnessPicker sb = cp.saturationBrightness.gameObject.AddComponent<UISaturationBrightnessPicker>();
+		sb.selectionWidget = Sprite(sb.gameObject, "Selection", null);
+		EventDelegate.Add(sb.onChange, cp.OnSaturationBrightnessChanged);
+
+		cp.hexColor = Input(p, "Hex");
+		cp.hexColor.transform.localPosition = new Vector3(0f, -80f, 0f);
+		EventDelegate.Add(cp.hexColor.onSubmit, cp.OnHexSubmitted);
+		cp.metallic = Slider(p, "Metallic", -110f, cp.OnMetalChanged);
+		cp.smoothness = Slider(p, "Smoothness", -140f, cp.OnSmoothnessChanged);
+		cp.specularAlpha = Slider(Child(p, "Specular"), "Specular", -170f, cp.OnSpecularAlphaChanged);
+		cp.saveFaction = Toggle(p, "Save for Faction");
+		cp.saveFaction.transform.localPosition = new Vector3(0f, -200f, 0f);
+		EventDelegate.Add(Button(p, "Save").onClick, cp.Save);
+		Back(p);
+
+		// The clipboard: four saved schemes, each loaded or saved over from its popup
+		ColorClipboard clip = cp.gameObject.AddComponent<ColorClipboard>();
+		cp.colorSwatchHolder = Add<UIWidget>(p, "Clipboard");
+		clip.swatches = new ColorClipboardSwatch[4];
+
+		for (int i = 0; i < 4; ++i)
+		{
+			ColorClipboardSwatch s = Clickable<ColorClipboardSwatch>(cp.colorSwatchHolder.gameObject, "Scheme " + i);
+			s.transform.localPosition = new Vector3(250f, 150f - i * 60f, 0f);
+			s.paletteIndex = i;
+			s.colorSprites = new UISprite[4];
+			for (int c = 0; c < 4; ++c) s.colorSprites[c] = Sprite(s.gameObject, "Color " + c, null);
+			clip.swatches[i] = s;
+		}
+	}
+
+	/// <summary>
+	/// A row of numbered tabs of a group ("0", "1"...), the first one on, each with its colour swatch (returned), telling
+	/// the callback of their changes.
+	/// </summary>
+
+	static UISprite[] SwatchTabs (GameObject parent, string name, int count, int group, float y, EventDelegate.Callback onChange)
+	{
+		GameObject row = Child(parent, name);
+		UISprite[] swatches = new UISprite[count];
+
+		for (int i = 0; i < count; ++i)
+		{
+			UIToggle tab = Tab(row, i.ToString(), group);
+			tab.startsActive = (i == 0);
+			tab.transform.localPosition = new Vector3((i - (count - 1) * 0.5f) * 60f, y, 0f);
+			swatches[i] = Sprite(tab.gameObject, "Color", null);
+			EventDelegate.Add(tab.onChange, onChange);
+		}
+		return swatches;
+	}
+
+	/// <summary>
+	/// A slider of a window, telling the callback of its changes.
+	/// </summary>
+
+	static UISlider Slider (GameObject parent, string name, float y, EventDelegate.Callback onChange)
+	{
+		UISlider slider = Clickable<UISlider>(parent, name);
+		slider.transform.localPosition = new Vector3(0f, y, 0f);
+		EventDelegate.Add(slider.onChange, onChange);
+		return slider;
+	}
+
+	/// <summary>
+	/// The tutorial window, shown while the tutorial mode is on: the current lesson's picture (placeholders under
+	/// Resources/Tutorials) and text, the picture of a lesson done, buttons to skip the lesson, minimize and restore the
+	/// window or close the tutorial, and the notice of a new lesson while minimized.
+	/// </summary>
+
+	static void TutorialWindow (GameObject ui)
+	{
+		UITutorialManager tm = Add<UITutorialManager>(ui, "Tutorial Window");
+		tm.rootPanel = Panel(tm.gameObject, "Tutorial", false);
+		GameObject p = tm.rootPanel.gameObject;
+		tm.window = Sprite(p, "Background", null);
+		tm.window.height = 300;
+		tm.content = Add<UIWidget>(p, "Content");
+		tm.activeImage = Add<UITexture>(tm.content.gameObject, "Picture");
+		tm.successImage = Add<UITexture>(tm.content.gameObject, "Done");
+		tm.footer = Label(tm.content.gameObject, "Text", "");
+		tm.success = Placeholder("Tutorial Done");
+		EventDelegate.Add(Button(tm.content.gameObject, "Skip").onClick, tm.Skip);
+		EventDelegate.Add(Button(p, "Close").onClick, tm.Close);
+		UIButton min = Button(p, "Minimize");
+		tm.minimize = min.GetComponent<UISprite>();
+		EventDelegate.Add(min.onClick, tm.Minimize);
+		UIButton restore = Button(p, "Restore");
+		tm.restore = restore.GetComponent<UISprite>();
+		EventDelegate.Add(restore.onClick, tm.Restore);
+		restore.gameObject.SetActive(false);
+		tm.newTutorial = Sprite(p, "New Lesson", null).gameObject;
+	}
+
+	/// <summary>
+	/// The music, kept for the session: placeholder pieces (the intro, the achievement, combat and ambient music) played
+	/// on its three sources (the piece playing, the one fading out, and one-off pieces).
+	/// </summary>
+
+	static void Music (GameObject game)
+	{
+		GameMusic music = Add<AudioSource>(game, "Game Music").gameObject.AddComponent<GameMusic>();
+		music.primary = music.GetComponent<AudioSource>();
+		music.secondary = Add<AudioSource>(music.gameObject, "Secondary");
+		music.oneShot = Add<AudioSource>(music.gameObject, "One Shot");
+		music.intro = Placeholder("Intro");
+		music.achievement = Placeholder("Achievement");
+		music.combat = new AudioClip[] { Placeholder("Combat") };
+		music.ambient = new AudioClip[] { Placeholder("Ambient") };
+	}
+
+	/// <summary>
+	/// A placeholder sound: a tenth of a second of silence (the game's sound files are not part of the build).
+	/// </summary>
+
+	static AudioClip Placeholder (string name) { return AudioClip.Create(name, 4410, 1, 44100, false); }
 
 	/// <summary>
 	/// The world generator with the world's biomes on its children, the same in the world map and the game. Each biome
@@ -821,16 +1152,24 @@ static public class SceneSetup
 	}
 
 	/// <summary>
-	/// The chat window of the game's scenes.
+	/// The chat window of the game's scenes, with its two filter tabs: each shows its own lines, the kinds of message it
+	/// is set to show (a right click on the tab sets them), and lights up when a line comes while another is shown.
 	/// </summary>
 
 	static void Chat (GameObject ui)
 	{
 		UIGameChat chat = Add<UIGameChat>(ui, "Chat");
 		chat.panel = Panel(chat.gameObject, "Chat", true);
-		chat.textList = Add<UITextList>(chat.panel.gameObject, "Lines");
-		chat.textList.textLabel = Label(chat.textList.gameObject, "Text", "");
 		chat.input = Input(chat.panel.gameObject, "Chat Input");
+
+		for (int i = 2; i > 0; --i)
+		{
+			UIChatFilterTab tab = Tab(chat.panel.gameObject, "Tab " + i, 30).gameObject.AddComponent<UIChatFilterTab>();
+			tab.transform.localPosition = new Vector3(i * 100f - 150f, 200f, 0f);
+			tab.highlight = Sprite(tab.gameObject, "New Lines", null);
+			chat.textList = tab.textList = Add<UITextList>(chat.panel.gameObject, "Lines " + i);
+			tab.textList.textLabel = Label(tab.textList.gameObject, "Text", "");
+		}
 	}
 
 	/// <summary>
@@ -898,7 +1237,7 @@ static public class SceneSetup
 		if (mAtlas == null)
 		{
 			mAtlas = Add<UIAtlas>(UnityTools.prefabRoot.gameObject, "Atlas");
-			string[] names = { "Player", "Map Marker", "Circle", "Respawn", "Checkmark", "X Mark" };
+			string[] names = { "Player", "Map Marker", "Circle", "Respawn", "Checkmark", "X Mark", "Outpost", "Owned Outpost" };
 
 			for (int i = 0; i < names.Length; ++i)
 			{

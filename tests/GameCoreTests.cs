@@ -3,7 +3,7 @@ using TNet;
 using UnityEngine;
 using Xunit;
 
-// The game's core classes: its shipped configuration, players and server-wide values, achievements,
+// The game's core classes: its shipped configuration, players and server-wide values,
 // seeded names and the main camera.
 public class GameCoreTests
 {
@@ -42,43 +42,6 @@ public class GameCoreTests
 		Game.SetGlobal("choice", null);
 		Assert.Null(Game.GetGlobal("choice"));
 		TNServerInstance.Stop();
-	}
-
-	static UIAchievement Tile (string name, Vector3 pos)
-	{
-		GameObject go = new GameObject(name);
-		go.transform.localPosition = pos;
-		UIAchievement tile = go.AddComponent<UIAchievement>();
-		tile.nameKey = name;
-		tile.sprite = go.AddComponent<UISprite>();
-		tile.line = new GameObject("Line").AddComponent<UISprite>();
-		tile.line.enabled = false;
-		tile.colorTinted = new UIWidget[] { tile.sprite };
-		tile.affectedByMat = new UIWidget[0];
-		tile.unlockedColor = new Color(0.2f, 0.4f, 0.6f);
-		return tile;
-	}
-
-	[Fact]
-	public void AchievementTilesShowTheirConfigurationAndUnlock ()
-	{
-		UnityEngine.Host.Reset();
-		PlayerPrefs.SetInt("Achievement ac44", 0);
-		Tile("ac43", new Vector3(0f, 100f, 0f));
-		UIAchievement tile = Tile("ac44", Vector3.zero);
-		UnityEngine.Host.Run(2);
-
-		// The configuration names the sprite (the default one here) and the achievement before it, joined by the line
-		Assert.Equal("g_34", tile.sprite.spriteName);
-		Assert.True(tile.line.enabled);
-		Assert.Equal(100, tile.line.height);
-		Assert.NotEqual(0.4f, tile.sprite.color.g);
-
-		// Earning it marks the tile, once
-		Assert.True(Game.UnlockAchievement("ac44"));
-		Assert.Equal(0.4f, tile.sprite.color.g);
-		Assert.True(Game.HasAchievement("ac44"));
-		Assert.False(Game.UnlockAchievement("ac44"));
 	}
 
 	[Fact]

@@ -6,6 +6,18 @@ using Xunit;
 // game's scene as start's scene set-up builds it, saved and hosted again.
 public class GameTests
 {
+	// A new world of a chosen seed, hosted as the main menu hosts it, its server's options spawning outposts; the player
+	// starts inland from the world map
+	static internal ControllableEntity PlayWithOutposts (string name)
+	{
+		WorldGenerator.configuration.seed = 1234;
+		QuestTests.Host(name, false, null);
+		Host.Step();
+		GameServerConfig.outpostChance = 1f;
+		WorldTests.PlayOnLand(1f);
+		return ControllableEntity.mine;
+	}
+
 	[Fact]
 	public void AWorldIsPlayedFromTheWorldMapSavedAndHostedAgainWhereItWasLeft ()
 	{
@@ -13,14 +25,7 @@ public class GameTests
 		Application.LogCallback log = delegate (string text, string trace, LogType type) { if (type == LogType.Exception) errors += text + "\n"; };
 		Application.logMessageReceived += log;
 
-		// A new world of a chosen seed, hosted as the main menu hosts it, its server's options spawning outposts; the
-		// player starts inland from the world map
-		WorldGenerator.configuration.seed = 1234;
-		QuestTests.Host("GameTests", false, null);
-		Host.Step();
-		GameServerConfig.outpostChance = 1f;
-		WorldTests.PlayOnLand(1f);
-		ControllableEntity me = ControllableEntity.mine;
+		ControllableEntity me = PlayWithOutposts("GameTests");
 		Vector3D start = me.truePosition;
 
 		// Outposts appear on the terrain around the player, each at least the server's outpost distance from any other

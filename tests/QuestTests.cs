@@ -183,21 +183,26 @@ public class QuestTests
 		TNServerInstance.Stop();
 	}
 
-	[Fact]
-	public void TheTutorialAdvancesAStepWhenItsConditionIsMet ()
+	// The tutorial's world, as the main menu writes it out and hosts it, its intro's greeting read
+	static internal void Tutorial ()
 	{
-		// The tutorial's world, as the main menu writes it out and hosts it, with its hostile faction
 		string dir = Path.Combine(Path.GetTempPath(), "QuestTutorial");
 		Directory.CreateDirectory(dir);
 		File.WriteAllBytes(Path.Combine(dir, "world.dat"), ResourceLoader.LoadBytes("Tutorial/world", true, true, false));
 		Host("QuestTutorial", true, "X. Tutorial");
 		for (int i = 0; i < 6000 && !UIConversationWindow.isVisible; ++i) { Thread.Sleep(1); UnityEngine.Host.Step(); }
-		Assert.True(TNManager.GetServerData<bool>("tutorial"));
-		Assert.Equal(1u, GameFaction.Find("Hostile").uid);
-
-		// Once the intro's greeting has been read the player is in the starter vehicle and the tutorial begins
 		UnityEngine.Host.Run(60);
 		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
+	}
+
+	[Fact]
+	public void TheTutorialAdvancesAStepWhenItsConditionIsMet ()
+	{
+		// The tutorial's world has its hostile faction; once the intro's greeting has been read the player is in the
+		// starter vehicle and the tutorial begins
+		Tutorial();
+		Assert.True(TNManager.GetServerData<bool>("tutorial"));
+		Assert.Equal(1u, GameFaction.Find("Hostile").uid);
 		ControllableEntity me = ControllableEntity.mine;
 		Track();
 		Assert.Equal(0, QuestTutorial.stage);

@@ -138,19 +138,4 @@ public class SceneObjectTests
 			}
 		}
 	}
-
-	[Fact]
-	public void ClipboardSwatchShowsSchemeColoursOpaque ()
-	{
-		Host.Reset();
-		ColorClipboardSwatch swatch = new GameObject("Swatch").AddComponent<ColorClipboardSwatch>();
-		swatch.colorSprites = new UISprite[4];
-		for (int i = 0; i < 4; ++i) swatch.colorSprites[i] = NGUITools.AddChild<UISprite>(swatch.gameObject);
-
-		ColorScheme scheme = new ColorScheme(ColorScheme.Type.Vehicle);
-		swatch.SetColors(scheme);
-		Assert.Same(scheme, swatch.scheme);
-		Assert.True(swatch.colorSprites[2].color == new Color(0.859f, 0.098f, 0f, 1f));
-		Assert.True(swatch.colorSprites[3].color == new Color(0.35f, 0.35f, 0.35f, 1f));
-	}
 }

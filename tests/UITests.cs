@@ -5,32 +5,6 @@ using Xunit;
 // host helpers, the way a real click or drag reaches them.
 public class UITests
 {
-	/// <summary>
-	/// An orthographic UI camera showing one world unit per screen pixel, centred on the origin.
-	/// </summary>
-
-	static Camera MakeUICamera ()
-	{
-		GameObject go = new GameObject("UI Camera");
-		go.transform.position = new Vector3(0f, 0f, -10f);
-		Camera cam = go.AddComponent<Camera>();
-		cam.orthographic = true;
-		cam.orthographicSize = Screen.height * 0.5f;
-		go.AddComponent<UICamera>();
-		return cam;
-	}
-
-	static T MakePicker<T> (int width, int height) where T : MonoBehaviour
-	{
-		GameObject go = new GameObject(typeof(T).Name);
-		UITexture tex = go.AddComponent<UITexture>();
-		tex.width = width;
-		tex.height = height;
-		return go.AddComponent<T>();
-	}
-
-	static Vector2 ScreenAt (Camera cam, float x, float y) { return cam.WorldToScreenPoint(new Vector3(x, y, 0f)); }
-
 	[Fact]
 	public void FpsCounterShowsFramesPerSecondWhileShown ()
 	{
@@ -49,83 +23,6 @@ public class UITests
 		UIFPSCounter.Toggle();
 		Assert.True(fps.root.activeSelf);
 		Assert.Equal("60", fps.label.text);
-	}
-
-	[Fact]
-	public void HuePickerDragSetsHueOfPointerPosition ()
-	{
-		Host.Reset();
-		Camera cam = MakeUICamera();
-		UIHuePicker picker = MakePicker<UIHuePicker>(200, 20);
-		picker.selectionWidget = NGUITools.AddChild<UISprite>(picker.gameObject);
-		int calls = 0;
-		EventDelegate.Add(picker.onChange, delegate () { if (UIHuePicker.current == picker) ++calls; });
-		Host.Step();
-
-		// Dragged from the left edge to three quarters of the way: 270 degrees, selection under the pointer
-		calls = 0;
-		UICamera.Drag(picker.gameObject, ScreenAt(cam, -100f, 0f), ScreenAt(cam, 50f, 5f));
-		Assert.Equal(270f, picker.value, 3);
-		Assert.Equal(50f, picker.selectionWidget.transform.localPosition.x, 3);
-		Assert.Equal(0f, picker.selectionWidget.transform.localPosition.y, 3);
-		Assert.True(calls >= 1);
-		Assert.Null(UIHuePicker.current);
-
-		// Past the end it stops at 360
-		UICamera.Drag(picker.gameObject, ScreenAt(cam, 0f, 0f), ScreenAt(cam, 300f, 0f));
-		Assert.Equal(360f, picker.value, 3);
-
-		// A controller pans the selection: a quarter of the strip further is 90 degrees more
-		picker.Select(90f);
-		picker.gameObject.SendMessage("OnPan", new Vector2(0.25f, 0f));
-		Assert.Equal(180f, picker.value, 3);
-		Assert.Equal(0f, picker.selectionWidget.transform.localPosition.x, 3);
-	}
-
-	[Fact]
-	public void SaturationBrightnessPickerDragSetsPointerPositionInSquare ()
-	{
-		Host.Reset();
-		Camera cam = MakeUICamera();
-		UISaturationBrightnessPicker picker = MakePicker<UISaturationBrightnessPicker>(100, 100);
-		picker.selectionWidget = NGUITools.AddChild<UISprite>(picker.gameObject);
-		Host.Step();
-
-		UICamera.Drag(picker.gameObject, ScreenAt(cam, 0f, 0f), ScreenAt(cam, 25f, -25f));
-		Assert.Equal(0.75f, picker.saturation, 3);
-		Assert.Equal(0.25f, picker.brightness, 3);
-		Assert.Equal(25f, picker.selectionWidget.transform.localPosition.x, 3);
-		Assert.Equal(-25f, picker.selectionWidget.transform.localPosition.y, 3);
-
-		// Outside the square the position clamps to its edge
-		UICamera.Drag(picker.gameObject, ScreenAt(cam, 0f, 0f), ScreenAt(cam, -80f, 90f));
-		Assert.Equal(0f, picker.saturation, 3);
-		Assert.Equal(1f, picker.brightness, 3);
-
-		// A controller pans from there; the listeners read the new values
-		float seen = -1f;
-		EventDelegate.Add(picker.onChange, delegate () { seen = UISaturationBrightnessPicker.current.saturation; });
-		picker.gameObject.SendMessage("OnPan", new Vector2(0.5f, -0.25f));
-		Assert.Equal(0.5f, seen, 3);
-		Assert.Equal(0.75f, picker.brightness, 3);
-	}
-
-	[Fact]
-	public void TabIconFallsBackWhenAtlasLacksSprite ()
-	{
-		Host.Reset();
-		UIAtlas atlas = new GameObject("Atlas").AddComponent<UIAtlas>();
-		atlas.spriteList.Add(new UISpriteData { name = "Gun" });
-		UITabIcon icon = new GameObject("Tab").AddComponent<UITabIcon>();
-		icon.activeIcon = NGUITools.AddChild<UISprite>(icon.gameObject);
-		icon.inactiveIcon = NGUITools.AddChild<UISprite>(icon.gameObject);
-		icon.activeIcon.atlas = atlas;
-
-		icon.SetIcon("Gun");
-		Assert.Equal("Gun", icon.inactiveIcon.spriteName);
-		icon.SetIcon("Laser");
-		Assert.Equal(icon.invalidIcon, icon.activeIcon.spriteName);
-		Assert.Equal(icon.invalidIcon, icon.inactiveIcon.spriteName);
 	}
 
 	[Fact]

@@ -10,7 +10,7 @@ public class WindowTests
 	static ControllableEntity World () { return QuestTests.World("WindowTests"); }
 
 	// A key pressed for a frame, as the player taps it
-	static void Press (KeyCode key)
+	static internal void Press (KeyCode key)
 	{
 		Host.PressKey(key);
 		Host.Step();
@@ -19,7 +19,7 @@ public class WindowTests
 	}
 
 	// Where the UI camera shows the object
-	static Vector2 Screen (Component c) { return UICamera.list[0].cachedCamera.WorldToScreenPoint(c.transform.position); }
+	static internal Vector2 Screen (Component c) { return UICamera.list[0].cachedCamera.WorldToScreenPoint(c.transform.position); }
 
 	[Fact]
 	public void TheInventoryKeyShowsTheCargoAndAPartDraggedFromTheBuilderIsMadeIntoIt ()
