@@ -156,7 +156,8 @@ public class PlaceableObject : TNBehaviour
 
 	/// <summary>
 	/// Ground heights under the footprint at the specified scene position and rotation: lowest (x), average (y) and highest (z).
-	/// Ground is what lies on the layers of the mask; bodies of other objects found under the footprint are added to the list.
+	/// Ground is what lies on the layers of the mask, other than the object itself; bodies of other objects found under the
+	/// footprint are added to the list.
 	/// </summary>
 
 	public Vector3 SampleHeight (Vector3 pos, Quaternion rot, int mask, List<Rigidbody> hitRBs)
@@ -174,8 +175,9 @@ public class PlaceableObject : TNBehaviour
 			for (int b = 0; b < hits; ++b)
 			{
 				var hit = mHits[b];
+				if (IsMine(hit.collider)) continue;
 				var rb = hit.collider.attachedRigidbody;
-				if (rb != null && hitRBs != null && !IsMine(hit.collider) && !hitRBs.Contains(rb)) hitRBs.Add(rb);
+				if (rb != null && hitRBs != null && !hitRBs.Contains(rb)) hitRBs.Add(rb);
 				if ((mask & (1 << hit.collider.gameObject.layer)) != 0 && hit.point.y > ground) ground = hit.point.y;
 			}
 

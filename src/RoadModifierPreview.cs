@@ -174,24 +174,25 @@ public class RoadModifierPreview : MonoBehaviour
 		// points are sampled, so an outpost touching only other points is missed.
 		if (isValid && count > 2)
 		{
-			// Check the first, last, and middle points (unless it's a single subdivision)
+			// Check the first, last, and middle points (unless it's a single subdivision): no road in the outpost of
+			// another player's faction, unless allied
 			FactionOutpost op = FactionOutpost.Find(points[0]);
 
-			if (op != null && op.faction != null && op.faction.isPlayerFaction && op.reactionToPlayer != GameFaction.Reaction.Neutral)
+			if (op != null && op.faction != null && op.faction.isPlayerFaction && op.reactionToPlayer != GameFaction.Reaction.Allied)
 			{
 				isValid = false;
 				mValidity[0] = 1;
 			}
 			op = FactionOutpost.Find(points[count - 1]);
 
-			if (op != null && op.faction != null && op.faction.isPlayerFaction && op.reactionToPlayer != GameFaction.Reaction.Neutral)
+			if (op != null && op.faction != null && op.faction.isPlayerFaction && op.reactionToPlayer != GameFaction.Reaction.Allied)
 			{
 				isValid = false;
 				mValidity[count - 1] = 1;
 			}
 			op = FactionOutpost.Find(points[count / 2]);
 
-			if (op != null && op.faction != null && op.faction.isPlayerFaction && op.reactionToPlayer != GameFaction.Reaction.Neutral)
+			if (op != null && op.faction != null && op.faction.isPlayerFaction && op.reactionToPlayer != GameFaction.Reaction.Allied)
 			{
 				isValid = false;
 				mValidity[count / 2] = 1;

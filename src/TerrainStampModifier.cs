@@ -302,6 +302,9 @@ public class TerrainStampModifier : MonoBehaviour, Drararix.MeshTerrain.Modifier
 		{
 			WorldGenerator.onLeaveInstance += OnLeaveInstance;
 		}
+
+		// Ground made before the stamp had its texture is made again with it
+		Drararix.MeshTerrain.UpdateModifier(this);
 	}
 
 	void OnLeaveInstance ()

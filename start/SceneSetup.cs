@@ -73,6 +73,7 @@ static public class SceneSetup
 		pm.offset = Child(pm.spin.gameObject, "Offset").transform;
 		pm.previewCam = Add<Camera>(pm.root, "Preview Camera");
 		pm.previewCam.enabled = false;
+		pm.builtInPrefabs = Shipped("Placeables");
 
 		GameObject go = Child(game, "Game Audio");
 		go.AddComponent<AudioSource>();
@@ -479,8 +480,9 @@ static public class SceneSetup
 	}
 
 	/// <summary>
-	/// The outpost HUD: the title and resources of the outpost the player is at, its capture, the button showing its
-	/// information (its trade or its marketplace), and the buttons (and keys) opening the inventory and the builder.
+	/// The outpost HUD: the title and resources of the outpost the player is at, its capture, the buttons showing its
+	/// information (its trade or its marketplace) and its options (its name, whether it is public), the buttons (and keys)
+	/// opening the inventory and the builder, and the timer of the player's trade trip.
 	/// </summary>
 
 	static void OutpostHUD (GameObject hud, UIPanel builder)
@@ -512,6 +514,7 @@ static public class SceneSetup
 		UIWidget outpost = Add<UIWidget>(go, "Outpost");
 		oh.rootTween = FadeIn(outpost);
 		Button(outpost.gameObject, "Information").gameObject.AddComponent<ShowOutpostInformation>();
+		Button(outpost.gameObject, "Options").gameObject.AddComponent<ShowOutpostOptions>();
 		UIWidget title = Add<UIWidget>(outpost.gameObject, "Title");
 		oh.titleRoot = title.gameObject;
 		oh.titleTween = FadeIn(title);
@@ -530,6 +533,27 @@ static public class SceneSetup
 		oh.capInfo = Label(oh.capRoot, "Info", "");
 		oh.capInfo.gameObject.AddComponent<BoxCollider>();
 		oh.capInfo.gameObject.AddComponent<UIHoverTooltip>();
+
+		// The time of the player's trade trip, shown while it lasts; a click offers to cancel it
+		UITradeTimer trip = Add<UITradeTimer>(go, "Trade Trip");
+		UIWidget shown = Add<UIWidget>(trip.gameObject, "Shown");
+		trip.root = shown.gameObject;
+		trip.tween = FadeIn(shown);
+		trip.label = Label(trip.root, "Time", "");
+		trip.clickable = trip.label.gameObject;
+		trip.clickable.AddComponent<BoxCollider>();
+	}
+
+	/// <summary>
+	/// The prefabs shipped in a folder of the game's Resources, which the scene lists among the prefab manager's own.
+	/// </summary>
+
+	static GameObject[] Shipped (string folder)
+	{
+		string[] files = System.IO.Directory.GetFiles(System.IO.Path.Combine(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Resources"), folder), "*.txt");
+		GameObject[] prefabs = new GameObject[files.Length];
+		for (int i = 0; i < files.Length; ++i) prefabs[i] = Resources.Load<GameObject>(folder + "/" + System.IO.Path.GetFileNameWithoutExtension(files[i]));
+		return prefabs;
 	}
 
 	/// <summary>
