@@ -1,11 +1,23 @@
+using System.Threading;
 using TNet;
 using UnityEngine;
 using Xunit;
 
-// Outposts: their buildings making and using resources, power through relays, capture, the market, research,
-// trade, foundations settling on the ground, and the world map choosing where a new player starts.
+// Outposts and their buildings, shipped under Resources/Placeables: placed by the player from the builder onto the ground
+// (or, where the game makes them itself, created as it does), making and using resources, power through relays, roads,
+// capture, the market, trade, the buildings the configuration grows, and the world map choosing where a new player starts.
+// Each world is hosted from the main menu and entered from the world map, on a seed whose start lies on level land.
 public class OutpostTests
 {
+	const int seed = 1;
+
+	// Where the player's vehicle is held: level land stretches north of it
+	const double start = 15.0;
+
+	/// <summary>
+	/// An entity of the faction, made by hand: only for what no shipped prefab holds.
+	/// </summary>
+
 	static internal T Make<T> (string name, Vector3 pos, uint faction = 0) where T : Component
 	{
 		GameObject go = new GameObject(name);
@@ -16,120 +28,323 @@ public class OutpostTests
 		return go.AddComponent<T>();
 	}
 
-	static internal GeneratorObject Generator (Vector3 pos, params CompoundRecord[] res)
-	{
-		GeneratorObject gen = Make<GeneratorObject>("Generator", pos);
-		gen.resources = res;
-		return gen;
-	}
+	/// <summary>
+	/// A world hosted from the main menu, entered from the world map on the test's seed, where the player founds their
+	/// faction and has the metals their buildings take. Their vehicle is held on the ground at the start.
+	/// </summary>
 
-	static internal void Container (Vector3 pos, string res, double litres)
+	static internal ControllableEntity World (string name)
 	{
-		ContainerObject c = Make<ContainerObject>("Container " + res, pos);
-		c.capacity = new CompoundRecord(res, litres);
-		c.canStoreSolids = c.canStoreLiquids = c.canStoreGases = true;
+		QuestTests.Host(name, false, null);
+		IntroWorldMap map = null;
+		for (int i = 0; i < 600 && (map = Object.FindObjectOfType<IntroWorldMap>()) == null; ++i) Host.Step();
+		WorldGenerator.configuration.seed = seed;
+		map.PlayNow(true, seed, Vector3D.zero);
+		for (int i = 0; i < 6000 && ControllableEntity.mine == null; ++i) { Thread.Sleep(1); Host.Step(); }
+		for (int i = 0; i < 600 && UILoadingScreen.isVisible; ++i) Host.Step();
+
+		ControllableEntity me = ControllableEntity.mine;
+		me.rb.isKinematic = true;
+		me.truePosition = new Vector3D(start, Drararix.MeshTerrain.SampleHeight(start, 0.0) + 1.0, 0.0);
+		GameFaction.Create("Settlers");
+		Host.Run(60);
+		me.inventory.AddItem(new InventoryItem("Fe", 2000.0));
+		me.inventory.AddItem(new InventoryItem("Cu", 500.0));
+		return me;
 	}
 
 	/// <summary>
-	/// A hosted world with the named factions, created in order: the first gets ID 1.
+	/// A point of the ground, east (x) and north (z) of the player's start: the game camera looks north at the player.
 	/// </summary>
 
-	static void World (string name, params string[] factions)
+	static internal Vector3 At (float x, float z)
 	{
-		UnityEngine.Host.Reset();
-		NetTests.Host(NetTests.WorldFolder(name));
-		foreach (string f in factions) GameFaction.Create(f, false);
-		UnityEngine.Host.Step();
+		Vector3D p = new Vector3D(start + x, 0.0, z);
+		p.y = Drararix.MeshTerrain.SampleHeight(p.x, p.z);
+		return (Vector3)(p - FloatingOrigin.positionOffset);
+	}
+
+	// Where the UI camera shows the object
+	static Vector2 Screen (Component c) { return UICamera.list[0].cachedCamera.WorldToScreenPoint(c.transform.position); }
+
+	/// <summary>
+	/// Drag the building from its kind of the builder's world category (opened by its key) and let it go over the ground
+	/// at the point, as the player does. Gives what was built there, if anything.
+	/// </summary>
+
+	static internal GameObject Place (string name, Vector3 at)
+	{
+		if (!UICraftableObjectList.isVisible)
+		{
+			Host.PressKey(KeyCode.B);
+			Host.Step();
+			Host.ReleaseKey(KeyCode.B);
+			Host.Run(3);
+		}
+
+		UICraftableObjectList builder = Object.FindObjectOfType<UICraftableObjectList>();
+		UICamera.Click(builder.categoryGrid.transform.Find("world").gameObject);
+		UICamera.Click(builder.subCategoryGrid.transform.Find(PrefabManager.Get(name).filter.filters[0]).gameObject);
+		Host.Run(2);
+		UICraftableObject item = builder.grid.transform.Find(name).GetComponent<UICraftableObject>();
+		UICamera.Drag(item.gameObject, Screen(item), MainCamera.instance.WorldToScreenPoint(at));
+		Host.Run(3);
+		return Built(name, at);
 	}
 
 	/// <summary>
-	/// A networked outpost, for what finds outposts by their IDs.
+	/// The placeable object of that name standing at the point, if there is one.
 	/// </summary>
 
-	static internal FactionOutpost NetOutpost (Vector3 pos)
+	static GameObject Built (string name, Vector3 at)
 	{
-		TNManager.Instantiate(int.MaxValue, "OnTestOutpost", null, false, pos);
-		UnityEngine.Host.Step();
-		return FactionOutpost.list.buffer[FactionOutpost.list.size - 1];
+		foreach (PlaceableObject po in Object.FindObjectsOfType<PlaceableObject>())
+			if (po.name == name && new Vector2(po.trans.position.x - at.x, po.trans.position.z - at.z).magnitude < 0.5f) return po.gameObject;
+		return null;
 	}
 
-	[RCC] static GameObject OnTestOutpost (GameObject prefab, Vector3 pos)
+	/// <summary>
+	/// Create the shipped prefab with the faction at the point, as the game creates what it places itself (the outposts it
+	/// spawns, the buildings they grow).
+	/// </summary>
+
+	static internal FactionObject Create (string name, Vector3 at, uint faction)
 	{
-		GameObject go = UnityTools.Instantiate(prefab);
-		go.transform.position = pos;
-		go.AddComponent<FactionOutpost>();
-		return go;
+		DataNode data = new DataNode("data");
+		data.SetChild("faction", faction);
+		Vector3D pos = FloatingOrigin.positionOffset + at;
+		PrefabManager.Create(int.MaxValue, name, pos.x, at.y, pos.z, Quaternion.identity, data);
+		Host.Step();
+		FactionObject made = null;
+		foreach (FactionObject fo in FactionObject.list) if (fo.name == name) made = fo;
+		return made;
+	}
+
+	/// <summary>
+	/// The button of the options window shown for the option's caption.
+	/// </summary>
+
+	static internal GameObject Option (string caption)
+	{
+		foreach (UIButton b in Object.FindObjectOfType<UIOptionsWindow>().grid.GetComponentsInChildren<UIButton>())
+			if (b.GetComponentInChildren<UILabel>().text == caption.ToUpper()) return b.gameObject;
+		return null;
 	}
 
 	[Fact]
-	public void GeneratorTurnsItsInputIntoItsOutputUntilTheInputRunsOut ()
+	public void EveryBuildingOfTheBuilderIsPlacedOnTheGroundOfThePlayersOutpost ()
 	{
-		UnityEngine.Host.Reset();
-		FactionOutpost op = Make<FactionOutpost>("Outpost", Vector3.zero);
-		Container(new Vector3(10f, 0f, 0f), "H2O", 1000.0);
-		Container(new Vector3(-10f, 0f, 0f), "H2", 1000.0);
-		GeneratorObject gen = Generator(new Vector3(0f, 0f, 10f), new CompoundRecord("H2O", -2.0), new CompoundRecord("H2", 2.0));
-		UnityEngine.Host.Step();
-		op.AdjustResource("H2O", 5.0);
+		ControllableEntity me = World("Buildings");
+		string errors = "";
+		Application.LogCallback log = delegate (string text, string trace, LogType type) { if (type == LogType.Exception || type == LogType.Error) errors += text + "\n"; };
+		Application.logMessageReceived += log;
+		FactionOutpost home = Place("Outpost", At(0f, 30f)).GetComponent<FactionOutpost>();
+		Assert.Same(GameFaction.mine, home.faction);
+		Assert.True(home.isHQ);
+		Assert.Equal(1900.0, me.GetAvailableResource("Fe"), 3);
+		for (int i = 0; i < 600 && Drararix.MeshTerrain.isChanging; ++i) Host.Step();
 
-		UnityEngine.Host.Run(150);
-		Assert.Equal(1.0, op.GetAvailableResource("H2O"), 3);
-		Assert.Equal(4.0, op.GetAvailableResource("H2"), 3);
-		Assert.Equal(1f, gen.activeUtilization, 3);
+		// Every other building the builder lists in the world category, each at its own spot around the outpost, the
+		// farthest first so that none stands in the way of the next
+		UICraftableObjectList builder = Object.FindObjectOfType<UICraftableObjectList>();
+		System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();
 
-		// The last of the water goes at half the rate, then the generator stops
-		UnityEngine.Host.Run(120);
-		Assert.Equal(0.0, op.GetAvailableResource("H2O"), 3);
-		Assert.Equal(5.0, op.GetAvailableResource("H2"), 3);
-		Assert.Equal(0f, gen.activeUtilization);
+		foreach (Transform kind in builder.subCategoryGrid.transform)
+		{
+			UICamera.Click(kind.gameObject);
+			Host.Run(2);
+			foreach (Transform item in builder.grid.transform) if (item.name != "Outpost") names.Add(item.name);
+		}
+		Assert.Equal(24, names.Count);
+		double fe = me.GetAvailableResource("Fe");
+		float[] columns = { -22f, -15f, -8f, 8f, 15f, 22f };
+
+		for (int i = 0; i < names.Count; ++i)
+		{
+			Vector3 at = At(columns[i % 6], 44f - 6f * (i / 6));
+			GameObject go = Place(names[i], at);
+			Assert.True(go != null, names[i] + " is not built");
+			FactionObject fo = go.GetComponent<FactionObject>();
+			Assert.Same(GameFaction.mine, fo.faction);
+			Assert.Same(home, (fo is OutpostTurret) ? ((OutpostTurret)fo).outpost : ((OutpostObject)fo).outpost);
+			Assert.InRange(go.transform.position.y - at.y, -0.5f, 0.5f);
+
+			CraftingRequirement cost = PrefabManager.Get(names[i]).crafting;
+			foreach (CompoundRecord r in cost.resources) if (r.name == "Fe") fe -= r.value;
+			Assert.Equal(fe, me.GetAvailableResource("Fe"), 3);
+		}
+
+		// and they all run, the outpost running them
+		Host.Run(120);
+		Application.logMessageReceived -= log;
+		Assert.Equal("", errors);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void PlacedGeneratorsRunAtThePlayersOutpostAndAContainersStorageOpensOnAClick ()
+	{
+		ControllableEntity me = World("Generators");
+		FactionOutpost home = Place("Outpost", At(0f, 30f)).GetComponent<FactionOutpost>();
+		GeneratorObject gen = Place("Generator 00", At(-12f, 26f)).GetComponent<GeneratorObject>();
+		GeneratorObject pump = Place("Water Pump 00", At(12f, 32f)).GetComponent<GeneratorObject>();
+		ContainerObject tank = Place("Liquid Container 00", At(12f, 24f)).GetComponent<ContainerObject>();
+
+		// The generator makes 10 units of power a second, into its own storage, and the pump water into the tank
+		Host.Run(200);
+		Assert.Equal(1f, gen.activeUtilization);
+		Assert.InRange(home.GetAvailableResource("Power"), 20.0, 40.0);
+		Assert.Equal(1f, pump.activeUtilization);
+		double water = home.GetAvailableResource("H2O");
+		Assert.True(water > 0.0);
+
+		// A right click on the tank shows its storage, from which the player takes water into the cargo
+		UICamera.Click(tank.gameObject, -2);
+		Assert.True(UIOptionsWindow.isShowing);
+		UICamera.Click(Option("Take"));
+		Assert.True(me.inventory.GetAvailableResource("H2O") > 0.0);
+		Assert.True(home.GetAvailableResource("H2O") < water);
+		TNServerInstance.Stop();
 	}
 
 	[Fact]
 	public void PowerReachesAnotherOutpostOnlyThroughRelaysAtBothEnds ()
 	{
-		UnityEngine.Host.Reset();
-		FactionOutpost a = Make<FactionOutpost>("A", Vector3.zero);
-		FactionOutpost b = Make<FactionOutpost>("B", new Vector3(1000f, 0f, 0f));
-		Generator(new Vector3(10f, 0f, 0f), new CompoundRecord("Power", 10.0));
-		GeneratorObject consumer = Generator(new Vector3(1010f, 0f, 0f), new CompoundRecord("Power", -5.0), new CompoundRecord("H2", 1.0));
-		Container(new Vector3(990f, 0f, 0f), "H2", 1000.0);
-		Make<PowerTransferObject>("Relay B", new Vector3(1000f, 0f, 10f));
-		UnityEngine.Host.Step();
+		World("Relays");
+		FactionOutpost a = Place("Outpost", At(0f, 30f)).GetComponent<FactionOutpost>();
+		Place("Generator 01", At(-12f, 26f));
+
+		// The player's other outpost, far away, with a light using power and a relay
+		Vector3 far = At(1000f, 30f);
+		FactionOutpost b = (FactionOutpost)Create("Outpost", far, GameFaction.mineID);
+		GeneratorObject light = (GeneratorObject)Create("Light 00", far + new Vector3(10f, 0f, 0f), GameFaction.mineID);
+		Create("Power Relay 00", far + new Vector3(-10f, 0f, 0f), GameFaction.mineID);
 
 		TradeAgreement ag = new TradeAgreement();
 		ag.uniqueID = 1;
 		ag.target = b;
 		ag.sourceOffer.Add(new CompoundRecord("Power", 10.0));
 		a.EstablishTradeAgreement(ag);
-		UnityEngine.Host.Run(200);
-		Assert.Equal(0f, consumer.activeUtilization);
-		Assert.Equal(0.0, b.GetAvailableResource("H2"));
+		Host.Run(200);
+		Assert.Equal(0f, light.activeUtilization);
 
-		Make<PowerTransferObject>("Relay A", new Vector3(0f, 0f, 10f));
-		UnityEngine.Host.Run(200);
-		Assert.Equal(1f, consumer.activeUtilization, 3);
-		Assert.True(b.GetAvailableResource("H2") > 0.0);
+		Place("Power Relay 00", At(12f, 26f));
+		Host.Run(200);
+		Assert.Equal(1f, light.activeUtilization, 3);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void ARoadBetweenTwoEndPointsLevelsAndPavesTheGroundBetweenThem ()
+	{
+		ControllableEntity me = World("Road");
+		Place("Outpost", At(0f, 30f));
+
+		// Two end points on the slope west of the outpost, north of each other: the ground falls away to the west
+		Vector3 a = At(-28f, 20f), b = At(-28f, 34f);
+		Vector3D mid = FloatingOrigin.positionOffset + (a + b) * 0.5f;
+		double across = Drararix.MeshTerrain.SampleHeight(mid.x + 2.0, mid.z) - Drararix.MeshTerrain.SampleHeight(mid.x - 2.0, mid.z);
+		Assert.True(across > 0.5);
+		Assert.False(AsphaltModifier.Affects(mid));
+		RoadEndPoint end = Place("Road End Point", a).GetComponent<RoadEndPoint>();
+		Place("Road End Point", b);
+		Host.Run(40);
+
+		// The road is laid from an end point's options, for the resources it takes
+		double fe = me.GetAvailableResource("Fe");
+		UICamera.Click(end.gameObject, -2);
+		UICamera.Click(Option("PlaceRoad"));
+		Host.Run(5);
+		for (int i = 0; i < 600 && Drararix.MeshTerrain.isChanging; ++i) Host.Step();
+		Assert.Equal(fe - 10.0, me.GetAvailableResource("Fe"), 3);
+		Assert.Empty(Object.FindObjectsOfType<RoadEndPoint>());
+		Assert.True(AsphaltModifier.Affects(mid));
+		Assert.Equal(0.0, Drararix.MeshTerrain.SampleHeight(mid.x + 2.0, mid.z) - Drararix.MeshTerrain.SampleHeight(mid.x - 2.0, mid.z), 1);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void PlacementsTheRulesRefuseAreRefused ()
+	{
+		ControllableEntity me = World("Refused");
+		FactionOutpost home = Place("Outpost", At(0f, 30f)).GetComponent<FactionOutpost>();
+		UIStatusBar bar = Object.FindObjectOfType<UIStatusBar>();
+		double fe = me.GetAvailableResource("Fe");
+
+		// Steep ground: half on the outpost's roof
+		Vector3 roof = home.transform.position + new Vector3(3.5f, 4f, 0f);
+		Assert.Null(Place("Generator 00", roof));
+		Assert.Equal("placeSteep", bar.info.text);
+
+		// Another outpost: in its area, nothing but its own faction's
+		GameFaction.Create("Raiders", false);
+		Host.Step();
+		Create("Outpost", At(-25f, 40f), GameFaction.Find("Raiders").uid);
+		Assert.Null(Place("Generator 00", At(-18f, 40f)));
+		Assert.Equal("placeNotYours", bar.info.text);
+		Assert.Null(Place("Outpost", At(-12f, 20f)));
+		Assert.Equal("placeInOutpost", bar.info.text);
+
+		// The server's most buildings in an outpost
+		Assert.NotNull(Place("Generator 00", At(12f, 26f)));
+		GameServerConfig.maxBuildings = home.CountBuildings();
+		Assert.Null(Place("Generator 00", At(-12f, 26f)));
+		Assert.Equal("placeBuildingCount", bar.info.text);
+		Assert.Equal(fe - 20.0, me.GetAvailableResource("Fe"), 3);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void AFoundationOnUnevenGroundSitsLowAndRisesAboveTheHighestPoint ()
+	{
+		World("Foundation");
+
+		// On the slope west of the start, its footprint 4 wide
+		Vector3 at = At(-28f, 22f);
+		Vector3D c = FloatingOrigin.positionOffset + at;
+		double lo = double.MaxValue, hi = double.MinValue;
+
+		for (int x = -1; x <= 1; ++x)
+		{
+			for (int z = -1; z <= 1; ++z)
+			{
+				if (x * z == 0 && x + z != 0) continue;
+				double h = Drararix.MeshTerrain.SampleHeight(c.x + 2.0 * x, c.z + 2.0 * z);
+				lo = System.Math.Min(lo, h);
+				hi = System.Math.Max(hi, h);
+			}
+		}
+		Assert.True(hi - lo > 0.5);
+
+		// Its origin goes to the lowest ground, and it rises a full step (its starting height) above the highest, in steps of 0.5
+		FoundationObject fo = Place("Foundation 00", at).GetComponent<FoundationObject>();
+		Assert.Equal(lo, FloatingOrigin.positionOffset.y + fo.transform.position.y, 2);
+		Assert.Equal(System.Math.Ceiling((hi - lo + 1.0) / 0.5 - 0.001) * 0.5, fo.height, 3);
+		Assert.Equal(fo.height, fo.filter.sharedMesh.bounds.max.y, 2);
+		TNServerInstance.Stop();
 	}
 
 	[Fact]
 	public void AnotherFactionCapturesTheOutpostAfterItsCaptureTime ()
 	{
-		World("capture", "Owners", "Unaffiliated", "Raiders");
+		// The player takes the raiders' outpost, standing at it (the world's second faction is the neutral one, which
+		// can't be attacked)
+		ControllableEntity me = World("Capture");
 		TNManager.SetServerData("capTime", 3);
-		GameFaction raiders = GameFaction.Get(3);
-		FactionOutpost op = Make<FactionOutpost>("Outpost", Vector3.zero, 1);
-		ControllableEntity raider = Make<ControllableEntity>("Raider", new Vector3(20f, 0f, 0f), 3);
-		UnityEngine.Host.Step();
+		GameFaction.Create("Unaffiliated", false);
+		GameFaction.Create("Raiders", false);
+		Host.Step();
+		FactionOutpost op = (FactionOutpost)Create("Outpost", At(0f, 20f), GameFaction.Find("Raiders").uid);
 
-		Assert.True(op.CanBeCapturedBy(raider));
-		op.StartCaptureNow(raider);
-		Assert.Same(raiders, op.capturingFaction);
-		UnityEngine.Host.Run(130);
-		Assert.Equal(1u, op.factionID);
+		Assert.True(op.CanBeCapturedBy(me));
+		op.StartCaptureNow(me);
+		Assert.Same(GameFaction.mine, op.capturingFaction);
+		Host.Run(130);
+		Assert.Equal(GameFaction.Find("Raiders").uid, op.factionID);
 		Assert.InRange(op.captureProgress, 0.6f, 0.7f);
 
-		UnityEngine.Host.Run(60);
-		Assert.Same(raiders, op.faction);
+		Host.Run(60);
+		Assert.Same(GameFaction.mine, op.faction);
 		Assert.Null(op.capturingFaction);
 		TNServerInstance.Stop();
 	}
@@ -137,56 +352,31 @@ public class OutpostTests
 	[Fact]
 	public void TheMarketSellsAndBuysAtItsListedPrices ()
 	{
-		UnityEngine.Host.Reset();
-		FactionOutpost op = Make<FactionOutpost>("Market", Vector3.zero);
-		Container(new Vector3(10f, 0f, 0f), "Fe", 100.0);
+		ControllableEntity me = World("Market");
+		GameFaction.Create("Traders", false);
+		Host.Step();
+		uint traders = GameFaction.Find("Traders").uid;
+		FactionOutpost op = (FactionOutpost)Create("Outpost", At(0f, 20f), traders);
+		Create("Solid Container 00", At(12f, 20f), traders);
 		op.Set("sell/Fe", new Vector3(1f, 0f, 0f));
 		op.Set("buy/Fe", new Vector3(0.5f, 0f, 0f));
-		ControllableEntity player = Make<ControllableEntity>("Player", new Vector3(20f, 0f, 0f));
-		player.gameObject.AddComponent<Inventory>().startingVolume = 100000.0;
-		UnityEngine.Host.Step();
-		player.TakeControl();
 		op.AdjustResource("Fe", 100.0);
 		op.AdjustResource("Credits", 1000.0);
-		player.AdjustResource("Credits", 1000.0);
+		me.AdjustResource("Credits", 1000.0);
+		double fe = me.GetAvailableResource("Fe");
 
 		Vector3 sell = op.GetSellListing("Fe");
 		Assert.True(sell.x > 0f);
 		op.SellToPlayer("Fe", 40);
 		Assert.Equal(60.0, op.GetAvailableResource("Fe"), 3);
-		Assert.Equal(40.0, player.GetAvailableResource("Fe"), 3);
+		Assert.Equal(fe + 40.0, me.GetAvailableResource("Fe"), 3);
 		Assert.Equal(1000.0 + 40.0 * sell.x, op.GetAvailableResource("Credits"), 3);
-		Assert.Equal(1000.0 - 40.0 * sell.x, player.GetAvailableResource("Credits"), 3);
+		Assert.Equal(1000.0 - 40.0 * sell.x, me.GetAvailableResource("Credits"), 3);
 
 		Vector3 buy = op.GetBuyListing("Fe");
 		op.BuyFromPlayer("Fe", 10);
 		Assert.Equal(70.0, op.GetAvailableResource("Fe"), 3);
-		Assert.Equal(1000.0 - 40.0 * sell.x + 10.0 * buy.x, player.GetAvailableResource("Credits"), 3);
-	}
-
-	[Fact]
-	public void ResearchSpendsItsCostAndUnlocksTheTechnology ()
-	{
-		World("research", "Researchers");
-		GameFaction fac = GameFaction.Get(1);
-		FactionOutpost op = Make<FactionOutpost>("Outpost", Vector3.zero, 1);
-		Container(new Vector3(10f, 0f, 0f), "Fe", 10000.0);
-		Generator(new Vector3(-10f, 0f, 0f), new CompoundRecord("Power", 100.0));
-		ScienceLabObject lab = Make<ScienceLabObject>("Lab", new Vector3(0f, 0f, 10f), 1);
-		lab.scienceAmount = 12000.0;
-		UnityEngine.Host.Step();
-		op.AdjustResource("Fe", 1300000.0);
-		op.activeResearch = Technology.Get("Basic Mining");
-		Assert.Equal(24000.0, fac.GetResearchProgress(op.activeResearch).y);
-		Assert.False(new PrefabManager.Prefab("Part Drill A0").IsUnlockedBy(fac));
-
-		// Each second the lab turns its share of the tech's 50 Fe a point of science into 12000 points
-		UnityEngine.Host.Run(150);
-		Assert.True(fac.HasTech("Basic Mining"));
-		Assert.Null(op.activeResearch);
-		Assert.Equal(100000.0, op.GetAvailableResource("Fe"), 0);
-		Assert.True(new PrefabManager.Prefab("Part Drill A0").IsUnlockedBy(fac));
-		Assert.True(op.CanResearch(Technology.Get("Electrolysis")));
+		Assert.Equal(1000.0 - 40.0 * sell.x + 10.0 * buy.x, me.GetAvailableResource("Credits"), 3);
 		TNServerInstance.Stop();
 	}
 
@@ -209,14 +399,12 @@ public class OutpostTests
 	[Fact]
 	public void TradeAgreementMovesGoodsBetweenOutposts ()
 	{
-		World("trade");
-		FactionOutpost a = NetOutpost(Vector3.zero);
-		FactionOutpost b = NetOutpost(new Vector3(1000f, 0f, 0f));
-		Container(new Vector3(10f, 0f, 0f), "Fe", 10.0);
-		Container(new Vector3(1010f, 0f, 0f), "Fe", 10.0);
-		Container(new Vector3(990f, 0f, 0f), "Cu", 10.0);
-		Container(new Vector3(-10f, 0f, 0f), "Cu", 10.0);
-		UnityEngine.Host.Step();
+		World("Trade");
+		FactionOutpost a = Place("Outpost", At(0f, 30f)).GetComponent<FactionOutpost>();
+		Place("Manufacturing Hub 00", At(12f, 30f));
+		Vector3 far = At(1000f, 30f);
+		FactionOutpost b = (FactionOutpost)Create("Outpost", far, 0);
+		Create("Manufacturing Hub 00", far + new Vector3(12f, 0f, 0f), 0);
 		a.AdjustResource("Fe", 100.0);
 		b.AdjustResource("Cu", 100.0);
 		OfferCopperForIron(a, b);
@@ -224,7 +412,7 @@ public class OutpostTests
 		a.EstablishTradeAgreement(a.tradeOffers.buffer[0]);
 		Assert.Equal(0, a.tradeOffers.size);
 
-		UnityEngine.Host.Run(150);
+		Host.Run(150);
 		Assert.Equal(90.0, a.GetAvailableResource("Fe"), 3);
 		Assert.Equal(10.0, b.GetAvailableResource("Fe"), 3);
 		Assert.Equal(4.0, a.GetAvailableResource("Cu"), 3);
@@ -232,43 +420,98 @@ public class OutpostTests
 	}
 
 	[Fact]
-	public void FoundationOnUnevenGroundSitsLowAndRisesAboveTheHighestPoint ()
+	public void AtThePlayersOutpostTheHUDRenamesItAndATradeTripOpensItsRouteWhenItsTimerEnds ()
 	{
-		UnityEngine.Host.Reset();
-		int terrain = LayerMask.NameToLayer("Terrain");
-		GameObject low = new GameObject("Low");
-		low.layer = terrain;
-		low.transform.position = new Vector3(-5f, -0.5f, 0f);
-		low.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
-		GameObject high = new GameObject("High");
-		high.layer = terrain;
-		high.transform.position = new Vector3(5f, 0.7f, 0f);
-		high.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
+		ControllableEntity me = World("Trip");
+		FactionOutpost home = Place("Outpost", At(0f, 20f)).GetComponent<FactionOutpost>();
+		Host.Run(61);
+		UIOutpostHUD hud = Object.FindObjectOfType<UIOutpostHUD>();
 
-		GameObject go = new GameObject("Foundation");
-		go.SetActive(false);
-		go.transform.position = new Vector3(0f, 5f, 0f);
-		go.AddComponent<TNObject>();
-		go.AddComponent<OutpostObject>();
-		FoundationObject fo = go.AddComponent<FoundationObject>();
-		fo.filter = go.AddComponent<MeshFilter>();
-		fo.placementHeight = PlaceableObject.PlacementHeight.Lowest;
-		fo.boundsSize = new Vector3(4f, 1f, 4f);
-		go.SetActive(true);
-		UnityEngine.Host.Step();
+		// Its options, from the HUD, rename it and make it public
+		UICamera.Click(hud.transform.Find("Outpost/Options").gameObject);
+		Assert.True(UIOptionsWindow.isShowing);
+		Transform options = Object.FindObjectOfType<UIOptionsWindow>().grid.transform;
+		UIInput input = options.Find("outpostName").GetComponentInChildren<UIInput>();
+		input.value = "Home";
+		input.Submit();
+		UICamera.Click(options.Find("isPublic").gameObject);
+		Host.Run(2);
+		Assert.Equal("Home", home.name);
+		Assert.True(home.isPublic);
 
-		// Its origin goes to the lowest ground, and it rises a full step above the highest: 1.2 + 1, in steps of 0.5
-		Assert.Equal(0f, go.transform.position.y, 3);
-		Assert.Equal(2.5f, fo.height, 3);
-		Assert.Equal(2.5f, fo.filter.sharedMesh.bounds.max.y, 2);
+		// The trip starts from the outpost's trade window and ends at the player's other outpost
+		UICamera.Click(hud.transform.Find("Outpost/Information").gameObject);
+		Assert.Same(GameWindows.instance.trade, UIWindow.current);
+		Host.Run(2);
+		UICamera.Click(UIWindow.current.GetComponent<UITradeWindow>().bottomButton.gameObject);
+		Host.Run(2);
+		UICamera.Click(Object.FindObjectOfType<UIDialogWindow>().okButton);
+		Host.Run(2);
+		Assert.True(TradeRoute.canCancel);
+		FactionOutpost other = (FactionOutpost)Create("Outpost", At(0f, 400f), GameFaction.mineID);
+		Host.Run(130);
+		UITradeTimer timer = hud.GetComponentInChildren<UITradeTimer>();
+		Assert.True(timer.root.activeSelf);
+		Assert.Null(TradeRoute.Get(home.uid, other.uid));
+
+		Vector3D pos = other.truePosition + new Vector3D(10.0, 2.0, 0.0);
+		me.truePosition = pos;
+		Host.Run(130);
+		Assert.False(TradeRoute.canCancel);
+		Assert.NotNull(TradeRoute.Get(home.uid, other.uid));
+		Assert.False(timer.root.activeSelf);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void OutpostsGrowTheBuildingsTheirConfigurationLists ()
+	{
+		World("Grown");
+		GameFaction.Create("Traders", false);
+		GameFaction.Create("Unaffiliated", false);
+		GameFaction.Create("Cult", false);
+		Host.Step();
+		DataNode outposts = Game.GetConfig("Outposts");
+
+		// A mooched outpost grows its station, whose marketplace turns it unaffiliated and regrows it once the player has
+		// mooched three times
+		FactionOutpost mooched = (FactionOutpost)Create("Outpost", At(-20f, 30f), GameFaction.Find("Traders").uid);
+		TNManager.SetPlayerData("mooch", 3);
+		ResourceNodeSpawner.GrowOutpost(mooched, outposts.GetChild("Mooch Base 0").GetChild("Buildings"), 0f);
+		Host.Run(10);
+		Assert.Same(GameFaction.Find("Unaffiliated"), mooched.faction);
+		Assert.True(mooched.Get<bool>("buildingsSetup"));
+		foreach (DataNode b in outposts.GetChild("Mooch Base 1").GetChild("Buildings").children) Assert.True(Has(mooched, b.name), b.name);
+
+		// The cult's attack on a market turns it into the cult's base, its marketplace gone
+		TNManager.SetPlayerData("mooch", 0);
+		FactionOutpost market = (FactionOutpost)Create("Outpost", At(20f, 400f), GameFaction.Find("Traders").uid);
+		market.Set("cult", TNManager.serverTime);
+		ResourceNodeSpawner.GrowOutpost(market, outposts.GetChild("Mooch Base 0").GetChild("Buildings"), 0f);
+		Host.Run(10);
+		Assert.Same(GameFaction.Find("Cult"), market.faction);
+		Assert.False(Has(market, "Marketplace"));
+		foreach (DataNode b in outposts.GetChild("Cultist Base").GetChild("Buildings").children) Assert.True(Has(market, b.name), b.name);
+		TNServerInstance.Stop();
+	}
+
+	// Whether a unit of that name stands in the outpost
+	static bool Has (FactionOutpost op, string name)
+	{
+		foreach (FactionObject fo in FactionObject.list)
+			if (fo.name == name && fo != op && FactionOutpost.Find(fo.truePosition) == op) return true;
+		return false;
 	}
 
 	[Fact]
 	public void WorldMapStartsTheNewPlayerAtTheChosenOutpost ()
 	{
-		World("start");
+		UnityEngine.Host.Reset();
+		NetTests.Host(NetTests.WorldFolder("start"));
 		new GameObject("World").AddComponent<WorldGenerator>();
-		FactionOutpost op = Make<FactionOutpost>("Outpost", new Vector3(3000f, 0f, -2000f));
+		GameObject outpost = UnityTools.Instantiate(Resources.Load<GameObject>("Placeables/Outpost"));
+		outpost.transform.position = new Vector3(3000f, 0f, -2000f);
+		FactionOutpost op = outpost.GetComponent<FactionOutpost>();
 		GameObject go = new GameObject("Map");
 		go.SetActive(false);
 		IntroWorldMap map = go.AddComponent<IntroWorldMap>();

@@ -99,16 +99,15 @@ public class WindowTests
 		GameFaction.Create("Traders", false);
 		Host.Step();
 		Vector3 pos = me.transform.position + new Vector3(10f, 0f, 0f);
-		FactionOutpost op = OutpostTests.Make<FactionOutpost>("Trading Post", pos, GameFaction.Find("Traders").uid);
-		OutpostTests.Container(pos + new Vector3(10f, 0f, 0f), "Fe", 100.0);
-		Host.Step();
+		FactionOutpost op = (FactionOutpost)OutpostTests.Create("Outpost", pos, GameFaction.Find("Traders").uid);
+		OutpostTests.Create("Solid Container 00", pos + new Vector3(10f, 0f, 0f), GameFaction.Find("Traders").uid);
 		op.Set("sell/Fe", new Vector3(2f, 0f, 0f));
 		op.AdjustResource("Fe", 100.0);
 
 		// Found for the first time, it is named on the HUD and its discovery pays
 		Host.Run(61);
 		UIOutpostHUD hud = Object.FindObjectOfType<UIOutpostHUD>();
-		Assert.Equal("Trading Post", hud.titleLabel.text);
+		Assert.Equal("Outpost", hud.titleLabel.text);
 		Assert.Equal("- Traders -", hud.factionLabel.text);
 		Assert.Equal(credits + 10.0, me.GetAvailableResource("Credits"), 3);
 
@@ -128,18 +127,15 @@ public class WindowTests
 	[Fact]
 	public void AtThePlayersOutpostTheLabOpensResearchAndTheInformationOpensTradeWhereAnOfferIsAccepted ()
 	{
-		ControllableEntity me = World();
-		GameFaction.Create("Settlers");
-		Host.Step();
-		Vector3 pos = me.transform.position;
-		FactionOutpost home = OutpostTests.NetOutpost(pos);
-		home.SetFaction(GameFaction.mine);
-		ScienceLabObject lab = OutpostTests.Make<ScienceLabObject>("Lab", pos + new Vector3(0f, 0f, 10f), GameFaction.mine.uid);
-		lab.scienceAmount = 12000.0;
-		OutpostTests.Container(pos + new Vector3(10f, 0f, 0f), "Fe", 10000.0);
-		OutpostTests.Generator(pos + new Vector3(-10f, 0f, 0f), new CompoundRecord("Power", 100.0));
-		Host.Step();
-		home.AdjustResource("Fe", 1300000.0);
+		// The player's outpost with a lab, a generator powering it and a hub holding the iron its research takes, placed
+		// from the builder; research takes the server's least tech points
+		OutpostTests.World("WindowTests");
+		GameServerConfig.techCost = 3600;
+		FactionOutpost home = OutpostTests.Place("Outpost", OutpostTests.At(0f, 30f)).GetComponent<FactionOutpost>();
+		ScienceLabObject lab = OutpostTests.Place("Science Lab 00", OutpostTests.At(-12f, 26f)).GetComponent<ScienceLabObject>();
+		OutpostTests.Place("Generator 01", OutpostTests.At(12f, 26f));
+		OutpostTests.Place("Manufacturing Hub 00", OutpostTests.At(12f, 38f));
+		home.AdjustResource("Fe", 200000.0);
 
 		// The lab shows what can be researched there: one is chosen
 		UICamera.Click(lab.gameObject);
@@ -151,13 +147,16 @@ public class WindowTests
 		UICamera.Click(research.accept.gameObject);
 		Assert.Same(Technology.Get("Basic Mining"), home.activeResearch);
 
-		// Once researched, the notice shows it
-		Host.Run(150);
+		// Each second the lab makes 100 points of science, taking 50 Fe a point: once researched, the notice shows it
+		for (int i = 0; i < 3000 && home.activeResearch != null; ++i) Host.Step();
+		Host.Run(2);
 		Assert.Same(GameWindows.instance.researchDone, UIWindow.current);
 		Assert.Equal("Basic Mining", UIWindow.current.GetComponentInChildren<UIResearchNode>().researchName);
+		Assert.True(GameFaction.mine.HasTech("Basic Mining"));
+		Assert.Equal(20000.0, home.GetAvailableResource("Fe"), 0);
 
 		// Another outpost along a trade route offers copper for iron: the trade window's offers accept it
-		OutpostTests.OfferCopperForIron(home, OutpostTests.NetOutpost(pos + new Vector3(1000f, 0f, 0f)));
+		OutpostTests.OfferCopperForIron(home, (FactionOutpost)OutpostTests.Create("Outpost", OutpostTests.At(0f, 1000f), 0));
 
 		UICamera.Click(Object.FindObjectOfType<UIOutpostHUD>().transform.Find("Outpost/Information").gameObject);
 		Assert.Same(GameWindows.instance.trade, UIWindow.current);
