@@ -29,9 +29,7 @@ public class UICraftableObject : UIPrefabListItem
 
 		// The ghost is the object itself, changing nothing in the world: it is no unit of a faction or building of an
 		// outpost, and stamps no ground, until it is built
-		GameObject go = Instantiate(prefab);
-		go.name = prefab.name;
-		go.SetActive(true);
+		GameObject go = UnityTools.Instantiate(prefab);
 		foreach (FactionObject fo in go.GetComponents<FactionObject>()) fo.enabled = false;
 		foreach (TerrainStampModifier s in go.GetComponentsInChildren<TerrainStampModifier>()) s.enabled = false;
 

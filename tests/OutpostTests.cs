@@ -169,6 +169,7 @@ public class OutpostTests
 			Assert.Same(home, (fo is OutpostTurret) ? ((OutpostTurret)fo).outpost : ((OutpostObject)fo).outpost);
 			Assert.InRange(go.transform.position.y - at.y, -0.5f, 0.5f);
 
+
 			CraftingRequirement cost = PrefabManager.Get(names[i]).crafting;
 			foreach (CompoundRecord r in cost.resources) if (r.name == "Fe") fe -= r.value;
 			Assert.Equal(fe, me.GetAvailableResource("Fe"), 3);
@@ -204,6 +205,29 @@ public class OutpostTests
 		UICamera.Click(Option("Take"));
 		Assert.True(me.inventory.GetAvailableResource("H2O") > 0.0);
 		Assert.True(home.GetAvailableResource("H2O") < water);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void APlacedGeneratorIsUpgradedFromItsOptions ()
+	{
+		ControllableEntity me = World("Upgrade");
+		Place("Outpost", At(0f, 30f));
+		Vector3 at = At(-12f, 26f);
+		Place("Generator 00", at);
+		double fe = me.GetAvailableResource("Fe"), cu = me.GetAvailableResource("Cu");
+
+		// The next generator takes its cost; the one it replaces is taken apart, its own given back
+		UICamera.Click(Built("Generator 00", at), -2);
+		UICamera.Click(Option("Upgrade"));
+		Host.Run(2);
+		UICamera.Click(Object.FindObjectOfType<UIDialogWindow>().okButton);
+		Host.Run(3);
+		Assert.Null(Built("Generator 00", at));
+		GeneratorObject gen = Built("Generator 01", at).GetComponent<GeneratorObject>();
+		Assert.Same(GameFaction.mine, gen.faction);
+		Assert.Equal(fe - 80.0 + 20.0, me.GetAvailableResource("Fe"), 3);
+		Assert.Equal(cu - 40.0 + 10.0, me.GetAvailableResource("Cu"), 3);
 		TNServerInstance.Stop();
 	}
 
