@@ -249,7 +249,7 @@ public class Inventory : TNBehaviour
 			if (leftover > 0 && !unlimitedInventory)
 			{
 				var rest = new InventoryItem(item.name, leftover);
-				if (mVehicle != null) rest.faction = mVehicle.faction.uid;
+				if (mVehicle != null) rest.faction = mVehicle.factionID;
 				Eject(rest);
 			}
 
@@ -348,7 +348,7 @@ public class Inventory : TNBehaviour
 				if (leftover > 0 && !unlimitedInventory)
 				{
 					var rest = new InventoryItem(item.name, leftover);
-					if (mVehicle != null) rest.faction = mVehicle.faction.uid;
+					if (mVehicle != null) rest.faction = mVehicle.factionID;
 					Eject(rest);
 				}
 
