@@ -115,10 +115,8 @@ public class Pollution : MonoBehaviour
 				mRadiation = (float)((ent.radiation.x - 1f) * 0.01f);
 			}
 
-			mTargetPollution += mRadiation;
-			// Capped only from above, so a radiation reading below 1 can pull the target under the
-			// sampled value.
-			if (mTargetPollution > 1f) mTargetPollution = 1f;
+			// Kept within 0 to 1: a radiation reading below 1 takes off no more than the sampled value.
+			mTargetPollution = Mathf.Clamp01(mTargetPollution + mRadiation);
 		}
 
 		// While loading or disconnected, the value snaps to the target instead of easing.

@@ -977,8 +977,12 @@ public class QuadSphere : MonoBehaviour
 
 	void CheckVisibilityThread()
 	{
+		// The sphere's patches are gone if it was destroyed (its scene unloaded) while this waited for a worker
+		QuadPatch[] patches = mPatches;
+		if (patches == null) return;
+
 		// Invalidate all patches and set their subdivision levels to 0
-		for (int i = 0; i < 6; ++i) mPatches[i].Invalidate();
+		for (int i = 0; i < 6; ++i) patches[i].Invalidate();
 		mDeepestPatchList.Clear();
 
 		// For every visible patch
@@ -997,7 +1001,7 @@ public class QuadSphere : MonoBehaviour
 
 			for (int i = 0; i < 6; ++i)
 			{
-				mPatches[i].Subdivide(ref localPos, ref localObserverDirection, mDeepestPatchList, maxLevel);
+				patches[i].Subdivide(ref localPos, ref localObserverDirection, mDeepestPatchList, maxLevel);
 			}
 		}
 
