@@ -400,6 +400,16 @@ public class Weather : MonoBehaviour
 	{
 		TerrainBiome biome = (WorldGenerator.instance != null) ? WorldGenerator.instance.dominantBiome : null;
 
+		// The dominant biome's ambient particles are the active system; those of the biome left behind fade out
+		WeatherParticles ambient = (biome != null) ? biome.ambientParticles : null;
+
+		if (ambient != mActiveSystem)
+		{
+			if (mActiveSystem != null) mFadingOutEffects.Add(mActiveSystem);
+			mFadingOutEffects.Remove(ambient);
+			mActiveSystem = ambient;
+		}
+
 		if (biome != null)
 		{
 			if (WorldGenerator.instance != null)

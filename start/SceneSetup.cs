@@ -147,7 +147,8 @@ static public class SceneSetup
 
 	/// <summary>
 	/// The world map scene, loaded on joining the world: the globe the player picks a start on, its camera rig and
-	/// the world generator that draws the map.
+	/// the world generator that draws the map. The globe is a quad sphere whose side 4, facing the camera, shows the
+	/// map, the rest sea; its clouds are seen from afar and clear away as the camera comes within a radius of it.
 	/// </summary>
 
 	static void BuildWorldMap ()
@@ -168,7 +169,19 @@ static public class SceneSetup
 		map.zoomTrans.localPosition = new Vector3(0f, 0f, -3f);
 		map.zoomRange = new Vector2(-4f, -1.5f);
 		map.raiseAmount = 0.5f;
-		MainCamera(map.zoomTrans.gameObject);
+
+		QuadSphere qs = globe.AddComponent<QuadSphere>();
+		qs.levels = 4;
+		qs.material = new Material(Shader.Find("Unlit/Color"));
+		qs.material.color = new Color(0.1f, 0.2f, 0.4f);
+		qs.materialsNZ = new Material[] { ren.sharedMaterial };
+		qs.observer = MainCamera(map.zoomTrans.gameObject).transform;
+		MeshRenderer clouds = Add<MeshRenderer>(globe, "Clouds");
+		clouds.sharedMaterial = new Material(Shader.Find("Clouds"));
+		clouds.transform.localScale = new Vector3(1.02f, 1.02f, 1.02f);
+		QuadSphereOptimization opt = clouds.gameObject.AddComponent<QuadSphereOptimization>();
+		opt.quadSphere = qs;
+		opt.visibleWhen = QuadSphereOptimization.VisState.Far;
 
 		GameObject ui = UI();
 		GameObject p = Panel(ui, "World Map", true).gameObject;
@@ -249,7 +262,7 @@ static public class SceneSetup
 		win.playerList = Panel(ui, "Player List", false);
 		win.simulation = Panel(ui, "Simulation", false);
 		win.simulationSummary = Panel(ui, "Simulation Summary", false);
-		Sky(world, hud.gameObject);
+		Sky(world, hud.gameObject, cam.unityCamera);
 		Add<UILoadingScreen>(ui, "Loading Screen").panel = Panel(ui, "Loading", true);
 		Quests(ui, hud.gameObject);
 		OutpostHUD(hud.gameObject, Builder(ui));
@@ -615,7 +628,8 @@ static public class SceneSetup
 	/// The world generator with the world's biomes on its children, the same in the world map and the game. Each biome
 	/// suits a climate (altitude, temperature and moisture, -1 to 1) and is picked where the world has it; it colours
 	/// the map and the ground, warns a new player of its difficulty, sets the day's temperatures, grows its trees and
-	/// grass, and plays its ambience while the player is in it.
+	/// grass, and plays its ambience while the player is in it. The desert's ground winds with dry riverbeds; the tundra
+	/// and the mountains blend two sources of height each (their children).
 	/// </summary>
 
 	static void Generator (GameObject parent)
@@ -623,9 +637,22 @@ static public class SceneSetup
 		GameObject gen = Add<WorldGenerator>(parent, "World Generator").gameObject;
 		Biome<SimplexBiome>(gen, "Grassland", new Vector3(-0.6f, 0.2f, 0f), new Color(0.36f, 0.5f, 0.24f), new Vector2(5f, 25f), 0.5f);
 		Biome<SimplexBillowBiome>(gen, "Forest", new Vector3(-0.55f, 0f, 0.7f), new Color(0.2f, 0.38f, 0.18f), new Vector2(0f, 20f), 0.8f);
-		Biome<SimplexBillowBiome>(gen, "Desert", new Vector3(-0.4f, 0.8f, -0.8f), new Color(0.76f, 0.66f, 0.42f), new Vector2(15f, 45f), 0f);
-		Biome<SimplexBiome>(gen, "Tundra", new Vector3(0f, -0.8f, 0f), new Color(0.7f, 0.72f, 0.74f), new Vector2(-25f, 5f), 0.2f);
-		Biome<SimplexRidgedBiome>(gen, "Mountains", new Vector3(0.8f, -0.2f, 0f), new Color(0.5f, 0.48f, 0.45f), new Vector2(-15f, 10f), 0f);
+		Biome<VoronoiRiverBiome>(gen, "Desert", new Vector3(-0.4f, 0.8f, -0.8f), new Color(0.76f, 0.66f, 0.42f), new Vector2(15f, 45f), 0f);
+
+		// Plains broken by mounds: the higher of the two
+		MaxBiome tundra = Biome<MaxBiome>(gen, "Tundra", new Vector3(0f, -0.8f, 0f), new Color(0.7f, 0.72f, 0.74f), new Vector2(-25f, 5f), 0.2f);
+		tundra.first = Add<SimplexBiome>(tundra.gameObject, "Plains");
+		tundra.second = Add<SimplexBillowBiome>(tundra.gameObject, "Mounds");
+		tundra.second.seedOffset = 1;
+
+		// Hills with ridges rising on their heights
+		MixBiomes mountains = Biome<MixBiomes>(gen, "Mountains", new Vector3(0.8f, -0.2f, 0f), new Color(0.5f, 0.48f, 0.45f), new Vector2(-15f, 10f), 0f);
+		mountains.first = Add<SimplexBiome>(mountains.gameObject, "Hills");
+		mountains.second = Add<SimplexRidgedBiome>(mountains.gameObject, "Ridges");
+		mountains.second.seedOffset = 2;
+		mountains.method = MixBiomes.Method.AddToHighlands;
+		mountains.firstScale = 0.6f;
+		mountains.secondScale = 0.5f;
 	}
 
 	/// <summary>
@@ -634,7 +661,7 @@ static public class SceneSetup
 	/// new player. The trees and the ambience's loops are placeholders.
 	/// </summary>
 
-	static void Biome<T> (GameObject gen, string name, Vector3 climate, Color color, Vector2 temperatures, float growth) where T : TerrainBiome
+	static T Biome<T> (GameObject gen, string name, Vector3 climate, Color color, Vector2 temperatures, float growth) where T : TerrainBiome
 	{
 		T b = Add<T>(gen, name);
 		b.altitude = climate.x;
@@ -651,7 +678,7 @@ static public class SceneSetup
 		b.ambience.nightLoop = new GameSound();
 		b.ambience.nightLoop.clip = AudioClip.Create(name + " Night", 4410, 1, 44100, false);
 		b.trees = new TerrainBiome.TreeEntry[0];
-		if (growth < 0.1f) return;
+		if (growth < 0.1f) return b;
 
 		TerrainBiome.TreeEntry tree = new TerrainBiome.TreeEntry();
 		tree.prefab = Tree();
@@ -665,21 +692,55 @@ static public class SceneSetup
 		grass.heightRange = new Vector2(0f, 30f);
 		grass.multiplier = growth;
 		b.grass = new TerrainBiome.DetailEntry[] { grass };
+		return b;
 	}
 
 	/// <summary>
-	/// The placeholder tree the biomes grow: one triangle.
+	/// The placeholder tree the biomes grow, in shades picked from its gradient: its trunk and crown (a triangle each),
+	/// merged into one mesh by its rig (made as the rig's Create makes it in the editor), which sways in the wind as an
+	/// oak's does.
 	/// </summary>
 
 	static GameObject Tree ()
 	{
 		if (mTree == null)
 		{
-			mTree = Child(UnityTools.prefabRoot.gameObject, "Tree");
-			mTree.AddComponent<MeshFilter>().sharedMesh = Triangle();
-			mTree.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Tree"));
+			GameObject rig = new GameObject("Tree Rig");
+			GameObject model = Child(rig, "Model");
+			Material mat = new Material(Shader.Find("Tree"));
+			CreateRiggedTree ct = rig.AddComponent<CreateRiggedTree>();
+			ct.tree = model;
+			ct.trunk = Part(model, "Trunk", new Vector3(-0.15f, 0f, 0f), new Vector3(0f, 2f, 0f), new Vector3(0.15f, 0f, 0f), mat);
+			Part(model, "Crown", new Vector3(-1f, 1.5f, 0f), new Vector3(0f, 4f, 0f), new Vector3(1f, 1.5f, 0f), mat);
+			ct.makeTrunkBlack = true;
+			ct.modification = CreateRiggedTree.TreeModification.Oak;
+			ct.SendMessage("Create");
+			rig.transform.parent = UnityTools.prefabRoot;
+
+			mTree = rig.transform.Find("Trees [0]").gameObject;
+			ColorTintedTree tint = mTree.AddComponent<ColorTintedTree>();
+			tint.gradient = new Gradient();
+			tint.gradient.colorKeys = new GradientColorKey[] { new GradientColorKey(new Color(0.3f, 0.5f, 0.2f), 0f), new GradientColorKey(new Color(0.55f, 0.6f, 0.25f), 1f) };
 		}
 		return mTree;
+	}
+
+	/// <summary>
+	/// A part of a model: one triangle, white.
+	/// </summary>
+
+	static MeshFilter Part (GameObject parent, string name, Vector3 a, Vector3 b, Vector3 c, Material mat)
+	{
+		Mesh mesh = new Mesh();
+		mesh.vertices = new Vector3[] { a, b, c };
+		mesh.uv = new Vector2[] { new Vector2(0f, 0f), new Vector2(0.5f, 1f), new Vector2(1f, 0f) };
+		mesh.colors32 = new Color32[] { Color.white, Color.white, Color.white };
+		mesh.triangles = new int[] { 0, 1, 2 };
+		mesh.RecalculateNormals();
+		MeshFilter mf = Add<MeshFilter>(parent, name);
+		mf.gameObject.AddComponent<MeshRenderer>().sharedMaterial = mat;
+		mf.sharedMesh = mesh;
+		return mf;
 	}
 
 	/// <summary>
@@ -698,7 +759,8 @@ static public class SceneSetup
 
 	/// <summary>
 	/// The terrain, built around the player from the world's heights and biomes, and the grass growing on it (the
-	/// biomes' grass entries pick its one placeholder blade).
+	/// biomes' grass entries pick its one placeholder blade), with the wind it sways in and the mask of where it grows
+	/// (tinted by pollution), each drawn from above around the player into a texture for the shaders.
 	/// </summary>
 
 	static void Terrain (GameObject world)
@@ -711,21 +773,53 @@ static public class SceneSetup
 		blade.mesh = Triangle();
 		blade.scale = new Vector2(0.5f, 1f);
 		grass.prefabs = new Drararix.Grass.Prefab[] { blade };
+		grass.windRenderers = new RenderToTexture[] { TopDown<RenderToTexture>(grass.gameObject, "Wind", "_GrassWind") };
+		TopDown<GrassColorMask>(grass.gameObject, "Color Mask", "_GrassColorMask").shader = Shader.Find("Grass Mask");
+	}
+
+	/// <summary>
+	/// A camera looking down from the ground's level, drawing the heights 100 units above and below it into the named
+	/// shader texture (with its parameters beside it), and white where it has not drawn.
+	/// </summary>
+
+	static T TopDown<T> (GameObject parent, string name, string texture) where T : RenderToTexture
+	{
+		Camera cam = Add<Camera>(parent, name);
+		cam.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+		cam.nearClipPlane = -100f;
+		cam.farClipPlane = 100f;
+		T rtt = cam.gameObject.AddComponent<T>();
+		rtt.textureSize = 256;
+		rtt.textureName = texture;
+		rtt.paramsName = texture + "Params";
+		rtt.offTexture = Texture2D.whiteTexture;
+		return rtt;
 	}
 
 	/// <summary>
 	/// The sky and the weather: the planet turning around the sun (PlanetaryCycle) with the player's place on it, which
-	/// turns the local sun; the atmosphere of the planet under the player, which colours the sun light by the sun's
-	/// height; the weather and the wind that follow them, the ground colour of the biome the player is in, and the
-	/// HUD's time of day and temperature.
+	/// turns the local sun and its glaring disc; the atmosphere of the planet under the player, which colours the sun
+	/// light by the sun's height and dims it by the fog's density; the ground colour of the biome the player is in, and
+	/// the HUD's time of day and temperature. The weather follows the player (giving the shaders its place): its effects
+	/// fade their fog layers, particles and sounds in as it turns to morning fog, rain, snow or a sandstorm, or as
+	/// pollution rises; the biomes' ambient particles and a light shining at night go with it, over a constant haze. The
+	/// main camera's fog draws the layers laid over each other. Pollution is read around the player.
 	/// </summary>
 
-	static void Sky (GameObject world, GameObject hud)
+	static void Sky (GameObject world, GameObject hud, Camera cam)
 	{
 		PlanetaryCycle cycle = Add<PlanetaryCycle>(world, "Planet");
 		cycle.playerPosition = Child(cycle.gameObject, "Player Position").transform;
 		cycle.playerRotation = Child(cycle.playerPosition.gameObject, "Player Rotation").transform;
 		cycle.localSun = Child(world, "Local Sun").transform;
+
+		// The sun's disc, in the sky along the sun light, within the camera's view distance
+		GameObject sun = Child(cycle.localSun.gameObject, "Sun");
+		sun.transform.localPosition = new Vector3(0f, 0f, -900f);
+		sun.transform.localScale = new Vector3(40f, 40f, 40f);
+		sun.AddComponent<MeshFilter>().sharedMesh = Triangle();
+		sun.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Sun"));
+		sun.AddComponent<Sun>();
 
 		// The planet's radius is the world's width, its centre under the player
 		Atmosphere atm = Add<Atmosphere>(world, "Atmosphere");
@@ -740,10 +834,126 @@ static public class SceneSetup
 		cycle.atmosphere = atm;
 		Add<SetGroundColor>(world, "Ground Color").atmosphere = atm;
 
-		Add<Weather>(world, "Weather").atmosphere = atm;
+		Weather weather = Add<Weather>(world, "Weather");
+		weather.atmosphere = atm;
+		GameObject w = weather.gameObject;
+		w.AddComponent<FollowOrigin>();
+		w.AddComponent<WeatherOrigin>();
 
+		VolumetricFogAndMist.SimpleFogLayer haze = Add<VolumetricFogAndMist.SimpleFogLayer>(w, "Haze");
+		haze.layer = Fog(new Color(0.7f, 0.75f, 0.8f, 0.1f), 0f, -100);
+
+		WeatherEffect fog = Effect(w, "Morning Fog", Weather.Type.Fog, TerrainBiome.PrecipitationType.Automatic, 10);
+		fog.fog = Fog(new Color(0.8f, 0.82f, 0.85f, 0.6f), 0.2f, 10);
+		fog.time = Weather.TOD.Morning;
+
+		WeatherEffect rain = Falling(w, "Rain", TerrainBiome.PrecipitationType.Rain, new Color(0.45f, 0.48f, 0.5f, 0.5f), 0.3f, 20, 2000f);
+		rain.audioSource = Loop(rain.gameObject, "Rain");
+		Falling(w, "Snow", TerrainBiome.PrecipitationType.Snow, new Color(0.85f, 0.88f, 0.9f, 0.5f), 0.3f, 20, 800f);
+		WeatherEffect sand = Falling(w, "Sandstorm", TerrainBiome.PrecipitationType.Sand, new Color(0.76f, 0.6f, 0.4f, 0.8f), 0.6f, 30, 1500f);
+		sand.audioSource = Loop(sand.gameObject, "Sandstorm");
+
+		// Smog thickens between a fifth and three fifths of the most pollution a place can have
+		WeatherEffect smog = Effect(w, "Smog", Weather.Type.Unspecified, TerrainBiome.PrecipitationType.Automatic, 0);
+		smog.fog = Fog(new Color(0.5f, 0.45f, 0.35f, 0.6f), 0.4f, 5);
+		smog.pollutionRange = new Vector2(0.2f, 0.6f);
+		smog.system = Emitter(smog.gameObject, 300f, new Color(0.4f, 0.35f, 0.3f, 0.6f));
+
+		// The biomes' ambient particles: pollen where trees grow, dust elsewhere
+		WeatherParticles pollen = Particles(Child(w, "Pollen"), 50f, new Color(1f, 1f, 0.8f, 0.5f));
+		WeatherParticles dust = Particles(Child(w, "Dust"), 50f, new Color(0.8f, 0.7f, 0.5f, 0.5f));
+		foreach (TerrainBiome b in world.GetComponentsInChildren<TerrainBiome>(true))
+			b.ambientParticles = (b.trees != null && b.trees.Length != 0) ? pollen : dust;
+
+		// A light over the ground around the player, shining at night
+		Light night = Add<Light>(w, "Night Light");
+		night.transform.localPosition = new Vector3(0f, 20f, 0f);
+		night.intensity = 0.5f;
+		night.range = 80f;
+		night.color = new Color(0.6f, 0.7f, 1f);
+		night.gameObject.AddComponent<NightLight>();
+
+		// The camera's fog draws the layers; its colour and density tint the atmosphere
+		GameObject cg = cam.gameObject;
+		VolumetricFogAndMist.VolumetricFog vf = cg.AddComponent<VolumetricFogAndMist.VolumetricFog>();
+		vf.color = new Color(0.7f, 0.75f, 0.8f);
+		vf.height = 60f;
+		cg.AddComponent<VolumetricFogAndMist.VolumetricFogPosT>();
+		cg.AddComponent<VolumetricFogAndMist.DrararixFog>().atmosphere = atm;
+		cg.AddComponent<VolumetricFogAndMist.FogUpdater>();
+
+		Add<Pollution>(world, "Pollution").pollutionColor = new Color(0.55f, 0.5f, 0.3f);
 		Label(hud, "Time of Day", "").gameObject.AddComponent<UITimeOfDay>();
 		Label(hud, "Temperature", "").gameObject.AddComponent<UITemperature>();
+	}
+
+	/// <summary>
+	/// A weather effect, shown in the given weather (and, for precipitation, on biomes where it takes that form).
+	/// </summary>
+
+	static WeatherEffect Effect (GameObject weather, string name, Weather.Type type, TerrainBiome.PrecipitationType form, int priority)
+	{
+		WeatherEffect eff = Add<WeatherEffect>(weather, name);
+		eff.weather = type;
+		eff.precipitationType = form;
+		eff.priority = priority;
+		return eff;
+	}
+
+	/// <summary>
+	/// Precipitation, shown in rain and storms on biomes where it takes the given form: its fog, and its particles
+	/// falling in the fog's colour.
+	/// </summary>
+
+	static WeatherEffect Falling (GameObject weather, string name, TerrainBiome.PrecipitationType form, Color color, float density, int priority, float rate)
+	{
+		WeatherEffect eff = Effect(weather, name, Weather.Type.Rain, form, priority);
+		eff.fog = Fog(color, density, priority);
+		eff.particles = Particles(eff.gameObject, rate, color);
+		return eff;
+	}
+
+	/// <summary>
+	/// A layer of fog from the ground up to 60 units: its colour (alpha: its opacity) and the air's density in it.
+	/// </summary>
+
+	static VolumetricFogAndMist.FogLayer Fog (Color color, float density, int priority)
+	{
+		VolumetricFogAndMist.FogLayer layer = new VolumetricFogAndMist.FogLayer();
+		layer.height = new Vector2(0f, 60f);
+		layer.color = color;
+		layer.density = density;
+		layer.priority = priority;
+		return layer;
+	}
+
+	/// <summary>
+	/// A particle system emitting at the given rate; it doesn't play until shown.
+	/// </summary>
+
+	static ParticleSystem Emitter (GameObject go, float rate, Color color)
+	{
+		ParticleSystem ps = go.AddComponent<ParticleSystem>();
+		ParticleSystem.EmissionModule em = ps.emission;
+		em.rateOverTime = rate;
+		ParticleSystem.MainModule main = ps.main;
+		main.startColor = color;
+		ps.Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);
+		return ps;
+	}
+
+	static WeatherParticles Particles (GameObject go, float rate, Color color) { return Emitter(go, rate, color).gameObject.AddComponent<WeatherParticles>(); }
+
+	/// <summary>
+	/// A looping placeholder sound on the object.
+	/// </summary>
+
+	static AudioSource Loop (GameObject go, string name)
+	{
+		AudioSource src = go.AddComponent<AudioSource>();
+		src.clip = AudioClip.Create(name, 4410, 1, 44100, false);
+		src.loop = true;
+		return src;
 	}
 
 	/// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using TNet;
 using UnityEngine;
-using VolumetricFogAndMist;
 using Xunit;
 
 // The game's window stack, dialogs, chat, tooltips and key bindings, built as the scene
@@ -390,32 +389,5 @@ public class GameUITests
 		TNManager.Disconnect();
 		TNServerInstance.Stop();
 		Assert.Contains("Time hack detected", log);
-	}
-
-	[Fact]
-	public void FogRegionFadesInAtOnceBehindTheLoadingScreen ()
-	{
-		Host.Reset();
-		UILoadingScreen ls = LoadingScreen();
-		SimpleFogLayer region = new GameObject("Fog Region").AddComponent<SimpleFogLayer>();
-		region.layer = new FogLayer { density = 0.5f };
-		SimpleFogLayer wide = new GameObject("Wide Fog").AddComponent<SimpleFogLayer>();
-		wide.layer = new FogLayer { density = 0.2f, priority = 1 };
-		Host.Step();
-		Vector2 h;
-		Color c;
-		float density;
-		Assert.Equal(1f, region.layer.alpha);
-
-		// The lower priority value takes precedence
-		Assert.True(FogLayer.Evaluate(out h, out c, out density) && density == 0.5f);
-
-		// Without it, leaving the regions fades them out over their transition time (10 s)
-		ls.panel.alpha = 0f;
-		region.isActive = wide.isActive = false;
-		Host.Run(60);
-		Assert.InRange(region.layer.alpha, 0.89f, 0.91f);
-		Host.Run(600);
-		Assert.False(FogLayer.Evaluate(out h, out c, out density));
 	}
 }

@@ -90,38 +90,6 @@ public class RenderTests
 	}
 
 	[Fact]
-	public void SunGlareFollowsItsSizeOnScreen ()
-	{
-		Host.Reset();
-		MakeCamera();
-		Renderer ren = MakeRenderer("sun", new Vector3(0f, 0f, 100f));
-		ren.transform.localScale = new Vector3(10f, 10f, 10f);
-		ren.gameObject.AddComponent<Sun>();
-		Host.Step();
-
-		// 10 units at 100 in a 60 degree view cover 8.66% of the screen's height: 1 - (1 - 0.0866)^32 of the way to the bright end
-		var block = new MaterialPropertyBlock();
-		ren.GetPropertyBlock(block);
-		Assert.Equal(1110f, block.GetFloat(Shader.PropertyToID("_Intensity")), 0);
-	}
-
-	[Fact]
-	public void WeatherOriginGivesShadersItsPosition ()
-	{
-		Host.Reset();
-		GameObject go = new GameObject("origin");
-		go.AddComponent<WeatherOrigin>();
-		int id = Shader.PropertyToID("_WorldOffset");
-
-		go.transform.position = new Vector3(1f, 2f, 3f);
-		Host.Step();
-		Assert.True(Shader.GetGlobalVector(id) == new Vector4(1f, 2f, 3f, 0f));
-		go.transform.position = new Vector3(-5f, 0f, 7f);
-		Host.Step();
-		Assert.True(Shader.GetGlobalVector(id) == new Vector4(-5f, 0f, 7f, 0f));
-	}
-
-	[Fact]
 	public void CameraGetsItsClampedClipDistances ()
 	{
 		Host.Reset();

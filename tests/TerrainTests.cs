@@ -60,40 +60,67 @@ public class TerrainTests
 	}
 
 	[Fact]
-	public void BiomesBlendAsTheirMixSays ()
+	public void TheWorldsBiomesBlendByTheClimateAndMixTheirSourcesAsTheirKindsSay ()
 	{
-		var root = NewWorld();
-		var max = Add<MaxBiome>(root, "Max");
-		max.first = Add<SimplexBiome>(max.transform, "A");
-		max.second = Add<SimplexBiome>(max.transform, "B");
-		max.second.seedOffset = 5;
-		max.altitude = 1f;
-		var mix = Add<MixBiomes>(root, "Mix");
-		mix.first = max.first;
-		mix.second = max.second;
-		mix.method = MixBiomes.Method.Add;
-		mix.secondScale = 0.5f;
-		mix.altitude = -1f;
-		WorldGenerator gen = MakeWorld(1234, root, false);
+		QuestTests.World("BiomeTests");
+		WorldGenerator gen = WorldGenerator.instance;
+		MaxBiome tundra = null;
+		MixBiomes mountains = null;
+		VoronoiRiverBiome desert = null;
+
+		foreach (TerrainBiome b in gen.biomes)
+		{
+			if (b is MaxBiome) tundra = (MaxBiome)b;
+			else if (b is MixBiomes) mountains = (MixBiomes)b;
+			else if (b is VoronoiRiverBiome) desert = (VoronoiRiverBiome)b;
+		}
+
 		int differ = 0;
 
 		for (int i = 0; i < 30; ++i)
 		{
 			double x = i * 1597.0 - 20000.0, z = i * 733.0 - 10000.0;
-			float a = max.first.GetHeight(x, z), b = max.second.GetHeight(x, z);
-			if (a != b) ++differ;
-			Assert.Equal(Mathf.Max(a, b), max.GetHeight(x, z));
-			Assert.Equal(a + b * 0.5f, mix.GetHeight(x, z), 5);
 
-			// Both blend everywhere, the one made for the place's altitude the most
+			// The tundra takes the higher of its sources, the mountains add their ridges where their hills are high
+			float a = tundra.first.GetHeight(x, z), b = tundra.second.GetHeight(x, z);
+			if (a != b) ++differ;
+			Assert.Equal(Mathf.Max(a, b), tundra.GetHeight(x, z));
+			float hills = mountains.first.GetHeight(x, z), ridges = mountains.second.GetHeight(x, z);
+			float high = Mathf.Clamp01((hills - mountains.highlands.x) / (mountains.highlands.y - mountains.highlands.x));
+			Assert.Equal(hills * mountains.firstScale + ridges * mountains.secondScale * high, mountains.GetHeight(x, z), 5);
+
+			// The four nearest the place's climate blend there, the nearest the most
 			float h, shore, altitude, temperature, precipitation;
 			BiomeContributions bc;
 			gen.SampleWorldHeight(x, z, out h, out shore, out altitude, out temperature, out precipitation, out bc);
-			Assert.Equal(2, bc.Count);
-			Assert.Equal(1f, bc[0].contribution + bc[1].contribution, 4);
-			Assert.Same((altitude > 0.5f) ? (TerrainBiome)max : mix, bc.GetMostSignificant().biome);
+			Vector3 climate = new Vector3(altitude, temperature, precipitation) * 2f - Vector3.one;
+			TerrainBiome nearest = null;
+
+			foreach (TerrainBiome tb in gen.biomes)
+				if (nearest == null || (new Vector3(tb.altitude, tb.temperature, tb.moisture) - climate).sqrMagnitude <
+					(new Vector3(nearest.altitude, nearest.temperature, nearest.moisture) - climate).sqrMagnitude) nearest = tb;
+
+			Assert.Equal(4, bc.Count);
+			Assert.Equal(1f, bc[0].contribution + bc[1].contribution + bc[2].contribution + bc[3].contribution, 4);
+			Assert.Same(nearest, bc.GetMostSignificant().biome);
 		}
+
 		Assert.True(differ > 20);
+
+		// Dry riverbeds wind through the desert: its ground sinks to them in narrow channels, under a tenth of it
+		int beds = 0;
+		float highest = -1f;
+
+		for (int i = 0; i < 10000; ++i)
+		{
+			float f = desert.GetHeight((i % 100) * 20.0, (i / 100) * 20.0);
+			if (f <= 0f) ++beds;
+			highest = Mathf.Max(highest, f);
+		}
+		Assert.InRange(beds, 1, 1000);
+		Assert.True(highest > 0.5f);
+		TNManager.Disconnect();
+		TNServerInstance.Stop();
 	}
 
 	[Fact]

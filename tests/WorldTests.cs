@@ -122,13 +122,10 @@ public class WorldTests
 	}
 
 	/// <summary>
-	/// Once the world map is shown, the new player picks the first land east of its centre (where the shore factor
-	/// reaches 'inland': 0 at the coast, 1 inland) and confirms it; the game's
-	/// scene loads, its terrain is built around the player, who gets a vehicle, and a second of it runs. Gives the
-	/// start, in meters east of the centre.
+	/// The world map, once it is shown with the world's map made.
 	/// </summary>
 
-	static internal int PlayOnLand (float inland)
+	static internal IntroWorldMap ShownMap ()
 	{
 		IntroWorldMap map = null;
 
@@ -138,7 +135,19 @@ public class WorldTests
 			Host.Step();
 			map = Object.FindObjectOfType<IntroWorldMap>();
 		}
+		return map;
+	}
 
+	/// <summary>
+	/// Once the world map is shown, the new player picks the first land east of its centre (where the shore factor
+	/// reaches 'inland': 0 at the coast, 1 inland) and confirms it; the game's
+	/// scene loads, its terrain is built around the player, who gets a vehicle, and a second of it runs. Gives the
+	/// start, in meters east of the centre.
+	/// </summary>
+
+	static internal int PlayOnLand (float inland)
+	{
+		IntroWorldMap map = ShownMap();
 		float h, shore, altitude, temperature, precipitation;
 		BiomeContributions bc;
 		int meters = 0;
@@ -148,15 +157,25 @@ public class WorldTests
 			WorldGenerator.instance.SampleWorldHeight(Game.MetersToUnits((float)meters), 0.0, out h, out shore, out altitude, out temperature, out precipitation, out bc);
 			if (shore >= inland) break;
 		}
-		map.inputX.value = meters.ToString();
-		map.inputY.value = "0";
+		Play(map, meters, 0);
+		return meters;
+	}
+
+	/// <summary>
+	/// The new player types the start on the world map (in meters east and north of its centre) and confirms it; the
+	/// game's scene loads, its terrain is built around the player, who gets a vehicle, and a second of it runs.
+	/// </summary>
+
+	static internal void Play (IntroWorldMap map, int east, int north)
+	{
+		map.inputX.value = east.ToString();
+		map.inputY.value = north.ToString();
 		UICamera.Click(map.playButton.gameObject);
 		Host.Run(30);
 		UICamera.Click(Object.FindObjectOfType<UIInfoWindow>().acceptButton);
 
 		for (int i = 0; i < 10000 && !(MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null); ++i) { Thread.Sleep(1); Host.Step(); }
 		Host.Run(70);
-		return meters;
 	}
 
 	[Fact]
@@ -183,6 +202,39 @@ public class WorldTests
 
 		WorldGenerator.instance.SampleWorldHeight(start, 0.0, out h, out shore, out altitude, out temperature, out precipitation, out bc);
 		Assert.Equal(h, MeshTerrain.SampleHeight(start, 0.0), 1);
+		TNManager.Disconnect();
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void TheGlobeShowsTheMapOnTheSideItsClicksPickAndItsCloudsClearCloseUp ()
+	{
+		QuestTests.Host("GlobeTests", false, null);
+		IntroWorldMap map = ShownMap();
+		Host.Run(60);
+		Transform globe = map.transform;
+		Renderer clouds = globe.Find("Clouds").GetComponent<Renderer>();
+		Assert.True(clouds.enabled);
+
+		// The sphere's patches: the map is drawn on side 4, where a click picks a start, the sea elsewhere
+		int mapPatches = 0;
+
+		foreach (MeshRenderer r in globe.GetComponentsInChildren<MeshRenderer>())
+		{
+			if (r.GetComponent<MeshFilter>() == null) continue;
+			bool onMap = (r.sharedMaterial == map.ren.sharedMaterial);
+			Assert.Equal(onMap, QuadSphere.GetSide((Vector3D)(r.bounds.center - globe.position)) == 4);
+			if (onMap) ++mapPatches;
+		}
+		Assert.True(mapPatches > 0 && map.ren.sharedMaterial.mainTexture != null);
+
+		// Scrolled in to within a radius of its surface, the clouds clear and the map's side is made finer
+		for (int i = 0; i < 10; ++i) { Host.Scroll(new Vector2(0f, 1f)); Host.Run(10); }
+		Host.Run(120);
+		int finer = 0;
+		foreach (MeshRenderer r in globe.GetComponentsInChildren<MeshRenderer>()) if (r.sharedMaterial == map.ren.sharedMaterial && r.GetComponent<MeshFilter>() != null) ++finer;
+		Assert.False(clouds.enabled);
+		Assert.True(finer > mapPatches);
 		TNManager.Disconnect();
 		TNServerInstance.Stop();
 	}

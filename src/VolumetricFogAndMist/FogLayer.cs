@@ -20,7 +20,7 @@ namespace VolumetricFogAndMist
 		[Tooltip("Atmospheric fog density. Morning fog doesn't need this, but a sandstorm certainly does")]
 		public float density;
 
-		[Tooltip("The lower the value, the higher the priority")]
+		[Tooltip("Layers with higher values are laid over those with lower ones")]
 		public int priority;
 
 		[Range(0f, 1f)]
@@ -41,13 +41,14 @@ namespace VolumetricFogAndMist
 		public static bool Remove (FogLayer layer) { return mLayers.Remove(layer); }
 
 		/// <summary>
-		/// Ascending: a lower priority value sorts earlier and takes precedence.
+		/// Ascending: a lower priority value sorts earlier and is laid first, under the others.
 		/// </summary>
 		static int OnSort (FogLayer left, FogLayer right) { return left.priority.CompareTo(right.priority); }
 
 		/// <summary>
-		/// Blend the layers from the highest priority value to the lowest: each layer is laid over the result so far by its
-		/// alpha, so the lowest value, laid last, takes precedence. False when no layer contributes (every alpha is zero).
+		/// Blend the layers from the lowest priority value to the highest: each layer is laid over the result so far by its
+		/// alpha, so the fog's own settings (FogUpdater's layer, at -1000) lie under all the others. False when no layer
+		/// shows any fog (none has both alpha and colour alpha).
 		/// </summary>
 
 		public static bool Evaluate (out Vector2 height, out Color color, out float density)
@@ -57,10 +58,10 @@ namespace VolumetricFogAndMist
 			density = 0f;
 			bool any = false;
 
-			for (int i = mLayers.size; i > 0; )
+			for (int i = 0; i < mLayers.size; ++i)
 			{
-				FogLayer layer = mLayers.buffer[--i];
-				any |= layer.alpha > 0f;
+				FogLayer layer = mLayers.buffer[i];
+				any |= layer.alpha > 0f && layer.color.a > 0f;
 				height = Vector2.Lerp(height, layer.height, layer.alpha);
 				color = Color.Lerp(color, layer.color, layer.alpha);
 				density = Mathf.Lerp(density, layer.density, layer.alpha);
