@@ -9,7 +9,7 @@ public class FollowOrigin : MonoBehaviour
 	public bool ignoreY = true;
 	Transform mTrans;
 
-	void Start () { mTrans = transform; }
+	void Awake () { mTrans = transform; }
 	void OnEnable () { FloatingOrigin.onPostReposition += OnReposition; }
 	void OnDisable () { FloatingOrigin.onPostReposition -= OnReposition; }
 	/// <summary>
