@@ -813,7 +813,9 @@ static public class SceneSetup
 		cycle.playerRotation = Child(cycle.playerPosition.gameObject, "Player Rotation").transform;
 		cycle.localSun = Child(world, "Local Sun").transform;
 
-		// The sun's disc, in the sky along the sun light, within the camera's view distance
+		// The sun's disc, in the sky along the sun light, within the camera's view distance as the local sun follows the
+		// player
+		cycle.localSun.gameObject.AddComponent<FollowOrigin>().ignoreY = false;
 		GameObject sun = Child(cycle.localSun.gameObject, "Sun");
 		sun.transform.localPosition = new Vector3(0f, 0f, -900f);
 		sun.transform.localScale = new Vector3(40f, 40f, 40f);

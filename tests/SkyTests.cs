@@ -1,4 +1,3 @@
-using System.Threading;
 using TNet;
 using UnityEngine;
 using VolumetricFogAndMist;
@@ -48,7 +47,7 @@ public class SkyTests
 		for (int i = 0; i < 4000; ++i)
 		{
 			x = (i % 80 - 40) * size.x * 0.01;
-			z = (i / 100 - 25) * size.y * 0.01;
+			z = (i / 80 - 25) * size.y * 0.01;
 			WorldGenerator.instance.SampleWorldHeight(x, z, out h, out shore, out altitude, out temperature, out precipitation, out bc);
 			if (shore >= 0.5f && suits(WorldGenerator.configuration.GetWeather(x, z, Game.time))) break;
 		}

@@ -198,9 +198,10 @@ public class WindowTests
 		Assert.Equal((float)d.z, blip.blip.transform.localPosition.y, 1);
 		Assert.Equal(radar.hostileColor, blip.blip.color);
 
-		// Selected on the map, the target gets its marker on the HUD, shown while it is in the player's view
+		// Selected on the map, the target gets its marker on the HUD at the radar's next look (within half a second),
+		// shown while it is in the player's view
 		UIRadar.selectedTarget = raider.transform;
-		Host.Run(30);
+		Host.Run(40);
 		raider.transform.position = view.position + view.forward * 25f;
 		Host.Step();
 		UITargetMarker marker = Object.FindObjectOfType<UITargetMarker>();
