@@ -166,7 +166,7 @@ public class WorldTests
 	/// globe puts it there), and is played.
 	/// </summary>
 
-	static void Play (IntroWorldMap map, int x, int z)
+	static internal void Play (IntroWorldMap map, int x, int z)
 	{
 		map.inputX.value = x.ToString();
 		map.inputY.value = z.ToString();
@@ -261,6 +261,39 @@ public class WorldTests
 		double mined = me.GetAvailableResource(node.name);
 		Assert.True(mined > 0.0);
 		Assert.Equal(value - mined, node.value, 3);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void TheGlobeShowsTheMapOnTheSideItsClicksPickAndItsCloudsClearCloseUp ()
+	{
+		QuestTests.Host("GlobeTests", false, null);
+		IntroWorldMap map = Map();
+		Host.Run(60);
+		Transform globe = map.transform;
+		Renderer clouds = globe.Find("Clouds").GetComponent<Renderer>();
+		Assert.True(clouds.enabled);
+
+		// The sphere's patches: the map is drawn on side 4, where a click picks a start, the sea elsewhere
+		int mapPatches = 0;
+
+		foreach (MeshRenderer r in globe.GetComponentsInChildren<MeshRenderer>())
+		{
+			if (r.GetComponent<MeshFilter>() == null) continue;
+			bool onMap = (r.sharedMaterial == map.ren.sharedMaterial);
+			Assert.Equal(onMap, QuadSphere.GetSide((Vector3D)(r.bounds.center - globe.position)) == 4);
+			if (onMap) ++mapPatches;
+		}
+		Assert.True(mapPatches > 0 && map.ren.sharedMaterial.mainTexture != null);
+
+		// Scrolled in to within a radius of its surface, the clouds clear and the map's side is made finer
+		for (int i = 0; i < 10; ++i) { Host.Scroll(new Vector2(0f, 1f)); Host.Run(10); }
+		Host.Run(120);
+		int finer = 0;
+		foreach (MeshRenderer r in globe.GetComponentsInChildren<MeshRenderer>()) if (r.sharedMaterial == map.ren.sharedMaterial && r.GetComponent<MeshFilter>() != null) ++finer;
+		Assert.False(clouds.enabled);
+		Assert.True(finer > mapPatches);
+		TNManager.Disconnect();
 		TNServerInstance.Stop();
 	}
 }
