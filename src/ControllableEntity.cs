@@ -1101,7 +1101,7 @@ public class ControllableEntity : FactionEntity
 
 	/// <summary>
 	/// The entity was destroyed: it explodes, the local player's quests learn of the kill, and its owner replaces it with its
-	/// wreck, which keeps its cargo.
+	/// wreck, which keeps its cargo (a player's vehicle leaves its grave instead, which holds its wreck: VehicleGrave).
 	/// </summary>
 
 	protected override void OnDestroyed (ulong srcID)
@@ -1125,7 +1125,7 @@ public class ControllableEntity : FactionEntity
 
 		string wreck = wreckReplacement;
 
-		if (string.IsNullOrEmpty(wreck))
+		if (string.IsNullOrEmpty(wreck) || (this is Vehicle && mainAccount != 0))
 		{
 			DestroySelf();
 			return;

@@ -3,8 +3,9 @@ using TNet;
 
 /// <summary>
 /// Gives the local player a vehicle whenever they have none: the one of theirs that waits empty in the world, the one
-/// their grave holds, or else a new starter vehicle, at the respawn point closest to where they are. It waits, as
-/// IntroTutorial does before it builds its vehicle, until the ground there has been made and stays as it is.
+/// their grave holds, or else a new starter vehicle, at the respawn point closest to where they are (a grave that holds
+/// the vehicle's wreck brings the wreck back there, and a new starter vehicle beside it). It waits, as IntroTutorial
+/// does before it builds its vehicle, until the ground there has been made and stays as it is.
 /// </summary>
 
 public class PlayerVehicleSpawner : MonoBehaviour
@@ -52,7 +53,7 @@ public class PlayerVehicleSpawner : MonoBehaviour
 		{
 			ControllableEntity ent = list.buffer[i];
 
-			if (ent.mainAccount == account && ent.players.size == 0 && ent.isActive)
+			if (ent is Vehicle && ent.mainAccount == account && ent.players.size == 0 && ent.isActive)
 			{
 				ent.TakeControl();
 				return;

@@ -74,47 +74,33 @@ public class EntityTests
 	[Fact]
 	public void DamageTakesTheShieldsFirstThenTheHullAndLeavesTheWreck ()
 	{
-		Host(NetTests.WorldFolder("damage"), delegate (string path)
-		{
-			GameObject go = Prefab(path);
-			if (path != "Rover") return go;
+		// The shipped starter vehicle of a raiding faction, with the shipped shield, which is always on (out of combat an AI's
+		// turrets rest)
+		VehicleTests.World("damage");
+		GameFaction raiders = Faction("Raiders", true);
+		ControllableEntity.Create("Vehicle A1", new Vector3D(0.0, 0.5, 0.0), Quaternion.identity, delegate (DataNode data) { data.SetChild("faction", raiders.uid); });
+		UnityEngine.Host.Run(30);
+		ControllableEntity ent = Find("Vehicle A1");
+		ent.GetAttachmentPoint("ap1").item = new InventoryItem("Part Shield A0");
+		UnityEngine.Host.Run(2);
+		QuestDefeat bounty = new QuestDefeat { name = "Bounty", target = "Vehicle A1" };
+		bounty.Sync();
+		double hull = ent.currentHP, shield = ent.GetShieldHP(true).y;
+		Assert.True(shield > 0.0);
 
-			// The shipped shield, which is always on (out of combat an AI's turrets rest), and a generator powering it
-			foreach (string part in new[] { "Part Shield A0", "Part Generator A0" })
-			{
-				GameObject ap = new GameObject(part);
-				ap.transform.parent = go.transform;
-				ap.AddComponent<VehicleAttachmentPoint>().defaultAttachment1 = part;
-			}
-			go.GetComponent<ControllableEntity>().wreckReplacement = "Rover Wreck";
-			return go;
-		});
+		ent.ApplyDamage(shield, DamageResistance.DamageType.Kinetic);
+		Assert.Equal(hull, ent.currentHP);
+		Assert.Equal(0.0, ent.GetShieldHP(true).y, 3);
 
-		try
-		{
-			GameFaction raiders = Faction("Raiders", true);
-			ControllableEntity.Create("Rover", Vector3D.zero, Quaternion.identity, delegate (DataNode data) { data.SetChild("faction", raiders.uid); });
-			UnityEngine.Host.Run(2);
-			ControllableEntity ent = Find("Rover");
-			QuestDefeat bounty = new QuestDefeat { name = "Bounty", target = "Rover" };
-			bounty.Sync();
-			double hull = ent.currentHP, shield = ent.GetShieldHP(true).y;
-			Assert.True(shield > 0.0);
-
-			ent.ApplyDamage(shield, DamageResistance.DamageType.Kinetic);
-			Assert.Equal(hull, ent.currentHP);
-			Assert.Equal(0.0, ent.GetShieldHP(true).y, 3);
-
-			ent.ApplyDamage(hull * 0.5, DamageResistance.DamageType.Kinetic);
-			Assert.Equal(0.5f, ent.condition, 3);
-			ent.ApplyDamage(hull, DamageResistance.DamageType.Kinetic);
-			Assert.True(ent.isDestroyed);
-			Assert.False(bounty.isValid);
-			UnityEngine.Host.Run(3);
-			Assert.Null(Find("Rover"));
-			Assert.NotNull(Find("Rover Wreck"));
-		}
-		finally { Stop(); }
+		ent.ApplyDamage(hull * 0.5, DamageResistance.DamageType.Kinetic);
+		Assert.Equal(0.5f, ent.condition, 3);
+		ent.ApplyDamage(hull, DamageResistance.DamageType.Kinetic);
+		Assert.True(ent.isDestroyed);
+		Assert.False(bounty.isValid);
+		UnityEngine.Host.Run(3);
+		Assert.Null(Find("Vehicle A1"));
+		Assert.NotNull(Find("Vehicle A1 Wreck"));
+		TNServerInstance.Stop();
 	}
 
 	[Fact]

@@ -135,6 +135,18 @@ public class HUDTests
 		Assert.Equal(0.5f, hud.foreground.fillAmount, 2);
 		Assert.Equal(0.5f, hud.background.fillAmount, 2);
 		Assert.Equal(Mathf.Clamp01(me.powerPercent), hud.powerSlider.value, 3);
+
+		// Armed, its external primary point shows on it, where a click switches the cannon off and, a second later, back on
+		VehicleAttachmentPoint ap0 = me.GetAttachmentPoint("ap0");
+		ap0.item = new InventoryItem("Part Turret A0");
+		Host.Run(2);
+		VehicleHUDAP spot = hud.GetComponentInChildren<VehicleHUDAP>();
+		Assert.True(spot.gameObject.activeInHierarchy);
+		UICamera.Click(spot.gameObject);
+		Assert.Null(ap0.functionalPart.player);
+		Host.Run(61);
+		UICamera.Click(spot.gameObject);
+		Assert.Same(TNManager.player, ap0.functionalPart.player);
 		TNServerInstance.Stop();
 	}
 

@@ -183,29 +183,67 @@ public class QuestTests
 		TNServerInstance.Stop();
 	}
 
+	// A spot on the ground the distance from the entity, above the sea, from where the ground hides no part of it
+	static Vector3D Beside (ControllableEntity ent, double distance)
+	{
+		Vector3 target = ent.trans.position + Vector3.up;
+		Vector3D pos = ent.truePosition;
+
+		for (int i = 0; i < 64; ++i)
+		{
+			pos = ent.truePosition + new Vector3D(System.Math.Sin(i * 0.4), 0.0, System.Math.Cos(i * 0.4)) * distance;
+			pos.y = Drararix.MeshTerrain.SampleHeight(pos.x, pos.z) + 0.5;
+			Vector3 from = (Vector3)(pos - FloatingOrigin.positionOffset) + Vector3.up * 2f;
+			if (pos.y > 1.0 && !Physics.Raycast(from, target - from, Vector3.Distance(from, target), LayerMask.GetMask("Terrain"))) break;
+		}
+		return pos;
+	}
+
 	[Fact]
-	public void ARaidsRaiderIsHostileAndGoesForThePlayer ()
+	public void OnceArmedTheRaidThatComesShootsThePlayerAndItsDestroyedRaiderLeavesItsWreck ()
 	{
 		// The world holds its NPC factions from when it was first set up: the hostile one first, then the neutral one
+		WorldGenerator.configuration.seed = 1234;
 		ControllableEntity me = World("QuestTests");
 		GameFaction hostile = GameFaction.Find("Hostile");
 		Assert.Same(hostile, GameFaction.Get(1));
 		Assert.Same(GameFaction.Find("Neutral"), GameFaction.neutral);
 
-		// The configuration's raid brings a raider of the hostile faction, which reads the player as hostile
-		int count = ControllableEntity.list.size;
-		Assert.True(EncounterManager.SpawnEncounter("Raid"));
-		for (int i = 0; i < 10 && ControllableEntity.list.size == count; ++i) UnityEngine.Host.Step();
-		Vehicle raider = ControllableEntity.list.buffer[count] as Vehicle;
-		Assert.NotNull(raider.GetComponent<EncounterAssailant>());
+		// Armed with the light cannon, the player's encounters fall due (the first, the air drop, was had): a raid
+		// comes, the configuration's, whose raider is of the hostile faction and reads the player as hostile
+		me.GetAttachmentPoint("ap0").item = new InventoryItem("Part Turret A0");
+		TNManager.SetPlayerData("igr", true);
+		Vehicle raider = null;
+
+		for (int i = 0; i < 6000 && raider == null; ++i)
+		{
+			if (i % 600 == 0) TNManager.SetPlayerData("enc", 0L);
+			UnityEngine.Host.Step();
+			for (int e = 0; e < ControllableEntity.list.size; ++e)
+				if (ControllableEntity.list.buffer[e].GetComponent<EncounterAssailant>() != null) raider = ControllableEntity.list.buffer[e] as Vehicle;
+		}
+		Assert.NotNull(raider);
 		Assert.Same(hostile, raider.faction);
 		Assert.Equal(GameFaction.Reaction.Hostile, raider.GetReaction(me));
 
-		// Once it reaches the player it takes them for its enemy and is in combat
-		raider.truePosition = me.truePosition + new Vector3D(10.0, 1.0, 0.0);
-		Track(() => raider.ThreatListContains(me));
+		// Once it has reached the player, facing them, it shoots them with the turret its template gives it
+		Vector3D spot = Beside(me, 20.0);
+		raider.truePosition = spot;
+		raider.trans.rotation = Quaternion.LookRotation((Vector3)(me.truePosition - spot));
+		double hp = me.currentHP;
+		for (int i = 0; i < 3000 && me.currentHP == hp; ++i) { Thread.Sleep(1); UnityEngine.Host.Step(); }
 		Assert.True(raider.ThreatListContains(me));
-		Assert.True(raider.isInCombat);
+		Assert.True(me.currentHP < hp);
+
+		// Destroyed, it leaves its wreck where it was, which holds the part it carried and repairs into its vehicle
+		int wrecks = WreckObject.list.size;
+		raider.ApplyDamage(raider.currentHP * 10.0 + raider.GetShieldHP(true).y, DamageResistance.DamageType.Kinetic, me);
+		for (int i = 0; i < 600 && WreckObject.list.size == wrecks; ++i) UnityEngine.Host.Step();
+		WreckObject wreck = WreckObject.list.buffer[wrecks];
+		Assert.Equal("Vehicle A1", wreck.vehicleName);
+		Assert.True(wreck.inventory.Contains("Part Turret A0"));
+		Assert.True(wreck.GetFlatDistanceTo(spot) < 5.0);
+		Assert.True(raider == null);
 		TNServerInstance.Stop();
 	}
 

@@ -177,12 +177,13 @@ public class VehicleTests
 		Assert.Null(ControllableEntity.mine);
 		Assert.NotNull(Object.FindObjectOfType<VehicleGrave>());
 
-		// Retrieving the grave brings the vehicle back
+		// Retrieving the grave brings back the vehicle's wreck, which repairs into it, and the player a new starter vehicle
 		spawner.enabled = true;
-		Run(3f);
-		Assert.NotNull(ControllableEntity.mine);
+		Run(5f);
+		Assert.Equal("Vehicle A1", ControllableEntity.mine.prefab);
 		Assert.NotSame(first, ControllableEntity.mine);
 		Assert.Null(Object.FindObjectOfType<VehicleGrave>());
+		Assert.Equal("Vehicle A1", Object.FindObjectOfType<WreckObject>().vehicleName);
 		TNServerInstance.Stop();
 	}
 
