@@ -7,7 +7,7 @@ using TNet;
 /// It knows who is inside, whom it fights (its threat list), its mass, its parts, stats, buffs, power, shields and cargo.
 /// </summary>
 
-public class ControllableEntity : FactionEntity
+public class ControllableEntity : FactionEntity, IInventoryItem
 {
 	/// <summary>
 	/// How an entity behaves in combat.

@@ -1,5 +1,5 @@
 /// <summary>
-/// A component whose object can be stored in an inventory as an item (src/VehiclePart.cs is one).
+/// A component whose object can be stored in an inventory as an item: a vehicle part, or an entity such as a vehicle.
 /// </summary>
 
 public interface IInventoryItem

@@ -41,23 +41,6 @@ public class VehicleTests
 		return Object.FindObjectOfType<LandVehicle>();
 	}
 
-	/// <summary>
-	/// An attachment point holding a part of its own.
-	/// </summary>
-
-	static T Part<T> (GameObject vehicle, string type) where T : VehiclePart
-	{
-		GameObject go = new GameObject(type);
-		go.transform.parent = vehicle.transform;
-		VehicleAttachmentPoint ap = go.AddComponent<VehicleAttachmentPoint>();
-		ap.uniqueID = type;
-		ap.installMethod = VehicleAttachmentPoint.InstallMethod.Integrated;
-		ap.requiredFilter0 = new System.Collections.Generic.List<string> { type };
-		GameObject part = new GameObject(type + " A0");
-		part.transform.parent = go.transform;
-		return part.AddComponent<T>();
-	}
-
 	[Fact]
 	public void TheStarterVehicleDrivesForwardUnderThePlayersInputAndBrakes ()
 	{
@@ -81,23 +64,40 @@ public class VehicleTests
 	}
 
 	[Fact]
-	public void AnAirVehicleClimbsUnderItsTurbines ()
+	public void TheAirVehicleMadeInTheBuildersVehicleCategoryClimbsUnderItsTurbine ()
 	{
-		World("air");
-		GameObject go = new GameObject("Aircraft");
-		go.SetActive(false);
-		go.AddComponent<TNObject>();
-		go.AddComponent<Rigidbody>().mass = 0.3f;
-		go.AddComponent<CraftingRequirement>();
-		AirVehicle air = go.AddComponent<AirVehicle>();
-		air.startFlying = true;
-		Part<VehicleTurbine>(go, "turbine");
-		Part<VehiclePowerGenerator>(go, "generator");
-		go.SetActive(true);
+		// The builder's vehicle category lists the shipped vehicles by their kinds: the air vehicle is made into the cargo
+		// for its cost
+		ControllableEntity me = QuestTests.World("VehicleTests");
+		me.inventory.AddItem(new InventoryItem("Cu", 200.0));
+		me.inventory.AddItem(new InventoryItem("Si", 400.0));
+		WindowTests.Press(KeyCode.B);
+		UICraftableObjectList builder = UIWindow.current.GetComponent<UICraftableObjectList>();
+		Host.Run(2);
+		UICamera.Click(builder.categoryGrid.transform.Find("vehicle").gameObject);
+		Host.Run(2);
+		foreach (string kind in new[] { "land", "air", "sea" }) Assert.NotNull(builder.subCategoryGrid.transform.Find(kind));
+		UICamera.Click(builder.subCategoryGrid.transform.Find("air").gameObject);
+		Host.Run(2);
+		UICraftableObject made = builder.grid.transform.Find("Vehicle C0").GetComponent<UICraftableObject>();
+		UICamera.Drag(made.gameObject, WindowTests.Screen(made), WindowTests.Screen(builder.inventoryTarget));
+		Host.Run(2);
+		Assert.Equal(0.0, me.inventory.GetAvailableResource("Si"), 6);
+		InventoryItem item = me.inventory.items.Find(i => i.name == "Vehicle C0");
 
-		Run(3f);
+		// Put out of the cargo beside the player and taken control of, it lifts off the ground while the key to go up is held
+		me.inventory.Eject(item, true);
+		Run(1f);
+		AirVehicle air = Object.FindObjectOfType<AirVehicle>();
+		air.TakeControl();
+		Run(0.5f);
+		Assert.False(air.isFlying);
+		Host.PressKey(KeyCode.Space);
+		Run(7f);
+		Host.ReleaseKey(KeyCode.Space);
+		Vector3D pos = air.truePosition;
 		Assert.True(air.isFlying);
-		Assert.True(go.transform.position.y > 2f);
+		Assert.True(pos.y - Drararix.MeshTerrain.SampleHeight(pos.x, pos.z) > 3.0);
 		TNServerInstance.Stop();
 	}
 
@@ -109,21 +109,14 @@ public class VehicleTests
 		TerrainTests.MakeWorld(1234, new GameObject("World Generator").transform, true);
 		new GameObject("Ocean").AddComponent<Ceto.Ocean>();
 
-		GameObject go = new GameObject("Boat");
-		go.SetActive(false);
-		go.AddComponent<TNObject>();
-		go.AddComponent<Rigidbody>().mass = 1f;
-		go.AddComponent<AdvancedDrag>();
-		go.AddComponent<BuoyantObject>();
-		SeaVehicle boat = go.AddComponent<SeaVehicle>();
-		boat.thruster = go.AddComponent<Ceto.AddFoamThruster>();
-
-		// The world's edge is all sea
+		// The shipped sea vehicle, placed where it may be: the world's edge is all sea
+		GameObject prefab = Resources.Load<GameObject>("Vehicles/Vehicle D0");
 		Vector3 pos = new Vector3((float)WorldGenerator.configuration.size.x * 0.5f - 200f, 5f, 0f);
-		Assert.True(boat.GetValidSpawnPosition(ref pos));
+		Assert.True(prefab.GetComponent<SeaVehicle>().GetValidSpawnPosition(ref pos));
 		Assert.Equal(0f, pos.y);
-		go.transform.position = pos;
+		GameObject go = (GameObject)Object.Instantiate(prefab, pos, Quaternion.identity);
 		go.SetActive(true);
+		SeaVehicle boat = go.GetComponent<SeaVehicle>();
 
 		// Something to follow, out ahead
 		GameObject lead = new GameObject("Lead");
