@@ -130,6 +130,40 @@ public class VehicleTests
 		Assert.True(boat.thruster.enableEmission);
 	}
 
+	// The shipped vehicle of the faction, created as the game creates vehicles, at the position
+	static ControllableEntity Create (string prefab, Vector3 pos, uint faction)
+	{
+		ControllableEntity.Create(prefab, FloatingOrigin.positionOffset + pos, Quaternion.identity, delegate (DataNode data) { data.SetChild("faction", faction); });
+		Run(0.5f);
+		return ControllableEntity.list.buffer[ControllableEntity.list.size - 1];
+	}
+
+	[Fact]
+	public void TheSeaVehiclesHangarTakesTheAirVehicleThatLandsOnItAndNotALandVehicle ()
+	{
+		// A player faction's sea vehicle, its hangar empty
+		World("hangar");
+		DataNode data = new DataNode("Version", Game.version);
+		data.SetChild("player", true);
+		GameFaction.Create("Players", false, data);
+		Host.Step();
+		uint faction = GameFaction.Find("Players").uid;
+		HangarBay bay = Create("Vehicle D0", new Vector3(0f, 0.5f, 0f), faction).GetPart<HangarBay>(false);
+		Assert.Null(bay.storedVehicle);
+
+		// A land vehicle put down on it stays out; the air vehicle landing on it is taken in
+		ControllableEntity land = Create("Vehicle A1", bay.dockingPosition + Vector3.up * 2f, faction);
+		Run(1f);
+		Assert.Null(bay.storedVehicle);
+		land.DestroySelf();
+		Run(0.5f);
+		ControllableEntity air = Create("Vehicle C0", bay.dockingPosition + Vector3.up * 3f, faction);
+		Run(1.5f);
+		Assert.Same(air, bay.storedVehicle);
+		Assert.Same(bay, air.containerHangar);
+		TNServerInstance.Stop();
+	}
+
 	[Fact]
 	public void APartInAnAttachmentPointChangesTheVehiclesStatsUntilRemoved ()
 	{
