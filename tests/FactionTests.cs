@@ -47,7 +47,7 @@ public class FactionTests
 		// The player drives past the threshold: the world moves back under it (once no background work of an earlier
 		// scene is still to come back), the true positions stay
 		player.transform.position = new Vector3(3500f, 0f, 0f);
-		for (int i = 0; i < 6000 && FloatingOrigin.positionOffset.x == 0.0; ++i) { System.Threading.Thread.Sleep(1); UnityEngine.Host.Step(); }
+		QuestTests.Until(() => FloatingOrigin.positionOffset.x != 0.0);
 		Assert.Equal(3500.0, FloatingOrigin.positionOffset.x, 3);
 		Assert.Equal(0f, player.transform.position.x, 3);
 		Assert.Equal(100f, ent.trans.position.x, 3);

@@ -50,11 +50,11 @@ public class GameTests
 		EncounterAirDrop drop = null;
 		TNManager.SetPlayerData("enc", 0L);
 
-		for (int i = 0; i < 600 && drop == null; ++i)
+		QuestTests.Until(() =>
 		{
-			Host.Step();
 			for (int e = 0; e < ControllableEntity.list.size && drop == null; ++e) drop = ControllableEntity.list.buffer[e].GetComponent<EncounterAirDrop>();
-		}
+			return drop != null;
+		});
 		Assert.NotNull(drop);
 		Assert.InRange((drop.GetComponent<Vehicle>().truePosition - me.truePosition).magnitude, 140.0, 180.0);
 

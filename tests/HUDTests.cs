@@ -66,7 +66,7 @@ public class HUDTests
 		// The map key shows the map, once its picture is made
 		WindowTests.Press(KeyCode.M);
 		UIWorldMap map = UIWindow.current.GetComponent<UIWorldMap>();
-		for (int i = 0; i < 600 && map.texture.mainTexture == null; ++i) { System.Threading.Thread.Sleep(1); Host.Step(); }
+		QuestTests.Until(() => map.texture.mainTexture != null);
 
 		// Placing a marker asks a player without a faction to found one: a name is needed
 		UIInputWindow input = Object.FindObjectOfType<UIInputWindow>();
@@ -81,7 +81,7 @@ public class HUDTests
 		Choose("PlaceMarker");
 		input.inputField.value = "Scouts";
 		UICamera.Click(input.acceptButton);
-		for (int i = 0; i < 600 && GameFaction.mine == null; ++i) Host.Step();
+		QuestTests.Until(() => GameFaction.mine != null);
 		Assert.Equal("Scouts", GameFaction.mine.name);
 
 		// Shown again once the faction has taken the outpost over, the map lists it, and marks the player's place
@@ -117,7 +117,7 @@ public class HUDTests
 	public void TheVehicleHUDShowsTheSpeedHullAndPowerOfThePlayersVehicle ()
 	{
 		ControllableEntity me = World();
-		for (int i = 0; i < 600 && UILoadingScreen.isVisible; ++i) Host.Step();
+		QuestTests.Until(() => !UILoadingScreen.isVisible);
 		Host.Run(2);
 		VehicleHUD hud = Object.FindObjectOfType<VehicleHUDRoot>().GetComponentInChildren<VehicleHUD>();
 		Assert.Same(me, hud.vehicle);
@@ -154,7 +154,7 @@ public class HUDTests
 	public void WhatTheVehicleGainsShowsAboveItAndTheRadiationMeterItsDose ()
 	{
 		ControllableEntity me = World();
-		for (int i = 0; i < 600 && UILoadingScreen.isVisible; ++i) Host.Step();
+		QuestTests.Until(() => !UILoadingScreen.isVisible);
 		me.inventory.AddItem(new InventoryItem("Fe", 10.0));
 		Host.Step();
 		UIFactionObjectHUD above = Object.FindObjectOfType<UIFactionObjectHUD>();

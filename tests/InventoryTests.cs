@@ -136,7 +136,7 @@ public class InventoryTests
 		string shown = UIWindow.current.name;
 		UICamera.Click(list.grid.transform.GetChild(0).gameObject);
 		UICamera.Click(list.loadButton.gameObject);
-		for (int i = 0; i < 100 && !PrefabManager.finishedLoading; ++i) UnityEngine.Host.Step();
+		QuestTests.Until(() => PrefabManager.finishedLoading);
 
 		GameObject made = PrefabManager.Instantiate("Part Modded");
 		System.AppDomain.CurrentDomain.SetData("result", shown + ", " + (made != null ? made.GetComponent<CraftingRequirement>().sizeInInventory : 0.0));
@@ -167,10 +167,10 @@ public class InventoryTests
 		lobby.remoteAddress = "127.0.0.1";
 		lobby.remotePort = server.port;
 		UIGameChat chat = GameUITests.Chat();
-		for (int i = 0; i < 200 && !LobbyClient.isActive; ++i) { UnityEngine.Host.Step(); Thread.Sleep(10); }
+		QuestTests.Until(() => LobbyClient.isActive);
 
 		Assert.True(GameLobby.Send("Hello lobby"));
-		for (int i = 0; i < 200 && !chat.textList.textLabel.text.Contains("Hello lobby"); ++i) { UnityEngine.Host.Step(); Thread.Sleep(10); }
+		QuestTests.Until(() => chat.textList.textLabel.text.Contains("Hello lobby"));
 		Assert.Contains("Hello lobby", chat.textList.textLabel.text);
 
 		// Turned off, the lobby forgets the servers it listed and its error

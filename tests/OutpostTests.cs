@@ -37,16 +37,16 @@ public class OutpostTests
 	{
 		QuestTests.Host(name, false, null);
 		IntroWorldMap map = null;
-		for (int i = 0; i < 600 && (map = Object.FindObjectOfType<IntroWorldMap>()) == null; ++i) Host.Step();
+		QuestTests.Until(() => (map = Object.FindObjectOfType<IntroWorldMap>()) != null);
 		WorldGenerator.configuration.seed = seed;
 		map.PlayNow(true, seed, Vector3D.zero);
-		for (int i = 0; i < 6000 && ControllableEntity.mine == null; ++i) { Thread.Sleep(1); Host.Step(); }
-		for (int i = 0; i < 600 && UILoadingScreen.isVisible; ++i) Host.Step();
+		QuestTests.Until(() => ControllableEntity.mine != null && !UILoadingScreen.isVisible);
 
 		ControllableEntity me = ControllableEntity.mine;
 		me.rb.isKinematic = true;
 		me.truePosition = new Vector3D(start, Drararix.MeshTerrain.SampleHeight(start, 0.0) + 1.0, 0.0);
 		GameFaction.Create("Settlers");
+		QuestTests.Until(() => GameFaction.mine != null);
 		Host.Run(60);
 		me.inventory.AddItem(new InventoryItem("Fe", 2000.0));
 		me.inventory.AddItem(new InventoryItem("Cu", 500.0));
@@ -86,6 +86,7 @@ public class OutpostTests
 		UICamera.Click(builder.categoryGrid.transform.Find("world").gameObject);
 		UICamera.Click(builder.subCategoryGrid.transform.Find(PrefabManager.Get(name).filter.filters[0]).gameObject);
 		Host.Run(2);
+		QuestTests.Until(() => builder.grid.transform.Find(name) != null);
 		UICraftableObject item = builder.grid.transform.Find(name).GetComponent<UICraftableObject>();
 		UICamera.Drag(item.gameObject, Screen(item), MainCamera.instance.WorldToScreenPoint(at));
 		Host.Run(3);
@@ -189,7 +190,7 @@ public class OutpostTests
 		Assert.Same(GameFaction.mine, home.faction);
 		Assert.True(home.isHQ);
 		Assert.Equal(1900.0, me.GetAvailableResource("Fe"), 3);
-		for (int i = 0; i < 600 && Drararix.MeshTerrain.isChanging; ++i) Host.Step();
+		QuestTests.Until(() => !Drararix.MeshTerrain.isChanging);
 
 		// Every other building the builder lists in the world category, each at its own spot around the outpost, the
 		// farthest first so that none stands in the way of the next
@@ -326,7 +327,7 @@ public class OutpostTests
 		UICamera.Click(end.gameObject, -2);
 		UICamera.Click(Option("PlaceRoad"));
 		Host.Run(5);
-		for (int i = 0; i < 600 && Drararix.MeshTerrain.isChanging; ++i) Host.Step();
+		QuestTests.Until(() => !Drararix.MeshTerrain.isChanging);
 		Assert.Equal(fe - 10.0, me.GetAvailableResource("Fe"), 3);
 		Assert.Empty(Object.FindObjectsOfType<RoadEndPoint>());
 		Assert.True(AsphaltModifier.Affects(mid));
@@ -405,13 +406,14 @@ public class OutpostTests
 		UIInputWindow prompt = Object.FindObjectOfType<UIInputWindow>();
 		prompt.inputField.value = "Founders";
 		UICamera.Click(prompt.acceptButton);
-		for (int i = 0; i < 60 && GameFaction.mine == null; ++i) UnityEngine.Host.Step();
+		QuestTests.Until(() => GameFaction.mine != null);
 		GameFaction founders = GameFaction.mine;
 		Assert.Equal("Founders", founders.name);
 		Assert.Same(founders, me.faction);
 
 		// At the centre of an outpost of an NPC faction, they start capturing it, as the capture skill does
-		FactionOutpost op = Nearest(me);
+		FactionOutpost op = null;
+		QuestTests.Until(() => (op = Nearest(me)) != null);
 		GameFaction npc = op.faction;
 		Assert.False(npc.isPlayerFaction);
 		Stay(me, op.pos + new Vector3D(10.0, 0.0, 0.0), 2);
@@ -570,12 +572,12 @@ public class OutpostTests
 		GameServerConfig.freeStart = true;
 		UISprite marker = null;
 
-		for (int i = 0; i < 600 && marker == null; ++i)
+		QuestTests.Until(() =>
 		{
-			UnityEngine.Host.Step();
 			foreach (UISprite sp in map.markerRoot.GetComponentsInChildren<UISprite>())
 				if (sp.spriteName == map.outpostSprite) marker = sp;
-		}
+			return marker != null;
+		});
 		UICamera.Click(marker.gameObject);
 		FactionOutpost op = FactionOutpost.Find(Game.MetersToUnits(float.Parse(map.inputX.value)), Game.MetersToUnits(float.Parse(map.inputY.value)));
 		Assert.True(op.isMarket);

@@ -10,14 +10,15 @@ using Xunit;
 public class QuestTests
 {
 	// A world hosted from the main menu as its host button does (a new one unless 'keep'), entered from the world map
-	// at its centre, where the player is given a vehicle
+	// at its centre, on land on the seed it is made with, where the player is given a vehicle
 	static internal ControllableEntity World (string name, bool keep = false)
 	{
+		WorldGenerator.configuration.seed = 1234;
 		Host(name, keep, null);
 		IntroWorldMap map = null;
-		for (int i = 0; i < 600 && (map = Object.FindObjectOfType<IntroWorldMap>()) == null; ++i) UnityEngine.Host.Step();
+		Until(() => (map = Object.FindObjectOfType<IntroWorldMap>()) != null);
 		map.PlayNow(!keep, WorldGenerator.configuration.seed, Vector3D.zero);
-		for (int i = 0; i < 6000 && ControllableEntity.mine == null; ++i) { Thread.Sleep(1); UnityEngine.Host.Step(); }
+		Until(() => ControllableEntity.mine != null);
 		return ControllableEntity.mine;
 	}
 
@@ -45,6 +46,14 @@ public class QuestTests
 		TNManager.Connect();
 	}
 
+	// Play frames until the condition holds, giving the background threads the time they take (the world map, the
+	// ground and the prefabs are made on them), failing after two minutes
+	static internal void Until (System.Func<bool> done)
+	{
+		System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+		while (!done()) { Assert.InRange(watch.ElapsedMilliseconds, 0L, 120000L); Thread.Sleep(1); UnityEngine.Host.Step(); }
+	}
+
 	// Let the tracker go over the quests: once, or until what it should do is done, the player's vehicle held where it
 	// was put while the ground around it is made (the tracker waits while its channels are joined)
 	static void Track () { UnityEngine.Host.Run(61); }
@@ -53,7 +62,7 @@ public class QuestTests
 	{
 		ControllableEntity me = ControllableEntity.mine;
 		Vector3D pos = me.truePosition;
-		for (int i = 0; i < 6000 && !done(); ++i) { me.truePosition = pos; Thread.Sleep(1); UnityEngine.Host.Step(); }
+		Until(() => { me.truePosition = pos; return done(); });
 	}
 
 	static QuestGather Gather (string name, float ti, string reward)
@@ -142,7 +151,7 @@ public class QuestTests
 		data.AddChild("Attach").AddChild(kind, true);
 		int count = ControllableEntity.list.size;
 		Assert.True(EncounterManager.SpawnEncounter(template, data, 1, 1));
-		for (int i = 0; i < 10 && ControllableEntity.list.size == count; ++i) UnityEngine.Host.Step();
+		Until(() => ControllableEntity.list.size != count);
 		Vehicle npc = ControllableEntity.list.buffer[count] as Vehicle;
 		Assert.Equal(kind, npc.GetComponent<EncounterWithPlayer>().GetType().Name);
 		npc.truePosition = me.truePosition + new Vector3D(10.0, 1.0, 0.0);
@@ -231,14 +240,14 @@ public class QuestTests
 		raider.truePosition = spot;
 		raider.trans.rotation = Quaternion.LookRotation((Vector3)(me.truePosition - spot));
 		double hp = me.currentHP;
-		for (int i = 0; i < 3000 && me.currentHP == hp; ++i) { Thread.Sleep(1); UnityEngine.Host.Step(); }
+		Until(() => me.currentHP != hp);
 		Assert.True(raider.ThreatListContains(me));
 		Assert.True(me.currentHP < hp);
 
 		// Destroyed, it leaves its wreck where it was, which holds the part it carried and repairs into its vehicle
 		int wrecks = WreckObject.list.size;
 		raider.ApplyDamage(raider.currentHP * 10.0 + raider.GetShieldHP(true).y, DamageResistance.DamageType.Kinetic, me);
-		for (int i = 0; i < 600 && WreckObject.list.size == wrecks; ++i) UnityEngine.Host.Step();
+		Until(() => WreckObject.list.size != wrecks);
 		WreckObject wreck = WreckObject.list.buffer[wrecks];
 		Assert.Equal("Vehicle A1", wreck.vehicleName);
 		Assert.True(wreck.inventory.Contains("Part Turret A0"));
@@ -254,7 +263,7 @@ public class QuestTests
 		Directory.CreateDirectory(dir);
 		File.WriteAllBytes(Path.Combine(dir, "world.dat"), ResourceLoader.LoadBytes("Tutorial/world", true, true, false));
 		Host("QuestTutorial", true, "X. Tutorial");
-		for (int i = 0; i < 6000 && !UIConversationWindow.isVisible; ++i) { Thread.Sleep(1); UnityEngine.Host.Step(); }
+		Until(() => UIConversationWindow.isVisible);
 		UnityEngine.Host.Run(60);
 		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
 	}

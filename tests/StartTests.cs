@@ -16,7 +16,7 @@ public class StartTests
 		UnityEngine.Host.Reset();
 		SceneSetup.Register();
 		SceneManager.LoadScene(SceneSetup.mainMenu);
-		for (int i = 0; i < 600 && (UIWindow.current == null || UIWindow.current.finalAlpha < 1f); ++i) UnityEngine.Host.Step();
+		QuestTests.Until(() => UIWindow.current != null && UIWindow.current.finalAlpha >= 1f);
 		return Object.FindObjectOfType<MainMenu>();
 	}
 
@@ -113,7 +113,7 @@ public class StartTests
 		TNManager.Connect("localhost:" + port);
 
 		UIStatusBar bar = Object.FindObjectOfType<UIStatusBar>();
-		for (int i = 0; i < 600 && bar.info.text == "Please wait"; ++i) { System.Threading.Thread.Sleep(5); UnityEngine.Host.Step(); }
+		QuestTests.Until(() => bar.info.text != "Please wait");
 		Assert.Equal("Error", bar.title.text);
 		Assert.NotEqual("Please wait", bar.info.text);
 		Assert.False(TNManager.isConnected);
@@ -132,7 +132,7 @@ public class StartTests
 		TNServerInstance.Start("world.dat");
 		TNManager.Connect();
 
-		for (int i = 0; i < 60 && Object.FindObjectOfType<IntroWorldMap>() == null; ++i) UnityEngine.Host.Step();
+		QuestTests.Until(() => Object.FindObjectOfType<IntroWorldMap>() != null);
 		Assert.NotNull(Object.FindObjectOfType<IntroWorldMap>());
 		Assert.True(TNManager.IsInChannel(int.MaxValue));
 		TNManager.Disconnect();

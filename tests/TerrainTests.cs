@@ -28,7 +28,7 @@ public class TerrainTests
 
 	static void StepUntil (System.Func<bool> done)
 	{
-		for (int i = 0; i < 5000 && !done(); ++i) { Thread.Sleep(1); Host.Step(); }
+		QuestTests.Until(done);
 		Assert.True(done());
 	}
 

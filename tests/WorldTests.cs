@@ -17,7 +17,7 @@ public class WorldTests
 		Texture2D tex = gen.GetTexture(48, 32, delegate (Texture2D t) { made = t; }, false, 3);
 		Assert.True(gen.isGeneratingTexture);
 
-		for (int i = 0; i < 5000 && made == null; ++i) { Thread.Sleep(1); Host.Step(); }
+		QuestTests.Until(() => made != null);
 
 		Assert.Same(tex, made);
 		Assert.False(gen.isGeneratingTexture);
@@ -151,13 +151,7 @@ public class WorldTests
 	static internal IntroWorldMap Map ()
 	{
 		IntroWorldMap map = null;
-
-		for (int i = 0; i < 10000 && (map == null || map.ren.sharedMaterial.mainTexture == null || WorkerThread.remainingCallbackCount != 0); ++i)
-		{
-			Thread.Sleep(1);
-			Host.Step();
-			map = Object.FindObjectOfType<IntroWorldMap>();
-		}
+		QuestTests.Until(() => (map = Object.FindObjectOfType<IntroWorldMap>()) != null && map.ren.sharedMaterial.mainTexture != null && WorkerThread.remainingCallbackCount == 0);
 		return map;
 	}
 
@@ -184,7 +178,7 @@ public class WorldTests
 		Host.Run(30);
 		UICamera.Click(Object.FindObjectOfType<UIInfoWindow>().acceptButton);
 
-		for (int i = 0; i < 10000 && !(MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null); ++i) { Thread.Sleep(1); Host.Step(); }
+		QuestTests.Until(() => MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null);
 		Host.Run(70);
 	}
 
@@ -226,7 +220,7 @@ public class WorldTests
 			WorldGenerator.configuration.seed = 1234;
 			QuestTests.Host("WorldTests", false, null);
 			Play(Map(), start[0], start[1]);
-			for (int i = 0; i < 10000 && ControllableEntity.mine == null; ++i) { Thread.Sleep(1); Host.Step(); }
+			QuestTests.Until(() => ControllableEntity.mine != null);
 
 			Vector3D pos = ControllableEntity.mine.truePosition;
 			Assert.InRange((new Vector3D(Game.MetersToUnits((float)start[0]), pos.y, Game.MetersToUnits((float)start[1])) - pos).magnitude, 0.0, 1.0);
