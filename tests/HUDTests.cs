@@ -10,7 +10,7 @@ public class HUDTests
 	static ControllableEntity World () { return QuestTests.World("HUDTests"); }
 
 	// The option control of that name in the options window
-	static GameObject Option (string name) { return Object.FindObjectOfType<UIOptionsWindow>().grid.transform.Find(name).gameObject; }
+	static internal GameObject Option (string name) { return Object.FindObjectOfType<UIOptionsWindow>().grid.transform.Find(name).gameObject; }
 
 	[Fact]
 	public void TheMenuKeyShowsTheMenuWhoseOptionsApplyAndLeavingReturnsToTheMainMenu ()
@@ -47,7 +47,7 @@ public class HUDTests
 	}
 
 	// Choose the item showing that text in the popup list (the game windows' context menu unless named)
-	static void Choose (string text, UIPopupList list = null)
+	static internal void Choose (string text, UIPopupList list = null)
 	{
 		foreach (UIPopupList.Item item in (list ?? GameWindows.popupList).GetComponentsInChildren<UIPopupList.Item>())
 			if (item.GetComponent<UILabel>().text == text) { UICamera.Click(item.gameObject); return; }

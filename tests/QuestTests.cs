@@ -45,6 +45,14 @@ public class QuestTests
 		TNManager.Connect();
 	}
 
+	// Play frames until the condition holds, giving the background threads the time they take (the world map, the
+	// ground and the prefabs are made on them), for two minutes at most
+	static internal void Until (System.Func<bool> done)
+	{
+		System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+		while (!done() && watch.ElapsedMilliseconds < 120000) { Thread.Sleep(1); UnityEngine.Host.Step(); }
+	}
+
 	// Let the tracker go over the quests: once, or until what it should do is done, the player's vehicle held where it
 	// was put while the ground around it is made (the tracker waits while its channels are joined)
 	static void Track () { UnityEngine.Host.Run(61); }

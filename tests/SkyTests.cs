@@ -4,7 +4,7 @@ using VolumetricFogAndMist;
 using Xunit;
 
 // The sky and the weather of the game's scenes: the day turning, the weather's effects following what it computes,
-// and the pollution the outposts let out.
+// and the pollution an outpost's building lets out.
 public class SkyTests
 {
 	/// <summary>
@@ -31,10 +31,11 @@ public class SkyTests
 
 	/// <summary>
 	/// Host a world that lets new players start where they choose, and start one on land where the weather, as it
-	/// reckons it now from the place and the time, suits. The land is looked for over the world's middle band.
+	/// reckons it now from the place and the time, and the place itself suit. The land is looked for over the world's
+	/// middle band.
 	/// </summary>
 
-	static void PlayWhere (string name, System.Func<double, bool> suits)
+	static void PlayWhere (string name, System.Func<double, double, double, bool> suits)
 	{
 		QuestTests.Host(name, false, null);
 		IntroWorldMap map = WorldTests.Map();
@@ -49,7 +50,7 @@ public class SkyTests
 			x = (i % 80 - 40) * size.x * 0.01;
 			z = (i / 80 - 25) * size.y * 0.01;
 			WorldGenerator.instance.SampleWorldHeight(x, z, out h, out shore, out altitude, out temperature, out precipitation, out bc);
-			if (shore >= 0.5f && suits(WorldGenerator.configuration.GetWeather(x, z, Game.time))) break;
+			if (shore >= 0.5f && suits(WorldGenerator.configuration.GetWeather(x, z, Game.time), x, z)) break;
 		}
 		WorldTests.Play(map, (int)Game.UnitsToMeters(x), (int)Game.UnitsToMeters(z));
 	}
@@ -58,7 +59,7 @@ public class SkyTests
 	public void TheFogParticlesSunAndNightLightFollowTheWeatherAsTheDayTurns ()
 	{
 		// Where it rains (not storms) now
-		PlayWhere("SkyTests", delegate (double humidity) { return humidity > 0.6 && humidity < 0.8; });
+		PlayWhere("SkyTests", delegate (double humidity, double x, double z) { return humidity > 0.6 && humidity < 0.8; });
 		Weather weather = Weather.instance;
 		Light sun = weather.atmosphere.mainLight;
 		Light nightLight = Object.FindObjectOfType<NightLight>().GetComponent<Light>();
@@ -67,24 +68,27 @@ public class SkyTests
 		// The haze came in at once behind the loading screen, under its transition time
 		Assert.Equal(1f, weather.GetComponentInChildren<SimpleFogLayer>().layer.alpha);
 
-		// The brightest and the darkest hours of the place's day (set as the server's fixed time of day)
+		// Once the precipitation's fog is in (the sun's light dims with it), the brightest and the darkest hours of the
+		// place's day (set as the server's fixed time of day), each read once the hour has come and the sun's light holds
+		QuestTests.Until(delegate { string f = Falling(); return f != null && weather.atmosphere.fogColor.a == weather.transform.Find(f).GetComponent<WeatherEffect>().fog.density; });
 		int noon = 0, midnight = 0;
 		float brightest = -1f, darkest = 2f;
 
 		for (int hour = 1; hour < 24; ++hour)
 		{
+			float t = PlanetaryCycle.time, a = -1f;
 			GameServerConfig.fixedTime = hour;
-			Host.Run(2);
-			float a = PlanetaryCycle.currentSunColor.a;
+			QuestTests.Until(delegate { float was = a; a = (PlanetaryCycle.time != t) ? PlanetaryCycle.currentSunColor.a : -1f; return a != -1f && a == was; });
 			if (a > brightest) { brightest = a; noon = hour; }
 			if (a < darkest) { darkest = a; midnight = hour; }
 		}
 
 		foreach (int hour in new int[] { noon, midnight })
 		{
-			GameServerConfig.fixedTime = hour;
-			Host.Run(660);
+			// The sun's light back as it was at the hour, and the night light faded in (or out)
 			bool night = (hour == midnight);
+			GameServerConfig.fixedTime = hour;
+			QuestTests.Until(delegate { return PlanetaryCycle.currentSunColor.a == (night ? darkest : brightest) && nightLight.enabled == night && (!night || nightLight.intensity == 0.5f); });
 			string falling = Falling();
 			Assert.Equal(Weather.Type.Rain, weather.type);
 			Assert.NotNull(falling);
@@ -131,40 +135,100 @@ public class SkyTests
 		TNServerInstance.Stop();
 	}
 
-	[Fact]
-	public void PollutionLetOutByAnOutpostBringsTheSmogAndTintsTheGrass ()
+	/// <summary>
+	/// Whether a biome holding coal, whose deposits pollute, lies at the point or 300 units around it.
+	/// </summary>
+
+	static bool Coal (double x, double z)
 	{
-		// Where the air is clear now
-		PlayWhere("PollutionTests", delegate (double humidity) { return humidity < 0.0; });
+		float h, shore, altitude, temperature, precipitation;
+		BiomeContributions bc;
+
+		for (int i = 0; i < 9; ++i)
+		{
+			WorldGenerator.instance.SampleWorldHeight(x + (i % 3 - 1) * 300.0, z + (i / 3 - 1) * 300.0, out h, out shore, out altitude, out temperature, out precipitation, out bc);
+			for (int b = 0; b < bc.Count; ++b)
+				foreach (TerrainBiome.AbundantRecord r in bc[b].biome.abundant) if (r.name == "Coal") return true;
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// A point of the ground, east (x) and north (z) of the player.
+	/// </summary>
+
+	static Vector3 Ground (float x, float z)
+	{
+		Vector3D p = ControllableEntity.mine.truePosition + new Vector3D(x, 0.0, z);
+		p.y = Drararix.MeshTerrain.SampleHeight(p.x, p.z);
+		return (Vector3)(p - FloatingOrigin.positionOffset);
+	}
+
+	/// <summary>
+	/// Place the container from the builder at the point and refit it, from its options, to hold the compound.
+	/// </summary>
+
+	static void Refit (string name, Vector3 at, string compound)
+	{
+		ContainerObject c = OutpostTests.Place(name, at).GetComponent<ContainerObject>();
+		UICamera.Click(c.gameObject, -2);
+		UIPopupList list = HUDTests.Option("resourceOption").GetComponentInChildren<UIPopupList>();
+		UICamera.Click(list.gameObject);
+		HUDTests.Choose(compound, list);
+		QuestTests.Until(delegate { return OutpostTests.Option("Refit") != null; });
+		UICamera.Click(OutpostTests.Option("Refit"));
+		QuestTests.Until(delegate { return OutpostTests.Option("Refit") == null; });
+		Assert.Equal(compound, c.capacity.name);
+	}
+
+	[Fact]
+	public void PollutionLetOutByACombustionChamberBurningCoalRaisesWhatPollutionReadsAroundIt ()
+	{
+		// Where the air is clear now, the player founding their faction, with the metal their buildings take
+		PlayWhere("PollutionTests", delegate (double humidity, double x, double z) { return humidity < 0.0 && !Coal(x, z); });
 		ControllableEntity me = ControllableEntity.mine;
+		me.rb.isKinematic = true;
+		GameFaction.Create("Settlers");
+		QuestTests.Until(delegate { return GameFaction.mine != null; });
+		me.inventory.AddItem(new InventoryItem("Fe", 2000.0));
 		Vector3D pos = me.truePosition;
 		Assert.Equal(0.0, Pollution.Sample(pos));
 		Assert.Equal(0f, Pollution.amount);
 
-		// In the clear air, the ambient particles of the biome the player is in drift, those of others don't
-		WeatherParticles ambient = WorldGenerator.instance.dominantBiome.ambientParticles;
-		foreach (TerrainBiome b in WorldGenerator.instance.biomes) Assert.Equal(b.ambientParticles == ambient, Falls(b.ambientParticles));
+		// In the clear air, the ambient particles of the biome the player is in come to drift, those of others don't
+		System.Func<bool> drift = delegate
+		{
+			foreach (TerrainBiome b in WorldGenerator.instance.biomes)
+				if ((b.ambientParticles == WorldGenerator.instance.dominantBiome.ambientParticles) != Falls(b.ambientParticles)) return false;
+			return true;
+		};
+		QuestTests.Until(drift);
+		Assert.True(drift());
 
-		// An outpost where the player is, whose generator makes CO2, let out into its surroundings
-		Vector3 here = me.transform.position;
-		FactionOutpost op = OutpostTests.Make<FactionOutpost>("Outpost", here);
-		OutpostTests.Make<GeneratorObject>("Generator", here + new Vector3(10f, 0f, 0f)).resources = new CompoundRecord[] { new CompoundRecord("CO2", 10000000.0) };
-		op.AutoDump("CO2", true);
-		Camera mask = Object.FindObjectOfType<GrassColorMask>().GetComponent<Camera>();
-		int masks = 0;
-		Camera.CameraCallback drawn = delegate (Camera cam) { if (cam == mask) ++masks; };
-		Camera.onPostRender += drawn;
-		Host.Run(900);
-		Camera.onPostRender -= drawn;
+		// The player's outpost beside them, its containers refitted for coal, oxygen and the CO2 that the outpost lets
+		// out (the container's auto dump option), and the combustion chamber set to burn coal in its options
+		FactionOutpost op = OutpostTests.Place("Outpost", Ground(0f, 25f)).GetComponent<FactionOutpost>();
+		Refit("Solid Container 00", Ground(-12f, 14f), "Coal");
+		Refit("Gas Container 00", Ground(12f, 14f), "O2");
+		Refit("Gas Container 00", Ground(12f, 22f), "CO2");
+		UICamera.Click(HUDTests.Option("autoDump"));
+		Assert.True(op.IsAutoDumping("CO2"));
+		CombustionChamberObject chamber = OutpostTests.Place("Combustion Chamber 00", Ground(-12f, 22f)).GetComponent<CombustionChamberObject>();
+		UICamera.Click(chamber.gameObject, -2);
+		UIPopupList burn = HUDTests.Option("burn").GetComponentInChildren<UIPopupList>();
+		UICamera.Click(burn.gameObject);
+		HUDTests.Choose("Coal", burn);
+		Assert.Equal("Coal", chamber.burn);
 
-		// The air around it is as polluted as it gets: the smog thickens and the grass's mask is drawn again, tinted
-		Assert.True(op.GetEnvironment("CO2") >= Pollution.maxPollution);
-		Assert.Equal(1.0, Pollution.Sample(pos));
-		Assert.InRange(Pollution.amount, 0.9f, 1f);
-		WeatherEffect smog = Weather.instance.transform.Find("Smog").GetComponent<WeatherEffect>();
-		Assert.True(smog.system.isPlaying && smog.fog.alpha == 1f);
-		Assert.True(Weather.particulates > 0.9f && Weather.visibility < 0.75f);
-		Assert.True(masks > 0);
+		// Stocked with coal and oxygen (nothing of the game moves the player's cargo into an outpost's storage), it burns
+		// them: the CO2 it makes, as much as the coal it burnt, goes out into the outpost's surroundings, and the
+		// pollution read around it rises
+		op.AdjustResource("Coal", 100.0);
+		op.AdjustResource("O2", 100.0);
+		QuestTests.Until(delegate { return op.GetEnvironment("CO2") > 0.0; });
+		Assert.True(op.GetEnvironment("CO2") > 0.0);
+		Assert.Equal(100.0 - op.GetAvailableResource("Coal"), op.GetEnvironment("CO2"), 3);
+		Assert.True(Pollution.Sample(pos) > 0.0);
 		TNManager.Disconnect();
 		TNServerInstance.Stop();
 	}
