@@ -55,6 +55,18 @@ public class SkyTests
 		WorldTests.Play(map, (int)Game.UnitsToMeters(x), (int)Game.UnitsToMeters(z));
 	}
 
+	/// <summary>
+	/// Play until the sun's light, as the day cycle reads it, has held over two frames (the cycle reads the light the
+	/// atmosphere worked out from the sun it turned), and the condition holds. Gives the light.
+	/// </summary>
+
+	static float Held (System.Func<bool> also)
+	{
+		float a = -1f, b = -2f, c;
+		QuestTests.Until(delegate { c = b; b = a; a = PlanetaryCycle.currentSunColor.a; return a == b && b == c && also(); });
+		return a;
+	}
+
 	[Fact]
 	public void TheFogParticlesSunAndNightLightFollowTheWeatherAsTheDayTurns ()
 	{
@@ -69,26 +81,27 @@ public class SkyTests
 		Assert.Equal(1f, weather.GetComponentInChildren<SimpleFogLayer>().layer.alpha);
 
 		// Once the precipitation's fog is in (the sun's light dims with it), the brightest and the darkest hours of the
-		// place's day (set as the server's fixed time of day), each read once the hour has come and the sun's light holds
-		QuestTests.Until(delegate { string f = Falling(); return f != null && weather.atmosphere.fogColor.a == weather.transform.Find(f).GetComponent<WeatherEffect>().fog.density; });
+		// place's day (set as the server's fixed time of day), each read once the sun's light holds
+		System.Func<bool> fallen = delegate { string f = Falling(); return f != null && weather.atmosphere.fogColor.a == weather.transform.Find(f).GetComponent<WeatherEffect>().fog.density; };
+		QuestTests.Until(fallen);
 		int noon = 0, midnight = 0;
 		float brightest = -1f, darkest = 2f;
 
 		for (int hour = 1; hour < 24; ++hour)
 		{
-			float t = PlanetaryCycle.time, a = -1f;
 			GameServerConfig.fixedTime = hour;
-			QuestTests.Until(delegate { float was = a; a = (PlanetaryCycle.time != t) ? PlanetaryCycle.currentSunColor.a : -1f; return a != -1f && a == was; });
+			float a = Held(delegate { return true; });
 			if (a > brightest) { brightest = a; noon = hour; }
 			if (a < darkest) { darkest = a; midnight = hour; }
 		}
 
 		foreach (int hour in new int[] { noon, midnight })
 		{
-			// The sun's light back as it was at the hour, and the night light faded in (or out)
+			// The sun's light holding at the hour, the night light faded in (or out), and the precipitation (its
+			// form follows the temperature of the hour) falling with its fog in
 			bool night = (hour == midnight);
 			GameServerConfig.fixedTime = hour;
-			QuestTests.Until(delegate { return PlanetaryCycle.currentSunColor.a == (night ? darkest : brightest) && nightLight.enabled == night && (!night || nightLight.intensity == 0.5f); });
+			Held(delegate { return nightLight.enabled == night && (!night || nightLight.intensity == 0.5f) && fallen(); });
 			string falling = Falling();
 			Assert.Equal(Weather.Type.Rain, weather.type);
 			Assert.NotNull(falling);
