@@ -70,8 +70,8 @@ public class SkyTests
 	[Fact]
 	public void TheFogParticlesSunAndNightLightFollowTheWeatherAsTheDayTurns ()
 	{
-		// Where it rains (not storms) now
-		PlayWhere("SkyTests", delegate (double humidity, double x, double z) { return humidity > 0.6 && humidity < 0.8; });
+		// Where it rains (not storms) now, away from coal, whose deposits pollute (the smog would come in)
+		PlayWhere("SkyTests", delegate (double humidity, double x, double z) { return humidity > 0.6 && humidity < 0.8 && !Coal(x, z); });
 		Weather weather = Weather.instance;
 		Light sun = weather.atmosphere.mainLight;
 		Light nightLight = Object.FindObjectOfType<NightLight>().GetComponent<Light>();
