@@ -23,9 +23,9 @@ public class EncounterBoss : EncounterCommander
 		{
 			// Stage -1 marks a boss that was destroyed; 0 to 2 pick which conversation plays next.
 			mDialog = TNManager.GetPlayerData<int>("Boss1/Stage");
-			// "pd" goes up by one each time a boss is destroyed, and "Boss1/pd" holds its value
-			// from the last appearance; the boss returns only after "pd" has grown by at least 2
-			// since then.
+			// "pd" goes up by one each time the player dies (and when the boss is destroyed), and
+			// "Boss1/pd" holds its value from the last appearance; the boss returns only after "pd"
+			// has grown by at least 2 since then.
 			int pd = TNManager.GetPlayerData<int>("pd");
 			int pdb = TNManager.GetPlayerData<int>("Boss1/pd");
 
@@ -41,13 +41,13 @@ public class EncounterBoss : EncounterCommander
 			// No name? Remember the current one
 			if (string.IsNullOrEmpty(bossName))
 			{
-				// The first appearance stores the vehicle's name so later appearances can reuse it
-				// on mTarget.
+				// The first appearance stores the vehicle's name so later appearances can reuse it.
 				TNManager.SetPlayerData("Boss1/Name", mVehicle.visibleName);
 			}
 			else
 			{
-				mTarget.name = bossName;
+				mVehicle.name = bossName;
+				mVehicle.Set("name", bossName);
 			}
 
 			// Reset this variable at this point

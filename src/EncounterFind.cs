@@ -114,14 +114,13 @@ public class EncounterFind : EncounterWithPlayer
 		{
 			ResourceNode node = nodes.buffer[i];
 
-			// Outpost-owned, small, or nearby discovered nodes mark their resource name as an
-			// exception.
-			if (node.outpostID != 0 || node.value < minResourceSize ||
-				node.discoveredByPlayer && GameTools.GetFlatSqrDistance(pos, node.truePosition) < sqrkm)
+			// Nearby discovered nodes mark their resource name as an exception; outpost-owned and
+			// small ones are not asked for.
+			if (node.discoveredByPlayer && GameTools.GetFlatSqrDistance(pos, node.truePosition) < sqrkm)
 			{
 				exceptions.Add(node.resource.name, true);
 			}
-			else
+			else if (node.outpostID == 0 && node.value >= minResourceSize)
 			{
 				var comp = node.resource.compound;
 

@@ -113,7 +113,8 @@ public class EncounterWithPlayer : TNBehaviour
 	}
 
 	/// <summary>
-	/// The encounter is over: the vehicle stops following anyone and goes away.
+	/// The encounter is over: the vehicle stops following anyone and goes away. The script stays, so what it last did
+	/// (such as a commander's command to its guards) can still be read.
 	/// </summary>
 
 	public void Leave ()
@@ -123,7 +124,6 @@ public class EncounterWithPlayer : TNBehaviour
 		CancelInvoke();
 		mVehicle.StopFollowing();
 		mVehicle.Expire();
-		Destroy(this);
 	}
 
 	/// <summary>

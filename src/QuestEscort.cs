@@ -32,8 +32,9 @@ public class QuestEscort : QuestEncounter
 
 	public override int EvaluateCompletion (ControllableEntity v)
 	{
+		// Failed once the escorted vehicle or the outpost is gone
 		FactionObject target = GetSource();
-		// Throws if the outpost is null, including after a load whose uid matched nothing.
+		if (target == null || outpost == null) return -1;
 		double dist = outpost.GetFlatSqrDistanceTo(target.truePosition);
 		if (dist < foundRange) return 1;
 		return base.EvaluateCompletion(v);

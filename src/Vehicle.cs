@@ -462,10 +462,15 @@ public class Vehicle : ControllableEntity
 	}
 
 	/// <summary>
-	/// The destroyed vehicle of a player leaves a grave behind, which brings it back later.
+	/// The destroyed vehicle of a player leaves a grave behind, which brings it back later; the local player's deaths are
+	/// counted in their data ("pd", which the recurring boss encounter waits on).
 	/// </summary>
 
-	void OnExplode () { if (isMine) VehicleGrave.Create(this); }
+	void OnExplode ()
+	{
+		if (isMine) VehicleGrave.Create(this);
+		if (isControlledByMe) TNManager.SetPlayerData("pd", TNManager.GetPlayerData<int>("pd") + 1);
+	}
 
 	/// <summary>
 	/// Follow and move targets come from the vehicle's data.

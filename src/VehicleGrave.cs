@@ -45,7 +45,7 @@ public class VehicleGrave : TNBehaviour
 	{
 		if (string.IsNullOrEmpty(prefab)) return;
 		// The exported creation call is changed to spawn the wreck prefab, both in its own prefab
-		// entry and in the nested argument data, which drops the scripts it attached to the vehicle.
+		// entry and in the nested argument data, which drops the scripts it attached to the vehicle and what it assaulted.
 		DataNode rcc = node.GetChild("RCC", false);
 		if (rcc != null)
 		{
@@ -56,6 +56,7 @@ public class VehicleGrave : TNBehaviour
 				DataNode tmp = (da.Get<object>() as DataNode);
 				tmp.SetChild("prefab", prefab);
 				tmp.RemoveChild("Attach");
+				tmp.RemoveChild("assault");
 			}
 			DataNode rfcs = rcc.GetChild("RFCs", false);
 			if (rfcs != null)

@@ -133,53 +133,329 @@ public class QuestTests
 		TNServerInstance.Stop();
 	}
 
-	// An encounter of the given kind, spawned by the encounter manager in the player's own kind of vehicle, that the
-	// player then meets: it is brought beside the player, who stays where they are, until it has done what its kind does
-	static Vehicle Meet (ControllableEntity me, DataNode template, string kind, System.Func<Vehicle, bool> done)
+	// The configured encounter, spawned by the encounter manager as it spawns the one it picks, that the player then
+	// meets: it is brought beside the player, who stays where they are, until it has done what its kind does
+	static Vehicle Meet (string encounter, System.Func<Vehicle, bool> done)
 	{
-		DataNode data = new DataNode();
-		data.AddChild("faction", "Hostile");
-		data.AddChild("Attach").AddChild(kind, true);
+		ControllableEntity me = ControllableEntity.mine;
 		int count = ControllableEntity.list.size;
-		Assert.True(EncounterManager.SpawnEncounter(template, data, 1, 1));
+		Assert.True(EncounterManager.SpawnEncounter(encounter));
 		for (int i = 0; i < 10 && ControllableEntity.list.size == count; ++i) UnityEngine.Host.Step();
-		Vehicle npc = ControllableEntity.list.buffer[count] as Vehicle;
-		Assert.Equal(kind, npc.GetComponent<EncounterWithPlayer>().GetType().Name);
+		return Bring(ControllableEntity.list.buffer[count] as Vehicle, done);
+	}
+
+	// The vehicle brought within sight of the player, who stays where they are, where it sets out after them, then beside
+	// them, until it has done what it should
+	static Vehicle Bring (Vehicle npc, System.Func<Vehicle, bool> done)
+	{
+		ControllableEntity me = ControllableEntity.mine;
+		npc.truePosition = me.truePosition + new Vector3D(60.0, 1.0, 0.0);
+		Track(() => npc.followTarget == me || done(npc));
 		npc.truePosition = me.truePosition + new Vector3D(10.0, 1.0, 0.0);
 		Track(() => done(npc));
 		return npc;
 	}
 
-	[Fact]
-	public void AnEncounterReachesThePlayerTalksAndActsAsItsKindSays ()
+	// The conversation's choice showing the text, clicked once the player has read for half a second
+	static void Choose (string text)
 	{
-		ControllableEntity me = World("QuestTests");
+		UnityEngine.Host.Run(30);
 		UIConversationWindow talk = Object.FindObjectOfType<UIConversationWindow>();
-		DataNode template = null;
-		GameTools.ExportObject(me.tno, delegate (DataNode node) { template = node; });
-		UnityEngine.Host.Step();
+		foreach (UILabel label in talk.choiceLabels)
+			if (label.gameObject.activeSelf && label.text == text) { UICamera.Click(label.gameObject); return; }
+		Assert.Fail("No choice " + text + " in: " + talk.mainLabel.text);
+	}
 
-		// A trader offers its goods: buying them with the credits in the vehicle
-		Vehicle trader = Meet(me, template, "EncounterTrade", v => UIConversationWindow.isVisible);
-		Assert.True(UIConversationWindow.isVisible);
-		Assert.False(string.IsNullOrEmpty(talk.mainLabel.text));
-		Assert.Equal(Localization.Get("Buy"), talk.choiceLabels[1].text);
-		Assert.Equal(Localization.Get("Decline"), talk.choiceLabels[4].text);
+	[Fact]
+	public void ATraderSellsItsGoodsOnlyForTheCreditsTheyCost ()
+	{
+		// A trader comes up and offers its goods, which the player can't pay for: nothing changes hands, and it leaves
+		ControllableEntity me = World("QuestTests");
+		Vehicle trader = Meet("Trade", v => UIConversationWindow.isVisible);
+		Assert.NotNull(trader.GetComponent<EncounterTrade>());
+		Assert.Same(GameFaction.Find("Traders"), trader.faction);
 		int items = me.inventory.items.Count;
-		me.inventory.AddItem(new InventoryItem("Credits", 2000.0));
-		UICamera.Click(talk.choiceLabels[1].gameObject);
+		Choose(Localization.Get("Buy"));
 		Assert.False(UIConversationWindow.isVisible);
-		Assert.Equal(items + 2, me.inventory.items.Count);
+		Assert.Equal(items, me.inventory.items.Count);
 		Assert.True(trader.isExpired);
 
-		// An assailant attacks
-		Vehicle assailant = Meet(me, template, "EncounterAssailant", v => v.ThreatListContains(me));
-		Assert.True(assailant.ThreatListContains(me));
+		// The next one's offer is bought with the credits in the vehicle
+		me.inventory.AddItem(new InventoryItem("Credits", 2000.0));
+		Meet("Trade", v => UIConversationWindow.isVisible);
+		Choose(Localization.Get("Buy"));
+		Assert.Equal(items + 2, me.inventory.items.Count);
+		Assert.True(me.inventory.GetAvailableResource("Credits") < 2000.0);
+		TNServerInstance.Stop();
+	}
 
-		// A vehicle that needs protection follows the player while its enemies come
-		Vehicle escort = Meet(me, template, "EncounterProtect", v => v.Get<int>("stage") == 1);
+	// The vehicles sent to attack the vehicle ("assault"), or that it commands ("commander")
+	static TNet.List<Vehicle> Attackers (Vehicle target, string key = "assault")
+	{
+		TNet.List<Vehicle> list = new TNet.List<Vehicle>();
+		foreach (ControllableEntity ce in ControllableEntity.list)
+			if (ce.isActive && ce.Get<ulong>(key) == target.uid) list.Add(ce as Vehicle);
+		return list;
+	}
+
+	[Fact]
+	public void AVehicleAskingForProtectionFollowsThePlayerUntilItsAttackersAreDefeated ()
+	{
+		// It comes up, its attackers (of the hostile faction) are sent after it, and it keeps with the player
+		ControllableEntity me = World("QuestTests");
+		Vehicle escort = Meet("Protect", v => v.Get<int>("stage") == 1);
 		Assert.Same(me, escort.followTarget);
-		Assert.Equal(1, escort.Get<int>("stage"));
+		Track(() => Attackers(escort).size == 2);
+		TNet.List<Vehicle> attackers = Attackers(escort);
+		Assert.Equal(2, attackers.size);
+		Assert.Same(GameFaction.Find("Hostile"), attackers.buffer[0].faction);
+
+		// They come for it (brought beside it) and attack it
+		foreach (Vehicle v in attackers) v.truePosition = escort.truePosition + new Vector3D(0.0, 1.0, 15.0);
+		Track(() => attackers.buffer[0].ThreatListContains(escort) && attackers.buffer[1].ThreatListContains(escort));
+		Assert.NotNull(attackers.buffer[0].GetComponent<EncounterEscortAssailant>());
+		Assert.True(attackers.buffer[1].ThreatListContains(escort));
+
+		// Once the player has defeated them it thanks the player and leaves
+		foreach (Vehicle v in attackers) v.ApplyDamage(1e9, DamageResistance.DamageType.Raw, me);
+		Track(() => escort.isExpired);
+		Assert.Equal(2, escort.Get<int>("stage"));
+		Assert.Null(escort.followTarget);
+		TNServerInstance.Stop();
+	}
+
+	// The player's vehicle destroyed, and the one the player is given back
+	static ControllableEntity Die ()
+	{
+		ControllableEntity me = ControllableEntity.mine;
+		me.ApplyDamage(1e9, DamageResistance.DamageType.Raw, null);
+		for (int i = 0; i < 6000 && (ControllableEntity.mine == null || ControllableEntity.mine == me); ++i) { Thread.Sleep(1); UnityEngine.Host.Step(); }
+		return ControllableEntity.mine;
+	}
+
+	[Fact]
+	public void TheBossComesBackAsThePlayerDiesTalksThenFightsAndIsHuntedOnceItJoinsThePirates ()
+	{
+		// A player who has never died doesn't meet it: it leaves at once
+		World("QuestTests");
+		Assert.True(Meet("Boss", v => v.isExpired).isExpired);
+
+		// Having died twice, the player meets it with its two guards, and won't pay its toll: its guards turn pirate and
+		// attack the player
+		Die();
+		ControllableEntity me = Die();
+		Vehicle boss = Meet("Boss", v => UIConversationWindow.isVisible && Attackers(v, "commander").size == 2);
+		Assert.NotNull(boss.GetComponent<EncounterBoss>());
+		TNet.List<Vehicle> guards = Attackers(boss, "commander");
+		Assert.NotNull(guards.buffer[0].GetComponent<EncounterGuard>());
+		Choose("Come and take it.");
+		Track(() => guards.buffer[0].ThreatListContains(me) && guards.buffer[1].ThreatListContains(me));
+		Assert.Same(GameFaction.Find("Pirate"), guards.buffer[1].faction);
+		Assert.True(boss.isExpired);
+
+		// Two deaths later it comes back, under the name it had, and has no more to say
+		string name = boss.visibleName;
+		Die();
+		me = Die();
+		boss = Meet("Boss", v => UIConversationWindow.isVisible);
+		Assert.Equal(name, boss.visibleName);
+		guards = Attackers(boss, "commander");
+		Choose("Bring them on.");
+		Track(() => guards.size == 2 && guards.buffer[0].ThreatListContains(me));
+		Assert.True(guards.buffer[0].ThreatListContains(me));
+
+		// The third time it joins the pirates and the player is to hunt it down: defeated, it gives its reward
+		Die();
+		me = Die();
+		boss = Meet("Boss", v => UIConversationWindow.isVisible);
+		Choose("I will.");
+		QuestDefeat q = Game.GetQuest<QuestDefeat>();
+		Assert.Equal(name, q.target);
+		Assert.Same(GameFaction.Find("Pirate"), boss.faction);
+		Assert.True(boss.ThreatListContains(me));
+		int items = me.inventory.items.Count;
+		boss.ApplyDamage(1e9, DamageResistance.DamageType.Raw, me);
+		Track(() => !q.isValid);
+		Assert.False(q.isValid);
+		Assert.Equal(items + 1, me.inventory.items.Count);
+		TNServerInstance.Stop();
+	}
+
+	// How many parts the entity carries
+	static int Parts (ControllableEntity ce)
+	{
+		int count = 0;
+		foreach (InventoryItem item in ce.inventory.items) if (item.type == InventoryItem.Type.Object) ++count;
+		return count;
+	}
+
+	[Fact]
+	public void TheCultTalksGivesItsPamphletAndSendsThePlayerToFindAMarketOutpost ()
+	{
+		// A cult member comes up and speaks of the air the outposts poison: heard out, it gives its pamphlet and leaves
+		ControllableEntity me = OutpostTests.WorldWithOutposts("QuestTests");
+		int items = Parts(me);
+		Vehicle cult = Meet("Cult", v => UIConversationWindow.isVisible);
+		Assert.Same(GameFaction.Find("Cult"), cult.faction);
+		Choose("I'm listening.");
+		Choose("I'll read it.");
+		Assert.True(me.inventory.Contains("Pamphlet"));
+		Assert.Equal(items + 1, Parts(me));
+		Assert.True(cult.isExpired);
+
+		// The next one thanks the player for listening, and the one after asks them to find a market outpost
+		Meet("Cult", v => UIConversationWindow.isVisible);
+		Choose("Thank you.");
+		Assert.Equal(items + 2, Parts(me));
+		cult = Meet("Cult", v => UIConversationWindow.isVisible);
+		Choose("I'll find one.");
+		QuestEncounter q = Game.GetQuest<QuestEncounter>();
+		Assert.Same(cult, q.source);
+
+		// Found (the cult member brought along), the quest is done and the outpost marked as the cult's target
+		FactionOutpost op = OutpostTests.Nearest(me);
+		DriveWith(cult, op.truePosition + new Vector3D(20.0, 0.0, 0.0), () => !q.isValid);
+		Assert.False(q.isValid);
+		Assert.Equal(items + 3, Parts(me));
+		Assert.Equal(op.uid, TNManager.GetPlayerData<ulong>("cultOP"));
+		Assert.True(UIConversationWindow.isVisible);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void AMoochGetsAnOutpostThroughThePlayerAndTurnsOnThemOnceItHasItsOwnVehicle ()
+	{
+		// A drifter asks to be shown an outpost that would take them in: the player agrees
+		ControllableEntity me = OutpostTests.WorldWithOutposts("QuestTests");
+		Vehicle mooch = Meet("Mooch", v => UIConversationWindow.isVisible);
+		GameFaction unaffiliated = GameFaction.Find("Unaffiliated");
+		Assert.Same(unaffiliated, mooch.faction);
+		Choose("Sure, follow me.");
+		QuestEncounter q = Game.GetQuest<QuestEncounter>();
+		Assert.Same(mooch, q.source);
+
+		// At a market outpost the player knows (the drifter brought along), the outpost goes over to the drifter's faction
+		FactionOutpost op = OutpostTests.Nearest(me);
+		DriveWith(mooch, op.truePosition + new Vector3D(20.0, 0.0, 0.0), () => !q.isValid);
+		Assert.False(q.isValid);
+		Assert.Same(unaffiliated, op.faction);
+		Assert.Equal(op.uid, TNManager.GetPlayerData<ulong>("moochOP"));
+
+		// Next time the drifter asks for some metal, and then comes back in a vehicle of its own and attacks the player
+		Choose(Localization.Get("End"));
+		Meet("Mooch", v => UIConversationWindow.isVisible);
+		Choose("Here, take some.");
+		Assert.False(Meet("Mooch", v => v == null));
+		mooch = Bring(ControllableEntity.list.buffer[ControllableEntity.list.size - 1] as Vehicle, v => UIConversationWindow.isVisible);
+		Assert.NotNull(mooch.GetComponent<EncounterMooch>());
+		Choose("Never.");
+		Track(() => mooch.ThreatListContains(me));
+		Assert.True(mooch.ThreatListContains(me));
+		TNServerInstance.Stop();
+	}
+
+	// The player driven to the true position with the vehicle following them, until the condition holds
+	static void DriveWith (Vehicle npc, Vector3D pos, System.Func<bool> done)
+	{
+		ControllableEntity me = ControllableEntity.mine;
+		pos.y = Drararix.MeshTerrain.SampleHeight(pos.x, pos.z) + 1.0;
+
+		for (int i = 0; i < 6000 && !done(); ++i)
+		{
+			me.truePosition = pos;
+			npc.truePosition = pos + new Vector3D(0.0, 0.0, 15.0);
+			Thread.Sleep(1);
+			UnityEngine.Host.Step();
+		}
+	}
+
+	// A world with outposts, where the player has been to the one they start by, then 600 units away from it on the lowest
+	// land around (away from the mountains' radioactive deposits)
+	static ControllableEntity AwayFromTheOutpost ()
+	{
+		ControllableEntity me = OutpostTests.WorldWithOutposts("QuestTests");
+		Track(() => FactionOutpost.list.size != 0);
+		Vector3D op = FactionOutpost.list.buffer[0].truePosition, pos = op;
+		double lowest = double.MaxValue;
+
+		for (int a = 0; a < 360; a += 10)
+		{
+			Vector3D p = op + new Vector3D(600.0 * Mathf.Cos(a * Mathf.Deg2Rad), 0.0, 600.0 * Mathf.Sin(a * Mathf.Deg2Rad));
+			double h = Drararix.MeshTerrain.SampleHeight(p.x, p.z);
+			if (h > 2.0 && h < lowest) { lowest = h; pos = p; }
+		}
+
+		OutpostTests.Stay(me, pos, 300);
+		Track(() => !ProceduralTerrain.isLoading);
+		return me;
+	}
+
+	[Fact]
+	public void AnEscortedVehicleBroughtToItsOutpostPaysItsReward ()
+	{
+		// Some way off an outpost the player has been to, a vehicle asks to be taken to an outpost: the player accepts, and
+		// its attackers come
+		ControllableEntity me = AwayFromTheOutpost();
+		Vehicle escort = Meet("Escort", v => UIQuestWindow.isVisibleOrQueued);
+		Accept();
+		QuestEscort q = Game.GetQuest<QuestEscort>();
+		Assert.Same(escort, q.source);
+		Track(() => Attackers(escort).size == 2);
+		TNet.List<Vehicle> attackers = Attackers(escort);
+		Assert.Equal(2, attackers.size);
+
+		// Its attackers defeated and the vehicle taken there, it thanks the player, who gets the reward
+		// (a second of the game's time for the escort to look at its quest, as it does each second)
+		foreach (Vehicle v in attackers) v.ApplyDamage(1e9, DamageResistance.DamageType.Raw, me);
+		UnityEngine.Host.Run(90);
+		int parts = Parts(me);
+		DriveWith(escort, q.outpost.truePosition + new Vector3D(60.0, 0.0, 0.0), () => !q.isValid);
+		Assert.False(q.isValid);
+		Assert.Equal(2, escort.Get<int>("stage"));
+		Assert.Equal(parts + 1, Parts(me));
+		TNServerInstance.Stop();
+	}
+
+	// The quest offered in the quest window, accepted
+	static void Accept ()
+	{
+		UIQuestWindow window = Object.FindObjectOfType<UIQuestWindow>();
+		Track(() => UIWindow.current == window.panel);
+		UICamera.Click(window.btnYes.gameObject);
+	}
+
+	[Fact]
+	public void AVehicleLookingForAPlaceIsTakenThereForItsReward ()
+	{
+		// Some way off an outpost, a vehicle asks to be shown an outpost or a large deposit of a resource: the player accepts
+		ControllableEntity me = AwayFromTheOutpost();
+		Vehicle finder = Meet("Find", v => UIQuestWindow.isVisibleOrQueued);
+		Accept();
+		QuestEncounter q = Game.GetQuest<QuestEncounter>();
+		Assert.Same(finder, q.source);
+
+		// Taken there (the nearest such deposit), it thanks the player, who gets the reward
+		FactionOutpost op = FactionOutpost.Find(finder.Get<ulong>("tid"));
+		Vector3D pos = (op != null) ? op.truePosition : Vector3D.zero;
+
+		if (op == null)
+		{
+			string res = finder.Get<string>("res");
+			double nearest = double.MaxValue;
+
+			foreach (ResourceNode node in ResourceNode.list)
+			{
+				double d = (node.truePosition - me.truePosition).magnitude;
+				if (node.name == res && node.value >= 1000000.0 && node.outpostID == 0 && d < nearest) { nearest = d; pos = node.truePosition; }
+			}
+		}
+
+		Assert.NotEqual(Vector3D.zero, pos);
+		int parts = Parts(me);
+		DriveWith(finder, pos + new Vector3D(10.0, 0.0, 0.0), () => !q.isValid);
+		Assert.False(q.isValid);
+		Assert.Equal(2, finder.Get<int>("stage"));
+		Assert.Equal(parts + 1, Parts(me));
 		TNServerInstance.Stop();
 	}
 

@@ -556,7 +556,7 @@ namespace Drararix
 				// Patches are kept one step beyond the range, so that moving back and forth doesn't rebuild them
 				if (dx > range + 1 || dx < -range - 1 || dz > range + 1 || dz < -range - 1)
 				{
-					if (openWorld && !TransferOwnVehicle(p.id)) continue;
+					if (openWorld && (!TransferOwnVehicle(p.id) || HasFollower(p.id))) continue;
 					lock (mPatches) mPatches.Remove(p.id);
 					DestroyPatch(p);
 					if (openWorld && TNManager.IsInChannel(p.id, true)) TNManager.LeaveChannel(p.id);
@@ -597,6 +597,23 @@ namespace Drararix
 			if (to == id || !TNManager.IsInChannel(to)) return false;
 			me.tno.TransferToChannel(to);
 			return true;
+		}
+
+		/// <summary>
+		/// Whether a vehicle of the local player's following the player's vehicle (such as an escort) is in the patch's
+		/// channel: the patch is kept while it goes on with the player.
+		/// </summary>
+
+		static bool HasFollower (int id)
+		{
+			ControllableEntity me = ControllableEntity.mine;
+
+			for (int i = 0; me != null && i < ControllableEntity.list.size; ++i)
+			{
+				Vehicle v = ControllableEntity.list.buffer[i] as Vehicle;
+				if (v != null && v.isMine && v.tno.channelID == id && v.followTarget == me) return true;
+			}
+			return false;
 		}
 
 		/// <summary>
