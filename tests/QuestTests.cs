@@ -189,6 +189,21 @@ public class QuestTests
 		TNServerInstance.Stop();
 	}
 
+	[Fact]
+	public void AnEncountersVehicleGoesOnceItsTimeIsUp ()
+	{
+		// A trader whose offer is declined stays where it met the player, until an hour after it came
+		World("QuestTests");
+		Vehicle trader = Meet("Trade", v => UIConversationWindow.isVisible);
+		Choose(Localization.Get("Decline"));
+		UnityEngine.Host.Run(600);
+		Assert.True(trader);
+		trader.Set("spawn", TNManager.serverTime / 1000 - 3601);
+		Track(() => !trader);
+		Assert.False(trader);
+		TNServerInstance.Stop();
+	}
+
 	// The vehicles sent to attack the vehicle ("assault"), or that it commands ("commander")
 	static TNet.List<Vehicle> Attackers (Vehicle target, string key = "assault")
 	{
