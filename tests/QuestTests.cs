@@ -557,6 +557,11 @@ public class QuestTests
 		// starter vehicle and the tutorial begins
 		Tutorial();
 		Assert.True(TNManager.GetServerData<bool>("tutorial"));
+		// The technologies it unlocks for the player's faction, and the one it has them research, are the configuration's
+		List<string> techs = GameFaction.Find("Tutorial").Get<List<string>>("research");
+		Assert.Equal(6, techs.size);
+		foreach (string tech in techs) Assert.NotNull(Technology.Get(tech));
+		Assert.NotNull(Technology.Get("Flight 1"));
 		Assert.Equal(1u, GameFaction.Find("Hostile").uid);
 		ControllableEntity me = ControllableEntity.mine;
 		Track();
