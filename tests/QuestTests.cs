@@ -573,4 +573,47 @@ public class QuestTests
 		Assert.Equal(1, QuestTutorial.stage);
 		TNServerInstance.Stop();
 	}
+
+	// The player driven up to the point of the tutorial's stage from the south: held just beyond the distance at which
+	// something comes until the ground there has loaded, then brought to it
+	static void Approach (int stage, double distance)
+	{
+		ControllableEntity me = ControllableEntity.mine;
+		Vector3D pos = FloatingOrigin.positionOffset + TutorialPOI.Find(stage).transform.position;
+		OutpostTests.Stay(me, pos - new Vector3D(0.0, 0.0, distance + 5.0), 300);
+		Track(() => TNManager.IsInChannel(ProceduralTerrain.GetTileID(pos.x, pos.z), false));
+		me.truePosition = pos + new Vector3D(0.0, 20.0, -10.0);
+	}
+
+	// The conversation shown, read and ended
+	static void EndConversation ()
+	{
+		Track(() => UIConversationWindow.isVisible);
+		UnityEngine.Host.Run(60);
+		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
+	}
+
+	[Fact]
+	public void TheTutorialsFirstUFOIsDefeatedAtTheTargetAreaAndTheLastTurnsOnThePlayerByTheOutpost ()
+	{
+		// At the stage of the fight, by the target area: its UFO comes, and defeating it advances the tutorial
+		Tutorial();
+		ControllableEntity me = ControllableEntity.mine;
+		QuestTutorial q = Game.GetQuest<QuestTutorial>();
+		while (QuestTutorial.stage < 24) q.Advance();
+		Approach(22, 300.0);
+		Track(() => ControllableEntity.Find("Protector A1") != null);
+		ControllableEntity.Find("Protector A1").ApplyDamage(1e9, DamageResistance.DamageType.Raw, me);
+		Track(() => QuestTutorial.stage == 25);
+		Assert.Equal(25, QuestTutorial.stage);
+
+		// Back by the outpost, the last UFO comes, and once its conversation is read it turns on the player
+		Approach(25, 350.0);
+		EndConversation();
+		EndConversation();
+		Track(() => QuestTutorial.stage == 27 && ControllableEntity.Find("Protector C0").ThreatListContains(me));
+		Assert.Equal(27, QuestTutorial.stage);
+		Assert.True(ControllableEntity.Find("Protector C0").ThreatListContains(me));
+		TNServerInstance.Stop();
+	}
 }
