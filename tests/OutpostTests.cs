@@ -84,6 +84,7 @@ public class OutpostTests
 
 		UICraftableObjectList builder = Object.FindObjectOfType<UICraftableObjectList>();
 		UICamera.Click(builder.categoryGrid.transform.Find("world").gameObject);
+		Host.Run(2);
 		UICamera.Click(builder.subCategoryGrid.transform.Find(PrefabManager.Get(name).filter.filters[0]).gameObject);
 		Host.Run(2);
 		QuestTests.Until(() => builder.grid.transform.Find(name) != null);
