@@ -276,6 +276,15 @@ static public class SceneSetup
 				p.transform.position = poi[i];
 			}
 		}
+		else
+		{
+			// Loot spawned for the player as they travel, at times guarded by a loot protector fit for their strength
+			WorldLootSpawner loot = Add<WorldLootSpawner>(world, "World Loot Spawner");
+			loot.collisionMask = LayerMask.GetMask("Default", "Structural", "Platform", "Vehicle");
+			loot.privateLoot.Add(new WorldLootSpawner.Entry { prefab1 = "Loot Container" });
+			loot.protectors.Add(new WorldLootSpawner.Protector { prefab1 = "Protector A1", playerHP = new Vector2(0f, 1000f) });
+			loot.protectors.Add(new WorldLootSpawner.Protector { prefab1 = "Protector C0", playerHP = new Vector2(500f, 100000f) });
+		}
 
 		GameObject ui = UI();
 		UIPanel hud = Panel(ui, "HUD", true);

@@ -1,0 +1,79 @@
+using System.Threading;
+using TNet;
+using UnityEngine;
+using Xunit;
+
+// World loot and ground effects, in a world hosted as the main menu hosts it and entered from the world map
+public class LootTests
+{
+	// Frames played with the player held at the true position (on the ground), until the condition holds
+	static void Until (ControllableEntity me, Vector3D pos, System.Func<bool> done)
+	{
+		pos.y = Drararix.MeshTerrain.SampleHeight(pos.x, pos.z) + 1.0;
+
+		for (int i = 0; i < 40000 && !done(); ++i)
+		{
+			me.truePosition = pos;
+			Thread.Sleep(1);
+			UnityEngine.Host.Step();
+		}
+	}
+
+	// A new player's start inland, armed with the light cannon
+	static ControllableEntity Inland ()
+	{
+		WorldGenerator.configuration.seed = 1234;
+		QuestTests.Host("LootTests", false, null);
+		WorldTests.PlayOnLand(1f);
+		ControllableEntity me = ControllableEntity.mine;
+		me.GetAttachmentPoint("ap0").item = new InventoryItem("Part Turret A0");
+		return me;
+	}
+
+	[Fact]
+	public void LootSpawnedAsThePlayerTravelsIsGuardedAndPickedUp ()
+	{
+		// The host's option has a protector come with every loot (while none is about)
+		ControllableEntity me = Inland();
+		GameServerConfig.ufoChance = 1f;
+
+		// Once the player has travelled, loot comes around them in time, a container of a compound, with a protector fit
+		// for their strength that sets out to scan it
+		WorldLootRandomItem found = null;
+		Until(me, me.truePosition + new Vector3D(150.0, 0.0, 0.0), () => LootProtectorAI.list.size != 0 && (found = Object.FindObjectOfType<WorldLootRandomItem>()) != null);
+		LootItem loot = found.GetComponent<LootItem>();
+		LootProtectorAI guard = LootProtectorAI.list.buffer[0];
+		Assert.Equal("Protector A1", guard.GetComponent<ControllableEntity>().prefab);
+		Vector3D at = FloatingOrigin.positionOffset + loot.trans.position;
+		Until(me, me.truePosition, () => guard.Get<Vector3D>("target") != Vector3D.zero);
+		Assert.True(Vector3D.Distance(guard.Get<Vector3D>("target"), at) < 1.0);
+
+		// Beside it, the player picks up the compound it holds
+		string compound = loot.item.name;
+		Until(me, at + new Vector3D(3.0, 0.0, 0.0), () => me.GetFlatDistanceTo(loot.trans.position) < 5f);
+		UICamera.Click(loot.gameObject);
+		Until(me, at + new Vector3D(3.0, 0.0, 0.0), () => me.GetAvailableResource(compound) > 0.0);
+		Assert.True(me.GetAvailableResource(compound) > 0.0);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
+	public void AProtectorInCombatLaysAnAcidPoolThatHurtsThePlayer ()
+	{
+		// The larger protector, sent by the loot spawner, turns on the player from afar, out of its weapons' reach
+		ControllableEntity me = Inland();
+		Object.FindObjectOfType<WorldLootSpawner>().SpawnProtector(me.truePosition, "Protector C0", null, true);
+		Until(me, me.truePosition, () => LootProtectorAI.list.size != 0);
+		ControllableEntity c0 = LootProtectorAI.list.buffer[0].GetComponent<ControllableEntity>();
+		Vector3D far = me.truePosition + new Vector3D(0.0, 40.0, 400.0);
+		TimedGroundEffect pool = null;
+		Until(me, me.truePosition, () => { c0.truePosition = far; c0.Aggro(me); return (pool = Object.FindObjectOfType<TimedGroundEffect>()) != null; });
+
+		// The configuration's ground effect for the open world comes under the player, and hurts them once its delay is over
+		Assert.Contains("Acid Pool", pool.name);
+		double hp = me.currentHP;
+		Until(me, me.truePosition, () => { c0.truePosition = far; return me.currentHP < hp; });
+		Assert.True(me.currentHP < hp);
+		TNServerInstance.Stop();
+	}
+}
