@@ -677,7 +677,8 @@ static public class SceneSetup
 
 	/// <summary>
 	/// The game's menu, shown by the HUD's menu button (or its key, F10): the host's server options, the achievements
-	/// and leaving the world. Beside it on the HUD stands the options button (GameOptions), where its keys (the player
+	/// and leaving the world. Beside it on the HUD stands the options button (GameOptions, and GlowingLights, which runs every
+	/// GlowingLight by its light and shadow distance options), where its keys (the player
 	/// list, hiding the HUD, screenshots) work while the player is in the world.
 	/// </summary>
 
@@ -691,7 +692,9 @@ static public class SceneSetup
 		Back(p);
 
 		WindowButton(KeyButton(hud, "Menu", KeyCode.F10), menu, UIWindowButton.Action.Toggle);
-		Button(hud, "Options").gameObject.AddComponent<GameOptions>();
+		GameObject options = Button(hud, "Options").gameObject;
+		options.AddComponent<GameOptions>();
+		options.AddComponent<GlowingLights>();
 		return menu;
 	}
 
