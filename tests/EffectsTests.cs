@@ -10,7 +10,7 @@ public class EffectsTests
 	{
 		ControllableEntity me = QuestTests.World("EffectsTests");
 		me.GetAttachmentPoint("ap0").item = new InventoryItem("Part Turret A0");
-		Host.Run(2);
+		QuestTests.Until(delegate { return me.GetPart<VehicleWeaponTurret>() != null; });
 		VehicleWeaponTurret turret = me.GetPart<VehicleWeaponTurret>();
 		AudioSource sound = turret.turnSound.GetComponent<AudioSource>();
 		QuestTests.Until(delegate { return turret.turnSound.alpha == 0f; });
@@ -20,7 +20,9 @@ public class EffectsTests
 		Host.Run(2);
 		HUDTests.Option("soundVolume").GetComponent<UISlider>().value = 0.25f;
 
-		// The pointer goes to the side: the turret turns toward it, its sound at a quarter of its volume
+		// The pointer leaves the window for the world, to the side: the turret turns toward it, its sound at a quarter
+		// of its volume
+		UICamera.hoveredObject = null;
 		UICamera.lastWorldRay = new Ray(turret.firingPoint, me.transform.right);
 		UICamera.lastHit = new RaycastHit();
 		QuestTests.Until(delegate { return turret.turnSound.alpha > 0f; });
