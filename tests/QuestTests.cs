@@ -26,6 +26,8 @@ public class QuestTests
 	// named) once connected. The player brings no data of their own: a world they played before keeps theirs.
 	static internal void Host (string name, bool keep, string scene)
 	{
+		// A world an earlier test left running (it failed before stopping it) goes first
+		TNServerInstance.Stop();
 		UnityEngine.Host.Reset();
 
 		// The assertion library loads its assemblies as its methods are first used: they load before the game starts
@@ -47,11 +49,11 @@ public class QuestTests
 	}
 
 	// Play frames until the condition holds, giving the background threads the time they take (the world map, the
-	// ground and the prefabs are made on them), failing after two minutes
+	// ground and the prefabs are made on them), for two minutes at most
 	static internal void Until (System.Func<bool> done)
 	{
 		System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
-		while (!done()) { Assert.InRange(watch.ElapsedMilliseconds, 0L, 120000L); Thread.Sleep(1); UnityEngine.Host.Step(); }
+		while (!done() && watch.ElapsedMilliseconds < 120000) { Thread.Sleep(1); UnityEngine.Host.Step(); }
 	}
 
 	// Let the tracker go over the quests: once, or until what it should do is done, the player's vehicle held where it
@@ -619,7 +621,7 @@ public class QuestTests
 		Approach(25, 350.0);
 		EndConversation();
 		EndConversation();
-		Track(() => QuestTutorial.stage == 27 && ControllableEntity.Find("Protector C0").ThreatListContains(me));
+		Track(() => QuestTutorial.stage == 27 && ControllableEntity.Find("Protector C0") != null && ControllableEntity.Find("Protector C0").ThreatListContains(me));
 		Assert.Equal(27, QuestTutorial.stage);
 		Assert.True(ControllableEntity.Find("Protector C0").ThreatListContains(me));
 		TNServerInstance.Stop();

@@ -234,13 +234,14 @@ public class SkyTests
 		Assert.Equal("Coal", chamber.burn);
 
 		// Stocked with coal and oxygen (nothing of the game moves the player's cargo into an outpost's storage), it burns
-		// them: the CO2 it makes, as much as the coal it burnt, goes out into the outpost's surroundings, and the
+		// them: the CO2 it makes, as much as the coal it burnt, goes out into the outpost's surroundings (where it thins), and the
 		// pollution read around it rises
 		op.AdjustResource("Coal", 100.0);
 		op.AdjustResource("O2", 100.0);
 		QuestTests.Until(delegate { return op.GetEnvironment("CO2") > 0.0; });
 		Assert.True(op.GetEnvironment("CO2") > 0.0);
-		Assert.Equal(100.0 - op.GetAvailableResource("Coal"), op.GetEnvironment("CO2"), 3);
+		double burnt = 100.0 - op.GetAvailableResource("Coal");
+		Assert.InRange(op.GetEnvironment("CO2") + op.GetAvailableResource("CO2"), 0.9 * burnt, burnt + 0.001);
 		Assert.True(Pollution.Sample(pos) > 0.0);
 		TNManager.Disconnect();
 		TNServerInstance.Stop();
