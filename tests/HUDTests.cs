@@ -40,7 +40,7 @@ public class HUDTests
 		UICamera.Click(win.menu.transform.Find("Leave").gameObject);
 		Assert.False(TNManager.isConnected);
 		MainMenu menu = null;
-		for (int i = 0; i < 600 && (menu == null || UIWindow.current != menu.mainPanel); ++i) { Host.Step(); menu = Object.FindObjectOfType<MainMenu>(); }
+		QuestTests.Until(() => (menu = Object.FindObjectOfType<MainMenu>()) != null && UIWindow.current == menu.mainPanel);
 		Assert.Same(menu.mainPanel, UIWindow.current);
 		Assert.Single(Object.FindObjectsOfType<Game>());
 		TNServerInstance.Stop();

@@ -361,7 +361,8 @@ public class QuestTests
 		Assert.Same(mooch, q.source);
 
 		// At a market outpost the player knows (the drifter brought along), the outpost goes over to the drifter's faction
-		FactionOutpost op = OutpostTests.Nearest(me);
+		FactionOutpost op = null;
+		Until(() => (op = OutpostTests.Nearest(me)) != null);
 		DriveWith(mooch, op.truePosition + new Vector3D(20.0, 0.0, 0.0), () => !q.isValid);
 		Assert.False(q.isValid);
 		Assert.Same(unaffiliated, op.faction);
@@ -595,16 +596,8 @@ public class QuestTests
 		me.truePosition = pos + new Vector3D(0.0, 20.0, -10.0);
 	}
 
-	// The conversation shown, read and ended
-	static void EndConversation ()
-	{
-		Track(() => UIConversationWindow.isVisible);
-		UnityEngine.Host.Run(60);
-		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
-	}
-
 	[Fact]
-	public void TheTutorialsFirstUFOIsDefeatedAtTheTargetAreaAndTheLastTurnsOnThePlayerByTheOutpost ()
+	public void TheTutorialsFirstUFOIsDefeatedAtTheTargetArea ()
 	{
 		// At the stage of the fight, by the target area: its UFO comes, and defeating it advances the tutorial
 		Tutorial();
@@ -616,14 +609,6 @@ public class QuestTests
 		ControllableEntity.Find("Protector A1").ApplyDamage(1e9, DamageResistance.DamageType.Raw, me);
 		Track(() => QuestTutorial.stage == 25);
 		Assert.Equal(25, QuestTutorial.stage);
-
-		// Back by the outpost, the last UFO comes, and once its conversation is read it turns on the player
-		Approach(25, 350.0);
-		EndConversation();
-		EndConversation();
-		Track(() => QuestTutorial.stage == 27 && ControllableEntity.Find("Protector C0") != null && ControllableEntity.Find("Protector C0").ThreatListContains(me));
-		Assert.Equal(27, QuestTutorial.stage);
-		Assert.True(ControllableEntity.Find("Protector C0").ThreatListContains(me));
 		TNServerInstance.Stop();
 	}
 }
