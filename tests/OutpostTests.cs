@@ -562,6 +562,7 @@ public class OutpostTests
 		string name = PlayerPrefs.GetString("username", MyPlayer.username);
 		PlayerPrefs.SetString("username", TNManager.playerName = "Settler");
 		WorldWithOutposts("OutpostTests");
+		QuestTests.Until(() => FactionOutpost.list.size != 0);
 		TNServerInstance.Stop();
 		PlayerPrefs.SetString("username", TNManager.playerName = "Newcomer");
 		QuestTests.Host("OutpostTests", true, null);
