@@ -561,31 +561,34 @@ public class OutpostTests
 		// Outposts spawned where the first player played; the world is hosted again for a player new to it
 		string name = PlayerPrefs.GetString("username", MyPlayer.username);
 		PlayerPrefs.SetString("username", TNManager.playerName = "Settler");
-		WorldWithOutposts("OutpostTests");
-		QuestTests.Until(() => FactionOutpost.list.size != 0);
-		TNServerInstance.Stop();
-		PlayerPrefs.SetString("username", TNManager.playerName = "Newcomer");
-		QuestTests.Host("OutpostTests", true, null);
-		IntroWorldMap map = WorldTests.Map();
-		TNManager.SetPlayerData("account", 2UL); // the newcomer's own account (one machine has one)
-
-		// The host's server options let players choose their start (else a start snaps to the first player's respawn
-		// point nearby); the map marks the outposts' markets for the new player: the one chosen is where they start
-		GameServerConfig.freeStart = true;
-		UISprite marker = null;
-
-		QuestTests.Until(() =>
+		try
 		{
-			foreach (UISprite sp in map.markerRoot.GetComponentsInChildren<UISprite>())
-				if (sp.spriteName == map.outpostSprite) marker = sp;
-			return marker != null;
-		});
-		UICamera.Click(marker.gameObject);
-		FactionOutpost op = FactionOutpost.Find(Game.MetersToUnits(float.Parse(map.inputX.value)), Game.MetersToUnits(float.Parse(map.inputY.value)));
-		Assert.True(op.isMarket);
-		WorldTests.Play(map);
-		PlayerPrefs.SetString("username", name);
-		Assert.Same(op, FactionOutpost.Find(ControllableEntity.mine.truePosition));
-		TNServerInstance.Stop();
+			WorldWithOutposts("OutpostTests");
+			QuestTests.Until(() => FactionOutpost.list.size != 0);
+			TNServerInstance.Stop();
+			PlayerPrefs.SetString("username", TNManager.playerName = "Newcomer");
+			QuestTests.Host("OutpostTests", true, null);
+			IntroWorldMap map = WorldTests.Map();
+			TNManager.SetPlayerData("account", 2UL); // the newcomer's own account (one machine has one)
+
+			// The host's server options let players choose their start (else a start snaps to the first player's respawn
+			// point nearby); the map marks the outposts' markets for the new player: the one chosen is where they start
+			GameServerConfig.freeStart = true;
+			UISprite marker = null;
+
+			QuestTests.Until(() =>
+			{
+				foreach (UISprite sp in map.markerRoot.GetComponentsInChildren<UISprite>())
+					if (sp.spriteName == map.outpostSprite) marker = sp;
+				return marker != null;
+			});
+			UICamera.Click(marker.gameObject);
+			FactionOutpost op = FactionOutpost.Find(Game.MetersToUnits(float.Parse(map.inputX.value)), Game.MetersToUnits(float.Parse(map.inputY.value)));
+			Assert.True(op.isMarket);
+			WorldTests.Play(map);
+			Assert.Same(op, FactionOutpost.Find(ControllableEntity.mine.truePosition));
+			TNServerInstance.Stop();
+		}
+		finally { PlayerPrefs.SetString("username", name); }
 	}
 }
