@@ -69,7 +69,7 @@ public class OutpostTests
 
 	/// <summary>
 	/// Drag the building from its kind of the builder's world category (opened by its key) and let it go over the ground
-	/// at the point, as the player does. Gives what was built there, if anything.
+	/// at the point, as the player does. Gives what was built there, if anything, once the server has made it.
 	/// </summary>
 
 	static internal GameObject Place (string name, Vector3 at)
@@ -91,7 +91,9 @@ public class OutpostTests
 		UICraftableObject item = builder.grid.transform.Find(name).GetComponent<UICraftableObject>();
 		UICamera.Drag(item.gameObject, Screen(item), MainCamera.instance.WorldToScreenPoint(at));
 		Host.Run(3);
-		return Built(name, at);
+		GameObject built = null;
+		QuestTests.Until(() => (built = Built(name, at)) != null, 5000);
+		return built;
 	}
 
 	/// <summary>

@@ -50,10 +50,10 @@ public class QuestTests
 
 	// Play frames until the condition holds, giving the background threads the time they take (the world map, the
 	// ground and the prefabs are made on them), for two minutes at most
-	static internal void Until (System.Func<bool> done)
+	static internal void Until (System.Func<bool> done, int ms = 120000)
 	{
 		System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
-		while (!done() && watch.ElapsedMilliseconds < 120000) { Thread.Sleep(1); UnityEngine.Host.Step(); }
+		while (!done() && watch.ElapsedMilliseconds < ms) { Thread.Sleep(1); UnityEngine.Host.Step(); }
 	}
 
 	// Let the tracker go over the quests: once, or until what it should do is done, the player's vehicle held where it
