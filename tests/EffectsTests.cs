@@ -29,4 +29,42 @@ public class EffectsTests
 		Assert.Equal(0.5f * 0.25f, sound.volume, 3);
 		TNServerInstance.Stop();
 	}
+
+	[Fact]
+	public void AtNightTheStarterVehiclesHeadlightsComeOnInTheColourChosenInItsOptions ()
+	{
+		ControllableEntity me = QuestTests.World("EffectsTests-lights");
+		Light lamp = me.transform.Find("Headlights").GetComponent<Light>();
+		Renderer glow = lamp.transform.Find("Glow").GetComponent<Renderer>();
+		MaterialPropertyBlock block = new MaterialPropertyBlock();
+
+		// Off by day; on at night, the lamp's glow with them
+		GameServerConfig.fixedTime = 12;
+		QuestTests.Until(delegate { return !PlanetaryCycle.isNightTime && !lamp.enabled; });
+		Assert.False(lamp.enabled);
+		// (the place's night, some hours after noon, as the server's fixed time of day)
+		foreach (int hour in new int[] { 18, 21, 23, 2, 4 })
+		{
+			GameServerConfig.fixedTime = hour;
+			QuestTests.Until(delegate { return PlanetaryCycle.isNightTime; }, 3000);
+			if (PlanetaryCycle.isNightTime) break;
+		}
+		QuestTests.Until(delegate { return lamp.intensity == 2f; });
+		Assert.True(lamp.enabled);
+		Camera.main.Render();
+		glow.GetPropertyBlock(block);
+		Assert.Equal(1f, block.GetFloat(Shader.PropertyToID("_GlowBrightness")));
+
+		// A hue picked in the vehicle's options (a click on it) turns the light's colour and the glow's
+		Color before = lamp.color;
+		UICamera.Click(me.transform.Find("Body").gameObject, -2);
+		Host.Run(2);
+		HUDTests.Option("hue").GetComponentInChildren<UISlider>().value = 0.5f;
+		QuestTests.Until(delegate { return lamp.color != before; });
+		Camera.main.Render();
+		glow.GetPropertyBlock(block);
+		Color c = block.GetColor(Shader.PropertyToID("_Color"));
+		Assert.True(lamp.color.b > lamp.color.r && c.b > c.r);
+		TNServerInstance.Stop();
+	}
 }

@@ -231,6 +231,13 @@ public class VehicleTests
 		Assert.Null(v.overrideColorScheme);
 		Color c = v.GetColorScheme(ColorScheme.Type.Vehicle).GetColor(0);
 		Assert.True(c.r > 0.99f && c.g < 0.01f && c.b < 0.01f);
+
+		// Its body is drawn in them (the engine readies a renderer in a camera's view before drawing it)
+		MaterialPropertyBlock block = new MaterialPropertyBlock();
+		Renderer body = v.transform.Find("Body").GetComponent<Renderer>();
+		body.SendMessage("OnWillRenderObject", null, SendMessageOptions.DontRequireReceiver);
+		body.GetPropertyBlock(block);
+		Assert.Equal(c, block.GetColor(Shader.PropertyToID("_Color0")));
 		TNServerInstance.Stop();
 	}
 }
