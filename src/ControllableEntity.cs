@@ -1717,7 +1717,7 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 	}
 
 	/// <summary>
-	/// Remove the effect after the delay.
+	/// Remove the effect after the delay: one that dies down (DelayedDestroySelf) then fades out its particles and lights.
 	/// </summary>
 
 	public void RemoveEffect (string effectName, float delay)
@@ -1727,7 +1727,9 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 		if (mEffects.TryGetValue(effectName, out go))
 		{
 			mEffects.Remove(effectName);
-			if (go != null) Destroy(go, delay);
+			DelayedDestroySelf dds = (go != null) ? go.GetComponent<DelayedDestroySelf>() : null;
+			if (dds != null) dds.Activate(delay, dds.duration);
+			else if (go != null) Destroy(go, delay);
 		}
 	}
 

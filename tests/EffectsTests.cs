@@ -67,4 +67,35 @@ public class EffectsTests
 		Assert.True(lamp.color.b > lamp.color.r && c.b > c.r);
 		TNServerInstance.Stop();
 	}
+
+	[Fact]
+	public void ABurningVehiclesFlameFlickersAndDiesDownOnceTheFireIsOut ()
+	{
+		ControllableEntity me = QuestTests.World("EffectsTests-fire");
+		me.AddBuff("BuffOnFire", 2f, null);
+		Host.Run(2);
+		GameObject fire = me.GetComponentInChildren<FadingParticleSystem>().gameObject;
+		ParticleSystem flames = fire.GetComponent<ParticleSystem>();
+		Light light = fire.transform.Find("Flame").GetComponent<Light>();
+
+		// The fire's light flickers by its curve, its flames rising
+		float low = float.MaxValue, high = 0f;
+
+		for (int i = 0; i < 60; ++i)
+		{
+			Host.Step();
+			low = Mathf.Min(low, light.intensity);
+			high = Mathf.Max(high, light.intensity);
+		}
+		Assert.True(light.enabled && low < high);
+		Assert.True(flames.isPlaying);
+
+		// Once it's out, the flames linger (the buff's delay, 3 seconds), then die down and the effect goes
+		QuestTests.Until(delegate { return me.GetBuff("BuffOnFire") == null; });
+		Host.Run(200);
+		Assert.True(fire != null && !flames.isPlaying);
+		Host.Run(130);
+		Assert.True(fire == null);
+		TNServerInstance.Stop();
+	}
 }
