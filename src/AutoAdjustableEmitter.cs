@@ -17,9 +17,8 @@ public class AutoAdjustableEmitter : AutoAdjustable
 
 	protected override float finalMultiplier
 	{
-		// Distance falloff replaces the usual multiplier, so the field's multiplier is ignored
-		// here.
-		get { return GlowingLight.CalculateIntensity(mTrans.position, fadeRange.x, fadeRange.y); }
+		// Distance falloff scales the usual multiplier (which the laser sets to turn its particles on and off).
+		get { return multiplier * GlowingLight.CalculateIntensity(mTrans.position, fadeRange.x, fadeRange.y); }
 	}
 
 	protected override void Awake ()

@@ -98,19 +98,22 @@ public class WeaponTests
 		uint raiders = Faction("Raiders", "hostile"), players = Faction("Players", "player");
 		ControllableEntity shooter = Vehicle(raiders, Vector3.zero, "ap0", "Part Turret B0");
 		ControllableEntity target = Vehicle(players, new Vector3(0f, 0f, 30f));
+		ParticleSystem sparks = shooter.GetComponentInChildren<AutoAdjustableEmitter>().GetComponent<ParticleSystem>();
 		shooter.AddThreat(target, 1.0);
 		Host.Run(150);
 		float c = target.condition;
 		Assert.True(c < 1f);
 		Host.Run(60);
 		Assert.True(target.condition < c);
+		Assert.True(sparks.isPlaying);
 
-		// Out of its reach the damage stops
+		// Out of its reach the damage stops, and the beam's sparks with it
 		target.truePosition = new Vector3D(0.0, target.truePosition.y, 500.0);
 		Host.Run(30);
 		c = target.condition;
 		Host.Run(90);
 		Assert.Equal(c, target.condition);
+		Assert.False(sparks.isPlaying);
 		TNServerInstance.Stop();
 	}
 
