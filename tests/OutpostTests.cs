@@ -250,6 +250,12 @@ public class OutpostTests
 		double water = home.GetAvailableResource("H2O");
 		Assert.True(water > 0.0);
 
+		// Running, the generator's fan turns and the pump's piston pumps at its pace; the tank's gauge shows its water
+		Assert.True(gen.transform.Find("Fan").GetComponent<TweenScale>().enabled);
+		TweenScale piston = pump.transform.Find("Piston").GetComponent<TweenScale>();
+		Assert.True(piston.enabled && piston.timeScale == 1f);
+		Assert.True(tank.transform.Find("Gauge/Level").gameObject.activeSelf);
+
 		// A right click on the tank shows its storage, from which the player takes water into the cargo
 		UICamera.Click(tank.gameObject, -2);
 		Assert.True(UIOptionsWindow.isShowing);
