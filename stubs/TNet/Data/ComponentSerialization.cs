@@ -10,7 +10,7 @@ namespace TNet
 {
 /// <summary>
 /// A game object is a node named after it, whose value is its ID, with the children "position",
-/// "rotation", "scale" (local), "layer", "active", "Components" (one child per component, named by its
+/// "rotation", "scale" (local), "layer", "tag" (when tagged), "active", "Components" (one child per component, named by its
 /// type, holding its fields) and "Children" (the child objects). Serialize adds a "Resources" child
 /// with one "Texture", "Material", "Mesh" or "Clip" node per asset the components use, each with the
 /// asset's ID as its value; fields refer to assets and to referenced prefabs by ID.
@@ -162,6 +162,7 @@ static public class ComponentSerialization
 		node.AddChild("rotation", t.localRotation);
 		node.AddChild("scale", t.localScale);
 		node.AddChild("layer", go.layer);
+		if (go.tag != "Untagged") node.AddChild("tag", go.tag);
 		node.AddChild("active", go.activeSelf);
 
 		DataNode comps = node.AddChild("Components");
@@ -372,6 +373,7 @@ static public class ComponentSerialization
 		t.localRotation = data.GetChild<Quaternion>("rotation", t.localRotation);
 		t.localScale = data.GetChild<Vector3>("scale", t.localScale);
 		go.layer = data.GetChild<int>("layer", go.layer);
+		go.tag = data.GetChild<string>("tag", go.tag);
 
 		DataNode comps = data.GetChild("Components");
 
