@@ -295,7 +295,7 @@ public class LootProtectorAI : TNBehaviour
 		current.x += UnityEngine.Random.Range(-50f, 50f);
 		current.z += UnityEngine.Random.Range(-50f, 50f);
 		current.y = ProceduralTerrain.SampleHeight(current.x, current.z);
-		WanderTo((Vector3D)current);
+		WanderTo(new Vector3D(FloatingOrigin.positionOffset.x + current.x, current.y, FloatingOrigin.positionOffset.z + current.z));
 	}
 
 	/// <summary>
