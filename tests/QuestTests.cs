@@ -582,6 +582,44 @@ public class QuestTests
 		me.truePosition = FloatingOrigin.positionOffset + TutorialPOI.Find(0).transform.position + new Vector3D(0.0, 10.0, 0.0);
 		Track(() => QuestTutorial.stage == 1);
 		Assert.Equal(1, QuestTutorial.stage);
+
+		// The wreck there holds the mining laser: clicked beside it, it is picked up, and gone
+		LootItem wreck = null;
+		Track(() => TutorialPOI.Find(1) != null && (wreck = TutorialPOI.Find(1).GetComponent<LootItem>()).item != null);
+		me.truePosition = FloatingOrigin.positionOffset + wreck.transform.position + new Vector3D(0.0, 2.0, -5.0);
+		Track();
+		UICamera.Click(wreck.gameObject);
+		Track(() => QuestTutorial.stage == 2);
+		Assert.Equal(2, QuestTutorial.stage);
+		Assert.True(me.inventory.Contains("Part Turret M0"));
+
+		// The inventory key opens the cargo, where the laser is put on the primary point, which switches it on for the
+		// player (its icon on the skill bar would switch it off)
+		WindowTests.Press(KeyCode.I);
+		Track(() => QuestTutorial.stage == 3);
+		WindowTests.Install(UIInventory.GetIfOpen(me), "Part Turret M0", "ap0");
+		Track(() => QuestTutorial.stage == 5);
+		Assert.Equal(5, QuestTutorial.stage);
+		Assert.True(me.IsPartActive("Part Turret M0"));
+		WindowTests.Press(KeyCode.I);
+
+		// The laser aimed where the pointer is, at the titanium's rock, mines it until the vehicle holds enough
+		Collider rock = null;
+		Track(() => ResourceNode.GetClosest(-290.5, 506.6, 1.0) != null &&
+			(rock = System.Array.Find(Object.FindObjectsOfType<Collider>(), c => c.CompareTag("Minable"))) != null);
+		VehicleWeaponTurret laser = me.GetPart<VehicleWeaponTurret>();
+		Vector3 aim = rock.transform.position + new Vector3(0f, 1.5f, 0f);
+		UICamera.lastWorldRay = new Ray(laser.firingPoint, aim - laser.firingPoint);
+		UICamera.lastHit = new RaycastHit();
+		UnityEngine.Host.PressKey(KeyCode.Mouse0);
+		Track(() => QuestTutorial.stage == 6);
+		UnityEngine.Host.ReleaseKey(KeyCode.Mouse0);
+		Assert.Equal(6, QuestTutorial.stage);
+
+		// Back at the outpost
+		Approach(6, 50.0);
+		Track(() => QuestTutorial.stage == 7);
+		Assert.Equal(7, QuestTutorial.stage);
 		TNServerInstance.Stop();
 	}
 

@@ -47,7 +47,7 @@ public class WindowTests
 	}
 
 	// The inventory window's cell showing the item or the attachment point
-	static UIInventoryItem Cell (UIInventory window, string name)
+	static internal UIInventoryItem Cell (UIInventory window, string name)
 	{
 		foreach (UIInventoryItem c in window.GetComponentsInChildren<UIInventoryItem>())
 			if (c is UIAttachmentPoint ? ((UIAttachmentPoint)c).ap.uniqueID == name : c.item != null && c.item.name == name) return c;
@@ -55,7 +55,7 @@ public class WindowTests
 	}
 
 	// The part's cell dragged onto the cell of the attachment point
-	static void Install (UIInventory window, string part, string point)
+	static internal void Install (UIInventory window, string part, string point)
 	{
 		UIInventoryItem cell = Cell(window, part);
 		UICamera.Drag(cell.gameObject, Screen(cell), Screen(Cell(window, point)));
