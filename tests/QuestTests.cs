@@ -574,6 +574,8 @@ public class QuestTests
 		foreach (string tech in techs) Assert.NotNull(Technology.Get(tech));
 		Assert.NotNull(Technology.Get("Flight 1"));
 		Assert.Equal(1u, GameFaction.Find("Hostile").uid);
+		// The outpost of the tutorial's world, by the start, is taken over for the player's faction
+		Assert.Same(GameFaction.Find("Tutorial"), FactionOutpost.Find(12.0, -3.9).faction);
 		ControllableEntity me = ControllableEntity.mine;
 		Track();
 		Assert.Equal(0, QuestTutorial.stage);
