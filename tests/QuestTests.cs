@@ -335,10 +335,12 @@ public class QuestTests
 		Assert.Equal(items + 2, Parts(me));
 		cult = Meet("Cult", v => UIConversationWindow.isVisible);
 		Choose("I'll find one.");
-		QuestEncounter q = Game.GetQuest<QuestEncounter>();
+		QuestEncounter q = null;
+		QuestTests.Until(delegate { return (q = Game.GetQuest<QuestEncounter>()) != null; });
 		Assert.Same(cult, q.source);
 
 		// Found (the cult member brought along), the quest is done and the outpost marked as the cult's target
+		QuestTests.Until(delegate { return OutpostTests.Nearest(me) != null; });
 		FactionOutpost op = OutpostTests.Nearest(me);
 		DriveWith(cult, op.truePosition + new Vector3D(20.0, 0.0, 0.0), () => !q.isValid);
 		Assert.False(q.isValid);

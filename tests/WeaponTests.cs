@@ -33,7 +33,9 @@ public class WeaponTests
 
 	static ControllableEntity Vehicle (uint faction, Vector3 pos, params string[] parts)
 	{
+		int count = ControllableEntity.list.size;
 		ControllableEntity.Create("Vehicle A1", new Vector3D(pos.x, 0.5, pos.z), Quaternion.identity, delegate (DataNode data) { data.SetChild("faction", faction); }, true, false);
+		QuestTests.Until(delegate { return ControllableEntity.list.size > count; });
 		Host.Run(30);
 		ControllableEntity ent = ControllableEntity.list.buffer[ControllableEntity.list.size - 1];
 		for (int i = 0; i < parts.Length; i += 2) ent.GetAttachmentPoint(parts[i]).item = new InventoryItem(parts[i + 1]);
