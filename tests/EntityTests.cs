@@ -79,6 +79,7 @@ public class EntityTests
 		VehicleTests.World("damage");
 		GameFaction raiders = Faction("Raiders", true);
 		ControllableEntity.Create("Vehicle A1", new Vector3D(0.0, 0.5, 0.0), Quaternion.identity, delegate (DataNode data) { data.SetChild("faction", raiders.uid); });
+		QuestTests.Until(delegate { return Find("Vehicle A1") != null; });
 		UnityEngine.Host.Run(30);
 		ControllableEntity ent = Find("Vehicle A1");
 		ent.GetAttachmentPoint("ap1").item = new InventoryItem("Part Shield A0");

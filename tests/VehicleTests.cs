@@ -37,6 +37,7 @@ public class VehicleTests
 	static LandVehicle Starter ()
 	{
 		ControllableEntity.Create("Vehicle A1", new Vector3D(0.0, 0.5, 0.0), Quaternion.identity);
+		QuestTests.Until(delegate { return Object.FindObjectOfType<LandVehicle>() != null; });
 		Run(0.5f);
 		return Object.FindObjectOfType<LandVehicle>();
 	}
@@ -133,7 +134,9 @@ public class VehicleTests
 	// The shipped vehicle of the faction, created as the game creates vehicles, at the position
 	static ControllableEntity Create (string prefab, Vector3 pos, uint faction)
 	{
+		int count = ControllableEntity.list.size;
 		ControllableEntity.Create(prefab, FloatingOrigin.positionOffset + pos, Quaternion.identity, delegate (DataNode data) { data.SetChild("faction", faction); });
+		QuestTests.Until(delegate { return ControllableEntity.list.size > count; });
 		Run(0.5f);
 		return ControllableEntity.list.buffer[ControllableEntity.list.size - 1];
 	}
