@@ -4,7 +4,8 @@ using UnityEngine;
 /// One cell of an inventory window: shows the item it holds, its coloured name and its icon, shows the item's tooltip,
 /// tells the window when it is pressed so that the window comes to the front, offers the options of the quest the item
 /// starts on a right click, and can be dragged onto another cell: onto an attachment point to install the item, onto a
-/// cell of another inventory to move the item there, or onto another item of the same inventory to swap the two.
+/// cell of another inventory to move the item there, onto another item of the same inventory to swap the two, or onto a
+/// container of the player's outpost in the world to put the resource into the outpost.
 /// </summary>
 
 public class UIInventoryItem : UIDragDropItem
@@ -93,7 +94,8 @@ public class UIInventoryItem : UIDragDropItem
 	}
 
 	/// <summary>
-	/// An item dropped on another cell goes there.
+	/// An item dropped on another cell goes there; one let go over the world rather than over a window goes to the object
+	/// under the pointer.
 	/// </summary>
 
 	protected override void OnDragDropRelease (GameObject surface)
@@ -101,6 +103,28 @@ public class UIInventoryItem : UIDragDropItem
 		base.OnDragDropRelease(surface);
 		UIInventoryItem target = (surface != null) ? surface.GetComponentInParent<UIInventoryItem>() : null;
 		if (target != null && target != this && item != null) Drop(target);
+		else if (item != null && (surface == null || NGUITools.FindInParents<UIRoot>(surface) == null)) Give();
+	}
+
+	/// <summary>
+	/// Put as much of the item's resource as fits into the outpost of the world object under the pointer, if it's a drop
+	/// target (UIInventoryDropTarget) and a container of that resource in an outpost of the player's faction: the reverse
+	/// of the container's Take.
+	/// </summary>
+
+	protected virtual void Give ()
+	{
+		Camera cam = MainCamera.instance;
+		RaycastHit hit;
+		if (cam == null || inventory == null || !Physics.Raycast(cam.ScreenPointToRay(UICamera.lastEventPosition), out hit, 1000f, -1, QueryTriggerInteraction.Ignore)) return;
+		ContainerObject co = (hit.collider.GetComponentInParent<UIInventoryDropTarget>() != null) ? hit.collider.GetComponentInParent<ContainerObject>() : null;
+		FactionOutpost fo = (co != null && co.capacity.name == item.name) ? co.outpost : null;
+		if (fo == null || fo.faction == null || fo.faction != GameFaction.mine) return;
+
+		double mols = item.value * fo.TestAdjustResource(item.name, item.value);
+		if (mols == 0.0) { GameAudio.PlayError(); return; }
+		fo.AdjustResource(item.name, mols, true, true);
+		inventory.AdjustResource(item.name, -mols, true);
 	}
 
 	/// <summary>
