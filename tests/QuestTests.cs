@@ -622,6 +622,19 @@ public class QuestTests
 		Approach(6, 50.0);
 		Track(() => QuestTutorial.stage == 7);
 		Assert.Equal(7, QuestTutorial.stage);
+
+		// With the cargo open, the titanium cell dragged out of the window onto the outpost's titanium container (a
+		// drop target of the tutorial's world, marked for the stage) puts the titanium into the outpost
+		WindowTests.Press(KeyCode.I);
+		Track(() => TutorialPOI.Find(7) != null);
+		ContainerObject tank = TutorialPOI.Find(7).GetComponent<ContainerObject>();
+		Assert.Same(FactionOutpost.Find(12.0, -3.9), tank.outpost);
+		UIInventoryItem ti = WindowTests.Cell(UIInventory.GetIfOpen(me), "Ti");
+		UICamera.Drag(ti.gameObject, WindowTests.Screen(ti), MainCamera.instance.WorldToScreenPoint(tank.transform.position + new Vector3(0f, 1.5f, 0f)));
+		Track(() => QuestTutorial.stage == 8);
+		Assert.Equal(8, QuestTutorial.stage);
+		Assert.Equal(0.0, me.GetAvailableResource("Ti"));
+		Assert.True(tank.outpost.GetAvailableResource("Ti") >= 1000.0);
 		TNServerInstance.Stop();
 	}
 
