@@ -605,12 +605,14 @@ public class QuestTests
 		Assert.True(me.IsPartActive("Part Turret M0"));
 		WindowTests.Press(KeyCode.I);
 
-		// The laser aimed where the pointer is, at the titanium's rock, mines it until the vehicle holds enough
+		// The laser aimed where the pointer is (over the world, off the windows), at the titanium's rock, mines it until
+		// the vehicle holds enough
 		Collider rock = null;
 		Track(() => ResourceNode.GetClosest(-290.5, 506.6, 1.0) != null &&
 			(rock = System.Array.Find(Object.FindObjectsOfType<Collider>(), c => c.CompareTag("Minable"))) != null);
 		VehicleWeaponTurret laser = me.GetPart<VehicleWeaponTurret>();
 		Vector3 aim = rock.transform.position + new Vector3(0f, 1.5f, 0f);
+		UICamera.hoveredObject = null;
 		UICamera.lastWorldRay = new Ray(laser.firingPoint, aim - laser.firingPoint);
 		UICamera.lastHit = new RaycastHit();
 		UnityEngine.Host.PressKey(KeyCode.Mouse0);
@@ -635,6 +637,50 @@ public class QuestTests
 		Assert.Equal(8, QuestTutorial.stage);
 		Assert.Equal(0.0, me.GetAvailableResource("Ti"));
 		Assert.True(tank.outpost.GetAvailableResource("Ti") >= 1000.0);
+
+		// The outpost's thanks read, the build key opens the builder; the science lab's tooltip, shown where the
+		// tutorial points (its kind of the world category), is the next step
+		Track(() => UIConversationWindow.isVisible);
+		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
+		WindowTests.Press(KeyCode.B);
+		Track(() => QuestTutorial.stage == 9);
+		Assert.Equal(9, QuestTutorial.stage);
+		UICraftableObjectList builder = Object.FindObjectOfType<UICraftableObjectList>();
+		UICamera.Click(builder.categoryGrid.transform.Find("world").gameObject);
+		UnityEngine.Host.Run(2);
+		UICamera.Click(builder.subCategoryGrid.transform.Find("generator").gameObject);
+		Track(() => builder.grid.transform.Find("Science Lab 00") != null);
+		UICamera.hoveredObject = builder.grid.transform.Find("Science Lab 00").gameObject;
+		UICamera.ResetTooltip(0f);
+		Track(() => QuestTutorial.stage == 10);
+		Assert.Equal(10, QuestTutorial.stage);
+
+		// The outpost's copper and silicon, in its containers, are what the next two steps ask for; the aluminium is
+		// taken from its container into the cargo (with the cargo closed), from the container's options
+		Track(() => QuestTutorial.stage == 12);
+		Assert.Equal(12, QuestTutorial.stage);
+		Assert.Equal(3000.0, tank.outpost.GetAvailableResource("Cu"));
+		Assert.Equal(4000.0, tank.outpost.GetAvailableResource("Si"));
+		WindowTests.Press(KeyCode.I);
+		ContainerObject al = null;
+		Track(() => (al = TutorialPOI.Find(12) != null ? TutorialPOI.Find(12).GetComponent<ContainerObject>() : null) != null);
+		Assert.Equal("Al", al.capacity.name);
+		me.truePosition = FloatingOrigin.positionOffset + al.transform.position + new Vector3D(0.0, 10.0, -10.0);
+		Track();
+		UICamera.Click(al.gameObject, -2);
+		Assert.True(UIOptionsWindow.isShowing);
+		UnityEngine.Host.Run(2);
+		UIButton take = System.Array.Find(Object.FindObjectOfType<UIOptionsWindow>().grid.GetComponentsInChildren<UIButton>(),
+			b => b.GetComponentInChildren<UILabel>().text == "TAKE");
+		for (int i = 0; i < 5; ++i) UICamera.Click(take.gameObject);
+		Track(() => QuestTutorial.stage == 13);
+		Assert.Equal(13, QuestTutorial.stage);
+		Assert.Equal(5000.0, me.GetAvailableResource("Al"), 3);
+
+		// Then the inventory key opens the cargo
+		WindowTests.Press(KeyCode.I);
+		Track(() => QuestTutorial.stage == 14);
+		Assert.Equal(14, QuestTutorial.stage);
 		TNServerInstance.Stop();
 	}
 
