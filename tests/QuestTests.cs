@@ -681,6 +681,28 @@ public class QuestTests
 		WindowTests.Press(KeyCode.I);
 		Track(() => QuestTutorial.stage == 14);
 		Assert.Equal(14, QuestTutorial.stage);
+
+		// The aluminium, whose cell the tutorial highlights, dragged back onto its container; the container's option to
+		// use it as metal; then 5000 metal taken from the outpost's metal container, drawn from the aluminium
+		me.truePosition = FloatingOrigin.positionOffset + al.transform.position + new Vector3D(-16.0, 10.0, -10.0);
+		Track();
+		UIInventoryItem alCell = WindowTests.Cell(UIInventory.GetIfOpen(me), "Al");
+		UICamera.Drag(alCell.gameObject, WindowTests.Screen(alCell), MainCamera.instance.WorldToScreenPoint(al.transform.position + new Vector3(0f, 1.5f, 0f)));
+		Track(() => al.outpost.GetAvailableResource("Al") >= 5000.0);
+		UICamera.Click(al.gameObject, -2);
+		UnityEngine.Host.Run(2);
+		UICamera.Click(HUDTests.Option("useAsHM"));
+		Track(() => al.outpost.IsUsingAsHardMetal("Al"));
+		ContainerObject metal = null;
+		foreach (ContainerObject co in ContainerObject.list) if (co.capacity.name == "Metal") metal = co;
+		UICamera.Click(metal.gameObject, -2);
+		UnityEngine.Host.Run(2);
+		take = System.Array.Find(Object.FindObjectOfType<UIOptionsWindow>().grid.GetComponentsInChildren<UIButton>(),
+			b => b.GetComponentInChildren<UILabel>().text == "TAKE");
+		for (int i = 0; i < 5; ++i) UICamera.Click(take.gameObject);
+		Track(() => QuestTutorial.stage == 15);
+		Assert.Equal(15, QuestTutorial.stage);
+		Assert.Equal(5000.0, me.GetAvailableResource("Metal"), 3);
 		TNServerInstance.Stop();
 	}
 
