@@ -273,10 +273,10 @@ public class FactionObject : TNBehaviour
 	}
 
 	/// <summary>
-	/// Title of the object's tooltip.
+	/// Title of the object's tooltip: its name, upper-cased as titles are.
 	/// </summary>
 
-	public string tooltipTitle { get { return visibleName; } }
+	public string tooltipTitle { get { return visibleName.ToUpper(); } }
 
 	/// <summary>
 	/// First line of the HUD label shown above the object.

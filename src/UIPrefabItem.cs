@@ -237,13 +237,13 @@ public class UIPrefabItem : MonoBehaviour
 
 			UIGameTooltip.Show(title, text);
 
-			// Calls Advance(9) on the tutorial quest when the tooltip title, upper-cased, equals the
-			// upper-cased localized lab name (a building's title is its localized name, as it is).
+			// Calls Advance(9) on the tutorial quest when the tooltip title equals the upper-cased
+			// localized lab name.
 			QuestTutorial quest = Game.GetQuest<QuestTutorial>();
 
 			if (quest != null)
 			{
-				if (title.ToUpper() == Localization.Get("Science Lab 00", true).ToUpper())
+				if (title == Localization.Get("Science Lab 00", true).ToUpper())
 				{
 					quest.Advance(9);
 				}
