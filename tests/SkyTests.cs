@@ -233,9 +233,8 @@ public class SkyTests
 		HUDTests.Choose("Coal", burn);
 		Assert.Equal("Coal", chamber.burn);
 
-		// Stocked with coal and oxygen (nothing of the game moves the player's cargo into an outpost's storage), it burns
-		// them: the CO2 it makes, as much as the coal it burnt, goes out into the outpost's surroundings (where it thins), and the
-		// pollution read around it rises
+		// Stocked with coal and oxygen, it burns them: the CO2 it makes, as much as the coal it burnt, goes out into the
+		// outpost's surroundings (where it thins), and the pollution read around it rises
 		op.AdjustResource("Coal", 100.0);
 		op.AdjustResource("O2", 100.0);
 		QuestTests.Until(delegate { return op.GetEnvironment("CO2") > 0.0; });
