@@ -14,6 +14,11 @@ public class VehicleTests
 	{
 		WorldTests.StartServer("VehicleTests-" + name);
 		FloatingOrigin.truePosition = Vector3D.zero;
+
+		// A bare world has no weather: the haze an earlier world's weather left (kept in its statics, which outlive its
+		// scene) would shorten the turrets' ranges
+		foreach (string f in new string[] { "mFog", "mRain", "mSand", "mSnow" })
+			typeof(Weather).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
 		TNManager.JoinChannel(int.MaxValue, true);
 		TNManager.JoinChannel(ProceduralTerrain.GetTileID(Vector3D.zero), true);
 		Host.Step();
