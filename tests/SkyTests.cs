@@ -37,6 +37,7 @@ public class SkyTests
 
 	static void PlayWhere (string name, System.Func<double, double, double, bool> suits)
 	{
+		WorldGenerator.configuration.seed = 1234; // not the seed an earlier test left
 		QuestTests.Host(name, false, null);
 		IntroWorldMap map = WorldTests.Map();
 		GameServerConfig.freeStart = true;
