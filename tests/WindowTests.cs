@@ -157,8 +157,8 @@ public class WindowTests
 	public void AtThePlayersOutpostTheLabOpensResearchAndTheInformationOpensTradeWhereAnOfferIsAccepted ()
 	{
 		// The player's outpost with a lab, a generator powering it and a hub holding the iron its research takes, placed
-		// from the builder; research takes the server's least tech points
-		OutpostTests.World("WindowTests");
+		// from the builder (the lab paid in metal); research takes the server's least tech points
+		OutpostTests.World("WindowTests").inventory.AddItem(new InventoryItem("Metal", 50.0));
 		GameServerConfig.techCost = 3600;
 		FactionOutpost home = OutpostTests.Place("Outpost", OutpostTests.At(0f, 30f)).GetComponent<FactionOutpost>();
 		ScienceLabObject lab = OutpostTests.Place("Science Lab 00", OutpostTests.At(-12f, 26f)).GetComponent<ScienceLabObject>();
