@@ -705,6 +705,21 @@ public class QuestTests
 		Track(() => QuestTutorial.stage == 15);
 		Assert.Equal(15, QuestTutorial.stage);
 		Assert.Equal(5000.0, me.GetAvailableResource("Metal"), 3);
+
+		// The science lab costs metal and copper: the copper taken from its container, the lab is placed from the
+		// builder in the outpost, north of it
+		ContainerObject cu = null;
+		foreach (ContainerObject co in ContainerObject.list) if (co.capacity.name == "Cu") cu = co;
+		UICamera.Click(cu.gameObject, -2);
+		UnityEngine.Host.Run(2);
+		UICamera.Click(OutpostTests.Option("Take"));
+		Track(() => me.GetAvailableResource("Cu") >= 20.0);
+		Vector3D spot = new Vector3D(12.0, 0.0, 12.0);
+		spot.y = Drararix.MeshTerrain.SampleHeight(spot.x, spot.z);
+		Assert.NotNull(OutpostTests.Place("Science Lab 00", (Vector3)(spot - FloatingOrigin.positionOffset)));
+		Track(() => QuestTutorial.stage == 16);
+		Assert.Equal(16, QuestTutorial.stage);
+		Assert.Equal(4950.0, me.GetAvailableResource("Metal"), 3);
 		TNServerInstance.Stop();
 	}
 
