@@ -720,6 +720,22 @@ public class QuestTests
 		Track(() => QuestTutorial.stage == 16);
 		Assert.Equal(16, QuestTutorial.stage);
 		Assert.Equal(4950.0, me.GetAvailableResource("Metal"), 3);
+
+		// The lab clicked opens the research window, where flight is chosen; the quest then grants the science it takes
+		ScienceLabObject lab = ScienceLabObject.list[0];
+		UICamera.Click(lab.gameObject);
+		Track(() => QuestTutorial.stage == 17);
+		Assert.Equal(17, QuestTutorial.stage);
+		UnityEngine.Host.Run(2);
+		UIResearchWindow research = UIWindow.current.GetComponent<UIResearchWindow>();
+		foreach (UIResearchNode n in research.grid.GetComponentsInChildren<UIResearchNode>())
+			if (n.researchName == "Flight 1") UICamera.Click(n.gameObject);
+		UICamera.Click(research.accept.gameObject);
+		Track(() => QuestTutorial.stage == 18);
+		Assert.Equal(18, QuestTutorial.stage);
+		Track(() => QuestTutorial.stage == 19);
+		Assert.Equal(19, QuestTutorial.stage);
+		Assert.True(GameFaction.Find("Tutorial").HasTech("Flight 1"));
 		TNServerInstance.Stop();
 	}
 
