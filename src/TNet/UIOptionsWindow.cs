@@ -478,6 +478,10 @@ namespace TNet
 				mCat = category;
 				Clear();
 
+				// The elements are found among the window's active children: a window another one has faded out is
+				// activated first, unseen until it is shown
+				if (window != null && !window.gameObject.activeSelf) { window.alpha = 0f; window.gameObject.SetActive(true); }
+
 				// Automatically fill the list of fields
 				if (primary != null)
 				{
