@@ -736,6 +736,33 @@ public class QuestTests
 		Track(() => QuestTutorial.stage == 19);
 		Assert.Equal(19, QuestTutorial.stage);
 		Assert.True(GameFaction.Find("Tutorial").HasTech("Flight 1"));
+
+		// The research's notice closed; the air vehicle costs copper and silicon: the silicon taken from its container, it
+		// is made from the builder's vehicle category into the cargo
+		for (int i = 0; i < 10; ++i)
+		{
+			if (UIWindow.current == GameWindows.instance.researchDone) WindowTests.Press(KeyCode.Escape);
+			UnityEngine.Host.Run(60);
+		}
+		ContainerObject si = null;
+		foreach (ContainerObject co in ContainerObject.list) if (co.capacity.name == "Si") si = co;
+		me.truePosition = FloatingOrigin.positionOffset + si.transform.position + new Vector3D(0.0, 10.0, -10.0);
+		Track();
+		UICamera.Click(si.gameObject, -2);
+		UnityEngine.Host.Run(2);
+		UICamera.Click(OutpostTests.Option("Take"));
+		Track(() => me.GetAvailableResource("Si") >= 400.0);
+		if (!UICraftableObjectList.isVisible) WindowTests.Press(KeyCode.B);
+		UnityEngine.Host.Run(2);
+		builder = Object.FindObjectOfType<UICraftableObjectList>();
+		UICamera.Click(builder.categoryGrid.transform.Find("vehicle").gameObject);
+		UnityEngine.Host.Run(2);
+		UICamera.Click(builder.subCategoryGrid.transform.Find("air").gameObject);
+		Track(() => builder.grid.transform.Find("Vehicle C0") != null);
+		UICraftableObject made = builder.grid.transform.Find("Vehicle C0").GetComponent<UICraftableObject>();
+		UICamera.Drag(made.gameObject, WindowTests.Screen(made), WindowTests.Screen(builder.inventoryTarget));
+		UnityEngine.Host.Run(2);
+		Assert.True(me.inventory.Contains("Vehicle C0"));
 		TNServerInstance.Stop();
 	}
 
