@@ -186,6 +186,7 @@ public class OutpostTests
 	public void EveryBuildingOfTheBuilderIsPlacedOnTheGroundOfThePlayersOutpost ()
 	{
 		ControllableEntity me = World("Buildings");
+		me.inventory.AddItem(new InventoryItem("Metal", 50.0));
 		string errors = "";
 		Application.LogCallback log = delegate (string text, string trace, LogType type) { if (type == LogType.Exception || type == LogType.Error) errors += text + "\n"; };
 		Application.logMessageReceived += log;
