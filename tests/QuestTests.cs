@@ -705,6 +705,64 @@ public class QuestTests
 		Track(() => QuestTutorial.stage == 15);
 		Assert.Equal(15, QuestTutorial.stage);
 		Assert.Equal(5000.0, me.GetAvailableResource("Metal"), 3);
+
+		// The science lab costs metal and copper: the copper taken from its container, the lab is placed from the
+		// builder in the outpost, north of it
+		ContainerObject cu = null;
+		foreach (ContainerObject co in ContainerObject.list) if (co.capacity.name == "Cu") cu = co;
+		UICamera.Click(cu.gameObject, -2);
+		UnityEngine.Host.Run(2);
+		UICamera.Click(OutpostTests.Option("Take"));
+		Track(() => me.GetAvailableResource("Cu") >= 20.0);
+		Vector3D spot = new Vector3D(12.0, 0.0, 12.0);
+		spot.y = Drararix.MeshTerrain.SampleHeight(spot.x, spot.z);
+		Assert.NotNull(OutpostTests.Place("Science Lab 00", (Vector3)(spot - FloatingOrigin.positionOffset)));
+		Track(() => QuestTutorial.stage == 16);
+		Assert.Equal(16, QuestTutorial.stage);
+		Assert.Equal(4950.0, me.GetAvailableResource("Metal"), 3);
+
+		// The lab clicked opens the research window, where flight is chosen; the quest then grants the science it takes
+		ScienceLabObject lab = ScienceLabObject.list[0];
+		UICamera.Click(lab.gameObject);
+		Track(() => QuestTutorial.stage == 17);
+		Assert.Equal(17, QuestTutorial.stage);
+		UnityEngine.Host.Run(2);
+		UIResearchWindow research = UIWindow.current.GetComponent<UIResearchWindow>();
+		foreach (UIResearchNode n in research.grid.GetComponentsInChildren<UIResearchNode>())
+			if (n.researchName == "Flight 1") UICamera.Click(n.gameObject);
+		UICamera.Click(research.accept.gameObject);
+		Track(() => QuestTutorial.stage == 18);
+		Assert.Equal(18, QuestTutorial.stage);
+		Track(() => QuestTutorial.stage == 19);
+		Assert.Equal(19, QuestTutorial.stage);
+		Assert.True(GameFaction.Find("Tutorial").HasTech("Flight 1"));
+
+		// The research's notice closed; the air vehicle costs copper and silicon: the silicon taken from its container, it
+		// is made from the builder's vehicle category into the cargo
+		for (int i = 0; i < 10; ++i)
+		{
+			if (UIWindow.current == GameWindows.instance.researchDone) WindowTests.Press(KeyCode.Escape);
+			UnityEngine.Host.Run(60);
+		}
+		ContainerObject si = null;
+		foreach (ContainerObject co in ContainerObject.list) if (co.capacity.name == "Si") si = co;
+		me.truePosition = FloatingOrigin.positionOffset + si.transform.position + new Vector3D(0.0, 10.0, -10.0);
+		Track();
+		UICamera.Click(si.gameObject, -2);
+		UnityEngine.Host.Run(2);
+		UICamera.Click(OutpostTests.Option("Take"));
+		Track(() => me.GetAvailableResource("Si") >= 400.0);
+		if (!UICraftableObjectList.isVisible) WindowTests.Press(KeyCode.B);
+		UnityEngine.Host.Run(2);
+		builder = Object.FindObjectOfType<UICraftableObjectList>();
+		UICamera.Click(builder.categoryGrid.transform.Find("vehicle").gameObject);
+		UnityEngine.Host.Run(2);
+		UICamera.Click(builder.subCategoryGrid.transform.Find("air").gameObject);
+		Track(() => builder.grid.transform.Find("Vehicle C0") != null);
+		UICraftableObject made = builder.grid.transform.Find("Vehicle C0").GetComponent<UICraftableObject>();
+		UICamera.Drag(made.gameObject, WindowTests.Screen(made), WindowTests.Screen(builder.inventoryTarget));
+		UnityEngine.Host.Run(2);
+		Assert.True(me.inventory.Contains("Vehicle C0"));
 		TNServerInstance.Stop();
 	}
 
