@@ -235,13 +235,14 @@ public class SkyTests
 		Assert.Equal("Coal", chamber.burn);
 
 		// Stocked with coal and oxygen, it burns them: the CO2 it makes, as much as the coal it burnt, goes out into the
-		// outpost's surroundings (where it thins), and the pollution read around it rises
+		// outpost's surroundings, where the trees around take some in (in the second that let it out, as much as
+		// treeCO2absorption says), and the pollution read around it rises
 		op.AdjustResource("Coal", 100.0);
 		op.AdjustResource("O2", 100.0);
 		QuestTests.Until(delegate { return op.GetEnvironment("CO2") > 0.0; });
 		Assert.True(op.GetEnvironment("CO2") > 0.0);
 		double burnt = 100.0 - op.GetAvailableResource("Coal");
-		Assert.InRange(op.GetEnvironment("CO2") + op.GetAvailableResource("CO2"), 0.9 * burnt, burnt + 0.001);
+		Assert.InRange(op.GetEnvironment("CO2") + op.GetAvailableResource("CO2"), 0.9 * burnt + op.treeCO2absorption, burnt + 0.001);
 		Assert.True(Pollution.Sample(pos) > 0.0);
 		TNManager.Disconnect();
 		TNServerInstance.Stop();
