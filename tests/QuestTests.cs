@@ -29,6 +29,7 @@ public class QuestTests
 		// A world an earlier test left running (it failed before stopping it) goes first
 		TNServerInstance.Stop();
 		UnityEngine.Host.Reset();
+		Game.isShuttingDown = false; // an earlier test's quit (say, the game's check of a library loaded late) ended only its own session
 
 		// The assertion library loads its assemblies as its methods are first used: they load before the game starts
 		// watching for assemblies injected into it (which makes it quit)
