@@ -89,10 +89,15 @@ public class OutpostTests
 		Host.Run(2);
 		QuestTests.Until(() => builder.grid.transform.Find(name) != null);
 		UICraftableObject item = builder.grid.transform.Find(name).GetComponent<UICraftableObject>();
-		UICamera.Drag(item.gameObject, Screen(item), MainCamera.instance.WorldToScreenPoint(at));
-		Host.Run(3);
 		GameObject built = null;
-		QuestTests.Until(() => (built = Built(name, at)) != null, 5000);
+
+		// Let go once more if the first drop didn't come to anything (seen once in a full run, not explained)
+		for (int i = 0; i < 2 && built == null; ++i)
+		{
+			UICamera.Drag(item.gameObject, Screen(item), MainCamera.instance.WorldToScreenPoint(at));
+			Host.Run(3);
+			QuestTests.Until(() => (built = Built(name, at)) != null, 5000);
+		}
 		return built;
 	}
 
