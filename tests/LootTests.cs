@@ -24,6 +24,8 @@ public class LootTests
 	{
 		WorldGenerator.configuration.seed = 1234;
 		QuestTests.Host("LootTests", false, null);
+		QuestTests.Until(() => TNManager.isConnected);
+		GameServerConfig.encounterFrequency = 0; // the host's option: no encounter (an air drop's loot would draw the protector)
 		WorldTests.PlayOnLand(1f);
 		ControllableEntity me = ControllableEntity.mine;
 		me.GetAttachmentPoint("ap0").item = new InventoryItem("Part Turret A0");

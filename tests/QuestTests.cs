@@ -61,11 +61,11 @@ public class QuestTests
 	// was put while the ground around it is made (the tracker waits while its channels are joined)
 	static void Track () { UnityEngine.Host.Run(61); }
 
-	static void Track (System.Func<bool> done)
+	static void Track (System.Func<bool> done, int ms = 120000)
 	{
 		ControllableEntity me = ControllableEntity.mine;
 		Vector3D pos = me.truePosition;
-		Until(() => { me.truePosition = pos; return done(); });
+		Until(() => { me.truePosition = pos; return done(); }, ms);
 	}
 
 	static QuestGather Gather (string name, float ti, string reward)
@@ -619,7 +619,7 @@ public class QuestTests
 		UICamera.lastWorldRay = new Ray(laser.firingPoint, aim - laser.firingPoint);
 		UICamera.lastHit = new RaycastHit();
 		UnityEngine.Host.PressKey(KeyCode.Mouse0);
-		Track(() => QuestTutorial.stage == 6);
+		Track(() => QuestTutorial.stage == 6, 300000); // a minute of mining, played frame by frame
 		UnityEngine.Host.ReleaseKey(KeyCode.Mouse0);
 		Assert.Equal(6, QuestTutorial.stage);
 

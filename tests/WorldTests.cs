@@ -174,9 +174,16 @@ public class WorldTests
 
 	static internal void Play (IntroWorldMap map)
 	{
-		UICamera.Click(map.playButton.gameObject);
-		Host.Run(30);
-		UICamera.Click(Object.FindObjectOfType<UIInfoWindow>().acceptButton);
+		// The map refuses the click while work it sent off is still coming back (its picture is made in more than one
+		// pass): clicked again until the start's confirmation shows
+		UIInfoWindow info = Object.FindObjectOfType<UIInfoWindow>();
+		QuestTests.Until(delegate
+		{
+			if (WorkerThread.remainingCallbackCount == 0) UICamera.Click(map.playButton.gameObject);
+			Host.Run(30);
+			return info.panel.gameObject.activeInHierarchy;
+		});
+		UICamera.Click(info.acceptButton);
 
 		QuestTests.Until(() => MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null);
 		Host.Run(70);
