@@ -446,9 +446,11 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 	}
 
 	/// <summary>
-	/// The local player takes control of this entity, leaving the one they controlled before.
+	/// The local player takes control of this entity, leaving the one they controlled before; offered in the options of a
+	/// vacant entity of the player's faction.
 	/// </summary>
 
+	[GameOption(100), DoNotObfuscate, Validator("canTakeControl")]
 	public void TakeControl ()
 	{
 		ControllableEntity prev = controlled;
@@ -469,6 +471,9 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 		Set("account", Game.GetAccountID(TNManager.player));
 		if (onTakeControl != null) onTakeControl(this);
 	}
+
+	[DoNotObfuscate]
+	protected bool canTakeControl { get { return players.size == 0 && factionID != 0 && factionID == GameFaction.mineID; } }
 
 	/// <summary>
 	/// Move the players of the specified entity into this one (docking into a hangar).

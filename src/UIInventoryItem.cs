@@ -109,7 +109,7 @@ public class UIInventoryItem : UIDragDropItem
 	/// <summary>
 	/// Put as much of the item's resource as fits into the outpost of the world object under the pointer, if it's a drop
 	/// target (UIInventoryDropTarget) and a container of that resource in an outpost of the player's faction: the reverse
-	/// of the container's Take.
+	/// of the container's Take. Let go over anything else, the item is ejected beside the vehicle.
 	/// </summary>
 
 	protected virtual void Give ()
@@ -117,7 +117,8 @@ public class UIInventoryItem : UIDragDropItem
 		Camera cam = MainCamera.instance;
 		RaycastHit hit;
 		if (cam == null || inventory == null || !Physics.Raycast(cam.ScreenPointToRay(UICamera.lastEventPosition), out hit, 1000f, -1, QueryTriggerInteraction.Ignore)) return;
-		ContainerObject co = (hit.collider.GetComponentInParent<UIInventoryDropTarget>() != null) ? hit.collider.GetComponentInParent<ContainerObject>() : null;
+		if (hit.collider.GetComponentInParent<UIInventoryDropTarget>() == null) { inventory.Eject(item, true); return; }
+		ContainerObject co = hit.collider.GetComponentInParent<ContainerObject>();
 		FactionOutpost fo = (co != null && co.capacity.name == item.name) ? co.outpost : null;
 		if (fo == null || fo.faction == null || fo.faction != GameFaction.mine) return;
 

@@ -764,6 +764,27 @@ public class QuestTests
 		UICamera.Drag(made.gameObject, WindowTests.Screen(made), WindowTests.Screen(builder.inventoryTarget));
 		UnityEngine.Host.Run(2);
 		Assert.True(me.inventory.Contains("Vehicle C0"));
+
+		// Dragged out of the cargo onto the open ground, it is put down beside the vehicle, in the player's faction
+		if (UIInventory.GetIfOpen(me) == null) WindowTests.Press(KeyCode.I);
+		UIInventoryItem c0 = WindowTests.Cell(UIInventory.GetIfOpen(me), "Vehicle C0");
+		UICamera.Drag(c0.gameObject, WindowTests.Screen(c0), MainCamera.instance.WorldToScreenPoint(me.transform.position + me.transform.right * 15f));
+		Track(() => QuestTutorial.stage == 20);
+		Assert.Equal(20, QuestTutorial.stage);
+		Assert.False(me.inventory.Contains("Vehicle C0"));
+		ControllableEntity air = ControllableEntity.Find("Vehicle C0");
+
+		// Its options (a right click on it) take control of it: the tutorial equips it, and its talk closed, the vehicle's
+		// metal is drawn upon
+		UICamera.Click(air.gameObject, -2);
+		UnityEngine.Host.Run(2);
+		UICamera.Click(OutpostTests.Option("TakeControl"));
+		Assert.Same(air, ControllableEntity.controlled);
+		Track(() => UIConversationWindow.isVisible);
+		Assert.Equal("Part Turret B0", air.GetAttachmentPoint("ap0").item.name);
+		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
+		Track(() => QuestTutorial.stage == 22);
+		Assert.Equal(22, QuestTutorial.stage);
 		TNServerInstance.Stop();
 	}
 
