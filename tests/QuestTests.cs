@@ -50,8 +50,8 @@ public class QuestTests
 	}
 
 	// Play frames until the condition holds, giving the background threads the time they take (the world map, the
-	// ground and the prefabs are made on them), for two minutes at most
-	static internal void Until (System.Func<bool> done, int ms = 120000)
+	// ground and the prefabs are made on them), for four minutes at most (two were seen not to do under load)
+	static internal void Until (System.Func<bool> done, int ms = 240000)
 	{
 		System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
 		while (!done() && watch.ElapsedMilliseconds < ms) { Thread.Sleep(1); UnityEngine.Host.Step(); }
@@ -61,7 +61,7 @@ public class QuestTests
 	// was put while the ground around it is made (the tracker waits while its channels are joined)
 	static void Track () { UnityEngine.Host.Run(61); }
 
-	static void Track (System.Func<bool> done, int ms = 120000)
+	static void Track (System.Func<bool> done, int ms = 240000)
 	{
 		ControllableEntity me = ControllableEntity.mine;
 		Vector3D pos = me.truePosition;
