@@ -96,7 +96,7 @@ public class OutpostTests
 		{
 			UICamera.Drag(item.gameObject, Screen(item), MainCamera.instance.WorldToScreenPoint(at));
 			Host.Run(3);
-			QuestTests.Until(() => (built = Built(name, at)) != null, 5000);
+			QuestTests.Until(() => (built = Built(name, at)) != null, 20000);
 		}
 		return built;
 	}

@@ -614,12 +614,16 @@ public class QuestTests
 		Track(() => ResourceNode.GetClosest(-290.5, 506.6, 1.0) != null &&
 			(rock = System.Array.Find(Object.FindObjectsOfType<Collider>(), c => c.CompareTag("Minable"))) != null);
 		VehicleWeaponTurret laser = me.GetPart<VehicleWeaponTurret>();
-		Vector3 aim = rock.transform.position + new Vector3(0f, 1.5f, 0f);
-		UICamera.hoveredObject = null;
-		UICamera.lastWorldRay = new Ray(laser.firingPoint, aim - laser.firingPoint);
 		UICamera.lastHit = new RaycastHit();
 		UnityEngine.Host.PressKey(KeyCode.Mouse0);
-		Track(() => QuestTutorial.stage == 6, 300000); // a minute of mining, played frame by frame
+
+		// (The pointer kept on the rock as the scene moves: the floating origin may shift while it is mined)
+		Track(delegate
+		{
+			UICamera.hoveredObject = null;
+			UICamera.lastWorldRay = new Ray(laser.firingPoint, rock.transform.position + new Vector3(0f, 1.5f, 0f) - laser.firingPoint);
+			return QuestTutorial.stage == 6;
+		}, 300000); // a minute of mining, played frame by frame
 		UnityEngine.Host.ReleaseKey(KeyCode.Mouse0);
 		Assert.Equal(6, QuestTutorial.stage);
 
