@@ -50,8 +50,8 @@ public class QuestTests
 	}
 
 	// Play frames until the condition holds, giving the background threads the time they take (the world map, the
-	// ground and the prefabs are made on them), for four minutes at most (two were seen not to do under load)
-	static internal void Until (System.Func<bool> done, int ms = 240000)
+	// ground and the prefabs are made on them), for two minutes at most
+	static internal void Until (System.Func<bool> done, int ms = 120000)
 	{
 		System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
 		while (!done() && watch.ElapsedMilliseconds < ms) { Thread.Sleep(1); UnityEngine.Host.Step(); }
@@ -61,7 +61,7 @@ public class QuestTests
 	// was put while the ground around it is made (the tracker waits while its channels are joined)
 	static void Track () { UnityEngine.Host.Run(61); }
 
-	static void Track (System.Func<bool> done, int ms = 240000)
+	static void Track (System.Func<bool> done, int ms = 120000)
 	{
 		ControllableEntity me = ControllableEntity.mine;
 		Vector3D pos = me.truePosition;
@@ -590,7 +590,7 @@ public class QuestTests
 
 		// The wreck there holds the mining laser: clicked beside it, it is picked up, and gone
 		LootItem wreck = null;
-		Track(() => TutorialPOI.Find(1) != null && (wreck = TutorialPOI.Find(1).GetComponent<LootItem>()).item != null);
+		Track(() => TutorialPOI.Find(1) != null && (wreck = TutorialPOI.Find(1).GetComponent<LootItem>()).item != null, 240000); // (its ground was seen to take over two minutes under load)
 		me.truePosition = FloatingOrigin.positionOffset + wreck.transform.position + new Vector3D(0.0, 2.0, -5.0);
 		Track();
 		UICamera.Click(wreck.gameObject);
