@@ -621,6 +621,7 @@ public class QuestTests
 		Track(delegate
 		{
 			UICamera.hoveredObject = null;
+			UICamera.selectedObject = null; // (no input an earlier test selected keeps the focus off the world)
 			UICamera.lastWorldRay = new Ray(laser.firingPoint, rock.transform.position + new Vector3(0f, 1.5f, 0f) - laser.firingPoint);
 			return QuestTutorial.stage == 6;
 		}, 300000); // a minute of mining, played frame by frame
