@@ -174,8 +174,8 @@ public class WorldTests
 
 	static internal void Play (IntroWorldMap map)
 	{
-		// The map refuses the click while work it sent off is still coming back (its picture is made in more than one
-		// pass): clicked again until the start's confirmation shows
+		// The map refuses the click while work it sent off is still coming back: clicked again until the start's
+		// confirmation shows (in CI a click once came to nothing)
 		UIInfoWindow info = Object.FindObjectOfType<UIInfoWindow>();
 		QuestTests.Until(delegate
 		{
