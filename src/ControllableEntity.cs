@@ -1130,7 +1130,14 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 
 		string wreck = wreckReplacement;
 
-		if (string.IsNullOrEmpty(wreck) || (this is Vehicle && mainAccount != 0))
+		if (this is Vehicle && mainAccount != 0)
+		{
+			// Kept a moment, destroyed, so that the player's quests (checked once a second) see it
+			tno.DestroySelf(2f);
+			return;
+		}
+
+		if (string.IsNullOrEmpty(wreck))
 		{
 			DestroySelf();
 			return;

@@ -805,7 +805,7 @@ public class QuestTests
 	}
 
 	[Fact]
-	public void TheTutorialsFirstUFOIsDefeatedAtTheTargetArea ()
+	public void TheTutorialsUFOsComeAndThePlayersEndEndsIt ()
 	{
 		// At the stage of the fight, by the target area: its UFO comes, and defeating it advances the tutorial
 		Tutorial();
@@ -817,6 +817,24 @@ public class QuestTests
 		ControllableEntity.Find("Protector A1").ApplyDamage(1e9, DamageResistance.DamageType.Raw, me);
 		Track(() => QuestTutorial.stage == 25);
 		Assert.Equal(25, QuestTutorial.stage);
+
+		// Back at the outpost, its talk read, and the UFO's: the last UFO, come by the outpost, turns on the player; the
+		// player's vehicle destroyed, the tutorial ends with its notice, and closing it ends the session
+		Approach(25, 400.0);
+		Track(() => UIConversationWindow.isVisible);
+		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
+		Track(() => UIConversationWindow.isVisible);
+		Assert.Equal(26, QuestTutorial.stage);
+		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
+		Track(() => QuestTutorial.stage == 27);
+		ControllableEntity c0 = ControllableEntity.Find("Protector C0");
+		Track(() => c0.mainEnemy == me);
+		Assert.Equal(GameFaction.Reaction.Hostile, c0.GetReaction(me));
+		me.ApplyDamage(1e9, DamageResistance.DamageType.Raw, c0);
+		Until(() => UIDialogWindow.isVisible);
+		UICamera.Click(Object.FindObjectOfType<UIDialogWindow>().okButton);
+		Until(() => !TNManager.isConnected);
+		Assert.False(TNManager.isConnected);
 		TNServerInstance.Stop();
 	}
 }

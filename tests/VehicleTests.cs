@@ -208,7 +208,7 @@ public class VehicleTests
 
 		spawner.enabled = false;
 		first.ApplyDamage(1e9, DamageResistance.DamageType.Raw, null);
-		Run(1f);
+		Run(3f);
 		Assert.Null(ControllableEntity.mine);
 		Assert.NotNull(Object.FindObjectOfType<VehicleGrave>());
 
