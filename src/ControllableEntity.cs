@@ -441,7 +441,7 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 	{
 		if (ent == null || ent == this) return;
 		ControllableEntity enemy = mainEnemy;
-		double top = (enemy != null && enemy != ent) ? GetThreat(enemy) - GetThreat(ent) + 1.0 : 0.0;
+		double top = (enemy != null && enemy != ent) ? GetThreat(enemy) - GetThreat(ent) + 1.0 : 1.0;
 		AddThreat(ent, top);
 	}
 

@@ -52,6 +52,7 @@ public class FactionOutpost : FactionEntity
 	[System.NonSerialized] bool mLoaded = false;
 	[System.NonSerialized] bool mChanged = false;
 	[System.NonSerialized] int mTradeVersion = 0;
+	[System.NonSerialized] uint mFactionID = uint.MaxValue;
 	[System.NonSerialized] int mTrees = -1;
 	[System.NonSerialized] int mTick = 0;
 	[System.NonSerialized] string mResearch;
@@ -1214,7 +1215,7 @@ public class FactionOutpost : FactionEntity
 	}
 
 	/// <summary>
-	/// The outpost's data changed: its name, its storage (on the other players' copies), its trade and its research.
+	/// The outpost's data changed: its name, its storage (on the other players' copies), its faction, its trade and its research.
 	/// </summary>
 
 	protected override void OnSetData (DataNode data)
@@ -1231,6 +1232,19 @@ public class FactionOutpost : FactionEntity
 			var recs = data.GetChild<List<CompoundRecord>>("res");
 			if (recs != null) for (int i = 0; i < recs.size; ++i) mStored.Add(new StoredCompound(recs.buffer[i].name, 0.0, recs.buffer[i].value));
 			mEnv = data.GetChild<List<ExtractableResource>>("env") ?? new List<ExtractableResource>();
+		}
+
+		// The outpost changing hands takes its buildings with it
+		uint fid = data.GetChild<uint>("faction");
+
+		if (fid != mFactionID)
+		{
+			for (int i = 0; mFactionID != uint.MaxValue && isMine && i < FactionObject.list.size; ++i)
+			{
+				OutpostObject oo = FactionObject.list.buffer[i] as OutpostObject;
+				if (oo != null && oo.outpost == this && oo.factionID == mFactionID) oo.Set("faction", fid);
+			}
+			mFactionID = fid;
 		}
 
 		int tv = data.GetChild<int>("tradeV");

@@ -113,8 +113,6 @@ public class IntroTutorial : MonoBehaviour
 			{
 				outpost.SetFaction(faction);
 				while (outpost.faction != faction) yield return null;
-				// Its containers are taken over with it
-				foreach (var c in ContainerObject.list) if (c.outpost == outpost) c.Set("faction", faction.uid);
 				outpost.Set("tl", true);
 			}
 

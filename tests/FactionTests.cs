@@ -88,6 +88,11 @@ public class FactionTests
 		UnityEngine.Host.Run(1020);
 		Assert.False(me.isInCombat);
 		Assert.Null(me.mainEnemy);
+
+		// Out of combat, aggro alone makes a threat that weighs (turrets weigh their targets by it)
+		me.Aggro(a);
+		Assert.Same(a, me.mainEnemy);
+		Assert.True(me.GetThreat(a) > 0.0);
 	}
 
 	[Fact]

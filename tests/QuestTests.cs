@@ -610,9 +610,12 @@ public class QuestTests
 
 		// The laser aimed where the pointer is (over the world, off the windows), at the titanium's rock, mines it until
 		// the vehicle holds enough
+		// (the rock of the node there: the ground's own deposits are minable too)
 		Collider rock = null;
-		Track(() => ResourceNode.GetClosest(-290.5, 506.6, 1.0) != null &&
-			(rock = System.Array.Find(Object.FindObjectsOfType<Collider>(), c => c.CompareTag("Minable"))) != null);
+		ResourceNode deposit = null;
+		Track(() => (deposit = ResourceNode.GetClosest(-290.5, 506.6, 1.0)) != null && (rock = System.Array.Find(Object.FindObjectsOfType<Collider>(),
+			c => c.CompareTag("Minable") && ResourceNode.GetClosest(FloatingOrigin.positionOffset.x + c.transform.position.x,
+			FloatingOrigin.positionOffset.z + c.transform.position.z, 1.0) == deposit)) != null);
 		VehicleWeaponTurret laser = me.GetPart<VehicleWeaponTurret>();
 		UICamera.lastHit = new RaycastHit();
 		UnityEngine.Host.PressKey(KeyCode.Mouse0);
