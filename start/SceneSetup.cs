@@ -241,8 +241,6 @@ static public class SceneSetup
 		GameObject world = Root("World");
 		Generator(world);
 		Terrain(world);
-		// The tutorial's UFOs are made 300 and 350 units before their places, into the channels of the ground there
-		if (tutorial) world.GetComponentInChildren<Drararix.MeshTerrain>(true).range = 3;
 		Add<PlayerVehicleSpawner>(world, "Player Vehicle Spawner");
 
 		GameCamera cam = Add<GameCamera>(world, "Game Camera");
