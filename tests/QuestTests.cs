@@ -520,9 +520,11 @@ public class QuestTests
 		TNManager.SetPlayerData("igr", true);
 		Vehicle raider = null;
 
-		for (int i = 0; i < 6000 && raider == null; ++i)
+		// Each encounter picked falls due in turn (every five seconds, the manager's tick), the player not idle (a key
+		// pressed now and then) until a raid is picked
+		for (int i = 0; i < 12000 && raider == null; ++i)
 		{
-			if (i % 600 == 0) TNManager.SetPlayerData("enc", 0L);
+			if (i % 300 == 0) { WindowTests.Press(KeyCode.F5); TNManager.SetPlayerData("enc", 0L); }
 			UnityEngine.Host.Step();
 			for (int e = 0; e < ControllableEntity.list.size; ++e)
 				if (ControllableEntity.list.buffer[e].GetComponent<EncounterAssailant>() != null) raider = ControllableEntity.list.buffer[e] as Vehicle;
