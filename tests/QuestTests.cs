@@ -824,12 +824,11 @@ public class QuestTests
 		Assert.Equal(25, QuestTutorial.stage);
 
 		// Back at the outpost, its talk read, and the UFO's: the last UFO, come by the outpost, turns on the player; the
-		// player's vehicle destroyed, the tutorial ends with its notice, and closing it ends the session
-		// (from the south-west, 360 units off: the ground's channels, there as far as the outpost's, are joined before the
-		// UFO is made at 350)
+		// player's vehicle destroyed, the tutorial ends with its notice, and closing it ends the session (coming from the
+		// north, the UFO is made at 350 units, where the ground, and the outpost's channel, isn't made yet)
 		Vector3D outpost = FloatingOrigin.positionOffset + TutorialPOI.Find(25).transform.position;
-		OutpostTests.Stay(me, outpost - new Vector3D(255.0, 0.0, 255.0), 300);
-		Track(() => TNManager.IsInChannel(0, false));
+		OutpostTests.Stay(me, outpost + new Vector3D(0.0, 0.0, 345.0), 300);
+		Assert.False(TNManager.IsInChannel(ProceduralTerrain.GetTileID(outpost), false));
 		me.truePosition = outpost + new Vector3D(0.0, 20.0, -10.0);
 		Track(() => UIConversationWindow.isVisible);
 		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);

@@ -738,7 +738,7 @@ namespace TNet
 		/// <summary>
 		/// Create an object in the channel through the RCC with that ID (or, for ID 0, that name). The RCC gets the
 		/// prefab loaded from 'path' (a blank object with a TNObject if there is no path) followed by the arguments.
-		/// Offline, it is created at once.
+		/// Offline, it is created at once; in a channel not joined, a persistent one waits on the server for its joining.
 		/// </summary>
 
 		static public void Instantiate (int channelID, int rccID, string funcName, string path, bool persistent, params object[] objs)
@@ -756,7 +756,9 @@ namespace TNet
 
 			if (ch == null)
 			{
-				Debug.LogWarning("Not in channel " + channelID + ": can't create " + funcName);
+				// A channel not joined keeps a persistent object on the server (opened for it): it is made for whoever joins
+				if (persistent) TNServerInstance.CreateObject(TNServerInstance.OpenChannel(channelID), 0, rccID, funcName, path, true, TNServerInstance.Snapshot(objs));
+				else Debug.LogWarning("Not in channel " + channelID + ": can't create " + funcName);
 				return;
 			}
 

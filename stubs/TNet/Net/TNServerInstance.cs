@@ -197,6 +197,17 @@ namespace TNet
 		}
 
 		/// <summary>
+		/// The channel, opened (persistent) if it isn't.
+		/// </summary>
+
+		static internal Channel OpenChannel (int id)
+		{
+			Channel ch = GetChannel(id);
+			if (ch == null) mChannels[id] = ch = new Channel { id = id, persistent = true };
+			return ch;
+		}
+
+		/// <summary>
 		/// A player joins a channel, opening it if needed. Returns an error message, or null on success.
 		/// </summary>
 
