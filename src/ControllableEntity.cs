@@ -523,7 +523,12 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 			if (p != null) players.Add(p);
 		}
 
-		if (mainPlayer == TNManager.player) mine = this;
+		if (mainPlayer == TNManager.player)
+		{
+			// The camera goes on to follow the player's new vehicle (it takes the player's once it follows none)
+			if (mine != this && GameCamera.instance != null) GameCamera.instance.chaseTarget = null;
+			mine = this;
+		}
 		else if (mine == this) mine = null;
 
 		if (controlled == this && !containsMe)

@@ -631,7 +631,7 @@ public class VehicleTurret : VehiclePart
 			}
 
 			double bestValue = double.MinValue;
-			double currentValue = 0d;
+			double currentValue = double.MinValue;
 			ControllableEntity current = mAimObject as ControllableEntity;
 			Vector3 currentPos = Vector3.zero;
 
@@ -790,7 +790,7 @@ public class VehicleTurret : VehiclePart
 			}
 
 			// Prefer the current target unless something else is notably better
-			if (currentValue != 0d && currentValue * 1.1 > bestValue)
+			if (currentValue != double.MinValue && currentValue * 1.1 >= bestValue)
 			{
 				bestTarget = current;
 				bestPos = currentPos;

@@ -795,6 +795,19 @@ public class QuestTests
 		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
 		Track(() => QuestTutorial.stage == 22);
 		Assert.Equal(22, QuestTutorial.stage);
+
+		// At the target area its UFO comes; the combat AI switched on from the skill bar, the turrets, on since they
+		// were put on, are aimed and fired by it at the UFO, whose destruction advances the tutorial
+		Approach(22, 140.0);
+		Track(() => QuestTutorial.stage == 23);
+		UISkillBarIcon ai = null;
+		Track(() => (ai = System.Array.Find(Object.FindObjectsOfType<UISkillBarIcon>(), i => i.skill is SkillCombatAI)) != null);
+		UICamera.Click(ai.gameObject);
+		Track(() => QuestTutorial.stage == 24);
+		ControllableEntity ufo = ControllableEntity.Find("Protector A1");
+		Track(() => QuestTutorial.stage == 25, 300000);
+		Assert.Equal(25, QuestTutorial.stage);
+		Assert.True(ufo == null);
 		TNServerInstance.Stop();
 	}
 
@@ -806,27 +819,25 @@ public class QuestTests
 		Vector3D pos = FloatingOrigin.positionOffset + TutorialPOI.Find(stage).transform.position;
 		OutpostTests.Stay(me, pos - new Vector3D(0.0, 0.0, distance + 5.0), 300);
 		Track(() => TNManager.IsInChannel(ProceduralTerrain.GetTileID(pos.x, pos.z), false));
-		me.truePosition = pos + new Vector3D(0.0, 20.0, -10.0);
+		pos.y = Drararix.MeshTerrain.SampleHeight(pos.x, pos.z - 10.0);
+		me.truePosition = pos + new Vector3D(0.0, 5.0, -10.0);
 	}
 
 	[Fact]
-	public void TheTutorialsUFOsComeAndThePlayersEndEndsIt ()
+	public void TheLastUFOComesByTheOutpostAndThePlayersEndEndsTheTutorial ()
 	{
-		// At the stage of the fight, by the target area: its UFO comes, and defeating it advances the tutorial
+		// The first UFO defeated away to the north (stage 25), back at the outpost, its talk read, and the UFO's: the last
+		// UFO, come by the outpost, turns on the player; the player's vehicle destroyed, the tutorial ends with its notice,
+		// and closing it ends the session (coming from the north, the UFO is made at 350 units, where the ground, and the
+		// outpost's channel, isn't made yet)
 		Tutorial();
 		ControllableEntity me = ControllableEntity.mine;
 		QuestTutorial q = Game.GetQuest<QuestTutorial>();
 		while (QuestTutorial.stage < 24) q.Advance();
-		Approach(22, 300.0);
-		Track(() => ControllableEntity.Find("Protector A1") != null);
-		ControllableEntity.Find("Protector A1").ApplyDamage(1e9, DamageResistance.DamageType.Raw, me);
-		Track(() => QuestTutorial.stage == 25);
-		Assert.Equal(25, QuestTutorial.stage);
-
-		// Back at the outpost, its talk read, and the UFO's: the last UFO, come by the outpost, turns on the player; the
-		// player's vehicle destroyed, the tutorial ends with its notice, and closing it ends the session (coming from the
-		// north, the UFO is made at 350 units, where the ground, and the outpost's channel, isn't made yet)
 		Vector3D outpost = FloatingOrigin.positionOffset + TutorialPOI.Find(25).transform.position;
+		OutpostTests.Stay(me, outpost + new Vector3D(0.0, 0.0, 800.0), 300);
+		Track(() => !TNManager.IsInChannel(ProceduralTerrain.GetTileID(outpost), false));
+		q.Advance();
 		OutpostTests.Stay(me, outpost + new Vector3D(0.0, 0.0, 345.0), 300);
 		Assert.False(TNManager.IsInChannel(ProceduralTerrain.GetTileID(outpost), false));
 		me.truePosition = outpost + new Vector3D(0.0, 20.0, -10.0);
