@@ -39,6 +39,13 @@ public class QuestTutorial : Quest
 	static public int stage { get { return mStage; } }
 
 	/// <summary>
+	/// A new tutorial begins at its first stage (one loaded takes its saved stage); the stage of a tutorial played
+	/// before in this run stays otherwise.
+	/// </summary>
+
+	public QuestTutorial () { mStage = 0; }
+
+	/// <summary>
 	/// Assign an internal ID.
 	/// </summary>
 

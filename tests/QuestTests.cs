@@ -843,8 +843,8 @@ public class QuestTests
 		me.truePosition = outpost + new Vector3D(0.0, 20.0, -10.0);
 		Track(() => UIConversationWindow.isVisible);
 		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
-		Track(() => UIConversationWindow.isVisible);
-		Assert.Equal(26, QuestTutorial.stage);
+		Track(() => QuestTutorial.stage == 26 && UIConversationWindow.isVisible);
+		Assert.True(QuestTutorial.stage == 26, "stage " + QuestTutorial.stage + " at " + (me.truePosition - outpost));
 		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
 		Track(() => QuestTutorial.stage == 27);
 		ControllableEntity c0 = ControllableEntity.Find("Protector C0");
