@@ -3,7 +3,8 @@ using TNet;
 
 /// <summary>
 /// The stage and both spawn flags are static, so they are shared by every instance of this quest
-/// and persist across instances within a session; only mStage is written to and read from the save.
+/// and persist across instances within a session (a new tutorial's quest starts the stage at 0);
+/// only mStage is written to and read from the save.
 /// </summary>
 public class QuestTutorial : Quest
 {
@@ -39,8 +40,7 @@ public class QuestTutorial : Quest
 	static public int stage { get { return mStage; } }
 
 	/// <summary>
-	/// A new tutorial begins at its first stage (one loaded takes its saved stage); the stage of a tutorial played
-	/// before in this run stays otherwise.
+	/// A new tutorial begins at its first stage (one loaded takes its saved stage).
 	/// </summary>
 
 	public QuestTutorial () { mStage = 0; }

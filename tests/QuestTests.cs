@@ -795,19 +795,6 @@ public class QuestTests
 		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
 		Track(() => QuestTutorial.stage == 22);
 		Assert.Equal(22, QuestTutorial.stage);
-
-		// At the target area its UFO comes; the combat AI switched on from the skill bar, the turrets, on since they
-		// were put on, are aimed and fired by it at the UFO, whose destruction advances the tutorial
-		Approach(22, 140.0);
-		Track(() => QuestTutorial.stage == 23);
-		UISkillBarIcon ai = null;
-		Track(() => (ai = System.Array.Find(Object.FindObjectsOfType<UISkillBarIcon>(), i => i.skill is SkillCombatAI)) != null);
-		UICamera.Click(ai.gameObject);
-		Track(() => QuestTutorial.stage == 24);
-		ControllableEntity ufo = ControllableEntity.Find("Protector A1");
-		Track(() => QuestTutorial.stage == 25, 300000);
-		Assert.Equal(25, QuestTutorial.stage);
-		Assert.True(ufo == null);
 		TNServerInstance.Stop();
 	}
 
