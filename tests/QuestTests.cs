@@ -791,6 +791,7 @@ public class QuestTests
 		UICamera.Click(OutpostTests.Option("TakeControl"));
 		Assert.Same(air, ControllableEntity.controlled);
 		Track(() => UIConversationWindow.isVisible);
+		Assert.Same(air, GameCamera.instance.chaseVehicle);
 		Assert.Equal("Part Turret B0", air.GetAttachmentPoint("ap0").item.name);
 		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
 		Track(() => QuestTutorial.stage == 22);
