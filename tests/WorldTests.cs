@@ -152,6 +152,7 @@ public class WorldTests
 	{
 		IntroWorldMap map = null;
 		QuestTests.Until(() => (map = Object.FindObjectOfType<IntroWorldMap>()) != null && map.ren.sharedMaterial.mainTexture != null && WorkerThread.remainingCallbackCount == 0);
+		Assert.True(map != null && map.ren.sharedMaterial.mainTexture != null, "No world map; work left " + WorkerThread.remainingCallbackCount + ", connected " + TNManager.isConnected);
 		return map;
 	}
 
@@ -183,9 +184,15 @@ public class WorldTests
 			Host.Run(30);
 			return info.panel.gameObject.activeInHierarchy;
 		});
+		UIStatusBar bar = Object.FindObjectOfType<UIStatusBar>();
+		System.Func<string> state = () => "seed " + WorldGenerator.configuration.seed + " at " + map.inputX.value + ", " + map.inputY.value + "; work left " +
+			WorkerThread.remainingCallbackCount + "; status '" + (bar != null ? bar.info.text : "") + "'; ground " + MeshTerrain.isValid + "/" + MeshTerrain.isChanging +
+			"/" + ProceduralTerrain.isLoading + "; joining " + TNManager.isJoiningChannel + "; loading screen " + UILoadingScreen.isVisible + "; origin " + FloatingOrigin.truePosition;
+		Assert.True(info.panel.gameObject.activeInHierarchy, "The start isn't confirmed: " + state());
 		UICamera.Click(info.acceptButton);
 
 		QuestTests.Until(() => MeshTerrain.isValid && !MeshTerrain.isChanging && ControllableEntity.mine != null);
+		Assert.True(ControllableEntity.mine != null, "No vehicle: " + state());
 		Host.Run(70);
 	}
 
