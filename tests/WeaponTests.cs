@@ -77,6 +77,20 @@ public class WeaponTests
 	}
 
 	[Fact]
+	public void ATurretKeepsFiringAtATargetOfNoThreat ()
+	{
+		// A hostile behind it on the threat list with no threat, as the radar and the tutorial add them, is turned to and shot
+		World("no threat");
+		uint raiders = Faction("Raiders", "hostile"), players = Faction("Players", "player");
+		ControllableEntity shooter = Vehicle(raiders, Vector3.zero, "ap0", "Part Turret A0");
+		ControllableEntity target = Vehicle(players, new Vector3(0f, 0f, -30f));
+		shooter.AddThreat(target, 0.0);
+		Host.Run(360);
+		Assert.True(target.condition < 1f);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void TheShieldTakesTheShotsBeforeTheHull ()
 	{
 		World("shield");
