@@ -585,14 +585,18 @@ public class QuestTests
 		Track();
 		Assert.Equal(0, QuestTutorial.stage);
 
-		// Flying to the spot is the first step
-		me.truePosition = FloatingOrigin.positionOffset + TutorialPOI.Find(0).transform.position + new Vector3D(0.0, 10.0, 0.0);
+		// Flying to the spot is the first step: on the way there, the ground ahead is made, with the wreck on it that
+		// holds the mining laser
+		Vector3D site = FloatingOrigin.positionOffset + TutorialPOI.Find(0).transform.position;
+		me.truePosition = site + new Vector3D(0.0, 10.0, -150.0);
+		LootItem wreck = null;
+		Track(() => TutorialPOI.Find(1) != null && (wreck = TutorialPOI.Find(1).GetComponent<LootItem>()).item != null);
+		Assert.Equal(0, QuestTutorial.stage);
+		me.truePosition = site + new Vector3D(0.0, 10.0, 0.0);
 		Track(() => QuestTutorial.stage == 1);
 		Assert.Equal(1, QuestTutorial.stage);
 
-		// The wreck there holds the mining laser: clicked beside it, it is picked up, and gone
-		LootItem wreck = null;
-		Track(() => TutorialPOI.Find(1) != null && (wreck = TutorialPOI.Find(1).GetComponent<LootItem>()).item != null, 240000); // (its ground was seen to take over two minutes under load)
+		// Clicked beside the wreck, it is picked up, and gone
 		me.truePosition = FloatingOrigin.positionOffset + wreck.transform.position + new Vector3D(0.0, 2.0, -5.0);
 		Track();
 		UICamera.Click(wreck.gameObject);
