@@ -635,7 +635,8 @@ public class QuestTests
 			return QuestTutorial.stage == 6;
 		}, 300000); // a minute of mining, played frame by frame
 		UnityEngine.Host.ReleaseKey(KeyCode.Mouse0);
-		Assert.Equal(6, QuestTutorial.stage);
+		Assert.True(QuestTutorial.stage == 6, "Stage " + QuestTutorial.stage + ": Ti " + me.GetAvailableResource("Ti") + " mined in " + Time.frameCount +
+			" frames; rock " + (rock ? FloatingOrigin.positionOffset + rock.transform.position : Vector3D.zero) + ", deposit " + deposit.value + ", laser on " + me.IsPartActive("Part Turret M0"));
 
 		// Back at the outpost
 		Approach(6, 50.0);

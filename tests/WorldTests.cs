@@ -187,7 +187,7 @@ public class WorldTests
 		UIStatusBar bar = Object.FindObjectOfType<UIStatusBar>();
 		System.Func<string> state = () => "seed " + WorldGenerator.configuration.seed + " at " + map.inputX.value + ", " + map.inputY.value + "; work left " +
 			WorkerThread.remainingCallbackCount + "; status '" + (bar != null ? bar.info.text : "") + "'; ground " + MeshTerrain.isValid + "/" + MeshTerrain.isChanging +
-			"/" + ProceduralTerrain.isLoading + "; joining " + TNManager.isJoiningChannel + "; loading screen " + UILoadingScreen.isVisible + "; origin " + FloatingOrigin.truePosition;
+			"/" + ProceduralTerrain.isLoading + "; joining " + TNManager.isJoiningChannel + "; loading screen " + UILoadingScreen.isVisible + "; origin " + FloatingOrigin.truePosition + "; vehicles " + ControllableEntity.list.size + "; spawner " + (Object.FindObjectOfType<PlayerVehicleSpawner>() != null ? Object.FindObjectOfType<PlayerVehicleSpawner>().enabled.ToString() : "none") + "; channels " + TNManager.channels.size;
 		Assert.True(info.panel.gameObject.activeInHierarchy, "The start isn't confirmed: " + state());
 		UICamera.Click(info.acceptButton);
 
