@@ -107,8 +107,6 @@ public class WorkerThread : MonoBehaviour
 
 	static void Run ()
 	{
-		Application.mWorker = true;
-
 		for (;;)
 		{
 			Entry e;
