@@ -107,6 +107,8 @@ public class WorkerThread : MonoBehaviour
 
 	static void Run ()
 	{
+		Application.mWorker = true;
+
 		for (;;)
 		{
 			Entry e;

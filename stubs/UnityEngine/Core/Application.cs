@@ -31,12 +31,19 @@ static public class Application
 	public delegate void LogCallback (string condition, string stackTrace, LogType type);
 
 	/// <summary>
-	/// Raised for every message logged through Debug.
+	/// Raised for every message logged through Debug on the main thread; as in the engine, not for those logged on the
+	/// worker threads (whose handlers would run there, at the same time as the main thread's).
 	/// </summary>
 
 	static public event LogCallback logMessageReceived;
 
-	static internal void Report (string condition, string stackTrace, LogType type) { if (logMessageReceived != null) logMessageReceived(condition, stackTrace, type); }
+	/// <summary>
+	/// Set on the worker threads.
+	/// </summary>
+
+	[System.ThreadStatic] static internal bool mWorker;
+
+	static internal void Report (string condition, string stackTrace, LogType type) { if (logMessageReceived != null && !mWorker) logMessageReceived(condition, stackTrace, type); }
 
 	/// <summary>
 	/// Always true: the game is playing.
