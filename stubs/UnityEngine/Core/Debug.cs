@@ -1,4 +1,4 @@
-// Stand-in for the engine's Debug: log messages go to the console and to Application.logMessageReceived.
+// Stand-in for the engine's Debug: log messages go to the console and, from the main thread, to Application.logMessageReceived.
 using System;
 
 namespace UnityEngine
