@@ -636,7 +636,9 @@ public class QuestTests
 		}, 300000); // a minute of mining, played frame by frame
 		UnityEngine.Host.ReleaseKey(KeyCode.Mouse0);
 		Assert.True(QuestTutorial.stage == 6, "Stage " + QuestTutorial.stage + ": Ti " + me.GetAvailableResource("Ti") + " mined in " + Time.frameCount +
-			" frames; rock " + (rock ? FloatingOrigin.positionOffset + rock.transform.position : Vector3D.zero) + ", deposit " + deposit.value + ", laser on " + me.IsPartActive("Part Turret M0"));
+			" frames; rock " + (rock ? FloatingOrigin.positionOffset + rock.transform.position : Vector3D.zero) + ", deposit " + deposit.value + ", laser on " + me.IsPartActive("Part Turret M0") +
+			", " + laser.firingStage + " at " + (laser.currentWeapon != null && laser.currentWeapon.hitCollider != null ? laser.currentWeapon.hitCollider.name : "nothing") +
+			", focus " + UICamera.inputHasFocus + ", controlled " + (ControllableEntity.controlled == me));
 
 		// Back at the outpost
 		Approach(6, 50.0);
@@ -820,7 +822,7 @@ public class QuestTests
 	public void TheLastUFOComesByTheOutpostAndThePlayersEndEndsTheTutorial ()
 	{
 		// The first UFO defeated away to the north (stage 25), back at the outpost, its talk read, and the UFO's: the last
-		// UFO, come by the outpost, turns on the player; the player's vehicle destroyed, the tutorial ends with its notice,
+		// UFO, come by the outpost, turns on the player and destroys the player's vehicle: the tutorial ends with its notice,
 		// and closing it ends the session (coming from the north, the UFO is made at 350 units, where the ground, and the
 		// outpost's channel, isn't made yet)
 		Tutorial();
@@ -843,8 +845,8 @@ public class QuestTests
 		ControllableEntity c0 = ControllableEntity.Find("Protector C0");
 		Track(() => c0.mainEnemy == me);
 		Assert.Equal(GameFaction.Reaction.Hostile, c0.GetReaction(me));
-		me.ApplyDamage(1e9, DamageResistance.DamageType.Raw, c0);
-		Until(() => UIDialogWindow.isVisible);
+		Until(() => UIDialogWindow.isVisible, 300000); // (passes of a minute or two: it swings out of range and back)
+		if (!UIDialogWindow.isVisible) Assert.True(false, "The player's vehicle at " + me.condition + ", " + (c0.truePosition - me.truePosition).magnitude + " from the UFO");
 		UICamera.Click(Object.FindObjectOfType<UIDialogWindow>().okButton);
 		Until(() => !TNManager.isConnected);
 		Assert.False(TNManager.isConnected);
