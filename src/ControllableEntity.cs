@@ -1201,7 +1201,9 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 			Compound c = (node.resource != null) ? node.resource.compound : null;
 			if (c == null || !c.isRadioactive) continue;
 			double dist = MathD.Sqrt(GetFlatSqrDistanceTo(node.transform.position));
-			if (dist < range) env += c.radioactivity * node.resource.value * 0.001 * (1.0 - dist / range);
+			// In the ground, a deposit gives a thousandth of what as much cargo gives: uranium's, at the centre, from 0.8 mSv
+			// (the smallest deposit) to 40 (the largest), spans the armours' danger levels
+			if (dist < range) env += c.radioactivity * node.resource.value * 0.000001 * (1.0 - dist / range);
 		}
 
 		double cargo = 0.0;

@@ -187,7 +187,8 @@ public class WorldTests
 		UIStatusBar bar = Object.FindObjectOfType<UIStatusBar>();
 		System.Func<string> state = () => "seed " + WorldGenerator.configuration.seed + " at " + map.inputX.value + ", " + map.inputY.value + "; work left " +
 			WorkerThread.remainingCallbackCount + "; status '" + (bar != null ? bar.info.text : "") + "'; ground " + MeshTerrain.isValid + "/" + MeshTerrain.isChanging +
-			"/" + ProceduralTerrain.isLoading + "; joining " + TNManager.isJoiningChannel + "; loading screen " + UILoadingScreen.isVisible + "; origin " + FloatingOrigin.truePosition + "; vehicles " + ControllableEntity.list.size + "; spawner " + (Object.FindObjectOfType<PlayerVehicleSpawner>() != null ? Object.FindObjectOfType<PlayerVehicleSpawner>().enabled.ToString() : "none") + "; channels " + TNManager.channels.size;
+			"/" + ProceduralTerrain.isLoading + "; joining " + TNManager.isJoiningChannel + "; loading screen " + UILoadingScreen.isVisible + "; origin " + FloatingOrigin.truePosition + "; vehicles " + ControllableEntity.list.size + " (" + string.Join(", ", System.Array.ConvertAll(ControllableEntity.list.ToArray(), v => v.prefab + (v.mainAccount == Game.GetAccountID(TNManager.player) ? " ours" : " of " + v.mainAccount) +
+			", crew " + v.players.size + ", active " + v.isActive + ", at " + (v.truePosition - FloatingOrigin.truePosition).magnitude)) + "); respawn " + PlayerVehicleSpawner.respawnPos + "; spawner " + (Object.FindObjectOfType<PlayerVehicleSpawner>() != null ? Object.FindObjectOfType<PlayerVehicleSpawner>().enabled.ToString() : "none") + "; channels " + TNManager.channels.size;
 		Assert.True(info.panel.gameObject.activeInHierarchy, "The start isn't confirmed: " + state());
 		UICamera.Click(info.acceptButton);
 
