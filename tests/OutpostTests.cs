@@ -142,7 +142,9 @@ public class OutpostTests
 
 	/// <summary>
 	/// A new world of a chosen seed hosted from the main menu, its server's options spawning outposts, entered from the
-	/// world map inland: the world's outposts spawn on the ground around the player.
+	/// world map inland: the world's outposts spawn on the ground around the player. Of the spots the patches made around
+	/// the player give, the first made gets the outpost, which keeps others off within the outposts' distance: where it
+	/// has the player in its area, they go on over land twice that distance, until one stands apart from them.
 	/// </summary>
 
 	static internal ControllableEntity WorldWithOutposts (string name)
@@ -152,14 +154,32 @@ public class OutpostTests
 		UnityEngine.Host.Step();
 		GameServerConfig.outpostChance = 1f;
 		WorldTests.PlayOnLand(1f);
-		return ControllableEntity.mine;
+		ControllableEntity me = ControllableEntity.mine;
+		QuestTests.Until(() => FactionOutpost.list.size != 0);
+		float h, shore, altitude, temperature, precipitation;
+		BiomeContributions bc;
+
+		for (int hop = 0; hop < 3 && Apart(me) == null; ++hop)
+		{
+			int count = FactionOutpost.list.size;
+			double d = 2.0 * GameServerConfig.outpostDistance;
+
+			foreach (Vector3D dir in new Vector3D[] { new Vector3D(d, 0.0, 0.0), new Vector3D(0.0, 0.0, d), new Vector3D(0.0, 0.0, -d), new Vector3D(-d, 0.0, 0.0) })
+			{
+				Vector3D pos = me.truePosition + dir;
+				WorldGenerator.instance.SampleWorldHeight(pos.x, pos.z, out h, out shore, out altitude, out temperature, out precipitation, out bc);
+				if (shore >= 1f) { Stay(me, pos, 300); break; }
+			}
+			QuestTests.Until(() => FactionOutpost.list.size != count);
+		}
+		return me;
 	}
 
 	/// <summary>
 	/// The outpost nearest to the entity of those whose area it isn't in.
 	/// </summary>
 
-	static internal FactionOutpost Nearest (ControllableEntity ent)
+	static FactionOutpost Apart (ControllableEntity ent)
 	{
 		FactionOutpost found = null;
 
@@ -169,6 +189,21 @@ public class OutpostTests
 			double d = op.GetFlatDistanceTo(ent.truePosition);
 			if (d > op.radius && (found == null || d < found.GetFlatDistanceTo(ent.truePosition))) found = op;
 		}
+		return found;
+	}
+
+	/// <summary>
+	/// That outpost, once one has come; the failure tells the outposts there are.
+	/// </summary>
+
+	static internal FactionOutpost Nearest (ControllableEntity ent)
+	{
+		FactionOutpost found = null;
+		string seen = "";
+		QuestTests.Until(() => (found = Apart(ent)) != null);
+		for (int i = 0; i < FactionOutpost.list.size; ++i) seen += " " + FactionOutpost.list.buffer[i].pos + " r " + FactionOutpost.list.buffer[i].radius;
+		Assert.True(found != null, "No outpost apart from " + ent.truePosition + " (chance " + GameServerConfig.outpostChance + ", in the world channel " +
+			TNManager.IsInChannel(int.MaxValue) + "):" + seen);
 		return found;
 	}
 
@@ -427,8 +462,7 @@ public class OutpostTests
 		Assert.Same(founders, me.faction);
 
 		// At the centre of an outpost of an NPC faction, they start capturing it, as the capture skill does
-		FactionOutpost op = null;
-		QuestTests.Until(() => (op = Nearest(me)) != null);
+		FactionOutpost op = Nearest(me);
 		GameFaction npc = op.faction;
 		Assert.False(npc.isPlayerFaction);
 		Stay(me, op.pos + new Vector3D(10.0, 0.0, 0.0), 2);

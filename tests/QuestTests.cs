@@ -341,7 +341,6 @@ public class QuestTests
 		Assert.Same(cult, q.source);
 
 		// Found (the cult member brought along), the quest is done and the outpost marked as the cult's target
-		QuestTests.Until(delegate { return OutpostTests.Nearest(me) != null; });
 		FactionOutpost op = OutpostTests.Nearest(me);
 		DriveWith(cult, op.truePosition + new Vector3D(20.0, 0.0, 0.0), () => !q.isValid);
 		Assert.False(q.isValid);
@@ -364,8 +363,7 @@ public class QuestTests
 		Assert.Same(mooch, q.source);
 
 		// At a market outpost the player knows (the drifter brought along), the outpost goes over to the drifter's faction
-		FactionOutpost op = null;
-		Until(() => (op = OutpostTests.Nearest(me)) != null);
+		FactionOutpost op = OutpostTests.Nearest(me);
 		DriveWith(mooch, op.truePosition + new Vector3D(20.0, 0.0, 0.0), () => !q.isValid);
 		Assert.False(q.isValid);
 		Assert.Same(unaffiliated, op.faction);
@@ -637,7 +635,8 @@ public class QuestTests
 		UnityEngine.Host.ReleaseKey(KeyCode.Mouse0);
 		Assert.True(QuestTutorial.stage == 6, "Stage " + QuestTutorial.stage + ": Ti " + me.GetAvailableResource("Ti") + " mined in " + Time.frameCount +
 			" frames; rock " + (rock ? FloatingOrigin.positionOffset + rock.transform.position : Vector3D.zero) + ", deposit " + deposit.value + ", laser on " + me.IsPartActive("Part Turret M0") +
-			", " + laser.firingStage + " at " + (laser.currentWeapon != null && laser.currentWeapon.hitCollider != null ? laser.currentWeapon.hitCollider.name : "nothing") +
+			", " + laser.firingStage + " at " + (laser.currentWeapon != null && laser.currentWeapon.hitCollider != null ? laser.currentWeapon.hitCollider.name + " hit at " + (FloatingOrigin.positionOffset + laser.currentWeapon.hitPoint) : "nothing") +
+			" fired from " + (FloatingOrigin.positionOffset + laser.firingPoint) + ", vehicle at " + me.truePosition +
 			", focus " + UICamera.inputHasFocus + ", controlled " + (ControllableEntity.controlled == me));
 
 		// Back at the outpost
@@ -785,9 +784,17 @@ public class QuestTests
 		// Dragged out of the cargo onto the open ground, it is put down beside the vehicle, in the player's faction
 		if (UIInventory.GetIfOpen(me) == null) WindowTests.Press(KeyCode.I);
 		UIInventoryItem c0 = WindowTests.Cell(UIInventory.GetIfOpen(me), "Vehicle C0");
-		UICamera.Drag(c0.gameObject, WindowTests.Screen(c0), MainCamera.instance.WorldToScreenPoint(me.transform.position + me.transform.right * 15f));
+		// (on a side of the vehicle where the camera sees the ground, not one of the outpost's buildings)
+		RaycastHit hit = new RaycastHit();
+		Vector3 ground = Vector3.zero;
+		foreach (Vector3 side in new Vector3[] { me.transform.right, -me.transform.right, me.transform.forward, -me.transform.forward })
+		{
+			ground = me.transform.position + side * 15f;
+			if (Physics.Raycast(MainCamera.instance.ScreenPointToRay(MainCamera.instance.WorldToScreenPoint(ground)), out hit, 1000f) && hit.collider.CompareTag("Terrain")) break;
+		}
+		UICamera.Drag(c0.gameObject, WindowTests.Screen(c0), MainCamera.instance.WorldToScreenPoint(ground));
 		Track(() => QuestTutorial.stage == 20);
-		Assert.Equal(20, QuestTutorial.stage);
+		Assert.True(QuestTutorial.stage == 20, "Stage " + QuestTutorial.stage + ": let go over " + (hit.collider != null ? hit.collider.name : "nothing"));
 		Assert.False(me.inventory.Contains("Vehicle C0"));
 		ControllableEntity air = ControllableEntity.Find("Vehicle C0");
 

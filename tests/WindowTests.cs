@@ -110,8 +110,7 @@ public class WindowTests
 	{
 		// An outpost the world spawned near the start, which the player hasn't found yet, is driven to
 		ControllableEntity me = OutpostTests.WorldWithOutposts("WindowTests");
-		FactionOutpost op = null;
-		QuestTests.Until(() => (op = OutpostTests.Nearest(me)) != null);
+		FactionOutpost op = OutpostTests.Nearest(me);
 		Assert.False(op.isKnownToPlayer);
 		double credits = me.GetAvailableResource("Credits");
 		OutpostTests.Stay(me, op.pos + new Vector3D(20.0, 0.0, 0.0), 61);
