@@ -794,7 +794,14 @@ public class QuestTests
 		}
 		UICamera.Drag(c0.gameObject, WindowTests.Screen(c0), MainCamera.instance.WorldToScreenPoint(ground));
 		Track(() => QuestTutorial.stage == 20);
-		Assert.True(QuestTutorial.stage == 20, "Stage " + QuestTutorial.stage + ": let go over " + (hit.collider != null ? hit.collider.name : "nothing"));
+		string ours = "";
+		for (int i = 0; i < ControllableEntity.list.size; ++i)
+		{
+			ControllableEntity e = ControllableEntity.list.buffer[i];
+			if (e.factionID == me.factionID) ours += " " + e.prefab + " (players " + e.players.size + ", active " + e.isActive + ", " + e.GetDistanceTo(me.truePosition) + " away)";
+		}
+		Assert.True(QuestTutorial.stage == 20, "Stage " + QuestTutorial.stage + ": let go over " + (hit.collider != null ? hit.collider.name : "nothing") +
+			", in the cargo " + me.inventory.Contains("Vehicle C0") + "; the faction's vehicles:" + ours);
 		Assert.False(me.inventory.Contains("Vehicle C0"));
 		ControllableEntity air = ControllableEntity.Find("Vehicle C0");
 
