@@ -621,6 +621,11 @@ public class QuestTests
 			c => c.CompareTag("Minable") && ResourceNode.GetClosest(FloatingOrigin.positionOffset.x + c.transform.position.x,
 			FloatingOrigin.positionOffset.z + c.transform.position.z, 1.0) == deposit)) != null);
 		VehicleWeaponTurret laser = me.GetPart<VehicleWeaponTurret>();
+		// (turned to face the rock, on its wheels, as the player steers it: put down by the wreck on the slope, the vehicle
+		// at times lay tipped on its side, where the laser can't reach the rock)
+		Vector3 toRock = Vector3.ProjectOnPlane(rock.transform.position - me.transform.position, Vector3.up);
+		me.trans.rotation = Quaternion.LookRotation(toRock, Vector3.up);
+		UnityEngine.Host.Run(30);
 		UICamera.lastHit = new RaycastHit();
 		UnityEngine.Host.PressKey(KeyCode.Mouse0);
 
@@ -637,7 +642,8 @@ public class QuestTests
 			" frames; rock " + (rock ? FloatingOrigin.positionOffset + rock.transform.position : Vector3D.zero) + ", deposit " + deposit.value + ", laser on " + me.IsPartActive("Part Turret M0") +
 			", " + laser.firingStage + " at " + (laser.currentWeapon != null && laser.currentWeapon.hitCollider != null ? laser.currentWeapon.hitCollider.name + " hit at " + (FloatingOrigin.positionOffset + laser.currentWeapon.hitPoint) : "nothing") +
 			" fired from " + (FloatingOrigin.positionOffset + laser.firingPoint) + ", vehicle at " + me.truePosition +
-			", focus " + UICamera.inputHasFocus + ", controlled " + (ControllableEntity.controlled == me));
+			", focus " + UICamera.uiHasFocus + ", controlled " + (ControllableEntity.controlled == me) + " by " + laser.controlSource + ", aimed at " +
+			(FloatingOrigin.positionOffset + laser.aimTarget) + ", barrel " + laser.firingDirection + ", vehicle up " + me.transform.up + ", power " + me.powerPercent);
 
 		// Back at the outpost
 		Approach(6, 50.0);
@@ -784,15 +790,19 @@ public class QuestTests
 		// Dragged out of the cargo onto the open ground, it is put down beside the vehicle, in the player's faction
 		if (UIInventory.GetIfOpen(me) == null) WindowTests.Press(KeyCode.I);
 		UIInventoryItem c0 = WindowTests.Cell(UIInventory.GetIfOpen(me), "Vehicle C0");
-		// (on a side of the vehicle where the camera sees the ground, not one of the outpost's buildings)
-		RaycastHit hit = new RaycastHit();
+		// (on a side of the vehicle where the camera sees the ground, not one of the outpost's buildings, off the windows)
+		RaycastHit hit = new RaycastHit(), over;
 		Vector3 ground = Vector3.zero;
+		Camera ui = UICamera.FindCameraForLayer(c0.gameObject.layer).cachedCamera;
 		foreach (Vector3 side in new Vector3[] { me.transform.right, -me.transform.right, me.transform.forward, -me.transform.forward })
 		{
 			ground = me.transform.position + side * 15f;
-			if (Physics.Raycast(MainCamera.instance.ScreenPointToRay(MainCamera.instance.WorldToScreenPoint(ground)), out hit, 1000f) && hit.collider.CompareTag("Terrain")) break;
+			Vector3 screen = MainCamera.instance.WorldToScreenPoint(ground);
+			if (Physics.Raycast(MainCamera.instance.ScreenPointToRay(screen), out hit, 1000f) && hit.collider.CompareTag("Terrain") &&
+				!Physics.Raycast(ui.ScreenPointToRay(screen), out over, float.PositiveInfinity, ui.cullingMask)) break;
 		}
 		UICamera.Drag(c0.gameObject, WindowTests.Screen(c0), MainCamera.instance.WorldToScreenPoint(ground));
+		GameObject surface = UICamera.hoveredObject;
 		Track(() => QuestTutorial.stage == 20);
 		string ours = "";
 		for (int i = 0; i < ControllableEntity.list.size; ++i)
@@ -800,7 +810,7 @@ public class QuestTests
 			ControllableEntity e = ControllableEntity.list.buffer[i];
 			if (e.factionID == me.factionID) ours += " " + e.prefab + " (players " + e.players.size + ", active " + e.isActive + ", " + e.GetDistanceTo(me.truePosition) + " away)";
 		}
-		Assert.True(QuestTutorial.stage == 20, "Stage " + QuestTutorial.stage + ": let go over " + (hit.collider != null ? hit.collider.name : "nothing") +
+		Assert.True(QuestTutorial.stage == 20, "Stage " + QuestTutorial.stage + ": let go over " + (hit.collider != null ? hit.collider.name : "nothing") + " (window " + (surface != null ? surface.name : "none") + ")" +
 			", in the cargo " + me.inventory.Contains("Vehicle C0") + "; the faction's vehicles:" + ours);
 		Assert.False(me.inventory.Contains("Vehicle C0"));
 		ControllableEntity air = ControllableEntity.Find("Vehicle C0");
