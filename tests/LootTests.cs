@@ -65,13 +65,15 @@ public class LootTests
 		// The larger protector, sent by the loot spawner, turns on the player from afar, out of its weapons' reach
 		ControllableEntity me = Inland();
 		Object.FindObjectOfType<WorldLootSpawner>().SpawnProtector(me.truePosition, "Protector C0", null, true);
-		Until(me, me.truePosition, () => LootProtectorAI.list.size != 0);
-		ControllableEntity c0 = LootProtectorAI.list.buffer[0].GetComponent<ControllableEntity>();
+		// (the one sent: a protector of loot spawned as the player came may be about too)
+		ControllableEntity c0 = null;
+		Until(me, me.truePosition, () => (c0 = ControllableEntity.Find("Protector C0")) != null);
 		Vector3D far = me.truePosition + new Vector3D(0.0, 40.0, 400.0);
 		TimedGroundEffect pool = null;
 		Until(me, me.truePosition, () => { c0.truePosition = far; c0.Aggro(me); return (pool = Object.FindObjectOfType<TimedGroundEffect>()) != null; });
 
 		// The configuration's ground effect for the open world comes under the player, and hurts them once its delay is over
+		Assert.NotNull(pool);
 		Assert.Contains("Acid Pool", pool.name);
 		double hp = me.currentHP;
 		Until(me, me.truePosition, () => { c0.truePosition = far; return me.currentHP < hp; });
