@@ -30,6 +30,8 @@ public class QuestTests
 		TNServerInstance.Stop();
 		UnityEngine.Host.Reset();
 		Game.isShuttingDown = false; // an earlier test's quit (say, the game's check of a library loaded late) ended only its own session
+		// (the clock starts again at 0, as in a new program: the ground effect spawners' shared next time goes back with it)
+		typeof(GroundEffectSpawner).GetField("mNext", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
 
 		// The assertion library loads its assemblies as its methods are first used: they load before the game starts
 		// watching for assemblies injected into it (which makes it quit)
