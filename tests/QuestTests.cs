@@ -659,9 +659,12 @@ public class QuestTests
 		ContainerObject tank = TutorialPOI.Find(7).GetComponent<ContainerObject>();
 		Assert.Same(FactionOutpost.Find(12.0, -3.9), tank.outpost);
 		UIInventoryItem ti = WindowTests.Cell(UIInventory.GetIfOpen(me), "Ti");
+		InSightOf(tank);
 		UICamera.Drag(ti.gameObject, WindowTests.Screen(ti), MainCamera.instance.WorldToScreenPoint(tank.transform.position + new Vector3(0f, 1.5f, 0f)));
+		GameObject surface = UICamera.hoveredObject;
 		Track(() => QuestTutorial.stage == 8);
-		Assert.Equal(8, QuestTutorial.stage);
+		Assert.True(QuestTutorial.stage == 8, "Stage " + QuestTutorial.stage + ": let go over " + (surface != null ? surface.name : "the world") + " from " + (me.truePosition - FloatingOrigin.positionOffset - tank.transform.position) +
+			"; Ti " + me.GetAvailableResource("Ti") + " in the vehicle, " + tank.outpost.GetAvailableResource("Ti") + " in the outpost");
 		Assert.Equal(0.0, me.GetAvailableResource("Ti"));
 		Assert.True(tank.outpost.GetAvailableResource("Ti") >= 1000.0);
 
@@ -712,7 +715,7 @@ public class QuestTests
 		// The aluminium, whose cell the tutorial highlights, dragged back onto its container; the container's option to
 		// use it as metal; then 5000 metal taken from the outpost's metal container, drawn from the aluminium
 		me.truePosition = FloatingOrigin.positionOffset + al.transform.position + new Vector3D(-16.0, 10.0, -10.0);
-		Track();
+		InSightOf(al);
 		UIInventoryItem alCell = WindowTests.Cell(UIInventory.GetIfOpen(me), "Al");
 		UICamera.Drag(alCell.gameObject, WindowTests.Screen(alCell), MainCamera.instance.WorldToScreenPoint(al.transform.position + new Vector3(0f, 1.5f, 0f)));
 		Track(() => al.outpost.GetAvailableResource("Al") >= 5000.0);
@@ -804,7 +807,7 @@ public class QuestTests
 				!Physics.Raycast(ui.ScreenPointToRay(screen), out over, float.PositiveInfinity, ui.cullingMask)) break;
 		}
 		UICamera.Drag(c0.gameObject, WindowTests.Screen(c0), MainCamera.instance.WorldToScreenPoint(ground));
-		GameObject surface = UICamera.hoveredObject;
+		surface = UICamera.hoveredObject;
 		Track(() => QuestTutorial.stage == 20);
 		string ours = "";
 		for (int i = 0; i < ControllableEntity.list.size; ++i)
@@ -829,7 +832,68 @@ public class QuestTests
 		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
 		Track(() => QuestTutorial.stage == 22);
 		Assert.Equal(22, QuestTutorial.stage);
+
+		// At the target area its UFO comes; the combat AI switched on from the skill bar and the turrets from theirs where
+		// they are off (the stage points to their icons), the turrets aim and fire by themselves at the UFO, whose
+		// destruction advances the tutorial (the vehicle kept on an even keel facing the UFO, as the player flies it: held
+		// in place, it at times turned over, and a turret is off while its vehicle is upside down; the player comes at the
+		// UFO where its turrets can't see it past the ground)
+		Approach(22, 140.0);
+		Track(() => QuestTutorial.stage == 23);
+		UISkillBarIcon ai = null;
+		Track(() => (ai = System.Array.Find(Object.FindObjectsOfType<UISkillBarIcon>(), i => i.skill is SkillCombatAI)) != null);
+		UICamera.Click(ai.gameObject);
+		Track(() => QuestTutorial.stage == 24);
+		ControllableEntity ufo = ControllableEntity.Find("Protector A1");
+		System.Func<bool> fly = delegate
+		{
+			if (ufo != null) air.trans.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(ufo.trans.position - air.trans.position, Vector3.up), Vector3.up);
+			air.rb.angularVelocity = Vector3.zero;
+			return QuestTutorial.stage != 24;
+		};
+		Track(fly, 1000);
+		foreach (string p in new string[] { "ap0", "ap1" })
+			if (!air.GetAttachmentPoint(p).isActive)
+				UICamera.Click(System.Array.Find(Object.FindObjectsOfType<UISkillBarIcon>(), i => i.ap == air.GetAttachmentPoint(p)).gameObject);
+		VehicleWeaponTurret[] turrets = air.GetComponentsInChildren<VehicleWeaponTurret>();
+		for (int i = 0; i < 10 && QuestTutorial.stage == 24; ++i)
+		{
+			Track(fly, 20000);
+			if (ufo == null || System.Array.Exists(turrets, t => t.controlSource == VehicleAttachmentPoint.Control.MyAI)) continue;
+			Vector3D at = ufo.truePosition - (ufo.truePosition - air.truePosition).normalized * 25.0;
+			at.y = Drararix.MeshTerrain.SampleHeight(at.x, at.z) + 5.0;
+			air.truePosition = at;
+		}
+		string aims = "";
+		foreach (VehicleWeaponTurret t in turrets) aims += " [" + t.name + " on " + t.isActive + ", " + t.firingStage + " by " + t.controlSource + " at " + (t.aimObject != null ? t.aimObject.name : "nothing") + "]";
+		Assert.True(QuestTutorial.stage == 25, "Stage " + QuestTutorial.stage + ": the UFO " + (ufo != null ? ufo.condition + " at " + (ufo.truePosition - air.truePosition) : "gone") +
+			"; the turrets" + aims + ", combat AI " + air.IsSkillActive<SkillCombatAI>() + ", main enemy " + (air.mainEnemy != null ? air.mainEnemy.name : "none"));
+		Assert.True(ufo == null);
 		TNServerInstance.Stop();
+	}
+
+	// The player's vehicle held on a side of the container from which the camera's ray meets it first, with no window over
+	// it on the screen: a window there takes what is let go over it, and the vehicle before it is given it
+	static void InSightOf (ContainerObject co)
+	{
+		ControllableEntity me = ControllableEntity.mine;
+		Vector3D from = FloatingOrigin.positionOffset + co.transform.position;
+		System.Func<bool> seen = delegate
+		{
+			Vector3 screen = MainCamera.instance.WorldToScreenPoint(co.transform.position + new Vector3(0f, 1.5f, 0f));
+			Camera ui = UICamera.list[0].cachedCamera;
+			RaycastHit hit;
+			return screen.z > 0f && Physics.Raycast(MainCamera.instance.ScreenPointToRay(screen), out hit, 1000f, -1, QueryTriggerInteraction.Ignore) &&
+				hit.collider.GetComponentInParent<ContainerObject>() == co && !Physics.Raycast(ui.ScreenPointToRay(screen), out hit, float.PositiveInfinity, ui.cullingMask);
+		};
+
+		foreach (Vector3D side in new Vector3D[] { me.truePosition - from, new Vector3D(0.0, 10.0, -15.0), new Vector3D(-15.0, 10.0, 0.0), new Vector3D(15.0, 10.0, 0.0), new Vector3D(0.0, 10.0, 15.0) })
+		{
+			me.truePosition = from + side;
+			int frame = Time.frameCount; // (a second for the camera to come after the vehicle)
+			Track(() => Time.frameCount > frame + 60 && seen(), 4000);
+			if (seen()) return;
+		}
 	}
 
 	// The player driven up to the point of the tutorial's stage from the south: held just beyond the distance at which
