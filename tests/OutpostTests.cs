@@ -98,6 +98,14 @@ public class OutpostTests
 			Host.Run(3);
 			QuestTests.Until(() => (built = Built(name, at)) != null, 20000);
 		}
+
+		// The ground an outpost levels made before the next spot is taken on it: taken from the ground not yet levelled,
+		// the next building stood a unit off its spot, where the camera's ray met the levelled ground
+		if (built != null && built.GetComponentInChildren<TerrainStampModifier>() != null)
+		{
+			Host.Run(3);
+			QuestTests.Until(() => !Drararix.MeshTerrain.isChanging);
+		}
 		return built;
 	}
 
