@@ -869,6 +869,33 @@ public class QuestTests
 		Assert.True(QuestTutorial.stage == 25, "Stage " + QuestTutorial.stage + ": the UFO " + (ufo != null ? ufo.condition + " at " + (ufo.truePosition - air.truePosition) : "gone") +
 			"; the turrets" + aims + ", combat AI " + air.IsSkillActive<SkillCombatAI>() + ", main enemy " + (air.mainEnemy != null ? air.mainEnemy.name : "none"));
 		Assert.True(ufo == null);
+
+		// Back at the outpost from the north, its talk read, and the UFO's: the last UFO, come by the outpost, turns on the
+		// player and destroys the player's vehicle: the tutorial ends with its notice, and closing it ends the session
+		// (coming from the north, the UFO is made at 350 units, where the ground, and the outpost's channel, isn't made yet)
+		Vector3D outpost = FloatingOrigin.positionOffset + TutorialPOI.Find(25).transform.position;
+		OutpostTests.Stay(air, outpost + new Vector3D(0.0, 0.0, 800.0), 300);
+		Track(() => !TNManager.IsInChannel(ProceduralTerrain.GetTileID(outpost), false));
+		OutpostTests.Stay(air, outpost + new Vector3D(0.0, 0.0, 345.0), 300);
+		Assert.False(TNManager.IsInChannel(ProceduralTerrain.GetTileID(outpost), false));
+		air.truePosition = outpost + new Vector3D(0.0, 20.0, -10.0);
+		Track(() => UIConversationWindow.isVisible);
+		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
+		Track(() => QuestTutorial.stage == 26 && UIConversationWindow.isVisible);
+		Assert.True(QuestTutorial.stage == 26, "stage " + QuestTutorial.stage + " at " + (air.truePosition - outpost));
+		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
+		Track(() => QuestTutorial.stage == 27);
+		ControllableEntity last = ControllableEntity.Find("Protector C0");
+		Track(() => last.mainEnemy == air);
+		Assert.Equal(GameFaction.Reaction.Hostile, last.GetReaction(air));
+		// (the research's tip may still be open: the end is the dialog with the tutorial's end notice)
+		UIDialogWindow end = Object.FindObjectOfType<UIDialogWindow>();
+		Until(() => UIDialogWindow.isVisible && end.textLabel.text == UIDialogWindow.Cleanup(Localization.Get("qt28i", true)), 300000); // (passes of a minute or two: it swings out of range and back)
+		Assert.True(UIDialogWindow.isVisible && end.textLabel.text == UIDialogWindow.Cleanup(Localization.Get("qt28i", true)), "The player's vehicle at " + air.condition +
+			", the UFO at " + (last != null ? last.condition + ", " + (last.truePosition - air.truePosition).magnitude + " away" : "none"));
+		UICamera.Click(end.okButton);
+		Until(() => !TNManager.isConnected);
+		Assert.False(TNManager.isConnected);
 		TNServerInstance.Stop();
 	}
 
@@ -906,40 +933,5 @@ public class QuestTests
 		Track(() => TNManager.IsInChannel(ProceduralTerrain.GetTileID(pos.x, pos.z), false));
 		pos.y = Drararix.MeshTerrain.SampleHeight(pos.x, pos.z - 10.0);
 		me.truePosition = pos + new Vector3D(0.0, 5.0, -10.0);
-	}
-
-	[Fact]
-	public void TheLastUFOComesByTheOutpostAndThePlayersEndEndsTheTutorial ()
-	{
-		// The first UFO defeated away to the north (stage 25), back at the outpost, its talk read, and the UFO's: the last
-		// UFO, come by the outpost, turns on the player and destroys the player's vehicle: the tutorial ends with its notice,
-		// and closing it ends the session (coming from the north, the UFO is made at 350 units, where the ground, and the
-		// outpost's channel, isn't made yet)
-		Tutorial();
-		ControllableEntity me = ControllableEntity.mine;
-		QuestTutorial q = Game.GetQuest<QuestTutorial>();
-		while (QuestTutorial.stage < 24) q.Advance();
-		Vector3D outpost = FloatingOrigin.positionOffset + TutorialPOI.Find(25).transform.position;
-		OutpostTests.Stay(me, outpost + new Vector3D(0.0, 0.0, 800.0), 300);
-		Track(() => !TNManager.IsInChannel(ProceduralTerrain.GetTileID(outpost), false));
-		q.Advance();
-		OutpostTests.Stay(me, outpost + new Vector3D(0.0, 0.0, 345.0), 300);
-		Assert.False(TNManager.IsInChannel(ProceduralTerrain.GetTileID(outpost), false));
-		me.truePosition = outpost + new Vector3D(0.0, 20.0, -10.0);
-		Track(() => UIConversationWindow.isVisible);
-		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
-		Track(() => QuestTutorial.stage == 26 && UIConversationWindow.isVisible);
-		Assert.True(QuestTutorial.stage == 26, "stage " + QuestTutorial.stage + " at " + (me.truePosition - outpost));
-		UICamera.Click(Object.FindObjectOfType<UIConversationWindow>().choiceLabels[4].gameObject);
-		Track(() => QuestTutorial.stage == 27);
-		ControllableEntity c0 = ControllableEntity.Find("Protector C0");
-		Track(() => c0.mainEnemy == me);
-		Assert.Equal(GameFaction.Reaction.Hostile, c0.GetReaction(me));
-		Until(() => UIDialogWindow.isVisible, 300000); // (passes of a minute or two: it swings out of range and back)
-		if (!UIDialogWindow.isVisible) Assert.True(false, "The player's vehicle at " + me.condition + ", " + (c0.truePosition - me.truePosition).magnitude + " from the UFO");
-		UICamera.Click(Object.FindObjectOfType<UIDialogWindow>().okButton);
-		Until(() => !TNManager.isConnected);
-		Assert.False(TNManager.isConnected);
-		TNServerInstance.Stop();
 	}
 }
