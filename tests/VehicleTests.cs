@@ -50,15 +50,19 @@ public class VehicleTests
 	[Fact]
 	public void TheStarterVehicleDrivesForwardUnderThePlayersInputAndBrakes ()
 	{
-		World("drive");
-		LandVehicle v = Starter();
-		v.TakeControl();
-		Run(0.5f);
+		// The tutorial's starter vehicle, made at its spawn point above the ground, lands on its wheels (the guards on
+		// them, not its body, take the landing)
+		QuestTests.Tutorial();
+		QuestTests.Until(() => ControllableEntity.controlled != null);
+		LandVehicle v = (LandVehicle)ControllableEntity.controlled;
+		Run(3f);
+		foreach (Drararix.Wheel w in v.GetComponentsInChildren<Drararix.Wheel>()) Assert.True(w.isGrounded, w.name + " is not on the ground");
 
+		Vector3D start = v.truePosition;
 		Host.PressKey(KeyCode.W);
 		Run(3f);
-		Assert.True(v.forwardVelocity > 3f);
-		Assert.True(v.truePosition.z > 3.0);
+		Assert.True(v.forwardVelocity > 3f, "speed " + v.forwardVelocity);
+		Assert.True(v.GetFlatDistanceTo(start) > 3f);
 		Assert.Equal(0f, v.brake01);
 
 		// Letting go brakes the vehicle to a stop
