@@ -213,8 +213,12 @@ public class HUDTests
 		Assert.Equal("rotate camera", window.activeImage.mainTexture.name);
 		Assert.Equal("TutorialFooter", window.footer.text);
 
-		// Skipped, it is done, and the next lesson shows
-		UICamera.Click(window.rootPanel.transform.Find("Content/Skip").gameObject);
+		// A right click is not a click of the button; skipped, it is done, and the next lesson shows
+		GameObject skip = window.rootPanel.transform.Find("Content/Skip").gameObject;
+		UICamera.Click(skip, -2);
+		Host.Step();
+		Assert.Equal(0f, window.successImage.alpha);
+		UICamera.Click(skip);
 		Host.Step();
 		Assert.Equal(1f, window.successImage.alpha);
 		for (int i = 0; i < 600 && window.activeImage.mainTexture.name == "rotate camera"; ++i) Host.Step();

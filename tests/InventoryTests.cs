@@ -149,9 +149,10 @@ public class InventoryTests
 		World();
 		UIGameChat chat = Object.FindObjectOfType<UIGameChat>();
 
-		// Alone in the world, the game chat says so in the window
+		// Typed and sent with Enter: alone in the world, the game chat says so in the window
+		UICamera.Click(chat.input.gameObject);
 		chat.input.value = "Anyone here?";
-		chat.input.Submit();
+		WindowTests.Press(KeyCode.Return);
 		Assert.Equal("", chat.input.value);
 		Assert.Contains("No one server", chat.textList.textLabel.text);
 		TNServerInstance.Stop();

@@ -1,4 +1,4 @@
-// Stand-in for the UI library's UIButton: runs its onClick list when clicked while enabled, and tints its widget by state.
+// Stand-in for the UI library's UIButton: runs its onClick list when clicked with the left button while enabled (right and middle clicks are not its), and tints its widget by state.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -67,7 +67,7 @@ public class UIButton : MonoBehaviour
 
 	void OnClick ()
 	{
-		if (!isEnabled) return;
+		if (!isEnabled || UICamera.currentTouchID == -2 || UICamera.currentTouchID == -3) return;
 		UIButton prev = current;
 		current = this;
 		EventDelegate.Execute(onClick);

@@ -1,4 +1,5 @@
-// Stand-in for the UI library's UIInput: a text field's value (number validation, kept in PlayerPrefs under savedAs), focus, onChange/onSubmit.
+// Stand-in for the UI library's UIInput: a text field's value (number validation, kept in PlayerPrefs under savedAs), focus, onChange/onSubmit
+// (Enter, Return or the keypad's, submits the field that has the focus).
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
@@ -144,6 +145,11 @@ public class UIInput : MonoBehaviour
 				sb.Append(c);
 		}
 		return sb.ToString();
+	}
+
+	void Update ()
+	{
+		if (isSelected && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) Submit();
 	}
 
 	void OnSelect (bool isSelected)
