@@ -198,6 +198,33 @@ public class VehicleTests
 	}
 
 	[Fact]
+	public void AnAirVehicleWithThePilotComputerDocksOnThePlayersCarrier ()
+	{
+		// The player in their faction's sea vehicle; beside it the faction's air vehicle, with no pilot computer, offers
+		// no docking
+		World("dock");
+		DataNode data = new DataNode("Version", Game.version);
+		data.SetChild("player", true);
+		GameFaction.Create("Players", false, data);
+		Host.Step();
+		uint faction = GameFaction.Find("Players").uid;
+		ControllableEntity carrier = Create("Vehicle D0", new Vector3(0f, 0.5f, 0f), faction);
+		carrier.TakeControl();
+		AirVehicle air = (AirVehicle)Create("Vehicle C0", new Vector3(15f, 0.5f, 0f), faction);
+		Run(0.5f);
+		Assert.False(air.CanDockWith(carrier));
+
+		// With the escort computer in its module it docks when told, flying into the carrier's hangar
+		air.GetAttachmentPoint("i0").item = new InventoryItem("Part Computer D0");
+		Run(0.5f);
+		Assert.True(air.CanDockWith(carrier));
+		air.StartDocking();
+		Run(20f);
+		Assert.Same(carrier.GetPart<HangarBay>(false), air.containerHangar);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void ADestroyedPlayerVehicleLeavesAGraveThatBringsItBack ()
 	{
 		World("grave");
