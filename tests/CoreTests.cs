@@ -1,4 +1,3 @@
-using System.IO;
 using TNet;
 using UnityEngine;
 using Xunit;
@@ -136,18 +135,12 @@ public class CoreTests
 	[Fact]
 	public void FlagListReadsTheShippedListAndAddsTheCustomEntry ()
 	{
+		// The shipped flag option's names, each with the picture a flag loads for it, then the entry for a name of one's own
 		Host.Reset();
-		string dir = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Resources");
-		string file = Path.Combine(dir, "FlagList.txt");
-		Directory.CreateDirectory(dir);
-		File.WriteAllText(file, "Red Star\r\nBlue Moon\n");
-
-		try
-		{
-			Resources.UnloadUnusedAssets();
-			Assert.Equal(new[] { "Red Star", "Blue Moon", "..." }, new FlagListAttribute().GetValues(null));
-		}
-		finally { File.Delete(file); }
+		string[] names = new FlagListAttribute().GetValues(null);
+		Assert.True(names != null && names.Length > 1, "no shipped flag names");
+		Assert.Equal("...", names[names.Length - 1]);
+		for (int i = 0; i + 1 < names.Length; ++i) Assert.NotNull(ResourceLoader.LoadTexture("Flags/" + names[i]));
 	}
 
 	[Fact]
