@@ -252,8 +252,15 @@ public class Game : MonoBehaviour
 		return s + mEnd[rg.Range(mEnd.Length)];
 	}
 
-	void OnEnable () { TNManager.onConnect += OnConnect; TNManager.onDisconnect += OnDisconnect; }
-	void OnDisable () { TNManager.onConnect -= OnConnect; TNManager.onDisconnect -= OnDisconnect; }
+	void OnEnable () { TNManager.onConnect += OnConnect; TNManager.onDisconnect += OnDisconnect; InvokeRepeating("SyncPosition", 1f, 1f); }
+	void OnDisable () { TNManager.onConnect -= OnConnect; TNManager.onDisconnect -= OnDisconnect; CancelInvoke("SyncPosition"); }
+
+	/// <summary>
+	/// Once a second, the player's data keeps where the player's vehicle is ("pos"): the world map plays on there when the
+	/// player comes back, and everyone's player list and map show the player there.
+	/// </summary>
+
+	void SyncPosition () { ControllableEntity ent = ControllableEntity.mine; if (ent != null) TNManager.SetPlayerData("pos", ent.truePosition); }
 
 	/// <summary>
 	/// Once connected, the player's data tells everyone the player's account (GetAccountID reads it there).

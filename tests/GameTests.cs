@@ -58,10 +58,15 @@ public class GameTests
 		Assert.NotNull(drop);
 		Assert.InRange((drop.GetComponent<Vehicle>().truePosition - me.truePosition).magnitude, 140.0, 180.0);
 
-		// Saved, and hosted again: the vehicle is where it was left, and the outposts stand as they were
+		// Saved, and hosted again: the world map plays on where the player left, with no start to choose; the vehicle is
+		// where it was left, and the outposts stand as they were
 		TNServerInstance.Stop();
 		QuestTests.Host("GameTests", true, null);
-		WorldTests.PlayOnLand(1f);
+		IntroWorldMap map = WorldTests.Map();
+		Assert.Equal(0f, map.title.alpha);
+		UICamera.Click(map.playButton.gameObject);
+		QuestTests.Until(() => Drararix.MeshTerrain.isValid && !Drararix.MeshTerrain.isChanging && ControllableEntity.mine != null);
+		Host.Run(70);
 		Assert.True((ControllableEntity.mine.truePosition - left).magnitude < 0.5);
 		Assert.Equal(outposts, FactionOutpost.list.size);
 		Application.logMessageReceived -= log;

@@ -225,13 +225,25 @@ public class HUDTests
 	[Fact]
 	public void ThePlayerListKeyShowsTheHost ()
 	{
-		World();
+		// Driven off the start under the player's keys, and stopped
+		ControllableEntity me = World();
+		Vector3D start = me.truePosition;
+		Host.PressKey(KeyCode.W);
+		Host.Run(180);
+		Host.ReleaseKey(KeyCode.W);
+		Host.Run(120);
 		WindowTests.Press(KeyCode.Tab);
 		UIPanel list = GameWindows.instance.playerList;
 		Assert.Same(list, UIWindow.current);
 		UIPlayerListLine line = list.GetComponentInChildren<UIPlayerListLine>();
 		Assert.Same(TNManager.player, line.player);
 		Assert.Equal("[66]1[ff] " + TNManager.playerName, line.label0.text);
+
+		// Where the host is, in meters east and north
+		string[] where = line.label1b.text.Split(' ');
+		Assert.InRange(double.Parse(where[0]) - Game.UnitsToMeters(me.truePosition.x), -1.0, 1.0);
+		Assert.InRange(double.Parse(where[1]) - Game.UnitsToMeters(me.truePosition.z), -1.0, 1.0);
+		Assert.True(me.GetFlatDistanceTo(start) > 5f);
 		WindowTests.Press(KeyCode.Tab);
 		Assert.Null(UIWindow.current);
 		TNServerInstance.Stop();

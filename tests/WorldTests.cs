@@ -32,7 +32,8 @@ public class WorldTests
 	}
 
 	/// <summary>
-	/// Start the local world server in a folder of its own and connect to it, as MainMenu does past the Steam gate.
+	/// Start the local world server in a folder of its own and connect to it, as MainMenu does past the Steam gate. The
+	/// player brings no data of their own (an earlier test's place in a world of the same seed would be played on).
 	/// </summary>
 
 	static void Connect (string name)
@@ -42,6 +43,7 @@ public class WorldTests
 		Directory.CreateDirectory(dir);
 		TNServerInstance.SetRootDirectory(dir);
 		TNServerInstance.Start("world.dat");
+		TNManager.playerData.children.Clear();
 		TNManager.Connect();
 		Host.Step();
 	}
