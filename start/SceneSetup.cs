@@ -231,9 +231,9 @@ static public class SceneSetup
 	}
 
 	/// <summary>
-	/// The game scene ("X. Procedural"), or the tutorial's ("X. Tutorial"): the world generator, the terrain, the
-	/// floating origin, the player's vehicle spawner, the game camera rig, the sky and the weather, the HUD and the
-	/// windows.
+	/// The game scene ("X. Procedural"), or the tutorial's ("X. Tutorial"): the world generator, the terrain and the
+	/// ocean, the floating origin, the player's vehicle spawner, the game camera rig, the sky and the weather, the HUD
+	/// and the windows.
 	/// </summary>
 
 	static void BuildWorld (bool tutorial)
@@ -531,7 +531,8 @@ static public class SceneSetup
 	/// <summary>
 	/// The outpost HUD: the title and resources of the outpost the player is at, its capture, the buttons showing its
 	/// information (its trade or its marketplace) and its options (its name, whether it is public), the buttons (and keys)
-	/// opening the inventory and the builder, and the timer of the player's trade trip.
+	/// opening the inventory and the builder, which the tutorial points at in its stages that open them (the inventory
+	/// in stages 2 and 13, the builder in stage 8), and the timer of the player's trade trip.
 	/// </summary>
 
 	static void OutpostHUD (GameObject hud, UIPanel builder)
@@ -559,6 +560,9 @@ static public class SceneSetup
 		UIWindowButton build = KeyButton(go, "Build", KeyCode.B).gameObject.AddComponent<UIWindowButton>();
 		build.window = builder;
 		build.action = UIWindowButton.Action.Toggle;
+		TutorialPoint(oh.inventory, 2);
+		TutorialPoint(build.gameObject, 8);
+		TutorialPoint(oh.inventory, 13);
 
 		UIWidget outpost = Add<UIWidget>(go, "Outpost");
 		oh.rootTween = FadeIn(outpost);
@@ -591,6 +595,19 @@ static public class SceneSetup
 		trip.label = Label(trip.root, "Time", "");
 		trip.clickable = trip.label.gameObject;
 		trip.clickable.AddComponent<BoxCollider>();
+	}
+
+	/// <summary>
+	/// A point of the tutorial's stage beside the HUD control, on its right, where the tutorial's own pointers at the
+	/// control stand.
+	/// </summary>
+
+	static void TutorialPoint (GameObject control, int stage)
+	{
+		UITutorialPOI p = Add<UITutorialPOI>(control, "Stage " + stage);
+		p.transform.localPosition = new Vector3(25f, 0f, 0f);
+		p.stage = stage;
+		p.rotation = -90f;
 	}
 
 	/// <summary>
@@ -785,8 +802,8 @@ static public class SceneSetup
 	}
 
 	/// <summary>
-	/// The windows and widgets of the game scenes' HUD: the map, the colour picker, the tutorial window, the achievement
-	/// alert and the radiation meter.
+	/// The windows and widgets of the game scenes' HUD: the map, the colour picker, the tutorial window, the tutorial's
+	/// pointer (a marker flashed at what a stage is about), the achievement alert and the radiation meter.
 	/// </summary>
 
 	static void HUDWindows (GameObject ui, GameObject hud)
@@ -794,6 +811,9 @@ static public class SceneSetup
 		Map(ui, hud);
 		ColorPickerWindow(ui);
 		TutorialWindow(ui);
+		UIPanel pointer = Panel(UIPrefabs(), "Pointer", true);
+		Sprite(pointer.gameObject, "Arrow", null);
+		Add<UIPointOfInterest>(hud, "Point of Interest").prefab = pointer.gameObject;
 
 		UIAchievementAlert alert = Add<UIAchievementAlert>(ui, "Achievement Alert");
 		alert.panel = Panel(alert.gameObject, "Achievement", false);
@@ -1148,14 +1168,16 @@ static public class SceneSetup
 	}
 
 	/// <summary>
-	/// The terrain, built around the player from the world's heights and biomes, and the grass growing on it (the
-	/// biomes' grass entries pick its one placeholder blade), with the wind it sways in and the mask of where it grows
-	/// (tinted by pollution), each drawn from above around the player into a texture for the shaders.
+	/// The terrain, built around the player from the world's heights and biomes, the ocean at the world's sea level (0:
+	/// below it the ground is the sea floor), and the grass growing on the ground (the biomes' grass entries pick its one
+	/// placeholder blade), with the wind it sways in and the mask of where it grows (tinted by pollution), each drawn from
+	/// above around the player into a texture for the shaders.
 	/// </summary>
 
 	static void Terrain (GameObject world)
 	{
 		Add<Drararix.MeshTerrain>(world, "Terrain").material = new Material(Shader.Find("Terrain"));
+		Add<Ceto.Ocean>(world, "Ocean").level = 0f;
 
 		Drararix.Grass grass = Add<Drararix.Grass>(world, "Grass");
 		grass.material = new Material(Shader.Find("Grass"));

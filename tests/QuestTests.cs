@@ -604,6 +604,12 @@ public class QuestTests
 		Assert.Equal(2, QuestTutorial.stage);
 		Assert.True(me.inventory.Contains("Part Turret M0"));
 
+		// The tutorial's pointer flashes beside the inventory button, on its right
+		Transform button = UIKeyBinding.Find("Inventory").transform, pointer = null;
+		Track(() => (pointer = button.GetComponentInParent<UIRoot>().transform.Find("Pointer")) != null);
+		Assert.NotNull(pointer);
+		Assert.True(button.TransformPoint(new Vector3(25f, 0f, 0f)) == pointer.position);
+
 		// The inventory key opens the cargo, where the laser is put on the primary point, which switches it on for the
 		// player (its icon on the skill bar would switch it off)
 		WindowTests.Press(KeyCode.I);

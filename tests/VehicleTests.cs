@@ -114,30 +114,32 @@ public class VehicleTests
 	[Fact]
 	public void ASeaVehicleFloatsAtTheSeaLevelAndMovesUnderItsThruster ()
 	{
-		// The world with its terrain, which tells the sea from the land, and the ocean
-		Host.Reset();
-		TerrainTests.MakeWorld(1234, new GameObject("World Generator").transform, true);
-		new GameObject("Ocean").AddComponent<Ceto.Ocean>();
+		// The player, with the sea vehicle in the cargo, drives the starter north from the world's centre into the sea,
+		// until the sea floor under it is two units deep
+		ControllableEntity me = QuestTests.World("VehicleTests-sea");
+		me.inventory.AddItem(new InventoryItem("Vehicle D0"));
+		Host.PressKey(KeyCode.W);
+		QuestTests.Until(() => Drararix.MeshTerrain.SampleHeight(me.truePosition.x, me.truePosition.z) < -2.0);
+		Host.ReleaseKey(KeyCode.W);
+		Run(2f);
 
-		// The shipped sea vehicle, placed where it may be: the world's edge is all sea
-		GameObject prefab = Resources.Load<GameObject>("Vehicles/Vehicle D0");
-		Vector3 pos = new Vector3((float)WorldGenerator.configuration.size.x * 0.5f - 200f, 5f, 0f);
-		Assert.True(prefab.GetComponent<SeaVehicle>().GetValidSpawnPosition(ref pos));
-		Assert.Equal(0f, pos.y);
-		GameObject go = (GameObject)Object.Instantiate(prefab, pos, Quaternion.identity);
-		go.SetActive(true);
-		SeaVehicle boat = go.GetComponent<SeaVehicle>();
+		// Put out of the cargo behind the starter, it floats on the scene's ocean, at the sea level
+		me.inventory.Eject(me.inventory.items.Find(i => i.name == "Vehicle D0"), true);
+		Run(6f);
+		SeaVehicle boat = Object.FindObjectOfType<SeaVehicle>();
+		Assert.True(Mathf.Abs(boat.transform.position.y) < 0.5f, "at " + boat.transform.position.y);
 
-		// Something to follow, out ahead
-		GameObject lead = new GameObject("Lead");
-		lead.AddComponent<TNObject>();
-		lead.transform.position = pos + new Vector3(0f, 0f, 60f);
-		boat.followTarget = lead.AddComponent<ControllableEntity>();
-
-		Run(8f);
-		Assert.True(Mathf.Abs(go.transform.position.y) < 0.5f);
-		Assert.True(go.transform.position.z - pos.z > 2f);
+		// Taken control of, it goes ahead while the key to go forward is held, staying afloat
+		boat.TakeControl();
+		Run(0.5f);
+		Vector3D start = boat.truePosition;
+		Host.PressKey(KeyCode.W);
+		Run(5f);
+		Host.ReleaseKey(KeyCode.W);
+		Assert.True(boat.GetFlatDistanceTo(start) > 10f);
+		Assert.True(Mathf.Abs(boat.transform.position.y) < 0.5f, "at " + boat.transform.position.y);
 		Assert.True(boat.thruster.enableEmission);
+		TNServerInstance.Stop();
 	}
 
 	// The shipped vehicle of the faction, created as the game creates vehicles, at the position
