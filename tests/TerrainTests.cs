@@ -129,16 +129,21 @@ public class TerrainTests
 		var root = NewWorld();
 		Add<SimplexBiome>(root, "Hills").trees = new TerrainBiome.TreeEntry[0];
 		MakeWorld(77, root, true);
-		double center = MeshTerrain.SampleHeight(10.0, 10.0), outside = MeshTerrain.SampleHeight(40.0, 40.0);
+
+		// Away from the world's centre: the observer goes on to (1000, 1000), the floating origin with it, so the modifier
+		// placed at (10, 10) from it stands at (1010, 1010)
+		FloatingOrigin.truePosition = new Vector3D(1000.0, 0.0, 1000.0);
+		StepUntil(delegate () { return MeshTerrain.isValid && !MeshTerrain.isChanging; });
+		double center = MeshTerrain.SampleHeight(1010.0, 1010.0), outside = MeshTerrain.SampleHeight(1040.0, 1040.0);
 
 		var flat = Flatten(10f, (float)center + 3f, 10f, 5f, 0f);
 		flat.border = 5f;
 		Host.Step();
 		StepUntil(delegate () { return !MeshTerrain.isChanging; });
 
-		Assert.Equal(center + 3.0, MeshTerrain.SampleHeight(10.0, 10.0), 3);
-		Assert.Equal(center + 3.0, MeshTerrain.SampleHeight(14.0, 10.0), 3);
-		Assert.Equal(outside, MeshTerrain.SampleHeight(40.0, 40.0), 5);
+		Assert.Equal(center + 3.0, MeshTerrain.SampleHeight(1010.0, 1010.0), 3);
+		Assert.Equal(center + 3.0, MeshTerrain.SampleHeight(1014.0, 1010.0), 3);
+		Assert.Equal(outside, MeshTerrain.SampleHeight(1040.0, 1040.0), 5);
 
 		// The patch's collider has the new ground
 		RaycastHit hit;

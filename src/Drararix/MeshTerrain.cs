@@ -187,6 +187,7 @@ namespace Drararix
 		public int range = 2;
 
 		[System.NonSerialized] static System.Collections.Generic.List<Modifier> mModifiers = new System.Collections.Generic.List<Modifier>();
+		[System.NonSerialized] static TNet.List<Modifier> mAdded = new TNet.List<Modifier>();
 		[System.NonSerialized] static Dictionary<int, ColliderPatch> mPatches = new Dictionary<int, ColliderPatch>();
 		[System.NonSerialized] static int mWorking = 0;
 		[System.NonSerialized] TNet.List<ColliderPatch> mTemp = new TNet.List<ColliderPatch>();
@@ -364,7 +365,8 @@ namespace Drararix
 		}
 
 		/// <summary>
-		/// Register a modifier; the patches it affects are sampled again.
+		/// Register a modifier; the patches it affects are sampled again, also those it affects once it has taken its
+		/// place (as FlattenTerrain does after being added), on the next update.
 		/// </summary>
 
 		static public void AddModifier (Modifier mod)
@@ -374,6 +376,7 @@ namespace Drararix
 				if (mModifiers.Contains(mod)) return;
 				mModifiers.Add(mod);
 			}
+			mAdded.Add(mod);
 			UpdateModifier(mod);
 		}
 
@@ -521,6 +524,8 @@ namespace Drararix
 			int cx = MathD.RoundToInt(pos.x / patchSize);
 			int cz = MathD.RoundToInt(pos.z / patchSize);
 			bool openWorld = TNManager.isConnected && WorldGenerator.instanceID == 0;
+			for (int i = 0; i < mAdded.size; ++i) UpdateModifier(mAdded.buffer[i]);
+			mAdded.Clear();
 			mTemp.Clear();
 
 			lock (mPatches)
