@@ -50,6 +50,17 @@ public class LootTests
 		Until(me, me.truePosition, () => guard.Get<Vector3D>("target") != Vector3D.zero);
 		Assert.True(Vector3D.Distance(guard.Get<Vector3D>("target"), at) < 1.0);
 
+		// There it scans the loot with no exception: the beam on its scanning turret lights up, turned to the loot
+		string errors = "";
+		Application.LogCallback log = delegate (string text, string trace, LogType type) { if (type == LogType.Exception) errors += text + "\n"; };
+		Application.logMessageReceived += log;
+		ScanningBeam beam = null;
+		System.Func<float> off = () => Vector3.Angle(beam.transform.forward, loot.trans.position - beam.transform.position);
+		Until(me, me.truePosition, () => errors != "" || ((beam = guard.GetComponentInChildren<ScanningBeam>()) != null && beam.beamLight.intensity > 0f && off() < 10f));
+		Application.logMessageReceived -= log;
+		Assert.Equal("", errors);
+		Assert.True(beam != null && beam.beamLight.intensity > 0f && off() < 10f, (beam == null) ? "no beam" : "light " + beam.beamLight.intensity + ", " + off() + " degrees off the loot");
+
 		// Beside it, the player picks up the compound it holds
 		string compound = loot.item.name;
 		Until(me, at + new Vector3D(3.0, 0.0, 0.0), () => me.GetFlatDistanceTo(loot.trans.position) < 5f);
