@@ -148,14 +148,18 @@ public class QuestTests
 	}
 
 	// The configured encounter, spawned by the encounter manager as it spawns the one it picks, that the player then
-	// meets: it is brought beside the player, who stays where they are, until it has done what its kind does
-	static Vehicle Meet (string encounter, System.Func<Vehicle, bool> done)
+	// meets: it is brought beside the player (or comes by itself), who stays where they are, until it has done what its
+	// kind does
+	static Vehicle Meet (string encounter, System.Func<Vehicle, bool> done, bool bySelf = false)
 	{
 		ControllableEntity me = ControllableEntity.mine;
 		int count = ControllableEntity.list.size;
 		Assert.True(EncounterManager.SpawnEncounter(encounter));
 		Until(() => ControllableEntity.list.size != count);
-		return Bring(ControllableEntity.list.buffer[count] as Vehicle, done);
+		Vehicle npc = ControllableEntity.list.buffer[count] as Vehicle;
+		if (!bySelf) return Bring(npc, done);
+		Track(() => done(npc), 300000);
+		return npc;
 	}
 
 	// The vehicle brought within sight of the player, who stays where they are, where it sets out after them, then beside
@@ -183,9 +187,10 @@ public class QuestTests
 	[Fact]
 	public void ATraderSellsItsGoodsOnlyForTheCreditsTheyCost ()
 	{
-		// A trader comes up and offers its goods, which the player can't pay for: nothing changes hands, and it leaves
+		// A trader comes up by itself, from where the encounter manager makes it, and offers its goods, which the player
+		// can't pay for: nothing changes hands, and it leaves
 		ControllableEntity me = World("QuestTests");
-		Vehicle trader = Meet("Trade", v => UIConversationWindow.isVisible);
+		Vehicle trader = Meet("Trade", v => UIConversationWindow.isVisible, true);
 		Assert.NotNull(trader.GetComponent<EncounterTrade>());
 		Assert.Same(GameFaction.Find("Traders"), trader.faction);
 		int items = me.inventory.items.Count;
