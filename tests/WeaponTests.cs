@@ -28,13 +28,14 @@ public class WeaponTests
 
 	/// <summary>
 	/// The starter vehicle of the faction, created as the game creates vehicles (in the channel of the ground at the
-	/// origin), with the shipped parts installed in its attachment points (pairs of the point and the part).
+	/// origin) half a unit above 'pos', with the shipped parts installed in its attachment points (pairs of the point and
+	/// the part).
 	/// </summary>
 
 	static ControllableEntity Vehicle (uint faction, Vector3 pos, params string[] parts)
 	{
 		int count = ControllableEntity.list.size;
-		ControllableEntity.Create("Vehicle A1", new Vector3D(pos.x, 0.5, pos.z), Quaternion.identity, delegate (DataNode data) { data.SetChild("faction", faction); }, true, false);
+		ControllableEntity.Create("Vehicle A1", new Vector3D(pos.x, pos.y + 0.5, pos.z), Quaternion.identity, delegate (DataNode data) { data.SetChild("faction", faction); }, true, false);
 		QuestTests.Until(delegate { return ControllableEntity.list.size > count; });
 		Host.Run(30);
 		ControllableEntity ent = ControllableEntity.list.buffer[ControllableEntity.list.size - 1];
@@ -73,6 +74,39 @@ public class WeaponTests
 		Host.Run(360);
 		Assert.True(target.condition < 1f);
 		Assert.Equal(1f, friend.condition);
+		TNServerInstance.Stop();
+	}
+
+	[Theory]
+	[InlineData("Part Turret E0")]
+	[InlineData("Part Turret C0")]
+	public void ThePlayersVehicleArmedFromTheInventoryWindowShootsARaiderUnderTheCombatAI (string part)
+	{
+		// A player starting away from the world's centre installs the weapon and the combat computer from the inventory
+		// window, the ammunition in the cargo, and turns the combat AI on from the skill bar
+		WorldGenerator.configuration.seed = 1234;
+		QuestTests.Host("WeaponTests-player", false, null);
+		WorldTests.Play(WorldTests.Map(), 10000, 0);
+		ControllableEntity me = ControllableEntity.mine;
+		me.inventory.AddItem(new InventoryItem(part));
+		me.inventory.AddItem(new InventoryItem("Part Computer A0"));
+		me.inventory.AddItem(new InventoryItem("Fe", 100.0));
+		me.inventory.AddItem(new InventoryItem("W", 100.0));
+		WindowTests.Press(KeyCode.I);
+		UIInventory window = UIInventory.GetIfOpen(me);
+		WindowTests.Install(window, part, "ap0");
+		WindowTests.Install(window, "Part Computer A0", "module");
+		WindowTests.Press(KeyCode.I);
+		UICamera.Click(UnityEngine.Object.FindObjectOfType<UISkillBar>().grid.transform.Find("SkillCombatAI").gameObject);
+
+		// A raider as the raid's (the starter vehicle with the light cannon, of the hostile faction) 25 m behind attacks, and
+		// the turret fires back (the launcher as soon as it has its target, turned away or not: its first missile goes
+		// astray) until the raider is hit
+		Vector3D at = me.truePosition + (Vector3D)(new Vector3(me.trans.forward.x, 0f, me.trans.forward.z).normalized * -25f);
+		at.y = Drararix.MeshTerrain.SampleHeight(at.x, at.z);
+		ControllableEntity raider = Vehicle(GameFaction.Find("Hostile").uid, (Vector3)at, "ap0", "Part Turret A0");
+		for (int i = 0; i < 2400 && raider.condition == 1f; ++i) Host.Step();
+		Assert.True(raider.condition < 1f);
 		TNServerInstance.Stop();
 	}
 

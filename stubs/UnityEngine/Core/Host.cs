@@ -224,7 +224,8 @@ static public partial class Host
 	}
 
 	/// <summary>
-	/// Bring a script, or an audio source (which may play on being enabled), in line with its object's active state.
+	/// Bring a script, an audio source (which may play on being enabled) or a rigidbody (which leaves the physics scene
+	/// while its object is inactive, and comes back where its object then is) in line with its object's active state.
 	/// </summary>
 
 	static internal void Refresh (Component c)
@@ -232,6 +233,7 @@ static public partial class Host
 		MonoBehaviour mb = c as MonoBehaviour;
 		if (mb != null) Refresh(mb);
 		else if (c is AudioSource) ((AudioSource)c).Refresh();
+		else if (c is Rigidbody && !c.gameObject.activeInHierarchy) ((Rigidbody)c).mStarted = false;
 	}
 
 	static internal void Refresh (MonoBehaviour mb)

@@ -260,7 +260,7 @@ public class Rigidbody : Component
 	}
 
 	Vector3 mLast;
-	bool mStarted;
+	internal bool mStarted;
 }
 
 /// <summary>
