@@ -69,9 +69,9 @@ public class WeaponTests
 		Assert.Equal(1f, target.condition);
 		Assert.Equal(1f, friend.condition);
 
-		// In range, beside the friend
+		// In range, beside the friend (the shooter, which went after it, turns back to it)
 		target.truePosition = new Vector3D(4.0, target.truePosition.y, range * 0.6);
-		Host.Run(360);
+		for (int i = 0; i < 1200 && target.condition == 1f; ++i) Host.Step();
 		Assert.True(target.condition < 1f);
 		Assert.Equal(1f, friend.condition);
 		TNServerInstance.Stop();
