@@ -287,11 +287,12 @@ public class OutpostTests
 	{
 		ControllableEntity me = World("Generators");
 		FactionOutpost home = Place("Outpost", At(0f, 30f)).GetComponent<FactionOutpost>();
-		GeneratorObject gen = Place("Generator 00", At(-12f, 26f)).GetComponent<GeneratorObject>();
-		GeneratorObject pump = Place("Water Pump 00", At(12f, 32f)).GetComponent<GeneratorObject>();
 		ContainerObject tank = Place("Liquid Container 00", At(12f, 24f)).GetComponent<ContainerObject>();
+		GeneratorObject pump = Place("Water Pump 00", At(12f, 32f)).GetComponent<GeneratorObject>();
+		GeneratorObject gen = Place("Generator 00", At(-12f, 26f)).GetComponent<GeneratorObject>();
 
-		// The generator makes 10 units of power a second, into its own storage, and the pump water into the tank
+		// The generator, placed last, makes 10 units of power a second, into its own storage, and the pump water into the
+		// tank
 		Host.Run(200);
 		Assert.Equal(1f, gen.activeUtilization);
 		Assert.InRange(home.GetAvailableResource("Power"), 20.0, 40.0);
