@@ -41,14 +41,20 @@ public class LootTests
 
 		// Once the player has travelled, loot comes around them in time, a container of a compound, with a protector fit
 		// for their strength that sets out to scan it
-		WorldLootRandomItem found = null;
-		Until(me, me.truePosition + new Vector3D(150.0, 0.0, 0.0), () => LootProtectorAI.list.size != 0 && (found = Object.FindObjectOfType<WorldLootRandomItem>()) != null);
-		LootItem loot = found.GetComponent<LootItem>();
+		Until(me, me.truePosition + new Vector3D(150.0, 0.0, 0.0), () => LootProtectorAI.list.size != 0 && Object.FindObjectOfType<WorldLootRandomItem>() != null);
 		LootProtectorAI guard = LootProtectorAI.list.buffer[0];
 		Assert.Equal("Protector A1", guard.GetComponent<ControllableEntity>().prefab);
+
+		// It sets out for one of the loot containers that came (more than one may have; until it sees one, it wanders)
+		LootItem loot = null;
+		Until(me, me.truePosition, delegate
+		{
+			foreach (WorldLootRandomItem found in Object.FindObjectsOfType<WorldLootRandomItem>())
+				if (Vector3D.Distance(guard.Get<Vector3D>("target"), FloatingOrigin.positionOffset + found.transform.position) < 1.0) loot = found.GetComponent<LootItem>();
+			return loot != null;
+		});
+		Assert.NotNull(loot);
 		Vector3D at = FloatingOrigin.positionOffset + loot.trans.position;
-		Until(me, me.truePosition, () => guard.Get<Vector3D>("target") != Vector3D.zero);
-		Assert.True(Vector3D.Distance(guard.Get<Vector3D>("target"), at) < 1.0);
 
 		// There it scans the loot with no exception: the beam on its scanning turret lights up, turned to the loot
 		string errors = "";
