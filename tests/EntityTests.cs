@@ -53,6 +53,10 @@ public class EntityTests
 	{
 		UnityEngine.Host.Reset();
 		UnityTools.onLoadPrefab = prefabs;
+		// (a war whose creation was still on its way when an earlier test's world stopped stays pending in this process,
+		// as a new program has none, and would keep the factions of the same IDs here from going to war)
+		foreach (string f in new string[] { "mWait0", "mWait1" })
+			((System.Collections.Generic.HashSet<ulong>)typeof(LocalWar).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
 		NetTests.Host(dir);
 		WorldGenerator.instanceID = int.MaxValue;
 	}
