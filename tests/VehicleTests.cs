@@ -157,11 +157,7 @@ public class VehicleTests
 	{
 		// A player faction's sea vehicle, its hangar empty
 		World("hangar");
-		DataNode data = new DataNode("Version", Game.version);
-		data.SetChild("player", true);
-		GameFaction.Create("Players", false, data);
-		Host.Step();
-		uint faction = GameFaction.Find("Players").uid;
+		uint faction = WeaponTests.Faction("Players", "player");
 		HangarBay bay = Create("Vehicle D0", new Vector3(0f, 0.5f, 0f), faction).GetPart<HangarBay>(false);
 		Assert.Null(bay.storedVehicle);
 
@@ -205,11 +201,7 @@ public class VehicleTests
 		// The player in their faction's sea vehicle; beside it the faction's air vehicle, with no pilot computer, offers
 		// no docking
 		World("dock");
-		DataNode data = new DataNode("Version", Game.version);
-		data.SetChild("player", true);
-		GameFaction.Create("Players", false, data);
-		Host.Step();
-		uint faction = GameFaction.Find("Players").uid;
+		uint faction = WeaponTests.Faction("Players", "player");
 		ControllableEntity carrier = Create("Vehicle D0", new Vector3(0f, 0.5f, 0f), faction);
 		carrier.TakeControl();
 		AirVehicle air = (AirVehicle)Create("Vehicle C0", new Vector3(15f, 0.5f, 0f), faction);

@@ -17,7 +17,7 @@ public class WeaponTests
 	/// A faction as the world server creates it, with the specified flag ("hostile", "player") set. Returns its ID.
 	/// </summary>
 
-	static uint Faction (string name, string flag)
+	static internal uint Faction (string name, string flag)
 	{
 		DataNode data = new DataNode("Version", Game.version);
 		data.SetChild(flag, true);
