@@ -599,6 +599,7 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 		Transform t = go.transform;
 		t.position = (Vector3)(pos - FloatingOrigin.positionOffset);
 		t.rotation = rot;
+		NGUITools.AddMissingComponent<AffectedByFloatingOrigin>(go);
 
 		DataNode fac = data.GetChild("faction", false);
 

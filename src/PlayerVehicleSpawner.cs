@@ -21,6 +21,7 @@ public class PlayerVehicleSpawner : MonoBehaviour
 
 	[System.NonSerialized] float mNextCheck = 0f;
 	[System.NonSerialized] bool mSilent = false;
+	[System.NonSerialized] DataNode mGrave = null;
 
 	/// <summary>
 	/// Turn the spawner on without it looking right away: the player was just given a vehicle that may not be theirs yet.
@@ -42,8 +43,15 @@ public class PlayerVehicleSpawner : MonoBehaviour
 	void Update ()
 	{
 		float time = Time.time;
-		if (mNextCheck > time || UILoadingScreen.isVisible || ProceduralTerrain.isLoading || !TNManager.isConnected || TNManager.isJoiningChannel || ControllableEntity.mine != null) return;
+		if (mNextCheck > time || UILoadingScreen.isVisible || ProceduralTerrain.isLoading || !TNManager.isConnected || TNManager.isJoiningChannel) return;
 		mNextCheck = time + 1f;
+
+		// The vehicle the player is in, brought back with its crew as the world was saved: they control it again
+		if (ControllableEntity.mine != null)
+		{
+			if (ControllableEntity.controlled == null) ControllableEntity.mine.TakeControl();
+			return;
+		}
 
 		ulong account = Game.GetAccountID(TNManager.player);
 		List<ControllableEntity> list = ControllableEntity.list;
@@ -87,11 +95,22 @@ public class PlayerVehicleSpawner : MonoBehaviour
 		if (v != null) v.GetValidSpawnPosition(ref local);
 		pos = FloatingOrigin.positionOffset + local;
 
-		DataNode grave = (account != 0) ? VehicleGrave.Retrieve(account) : null;
+		// The player's grave is taken up where the vehicle was destroyed, before the player goes on to where it comes back
+		if (mGrave == null && account != 0) mGrave = VehicleGrave.Retrieve(account);
 
-		if (grave != null)
+		// Made where the player is not, it would be kept in a channel they have not joined: the player goes there first,
+		// and it is made once the ground there is made and its channel joined
+		if (WorldGenerator.instanceID == 0 && !TNManager.IsInChannel(ProceduralTerrain.GetTileID(pos)))
+		{
+			FloatingOrigin.truePosition = pos;
+			return;
+		}
+
+		if (mGrave != null)
 		{
 			// The vehicle comes back as it was before it was destroyed: its saved destruction is left behind
+			DataNode grave = mGrave;
+			mGrave = null;
 			GameTools.ImportGroup(grave, pos, Quaternion.identity, factionID, ProceduralTerrain.GetTileID(pos), false, delegate (DataNode rcc)
 			{
 				DataNode rfcs = rcc.GetChild("RFCs", false);

@@ -10,6 +10,7 @@ public class UIGameChat : MonoBehaviour
 {
 	static UIGameChat mInst;
 	static TNet.List<string> mIgnored;
+	static GameChat.MessageType[] mKinds = { GameChat.MessageType.Local, GameChat.MessageType.Faction, GameChat.MessageType.Alliance, GameChat.MessageType.Global };
 
 	public UIPanel panel;
 	public UITextList textList;
@@ -33,6 +34,12 @@ public class UIGameChat : MonoBehaviour
 
 	void OnMessage (int playerID, string playerName, string pmName, string text, GameChat.MessageType type)
 	{
+		// A line handed on with its sender's ID alone shows the name of the player with that ID
+		if (string.IsNullOrEmpty(playerName) && playerID != 0)
+		{
+			TNet.Player p = TNet.TNManager.GetPlayer(playerID);
+			if (p != null) playerName = p.name;
+		}
 		Add(string.IsNullOrEmpty(playerName) ? text : playerName + ": " + text, type == GameChat.MessageType.Private ? new Color(1f, 0.5f, 1f) : Color.white, type);
 	}
 
@@ -154,7 +161,8 @@ public class UIGameChat : MonoBehaviour
 
 	/// <summary>
 	/// Send what the player typed: "/pm Name text" to the player, "/ignore Name" starts or stops ignoring the player,
-	/// any other line goes to the chat.
+	/// "/local text", "/faction text", "/alliance text" and "/global text" to that kind of chat, any other line to the
+	/// world chat.
 	/// </summary>
 
 	void OnSubmit ()
@@ -168,6 +176,12 @@ public class UIGameChat : MonoBehaviour
 			int space = s.IndexOf(' ', 4);
 			if (space != -1) GameChat.Send(s.Substring(space + 1), s.Substring(4, space - 4));
 			return;
+		}
+
+		for (int i = 0; i < mKinds.Length; ++i)
+		{
+			string command = "/" + mKinds[i].ToString().ToLower() + " ";
+			if (s.StartsWith(command)) { GameChat.Send(s.Substring(command.Length), mKinds[i]); return; }
 		}
 
 		if (!s.StartsWith("/ignore ")) { GameChat.Send(s); return; }

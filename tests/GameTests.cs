@@ -69,8 +69,71 @@ public class GameTests
 		Host.Run(70);
 		Assert.True((ControllableEntity.mine.truePosition - left).magnitude < 0.5);
 		Assert.Equal(outposts, FactionOutpost.list.size);
+		// and the player drives on in it
+		Drive(120);
+		Assert.True((ControllableEntity.mine.truePosition - left).magnitude > 5.0);
 		Application.logMessageReceived -= log;
 		Assert.Equal("", errors);
 		TNServerInstance.Stop();
+	}
+
+	static void Drive (int frames)
+	{
+		Host.PressKey(KeyCode.W);
+		Host.Run(frames);
+		Host.ReleaseKey(KeyCode.W);
+		Host.Run(60);
+	}
+
+	[Fact]
+	public void AVehicleLeftAFewHundredUnitsFromTheStartComesBackAndOneDestroyedFarFromItIsMadeOnceThere ()
+	{
+		// Left a few hundred units north of the start: beyond the ground made around the player's place when they come back
+		// (two patches each way), within what is kept around the player now (three)
+		WorldGenerator.configuration.seed = 1234;
+		QuestTests.Host("GameTests", false, null);
+		WorldTests.PlayOnLand(1f);
+		ControllableEntity me = ControllableEntity.mine;
+		Vector3D start = me.truePosition;
+		Host.PressKey(KeyCode.W);
+		QuestTests.Until(() => me.truePosition.z - start.z > 2.6 * Drararix.MeshTerrain.patchSize);
+		Host.ReleaseKey(KeyCode.W);
+		Host.Run(60);
+		Vector3D left = me.truePosition;
+
+		// Hosted again, the player's vehicle is back where it was left, the player with it all along (not taken on to the
+		// start to look for it), and the player drives on in it
+		TNServerInstance.Stop();
+		QuestTests.Host("GameTests", true, null);
+		UICamera.Click(WorldTests.Map().playButton.gameObject);
+		double away = 0.0;
+		QuestTests.Until(delegate
+		{
+			if (ControllableEntity.mine == null) away = System.Math.Max(away, (FloatingOrigin.truePosition - left).magnitude);
+			return Drararix.MeshTerrain.isValid && !Drararix.MeshTerrain.isChanging && ControllableEntity.mine != null;
+		});
+		Host.Run(70);
+		me = ControllableEntity.mine;
+		Assert.True((me.truePosition - left).magnitude < 0.5);
+		Assert.InRange(away, 0.0, 50.0);
+		Drive(60 * 60);
+		Assert.True((me.truePosition - left).magnitude > 100.0);
+
+		// Destroyed where the start's ground is no longer kept, the vehicle comes back at the start (the server keeps it as
+		// a respawn point), made once, and the player is in it
+		Assert.False(TNManager.IsInChannel(Drararix.MeshTerrain.GetPatchID(start.x, start.z)));
+		me.ApplyDamage(1e9, DamageResistance.DamageType.Raw, null);
+		QuestTests.Until(() => ControllableEntity.mine != null && ControllableEntity.mine != me, 60000);
+		Host.Run(300);
+		Assert.True(ControllableEntity.mine != null && ControllableEntity.mine != me);
+		Assert.Same(ControllableEntity.mine, ControllableEntity.controlled);
+		Assert.InRange(ControllableEntity.mine.GetFlatDistanceTo(start), 0.0, 5.0);
+		TNServerInstance.Stop();
+
+		int made = 0;
+		foreach (DataNode ch in DataNode.Read(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "GameTests", "world.dat")).GetChild("Channels").children)
+			foreach (DataNode obj in ch.GetChild("Objects").children)
+				if (obj.GetChild<string>("prefab") == "Vehicle A1") ++made;
+		Assert.Equal(1, made);
 	}
 }

@@ -307,6 +307,17 @@ public class HUDTests
 	}
 
 	[Fact]
+	public void InTheTutorialAPrivateMessageToThePlayersOwnNameShowsWithItsSender ()
+	{
+		// The chat object the tutorial creates as its scene loads is made once, and the chat goes on listening
+		QuestTests.Tutorial();
+		UIGameChat chat = Object.FindObjectOfType<UIGameChat>();
+		InventoryTests.Say(chat, "/pm " + TNManager.playerName + " hi there");
+		Assert.Contains(TNManager.playerName + ": hi there", chat.textList.textLabel.text);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void CombatMusicPlaysWhileThePlayerIsInCombat ()
 	{
 		ControllableEntity me = World();

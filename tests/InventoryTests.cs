@@ -143,6 +143,15 @@ public class InventoryTests
 		Directory.Delete(mods, true);
 	}
 
+	// A line typed into the chat's input and sent with Enter
+	static internal void Say (UIGameChat chat, string line)
+	{
+		UICamera.Click(chat.input.gameObject);
+		chat.input.value = line;
+		WindowTests.Press(KeyCode.Return);
+		UnityEngine.Host.Run(2);
+	}
+
 	[Fact]
 	public void TheChatInputSendsItsLine ()
 	{
@@ -150,11 +159,15 @@ public class InventoryTests
 		UIGameChat chat = Object.FindObjectOfType<UIGameChat>();
 
 		// Typed and sent with Enter: alone in the world, the game chat says so in the window
-		UICamera.Click(chat.input.gameObject);
-		chat.input.value = "Anyone here?";
-		WindowTests.Press(KeyCode.Return);
+		Say(chat, "Anyone here?");
 		Assert.Equal("", chat.input.value);
 		Assert.Contains("No one server", chat.textList.textLabel.text);
+
+		// A line to the player's faction is refused without one; a local line goes to those nearby, none here
+		Say(chat, "/faction Anyone?");
+		Assert.Contains("FacInvite7", chat.textList.textLabel.text);
+		Say(chat, "/local Anyone near?");
+		Assert.Contains("No one here", chat.textList.textLabel.text);
 		TNServerInstance.Stop();
 	}
 
@@ -170,7 +183,8 @@ public class InventoryTests
 		UIGameChat chat = GameUITests.Chat();
 		QuestTests.Until(() => LobbyClient.isActive);
 
-		Assert.True(GameLobby.Send("Hello lobby"));
+		chat.input.value = "/global Hello lobby";
+		chat.input.Submit();
 		QuestTests.Until(() => chat.textList.textLabel.text.Contains("Hello lobby"));
 		Assert.Contains("Hello lobby", chat.textList.textLabel.text);
 

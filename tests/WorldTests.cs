@@ -247,6 +247,35 @@ public class WorldTests
 	}
 
 	[Fact]
+	public void ThePlayersVehicleDrivesOnAcrossTheFloatingOriginsShift ()
+	{
+		// From a start just within the origin's threshold of the centre, driven on under the player's keys past it: the
+		// ground and the vehicle move back together, the vehicle keeping its true position, on its wheels
+		WorldGenerator.configuration.seed = 256060497;
+		QuestTests.Host("WorldTests", false, null);
+		Play(Map(), 6381, 5200);
+		ControllableEntity me = ControllableEntity.mine;
+		Vector3D before = me.truePosition;
+		Host.PressKey(KeyCode.W);
+		QuestTests.Until(delegate
+		{
+			if (FloatingOrigin.positionOffset != Vector3D.zero) return true;
+			before = me.truePosition;
+			return false;
+		}, 60000);
+		Assert.NotEqual(Vector3D.zero, FloatingOrigin.positionOffset);
+		Assert.InRange((me.truePosition - before).magnitude, 0.0, 1.0);
+
+		Host.Run(120);
+		Host.ReleaseKey(KeyCode.W);
+		Vector3D pos = me.truePosition;
+		Assert.True(pos.z - before.z > 10.0);
+		Assert.InRange(pos.y - MeshTerrain.SampleHeight(pos.x, pos.z), -1.0, 1.0);
+		Assert.Contains(me.GetComponentsInChildren<Wheel>(), w => w.isGrounded);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void ANodeOfItsBiomesAbundantResourceNearTheStartIsMinedIntoTheCargo ()
 	{
 		// The patches around a new player's start hold nodes of what their biomes hold in abundance

@@ -524,6 +524,7 @@ namespace Drararix
 			int cx = MathD.RoundToInt(pos.x / patchSize);
 			int cz = MathD.RoundToInt(pos.z / patchSize);
 			bool openWorld = TNManager.isConnected && WorldGenerator.instanceID == 0;
+			if (openWorld && ControllableEntity.mine != null) TransferOwnVehicle(ControllableEntity.mine.tno.channelID);
 			for (int i = 0; i < mAdded.size; ++i) UpdateModifier(mAdded.buffer[i]);
 			mAdded.Clear();
 			mTemp.Clear();
@@ -589,8 +590,9 @@ namespace Drararix
 		}
 
 		/// <summary>
-		/// Before a patch's channel is left, the local player's vehicle in it goes on into the channel of the patch it
-		/// stands on now; false (the patch is kept) while that channel is not joined yet.
+		/// The local player's vehicle in the patch's channel goes on into the channel of the patch it stands on now, as it
+		/// moves and before a patch's channel is left, so that it is saved where it is; false (the patch is kept) while
+		/// that channel is not joined yet.
 		/// </summary>
 
 		static bool TransferOwnVehicle (int id)

@@ -437,6 +437,8 @@ namespace TNet
 				}
 
 				mChannels.Add(ch);
+				// The objects the server holds as the player joins: one the level creates as it loads comes on its own
+				TNServerInstance.SavedObject[] objs = ch.objects.ToArray();
 				if (!string.IsNullOrEmpty(levelName))
 				{
 					// The level loads first, so the channel's objects are created in it
@@ -444,8 +446,7 @@ namespace TNet
 					UnityEngine.SceneManagement.SceneManager.Finish();
 				}
 
-				TNObject[] created = new TNObject[ch.objects.size];
-				TNServerInstance.SavedObject[] objs = ch.objects.ToArray();
+				TNObject[] created = new TNObject[objs.Length];
 				for (int i = 0; i < objs.Length; ++i) created[i] = Spawn(ch, objs[i]);
 				for (int i = 0; i < objs.Length; ++i) if (created[i] != null) Replay(created[i], objs[i]);
 				mLastChannel = channelID;

@@ -106,6 +106,7 @@ namespace TNet
 		static public bool Start (int tcpPort, int udpPort, string fileName, bool openPort)
 		{
 			Stop();
+			mNextPlayerID = 0; // a server started again gives out the same IDs, from the first
 			mPort = tcpPort;
 			mFile = string.IsNullOrEmpty(fileName) ? null : Path.Combine(mRoot, fileName);
 			mStartTime = System.DateTime.UtcNow.Ticks / 10000;
