@@ -1530,7 +1530,7 @@ static public class SceneSetup
 		if (mAtlas == null)
 		{
 			mAtlas = Add<UIAtlas>(UnityTools.prefabRoot.gameObject, "Atlas");
-			string[] names = { "Player", "Map Marker", "Circle", "Respawn", "Checkmark", "X Mark", "Outpost", "Owned Outpost" };
+			string[] names = { "Player", "Map Marker", "Circle", "Respawn", "Checkmark", "X Mark", "Outpost", "Owned Outpost", "Engine Icon - Mini" };
 
 			for (int i = 0; i < names.Length; ++i)
 			{

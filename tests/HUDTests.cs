@@ -344,6 +344,7 @@ public class HUDTests
 		UITabIcon tab = UIWindow.current.GetComponent<UICraftableObjectList>().categoryGrid.GetComponentInChildren<UITabIcon>();
 		Assert.Equal("Engine Icon - Mini", tab.activeIcon.spriteName);
 		Assert.Equal("Engine Icon - Mini", tab.inactiveIcon.spriteName);
+		Assert.True(tab.activeIcon.isValid && tab.inactiveIcon.isValid);
 		TNServerInstance.Stop();
 	}
 }

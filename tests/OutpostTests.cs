@@ -425,6 +425,48 @@ public class OutpostTests
 		TNServerInstance.Stop();
 	}
 
+	// The grass's points within the half-sizes of the point, as the grass's meshes hold them
+	static int Grass (Vector3 at, float x, float z)
+	{
+		int n = 0;
+
+		foreach (MeshFilter mf in Drararix.Grass.instance.GetComponentsInChildren<MeshFilter>())
+		{
+			if (mf.sharedMesh == null) continue;
+
+			foreach (Vector3 v in mf.sharedMesh.vertices)
+			{
+				Vector3 w = mf.transform.TransformPoint(v);
+				if (Mathf.Abs(w.x - at.x) < x && Mathf.Abs(w.z - at.z) < z) ++n;
+			}
+		}
+		return n;
+	}
+
+	[Fact]
+	public void AWallLoweredToItsLowestClearsTheGrassUnderIt ()
+	{
+		// Grass grows beyond the ground the outpost levels, beside the player
+		World("Wall");
+		Place("Outpost", At(0f, 30f));
+		Vector3 at = At(20f, 0f);
+		Host.Run(120);
+		Assert.True(Grass(at, 1.5f, 0.1f) > 0);
+
+		// A wall placed there, lowered from its options (it rises to the ground's highest point), clears it
+		VariableHeightObject wall = Place("Wall 00", at).GetComponent<VariableHeightObject>();
+
+		for (int i = 0; i < 4 && wall.height > wall.minInvHeight; ++i)
+		{
+			UICamera.Click(wall.gameObject, -2);
+			UICamera.Click(Option("LowerByOne"));
+			Host.Run(2);
+		}
+		Host.Run(120);
+		Assert.Equal(0, Grass(at, 1.5f, 0.1f));
+		TNServerInstance.Stop();
+	}
+
 	[Fact]
 	public void AFoundationOnUnevenGroundSitsLowAndRisesAboveTheHighestPoint ()
 	{
