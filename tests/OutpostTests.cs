@@ -366,6 +366,61 @@ public class OutpostTests
 	}
 
 	[Fact]
+	public void PowerIsSentToAnotherOutpostOfThePlayersThroughTheTradeWindowOverRelays ()
+	{
+		ControllableEntity me = World("PowerTrade");
+		FactionOutpost home = Place("Outpost", At(0f, 30f)).GetComponent<FactionOutpost>();
+		Place("Generator 01", At(-12f, 26f));
+		Place("Power Relay 00", At(12f, 26f));
+		Host.Run(61);
+		UIOutpostHUD hud = Object.FindObjectOfType<UIOutpostHUD>();
+
+		// The player's other outpost, with a light using power and a relay
+		Vector3 far = At(0f, 400f);
+		FactionOutpost other = (FactionOutpost)Create("Outpost", far, GameFaction.mineID);
+		GeneratorObject light = (GeneratorObject)Create("Light 00", far + new Vector3(10f, 0f, 0f), GameFaction.mineID);
+		Create("Power Relay 00", far + new Vector3(-10f, 0f, 0f), GameFaction.mineID);
+
+		// A trip from home to it, started from the trade window, opens the route between them
+		UICamera.Click(hud.transform.Find("Outpost/Information").gameObject);
+		Host.Run(2);
+		UITradeWindow trade = UIWindow.current.GetComponent<UITradeWindow>();
+		UICamera.Click(trade.bottomButton.gameObject);
+		Host.Run(2);
+		UICamera.Click(Object.FindObjectOfType<UIDialogWindow>().okButton);
+		Host.Run(2);
+		me.truePosition = other.truePosition + new Vector3D(0.0, 2.0, -10.0);
+		QuestTests.Until(() => TradeRoute.Get(home.uid, other.uid) != null);
+		Assert.Equal(0f, light.activeUtilization);
+
+		// There, the trade window's new offer takes power from home along the route: chosen in the route's list, 10 a
+		// second typed, offered from the header's accept and accepted among the offers; the light runs on it
+		UICamera.Click(hud.transform.Find("Outpost/Information").gameObject);
+		Host.Run(2);
+		UICamera.Click(trade.newTab.gameObject);
+		Host.Run(2);
+		UIPopupList goods = trade.contentGrid.GetComponentsInChildren<UITradeResEntry>()[1].list;
+		UICamera.Click(goods.gameObject);
+		HUDTests.Choose("Power", goods);
+		Host.Run(2);
+		UIInput amount = null;
+		foreach (UITradeResEntry e in trade.contentGrid.GetComponentsInChildren<UITradeResEntry>()) if (e.list.value == "Power") amount = e.input;
+		amount.value = "10";
+		amount.Submit();
+		Host.Run(2);
+		UICamera.Click(trade.contentGrid.GetComponentInChildren<UITradeResEntry>().accept.gameObject);
+		Host.Run(2);
+		UICamera.Click(trade.offersTab.gameObject);
+		Host.Run(2);
+		UICamera.Click(trade.contentGrid.GetComponentInChildren<UITradeResEntry>().accept.gameObject);
+		Assert.Equal(1, other.tradeAgreements.size);
+
+		Host.Run(200);
+		Assert.Equal(1f, light.activeUtilization, 3);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void ARoadBetweenTwoEndPointsLevelsAndPavesTheGroundBetweenThem ()
 	{
 		ControllableEntity me = World("Road");
