@@ -26,6 +26,7 @@ public class EffectsTests
 		UICamera.lastWorldRay = new Ray(turret.firingPoint, me.transform.right);
 		UICamera.lastHit = new RaycastHit();
 		QuestTests.Until(delegate { return turret.turnSound.alpha > 0f; });
+		Assert.True(sound.isPlaying);
 		Assert.Equal(0.5f * 0.25f, sound.volume, 3);
 		TNServerInstance.Stop();
 	}

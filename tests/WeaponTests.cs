@@ -111,31 +111,6 @@ public class WeaponTests
 	}
 
 	[Fact]
-	public void ThePlayersTurretPlaysItsTurnSoundAtTheSoundVolumeWhileItTurns ()
-	{
-		// The player installs the light cannon from the inventory window and points to the right of the vehicle
-		ControllableEntity me = QuestTests.World("WeaponTests-sound");
-		me.inventory.AddItem(new InventoryItem("Part Turret A0"));
-		WindowTests.Press(KeyCode.I);
-		WindowTests.Install(UIInventory.GetIfOpen(me), "Part Turret A0", "ap0");
-		WindowTests.Press(KeyCode.I);
-		VehicleWeaponTurret gun = me.GetPart<VehicleWeaponTurret>();
-		AudioSource sound = gun.turnSound.GetComponent<AudioSource>();
-		Host.Run(120);
-		Assert.False(sound.isPlaying);
-		UICamera.lastWorldRay = new Ray(gun.firingPoint, me.trans.right);
-		UICamera.lastHit = new RaycastHit();
-
-		// The turret turns, its sound playing at the sound volume, until it faces there
-		for (int i = 0; i < 60 && !sound.isPlaying; ++i) Host.Step();
-		Assert.True(sound.isPlaying);
-		Assert.Equal(0.5f * NGUITools.soundVolume, sound.volume, 3);
-		Host.Run(600);
-		Assert.False(sound.isPlaying);
-		TNServerInstance.Stop();
-	}
-
-	[Fact]
 	public void ATurretKeepsFiringAtATargetOfNoThreat ()
 	{
 		// A hostile behind it on the threat list with no threat, as the radar and the tutorial add them, is turned to and shot
