@@ -218,6 +218,50 @@ public class VehicleTests
 		TNServerInstance.Stop();
 	}
 
+	// The option of that name the component offers, its validator passing, as the options window lists it
+	static GameOption Option (MonoBehaviour mb, string name)
+	{
+		TNet.List<GameOption> list = new TNet.List<GameOption>();
+		mb.GetOptions(list, null, false, true);
+		return System.Array.Find(list.ToArray(), o => o.name == name);
+	}
+
+	[Fact]
+	public void ThePlayersVehicleDecouplesTheVehicleItsEscortCarriesInItsHangar ()
+	{
+		// The player in their faction's sea vehicle; the faction's air vehicle lands in its hangar and is given the escort
+		// computer and a hangar, where a second air vehicle lands
+		World("decouple");
+		uint faction = WeaponTests.Faction("Players", "player");
+		ControllableEntity carrier = Create("Vehicle D0", new Vector3(0f, 0.5f, 0f), faction);
+		carrier.TakeControl();
+		HangarBay deck = carrier.GetPart<HangarBay>(false);
+		AirVehicle escort = (AirVehicle)Create("Vehicle C0", deck.dockingPosition + Vector3.up * 3f, faction);
+		Run(1.5f);
+		escort.GetAttachmentPoint("i0").item = new InventoryItem("Part Computer D0");
+		escort.GetAttachmentPoint("apH").item = new InventoryItem("Part Hangar A0");
+		Run(0.5f);
+		HangarBay bay = escort.GetPart<HangarBay>(false);
+		ControllableEntity cargo = Create("Vehicle C0", bay.dockingPosition + Vector3.up * 3f, faction);
+		Run(1.5f);
+		Assert.Same(cargo, bay.storedVehicle);
+
+		// Decoupled from the carrier's hangar, the escort follows the carrier, whose own options then offer to decouple
+		// what the escort carries, releasing it
+		VehiclePlayerCommands commands = carrier.GetComponent<VehiclePlayerCommands>();
+		Assert.Null(Option(commands, "Decouple"));
+		Option(deck, "Decouple").Invoke(deck);
+		Run(0.5f);
+		Assert.Same(carrier, escort.followTarget);
+		GameOption decouple = Option(commands, "Decouple");
+		Assert.NotNull(decouple);
+		decouple.Invoke(commands);
+		Run(0.5f);
+		Assert.Null(bay.storedVehicle);
+		Assert.Null(cargo.containerHangar);
+		TNServerInstance.Stop();
+	}
+
 	[Fact]
 	public void ADestroyedPlayerVehicleLeavesAGraveThatBringsItBack ()
 	{
