@@ -77,7 +77,8 @@ public class GameTests
 		TNServerInstance.Stop();
 	}
 
-	static void Drive (int frames)
+	// The player drives forward under the key for the frames, then lets go for a second
+	static internal void Drive (int frames)
 	{
 		Host.PressKey(KeyCode.W);
 		Host.Run(frames);

@@ -142,6 +142,31 @@ public class VehicleTests
 		TNServerInstance.Stop();
 	}
 
+	[Fact]
+	public void TheFirstAirDropsDroneReachesTheNewPlayersCargoAndIsDrivenOnItsWheels ()
+	{
+		// A new player's first encounter falls due (the server's schedule brings it within half an hour): the air drop
+		// comes to the player and drops the small land drone into the player's cargo
+		ControllableEntity me = QuestTests.World("VehicleTests-drop");
+		TNManager.SetPlayerData("enc", 0L);
+		QuestTests.Until(() => me.inventory.Contains("Vehicle B0"));
+		Assert.True(me.inventory.Contains("Vehicle B0"));
+
+		// Put out of the cargo behind the player, who drives on out of its way, and taken control of, it goes ahead on its
+		// wheels while the key to go forward is held
+		me.inventory.Eject(me.inventory.items.Find(i => i.name == "Vehicle B0"), true);
+		Run(1f);
+		LandVehicle drone = (LandVehicle)ControllableEntity.Find("Vehicle B0");
+		GameTests.Drive(180);
+		drone.TakeControl();
+		Run(2f);
+		Vector3D start = drone.truePosition;
+		GameTests.Drive(180);
+		Assert.True(drone.GetFlatDistanceTo(start) > 3f, "moved " + drone.GetFlatDistanceTo(start));
+		foreach (Drararix.Wheel w in drone.GetComponentsInChildren<Drararix.Wheel>()) Assert.True(w.isGrounded, w.name + " is not on the ground");
+		TNServerInstance.Stop();
+	}
+
 	// The shipped vehicle of the faction, created as the game creates vehicles, at the position
 	static ControllableEntity Create (string prefab, Vector3 pos, uint faction)
 	{
