@@ -459,6 +459,7 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 
 		controlled = this;
 		if (tno != null && tno.uid != 0 && !tno.isMine) tno.owner = TNManager.player;
+		Set("account", Game.GetAccountID(TNManager.player));
 
 		if (!players.Contains(TNManager.player))
 		{
@@ -467,8 +468,6 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 			for (int i = 0; i < players.size; ++i) crew.Add(players.buffer[i]);
 			SendPlayers(crew);
 		}
-
-		Set("account", Game.GetAccountID(TNManager.player));
 		if (onTakeControl != null) onTakeControl(this);
 	}
 
@@ -523,7 +522,9 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 			if (p != null) players.Add(p);
 		}
 
-		if (mainPlayer == TNManager.player)
+		// Player IDs are the session's: a crew saved with the world names whoever has that ID now, who is the vehicle's
+		// player only if it is of their account
+		if (mainPlayer == TNManager.player && (mainAccount == 0 || mainAccount == Game.GetAccountID(TNManager.player)))
 		{
 			// The camera goes on to follow the player's new vehicle (it takes the player's once it follows none)
 			if (mine != this && GameCamera.instance != null) GameCamera.instance.chaseTarget = null;

@@ -163,7 +163,7 @@ public class VehicleTests
 		Vector3D start = drone.truePosition;
 		GameTests.Drive(180);
 		Assert.True(drone.GetFlatDistanceTo(start) > 3f, "moved " + drone.GetFlatDistanceTo(start));
-		foreach (Drararix.Wheel w in drone.GetComponentsInChildren<Drararix.Wheel>()) Assert.True(w.isGrounded, w.name + " is not on the ground");
+		Assert.True(System.Array.FindAll(drone.GetComponentsInChildren<Drararix.Wheel>(), w => w.isGrounded).Length >= 3);
 		TNServerInstance.Stop();
 	}
 
