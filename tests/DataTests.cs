@@ -69,12 +69,14 @@ public class DataTests
 		Assert.Same(back.barrels[0], back.turretPitch);
 		Assert.Same(turret.weaponPrefab, back.weaponPrefab);
 
-		// The same written by hand: a field may name a child made after its component, or a component on a prefab
+		// The same written by hand: a field may name a child made after its component, or a component on a prefab; a
+		// child with no position of its own stands at its parent's origin
 		back = ComponentSerialization.Instantiate(DataNode.Read(System.Text.Encoding.UTF8.GetBytes("Turret\n\tactive = false\n" +
 			"\tComponents\n\t\tVehicleWeaponTurret\n\t\t\tturretYaw = \"./Yaw\"\n\t\t\tbarrels = string[]\n\t\t\t\t = \"./Yaw/Pitch\"\n" +
-			"\t\tGameCamera\n\t\t\tchaseVehicle = \"Vehicles/Vehicle A1\"\n\tChildren\n\t\tYaw\n\t\t\tChildren\n\t\t\t\tPitch\n"))).GetComponent<VehicleWeaponTurret>();
+			"\t\tGameCamera\n\t\t\tchaseVehicle = \"Vehicles/Vehicle A1\"\n\tChildren\n\t\tYaw\n\t\t\tposition = Vector3(0, 1, 0)\n\t\t\tChildren\n\t\t\t\tPitch\n"))).GetComponent<VehicleWeaponTurret>();
 		Assert.Same(back.transform.Find("Yaw"), back.turretYaw);
 		Assert.Same(back.turretYaw.Find("Pitch"), back.barrels[0]);
+		Assert.Equal(Vector3.zero, back.barrels[0].localPosition);
 		Assert.Same(Resources.Load<GameObject>("Vehicles/Vehicle A1").GetComponent<LandVehicle>(), back.GetComponent<GameCamera>().chaseVehicle);
 	}
 }

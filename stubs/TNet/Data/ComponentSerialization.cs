@@ -389,7 +389,7 @@ static public class ComponentSerialization
 		for (int i = 0; children != null && i < children.children.size; ++i)
 		{
 			GameObject child = new GameObject(children.children.buffer[i].name);
-			child.transform.parent = t;
+			child.transform.SetParent(t, false);
 			Build(children.children.buffer[i], child, fields);
 			child.SetActive(children.children.buffer[i].GetChild<bool>("active", true));
 		}
