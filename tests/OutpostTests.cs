@@ -389,8 +389,10 @@ public class OutpostTests
 		Host.Run(2);
 		UICamera.Click(Object.FindObjectOfType<UIDialogWindow>().okButton);
 		Host.Run(2);
-		me.truePosition = other.truePosition + new Vector3D(0.0, 2.0, -10.0);
+		// (the player stops short of the 60 units within which the vehicle's battery would give the outpost its own power)
+		me.truePosition = other.truePosition + new Vector3D(0.0, 2.0, -68.0);
 		QuestTests.Until(() => TradeRoute.Get(home.uid, other.uid) != null);
+		Host.Run(120);
 		Assert.Equal(0f, light.activeUtilization);
 
 		// There, the trade window's new offer takes power from home along the route: chosen in the route's list, 10 a
