@@ -19,6 +19,7 @@ public class EffectsTests
 		UICamera.Click(GameWindows.instance.root.transform.Find("Options").gameObject);
 		Host.Run(2);
 		HUDTests.Option("soundVolume").GetComponent<UISlider>().value = 0.25f;
+		Host.Step(); // (a sound already playing, the turret turning where the click left the pointer, takes it on the next frame)
 
 		// The pointer leaves the window for the world, to the side: the turret turns toward it, its sound at a quarter
 		// of its volume
