@@ -220,15 +220,23 @@ public class VehicleTests
 		TNServerInstance.Stop();
 	}
 
+	// A world where the player is in their faction's sea vehicle
+	static ControllableEntity Carrier (string name, out uint faction)
+	{
+		World(name);
+		faction = WeaponTests.Faction("Players", "player");
+		ControllableEntity carrier = Create("Vehicle D0", new Vector3(0f, 0.5f, 0f), faction);
+		carrier.TakeControl();
+		return carrier;
+	}
+
 	[Fact]
 	public void AnAirVehicleWithThePilotComputerDocksOnThePlayersCarrier ()
 	{
 		// The player in their faction's sea vehicle; beside it the faction's air vehicle, with no pilot computer, offers
 		// no docking
-		World("dock");
-		uint faction = WeaponTests.Faction("Players", "player");
-		ControllableEntity carrier = Create("Vehicle D0", new Vector3(0f, 0.5f, 0f), faction);
-		carrier.TakeControl();
+		uint faction;
+		ControllableEntity carrier = Carrier("dock", out faction);
 		AirVehicle air = (AirVehicle)Create("Vehicle C0", new Vector3(15f, 0.5f, 0f), faction);
 		Run(0.5f);
 		Assert.False(air.CanDockWith(carrier));
@@ -256,10 +264,8 @@ public class VehicleTests
 	{
 		// The player in their faction's sea vehicle; the faction's air vehicle lands in its hangar and is given the escort
 		// computer and a hangar, where a second air vehicle lands
-		World("decouple");
-		uint faction = WeaponTests.Faction("Players", "player");
-		ControllableEntity carrier = Create("Vehicle D0", new Vector3(0f, 0.5f, 0f), faction);
-		carrier.TakeControl();
+		uint faction;
+		ControllableEntity carrier = Carrier("decouple", out faction);
 		HangarBay deck = carrier.GetPart<HangarBay>(false);
 		AirVehicle escort = (AirVehicle)Create("Vehicle C0", deck.dockingPosition + Vector3.up * 3f, faction);
 		Run(1.5f);
