@@ -115,10 +115,10 @@ public class GameTests
 		});
 		Host.Run(70);
 		me = ControllableEntity.mine;
-		Assert.True((me.truePosition - left).magnitude < 0.5);
+		Assert.InRange((me.truePosition - left).magnitude, 0.0, 0.5);
 		Assert.InRange(away, 0.0, 50.0);
 		Drive(60 * 60);
-		Assert.True((me.truePosition - left).magnitude > 100.0);
+		Assert.InRange((me.truePosition - left).magnitude, 100.0, 1e4);
 
 		// Destroyed where the start's ground is no longer kept, the vehicle comes back at the start (the server keeps it as
 		// a respawn point), made once, and the player is in it
