@@ -99,7 +99,7 @@ public class GameTests
 		Host.PressKey(KeyCode.W);
 		QuestTests.Until(() => me.truePosition.z - start.z > 2.6 * Drararix.MeshTerrain.patchSize);
 		Host.ReleaseKey(KeyCode.W);
-		Host.Run(60);
+		QuestTests.Until(() => ((Vehicle)me).velocity < 0.05f);
 		Vector3D left = me.truePosition;
 
 		// Hosted again, the player's vehicle is back where it was left, the player with it all along (not taken on to the
@@ -117,12 +117,16 @@ public class GameTests
 		me = ControllableEntity.mine;
 		Assert.InRange((me.truePosition - left).magnitude, 0.0, 0.5);
 		Assert.InRange(away, 0.0, 50.0);
-		Drive(60 * 60);
+		int startPatch = Drararix.MeshTerrain.GetPatchID(start.x, start.z);
+		Host.PressKey(KeyCode.W);
+		QuestTests.Until(() => (me.truePosition - left).magnitude > 100.0 && !TNManager.IsInChannel(startPatch));
+		Host.ReleaseKey(KeyCode.W);
+		Host.Run(60);
 		Assert.InRange((me.truePosition - left).magnitude, 100.0, 1e4);
 
 		// Destroyed where the start's ground is no longer kept, the vehicle comes back at the start (the server keeps it as
 		// a respawn point), made once, and the player is in it
-		Assert.False(TNManager.IsInChannel(Drararix.MeshTerrain.GetPatchID(start.x, start.z)));
+		Assert.False(TNManager.IsInChannel(startPatch));
 		me.ApplyDamage(1e9, DamageResistance.DamageType.Raw, null);
 		QuestTests.Until(() => ControllableEntity.mine != null && ControllableEntity.mine != me, 60000);
 		Host.Run(300);
