@@ -291,11 +291,12 @@ public class OutpostTests
 		GeneratorObject pump = Place("Water Pump 00", At(12f, 32f)).GetComponent<GeneratorObject>();
 		GeneratorObject gen = Place("Generator 00", At(-12f, 26f)).GetComponent<GeneratorObject>();
 
-		// The generator, placed last, makes 10 units of power a second, into its own storage, and the pump water into the
-		// tank
+		// The generator, placed last, makes 10 units of power a second, into its own storage (with the 1 a second that the
+		// player's vehicle, standing charged within 60 units, gives: 3 or 4 of the outpost's seconds in 200 frames), and the
+		// pump water into the tank
 		Host.Run(200);
 		Assert.Equal(1f, gen.activeUtilization);
-		Assert.InRange(home.GetAvailableResource("Power"), 20.0, 40.0);
+		Assert.InRange(home.GetAvailableResource("Power"), 20.0, 44.0);
 		Assert.Equal(1f, pump.activeUtilization);
 		double water = home.GetAvailableResource("H2O");
 		Assert.True(water > 0.0);
