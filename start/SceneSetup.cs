@@ -49,6 +49,10 @@ static public class SceneSetup
 	static public void Register ()
 	{
 		Tools.applicationDirectory = Game.name;
+
+		// The project's layer collision matrix: the interface's widgets, whose colliders take the pointer about the
+		// origin, stop nothing of the world
+		for (int i = 0; i < 32; ++i) Physics.IgnoreLayerCollision(uiLayer, i);
 		SceneManager.sceneLoaded -= OnSceneLoaded;
 		SceneManager.sceneLoaded += OnSceneLoaded;
 	}

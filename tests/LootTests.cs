@@ -77,6 +77,27 @@ public class LootTests
 	}
 
 	[Fact]
+	public void LootThatCameBeforeTheOriginShiftedLiesWhereItCame ()
+	{
+		// A start within the origin's threshold of the centre: loot comes once the player has travelled towards it
+		WorldGenerator.configuration.seed = 256060497;
+		QuestTests.Host("LootTests", false, null);
+		QuestTests.Until(() => TNManager.isConnected);
+		GameServerConfig.encounterFrequency = 0;
+		WorldTests.Play(WorldTests.Map(), 6381, 4468);
+		ControllableEntity me = ControllableEntity.mine;
+		Until(me, me.truePosition - new Vector3D(150.0, 0.0, 0.0), () => Object.FindObjectOfType<LootItem>() != null);
+		LootItem loot = Object.FindObjectOfType<LootItem>();
+		Vector3D at = FloatingOrigin.positionOffset + loot.trans.position;
+
+		// The player goes on past the threshold: the origin shifts, and the loot keeps its place in the world
+		Until(me, me.truePosition + new Vector3D(600.0, 0.0, 0.0), () => FloatingOrigin.positionOffset != Vector3D.zero);
+		Assert.NotEqual(Vector3D.zero, FloatingOrigin.positionOffset);
+		Assert.InRange(Vector3D.Distance(FloatingOrigin.positionOffset + loot.trans.position, at), 0.0, 0.01);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void AProtectorInCombatLaysAnAcidPoolThatHurtsThePlayer ()
 	{
 		// The larger protector, sent by the loot spawner, turns on the player from afar, out of its weapons' reach

@@ -139,6 +139,33 @@ public class VehicleTests
 		Assert.True(boat.GetFlatDistanceTo(start) > 10f);
 		Assert.True(Mathf.Abs(boat.transform.position.y) < 0.5f, "at " + boat.transform.position.y);
 		Assert.True(boat.thruster.enableEmission);
+
+		// In the player's faction, an air vehicle put out of the starter's cargo with the escort computer and a hangar
+		// of its own docks in the boat's hangar by its AI
+		WeaponTests.Faction("Players", "player");
+		me.inventory.AddItem(new InventoryItem("Vehicle C0"));
+		me.inventory.Eject(me.inventory.items.Find(i => i.name == "Vehicle C0"), true);
+		Run(1f);
+		AirVehicle escort = Object.FindObjectOfType<AirVehicle>();
+		escort.GetAttachmentPoint("i0").item = new InventoryItem("Part Computer D0");
+		escort.GetAttachmentPoint("apH").item = new InventoryItem("Part Hangar A0");
+		Run(0.5f);
+		escort.StartDocking();
+		HangarBay deck = boat.GetPart<HangarBay>(false);
+		QuestTests.Until(() => deck.storedVehicle == escort, 60000);
+		Assert.Same(escort, deck.storedVehicle);
+
+		// The boat carries it as it goes ahead, and decoupled, it flies off
+		start = boat.truePosition;
+		Host.PressKey(KeyCode.W);
+		Run(5f);
+		Host.ReleaseKey(KeyCode.W);
+		Assert.True(boat.GetFlatDistanceTo(start) > 10f);
+		Assert.InRange(Vector3.Distance(escort.transform.position, deck.dockingPosition), 0f, 0.1f);
+		Option(deck, "Decouple").Invoke(deck);
+		Run(3f);
+		Assert.Null(escort.containerHangar);
+		Assert.InRange(escort.transform.position.y - deck.dockingPosition.y, 1f, 100f);
 		TNServerInstance.Stop();
 	}
 

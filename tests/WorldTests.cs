@@ -250,7 +250,7 @@ public class WorldTests
 	public void ThePlayersVehicleDrivesOnAcrossTheFloatingOriginsShift ()
 	{
 		// From a start just within the origin's threshold of the centre, driven on under the player's keys past it: the
-		// ground and the vehicle move back together, the vehicle keeping its true position, on its wheels
+		// ground and the vehicle move back together, the vehicle keeping its true position, on its wheels, and drives on
 		WorldGenerator.configuration.seed = 256060497;
 		QuestTests.Host("WorldTests", false, null);
 		Play(Map(), 6381, 5200);
@@ -272,6 +272,12 @@ public class WorldTests
 		Assert.True(pos.z - before.z > 10.0);
 		Assert.InRange(pos.y - MeshTerrain.SampleHeight(pos.x, pos.z), -1.0, 1.0);
 		Assert.Contains(me.GetComponentsInChildren<Wheel>(), w => w.isGrounded);
+
+		// Backed up through the new origin, where the interface's widgets take the pointer, it isn't stopped there
+		Host.PressKey(KeyCode.S);
+		Host.Run(360);
+		Host.ReleaseKey(KeyCode.S);
+		Assert.InRange(me.truePosition.z - before.z, -1000.0, -5.0);
 		TNServerInstance.Stop();
 	}
 

@@ -381,7 +381,14 @@ static public class ComponentSerialization
 		{
 			Type type = UnityTools.GetType(comps.children.buffer[i].name);
 			if (type != null && typeof(Component).IsAssignableFrom(type) && type != typeof(Transform))
-				fields.Add(new KeyValuePair<Component, DataNode>(go.AddComponent(type), comps.children.buffer[i]));
+				fields.Add(new KeyValuePair<Component, DataNode>(go.AddRaw(type), comps.children.buffer[i]));
+		}
+
+		// The components the listed ones require and the node doesn't list, as the editor would have added them
+		for (int i = 0; comps != null && i < comps.children.size; ++i)
+		{
+			Type type = UnityTools.GetType(comps.children.buffer[i].name);
+			if (type != null && typeof(Component).IsAssignableFrom(type)) go.AddRequired(type);
 		}
 
 		DataNode children = data.GetChild("Children");

@@ -111,14 +111,28 @@ public sealed class GameObject : Object
 	}
 
 	/// <summary>
-	/// Add a component; on an active object its Awake and OnEnable run right away.
+	/// Add a component, and each one its RequireComponent names that the object lacks; on an active
+	/// object their Awake and OnEnable run right away.
 	/// </summary>
 
 	public Component AddComponent (Type componentType)
 	{
 		Component c = AddRaw(componentType);
+		AddRequired(componentType);
 		Host.Refresh(c);
 		return c;
+	}
+
+	/// <summary>
+	/// Add each component that a RequireComponent on the type names and the object lacks (the engine
+	/// can't add an abstract type or the base Renderer).
+	/// </summary>
+
+	internal void AddRequired (Type type)
+	{
+		foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
+			foreach (Type t in rc.types)
+				if (!t.IsAbstract && t != typeof(Renderer) && GetComponent(t) == null) AddComponent(t);
 	}
 
 	/// <summary>

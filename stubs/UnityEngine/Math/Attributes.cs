@@ -60,14 +60,15 @@ public class HideInInspectorAttribute : Attribute { }
 public class SerializeField : Attribute { }
 
 /// <summary>
-/// Components that must be on the same game object.
+/// Components that must be on the same game object: adding the component adds those it lacks.
 /// </summary>
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
 public class RequireComponent : Attribute
 {
-	public RequireComponent (Type requiredComponent) { }
-	public RequireComponent (Type requiredComponent, Type requiredComponent2) { }
+	public readonly Type[] types;
+	public RequireComponent (Type requiredComponent) { types = new Type[] { requiredComponent }; }
+	public RequireComponent (Type requiredComponent, Type requiredComponent2) { types = new Type[] { requiredComponent, requiredComponent2 }; }
 }
 
 /// <summary>

@@ -65,6 +65,18 @@ static public class Physics
 		if (ignore) mIgnored.Add(Key(collider1, collider2)); else mIgnored.Remove(Key(collider1, collider2));
 	}
 
+	static int[] mLayersIgnored = new int[32];
+
+	/// <summary>
+	/// Whether colliders on the two layers meet (the project's layer collision matrix).
+	/// </summary>
+
+	static public void IgnoreLayerCollision (int layer1, int layer2, bool ignore = true)
+	{
+		if (ignore) { mLayersIgnored[layer1] |= 1 << layer2; mLayersIgnored[layer2] |= 1 << layer1; }
+		else { mLayersIgnored[layer1] &= ~(1 << layer2); mLayersIgnored[layer2] &= ~(1 << layer1); }
+	}
+
 	/// <summary>
 	/// World-space box around a local box carried by a transform.
 	/// </summary>
@@ -400,8 +412,9 @@ static public class Physics
 	}
 
 	/// <summary>
-	/// One fixed step: rigidbodies move and are pushed out of the solid colliders they sink into, then contacts begun
-	/// and ended send their messages.
+	/// One fixed step: rigidbodies move and are pushed out of the solid colliders they sink into (but for those of layers
+	/// that don't meet, and of bodies a joint keeps apart), joints hold their bodies, then contacts begun and ended send
+	/// their messages.
 	/// </summary>
 
 	static internal void Step (float dt)
@@ -435,12 +448,17 @@ static public class Physics
 				{
 					Collider cb = list[c];
 					if (cb == ca || !cb.isLive || cb.attachedRigidbody == rb || mIgnored.Contains(Key(ca, cb))) continue;
+					if ((mLayersIgnored[ca.gameObject.layer] & (1 << cb.gameObject.layer)) != 0) continue;
 					if (!Touches(cb, pts, r) && !(len > 0f && Sweep(cb, pts, r, moved / len, len, out hit))) continue;
 					now[Key(ca, cb)] = new[] { ca, cb };
-					if (!rb.isKinematic && !ca.isTrigger && !cb.isTrigger && !cb.transform.IsChildOf(rb.transform)) Push(rb, ca, cb, b.center - step, r, step);
+					if (!rb.isKinematic && !ca.isTrigger && !cb.isTrigger && !cb.transform.IsChildOf(rb.transform) &&
+						!FixedJoint.Joins(rb, cb.attachedRigidbody)) Push(rb, ca, cb, b.center - step, r, step);
 				}
 			}
 		}
+
+		FixedJoint.mList.RemoveAll(j => j.mDestroyed);
+		foreach (FixedJoint j in FixedJoint.mList.ToArray()) j.Hold();
 
 		foreach (var p in now)
 			if (!mContacts.ContainsKey(p.Key)) Send(p.Value[0], p.Value[1], "Enter");

@@ -86,7 +86,7 @@ public class Rigidbody : Component
 	public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
 
 	/// <summary>
-	/// Centre of mass in local space (the colliders' bounds centre until set).
+	/// Centre of mass in local space (the solid colliders' bounds centre until set).
 	/// </summary>
 
 	public Vector3 centerOfMass
@@ -94,13 +94,28 @@ public class Rigidbody : Component
 		get
 		{
 			if (mHasCenter) return mCenter;
-			var cols = GetComponentsInChildren<Collider>();
-			if (cols.Length == 0) return Vector3.zero;
-			Bounds b = cols[0].bounds;
-			for (int i = 1; i < cols.Length; ++i) b.Encapsulate(cols[i].bounds);
-			return transform.InverseTransformPoint(b.center);
+			Bounds b;
+			return SolidBounds(out b) ? transform.InverseTransformPoint(b.center) : Vector3.zero;
 		}
 		set { mCenter = value; mHasCenter = true; }
+	}
+
+	/// <summary>
+	/// Bounds of the body's solid colliders (the engine leaves triggers out of the mass); false when it has none.
+	/// </summary>
+
+	bool SolidBounds (out Bounds b)
+	{
+		b = new Bounds();
+		bool any = false;
+
+		foreach (Collider c in GetComponentsInChildren<Collider>())
+		{
+			if (c.isTrigger) continue;
+			if (any) b.Encapsulate(c.bounds); else b = c.bounds;
+			any = true;
+		}
+		return any;
 	}
 
 	/// <summary>
@@ -110,22 +125,16 @@ public class Rigidbody : Component
 	public Vector3 worldCenterOfMass { get { return transform.TransformPoint(centerOfMass); } }
 
 	/// <summary>
-	/// Principal moments of inertia (a solid box the size of the colliders' bounds).
+	/// Principal moments of inertia (a solid box the size of the solid colliders' bounds).
 	/// </summary>
 
 	public Vector3 inertiaTensor
 	{
 		get
 		{
-			var cols = GetComponentsInChildren<Collider>();
 			Vector3 s = Vector3.one;
-
-			if (cols.Length != 0)
-			{
-				Bounds b = cols[0].bounds;
-				for (int i = 1; i < cols.Length; ++i) b.Encapsulate(cols[i].bounds);
-				s = Vector3.Max(b.size, new Vector3(0.01f, 0.01f, 0.01f));
-			}
+			Bounds b;
+			if (SolidBounds(out b)) s = Vector3.Max(b.size, new Vector3(0.01f, 0.01f, 0.01f));
 			float k = mass / 12f;
 			return new Vector3(k * (s.y * s.y + s.z * s.z), k * (s.x * s.x + s.z * s.z), k * (s.x * s.x + s.y * s.y));
 		}
@@ -326,22 +335,73 @@ public class Collision
 }
 
 /// <summary>
-/// Holds a body to another (held as settings; no joint is solved).
+/// Holds a body to its own object's: each fixed step the connected body is put back where it was against it when
+/// connected, with its motion.
 /// </summary>
 
 public class FixedJoint : Component
 {
+	static internal List<FixedJoint> mList = new List<FixedJoint>();
+	Rigidbody mBody;
+	Vector3 mPos;		// the connected body's place and rotation relative to this object
+	Quaternion mRot;
+
+	public FixedJoint () { mList.Add(this); }
+
 	/// <summary>
 	/// The body this one is held to.
 	/// </summary>
 
-	public Rigidbody connectedBody;
+	public Rigidbody connectedBody
+	{
+		get { return mBody; }
+		set
+		{
+			mBody = value;
+			if (value == null) return;
+			Quaternion inv = Quaternion.Inverse(transform.rotation);
+			mPos = inv * (value.position - transform.position);
+			mRot = inv * value.rotation;
+		}
+	}
 
 	/// <summary>
 	/// Whether the two bodies collide with each other.
 	/// </summary>
 
 	public bool enableCollision;
+
+	/// <summary>
+	/// Whether a joint holds the two bodies together and keeps them from colliding.
+	/// </summary>
+
+	static internal bool Joins (Rigidbody a, Rigidbody b)
+	{
+		if (b == null || mList.Count == 0) return false;
+
+		foreach (FixedJoint j in mList)
+		{
+			if (j.enableCollision || !j.mBody || j.mDestroyed) continue;
+			Rigidbody own = j.GetComponent<Rigidbody>();
+			if ((own == a && j.mBody == b) || (own == b && j.mBody == a)) return true;
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// Put the connected body back where it is held, moving as this object's body does.
+	/// </summary>
+
+	internal void Hold ()
+	{
+		if (!mBody || !gameObject.activeInHierarchy) return;
+		mBody.rotation = transform.rotation * mRot;
+		mBody.position = transform.position + transform.rotation * mPos;
+		Rigidbody own = GetComponent<Rigidbody>();
+		if (own == null) return;
+		mBody.velocity = own.GetPointVelocity(mBody.worldCenterOfMass);
+		mBody.angularVelocity = own.angularVelocity;
+	}
 }
 
 /// <summary>
