@@ -447,7 +447,8 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 
 	/// <summary>
 	/// The local player takes control of this entity, leaving the one they controlled before; offered in the options of a
-	/// vacant entity of the player's faction.
+	/// vacant entity of the player's faction, or of their own (its account theirs: one put out of their cargo), with or
+	/// without a faction.
 	/// </summary>
 
 	[GameOption(100), DoNotObfuscate, Validator("canTakeControl")]
@@ -472,7 +473,7 @@ public class ControllableEntity : FactionEntity, IInventoryItem
 	}
 
 	[DoNotObfuscate]
-	protected bool canTakeControl { get { return players.size == 0 && factionID != 0 && factionID == GameFaction.mineID; } }
+	protected bool canTakeControl { get { return players.size == 0 && (factionID != 0 && factionID == GameFaction.mineID || mainAccount != 0 && mainAccount == Game.GetAccountID(TNManager.player)); } }
 
 	/// <summary>
 	/// Move the players of the specified entity into this one (docking into a hangar).

@@ -1156,7 +1156,7 @@ public class Inventory : TNBehaviour
 				}
 				else
 				{
-					ControllableEntity.Create(item.name, FloatingOrigin.positionOffset + pos, rot, delegate (DataNode d) { d.SetChild("faction", mVehicle.factionID); });
+					ControllableEntity.Create(item.name, FloatingOrigin.positionOffset + pos, rot, delegate (DataNode d) { d.SetChild("faction", mVehicle.factionID); d.SetChild("account", mVehicle.mainAccount); });
 				}
 			}
 			else
@@ -1194,7 +1194,7 @@ public class Inventory : TNBehaviour
 				}
 				else
 				{
-					ControllableEntity.Create(item.name, FloatingOrigin.positionOffset + pos, rot, delegate (DataNode d) { d.SetChild("faction", mVehicle.factionID); });
+					ControllableEntity.Create(item.name, FloatingOrigin.positionOffset + pos, rot, delegate (DataNode d) { d.SetChild("faction", mVehicle.factionID); d.SetChild("account", mVehicle.mainAccount); });
 				}
 			}
 			else

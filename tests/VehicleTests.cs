@@ -158,7 +158,14 @@ public class VehicleTests
 		Run(1f);
 		LandVehicle drone = (LandVehicle)ControllableEntity.Find("Vehicle B0");
 		GameTests.Drive(180);
-		drone.TakeControl();
+		// (its options, a right click on it, take control of it, though the new player has no faction yet)
+		Assert.Equal(0u, me.factionID);
+		UICamera.Click(drone.gameObject, -2);
+		Host.Run(2);
+		GameObject take = OutpostTests.Option("TakeControl");
+		Assert.NotNull(take);
+		UICamera.Click(take);
+		Assert.Same(drone, ControllableEntity.controlled);
 		Run(2f);
 		Vector3D start = drone.truePosition;
 		GameTests.Drive(180);
