@@ -171,6 +171,13 @@ public class VehicleTests
 		GameTests.Drive(180);
 		Assert.True(drone.GetFlatDistanceTo(start) > 3f, "moved " + drone.GetFlatDistanceTo(start));
 		Assert.True(System.Array.FindAll(drone.GetComponentsInChildren<Drararix.Wheel>(), w => w.isGrounded).Length >= 3);
+
+		// The keys let go, it comes to rest within a few seconds, its wheels' spin finite
+		Run(2f);
+		start = drone.truePosition;
+		Run(1f);
+		Assert.True(drone.GetFlatDistanceTo(start) < 0.05f, "rolled on " + drone.GetFlatDistanceTo(start));
+		foreach (Drararix.Wheel w in drone.GetComponentsInChildren<Drararix.Wheel>()) Assert.True(!float.IsNaN(w.angularVelocity) && !float.IsInfinity(w.angularVelocity), "spin " + w.angularVelocity);
 		TNServerInstance.Stop();
 	}
 
