@@ -264,7 +264,9 @@ public class PlaceableObject : TNBehaviour
 
 	/// <summary>
 	/// A newly built object settles on the ground by its rules: its origin at the chosen ground height and,
-	/// if its height can change, tall enough to rise its starting height above the highest ground under it.
+	/// if its height can change, tall enough to rise its starting height above the highest ground under it. A
+	/// variable-height object stays at its base height: the builder charges its recipe once, and each step above
+	/// that its LowerByOne refunds is one its RaiseByOne paid for.
 	/// </summary>
 
 	void Settle ()
@@ -275,7 +277,7 @@ public class PlaceableObject : TNBehaviour
 		pos.y = (placementHeight == PlacementHeight.Lowest) ? h.x : (placementHeight == PlacementHeight.Average ? h.y : h.z);
 		t.position = pos;
 
-		if (canChangeHeight)
+		if (canChangeHeight && !(this is VariableHeightObject))
 		{
 			float needed = h.z - pos.y + baseHeight;
 			if (heightInterval > 0f) needed = Mathf.CeilToInt(needed / heightInterval - 0.001f) * heightInterval;

@@ -505,14 +505,19 @@ public class OutpostTests
 	public void AWallLoweredToItsLowestClearsTheGrassUnderIt ()
 	{
 		// Grass grows beyond the ground the outpost levels, beside the player
-		World("Wall");
+		ControllableEntity me = World("Wall");
 		Place("Outpost", At(0f, 30f));
 		Vector3 at = At(20f, 0f);
 		Host.Run(120);
 		Assert.True(Grass(at, 1.5f, 0.1f) > 0);
 
-		// A wall placed there, lowered from its options (it rises to the ground's highest point), clears it
+		// A wall placed there, raised and lowered to its lowest from its options, clears it; what still stands is paid
+		// for: the player is left less iron than before it was built
+		double fe = me.inventory.GetAvailableResource("Fe");
 		VariableHeightObject wall = Place("Wall 00", at).GetComponent<VariableHeightObject>();
+		UICamera.Click(wall.gameObject, -2);
+		UICamera.Click(Option("RaiseByOne"));
+		Host.Run(2);
 
 		for (int i = 0; i < 4 && wall.height > wall.minInvHeight; ++i)
 		{
@@ -522,6 +527,7 @@ public class OutpostTests
 		}
 		Host.Run(120);
 		Assert.Equal(0, Grass(at, 1.5f, 0.1f));
+		Assert.True(me.inventory.GetAvailableResource("Fe") < fe, "Fe " + fe + " before, " + me.inventory.GetAvailableResource("Fe") + " after");
 		TNServerInstance.Stop();
 	}
 
