@@ -185,12 +185,26 @@ public class VehicleTests
 		Run(1f);
 		LandVehicle drone = (LandVehicle)ControllableEntity.Find("Vehicle B0");
 		GameTests.Drive(180);
-		drone.TakeControl();
+		// (its options, a right click on it, take control of it, though the new player has no faction yet)
+		Assert.Equal(0u, me.factionID);
+		UICamera.Click(drone.gameObject, -2);
+		Host.Run(2);
+		GameObject take = OutpostTests.Option("TakeControl");
+		Assert.NotNull(take);
+		UICamera.Click(take);
+		Assert.Same(drone, ControllableEntity.controlled);
 		Run(2f);
 		Vector3D start = drone.truePosition;
 		GameTests.Drive(180);
 		Assert.True(drone.GetFlatDistanceTo(start) > 3f, "moved " + drone.GetFlatDistanceTo(start));
 		Assert.True(System.Array.FindAll(drone.GetComponentsInChildren<Drararix.Wheel>(), w => w.isGrounded).Length >= 3);
+
+		// The keys let go, it comes to rest within a few seconds, its wheels' spin finite
+		Run(2f);
+		start = drone.truePosition;
+		Run(1f);
+		Assert.True(drone.GetFlatDistanceTo(start) < 0.05f, "rolled on " + drone.GetFlatDistanceTo(start));
+		foreach (Drararix.Wheel w in drone.GetComponentsInChildren<Drararix.Wheel>()) Assert.True(!float.IsNaN(w.angularVelocity) && !float.IsInfinity(w.angularVelocity), "spin " + w.angularVelocity);
 		TNServerInstance.Stop();
 	}
 
