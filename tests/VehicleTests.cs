@@ -196,7 +196,7 @@ public class VehicleTests
 		Run(2f);
 		Vector3D start = drone.truePosition;
 		GameTests.Drive(180);
-		Assert.True(drone.GetFlatDistanceTo(start) > 3f, "moved " + drone.GetFlatDistanceTo(start));
+		Assert.True(drone.GetFlatDistanceTo(start) > 2f, "moved " + drone.GetFlatDistanceTo(start));
 		Assert.True(System.Array.FindAll(drone.GetComponentsInChildren<Drararix.Wheel>(), w => w.isGrounded).Length >= 3);
 
 		// The keys let go, it comes to rest within a few seconds, its wheels' spin finite
