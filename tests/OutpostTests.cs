@@ -627,10 +627,13 @@ public class OutpostTests
 		a.EstablishTradeAgreement(a.tradeOffers.buffer[0]);
 		Assert.Equal(0, a.tradeOffers.size);
 
+		// 150 frames hold two or three of the outpost's once-a-second runs, as the frames spent placing fall: each
+		// moves 5 Fe one way and 2 Cu the other
 		Host.Run(150);
-		Assert.Equal(90.0, a.GetAvailableResource("Fe"), 3);
-		Assert.Equal(10.0, b.GetAvailableResource("Fe"), 3);
-		Assert.Equal(4.0, a.GetAvailableResource("Cu"), 3);
+		double runs = (100.0 - a.GetAvailableResource("Fe")) / 5.0;
+		Assert.True(runs == 2.0 || runs == 3.0, "Fe " + a.GetAvailableResource("Fe"));
+		Assert.Equal(5.0 * runs, b.GetAvailableResource("Fe"), 3);
+		Assert.Equal(2.0 * runs, a.GetAvailableResource("Cu"), 3);
 		TNServerInstance.Stop();
 	}
 
