@@ -79,20 +79,24 @@ public class LootTests
 	[Fact]
 	public void LootThatCameBeforeTheOriginShiftedLiesWhereItCame ()
 	{
-		// A start within the origin's threshold of the centre: loot comes once the player has travelled towards it
+		// A start within the origin's threshold of the centre: loot comes once the player has travelled towards it (the
+		// host's options: no protector, which would scan it and put it away, and no encounter)
 		WorldGenerator.configuration.seed = 256060497;
 		QuestTests.Host("LootTests", false, null);
 		QuestTests.Until(() => TNManager.isConnected);
+		GameServerConfig.ufoChance = 0f;
 		GameServerConfig.encounterFrequency = 0;
 		WorldTests.Play(WorldTests.Map(), 6381, 4468);
 		ControllableEntity me = ControllableEntity.mine;
-		Until(me, me.truePosition - new Vector3D(150.0, 0.0, 0.0), () => Object.FindObjectOfType<LootItem>() != null);
+		Vector3D start = me.truePosition;
+		Until(me, start + new Vector3D(150.0, 0.0, 0.0), () => Object.FindObjectOfType<LootItem>() != null);
 		LootItem loot = Object.FindObjectOfType<LootItem>();
 		Vector3D at = FloatingOrigin.positionOffset + loot.trans.position;
 
 		// The player goes on past the threshold: the origin shifts, and the loot keeps its place in the world
-		Until(me, me.truePosition + new Vector3D(600.0, 0.0, 0.0), () => FloatingOrigin.positionOffset != Vector3D.zero);
+		Until(me, start + new Vector3D(250.0, 0.0, 0.0), () => FloatingOrigin.positionOffset != Vector3D.zero);
 		Assert.NotEqual(Vector3D.zero, FloatingOrigin.positionOffset);
+		Assert.True(loot.gameObject.activeInHierarchy, "the loot was put away");
 		Assert.InRange(Vector3D.Distance(FloatingOrigin.positionOffset + loot.trans.position, at), 0.0, 0.01);
 		TNServerInstance.Stop();
 	}
