@@ -152,7 +152,7 @@ public class VehicleTests
 		Run(0.5f);
 		escort.StartDocking();
 		HangarBay deck = boat.GetPart<HangarBay>(false);
-		QuestTests.Until(() => deck.storedVehicle == escort, 60000);
+		for (int i = 0; i < 7200 && deck.storedVehicle != escort; ++i) Host.Step(); // it takes about 66 s
 		Assert.Same(escort, deck.storedVehicle);
 
 		// The boat carries it as it goes ahead, and decoupled, it flies off
