@@ -207,6 +207,7 @@ public class WorldTests
 		string errors = "";
 		Application.LogCallback log = delegate (string text, string trace, LogType type) { if (type == LogType.Exception) errors += text + "\n"; };
 		Application.logMessageReceived += log;
+		WorldGenerator.configuration.seed = 1234; // not the seed an earlier test left
 		Connect("WorldTests");
 		int meters = PlayOnLand(0f);
 		Application.logMessageReceived -= log;
@@ -285,6 +286,7 @@ public class WorldTests
 	public void ANodeOfItsBiomesAbundantResourceNearTheStartIsMinedIntoTheCargo ()
 	{
 		// The patches around a new player's start hold nodes of what their biomes hold in abundance
+		WorldGenerator.configuration.seed = 1234; // not the seed an earlier test left, which may have no land on its line
 		QuestTests.Host("WorldTests", false, null);
 		PlayOnLand(1f);
 		ControllableEntity me = ControllableEntity.mine;
