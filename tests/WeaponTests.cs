@@ -99,12 +99,13 @@ public class WeaponTests
 		WindowTests.Press(KeyCode.I);
 		UICamera.Click(UnityEngine.Object.FindObjectOfType<UISkillBar>().grid.transform.Find("SkillCombatAI").gameObject);
 
-		// A raider as the raid's (the starter vehicle with the light cannon, of the hostile faction) 25 m behind attacks, and
-		// the turret fires back (the launcher as soon as it has its target, turned away or not: its first missile goes
-		// astray) until the raider is hit
+		// A raider (the starter vehicle with the railgun, of the hostile faction) 25 m behind attacks, and the turret fires
+		// back (the launcher as soon as it has its target, turned away or not: its first missile goes astray) until the
+		// raider is hit. Not the raid's light cannon: its shells shoot missiles down, and standing still it fires six to
+		// each of the launcher's, so at times every missile met one at the same point
 		Vector3D at = me.truePosition + (Vector3D)(new Vector3(me.trans.forward.x, 0f, me.trans.forward.z).normalized * -25f);
 		at.y = Drararix.MeshTerrain.SampleHeight(at.x, at.z);
-		ControllableEntity raider = Vehicle(GameFaction.Find("Hostile").uid, (Vector3)at, "ap0", "Part Turret A0");
+		ControllableEntity raider = Vehicle(GameFaction.Find("Hostile").uid, (Vector3)at, "ap0", "Part Turret C0");
 		for (int i = 0; i < 2400 && raider.condition == 1f; ++i) Host.Step();
 		Assert.True(raider.condition < 1f);
 		TNServerInstance.Stop();
