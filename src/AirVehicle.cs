@@ -1477,6 +1477,7 @@ public class AirVehicle : Vehicle
 					// moves at 0.2 per second. Drops always apply at once.
 					mLastForce = Mathf.Lerp(scale, Mathf.MoveTowards(mLastForce, scale, Time.deltaTime * 0.2f), rps);
 				}
+				scale = mLastForce;
 			}
 
 			// Translate the velocity into local space
