@@ -109,8 +109,8 @@ public class ApplySoundVolume : MonoBehaviour
 		{
 			mAudio.volume = finalVolume;
 
-			// Below 0.01 the source is neither started nor checked for completion, so an inaudible
-			// sound never auto-destroys through that path.
+			// Below 0.01 the source is not started; an inaudible auto-destroy sound that is fully
+			// faded in and not playing is destroyed instead.
 			if (finalVolume > 0.01f)
 			{
 				if (!mAudio.enabled) mAudio.enabled = true;
@@ -127,6 +127,7 @@ public class ApplySoundVolume : MonoBehaviour
 					else if (autoDestroy) DynamicRoot.Destroy(gameObject);
 				}
 			}
+			else if (autoDestroy && mAlpha == 1f && !mAudio.isPlaying) DynamicRoot.Destroy(gameObject);
 		}
 		else
 		{
