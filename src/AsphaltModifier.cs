@@ -72,6 +72,7 @@ public class AsphaltModifier : TNet.TNBehaviour, MeshTerrain.Modifier
 		mInvRot = Quaternion.Euler(0f, -mRot, 0f);
 
 		// The object being dragged for placement is only previewed and never changes the terrain.
+		mIsTemp = false;
 		if (UIGameItemObject.draggedPlaceable == mPO)
 		{
 			mIsTemp = true;
