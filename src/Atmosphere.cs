@@ -222,6 +222,12 @@ public class Atmosphere : MonoBehaviour
 			if (rend) rend.AddOnRender(OnRender, true);
 		}
 
+		if (mQuadSphere != null)
+		{
+			mQuadSphere.onCustomRender -= OnRender;
+			mQuadSphere.onCustomRender += OnRender;
+		}
+
 		// Outside play mode Unity does not call Start, so it is run here; in play mode it runs
 		// later, after OnEnable.
 		if (!Application.isPlaying) Start();
@@ -234,6 +240,7 @@ public class Atmosphere : MonoBehaviour
 		
 		if (mQuadSphere != null)
 		{
+			mQuadSphere.onCustomRender -= OnRender;
 			mQuadSphere.onCustomRender += OnRender;
 		}
 
@@ -260,6 +267,8 @@ public class Atmosphere : MonoBehaviour
 			var rend = renderers[i];
 			if (rend) rend.RemoveOnRender(OnRender);
 		}
+
+		if (mQuadSphere != null) mQuadSphere.onCustomRender -= OnRender;
 
 		Camera.onPreCull -= OnPreCullEvent;
 	}
@@ -464,12 +473,13 @@ public class Atmosphere : MonoBehaviour
 
 				var newDir = -sunDir;
 
-				// distantLight is read without a null check whenever mainLight is set.
-				var t = distantLight.transform;
+				// distantLight is optional; it is only oriented when assigned.
+				var t = (distantLight != null) ? distantLight.transform : null;
 
 				// A light that is the sun transform, or is parented to it, already follows it;
 				// writing its forward would fight that.
-				if (t != sunTransform &&
+				if (t != null &&
+					t != sunTransform &&
 					t.parent != sunTransform &&
 					t.forward != newDir)
 				{
