@@ -321,7 +321,8 @@ abstract public class AutoAdjustable : MonoBehaviour, TNet.IStartable
 			float dt = Time.time - mStartTime;
 			// The fade-in time is added to the lifetime, so the effect stays at full for the whole
 			// expiration.
-			if (dt - fadeInSpeed > expiration) val = 0f;
+			float fadeInTime = (fadeInSpeed > 0f) ? 1f / fadeInSpeed : 0f;
+			if (dt - fadeInTime > expiration) val = 0f;
 			else val = 1f;
 		}
 		else if (activeState == Active.CopyParent)
