@@ -120,22 +120,19 @@ public class BuoyantObject : MonoBehaviour
 			if (points != null && points.Count > 0)
 			{
 				int pointsCount = points.Count;
-				float inversePointsCount = 1f / (float)points.Count;
+				submersionFactor = 0f;
 
 				// Sample the height at each point -- more accurate for larger objects
 				for (int i = 0; i < pointsCount; ++i)
 				{
-					// Submersion builds on the previous frame's value instead of starting from
-					// zero. Each Sample also adds its own buoyant force.
+					// Submersion starts from zero each frame; each Sample returns its share
+					// already averaged over the points and also adds its own buoyant force.
 					submersionFactor += Sample(points[i].position);
 				}
-
-				// Average the submersion factor over each point
-				submersionFactor *= inversePointsCount;
 			}
 			else
 			{
-				submersionFactor += Sample(pts);
+				submersionFactor = Sample(pts);
 			}
 		}
 
