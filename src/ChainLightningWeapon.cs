@@ -236,6 +236,7 @@ public class ChainLightningWeapon : PeriodicDamageWeapon
 				}
 
 				Vector3 p = hitPoint;
+				int count = 1;
 
 				for (;;)
 				{
@@ -254,13 +255,14 @@ public class ChainLightningWeapon : PeriodicDamageWeapon
 					if (Physics.Raycast(p, dir, mag, losMask, QueryTriggerInteraction.Ignore)) continue;
 
 					AddTarget(next, p, v, -dir);
+					++count;
 					// The next jump starts from this target's aim point, so range is measured hop
 					// by hop rather than from the first hit.
 					p = v;
 
-					// mActive includes the first target, so with jumps = 2 the loop stops once it
-					// holds 3 targets.
-					if (jumps > 0 && mActive.size > jumps) break;
+					// count includes the first target, so with jumps = 2 the loop stops once it
+					// reaches 3 targets.
+					if (jumps > 0 && count > jumps) break;
 				}
 
 				mTemp.Clear();
