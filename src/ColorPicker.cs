@@ -357,7 +357,7 @@ public class ColorPicker : MonoBehaviour
 
 		Color c = Color.white;
 		// The input field holds the hex digits without the leading '#'.
-		ColorUtility.TryParseHtmlString("#" + hexColor.value, out c);
+		if (!ColorUtility.TryParseHtmlString("#" + hexColor.value, out c)) { mRefresh = true; return; }
 
 		ColorInfo ci = mColors[mMaterial];
 
