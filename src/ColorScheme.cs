@@ -241,6 +241,7 @@ public class ColorScheme : IDataNodeSerializable
 		s.metallic   = (Color)data.GetChild<Color32>(type == Type.Structure ? "metallic1" : "metallic0");
 		s.smoothness = (Color)data.GetChild<Color32>(type == Type.Structure ? "smoothness1" : "smoothness0");
 
+		s.FixSpecular();
 		return s;
 	}
 
