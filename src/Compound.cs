@@ -90,7 +90,7 @@ public class Compound : IDataNodeSerializable, IBinarySerializable
 
 		// A miss is cached as well, including a null result, so a name absent from the list is
 		// looked up in the data tree only once until Cache clears the dictionary.
-		if (!mDict.TryGetValue(name, out c))
+		if (!mDict.TryGetValue(name, out c) || (c == null && createIfMissing))
 		{
 			var node = list;
 			c = node.GetChild<Compound>(name);
@@ -134,11 +134,10 @@ public class Compound : IDataNodeSerializable, IBinarySerializable
 				}
 			}
 
-			// A node created here goes into the cache only and is not attached to the conversion
-			// list.
+			// A node created here is attached to the conversion list and cached.
 			if (createIfMissing)
 			{
-				var tn = new DataNode(name);
+				var tn = dn.AddChild(name);
 				mConversion[name] = tn;
 				return tn;
 			}
@@ -310,11 +309,11 @@ public class Compound : IDataNodeSerializable, IBinarySerializable
 		{
 			if (amount > 0f)
 			{
-				text = GameTools.HighlightText("+" + text);
+				text = GameTools.HighlightText("+" + text, "00cc00");
 			}
 			else if (amount < 0f)
 			{
-				text = GameTools.HighlightText(text);
+				text = GameTools.HighlightText(text, "ee5500");
 			}
 			else
 			{
@@ -591,9 +590,9 @@ public class Compound : IDataNodeSerializable, IBinarySerializable
 
 		if (pressure > 0d)
 		{
-			// Gas density uses R = 0.08206 L·atm/(mol·K) without the molar mass, so this is mol/L
-			// rather than mass per volume.
-			return pressure / (temperature * 0.08206);
+			// Gas density uses R = 0.08206 L·atm/(mol·K) with the molar mass, giving g/L, which
+			// equals kg/m3.
+			return pressure * mass / (temperature * 0.08206);
 		}
 		// Zero or negative pressure returns MaxValue instead of dividing by zero.
 		return double.MaxValue;
@@ -620,7 +619,7 @@ public class Compound : IDataNodeSerializable, IBinarySerializable
 		if (pressure > 0d)
 		{
 			// PV = nRT -> n = PV/RT --> mass = volume * P * mass / RT
-			return (volume * mass) * pressure / (temperature * 8.206e-5);
+			return (volume * mass) * pressure / (temperature * 0.08206) / 1000d;
 		}
 		return 0d;
 	}
