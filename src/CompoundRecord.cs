@@ -102,6 +102,7 @@ public struct CompoundRecord : IDataNodeSerializable, IBinarySerializable
 		{
 			name = s;
 			mComp = null;
+			mIsPower = 0;
 		}
 	}
 
@@ -230,6 +231,8 @@ public struct CompoundRecord : IDataNodeSerializable, IBinarySerializable
 	public void Deserialize (BinaryReader reader)
 	{
 		name = reader.ReadString();
+		mComp = null;
+		mIsPower = 0;
 		value = reader.ReadDouble();
 	}
 
@@ -250,6 +253,8 @@ public struct CompoundRecord : IDataNodeSerializable, IBinarySerializable
 	public void Deserialize (DataNode node)
 	{
 		name = node.GetChild<string>("name");
+		mComp = null;
+		mIsPower = 0;
 		value = node.GetChild<double>("value");
 	}
 }
