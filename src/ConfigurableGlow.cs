@@ -35,6 +35,7 @@ public class ConfigurableGlow : TNBehaviour
 
 	Vector2 mHS = new Vector2(0f, 1f);
 	float[] mLightBrightness;
+	Color[] mLightColors;
 
 	Color mLightColorA;
 	Color mGlowColorA;
@@ -85,6 +86,7 @@ public class ConfigurableGlow : TNBehaviour
 				if (mLightBrightness == null)
 				{
 					mLightBrightness = new float[lightCount];
+					mLightColors = new Color[lightCount];
 
 					for (int i = 0; i < lightCount; ++i)
 					{
@@ -93,12 +95,13 @@ public class ConfigurableGlow : TNBehaviour
 						{
 							var c = l.color;
 							mLightBrightness[i] = GameTools.NormalizeColor(ref c);
+							mLightColors[i] = c;
 						}
 					}
 				}
 
 				for (int i = 0; i < lightCount; ++i)
-					affectedLights[i].color = GameTools.HueShift(mGlowColorA, mHS.x, mHS.y, 1f, mLightBrightness[i]);
+					affectedLights[i].color = GameTools.HueShift(mLightColors[i], mHS.x, mHS.y, 1f, mLightBrightness[i]);
 			}
 		}
 	}
