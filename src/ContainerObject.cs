@@ -92,7 +92,7 @@ public class ContainerObject : OutpostObject, IPoweredObject
 	{
 		get
 		{
-			if (!capacity.isValid || capacity.compound == null) return base.hudLabel0;
+			if (!capacity.isValid || capacity.compound == null) return base.hudLabel1;
 			if (reactionToPlayer != GameFaction.Reaction.Friendly) return null;
 			string name = capacity.localizedName;
 			return (hudLabel0Impl != name) ? name : null;
@@ -592,17 +592,18 @@ public class ContainerObject : OutpostObject, IPoweredObject
 
 	protected float GetRequiredPower (float tempFactor, float pressureFactor)
 	{
+		float p = 0f;
+
 		if (temperaturePowerUsage > 0f)
 		{
-			float p = Mathf.Abs(temperatureOption * 2f - 1f) * temperaturePowerUsage;
-
-			if (pressurePowerUsage > 0 && pressureFactor > 0 && isGas)
-			{
-				p += pressureFactor * pressurePowerUsage;
-			}
-			return p;
+			p = Mathf.Abs(tempFactor * 2f - 1f) * temperaturePowerUsage;
 		}
-		return 0f;
+
+		if (pressurePowerUsage > 0 && pressureFactor > 0 && isGas)
+		{
+			p += pressureFactor * pressurePowerUsage;
+		}
+		return p;
 	}
 
 	/// <summary>
