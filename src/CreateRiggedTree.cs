@@ -306,6 +306,7 @@ public class CreateRiggedTree : MonoBehaviour
 			dist *= dist;
 			dist = 1f - dist;
 
+			float red = c.r / 255f;
 			c.r = 255;
 			c.g = 255;
 			c.b = (c.b == 0) ? (byte)0 : (byte)255;
@@ -317,7 +318,7 @@ public class CreateRiggedTree : MonoBehaviour
 			// Normalize the normals on the branch faces
 			if (c.b != 0)
 			{
-				data.norms[i] = Vector3.Lerp(data.norms[i], Vector3.up, xx * (1f - c.r));
+				data.norms[i] = Vector3.Lerp(data.norms[i], Vector3.up, xx * (1f - red)).normalized;
 			}
 			else
 			{
