@@ -267,9 +267,9 @@ static public partial class GPU
 					mLastSize = instances.size;
 				}
 
-				// The whole backing array is passed in, so it may be longer than the
+				// Only the used part of the backing array is passed in, matching the
 				// ComputeBuffer's count.
-				mData.SetData(instances.buffer);
+				mData.SetData(instances.buffer, 0, 0, instances.size);
 
 				if (mBlock == null) mBlock = new MaterialPropertyBlock();
 				mBlock.SetBuffer("instances", mData);

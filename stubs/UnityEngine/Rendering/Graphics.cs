@@ -102,6 +102,12 @@ public class ComputeBuffer : System.IDisposable
 	public void SetData (System.Array data) { }
 
 	/// <summary>
+	/// Send count elements of data, from its element dataStart to the buffer's element bufferStart (there is no GPU).
+	/// </summary>
+
+	public void SetData (System.Array data, int dataStart, int bufferStart, int count) { }
+
+	/// <summary>
 	/// Free the buffer.
 	/// </summary>
 
