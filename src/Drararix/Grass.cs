@@ -200,6 +200,7 @@ namespace Drararix
 		{
 			instance = null;
 			mShutDown = true;
+			Release();
 			FloatingOrigin.onPostReposition -= OnReposition;
 			mInvalidators.Clear();
 			mAdded.Clear();
@@ -1669,8 +1670,11 @@ namespace Drararix
 						changed = true;
 					}
 
-					if (receiveShadows != inView)
+					if (this.receiveShadows != receiveShadows)
+					{
+						this.receiveShadows = receiveShadows;
 						ren.receiveShadows = receiveShadows;
+					}
 
 					if (this.castShadows != castShadows)
 					{
