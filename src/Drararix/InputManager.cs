@@ -414,8 +414,8 @@ public class InputManager : MonoBehaviour
 			if (keyboard.sqrMagnitude > 0.1f)
 			{
 				UICamera.currentScheme = UICamera.ControlScheme.Controller;
-				aim.x = Mathf.MoveTowards(aim.x, keyboard.x, amount);
-				aim.y = Mathf.MoveTowards(aim.y, keyboard.y, amount);
+				aim.x = keyboard.x;
+				aim.y = keyboard.y;
 			}
 		}
 
