@@ -47,6 +47,24 @@ public class TriggerListener : MonoBehaviour
 	}
 
 	/// <summary>
+	/// Remove the contact pair matching both colliders from the entry, keeping the lists aligned.
+	/// </summary>
+
+	bool RemovePair (Entry ent, Collider mine, Collider other)
+	{
+		for (int i = 0, imax = ent.localCols.Count; i < imax; ++i)
+		{
+			if (ent.localCols[i] == mine && ent.remoteCols[i] == other)
+			{
+				ent.localCols.RemoveAt(i);
+				ent.remoteCols.RemoveAt(i);
+				return true;
+			}
+		}
+		return false;
+	}
+
+	/// <summary>
 	/// Number of rigidbodies currently inside this trigger.
 	/// </summary>
 
@@ -132,8 +150,7 @@ public class TriggerListener : MonoBehaviour
 				if (start && onHitRigidbody != null) onHitRigidbody(rb, true);
 			}
 		}
-		else if (ent != null && ent.localCols.Remove(mine) &&
-			ent.remoteCols.Remove(other))
+		else if (ent != null && RemovePair(ent, mine, other))
 		{
 			// Only notify if enabled
 			bool on = enabled;
