@@ -751,7 +751,7 @@ public class Wheel : MonoBehaviour, IStartable
 		Vector3 suspGroundNormal = mTrans.up;
 
 		// Apply anti-drift orthogonalization.
-		float antiDriftModifier = 0f;
+		float antiDriftModifier = antiDrift;
 
 		// The end force.
 		Vector3 localRes = mSuspensionNormalForce ? suspGroundNormal : mHitNormal;
@@ -761,7 +761,7 @@ public class Wheel : MonoBehaviour, IStartable
 
 		// End force.
 		Vector3 final = localRes * mLocalForce.y;
-		if (antiDriftModifier != 0f) final += CalcAG(localRes, mLocalForce.y);
+		if (antiDriftModifier != 0f) final += CalcAG(localRes, mLocalForce.y) * antiDriftModifier;
 
 		final += mLocalForce.z * mForward;
 		final += mLocalForce.x * mRight;
@@ -880,7 +880,7 @@ public class Wheel : MonoBehaviour, IStartable
 
 		if (sweepType == SweepType.Capsule)
 		{
-			if (needsPrecision) return SuspensionSweepSpherecast();
+			if (needsPrecision) return SuspensionSweepCapsuleCast();
 			return SuspensionSweepSpherecast();
 		}
 		else if (sweepType == SweepType.Sphere)
