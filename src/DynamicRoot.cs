@@ -65,7 +65,7 @@ public class DynamicRoot : MonoBehaviour
 				var t = a.GetChild(0);
 				t.parent = b;
 			}
-			Destroy(mInst.gameObject);
+			UnityEngine.Object.Destroy(mInst.gameObject);
 		}
 
 		mInst = this;
@@ -323,7 +323,11 @@ public class DynamicRoot : MonoBehaviour
 					go.name = path;
 				}
 			}
-			else go = new GameObject(path);
+			else
+			{
+				if (ent != null && ent.Value.list.size > 0) go = ent.Value.list.Pop();
+				if (!go) go = new GameObject(path);
+			}
 		}
 		else go = new GameObject(path);
 
@@ -362,7 +366,11 @@ public class DynamicRoot : MonoBehaviour
 					go.name = path;
 				}
 			}
-			else go = new GameObject(path);
+			else
+			{
+				if (ent != null && ent.Value.list.size > 0) go = ent.Value.list.Pop();
+				if (!go) go = new GameObject(path);
+			}
 		}
 		else go = new GameObject(path);
 
