@@ -40,6 +40,7 @@ public class EncounterEscort : EncounterProtect
 		if (Get<int>("stage") > 1)
 		{
 			Leave();
+			return;
 		}
 		else if (mReachedTarget)
 		{
@@ -195,8 +196,9 @@ public class EncounterEscort : EncounterProtect
 			}
 			else
 			{
-				// This subscribes on every update while stage is 1; OnComplete checks stage to act
-				// only once.
+				// This subscribes on every update while stage is 1, removing any earlier subscription
+				// first; OnComplete checks stage to act only once.
+				q.onComplete -= OnComplete;
 				q.onComplete += OnComplete;
 
 				if (CountAssailants() == 0)
