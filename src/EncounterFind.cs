@@ -16,8 +16,8 @@ public class EncounterFind : EncounterWithPlayer
 
 	protected override void OnInit()
 	{
-		// Rolled on every init, so the reward named in the quest text can differ from the one
-		// actually granted.
+		// Rolled on every init; this is the reward named in the quest text and the one actually
+		// granted.
 		mItem = GenerateRandomItem(0);
 
 		// Stage above 1 means the quest already finished, so a reloaded encounter just leaves.
@@ -93,7 +93,7 @@ public class EncounterFind : EncounterWithPlayer
 			quest.expiration = 10 * 60; // 10 minutes
 			quest.timerAction = Quest.TimerExpireAction.Fail;
 			quest.localizable = false;
-			quest.AddSuccessReward(GenerateRandomItem(0));
+			quest.AddSuccessReward(mItem);
 
 			UIQuestWindow.Show(quest, Accept, Decline);
 		}
@@ -218,7 +218,7 @@ public class EncounterFind : EncounterWithPlayer
 
 					// Same size and outpost rules as selection, so any matching node of that
 					// resource completes the quest.
-					if (node.outpostID == 0 && node.name == mRes && node.value >= minResourceSize)
+					if (node.outpostID == 0 && node.resource.name == mRes && node.value >= minResourceSize)
 					{
 						double dist = Vector3D.FlatSqrDistance(node.truePosition, mVehicle.truePosition);
 
