@@ -49,8 +49,7 @@ public class EncounterManager : TNBehaviour
 				GetRaiderTemplate(choices[Random.Range(0, choices.Length)], lootTier);
 			
 			if (raider == null) return false;
-			SpawnEncounter(raider, enc, lootTier, lootTier, 1f, 1f, callback);
-			return true;
+			return SpawnEncounter(raider, enc, lootTier, lootTier, 1f, 1f, callback);
 		}
 		else return false;
 	}
