@@ -16,6 +16,9 @@ public class FoundationGeometry
 	List<Vector2> mUVs = new List<Vector2>();
 	List<Vector2> mUV2 = new List<Vector2>();
 	List<int> mTris = new List<int>();
+	Vector4 mUVTop;
+	Vector4 mUVSide;
+	UVRotation mRotateSideUVs;
 
 	public static Mesh Get (float x, float y, float z, Vector4 uvTop, Vector4 uvSide, UVRotation rotateSideUVs = UVRotation.None)
 	{
@@ -28,11 +31,14 @@ public class FoundationGeometry
 		// units) to avoid key collisions. Example: 1.24 becomes 12, giving (12 << 20) | ...
 		int key = (ix << 20) | (iy << 10) | iz;
 
-		// The key holds size only, so a later call with different UVs or rotation for a cached
-		// size gets the first mesh built for it.
-		if (!mDict.TryGetValue(key, out fg))
+		// The key holds size only, so a cached mesh is reused only when its UVs and rotation
+		// also match; otherwise it is rebuilt for this call.
+		if (!mDict.TryGetValue(key, out fg) || fg.mUVTop != uvTop || fg.mUVSide != uvSide || fg.mRotateSideUVs != rotateSideUVs)
 		{
 			fg = new FoundationGeometry();
+			fg.mUVTop = uvTop;
+			fg.mUVSide = uvSide;
+			fg.mRotateSideUVs = rotateSideUVs;
 			// Builds from the rounded size so every caller of one key shares identical geometry.
 			fg.Generate(ix * 0.1f, iy * 0.1f, iz * 0.1f, uvTop, uvSide, rotateSideUVs);
 			mDict[key] = fg;

@@ -24,8 +24,8 @@ public class MeshTests
 		Vector3[] computed = mesh.normals;
 		for (int i = 0; i < written.Length; ++i) Assert.True(written[i] == computed[i]);
 
-		// Sizes that round to the same tenth share one mesh
-		Assert.Same(mesh, FoundationGeometry.Get(1.04f, 0.96f, 1f, Vector4.zero, Vector4.zero));
+		// Sizes that round to the same tenth share one mesh, when their texture mapping is the same
+		Assert.Same(mesh, FoundationGeometry.Get(1.04f, 0.96f, 1f, new Vector4(0f, 0f, 1f, 1f), new Vector4(0f, 0f, 1f, 1f)));
 	}
 
 	static Mesh FlagFrame (float y)
