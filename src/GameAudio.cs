@@ -169,7 +169,7 @@ public class GameAudio : MonoBehaviour
 
 		if (string.IsNullOrEmpty(s) || !GameVoice.Play(s, id))
 		{
-			Play(instance.incomingComm, baseVolume);
+			Play(instance.incomingComm);
 		}
 	}
 
