@@ -436,7 +436,7 @@ public class GameCamera : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Only the left mouse button is handled, identified by NGUI touch ID -2.
+	/// Only the right mouse button is handled, identified by NGUI touch ID -2.
 	/// </summary>
 	protected virtual void OnClick (GameObject go)
 	{
@@ -947,7 +947,7 @@ public class GameCamera : MonoBehaviour
 			if (tilt != null)
 			{
 				Vector3 te = tilt.localEulerAngles;
-				te.x = Mathf.Clamp(te.x, tiltSoftRange.x, tiltSoftRange.y);
+				te.x = Mathf.Clamp(NGUIMath.WrapAngle(te.x), tiltSoftRange.x, tiltSoftRange.y);
 				tilt.localRotation = Quaternion.Slerp(tilt.localRotation, Quaternion.Euler(te), factor * delta);
 			}
 		}
