@@ -179,7 +179,13 @@ public class GameChat : TNBehaviour
 
 	void OnDestroy ()
 	{
-		TNManager.onChat -= OnChat;
+		// The handlers are static: a duplicate destroyed in Awake leaves them to the live instance,
+		// and an instance OnDisconnect already let go of still takes them off.
+		if (instance == this || instance == null)
+		{
+			TNManager.onChat -= OnChat;
+			UnityEngine.Application.logMessageReceived -= OnUnityError;
+		}
 
 		if (instance == this)
 		{
