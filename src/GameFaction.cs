@@ -430,6 +430,7 @@ public class GameFaction : TNBehaviour
 	protected void OnDisable ()
 	{
 		list.Remove(this);
+		tno.onDataChanged -= OnSetData;
 		if (mine == this) { mine = null; mineID = 0; }
 	}
 
@@ -1158,7 +1159,7 @@ public class GameFaction : TNBehaviour
 					{
 						Set("coupTime", null);
 						Set("coupPlayer", null);
-						owner = MyPlayer.accountID;
+						owner = playerAccountID;
 					}
 				},
 				delegate ()
