@@ -23,10 +23,10 @@ public class GameLobby : LobbyClient
 		// Resolve the remote address
 		if (mRemoteAddress == null)
 		{
-			mRemoteAddress = string.IsNullOrEmpty(remoteAddress) ? new IPEndPoint(IPAddress.Broadcast, remotePort) :
+			mRemoteAddress = string.IsNullOrEmpty(remoteAddress) ? null :
 				Tools.ResolveEndPoint(remoteAddress, remotePort);
 
-			if (mRemoteAddress == null)
+			if (mRemoteAddress == null && !string.IsNullOrEmpty(remoteAddress))
 				mTcp.AddError("Invalid address: " + remoteAddress + ":" + remotePort);
 		}
 
