@@ -246,7 +246,7 @@ public class GameMusic : MonoBehaviour
 			// If not in combat, it may be the time to play ambient music
 			float time = Time.time;
 
-			if (mNextAmbient < time)
+			if (mNextAmbient < time && mAmbient.size > 0)
 			{
 				int idx = Random.Range(0, mAmbient.size);
 				AudioClip clip = mAmbient.buffer[idx];
@@ -317,7 +317,7 @@ public class GameMusic : MonoBehaviour
 
 		if (clip != null && oneShot != null && !oneShot.isPlaying)
 		{
-			mOneShotStartTime = Time.time;
+			mOneShotStartTime = Time.realtimeSinceStartup;
 			mOneShotLength = clip.length;
 			oneShot.clip = clip;
 			oneShot.loop = false;
