@@ -418,8 +418,8 @@ public class GameOptions : MonoBehaviour
         }
         set
         {
-            // Compares the raw cache, so a first write before any read always saves.
-            if ((mGrassEffects == 1) != value)
+            // Compares against the getter, which loads the saved value before deciding whether to write.
+            if (grassEffects != value)
             {
                 mGrassEffects = value ? 1 : 0;
                 PlayerPrefs.SetInt("grassEffects", mGrassEffects);
