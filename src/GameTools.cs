@@ -191,6 +191,7 @@ public static class GameTools
 		float kEncodeBit = 1.0f / 255.0f;
 		Vector2 enc = kEncodeMul * v;
 		enc.x = enc.x - Mathf.Floor(enc.x);
+		enc.y = enc.y - Mathf.Floor(enc.y);
 		enc.x -= enc.y * kEncodeBit;
 		return enc;
 	}
@@ -503,7 +504,7 @@ public static class GameTools
 
 	static public double GetOrbitalVelocity (double planetRadius, double gravity, double altitude)
 	{
-		return planetRadius * System.Math.Sqrt(gravity * (planetRadius + altitude));
+		return planetRadius * System.Math.Sqrt(gravity / (planetRadius + altitude));
 	}
 
 	/// <summary>
@@ -1680,8 +1681,8 @@ public static class GameTools
 			{
 				if (a.name == "prefab")
 				{
-					if (autoResolve) a.name = PrefabManager.ResolvePartType(a.name);
-					a.name = PrefabManager.ChoosePrefab(a.name, tier, -1f);
+					if (autoResolve) a.value = PrefabManager.ResolvePartType(a.Get<string>());
+					a.value = PrefabManager.ChoosePrefab(a.Get<string>(), tier, -1f);
 				}
 				else if (a.value is InventoryItem)
 				{
@@ -1809,11 +1810,11 @@ public static class GameTools
 		// Save the new position and rotation
 		if (pos != null)
 		{
-			// A 2D position is written back from x and y of the transformed point.
+			// A 2D position is written back from x and z of the transformed point.
 			if (pos.value is Vector3D) pos.value = (Vector3D)newPos;
 			else if (pos.value is Vector3) pos.value = (Vector3)newPos;
-			else if (pos.value is Vector2D) pos.value = new Vector2D(newPos.x, newPos.y);
-			else if (pos.value is Vector2) pos.value = new Vector2((float)newPos.x, (float)newPos.y);
+			else if (pos.value is Vector2D) pos.value = new Vector2D(newPos.x, newPos.z);
+			else if (pos.value is Vector2) pos.value = new Vector2((float)newPos.x, (float)newPos.z);
 		}
 		else if (x != null && z != null)
 		{
