@@ -176,6 +176,9 @@ public partial class GameWind : MonoBehaviour
 	{
 		float delta = Time.deltaTime;
 
+		// A copy takes the shared slot when it has been left empty.
+		if (mInst == null) mInst = this;
+
 		// Copies only follow the shared instance's angle and skip all simulation and shader
 		// writes.
 		if (mInst != this && mInst != null)
@@ -228,7 +231,6 @@ public partial class GameWind : MonoBehaviour
 		strength = 0.25f + 0.75f * strength;
 		mX += dir.x * delta * strength * 4f;
 		mY += dir.z * delta * strength * 4f;
-		strength = 0.25f + 0.75f * strength;
 
 		// The offsets are wrapped at ±3000 so the accumulated double stays small enough to keep
 		// float precision when cast for the shader.
