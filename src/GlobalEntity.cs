@@ -184,11 +184,11 @@ public class GlobalEntity : TNBehaviour
 
 	protected void PeriodicUpdate ()
 	{
-		if (!isMine || UILoadingScreen.isVisible || !tno.canSend) return;
-
 		// When the local instance belongs to this player, ownership of the global entity follows
 		// it, so the same client keeps moving both.
-		if (mEntity != null && mEntity.isMine) tno.owner = TNManager.player;
+		if (mEntity != null && mEntity.isMine && !isMine) tno.owner = TNManager.player;
+
+		if (!isMine || UILoadingScreen.isVisible || !tno.canSend) return;
 
 		Vector3D pos = truePosition;
 		pos.y = 0.0;
