@@ -243,19 +243,21 @@ public class GlowingLight : MonoBehaviour, IStartable
 	static public void CheckAllLights ()
 	{
 		// This check should start on the main thread, so all lights would warrant an update by default
+		List<GlowingLight> targets = new List<GlowingLight>();
+
 		for (int i = 0; i < list.size; ++i)
 		{
 			GlowingLight gl = list.buffer[i];
 			// Set to true first so that trees stay lit until the worker thread finishes its check.
-			if (gl.canAffectTrees && gl.mIsStationary) gl.mAffectingTrees = true;
+			if (gl.canAffectTrees && gl.mIsStationary) { gl.mAffectingTrees = true; targets.Add(gl); }
 		}
 
 		WorkerThread.Create(delegate ()
 		{
 			// All lights for the current tile
-			for (int i = 0; i < list.size; ++i)
+			for (int i = 0; i < targets.size; ++i)
 			{
-				GlowingLight gl = list.buffer[i];
+				GlowingLight gl = targets.buffer[i];
 				if (gl.canAffectTrees && gl.mIsStationary)
 					gl.mAffectingTrees = PlaceTrees.IntersectsWithTree(gl.mPos, 2.0 + gl.mBaseRange, true);
 			}
