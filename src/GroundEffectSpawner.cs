@@ -81,9 +81,12 @@ public class GroundEffectSpawner : MonoBehaviour
 		}
 
 		// mNext is static and shared by all spawners, so at most one spawn happens per 1.5 seconds
-		// across them. A call that returns here does not reschedule itself, which ends this
-		// spawner's loop.
-		if (mNext > Time.time) return;
+		// across them. A call that returns here retries once the shared delay has passed.
+		if (mNext > Time.time)
+		{
+			Invoke("PeriodicSpawn", mNext - Time.time);
+			return;
+		}
 		mNext = Time.time + 1.5f;
 
 		SpawnRandom();
