@@ -292,18 +292,20 @@ public class IntroWorldMap : MonoBehaviour
 
 			EventDelegate.Add(inputX.onSubmit, delegate ()
 			{
-				if (float.TryParse(inputX.value, out mStartingPos.x))
+				float vx;
+				if (float.TryParse(inputX.value, out vx))
 				{
 					// The input fields show meters, while mStartingPos is kept in world units.
-					mStartingPos.x = Game.MetersToUnits(mStartingPos.x);
+					mStartingPos.x = Game.MetersToUnits(vx);
 				}
 			});
 
 			EventDelegate.Add(inputY.onSubmit, delegate ()
 			{
-				if (float.TryParse(inputY.value, out mStartingPos.z))
+				float vz;
+				if (float.TryParse(inputY.value, out vz))
 				{
-					mStartingPos.z = Game.MetersToUnits(mStartingPos.z);
+					mStartingPos.z = Game.MetersToUnits(vz);
 				}
 			});
 		}
@@ -567,7 +569,7 @@ public class IntroWorldMap : MonoBehaviour
 
 		ev.onClick = delegate (GameObject g)
 		{
-			if (!mGenerating)
+			if (!mGenerating && !mHasPos)
 			{
 				mStartingPos.x = (float)fo.pos.x;
 				mStartingPos.z = (float)fo.pos.z;
@@ -755,7 +757,7 @@ public class IntroWorldMap : MonoBehaviour
 
 				// Markers are rebuilt from scratch on each refresh. Old sprites are destroyed
 				// first so they do not pile up under markerRoot.
-				foreach (Marker m in mMarkers) Destroy(m.rect);
+				foreach (Marker m in mMarkers) Destroy(m.rect.gameObject);
 
 				mMarkers.Clear();
 				GameObject go = markerRoot.gameObject;
