@@ -174,7 +174,7 @@ public class Inventory : TNBehaviour
 		if (isMine) OnAdd(item, srcID, notify);
 		tno.Send("OnAdd", Target.Others, item, srcID, notify);
 
-        if (mVehicle.isControlledByMe && item.name.StartsWith("Vehicle B"))
+        if (mVehicle != null && mVehicle.isControlledByMe && item.name.StartsWith("Vehicle B"))
         {
             UITutorialManager.Show("discard drone", false);
             UITutorialManager.Show("follow me", false);
@@ -263,9 +263,9 @@ public class Inventory : TNBehaviour
 				if (onGiveItem != null && src != null) onGiveItem(src, item);
 			}
 
-			if (mVehicle.isInteractable) mVehicle.AddHUDText("+" + item.GetColoredName(), 0f);
+			if (mVehicle != null && mVehicle.isInteractable) mVehicle.AddHUDText("+" + item.GetColoredName(), 0f);
 
-			if (mVehicle.isControlledByMe)
+			if (mVehicle != null && mVehicle.isControlledByMe)
 			{
 				if (item.name == "Credits")
 				{
@@ -311,7 +311,7 @@ public class Inventory : TNBehaviour
 				if (item.quality > 0 && notify) UINewItemWindow.Show(item, null);
 				else mVehicle.AddHUDText("+" + item.GetColoredName());
 			}
-			else if (mVehicle.isInteractable) mVehicle.AddHUDText("+" + item.GetColoredName());
+			else if (mVehicle != null && mVehicle.isInteractable) mVehicle.AddHUDText("+" + item.GetColoredName());
 			if (onGiveItem != null && src != null) onGiveItem(src, item);
 		}
 	}
@@ -975,7 +975,7 @@ public class Inventory : TNBehaviour
 		if (unlimitedInventory) return true;
 
 		double vol = comp.GetVolumeFromMols(mols, internalTemperature, pressure);
-		double av = comp.GetVolumeFromMols(GetAvailableMols(comp), pressure, 1.0);
+		double av = comp.GetVolumeFromMols(GetAvailableMols(comp), internalTemperature, pressure);
 		if (vol > av) return false;
 
 		if (av > 0f)
@@ -1336,7 +1336,7 @@ public class Inventory : TNBehaviour
 			foreach (CompoundRecord cr in req.resources)
 			{
 				double rest = AdjustResource(cr.name, cr.value * 0.8, false);
-				if (rest > 0) EjectNear(new InventoryItem(cr.name, rest), ((mVehicle != null ? FloatingOrigin.localPosition : mVehicle.trans.position) + Vector3.up) + ((mVehicle != null) ? -mVehicle.trans.forward * mVehicle.boundsRadius : Vector3.forward), 2f);
+				if (rest > 0) EjectNear(new InventoryItem(cr.name, rest), ((mVehicle != null ? mVehicle.trans.position : FloatingOrigin.localPosition) + Vector3.up) + ((mVehicle != null) ? -mVehicle.trans.forward * mVehicle.boundsRadius : Vector3.forward), 2f);
 			}
 			MarkAsChanged();
 			return;
