@@ -43,9 +43,9 @@ public class LaserBeam : MonoBehaviour
 	{
 		mTrans = transform;
 
-		// The emission arrays are sized from beamParticles and only filled when hitParticles is
+		// The emission arrays are sized from beamParticles and only filled when beamParticles is
 		// set, so MakeActive and UpdateBeam index beamParticles against them.
-		if (hitParticles != null)
+		if (beamParticles != null)
 		{
 			int size = beamParticles.Length;
 
