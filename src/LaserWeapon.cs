@@ -54,10 +54,10 @@ public class LaserWeapon : PeriodicDamageWeapon
 
 	protected void OnEnable ()
 	{
-		if (hitParticles != null)
+		if (beamParticles != null)
 		{
-			// The arrays are sized from beamParticles but only built when hitParticles is set, so
-			// MakeActive relies on both being assigned.
+			// The arrays are sized from beamParticles and built whenever it is set, so
+			// MakeActive can index them alongside it.
 			int size = beamParticles.Length;
 
 			mEmissionRate = new float[size];
