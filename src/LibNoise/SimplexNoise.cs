@@ -10,7 +10,7 @@ namespace LibNoise
     public class SimplexNoise : IModule
     {
         protected int mSeed;
-        protected int mOctaveCount;
+        protected int mOctaveCount = 1;
         protected OpenSimplexNoise[] mOctaves;
         public double frequency = 1;
         public double lacunarity = 2;
