@@ -600,7 +600,7 @@ public class LootItem : MonoBehaviour
 		}
 
 		// Instantiate a new loot item
-		var go = DynamicRoot.Create("Loot", pos, rot);
+		var go = DynamicRoot.Create(prefab, pos, rot);
 
 		// Loot object should no longer be networked
 		var to = go.GetComponent<TNObject>();
