@@ -137,7 +137,7 @@ namespace MeshSlicing
 			else
 			{
 				Bounds b = cut.mesh.bounds;
-				Vector3 size = b.extents;
+				Vector3 size = b.size;
 				// Each axis is kept to at least 0.05 so a flat piece still gets a box with
 				// thickness.
 				if (size.x < 0.05f) size.x = 0.05f;
@@ -289,7 +289,7 @@ namespace MeshSlicing
 				if (delay > 0f) return;
 
 				// Adjust the alpha by the delta time so it doesn't pop into existence suddenly
-				delta = -delta;
+				delta = -delay;
 				delay = 0f;
 			}
 
