@@ -70,6 +70,20 @@ namespace MeshSlicing
 			var meshes = CollectSliceableMeshes(obj, (settings != null) ? settings.fragments : 20);
 			if (meshes.Count == 0) return;
 
+			// Baked skinned meshes live on hidden objects outside the hierarchy; remember them for cleanup.
+			var helperObjs = new List<GameObject>();
+			var helperMeshes = new List<Mesh>();
+
+			for (int i = 0, imax = meshes.Count; i < imax; ++i)
+			{
+				var mi = meshes[i];
+				if (mi.original != null && !mi.original.IsChildOf(obj.transform))
+				{
+					helperObjs.Add(mi.original.gameObject);
+					helperMeshes.Add(mi.mesh);
+				}
+			}
+
 			var rb = obj.GetComponent<Rigidbody>();
 			// With no Rigidbody the object counts as mass 1, split among fragments by their share
 			// of the total size.
@@ -259,11 +273,33 @@ namespace MeshSlicing
 					if (settings.onSlicingFinished != null) settings.onSlicingFinished();
 					// The source object is destroyed only after all fragments exist and the
 					// callback has run.
+					for (int i = 0, imax = helperObjs.Count; i < imax; ++i)
+					{
+						if (helperObjs[i] != null) UnityEngine.Object.Destroy(helperObjs[i]);
+						if (helperMeshes[i] != null && !IsMeshUsed(fragments, helperMeshes[i]))
+							UnityEngine.Object.Destroy(helperMeshes[i]);
+					}
 					UnityEngine.Object.Destroy(obj);
 					return true;
 				}
 				return false;
 			}, false);
+		}
+
+		/// <summary>
+		/// Whether any of the fragments still renders the specified mesh.
+		/// </summary>
+
+		static bool IsMeshUsed (List<Fragment> fragments, Mesh mesh)
+		{
+			for (int i = 0, imax = fragments.Count; i < imax; ++i)
+			{
+				var f = fragments[i];
+				if (f == null || !f.go) continue;
+				var mf = f.go.GetComponent<MeshFilter>();
+				if (mf != null && mf.sharedMesh == mesh) return true;
+			}
+			return false;
 		}
 
 		/// <summary>
