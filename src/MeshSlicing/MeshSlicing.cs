@@ -203,6 +203,7 @@ namespace MeshSlicing
 		
 		public T[] ToArray() {
 			T[] selectedArray = new T[Count];
+			if (Count == 0) return selectedArray;
 			int index = 0;
 			
 			for (int i = 0; i < Size; i++) {
@@ -213,8 +214,8 @@ namespace MeshSlicing
 				}
 			}
 			
-			// Reached when fewer than Count entries are valid, including Count 0, so callers get
-			// null rather than an empty array.
+			// Reached when fewer than Count entries are valid, so callers get
+			// null rather than a partly filled array.
 			return null;
 		}
 		
