@@ -174,9 +174,9 @@ public class MiningBeamWeapon : LaserWeapon
 
 		if (v != null)
 		{
-			// The suffix shows the vehicle's mining multiplier as a percentage, e.g. 0.25 becomes
-			// "(+25%)", and is omitted when it is zero.
-			float mod = v.moddedMiningMult;
+			// The suffix shows the vehicle's mining multiplier as a bonus percentage, e.g. 1.25 becomes
+			// "(+25%)", and is omitted when it is 1.
+			float mod = v.moddedMiningMult - 1f;
 
 			if (mod != 0f)
 			{
