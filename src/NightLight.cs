@@ -10,7 +10,7 @@ public class NightLight : MonoBehaviour
 {
 	/// <summary>
 	/// A single static reference, so the last NightLight to start is the one exposed; destroying
-	/// any NightLight clears it.
+	/// that NightLight clears it.
 	/// </summary>
 	static Light mLight;
 
@@ -21,6 +21,7 @@ public class NightLight : MonoBehaviour
 	static public Light light { get { return mLight; } }
 
 	Transform mTrans;
+	Light mOwnLight;
 	float mBaseIntensity, mIntensity;
 	float mBaseHeight;
 
@@ -32,15 +33,16 @@ public class NightLight : MonoBehaviour
 	void Start ()
 	{
 		mTrans = transform;
-		mLight = GetComponent<Light>();
+		mOwnLight = GetComponent<Light>();
+		mLight = mOwnLight;
 		// The light starts disabled, and mIntensity starts at 0, so it fades in rather than
 		// popping.
-		mLight.enabled = false;
-		mBaseIntensity = mLight.intensity;
+		mOwnLight.enabled = false;
+		mBaseIntensity = mOwnLight.intensity;
 		mBaseHeight = mTrans.localPosition.y;
 	}
 
-	void OnDestroy () { mLight = null; }
+	void OnDestroy () { if (mLight == mOwnLight) mLight = null; }
 
 	void Update ()
 	{
@@ -64,9 +66,9 @@ public class NightLight : MonoBehaviour
 		if (mIntensity != val)
 		{
 			mIntensity = val;
-			mLight.intensity = val;
+			mOwnLight.intensity = val;
 			// Lights at 0.01 intensity or below are disabled.
-			mLight.enabled = (mIntensity > 0.01f);
+			mOwnLight.enabled = (mIntensity > 0.01f);
 		}
 	}
 }
