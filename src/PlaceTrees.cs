@@ -625,7 +625,8 @@ public class PlaceTrees : MonoBehaviour
 
             if (instances.size == 0)
             {
-                break;
+                if (!hasTwoToRender) break;
+                continue;
             }
 
             // The instancer id is taken once per tile and reused, so Remove can later clear every
@@ -1100,6 +1101,9 @@ public class PlaceTrees : MonoBehaviour
         if (id == 0) return;
         // Removal is deferred. The id is queued and applied by the next placement worker, and id 0
         // is reserved for free slots.
-        mRemoved.Add(id);
+        lock (mInvalidators)
+        {
+            mRemoved.Add(id);
+        }
     }
 }
