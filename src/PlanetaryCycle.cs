@@ -147,8 +147,8 @@ public class PlanetaryCycle : MonoBehaviour
 
 		// Current orbital position on the other end of the cycle
 		double orbitalTime = time / orbitalPeriod;
-		// This wraps the running total into 0..24. For example, a total of 50 gives 2.
-		PlanetaryCycle.time = (float)(MathD.Fract(time / 24.0) * 24.0);
+		// This maps the running total onto the day length as 0..24 hours. For example, with a 24-minute day, a total of 50 gives 2.
+		PlanetaryCycle.time = (float)(MathD.Fract(time / dayLength) * 24.0);
 		PlanetaryCycle.year = (float)orbitalTime;
 
 		// Planet's translation around the sun
@@ -253,7 +253,7 @@ public class PlanetaryCycle : MonoBehaviour
             pc.mAnimPermanent = permanent;
             // The animation starts from the currently displayed time, so there is no visible jump
             // when it begins.
-            pc.mMoveFromTime = pc.progressTime && TNManager.isConnected ? pc.orbitalOffset + Game.time / 60.0 : pc.orbitalOffset;
+            pc.mMoveFromTime = pc.progressTime && TNManager.isConnected ? pc.orbitalOffset + (pc.mManualTime != 0f ? pc.mManualTime : Game.time / 60.0) : pc.orbitalOffset;
             pc.mMoveToTime = pc.mMoveFromTime + delta;
         }
     }

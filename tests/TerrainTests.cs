@@ -209,10 +209,10 @@ public class TerrainTests
 			PlanetaryCycle.AdvanceTime(6.0, 0.1f, true);
 			for (int f = 0; f < 70; ++f) Host.Step();
 
-			// Six hours later, the sun has moved and the air has warmed or cooled with its height
+			// Three hours later (six minutes of the 48-minute day), the sun has moved and the air has warmed or cooled with its height
 			if (lastTime >= 0f)
 			{
-				Assert.Equal((lastTime + 6f) % 24f, PlanetaryCycle.time, 2);
+				Assert.Equal((lastTime + 3f) % 24f, PlanetaryCycle.time, 2);
 				Assert.True(Vector3.Angle(lastSun, Weather.sunDirection) > 10f);
 			}
 			Assert.Equal(Mathf.Lerp(0f, 30f, Mathf.Clamp01(Weather.sunDotUp)), Weather.temperature, 1);
