@@ -307,6 +307,7 @@ public class PrefabManager : MonoBehaviour
 					int localTier = (WorldGenerator.instanceID != 0) ? WorldGenerator.instanceTier : MyPlayer.lootTier;
 					RandomGenerator rnd = new RandomGenerator(randomSeed);
 					name = ChoosePrefab(ResolvePartType(name), localTier, rnd.value);
+					if (name == null) return null;
 				}
 			}
 
@@ -663,6 +664,8 @@ public class PrefabManager : MonoBehaviour
 
 						// Remember it
 						ComponentSerialization.referencedPrefabs[node.Get<int>()] = pf.loaded;
+						Prefab old;
+						if (mDict.TryGetValue(node.name, out old)) prefabs.Remove(old);
 						prefabs.Add(pf);
 						mDict[node.name] = pf;
 						list.Add(pf);
@@ -685,6 +688,8 @@ public class PrefabManager : MonoBehaviour
 					pf.loaded.transform.parent = UnityTools.prefabRoot;
 
 					// Remember it
+					Prefab old;
+					if (mDict.TryGetValue(name, out old)) prefabs.Remove(old);
 					prefabs.Add(pf);
 					mDict[name] = pf;
 					list.Add(pf);
@@ -723,6 +728,7 @@ public class PrefabManager : MonoBehaviour
 			catch (System.Exception ex)
 			{
 				Debug.LogError("Unable to instantiate " + prefab.name + "\n" + ex.Message + "\n" + ex.StackTrace + "\n");
+				if (prefab.loaded != null) Destroy(prefab.loaded);
 				prefab.loaded = null;
 				return;
 			}
