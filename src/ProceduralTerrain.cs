@@ -1105,8 +1105,8 @@ public class ProceduralTerrain : MonoBehaviour
 		public float SampleHeight (double x, double z)
 		{
 			if (mHeightmap == null) return minHeight;
-			x -= mMinX;
-			z -= mMinZ;
+			x = (x - mMinX) * (vertexSize - 1) / terrainWidth;
+			z = (z - mMinZ) * (vertexSize - 1) / terrainWidth;
 			return minHeight + (maxHeight - minHeight) * Interpolation.SampleBilinear(mHeightmap, vertexSize, vertexSize, (float)x, (float)z);
 		}
 
@@ -1117,6 +1117,8 @@ public class ProceduralTerrain : MonoBehaviour
 		public float SampleHeightLocal (float x, float z)
 		{
 			if (mHeightmap == null) return minHeight;
+			x = x * (vertexSize - 1) / terrainWidth;
+			z = z * (vertexSize - 1) / terrainWidth;
 			return minHeight + (maxHeight - minHeight) * Interpolation.SampleBilinear(mHeightmap, vertexSize, vertexSize, x, z);
 		}
 
@@ -1126,8 +1128,8 @@ public class ProceduralTerrain : MonoBehaviour
 
 		public BiomeContributions SampleBiomes (double x, double z)
 		{
-			x -= mMinX;
-			z -= mMinZ;
+			x = (x - mMinX) * (vertexSize - 1) / terrainWidth;
+			z = (z - mMinZ) * (vertexSize - 1) / terrainWidth;
 
 			return SampleBiomes((float)x, (float)z);
 		}
@@ -1348,7 +1350,7 @@ public class ProceduralTerrain : MonoBehaviour
 		get
 		{
 			if (instance == null) return 1f;
-			int count0 = tileCount;
+			int count0 = instance.mTiles.size;
 			int count1 = readyCount;
 			if (count0 == 0) return 0f;
 			return (float)count1 / count0;
@@ -1649,6 +1651,7 @@ public class ProceduralTerrain : MonoBehaviour
 		if (tile.go == null)
 		{
 			tile.CreateData(instance.mGo, instance.material);
+			Interlocked.Increment(ref mLoading);
 			tile.Generate();
 		}
 	}
