@@ -104,7 +104,7 @@ public class ProximityTween : TNBehaviour
 				}
 				else
 				{
-					f = Mathf.Clamp01(f);
+					f = Mathf.Clamp01((float)(mTweening == TriggerResult.PlayReverse ? 2.0 * factor - tweenTime : tweenTime));
 				}
 			}
 
