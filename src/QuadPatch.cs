@@ -248,7 +248,7 @@ public class QuadPatch
 
 			// Tangents are accumulated from neighbouring edges projected onto the normal, then
 			// normalised.
-			for (int i = 0; i < vertexCount; ++i)
+			for (int i = 0; i < rawTans.Length; ++i)
 				rawTans[i].Normalize();
 		}
 
@@ -583,7 +583,7 @@ public class QuadPatch
 			uv0.y = (float)((QuadSphere.SkewUV(y) - start.y) / range.y);
 			// uv0.zw are side-wide coordinates in -1 to 1, scaled, so textures tile continuously
 			// across patches.
-			uv0.w = (float)((y*2.0 - 1.0) * sphere.uvScaleZW);
+			if (sphere != null) uv0.w = (float)((y*2.0 - 1.0) * sphere.uvScaleZW);
 			
 			for (int ix = 0; ix < vertexWidth; ++ix)
 			{
@@ -592,7 +592,7 @@ public class QuadPatch
 				dim0.y = 0;
 				dim0.z = y;
 				uv0.x = (float)((QuadSphere.SkewUV(x) - start.x) / range.x);
-				uv0.z = (float)((x*2.0 - 1.0) * sphere.uvScaleZW);
+				if (sphere != null) uv0.z = (float)((x*2.0 - 1.0) * sphere.uvScaleZW);
 
 				if (sphere != null) uv1.w = (float)sphere.SampleVertex(side, ix, iy, ref dim0);
 
