@@ -356,7 +356,8 @@ public class QuadSphere : MonoBehaviour
 
 		float realtime = Time.time;
 
-		if (mNextHeightUpdate < realtime)
+		// The observer fields are read by the visibility thread, so they are not refreshed while it runs.
+		if (mNextHeightUpdate < realtime && mUpdateState != 1)
 		{
 			mNextHeightUpdate = realtime + 0.05f;
 			Transform obs = (observer != null) ? observer : null;
@@ -698,9 +699,9 @@ public class QuadSphere : MonoBehaviour
 			// This is the same vertex, offset by the height
 			if (onSampleHeight != null)
 			{
-				// The spherical branch passes vertex.y as the second coordinate, while the flat
-				// branch passes z. Callers are expected to hold the height in y, per the summary.
-				double height = onSampleHeight(side, vertex.x, vertex.y, ref normal);
+				// Both branches pass x and z as the sampling coordinates. Callers are expected to
+				// hold the height in y, per the summary.
+				double height = onSampleHeight(side, fx, fy, ref normal);
 				double offsetRadius = height + radius;
 				vertex = normal * offsetRadius;
 				return height;
