@@ -98,9 +98,9 @@ public class QuestGather : Quest
 			}
 			else
 			{
-				// hasIt is true when there is no local entity or when the inventory lacks the
-				// item, so the tracker line is hidden in those cases.
-				bool hasIt = (ce == null || !ce.inventory.Contains(item.name));
+				// hasIt is true when the local entity's inventory holds the item,
+				// so the tracker line is hidden in that case.
+				bool hasIt = (ce != null && ce.inventory.Contains(item.name));
 
 				if (!hasIt || !isTracker)
 					GameTools.AppendLocalizedFormat(sb, "Q Gather", item.ToString());
