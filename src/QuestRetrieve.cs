@@ -132,8 +132,8 @@ public class QuestRetrieve : Quest
 		}
 		else if (sourceObject == null) return -1;
 
-		// Completes only for combat quests once no active entity still targets the player.
-		if (inCombat && CountAssailants(v) == 0) 
+		// Completes for combat quests, or otherwise once no active entity still targets the player.
+		if (inCombat || CountAssailants(v) == 0) 
 		{
 			return 1;
 		}
