@@ -57,9 +57,10 @@ public class QuestTradeRoute : Quest
 
 	public override void AppendObjectives (StringBuilder sb, bool isTracker)
 	{
+		if (mEnd == null) return;
 		GameTools.EndLine(sb);
 		if (!isTracker) sb.Append("(*) ");
-		// Assumes mEnd is set, because this is called without the null check that
+		// mEnd is known to be set here, as the check above mirrors the null check that
 		// EvaluateCompletion makes.
 		GameTools.AppendLocalizedFormat(sb, "QTRS0", mEnd.visibleName);
 	}
