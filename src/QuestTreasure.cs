@@ -349,7 +349,7 @@ public class QuestTreasure : Quest
  		double preNorm = iAngle+11.25; 
  		double norm;
  		
- 		if (preNorm > 360f)
+ 		if (preNorm >= 360f)
  		{
  			norm = preNorm -360 ;
  			preNorm = norm;
@@ -358,8 +358,8 @@ public class QuestTreasure : Quest
  			norm = preNorm;
  
  		preNorm = norm; 		
- 		// 360 divided by 22.5 gives 16 sectors. The wrap only applies above 360, so a value of
- 		// exactly 360 would give 16 and fall past the end of mCompassDir.
+ 		// 360 divided by 22.5 gives 16 sectors. The wrap also applies at exactly 360, so the
+ 		// index stays within mCompassDir.
  		int iDirection = (int) (preNorm/22.5);
  	
  		return iDirection;
