@@ -349,7 +349,7 @@ public class Radar : MonoBehaviour
 				}
 
 				// If jammed, jammed units can't detect anything but other vehicles that are close enough
-				if (isPassive && (stat & 1) != 0) return;
+				if (isPassive && (stat & 1) != 0 && sqrDist > staticSq) continue;
 
 				// It's a match
 				float d = Mathf.Sqrt(sqrDist);
@@ -390,7 +390,7 @@ public class Radar : MonoBehaviour
 			else
 			{
 				// Sanity check: does a raycast actually match the detection?
-				detected = Physics.Raycast(pos, dir, distance, mDefaultMask, QueryTriggerInteraction.Ignore);
+				detected = !Physics.Raycast(pos, dir, distance, mDefaultMask, QueryTriggerInteraction.Ignore);
 			}
 		}
 
