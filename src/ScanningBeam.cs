@@ -60,9 +60,9 @@ public class ScanningBeam : MonoBehaviour
 		float dist = dir.magnitude;
 		if (dist > 0f) dir /= dist;
 
-		// The beam fades in only while its target is within 20 units. The dot product never
-		// exceeds 1, so the angle test always passes.
-		if (mFadeIn && dist < 20f && Vector3.Dot(mTrans.forward, dir) < 25f)
+		// The beam fades in only while its target is within 20 units and within 25 degrees of
+		// the beam's forward direction.
+		if (mFadeIn && dist < 20f && Vector3.Angle(mTrans.forward, dir) < 25f)
 		{
 			// Renderer scale, projector clip and light range all follow the distance. A target 10
 			// units away gives 17.
