@@ -161,8 +161,8 @@ public class ScienceLabObject : GeneratorObject
 			}
 		}
 
-		// No lab at the outpost gives 0, not 1.
-		if (val == 0f) return 0f;
+		// No lab at the outpost gives the neutral multiplier of 1.
+		if (val == 0f) return 1f;
 		// The inverse of the combined penalty. With two labs both at full use, val = 0.75 and the
 		// result is about 1.33 before pollution.
 		return 1f / (val * NGUIMath.Lerp(1f, poll, polLevel));
@@ -190,7 +190,7 @@ public class ScienceLabObject : GeneratorObject
 	public bool allowCreditMining
 	{
 		get { return (mOutpost != null && mOutpost.allowCreditMining); }
-		set { mOutpost.allowCreditMining = value; }
+		set { if (mOutpost != null) mOutpost.allowCreditMining = value; }
 	}
 
 	protected override void OnClick ()
