@@ -67,7 +67,8 @@ public class SeaVehicle : Vehicle
                 mAnchorPos.x = pos.x;
                 mAnchorPos.y = pos.z;
                 mAnchorAngle = ang.y;
-                tno.Send("SetAnchor", Target.OthersSaved, mAnchorPos, mAnchorAngle);
+                if (value) tno.Send("SetAnchor", Target.OthersSaved, mAnchorPos, mAnchorAngle);
+                else { tno.RemoveSavedRFC("SetAnchor"); tno.Send("RemoveAnchor", Target.Others); }
             }
         }
     }
