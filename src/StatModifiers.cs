@@ -820,7 +820,7 @@ public struct StatModifiers : IDataNodeSerializable, IBinarySerializable
 					else sm.threat += 1f;
 				}
 				// Weapon-specific options
-				else if (sm.weaponDamage > sm.extractionSpeed)
+				else if (sourceSm.weaponDamage > sourceSm.extractionSpeed)
 				{
 					val *= 3.5f;
 
@@ -830,7 +830,7 @@ public struct StatModifiers : IDataNodeSerializable, IBinarySerializable
 					else { sm.threat += chance; isThreatMod = true; }
 				}
 				// Miner-specific options
-				else if (sm.extractionSpeed != 0f)
+				else if (sourceSm.extractionSpeed != 0f)
 				{
 					val *= 3.5f;
 
