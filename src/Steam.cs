@@ -884,7 +884,7 @@ public class Steam : MonoBehaviour
 						totalDone += 1f;
 					}
 				}
-				return totalDone / (float)(mInst.mDownloads.size);
+				return totalDone / (float)(mInst.mCompletedDownloads + mInst.mDownloads.size);
 			}
 			// With nothing tracked, or Steam inactive, progress is reported as complete.
 			return 1f;
@@ -1258,8 +1258,7 @@ public class Steam : MonoBehaviour
 			{
 				ulong current, total;
 				SteamUGC.GetItemUpdateProgress(mUpdate, out current, out total);
-				total += current;
-				// The value returned is current / (current + total). Example: current 30, total 70
+				// The value returned is current / total. Example: current 30, total 100
 				// gives 0.3.
 				return (total != 0) ? (float)((double)current / (double)total) : 0f;
 			}
@@ -1328,7 +1327,7 @@ public class Steam : MonoBehaviour
 		// in-progress flag.
 		if (mOnUpload != null)
 		{
-			callback(false, "Upload is already in progress");
+			if (callback != null) callback(false, "Upload is already in progress");
 			return;
 		}
 
@@ -1336,7 +1335,7 @@ public class Steam : MonoBehaviour
 
 		if (string.IsNullOrEmpty(path))
 		{
-			callback(false, "Missing the 'content' field in the configuration");
+			if (callback != null) callback(false, "Missing the 'content' field in the configuration");
 			return;
 		}
 
@@ -1363,7 +1362,7 @@ public class Steam : MonoBehaviour
 				config.SetChild("fileID", mFileID);
 				config.Write(configPath, TNet.DataNode.SaveType.Text, false, false);
 			}
-			callback(success, errMsg);
+			if (callback != null) callback(success, errMsg);
 		});
 	}
 
@@ -1432,7 +1431,7 @@ public class Steam : MonoBehaviour
 
 			mOnCreateWorkshopItem = CallResult<CreateItemResult_t>.Create(delegate(CreateItemResult_t val, bool fail)
 			{
-				if (fail)
+				if (fail || val.m_eResult != EResult.k_EResultOK)
 				{
 					mOnUpload(false, "Failed to create a new workshop item: " + val.m_eResult);
 					mOnUpload = null;
@@ -1555,7 +1554,7 @@ public class Steam : MonoBehaviour
 			}
 			else
 			{
-				mOnUpload(fail, val.m_eResult.ToString());
+				mOnUpload(false, val.m_eResult.ToString());
 			}
 		}
 		else
@@ -1885,14 +1884,14 @@ public class Steam : MonoBehaviour
 				// read past the data.
 				if (offset == end) break;
 
-				// Get the new chunk end and length, testing to make sure that we can peek at a total of 5 bytes.
-				// That should be enough, as it doesn't make sense for a packet to be only 1 byte in size.
+				// Get the new chunk end and length, testing to make sure that we can peek at the next length prefix.
+				// A chunk may carry as little as a single payload byte.
 
 				chunkEnd = offset + 4;
 				
-				// Another length is only read when more than 5 bytes lie beyond the next prefix.
-				// In the example, 14 + 5 < 20 holds, so the next prefix at offset 10 is read.
-				if (chunkEnd + 5 < end)
+				// Another length is only read when at least one byte lies beyond the next prefix.
+				// In the example, 14 < 20 holds, so the next prefix at offset 10 is read.
+				if (chunkEnd < end)
 				{
 					length = buffer.PeekInt(offset);
 				}
