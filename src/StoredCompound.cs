@@ -88,6 +88,7 @@ public struct StoredCompound : IDataNodeSerializable, IBinarySerializable
 	public void Deserialize (BinaryReader reader)
 	{
 		name = reader.ReadString();
+		mComp = null;
 		capacity = reader.ReadDouble();
 		available = reader.ReadDouble();
 	}
@@ -111,6 +112,7 @@ public struct StoredCompound : IDataNodeSerializable, IBinarySerializable
 	public void Deserialize (DataNode node)
 	{
 		name = node.GetChild<string>("name");
+		mComp = null;
 		capacity = node.GetChild<double>("capacity");
 		available = node.GetChild<double>("available");
 	}
