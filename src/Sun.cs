@@ -21,7 +21,7 @@ public class Sun : MonoBehaviour
 	/// </summary>
 	public void SetActive (bool state)
 	{
-		if (mVisible != state)
+		if (gameObject.activeSelf != state)
 		{
 			mVisible = state;
 			gameObject.SetActive(state);
