@@ -102,18 +102,21 @@ public static class GameOptionExtensions
                             // The shared cached option gets a target only long enough to evaluate
                             // isValid and be cloned, and is then reset to null.
                             opt.target = mb;
-                            if (onlyValid && !opt.isValid) { opt.target = null; continue; }
-                            list.Add(opt.Clone() as T);
-                            opt.target = null;
+                            try
+                            {
+                                if (onlyValid && !opt.isValid) { opt.target = null; continue; }
+                                list.Add(opt.Clone() as T);
+                            }
+                            finally { opt.target = null; }
                         }
                     }
                 }
             }
-            // The sort covers the whole list, including entries the caller added before this call.
-            // Any exception leaves the list partly filled.
-            list.Sort(delegate (T a, T b) { return a.sortingOrder.CompareTo(b.sortingOrder); });
         }
-        catch (Exception) { }
+        catch (Exception ex) { Debug.LogException(ex); }
+        // The sort covers the whole list, including entries the caller added before this call.
+        // Any exception leaves the list partly filled.
+        list.Sort(delegate (T a, T b) { return a.sortingOrder.CompareTo(b.sortingOrder); });
     }
 
     /// <summary>
@@ -138,15 +141,18 @@ public static class GameOptionExtensions
                     if (category == null || opt.category == category)
                     {
                         opt.target = mb;
-                        if (onlyValid && !opt.isValid) { opt.target = null; continue; }
-                        list.Add(opt.Clone() as T);
-                        opt.target = null;
+                        try
+                        {
+                            if (onlyValid && !opt.isValid) { opt.target = null; continue; }
+                            list.Add(opt.Clone() as T);
+                        }
+                        finally { opt.target = null; }
                     }
                 }
             }
-            list.Sort(delegate (T a, T b) { return a.sortingOrder.CompareTo(b.sortingOrder); });
         }
-        catch (Exception) { }
+        catch (Exception ex) { Debug.LogException(ex); }
+        list.Sort(delegate (T a, T b) { return a.sortingOrder.CompareTo(b.sortingOrder); });
     }
 }
 }

@@ -74,7 +74,7 @@ static public class Debug
 	/// Log an exception thrown by a script, with its stack trace.
 	/// </summary>
 
-	static internal void LogException (Exception ex)
+	static public void LogException (Exception ex)
 	{
 		while (ex is System.Reflection.TargetInvocationException && ex.InnerException != null) ex = ex.InnerException;
 		Write(LogType.Exception, ex.GetType().Name + ": " + ex.Message, ex.StackTrace);
