@@ -476,6 +476,7 @@ namespace TNet
 				mSecondaryTarget = secondary;
 				mMB = null;
 				mCat = category;
+				mTarget = null;
 				Clear();
 
 				// The elements are found among the window's active children: a window another one has faded out is
