@@ -129,7 +129,7 @@ public class Technology : IDataNodeSerializable
 
 		Technology t;
 
-		if (!mDict.TryGetValue(name, out t))
+		if (!mDict.TryGetValue(name, out t) || (ReferenceEquals(t, null) && createIfMissing))
 		{
 			DataNode nodes = list;
 			t = nodes.GetChild<Technology>(name);
@@ -143,8 +143,8 @@ public class Technology : IDataNodeSerializable
 				t.hidden = true;
 				nodes.SetChild(name, t);
 			}
-			// Misses are cached as null too. Entries stay until Cache clears the dictionary, so a
-			// cached null is returned here even when createIfMissing is set.
+			// Misses are cached as null too. Entries stay until Cache clears the dictionary, but a
+			// cached null is looked up again when createIfMissing is set.
 			mDict[name] = t;
 		}
 		return t;
@@ -171,7 +171,7 @@ public class Technology : IDataNodeSerializable
 
 				// The ignore parameter lets a caller skip a tech it is already handling, so the
 				// next candidate is returned instead.
-				if (ignore != t)
+				if (!ReferenceEquals(t, null) && ignore != t)
 				{
 					if (fac == null || !fac.HasTech(t.name))
 						return t;
