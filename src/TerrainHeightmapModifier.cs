@@ -111,9 +111,9 @@ public class TerrainHeightmapModifier : TNBehaviour, Drararix.MeshTerrain.Modifi
 		if (x > mMax.x) return y;
 		if (z > mMax.y) return y;
 
-		// Offset from the patch minimum; x and z are then scaled by the heightmap resolution to
-		// get sample coordinates.
-		Vector3D p = new Vector3D(x - mMin.x, y, z - mMin.y);
+		// Offset from the patch minimum as a fraction of the bounds; x and z are then scaled by the
+		// heightmap resolution to get sample coordinates.
+		Vector3D p = new Vector3D((x - mMin.x) / (mMax.x - mMin.x), y, (z - mMin.y) / (mMax.y - mMin.y));
 
 		return Interpolation.SampleBilinear(mData.heightmap, mData.width, mData.height,
 			(float)(p.x * mData.width), (float)(p.z * mData.height));
