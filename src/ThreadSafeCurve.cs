@@ -93,7 +93,16 @@ public class ThreadSafeCurve : ISerializationCallbackReceiver
 
 		Keyframe[] keys = mCurve.keys;
 		// With no keys, the cache built earlier is left as it was.
-		if (keys.Length == 0) return;
+		if (keys.Length == 0)
+		{
+			mMin = 0f;
+			if (mCache == null)
+			{
+				mCache = new Dictionary<int, float>();
+				for (int i = 0; i <= steps; ++i) mCache.Add(i, 0f);
+			}
+			return;
+		}
 
 		// Figure out the maximum X-range, as we are not guaranteed to have X=0 as the first key
 		for (int i = 0, imax = keys.Length; i < imax; ++i)
