@@ -55,7 +55,7 @@ public class TutorialBasicMovement : MonoBehaviour
         // the vehicle actually being driven.
         if (mVehicle != entity)
         {
-            Unregister();
+            if (mVehicle == mRegistered) Unregister();
             return;
         }
 
