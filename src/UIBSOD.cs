@@ -43,6 +43,7 @@ public class UIBSOD : MonoBehaviour
 	System.Collections.IEnumerator ShowWhenAble (string errCode, float seconds)
 	{
 		while (MyPlayer.isInCombat) yield return null;
+		bool showing = mInst.IsInvoking("HideAfter");
 
 		// This waits until combat ends, then shows the screen. Each call starts its own coroutine,
 		// so several can be pending at once.
@@ -55,10 +56,13 @@ public class UIBSOD : MonoBehaviour
 		mInst.Invoke("HideAfter", seconds);
 
 		// Reduce the volume
-		mInst.mVolume0 = GameAudio.baseVolume;
-		mInst.mVolume1 = GameAmbience.baseVolume;
-		mInst.mVolume2 = GameMusic.baseVolume;
-		mInst.mVolume3 = GameVoice.volume;
+		if (!showing)
+		{
+			mInst.mVolume0 = GameAudio.baseVolume;
+			mInst.mVolume1 = GameAmbience.baseVolume;
+			mInst.mVolume2 = GameMusic.baseVolume;
+			mInst.mVolume3 = GameVoice.volume;
+		}
 		GameAudio.baseVolume = 0f;
 		GameAmbience.baseVolume = 0f;
 		GameMusic.baseVolume = 0f;
