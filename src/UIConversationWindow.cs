@@ -181,7 +181,8 @@ public class UIConversationWindow : MonoBehaviour
 		// nothing else blocks.
 		if (mQueue.size > 0 && mConv == null && !UIQuestWindow.isVisibleOrQueued && !MyPlayer.isInCombat)
 		{
-			var ent = mQueue.Pop();
+			var ent = mQueue.buffer[0];
+			mQueue.RemoveAt(0);
 			mEntity = ent.ent;
 			mSrc = ent.src;
 			mOnEnd = ent.onEnd;
