@@ -113,7 +113,7 @@ public class UICraftableObjectList : MonoBehaviour
         }
         else if (mCategory == "world")
         {
-            return ((entity == null || rb.isKinematic) &&
+            return ((entity == null || rb == null || rb.isKinematic) &&
                 (part == null) &&
                 (po != null));
         }
@@ -523,6 +523,7 @@ public class UICraftableObjectList : MonoBehaviour
                     else
                     {
                         col.a *= mAlpha;
+                        mProjMat.color = col;
                         // Below an alpha of 0.01 the projector and light are switched off rather
                         // than left drawing at near-zero strength.
                         mProjector.enabled = mAlpha > 0.01f;
