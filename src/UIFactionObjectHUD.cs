@@ -303,7 +303,7 @@ public class UIFactionObjectHUD : MonoBehaviour, IHudElement
 			label1 = target.hudLabel1;
 
 			// Ensure that there is some sort of text present
-			if (string.IsNullOrEmpty(label0) && string.IsNullOrEmpty(label1)) show = false;
+			if (string.IsNullOrEmpty(label0) && string.IsNullOrEmpty(label1)) { show = false; showState = 0; }
 		}
 
 		// Elements added earlier get a higher panel depth, so they draw above later ones.
@@ -361,8 +361,11 @@ public class UIFactionObjectHUD : MonoBehaviour, IHudElement
 								// sprite with iconHeight 40 becomes 80×40.
 								icon.width = Mathf.RoundToInt(w / h * iconHeight);
 
-								iconShadow.spriteName = iconName;
-								iconShadow.UpdateAnchors();
+								if (iconShadow != null)
+								{
+									iconShadow.spriteName = iconName;
+									iconShadow.UpdateAnchors();
+								}
 							}
 						}
 						else icon.gameObject.SetActive(false);
@@ -540,7 +543,7 @@ public class UIFactionObjectHUD : MonoBehaviour, IHudElement
 		// friendly colour. A zero vector adds nothing.
 		if (val.x < 0f || val.y < 0f)
 		{
-			hudTextB.Add(val, hostileColor, duration);
+			if (hudTextB != null) hudTextB.Add(val, hostileColor, duration);
 		}
 		else if (val.x > 0f || val.y > 0f)
 		{
@@ -555,7 +558,7 @@ public class UIFactionObjectHUD : MonoBehaviour, IHudElement
 	public void AddHUDText (object val, Color c, float duration = 0f)
 	{
 		// The presence of hudTextA gates the message, but the text itself is added to hudTextC.
-		if (hudTextA != null) hudTextC.Add(val, c, duration);
+		if (hudTextA != null && hudTextC != null) hudTextC.Add(val, c, duration);
 	}
 
 	/// <summary>
@@ -564,6 +567,6 @@ public class UIFactionObjectHUD : MonoBehaviour, IHudElement
 
 	public void AddHUDText (string val, float duration = 0f)
 	{
-		if (hudTextA != null) hudTextC.Add(val, neutralColor, duration);
+		if (hudTextA != null && hudTextC != null) hudTextC.Add(val, neutralColor, duration);
 	}
 }
