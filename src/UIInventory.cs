@@ -108,10 +108,10 @@ public class UIInventory : MonoBehaviour
 
 	static public void CloseAll ()
 	{
-		// Close removes from mOpen while this loop enumerates it.
-		foreach (var inv in mOpen)
+		// Close removes from mOpen, so this loop walks it from the end.
+		for (int i = mOpen.size - 1; i >= 0; --i)
 		{
-			inv.Close();
+			if (i < mOpen.size) mOpen.buffer[i].Close();
 		}
 	}
 
