@@ -224,7 +224,7 @@ public class UIMarketplaceLine : MonoBehaviour
 
 		float cost = mListing.x * desiredAmount;
 
-		string str = symbolPrefix + Compound.GetAmountText(mResName, cost, false);
+		string str = symbolPrefix + Compound.GetAmountText("Credits", cost, false);
 
 		if (hasRequestedAmount && hasCredits)
 		{
