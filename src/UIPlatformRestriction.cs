@@ -16,10 +16,11 @@ public class UIPlatformRestriction : MonoBehaviour
 	{
 		RuntimePlatform rp = Application.platform;
 
-		// Only the three desktop players are checked; the editor and mobile flags are never read,
-		// so this script never hides the object there.
-		if (rp == RuntimePlatform.WindowsPlayer) { if (!windows) gameObject.SetActive(false); }
+		// The editor, the three desktop players and mobile platforms are each checked against their flag.
+		if (Application.isEditor) { if (!editor) gameObject.SetActive(false); }
+		else if (rp == RuntimePlatform.WindowsPlayer) { if (!windows) gameObject.SetActive(false); }
 		else if (rp == RuntimePlatform.OSXPlayer) { if (!osx) gameObject.SetActive(false); }
 		else if (rp == RuntimePlatform.LinuxPlayer) { if (!linux) gameObject.SetActive(false); }
+		else if (Application.isMobilePlatform) { if (!mobile) gameObject.SetActive(false); }
 	}
 }

@@ -52,6 +52,18 @@ static public class Application
 	static public bool isPlaying { get { return true; } }
 
 	/// <summary>
+	/// False: the game runs as a desktop player, not in the editor.
+	/// </summary>
+
+	static public bool isEditor { get { return false; } }
+
+	/// <summary>
+	/// False: the platforms above are desktop ones.
+	/// </summary>
+
+	static public bool isMobilePlatform { get { return false; } }
+
+	/// <summary>
 	/// Frame rate the game asks for (-1: as fast as possible).
 	/// </summary>
 
