@@ -81,6 +81,12 @@ public class UIPrefabItem : MonoBehaviour
 	protected void OnEnable () { OnHover(false); }
 
 	/// <summary>
+	/// Drop the hover status so the mouse-move handler and depth are released.
+	/// </summary>
+
+	protected void OnDisable () { OnHover(false); }
+
+	/// <summary>
 	/// Update the position of the tooltip.
 	/// </summary>
 
@@ -102,7 +108,7 @@ public class UIPrefabItem : MonoBehaviour
 		{
 			// After hover ends, turns back toward 0 along the shortest way at 360 degrees per
 			// second; from 90 degrees that takes 0.25 s.
-			mRotation = Mathf.MoveTowardsAngle(mRotation, 0f, Time.deltaTime * 360f);
+			mRotation = Mathf.MoveTowardsAngle(Mathf.Repeat(mRotation, 360f), 0f, Time.deltaTime * 360f);
 			// Snaps near-zero or near-360 values to exactly 0 so the return ends and preview
 			// renders stop.
 			if (mRotation < 0.001f || mRotation > 359.999f) mRotation = 0f;
