@@ -51,13 +51,19 @@ public class UIRansomware : MonoBehaviour
         mInst.label1.text = Localization.Format("RANSOM1", mSRC, seconds.ToString("N0"));
         UIWindow.Show(mInst.panel, true);
         // Refreshes the countdown every 0.25 s; "N0" rounds, so 14.6 s left shows as 15.
+        bool wasShowing = mInst.IsInvoking("HideAfter");
+        mInst.CancelInvoke("HideAfter");
+        mInst.CancelInvoke("UpdateProgress");
         mInst.InvokeRepeating("UpdateProgress", 0.25f, 0.25f);
         mInst.Invoke("HideAfter", seconds);
         // Current volumes are saved before being zeroed, and HideAfter puts them back.
-        mInst.mVolume0 = GameAudio.baseVolume;
-        mInst.mVolume1 = GameAmbience.baseVolume;
-        mInst.mVolume2 = GameMusic.baseVolume;
-        mInst.mVolume3 = GameVoice.volume;
+        if (!wasShowing)
+        {
+            mInst.mVolume0 = GameAudio.baseVolume;
+            mInst.mVolume1 = GameAmbience.baseVolume;
+            mInst.mVolume2 = GameMusic.baseVolume;
+            mInst.mVolume3 = GameVoice.volume;
+        }
         GameAudio.baseVolume = 0;
         GameAmbience.baseVolume = 0;
         GameMusic.baseVolume = 0;
