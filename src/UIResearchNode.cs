@@ -232,7 +232,7 @@ public class UIResearchNode : MonoBehaviour
 		else
 		{
 			title.text = string.IsNullOrEmpty(researchName) ? "??" : researchName;
-			description.text = "??";
+			mSb.Append("??");
 			scienceLabel.text = "??";
 		}
 
