@@ -51,8 +51,8 @@ public class UIResearchWindow : MonoBehaviour
 		else
 		{
 			Refresh(outpost);
-			InvokeRepeating("PeriodicUpdate", 0.5f, 0.5f);
 		}
+		InvokeRepeating("PeriodicUpdate", 0.5f, 0.5f);
 		UIDialogWindow.ShowTutorial("TooltipScience");
 	}
 
@@ -61,6 +61,7 @@ public class UIResearchWindow : MonoBehaviour
 	void Refresh (FactionOutpost outpost)
 	{
 		mOutpost = outpost;
+		mSelected = null;
 		var tr = grid.transform;
 		NGUITools.DestroyChildren(tr);
 		mInstantiated.Clear();
