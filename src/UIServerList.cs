@@ -30,7 +30,7 @@ public class UIServerList : MonoBehaviour
 		mSize = 0;
 		var servers = LobbyClient.knownServers;
 
-		// With no servers the existing lines are left in place and only the empty label is shown.
+		// With no servers the existing lines are removed and only the empty label is shown.
 		if (servers.list.size > 0)
 		{
 			servers.SortByPlayers();
@@ -54,7 +54,16 @@ public class UIServerList : MonoBehaviour
 			noServers.enabled = false;
 			grid.Reposition();
 		}
-		else noServers.enabled = true;
+		else
+		{
+			for (int i = 0; i < mLines.size; ++i)
+			{
+				NGUITools.Destroy(mLines.buffer[i].gameObject);
+				mLines.buffer[i] = null;
+			}
+			mLines.size = 0;
+			noServers.enabled = true;
+		}
 	}
 
 	void AddLine (ServerList.Entry ent, int index)
