@@ -18,7 +18,7 @@ public class UISkillBar : MonoBehaviour
 	[System.NonSerialized] float mNextRefresh = 0f;
 
 	void OnEnable () { mInst = this; ControllableEntity.onTakeControl += Refresh; }
-	void OnDisable () { if (mInst == this) { mInst = null; ControllableEntity.onTakeControl -= Refresh; } }
+	void OnDisable () { if (mInst == this) { mInst = null; ControllableEntity.onTakeControl -= Refresh; } Refresh(null); }
 	void OnInventoryChange (InventoryItem item) { var res = CraftingRequirement.CollectAvailableResources(mVehicle, false); for (int i = 0; i < mSkills.size; ++i) mSkills.buffer[i].OnInventoryChange(res); }
 
 	/// <summary>
