@@ -360,6 +360,7 @@ public class UISkillBarIcon : UIDragDropItem
 			}
 
 			lbl.text = info;
+			mLastCD = 0;
 			infoRoot.alpha = string.IsNullOrEmpty(info) ? 0f : 1f;
 		}
 		else infoRoot.alpha = 0f;
