@@ -68,7 +68,8 @@ public class UIStatusBar : MonoBehaviour
 	{
 		if (mInst != null)
 		{
-			UIRect r = mInst.background ?? mInst.info;
+			UIRect r = mInst.background;
+			if (r == null) r = mInst.info;
 
 			if (r != null)
 			{
