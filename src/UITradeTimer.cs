@@ -90,11 +90,12 @@ public class UITradeTimer : MonoBehaviour
 
 			if (tween != null)
 			{
-				// The root is hidden only after the fade-out finishes; without a tween it stays
-				// visible.
+				// The root is hidden only after the fade-out finishes; without a tween it is
+				// hidden at once.
 				if (root != null) tween.SetOnFinished(delegate() { root.SetActive(false); });
 				tween.PlayReverse();
 			}
+			else if (root != null) root.SetActive(false);
 		}
 	}
 }
