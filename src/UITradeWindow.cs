@@ -323,6 +323,7 @@ public class UITradeWindow : MonoBehaviour
 		else if (TradeRoute.canCancel)
 		{
 			TradeRoute.Cancel();
+			mRefresh = true;
 		}
 	}
 
@@ -420,7 +421,7 @@ public class UITradeWindow : MonoBehaviour
 		// Edit button
 		if (label.edit != null)
 		{
-			if (canEdit && mSource.canBeManagedByPlayer)
+			if (canEdit && mSource.canBeManagedByPlayer && agreement.target != null)
 			{
 				label.edit.gameObject.SetActive(true);
 
@@ -664,6 +665,7 @@ public class UITradeWindow : MonoBehaviour
 				// "NothingItem" is inserted after sorting so it stays first; picking it starts an
 				// agreement with an unnamed placeholder.
 				label.list.items.Insert(0, "NothingItem");
+				label.list.itemData.Insert(0, "NothingItem");
 
 				EventDelegate.Add(label.list.onChange,
 					delegate ()
