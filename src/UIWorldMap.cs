@@ -858,10 +858,12 @@ public partial class UIWorldMap : MonoBehaviour
 		// Deselect the currently selected marker
 		MapMarker mm = GetSelection();
 
-		// Clicking the current selection clears it. Only selectedMarker is reset here.
+		// Clicking the current selection clears it.
 		if (mm != null && mm == marker)
 		{
 			UIRadar.selectedMarker = null;
+			if (mm.player != null && UIRadar.selectedPlayer == mm.player) UIRadar.selectedPlayer = null;
+			if (mm.target != null && UIRadar.selectedTarget == mm.target) UIRadar.selectedTarget = null;
 			if (mm.line) mm.line.selected = false;
 			mm = null;
 		}
@@ -972,8 +974,9 @@ public partial class UIWorldMap : MonoBehaviour
 			if (m.text.Length > 8)
 			{
 				string hex = m.text.Substring(0, 8);
-				// If parsing fails, color doesn't keep the radar default.
-				ColorUtility.TryParseHtmlString("#" + hex.Substring(1, 6), out color);
+				// If parsing fails, color keeps the radar default.
+				Color parsed;
+				if (ColorUtility.TryParseHtmlString("#" + hex.Substring(1, 6), out parsed)) color = parsed;
 				txt = m.text.Substring(8);
 			}
 		}
