@@ -350,7 +350,7 @@ public class VehicleAttachmentPoint : TNBehaviour
 			{
 				mNextActivation = Time.time + 1f;
 				int id;
-				if (value == entity.mainPlayer) id = (mFuncPart != null && mFuncPart.onByDefault) ? -2 : -1;
+				if (entity != null && value == entity.mainPlayer) id = (mFuncPart != null && mFuncPart.onByDefault) ? -2 : -1;
 				else if (value == null || entity == null) id = 0;
 				else id = value.id;
 				OnSetPlayer(id);
@@ -1126,7 +1126,7 @@ public class VehicleAttachmentPoint : TNBehaviour
 			if (mPlayerID == 0 || mPlayerID == -1 || mPlayerID == -2 || veh == null) mPlayer = null;
 			else mPlayer = TNManager.GetPlayer(mPlayerID);
 
-			if (!UILoadingScreen.isVisible && veh.containsMe && GameAudio.instance != null)
+			if (!UILoadingScreen.isVisible && veh != null && veh.containsMe && GameAudio.instance != null)
 			{
 				if (functionalPart != null && functionalPart.activeState == VehiclePart.ActiveState.Toggle)
 					veh.PlaySound(mPlayer != null ? GameAudio.instance.activate : GameAudio.instance.deactivate, 0.5f);
