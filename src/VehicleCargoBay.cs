@@ -16,9 +16,9 @@ public class VehicleCargoBay : VehiclePart
 
 	public override void AppendTooltipText (StringBuilder sb)
 	{
-		// The pressure line is only shown above 1.0, so a value of exactly 1 or below adds nothing
+		// The pressure line is only shown for a pressurized bay, so a value of 0 or below adds nothing
 		// to the tooltip.
-		if (pressure > 1.0)
+		if (pressure > 0.0)
 		{
 			GameTools.EndLine(sb);
 			string p = Localization.Format("pressureBar", pressure);
