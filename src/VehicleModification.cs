@@ -136,10 +136,10 @@ public class VehicleModification : MonoBehaviour
 			NGUITools.SetDirty(this, "last change");
 		}
 
-		// The old stealth value maps onto threat with the same value and its sign unchanged.
+		// The old stealth value maps onto threat with the same magnitude and the opposite sign.
 		if (stealth != 0f && data.threat == 0f)
 		{
-			data.threat = stealth;
+			data.threat = -stealth;
 			stealth = 0f;
 			NGUITools.SetDirty(this, "last change");
 		}
