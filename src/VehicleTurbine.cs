@@ -247,7 +247,7 @@ public class VehicleTurbine : VehiclePart
 			if (isPrimary && currentSpin > 0.001f)
 			{
 				var sqrt = FastSqrt01(currentSpin);
-				float vol = sqrt * GameAmbience.finalVolume;
+				float vol = sqrt * mBaseVolume * GameAmbience.finalVolume;
 				if (Game.scenicMode && entity.containsMe) vol = 0f;
 
 				audioSource.volume = vol;
@@ -303,6 +303,7 @@ public class VehicleTurbine : VehiclePart
 						if (drain == 1f)
 						{
 							ent.AdjustResource(fuel.name, power, canOverfill: false, showFailureMessage: true);
+							mPowerUsage = 0.0;
 							currentIdealMass = fueledIdealMass;
 							currentSpeedMult = fueledSpeedMult;
 							currentAgility = fueledAgility;
