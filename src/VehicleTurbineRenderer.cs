@@ -77,7 +77,7 @@ public class VehicleTurbineRenderer : MonoBehaviour
 	{
 		// Particle systems are only searched for before the first frame's setup, and only when
 		// none were assigned.
-		if (!mStarted && !simplified && particles == null)
+		if (!mStarted && !simplified && (particles == null || particles.Length == 0))
 		{
 			// If we don't have the particle systems, try to find them now
 			if (particleRoot != null)
@@ -271,7 +271,7 @@ public class VehicleTurbineRenderer : MonoBehaviour
 
 				// Test to see if the vehicle would also touch the local horizontal plane at specified altitude
 				up = Vector3.up;
-				Plane plane = new Plane(up, minHeight);
+				Plane plane = new Plane(up, -minHeight);
 				float enter = 0f;
 
 				// The fixed-altitude plane only takes over when it is closer than the collider
