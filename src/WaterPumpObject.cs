@@ -47,7 +47,7 @@ public class WaterPumpObject : GeneratorObject
 			mRate = Mathf.Clamp01((heat - 0.25f) / 0.5f);
 
 			// Ensure that at least a 50%-humid terrain gets some water from the pump even when on peaks
-			mRate = Mathf.Max(mRate, 0.5f - humidity);
+			mRate = Mathf.Max(mRate, humidity - 0.5f);
 		}
 	}
 }
