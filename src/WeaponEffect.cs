@@ -210,7 +210,7 @@ public class WeaponEffect : MonoBehaviour
 		}
 
 		// Particle and light are updated only when alpha changes, avoiding per-frame color writes.
-		if (mAlpha != prev)
+		if (mAlpha != prev || delta == 1000f)
 		{
 			if (system != null)
 			{
