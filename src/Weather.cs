@@ -468,7 +468,7 @@ public class Weather : MonoBehaviour
 			// When weather is inactive, humidity is pinned to a value inside the band of the
 			// current type, so the rest of the system stays consistent with the chosen weather.
 			if (type == Type.Clear || type == Type.Fog) humidity = 0f;
-			else if (type == Type.Rain) humidity = 0.5f;
+			else if (type == Type.Rain) humidity = 0.7f;
 			else if (type == Type.Storm) humidity = 0.9f;
 			solarMultiplier = GetSolarMultiplier(humidity);
 			return;
