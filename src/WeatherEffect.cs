@@ -145,6 +145,13 @@ public class WeatherEffect : MonoBehaviour
 			VolumetricFogAndMist.FogLayer.Remove(fog);
 			mAdded = false;
 		}
+
+		if (mAudioEnabled)
+		{
+			GameAmbience.RemoveOverride(audioSource);
+			mAudioEnabled = false;
+			audioSource.enabled = false;
+		}
 	}
 
 	void Start ()
