@@ -175,20 +175,26 @@ public class WorldTerrain : ITerrainBiome
 		x += offsetX;
 		z += offsetZ;
 
-		if (mNoise == null) CreateNoise();
+		IModule noise, detail;
+		lock (this)
+		{
+			if (mNoise == null) CreateNoise();
+			noise = mNoise;
+			detail = mDetail;
+		}
 
 		// 1.24 is what the scale gets produced as with all octaves
-		double val = mNoise.GetValue(x, z) / 1.24;
+		double val = noise.GetValue(x, z) / 1.24;
 
 		if (val > 0.0)
 		{
 			// The detail weight grows with distance from 0, so flat areas keep the base noise
 			// while highs and lows take on billow detail.
-			val = MathD.Lerp(val, val + mDetail.GetValue(x, z) * 0.85 + 0.25, val);
+			val = MathD.Lerp(val, val + detail.GetValue(x, z) * 0.85 + 0.25, val);
 		}
 		else
 		{
-			val = MathD.Lerp(val, val + mDetail.GetValue(x, z) * 0.85 + 0.25, -val);
+			val = MathD.Lerp(val, val + detail.GetValue(x, z) * 0.85 + 0.25, -val);
 		}
 
 		double xf = MathD.Clamp01(Math.Abs(x) * mInvHalfSize.x);
@@ -215,7 +221,7 @@ public class WorldTerrain : ITerrainBiome
 			// water) / (1 - water). The 0.001 guards keep the divisor away from zero.
 			if (retVal < water)
 			{
-				float div = -1f - retVal;
+				float div = -1f - water;
 				if (div < -0.001f) retVal = (water - retVal) / div;
 			}
 			else
@@ -292,6 +298,8 @@ public class WorldTerrain : ITerrainBiome
 	public float GetPrecipitation (double x, double z)
 	{
 		if (mNoise == null) CreateNoise();
+		x += offsetX;
+		z += offsetZ;
 		// The same shift that Sample applies, so this matches the precipitation value that Sample
 		// returns before its 0 to 1 remap.
 		x -= 178123.3;
@@ -334,6 +342,15 @@ public class WorldTerrain : ITerrainBiome
 		// Height with negative simmed out
 		height = GetHeight(x, z);
 
+		IModule altitudeNoise, temperatureNoise, precipitationNoise;
+		lock (this)
+		{
+			if (mNoise == null) CreateNoise();
+			altitudeNoise = mAltitude;
+			temperatureNoise = mTemperature;
+			precipitationNoise = mPrecipitation;
+		}
+
 		// Instances other than the main world use a constant shore factor of 1.
 		if (WorldGenerator.instanceID != 0)
 		{
@@ -371,18 +388,18 @@ public class WorldTerrain : ITerrainBiome
 		x -= 178123.3;
 		z += 134677.1;
 
-		altitude = (float)mAltitude.GetValue(x, z) * mAltitudeMultiplier * 1.15f;
+		altitude = (float)altitudeNoise.GetValue(x, z) * mAltitudeMultiplier * 1.15f;
 		// Shifted down by 0.45 so that most ground reads as low altitude and the ridges stand out.
 		altitude = altitude - 0.45f;
 		if (altitude < -1f) altitude = -1f;
 		else if (altitude > 1f) altitude = 1f;
 		altitude = Exaggerate150(altitude);
 
-		temperature = (float)mTemperature.GetValue(x, z) / 1.25f;
+		temperature = (float)temperatureNoise.GetValue(x, z) / 1.25f;
 		// The noise only adds up to plus or minus 0.1, so latitude mainly decides the temperature.
 		temperature = Exaggerate200(temperature) * 0.1f - latitude;
 
-		precipitation = (float)mPrecipitation.GetValue(x, z) / 1.25f;
+		precipitation = (float)precipitationNoise.GetValue(x, z) / 1.25f;
 		precipitation = Exaggerate150(precipitation);
 
 		// Each output is remapped from -1 to 1 into the 0 to 1 range and clamped.
