@@ -207,12 +207,12 @@ public class WreckObject : ControllableEntity
 			Vector3 loc = trans.position;
 			float dist = 100.0f;
 
-			foreach (var w in list)
+			foreach (var w in ControllableEntity.list)
 			{
-				// We have found a player owned wreck object within the area, so the wreck has a longer lifetime now
+				// We have found a player owned object within the area, so the wreck has a longer lifetime now
 				Player player = w.mainPlayer;
-				// Any wreck with a main player within 100 units keeps this expired wreck alive
-				// until the next check.
+				// Any vehicle or wreck with a main player within 100 units keeps this expired wreck
+				// alive until the next check.
 				if (player != null && w.GetSqrDistanceTo(loc) < dist * dist) return;
 			}
 
