@@ -248,6 +248,23 @@ public class WorldTests
 	}
 
 	[Fact]
+	public void AStartFieldEmptiedAndLeftKeepsTheStartChosen ()
+	{
+		// The east field submitted, then emptied and left (it submits as it loses the focus): the start keeps its east
+		WorldGenerator.configuration.seed = 1234;
+		QuestTests.Host("WorldTests", false, null);
+		IntroWorldMap map = Map();
+		map.inputX.value = "3400";
+		map.inputX.Submit();
+		map.inputX.value = "";
+		map.inputX.Submit();
+		map.inputY.value = "-4000";
+		Play(map);
+		Assert.InRange(ControllableEntity.mine.truePosition.x - Game.MetersToUnits(3400f), -1.0, 1.0);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void ThePlayersVehicleDrivesOnAcrossTheFloatingOriginsShift ()
 	{
 		// From a start just within the origin's threshold of the centre, driven on under the player's keys past it: the
