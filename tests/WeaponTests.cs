@@ -231,6 +231,23 @@ public class WeaponTests
 	}
 
 	[Fact]
+	public void AJammedRadarStillSeesTheHostileCloseBy ()
+	{
+		World("jammed");
+		uint raiders = Faction("Raiders", "hostile"), players = Faction("Players", "player");
+		ControllableEntity me = Vehicle(players, Vector3.zero, "ap1", "Part Scanner A0");
+		Radar radar = me.GetPart<RadarPart>().radar;
+
+		// A raider's jammer 25 units off jams the player's vehicle, whose radar still sees the raider 15 units off
+		Vehicle(raiders, new Vector3(0f, 0f, 25f), "ap1", "Part Jammer A0");
+		ControllableEntity near = Vehicle(raiders, new Vector3(0f, 0f, -15f));
+		Host.Run(150);
+		Assert.True(SensorJammer.IsJammed(me));
+		Assert.True(radar.visibleHash != null && radar.visibleHash.Contains(near));
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void ArmorLowersTheDamageOfTheTypesItResists ()
 	{
 		World("armor");
