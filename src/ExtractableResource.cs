@@ -83,6 +83,7 @@ public class ExtractableResource : IDataNodeSerializable
 	public void Deserialize (BinaryReader reader)
 	{
 		name = reader.ReadString();
+		mComp = null;
 		value = reader.ReadDouble();
 		rate = reader.ReadSingle();
 	}
@@ -105,6 +106,7 @@ public class ExtractableResource : IDataNodeSerializable
 	public void Deserialize (DataNode node)
 	{
 		name = node.GetChild<string>("name");
+		mComp = null;
 		value = node.GetChild<double>("value");
 		rate = node.GetChild<float>("rate");
 	}
