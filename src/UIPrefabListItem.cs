@@ -136,7 +136,7 @@ public class UIPrefabListItem : UIDragDropItem
 		else if (mRotation != 0f)
 		{
 			// Return the rotation to zero
-			mRotation = Mathf.MoveTowardsAngle(mRotation, 0f, Time.deltaTime * 360f);
+			mRotation = Mathf.MoveTowardsAngle(Mathf.Repeat(mRotation, 360f), 0f, Time.deltaTime * 360f);
 			// Same snap as in UIPrefabItem: stops renders once back at 0.
 			if (mRotation < 0.001f || mRotation > 359.999f) mRotation = 0f;
 			PrefabManager.UpdatePreview(p, mRotation);
