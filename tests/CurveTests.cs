@@ -13,4 +13,12 @@ public class CurveTests
 
 		for (float t = 1.5f; t <= 4.5f; t += 0.05f) Assert.Equal(curve.Evaluate(t), safe.Evaluate(t), 0.002f);
 	}
+
+	[Fact]
+	public void ThreadSafeCurveOfACurveWithNoKeysGivesZero ()
+	{
+		// As the curve itself does
+		var safe = new ThreadSafeCurve(new AnimationCurve());
+		Assert.Equal(0f, safe.Evaluate(0.5f));
+	}
 }
