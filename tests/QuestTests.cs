@@ -209,6 +209,26 @@ public class QuestTests
 	}
 
 	[Fact]
+	public void ConversationsWaitingForTheWindowAreShownInTheOrderTheyCame ()
+	{
+		// Two conversations come while one is shown: once it ends, the one that came first is shown
+		World("QuestTests");
+		UIConversationWindow talk = Object.FindObjectOfType<UIConversationWindow>();
+		foreach (string title in new string[] { "First", "Second", "Third" })
+		{
+			DataNode conv = new DataNode();
+			conv.AddChild("0", title);
+			UIConversationWindow.Show(title, conv);
+		}
+		Until(() => UIConversationWindow.isVisible);
+		Assert.Equal("First", talk.title.text);
+		Choose(Localization.Get("End"));
+		Until(() => UIConversationWindow.isVisible);
+		Assert.Equal("Second", talk.title.text);
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void AnEncountersVehicleGoesOnceItsTimeIsUp ()
 	{
 		// A trader whose offer is declined stays where it met the player, until an hour after it came
