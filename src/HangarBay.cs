@@ -171,7 +171,7 @@ public class HangarBay : VehiclePart
 	[DoNotObfuscate]
 	protected void PeriodicCheck ()
 	{
-		var pos = (attachmentPosition ?? transform).position;
+		var pos = dockingTarget.position;
 
 		if (mIgnored == null || Vector3.Distance(mIgnored.trans.position, pos) > 5f)
 		{
@@ -412,7 +412,7 @@ public class HangarBay : VehiclePart
 	{
 		if (prefab == null) return;
 
-		var t = attachmentPosition ?? transform;
+		var t = dockingTarget;
 
 		ControllableEntity.Create(prefab.name, FloatingOrigin.positionOffset + t.position, t.rotation,
 			delegate (DataNode data)
@@ -435,7 +435,7 @@ public class HangarBay : VehiclePart
 		var prefab = item.prefab;
 		if (prefab == null) return;
 
-		var t = attachmentPosition ?? transform;
+		var t = dockingTarget;
 		var pos = FloatingOrigin.positionOffset + t.position;
 		var node = item.Get<byte[]>("export");
 
