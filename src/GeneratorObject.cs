@@ -89,9 +89,8 @@ public class GeneratorObject : FrequencyAffectedObject
 		get
 		{
 			if (reactionToPlayer != GameFaction.Reaction.Allied) return null;
-			// With no resources this also returns the base hudLabel0, so both labels show the same
-			// base text.
-			if (resources == null || resources.Length == 0) return base.hudLabel0;
+			// With no resources the base second label, the faction's name, is shown.
+			if (resources == null || resources.Length == 0) return base.hudLabel1;
 
 			for (int i = 0, b = resources.Length; i < b; ++i)
 			{
