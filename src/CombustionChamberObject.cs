@@ -70,7 +70,7 @@ public class CombustionChamberObject : GeneratorObject
 		get
 		{
 			if (reactionToPlayer != GameFaction.Reaction.Allied) return null;
-			if (resources == null || resources.Length == 0) return base.hudLabel0;
+			if (resources == null || resources.Length == 0) return base.hudLabel1;
 
 			for (int i = 0, imax = resources.Length; i < imax; ++i)
 			{
