@@ -204,6 +204,31 @@ public class HUDTests
 	}
 
 	[Fact]
+	public void AHexColourMistypedInTheColourPickerLeavesTheVehiclesColour ()
+	{
+		ControllableEntity me = World();
+		UICamera.Click(me.gameObject, -2);
+		Host.Run(2);
+		foreach (UIButton b in Object.FindObjectOfType<UIOptionsWindow>().grid.GetComponentsInChildren<UIButton>())
+			if (b.GetComponentInChildren<UILabel>().text == "SHOWCOLORPICKER") UICamera.Click(b.gameObject);
+		ColorPicker picker = ColorPicker.instance;
+		Host.Run(2);
+
+		// A colour typed as hex paints the vehicle
+		picker.hexColor.value = "336699";
+		picker.hexColor.Submit();
+		Host.Run(2);
+		Assert.Equal("336699FF", ColorUtility.ToHtmlStringRGBA(me.GetColorScheme(ColorScheme.Type.Vehicle).GetColor(0)));
+
+		// A letter past F in the hex field changes nothing
+		picker.hexColor.value = "00FG00";
+		picker.hexColor.Submit();
+		Host.Run(2);
+		Assert.Equal("336699FF", ColorUtility.ToHtmlStringRGBA(me.GetColorScheme(ColorScheme.Type.Vehicle).GetColor(0)));
+		TNServerInstance.Stop();
+	}
+
+	[Fact]
 	public void TheTutorialWindowShowsItsFirstLessonAndTheNextOnceSkipped ()
 	{
 		QuestTests.Tutorial();
