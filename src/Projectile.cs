@@ -304,7 +304,7 @@ public class Projectile : MonoBehaviour
 			else dmg *= GameServerConfig.npcDamage;
 		}
 
-		FactionObject source = entity as FactionObject;
+		FactionObject source = entity;
 
 		if (shield != null)
 		{
