@@ -86,17 +86,15 @@ public class VehicleShieldTurret : VehicleTurret
 		ControllableEntity ent = entity;
 		if (ent == null) return;
 
-		FactionObject src = source as FactionObject;
-
 		if (type == DamageResistance.DamageType.Healing || type == DamageResistance.DamageType.Power || shields <= 0.0 || !isActivePoweredAndFunctional)
 		{
-			ent.ApplyDamage(amount, type, src, crit);
+			ent.ApplyDamage(amount, type, source, crit);
 			return;
 		}
 
 		if (!ent.isMine)
 		{
-			Send("OnHit", ent.tno.owner, amount, type, (src != null) ? src.uid : 0UL);
+			Send("OnHit", ent.tno.owner, amount, type, (source != null) ? source.uid : 0UL);
 			return;
 		}
 
@@ -106,7 +104,7 @@ public class VehicleShieldTurret : VehicleTurret
 		mNextRecharge = Time.time + rechargeDelay;
 
 		// The vehicle learns of the attack even when the shield took all of it
-		ent.ApplyDamage(amount - absorbed, type, src, false);
+		ent.ApplyDamage(amount - absorbed, type, source, false);
 	}
 
 	/// <summary>
