@@ -112,7 +112,7 @@ static public class NGUITools
 
 	static public GameObject AddChild (GameObject parent, GameObject prefab)
 	{
-		GameObject go = Object.Instantiate(prefab) as GameObject;
+		GameObject go = Object.Instantiate(prefab);
 
 		if (go != null)
 		{
