@@ -139,7 +139,7 @@ public class WorldTests
 
 		for (; meters < 25000; meters += 250)
 		{
-			WorldGenerator.instance.SampleWorldHeight(Game.MetersToUnits((float)meters), 0.0, out h, out shore, out altitude, out temperature, out precipitation, out bc);
+			WorldGenerator.instance.SampleWorldHeight(Game.MetersToUnits(meters), 0.0, out h, out shore, out altitude, out temperature, out precipitation, out bc);
 			if (shore >= inland) break;
 		}
 		Play(map, meters, 0);
@@ -214,7 +214,7 @@ public class WorldTests
 		Assert.Equal("", errors);
 
 		// Patches with their colliders all around the player's start, the ground there at the world's height
-		double start = Game.MetersToUnits((float)meters);
+		double start = Game.MetersToUnits(meters);
 		float h, shore, altitude, temperature, precipitation;
 		BiomeContributions bc;
 
@@ -241,7 +241,7 @@ public class WorldTests
 			QuestTests.Until(() => ControllableEntity.mine != null);
 
 			Vector3D pos = ControllableEntity.mine.truePosition;
-			Assert.InRange((new Vector3D(Game.MetersToUnits((float)start[0]), pos.y, Game.MetersToUnits((float)start[1])) - pos).magnitude, 0.0, 1.0);
+			Assert.InRange((new Vector3D(Game.MetersToUnits(start[0]), pos.y, Game.MetersToUnits(start[1])) - pos).magnitude, 0.0, 1.0);
 			Assert.InRange(pos.y - MeshTerrain.SampleHeight(pos.x, pos.z), 0.0, 1.0);
 			TNServerInstance.Stop();
 		}
