@@ -32,7 +32,7 @@ public struct Vector2 : IEquatable<Vector2>
 	public void Normalize ()
 	{
 		float mag = magnitude;
-		this = mag > 1E-05f ? this / mag : zero;
+		this = mag > Vector3.kEpsilon ? this / mag : zero;
 	}
 
 	/// <summary>
