@@ -173,8 +173,8 @@ public class EncounterBoss : EncounterCommander
 
 		foreach (var ea in ControllableEntity.list)
 		{
-			// Escorts are matched on the key "assult", spelled as written here.
-			if (ea.isActive && ea.Get<ulong>("assult") == target)
+			// Escorts carry the player's target under "assault", as SpawnEnemies gives them.
+			if (ea.isActive && ea.Get<ulong>("assault") == target)
 			{
 				GameTools.EndLine(sb);
 				if (!isTracker) sb.Append("(*) ");
@@ -188,7 +188,7 @@ public class EncounterBoss : EncounterCommander
 		Quest q = GetQuest();
 		if (q != null) q.Complete();
 
-		Player np = mTarget.mainPlayer;
+		Player np = (mTarget != null) ? mTarget.mainPlayer : null;
 		int pd = TNManager.GetPlayerData<int>("pd");
 
 		// Destroying the boss raises "pd", sets the stage to -1 and clears the saved name and
