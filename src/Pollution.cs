@@ -164,7 +164,7 @@ public class Pollution : MonoBehaviour
 
 			if (node.resource.compound != null && node.resource.compound.pollution)
 			{
-				var dir = new Vector3D(pos.x, 0.0, pos.z);
+				var dir = new Vector3D(node.truePosition.x, 0.0, node.truePosition.z);
 				var dist = (dir - pos).magnitude;
 				total += node.resource.value * GetDistanceFactor(dist, sampleRange);
 			}
