@@ -92,11 +92,12 @@ public class RadarPart : VehiclePart
 
 	public override void AppendTooltipText (System.Text.StringBuilder sb)
 	{
+		// The radar and its base ranges are filled in by Cache, which may not have run yet when a
+		// tooltip is asked for.
+		if (mTrans == null) Cache();
+
 		if (mRadar != null)
 		{
-			// The base ranges are filled in by Cache, which may not have run yet when a tooltip is
-			// asked for.
-			if (mTrans == null) Cache();
 			var entity = this.entity;
 
 			// A zero base range means the radar lacks that kind of scan, so no line is shown and
