@@ -100,7 +100,7 @@ public class UIPrefabListItem : UIDragDropItem
 		// Prefab needs to be updated if it's different
 		PrefabManager.Prefab p = previewPrefab;
 
-		// Thumbnail and interactable are re-evaluated only when the preview prefab changes.
+		// The thumbnail is re-evaluated only when the preview prefab changes.
 		if (mLastPrefab != p)
 		{
 			mLastPrefab = p;
@@ -121,9 +121,10 @@ public class UIPrefabListItem : UIDragDropItem
 				}
 			}
 			else if (texture != null) texture.mainTexture = null;
-
-			interactable = isInteractable;
 		}
+
+		// Interactable and the lock are re-evaluated each frame, as research or a drag changes them.
+		interactable = isInteractable;
 
 		// With no prefab there is nothing to rotate.
 		if (p == null) return;
