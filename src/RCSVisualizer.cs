@@ -77,17 +77,17 @@ public class RCSVisualizer : MonoBehaviour
 					Add(t, em, ref worldToLocal);
 				}
 			}
+		}
 
-			if (emitters != null)
+		if (emitters != null)
+		{
+			for (int i = 0, imax = emitters.Length; i < imax; ++i)
 			{
-				for (int i = 0, imax = emitters.Length; i < imax; ++i)
-				{
-					ThrusterEmitter em = emitters[i];
-					// Emitter points pair with emitters by index; an emitter past the end of
-					// emitterPoints uses its own transform.
-					Transform t = (i < emitterPoints.Length) ? emitterPoints[i] : em.transform;
-					Add(t, em, ref worldToLocal);
-				}
+				ThrusterEmitter em = emitters[i];
+				// Emitter points pair with emitters by index; an emitter past the end of
+				// emitterPoints uses its own transform.
+				Transform t = (i < emitterPoints.Length) ? emitterPoints[i] : em.transform;
+				Add(t, em, ref worldToLocal);
 			}
 		}
 
