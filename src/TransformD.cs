@@ -133,7 +133,8 @@ public class TransformD : MonoBehaviour
 				if (mParentD != null)
 				{
 					// This reverses the composition in UpdatePRS, so reading position back returns
-					// the same world value.
+					// the same world value. The parent's world values are brought up to date first.
+					mParentD.UpdatePRS();
 					mLocalPosition = mParentD.mWorldRot.inverse * (mWorldPos - mParentD.mWorldPos) / mParentD.mWorldScale;
 				}
 				else if (mParent != null)
@@ -178,6 +179,7 @@ public class TransformD : MonoBehaviour
 
 				if (mParentD != null)
 				{
+					mParentD.UpdatePRS();
 					mLocalRotation = mParentD.mWorldRot.inverse * mWorldRot;
 				}
 				else if (mParent != null)
@@ -221,6 +223,7 @@ public class TransformD : MonoBehaviour
 				{
 					// A zero parent scale is replaced by 0.00001 to avoid dividing by zero.
 					// Example: world scale 2 under a zero-scale parent gives local scale 200000.
+					mParentD.UpdatePRS();
 					mLocalScale = mWorldScale / (mParentD.mWorldScale != 0f ? mParentD.mWorldScale : 0.00001);
 				}
 				else if (mParent != null)
