@@ -102,9 +102,9 @@ public class TerrainHeightmapModifier : TNBehaviour, Drararix.MeshTerrain.Modifi
 	public double Sample (double x, double y, double z, ref Color32 color, ref Vector4 extra, ref BiomeContributions biomes)
 	{
 		if (mData.heightmap == null) return y;
-		// Inside an instance, only modifiers belonging to that instance's channel contribute
-		// height.
-		if (WorldGenerator.instanceID != 0 && mChannelID != WorldGenerator.instanceID) return y;
+		// Inside an instance, only modifiers made in it (in that instance's channel) contribute
+		// height; mChannelID is the patch's.
+		if (WorldGenerator.instanceID != 0 && !mIsLocalToInstance) return y;
 
 		if (x < mMin.x) return y;
 		if (z < mMin.y) return y;
@@ -360,6 +360,7 @@ public class TerrainHeightmapModifier : TNBehaviour, Drararix.MeshTerrain.Modifi
 	public void Set (Vector3D pos)
 	{
 		mChannelID = Drararix.MeshTerrain.GetPatchID(pos.x, pos.z);
+		mIsLocalToInstance = (WorldGenerator.instanceID != 0);
 		Vector2D pmin = Drararix.MeshTerrain.GetPatchPosition(pos.x, pos.z);
 		pos.x = pmin.x;
 		pos.y = 0;
