@@ -754,6 +754,7 @@ public class Compound : IDataNodeSerializable, IBinarySerializable
 		writer.Write(metal);
 		// Null tech is written as empty, so it reads back as empty rather than null.
 		writer.Write(tech != null ? tech : string.Empty);
+		writer.Write(pollution);
 	}
 
 	/// <summary>
@@ -762,8 +763,6 @@ public class Compound : IDataNodeSerializable, IBinarySerializable
 
 	public void Deserialize (BinaryReader reader)
 	{
-		// Pollution is not part of the binary form, so this reader keeps whatever value it already
-		// had.
 		reader.ReadByte();
 
 		mass = reader.ReadSingle();
@@ -777,6 +776,7 @@ public class Compound : IDataNodeSerializable, IBinarySerializable
 		price = reader.ReadSingle();
 		metal = reader.ReadBoolean();
 		tech = reader.ReadString();
+		pollution = reader.ReadBoolean();
 	}
 	#endregion
 }
