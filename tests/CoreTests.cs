@@ -169,5 +169,12 @@ public class CoreTests
 		Assert.Equal(22.0, grand.position.x, 9);
 		grand.position = new Vector3D(30.0, 0.0, 0.0);
 		Assert.Equal(5.0, grand.localPosition.x, 9);
+
+		// the parent moved this frame and its child isn't updated yet: a world position set on the grandchild still
+		// reads back as set
+		parent.localPosition = Vector3D.zero;
+		grand.position = new Vector3D(40.0, 0.0, 0.0);
+		Assert.Equal(15.0, grand.localPosition.x, 9);
+		Assert.Equal(40.0, grand.position.x, 9);
 	}
 }
