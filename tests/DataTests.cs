@@ -30,6 +30,9 @@ public class DataTests
 		node.AddChild("best", stats[1]);
 		node.AddChild("scheme", scheme);
 
+		// A compound the shipped configuration lists as polluting (coal) stays polluting in both file forms
+		node.AddChild("coal", Compound.Get("Coal"));
+
 		foreach (DataNode.SaveType type in mTypes)
 		{
 			string path = TempFile("save." + type);
@@ -44,6 +47,7 @@ public class DataTests
 			ColorScheme s2 = back.GetChild<ColorScheme>("scheme");
 			Assert.Equal(new Color32(10, 20, 30, 255), (Color32)s2.GetColor(1));
 			Assert.Equal((Color32)scheme.metallic, (Color32)s2.metallic);
+			Assert.True(back.GetChild<Compound>("coal").pollution, "Coal's pollution is lost in the " + type + " file");
 			Assert.Equal(node.ToString(), back.ToString());
 		}
 	}

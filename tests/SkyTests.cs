@@ -246,5 +246,15 @@ public class SkyTests
 		Assert.True(Pollution.Sample(pos) > 0.0);
 		TNManager.Disconnect();
 		TNServerInstance.Stop();
+
+		// Where the only polluting deposit around is one of coal (a place near the west end of the world's middle
+		// band), the deposit counts the less the farther it lies: what pollution reads at it is more than what it reads
+		// 200 units from it, still within its reach
+		PlayWhere("PollutionTests", delegate (double humidity, double x, double z) { return System.Math.Abs(x + 19000.0) < 1.0 && System.Math.Abs(z + 12500.0) < 1.0; });
+		ResourceNode coal = Assert.Single(System.Array.FindAll(ResourceNode.list.ToArray(), n => n.resource.compound.pollution));
+		double near = Pollution.Sample(coal.truePosition), far = Pollution.Sample(coal.truePosition + new Vector3D(200.0, 0.0, 0.0));
+		Assert.True(far > 0.0 && far < near, "Read at the coal deposit: " + near + ", 200 units away: " + far);
+		TNManager.Disconnect();
+		TNServerInstance.Stop();
 	}
 }
