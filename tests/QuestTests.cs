@@ -332,6 +332,20 @@ public class QuestTests
 		Track(() => !q.isValid);
 		Assert.False(q.isValid);
 		Assert.Equal(items + 1, me.inventory.items.Count);
+
+		// A player who dies, leaves the world once their wreck is gone and comes back before they are given a vehicle
+		// finds the bosses of the earlier meetings there with no one to go after: destroyed, one still counts its kill
+		ControllableEntity dead = ControllableEntity.mine;
+		dead.ApplyDamage(1e9, DamageResistance.DamageType.Raw, null);
+		Until(() => dead == null);
+		TNServerInstance.Stop();
+		me = World("QuestTests", true);
+		UnityEngine.Host.Run(30);
+		Vehicle left = null;
+		foreach (ControllableEntity ce in ControllableEntity.list) if (ce.GetComponent<EncounterBoss>() != null) left = ce as Vehicle;
+		int pd = TNManager.GetPlayerData<int>("pd");
+		left.ApplyDamage(1e9, DamageResistance.DamageType.Raw, me);
+		Assert.Equal(pd + 1, TNManager.GetPlayerData<int>("pd"));
 		TNServerInstance.Stop();
 	}
 
